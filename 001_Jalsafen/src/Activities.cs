@@ -381,7 +381,7 @@ public static class Activities {
                 !Online.SeatLost && Online.Seat == exitSeat);
             if (!Same(token, id, generation) || !heroExitStillOwnsRequest) yield break;
             if (response == null || !response.ok) {
-                if (receiptsOnly && response?.error == "seat_lost") Online.LoseSeat();
+                if (receiptsOnly && response?.error == "seat_lost") Online.LoseSeat(null, false);
                 if (receiptsOnly && response?.error == "unauthorized") {
                     NeedsSync = true;
                     syncProblem = RewardSyncProblem.SessionExpired;
@@ -619,7 +619,7 @@ public static class Activities {
                         | (current & 0x10);
                     Telemetry.Record("elemental_collected", 1, "activities_" +
                         ((current & 0xF) == 0 ? "new" : reward.petFallback > 0 ? "duplicate" : "upgrade"),
-                        item: null, subject: Pets.All[reward.elemental].name, rarity: Pets.RarityName[Pets.All[reward.elemental].rarity]);
+                        item: null, objectId: Pets.All[reward.elemental].name, rarity: Pets.RarityName[Pets.All[reward.elemental].rarity]);
                     // Never override a manually chosen companion.
                     if (p.activePet < 0) p.activePet = reward.elemental;
                 }

@@ -543,7 +543,7 @@ namespace Jalsafen
         }
         private void FitFrameToBounds(Vector3 min, Vector3 max, int pixelWidth = 0, int pixelHeight = 0)
         {
-            var center = (min + max) * .5f, radius = (max - min) * .5f;
+            Vector3 center = (min + max) * .5f, radius = (max - min) * .5f;
             // Bounds are in camera space, so the camera slides across its own right and up axes to
             // centre them.
             Camera.transform.position += Camera.transform.right * center.x + Camera.transform.up * center.y;

@@ -215,7 +215,7 @@ namespace Jalsafen
             innerMat = FxArt.Ready
                 ? FxArt.Shell(innerC, 0.4f, 1.3f, 1.4f, 0.6f)
                 : new Material(Art.UnlitMat("white", new Color(innerC.r, innerC.g,
-                    innerC.b, .35f), transparent: true, double_: true));
+                    innerC.b, .35f), transparent: true));
             inner = AuroraKit.Light(st, "shell_inner", innerMesh, innerMat);
 
             // Crown hub, an upright spike and eight radiating spikes.

@@ -1086,7 +1086,7 @@ namespace Jalsafen
 
         /// <summary>Cached unlit material with optional transparency, additive blending
         /// and front-face culling.</summary>
-        public static Material UnlitMat(string tex, Color color, bool transparent, bool additive = false,
+        public static Material UnlitMat(string tex, Color color, bool transparent = false, bool additive = false,
                                         bool cullFront = false)
         {
             // transparent, additive and cullFront are joined without separators, but the strings
@@ -1105,7 +1105,7 @@ namespace Jalsafen
             return m;
         }
 
-        public static void MakeTransparent(Material m, bool additive)
+        public static void MakeTransparent(Material m, bool additive = false)
         {
             m.SetFloat("_Surface", 1f);
             m.SetFloat("_Blend", additive ? 2f : 0f);
@@ -1186,7 +1186,7 @@ namespace Jalsafen
 
         /// <summary>Create a child GameObject with a MeshFilter + MeshRenderer sharing one mesh.</summary>
         public static GameObject MeshObject(string name, Mesh mesh, Material[] mats, Transform parent,
-                                            Vector3 localPos, bool shadows = true)
+                                            Vector3 localPos = default, bool shadows = true)
         {
             var go = new GameObject(name);
             // false keeps local coordinates relative to the parent.
@@ -1200,7 +1200,7 @@ namespace Jalsafen
         }
 
         public static GameObject MeshObject(string name, Mesh mesh, Material mat, Transform parent,
-                                            Vector3 localPos, bool shadows = true)
+                                            Vector3 localPos = default, bool shadows = true)
             => MeshObject(name, mesh, new[] { mat }, parent, localPos, shadows);
 
         private static Mesh quadMesh;

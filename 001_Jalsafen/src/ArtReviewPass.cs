@@ -21,7 +21,7 @@ namespace Jalsafen
                 yield break;
             }
             bool grass = Online.LocalReviewFlag("artreviewgrass");
-            PlayerClass cls = grass ? PlayerClass.Archer : PlayerClass.Taoist;
+            PlayerClass cls = grass ? PlayerClass.Ranger : PlayerClass.Taoist;
             Vector3 spawn = Online.LocalReviewFlag("artreviewcity") ? World.Spawn
                 : grass ? new Vector3(18f, 0f, -52f) : new Vector3(39f, 0f, -47f);
             // Snaps the chosen point onto the world before the player is placed.
@@ -137,7 +137,7 @@ namespace Jalsafen
             {
                 // weaponSignature 1..3 picks one power per class; any class not listed falls back
                 // to the last set.
-                Power[] signatures = player.cls == PlayerClass.Archer
+                Power[] signatures = player.cls == PlayerClass.Ranger
                     ? new[] { Power.Gale, Power.Stormcaller, Power.RelicDawnstring }
                     : player.cls == PlayerClass.Warrior
                     ? new[] { Power.WarlordCleaver, Power.Skybreaker, Power.RelicWorldsplitter }

@@ -178,7 +178,7 @@ namespace Jalsafen
 
         // THE geometry core: a sub-capable round tube along a polyline with per-point radius (ring frames propagated);
         // subOf maps segment index to sub-mesh, default `sub` is the cap/tip submesh
-        public static void Tube(MeshBuilder mb, Vector3[] pts, float[] rad, int sides, float angle, bool cap0, bool cap1,
+        public static void Tube(this MeshBuilder mb, Vector3[] pts, float[] rad, int sides, float angle, bool cap0, bool cap1,
             bool hasTip = false, Vector3 tip = default, float squash = 1f, int[] subOf = null, int sub = 0)
         {
             // Each point's tangent is a central difference of its neighbours, clamped at the ends,
@@ -281,7 +281,7 @@ namespace Jalsafen
         }
 
         // an extruded planar polygon slab (both faces + straight rim)
-        public static void Slab(MeshBuilder mb, Vector3[] poly, Vector3 normal, float thick)
+        public static void Slab(this MeshBuilder mb, Vector3[] poly, Vector3 normal, float thick)
         {
             var off = normal.normalized * thick * 0.5f;
             // Faces fan from the average of the vertices, so poly must be convex, or at least

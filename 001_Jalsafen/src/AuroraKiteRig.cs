@@ -215,7 +215,7 @@ namespace Jalsafen
             }
             AuroraKit.Part(kt, "frame", shared, frost, .04f);
             spines = new GameObject("spines").transform; spines.SetParent(kt, false);
-            if (!AuroraKit.TryMesh("kite_spines", out shared)) { var mb = new MeshBuilder().Tex(32); for (int side = 0; side < 2; side++) { var p1 = side == 0 ? R : B; var p2 = side == 0 ? B : L; for (int i = 1; i <= 4; i++) AuroraKit.Spike(mb, Vector3.Lerp(p1, p2, i / 5f), new Vector3(0, -1, -.35f), .22f + .08f * (i % 2), .05f, 4, i); } AuroraKit.Spike(mb, B, new Vector3(0, -1, -.20f), .44f, .065f); shared = AuroraKit.Keep("kite_spines", mb); }
+            if (!AuroraKit.TryMesh("kite_spines", out shared)) { var mb = new MeshBuilder().Tex(32); for (int side = 0; side < 2; side++) { var p1 = side == 0 ? R : B; var p2 = side == 0 ? B : L; for (int i = 1; i <= 4; i++) AuroraKit.Spike(mb, Vector3.Lerp(p1, p2, i / 5f), new Vector3(0, -1, -.35f), .22f + .08f * (i % 2), .05f, 4, i); } AuroraKit.Spike(mb, B, new Vector3(0, -1, -.20f), .44f, .065f, 4); shared = AuroraKit.Keep("kite_spines", mb); }
             AuroraKit.Part(spines, "spines", shared, frost, .04f);
             if (!AuroraKit.TryMesh("kite_heart", out shared))
             {
@@ -360,7 +360,7 @@ namespace Jalsafen
                 var bw = bows[i]; if (!bw) continue;
                 // The bows sit at tail points 3, 6 and 9 and aim at the next point. The Min keeps
                 // the index within the 12 ribbon points if the spacing changes.
-                int k = 3 + i * 3; var pLo = tail.p[k], pHi = tail.p[Mathf.Min(11, k + 1)];
+                int k = 3 + i * 3; Vector3 pLo = tail.p[k], pHi = tail.p[Mathf.Min(11, k + 1)];
                 // The tiny upward bias keeps the look direction from being zero when two ribbon
                 // points coincide.
                 bw.position = pLo; bw.rotation = Quaternion.LookRotation(pHi - pLo + Vector3.up * .0001f, up);

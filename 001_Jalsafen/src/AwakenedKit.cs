@@ -484,7 +484,7 @@ namespace Jalsafen
             if (!p.ghost) ArsenalTick(dt);
             if (p.rig)
             {
-                bool running = !p.ghost && HeroRunOn && p.state == Player.State.Normal && !p.InCombat && p.vel.magnitude > 5.44f;
+                bool running = !p.ghost && HeroRunOn && p.state == Player.State.Free && !p.InCombat && p.vel.magnitude > 5.44f;
                 runT = running ? runT + dt : 0f;
                 // The run pose blends in after 1.2s of fast running out of combat, and fades out
                 // twice as fast as it blends in.

@@ -90,7 +90,7 @@ namespace Jalsafen
         Light flash;
         bool sky, mini, struck;
 
-        public static void Spawn(Vector3 from, Vector3 to, float width, float life)
+        public static void Spawn(Vector3 from, Vector3 to, float width = 0.14f, float life = 0.2f)
         {
             Make(from, to, width, life, false);
         }

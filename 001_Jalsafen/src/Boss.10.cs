@@ -447,8 +447,8 @@ namespace Jalsafen
                 return;
             // These thresholds match the sandbag floors in Damage: 0.66 for phase 2 and 0.33 for
             // phase 3.
-            if (phase == 1 && HpFrac < 0.66f) RunAttack(AtkPhase2);
-            else if (phase == 2 && HpFrac < 0.33f) RunAttack(AtkPhase3);
+            if (phase == 1 && HpFrac < 0.66f) RunAttack(AtkPhase2, null);
+            else if (phase == 2 && HpFrac < 0.33f) RunAttack(AtkPhase3, null);
         }
 
         IEnumerator PhaseChange(int np)
@@ -529,7 +529,7 @@ namespace Jalsafen
             int xp = SocialBonuses.CombatXp(1600 + baseLevel * 120);
             xp += BattlePassClient.CombatXpBonus(xp);
             var prevMap = World.Map;
-            int bossVersion = World.Map == MapId.Hal ? 3 : 2;
+            int bossVersion = World.Map == MapId.Elysium ? 3 : 2;
             // Only the copy that runs the fight reports a shared kill, so one kill is reported
             // once.
             if (Shared && RunsHere)

@@ -20,10 +20,10 @@ namespace Jalsafen
 
         private struct Floater { public Transform t; public Vector3 home; public float phase; public float spin; public float amp; }
 
-        enum S { Dormant, Awakening, Fight, Dead }
+        enum S { Dormant, Awakening, Fight, Dead, Idle, Sleep, Arrive }
         static readonly Dictionary<(float, float, float), Mesh> beamBoxes = new Dictionary<(float, float, float), Mesh>();
 
-        IEnumerator Do(Player p)
+        IEnumerator Signature(Player p)
         {
             // Set before the first yield so the attack cannot be started again while this
             // coroutine is still running.

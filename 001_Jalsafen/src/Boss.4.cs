@@ -613,7 +613,7 @@ namespace Jalsafen
         {
             // Only true enemy deaths count, and only while chained. Puppets, illusions and other
             // soul modes are excluded.
-            if (!e || e.puppet || e.illusion || e.soulMode != SoulMode.Enemy || !LodeChained)
+            if (!e || e.puppet || e.illusion || e.soulMode != SoulMode.None || !LodeChained)
             {
                 return;
             }

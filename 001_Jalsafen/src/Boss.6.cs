@@ -150,7 +150,7 @@ namespace Jalsafen
             {
                 // A dead or lost target ends the repeats early; EndAttack still runs.
                 if (!HasMark(p) || (p && p.dead)) break;
-                var o = Mark(p), m = Mirror(o);
+                Vector3 o = Mark(p), m = Mirror(o);
                 var look = o - Pos; look.y = 0;
                 if (look.sqrMagnitude > 0.01f) transform.rotation = Quaternion.LookRotation(look);
                 bool done = false;
@@ -194,7 +194,7 @@ namespace Jalsafen
             }
             Fx.Dust(c, 18, 5f, Game.CurrentMapDust);
             Fx.Burst(c + Vector3.up * 0.3f, glass ? Art.Hex("e8f4ff") : accent, 24, 9f, 0.2f, 0.5f, 0.6f);
-            Fx.Ring(c, glass ? Art.Hex("dcecff") : accent, 0.8f, 30f, 9f, true, 0.16f);
+            Fx.Ring(c, glass ? Art.Hex("dcecff") : accent, 0.8f, 30, 9f, true, 0.16f);
             ImpactFlash.Spawn(c + Vector3.up * 0.5f, glass ? Art.Hex("e8f4ff") : accent, 2.6f, 0.2f, true);
             Combat.Circle(c, 3.3f, Team.Enemy, u => u.Damage(MakeHit(46f * DmgMul, u.Pos - c, 10f, false, 0.06f)));
         }

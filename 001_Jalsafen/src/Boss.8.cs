@@ -384,7 +384,7 @@ namespace Jalsafen {
         Color TgCol => element == Element.Frost ? Telegraph.FrostColor
             : element == Element.Fire ? Telegraph.EnemyColor : Telegraph.BossColor;
 
-        Hit MakeHit(float amount, Vector3 dir, float knock, bool unblockable, float hitstop = 0f) {
+        Hit MakeHit(float amount, Vector3 dir, float knock, bool unblockable = false, float hitstop = 0f) {
             var h = new Hit { amount = amount, source = this, dir = dir, knock = knock,
                 unblockable = unblockable, hitstop = hitstop, element = element };
             if (element == Element.Frost) { h.slow = 0.4f; h.slowDur = 2f; }

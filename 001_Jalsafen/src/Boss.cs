@@ -154,10 +154,10 @@ namespace Jalsafen
                 var mb = new MeshBuilder();
                 GemFacets(mb, Vector3.zero, new[] { new Vector2(0, 3.4f), new Vector2(2.5f, 4.6f), new Vector2(7.5f, 4.4f), new Vector2(10.5f, 2.6f), new Vector2(12f, 0) }, 7, .5f);
                 Art.MeshObject("sealGem", mb.Build("sealGem"), new[] {
-                    Art.UnlitMat("white", new Color(.62f, .26f, .03f, .42f), blend: true, lightmap: false),   // shadowed depth
-                    Art.UnlitMat("white", new Color(.86f, .44f, .06f, .42f), blend: true, lightmap: false),   // body
-                    Art.UnlitMat("white", new Color(1f, .66f, .16f, .38f), blend: true, lightmap: false),     // lit face
-                    Art.UnlitMat("white", new Color(1f, .86f, .5f, .36f), blend: true, lightmap: false)       // pane / core
+                    Art.UnlitMat("white", new Color(.62f, .26f, .03f, .42f), transparent: true),   // shadowed depth
+                    Art.UnlitMat("white", new Color(.86f, .44f, .06f, .42f), transparent: true),   // body
+                    Art.UnlitMat("white", new Color(1f, .66f, .16f, .38f), transparent: true),     // lit face
+                    Art.UnlitMat("white", new Color(1f, .86f, .5f, .36f), transparent: true)       // pane / core
                 }, sealGem, Vector3.zero);
                 sealCore = new Material(Art.GlowMat("softdisc", new Color(1f, .6f, .15f, .25f))) { name = "sealGlow" };
                 // The earth plate: a soft amber pool on the ground under the gem.

@@ -40,8 +40,8 @@ namespace Jalsafen
                 GameObject visual = new GameObject("Visual");
                 visual.transform.SetParent(go.transform, false);
                 prop.visual = visual.transform;
-                Material[] stone = ElysiumArt.Set(ElySet.Stone, "marble", "gold", "inlay");
-                Material[] stoneNight = ElysiumArt.Set(ElySet.Night, "marble", "gold", "inlay");
+                Material[] stone = ElysiumArt.Set(ElysiumArt.Day, "marble", "gold", "inlay");
+                Material[] stoneNight = ElysiumArt.Set(ElysiumArt.Night, "marble", "gold", "inlay");
                 GameObject bowl = Art.MeshObject("brazier", halBrazierMesh, stone, visual.transform, Vector3.zero);
                 Art.AddOutline(bowl);
                 MeshRenderer bowlMr = bowl.GetComponent<MeshRenderer>();

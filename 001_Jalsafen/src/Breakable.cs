@@ -9,7 +9,7 @@ namespace Jalsafen
         Transform body;
         float wobble;
         public bool lucky;   // bonus gold pinata
-        public enum Style { Crate, Barrel, Snowman, Geode, Puffball, StormCrystal, Urn, Lantern, Coffin, Icicles, GasBulb, Beehive, PowderKeg }
+        public enum Style { Crate, Barrel, Snowman, Geode, Puffball, StormCrystal, Urn, Lantern, Coffin, Icicles, GasBulb, Beehive, PowderKeg, Rock, DryCrate }
         Style style = Style.Crate;
 
         /// <summary>
@@ -27,7 +27,7 @@ namespace Jalsafen
         {
             bool barrel = style == Style.Barrel;
             var go = new GameObject(style.ToString());
-            go.transform.position = World.Resolve(at);
+            go.transform.position = World.Resolve(at, 0.5f);
             go.transform.rotation = Quaternion.Euler(0, Random.Range(0f, 360f), 0);
             go.transform.SetParent(WorldGen.DynRoot, true);
             var b = go.AddComponent<Breakable>();

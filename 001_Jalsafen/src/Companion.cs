@@ -123,7 +123,7 @@ namespace Jalsafen
             sig = Signature(p);
             var vis = new GameObject("Visual"); vis.transform.SetParent(transform, false);
             vis.AddComponent<PixelSnap>().anchor = transform; visual = vis.transform;
-            rig = BuildVisual(visual, p.level, aff, Relics.Active(p), out glow, out auraRing, out halo,
+            rig = BuildVisual(visual, p.level, aff, Relics.Active(p) != Power.None, out glow, out auraRing, out halo,
                               vipCoat: !remote);
             rig.enableReferenceLocomotion = true;
             rig.InstallReferencePresentation();
@@ -138,7 +138,7 @@ namespace Jalsafen
                     Hud.Log("Pip evolved into a " + StageName[stage] + "!", glow);
                     Hud.Tip("pip", "Pip evolves", "Pip grows with your level (10, 25, 40) and takes the element of your weapon. Hover Pip to see the next form.", "ffd0a0");
                 }
-                ImpactFlash.Spawn(transform.position + Vector3.up * 0.6f, glow, 2.4f, 0.25f, dark: true);
+                ImpactFlash.Spawn(transform.position + Vector3.up * 0.6f, glow, 2.4f, 0.25f, withLight:false);
                 Fx.Ring(transform.position, glow, 0.4f, 28, 6, true, 0.12f);
                 Fx.Glow(transform.position + Vector3.up * 0.5f, glow, 30, 0.8f, 2f, 0.12f);
                 Sfx.Play("levelup", 0.6f, 0f);
@@ -157,8 +157,8 @@ namespace Jalsafen
             Material tmat = stage >= 2 ? glow0 : Art.Mat("fur", belly);
             // Sizes are scaled by s / 0.55, where 0.55 is the Kit scale, so these parts match the
             // Kit at stage 0 and grow in proportion from there.
-            HumanoidRig.Part(rig.tail, new Vector3(0, 0, -0.32f * s / 0.55f), new Vector3(0.12f, 0.12f, 0.14f) * s / 0.55f, tmat, shadow: false);
-            HumanoidRig.Part(rig.head, new Vector3(0, -0.12f, -0.02f) * s / 0.55f, new Vector3(0.26f, 0.05f, 0.20f) * s / 0.55f, glow0, shadow: false);
+            HumanoidRig.Part(rig.tail, new Vector3(0, 0, -0.32f * s / 0.55f), new Vector3(0.12f, 0.12f, 0.14f) * s / 0.55f, tmat);
+            HumanoidRig.Part(rig.head, new Vector3(0, -0.12f, -0.02f) * s / 0.55f, new Vector3(0.26f, 0.05f, 0.20f) * s / 0.55f, glow0);
             int tails = StageTails[stage];
             Material ftail = Art.Mat("fur", fur);
             for (int i = 1; i < tails; i++)
@@ -169,15 +169,15 @@ namespace Jalsafen
                 var tt = HumanoidRig.Pivot("tail" + i, rig.tail, Vector3.zero);
                 tt.localRotation = Quaternion.Euler(-8f - Mathf.Abs(off) * 4f, off * (tails > 3 ? 16f : 22f), 0);
                 HumanoidRig.Part(tt, new Vector3(0, 0, -0.25f) * s, new Vector3(0.12f, 0.12f, 0.48f) * s, stage >= 2 ? Art.Mat("fur", Color.Lerp(fur, glow, 0.35f)) : ftail);
-                HumanoidRig.Part(tt, new Vector3(0, 0, -0.52f) * s, new Vector3(0.10f, 0.10f, 0.12f) * s, tmat, shadow: false);
+                HumanoidRig.Part(tt, new Vector3(0, 0, -0.52f) * s, new Vector3(0.10f, 0.10f, 0.12f) * s, tmat);
             }
             // High-tier affinity aura — a whisper of this element's colour around her feet
             if (affinity.tier >= 3)
                 auraRing = Art.MeshObject("petAura", AuraFx.RingMesh(20, 0.75f * s / 0.55f, 0.05f),
-                    Art.UnlitMat("white", new Color(glow.r, glow.g, glow.b, 0.5f), storm: true), parent, Vector3.up * 0.05f).transform;
+                    Art.UnlitMat("white", new Color(glow.r, glow.g, glow.b, 0.5f), transparent: true, additive: true), parent, Vector3.up * 0.05f).transform;
             if (relic)   // a gilt halo like a miniature toy crown — the Relic visit card
                 halo = Art.MeshObject("petHalo", AuraFx.RingMesh(16, 0.18f * s / 0.55f, 0.03f),
-                    Art.UnlitMat("white", new Color(1.4f, 1.3f, 1f, 1f), storm: true), parent, Vector3.up * (1.05f * s / 0.55f)).transform;
+                    Art.UnlitMat("white", new Color(1.4f, 1.3f, 1f, 1f), transparent: true, additive: true), parent, Vector3.up * (1.05f * s / 0.55f)).transform;
             return rig;
         }
 
@@ -222,7 +222,7 @@ namespace Jalsafen
                 // All state that points at the old position is cleared, so she does not dash back
                 // toward a foe or loot she left behind.
                 vel = Vector3.zero; heelSpot = transform.position; stuckT = 0f; mode = Mode.Heel; foe = null; fetching = null; ResetTrail(p);
-                rig.SetReferenceTravel(langPhysicalPos, transform.position, dt, teleport: true);
+                rig.SetReferenceTravel(langPhysicalPos, transform.position, dt, discontinuity: true);
                 return;
             }
             biteCd -= dt; breathCd -= dt; modeT += dt;
@@ -310,7 +310,7 @@ namespace Jalsafen
             vel = dt > 0f ? Vector3.Lerp(vel, (moved / dt), .5f) : vel;   // track real travel, incl. wall slides
             // Blocked? Build up stuck time (a long stall sends her home).
             stuckT = (want.sqrMagnitude > 4f && moved.magnitude < want.magnitude * dt * .25f) ? stuckT + dt : Mathf.Max(0f, stuckT - dt * 2f);
-            rig.SetReferenceTravel(langPhysicalPos, nextPos, dt, teleport: false);
+            rig.SetReferenceTravel(langPhysicalPos, nextPos, dt, discontinuity: false);
 
             if (face.sqrMagnitude < .01f) face = moved.sqrMagnitude > .0004f && vel.magnitude > 1.2f ? vel : Vector3.zero;   // else face the way she moved
             if (face.sqrMagnitude < .01f)                                              // Idle: alive — turn about, then settle

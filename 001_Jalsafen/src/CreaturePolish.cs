@@ -3,7 +3,6 @@ using UnityEngine;
 namespace Jalsafen
 {
     // Rig-only creature builds: each owns non-colliding visual parts under the caller's parent.
-    public enum CreatureAttackPhase { None, Windup, Active, Recover }
 
     /// <summary>
     /// Runs after default-order scripts so their writes to move, flinch and attack state land

@@ -40,7 +40,7 @@ namespace Jalsafen
             {
                 var mb = new MeshBuilder().Tex(32);
                 mb.Blob(Vector3.zero, size * s, seed, 0.14f);
-                var g = Art.MeshObject("resinChunk", mb.Build("resinChunk" + seed), resin, p, pos * s, smooth: true);
+                var g = Art.MeshObject("resinChunk", mb.Build("resinChunk" + seed), resin, p, pos * s);
                 Art.AddOutline(g, 0.04f);
                 // chunks and chunkHome must stay index-aligned. Both the death and the assembly
                 // loops read chunkHome[i] as the rest pose for chunks[i].

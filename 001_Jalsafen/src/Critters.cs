@@ -82,7 +82,7 @@ namespace Jalsafen
             // Styled families apply only to maps ordered at or after SunkenGate in MapId. Earlier
             // maps keep the classic builds below even if StyleFor names a family for them, so
             // reordering MapId changes which maps get them.
-            c.style = map < MapId.SunkenGate ? CritterStyles.None : StyleFor(map);
+            c.style = map < MapId.SunkenMire ? CritterStyles.None : StyleFor(map);
             if (c.style != CritterStyles.None) { c.BuildLate(); return; }
             if (map == MapId.Emberfall)
             {

@@ -409,7 +409,7 @@ namespace Jalsafen
         }
         // Play a clip ONCE, then resume `then`.
         public bool Busy { get { return onceThen != null; } }
-        public void PlayOnce(string name, string then)
+        public void PlayOnce(string name, string then = null)
         {
             if (!Has(name)) return;
             // Clearing onceThen before Switch lets it run, and it also keeps a finishing one-shot

@@ -102,7 +102,7 @@ namespace Jalsafen
             p.curios++;
             float r = Random.value;
             // Roll: 2% legendary, 38% rare, 60% uncommon.
-            Rarity rar = r < 0.02f ? Rarity.Legendary : r < 0.40f ? Rarity.Rare : Rarity.Uncommon;
+            Rarity rar = r < 0.02f ? Rarity.Legendary : r < 0.40f ? Rarity.Rare : Rarity.Magic;
             Item it = Loot.Generate(p.level + 1, rar, slot);
             if (rar == Rarity.Legendary)
             {

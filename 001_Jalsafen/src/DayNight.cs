@@ -589,7 +589,7 @@ namespace Jalsafen
             GameObject rim = Art.MeshObject("inkRim", rimMesh, mat, t.transform, pos, false);
             rim.transform.localScale = size;
             rim.GetComponent<MeshRenderer>().receiveShadows = false;
-            rim.AddComponent<ElyTelegraphNight>();
+            rim.AddComponent<CyviraTelegraphNight>();
         }
 
         // A cone rim band: the arc grown to the scale plus both straight edges pushed out.

@@ -87,7 +87,7 @@ namespace Jalsafen
             }
 
             var legMesh = ElyKit.BoxMesh(new Vector3(0.14f, 0.7f, 0.14f));
-            var legMat = Art.Mat("white", Color.white, emission: 0.05f);
+            var legMat = Art.Mat("white", Color.white, smooth: 0.05f);
             for (int s = 0; s <= RCap; s++)
             {
                 var la = Art.MeshObject("elySwallowLegA" + s, legMesh, legMat, go.transform, Vector3.zero, false);
@@ -429,7 +429,7 @@ namespace Jalsafen
                     leg.gameObject.SetActive(true);
                     // The material is set only when a leg is switched on, so its colour stays
                     // fixed for the whole swallow.
-                    rend.sharedMaterial = Art.Mat("white", col, emission: 0.05f);
+                    rend.sharedMaterial = Art.Mat("white", col, smooth: 0.05f);
                 }
                 Quaternion r = yaw * Quaternion.Euler(s == 0 ? kick : -kick, 0f, 0f);
                 leg.SetPositionAndRotation(hip + yaw * new Vector3(s == 0 ? -0.12f : 0.12f, 0f, 0f) + r * new Vector3(0f, 0.35f, 0f), r);

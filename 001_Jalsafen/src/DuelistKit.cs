@@ -237,9 +237,9 @@ namespace Jalsafen
             int hits;
             if (backstab)
             {
-                SlashFx.Spawn(fx, dir, 2.8f, 160f, Edge, 1f, .18f, speed: 1f, ang: 25f);
+                SlashFx.Spawn(fx, dir, 2.8f, 160f, Edge, 1f, .18f, tilt: 25f);
                 EchoArc(fx, dir, 2.8f, 160f, 1f, 25f, 1f);
-                SlashFx.Spawn(fx, dir, 2.6f, 160f, Shadow, -1f, .18f, speed: 1.1f, ang: -25f);
+                SlashFx.Spawn(fx, dir, 2.6f, 160f, Shadow, -1f, .18f, tilt: -25f);
                 hits = Combat.Cone(fx - dir * 0.4f, dir, 2.8f, 120f, Team.Player, u =>
                     p.HitEnemy(u, 2.2f, dir, 3f, Element.Physical, true, .07f, 0f, 0f, 0f, 0f, 5f, .6f));
                 if (hits > 0)
@@ -252,9 +252,9 @@ namespace Jalsafen
             }
             else if (xcut)
             {
-                SlashFx.Spawn(fx, dir, 2.6f, 120f, Edge, 1f, .16f, speed: 1f, ang: 30f);
+                SlashFx.Spawn(fx, dir, 2.6f, 120f, Edge, 1f, .16f, tilt: 30f);
                 EchoArc(fx, dir, 2.6f, 120f, 1f, 30f, 1f);
-                SlashFx.Spawn(fx, dir, 2.6f, 120f, Edge, -1f, .16f, speed: 1f, ang: -30f);
+                SlashFx.Spawn(fx, dir, 2.6f, 120f, Edge, -1f, .16f, tilt: -30f);
                 ImpactFlash.Spawn(fx + Vector3.up + dir * 1.4f, Edge, 1.1f, .12f);
                 hits = Combat.Cone(fx - dir * 0.4f, dir, 2.7f, 110f, Team.Player, u =>
                     p.HitEnemy(u, 1.2f, dir, 4f, Element.Physical, fangs, .045f, 0f, 0f, 0f, 0f, 4f, .6f));
@@ -265,7 +265,7 @@ namespace Jalsafen
             else
             {
                 float side = combo % 2 == 0 ? 1f : -1f;
-                SlashFx.Spawn(fx, dir, 2.3f, 120f, momentum >= 4 ? Edge : Art.Hex("f0d8ff"), side, .12f, speed: 1f, ang: side * 10f);
+                SlashFx.Spawn(fx, dir, 2.3f, 120f, momentum >= 4 ? Edge : Art.Hex("f0d8ff"), side, .12f, tilt: side * 10f);
                 EchoArc(fx, dir, 2.3f, 120f, side, side * 10f, 1f);
                 // Normal slashes push the target away from the player rather than along the aim.
                 hits = Combat.Cone(fx - dir * 0.4f, dir, 2.4f, 110f, Team.Player, u =>
@@ -322,7 +322,7 @@ namespace Jalsafen
                     {
                         if (!lungeHit.Add(u)) return;
                         p.HitEnemy(u, 1.1f, d, 2f, Element.Physical, BackstabWindow, .04f, 0f, 0f, 0f, 0f, 4f, .45f);
-                        SlashFx.Spawn(u.Pos, d, 1.8f, 90f, Edge, Random.value < .5f ? 1f : -1f, .14f, ang: Random.Range(-40f, 40f));
+                        SlashFx.Spawn(u.Pos, d, 1.8f, 90f, Edge, Random.value < .5f ? 1f : -1f, .14f, tilt: Random.Range(-40f, 40f));
                         AddMomentum();
                     });
                     yield return null;
@@ -332,7 +332,7 @@ namespace Jalsafen
                 Vector3 lungeSpan = p.Pos - start; lungeSpan.y = 0f;
                 // Short lunges under 1 unit (e.g. into a wall) leave no ground cut.
                 if (lungeSpan.magnitude > 1f)
-                    GroundMark.Cut(start + lungeSpan * .5f, lungeSpan, lungeSpan.magnitude, .32f + p.Prowess * .18f, width: 2.2f);
+                    GroundMark.Cut(start + lungeSpan * .5f, lungeSpan, lungeSpan.magnitude, 2.2f, life: .32f + p.Prowess * .18f);
                 if (lungeHit.Count > 0) PixelCamera.Kick(d, .35f);
                 if (pass == 0 && twice) yield return new WaitForSeconds(.08f);
             }
@@ -403,7 +403,7 @@ namespace Jalsafen
                 Combat.Circle(at, 2.4f, Team.Player, u =>
                     p.HitEnemy(u, 1f, u.Pos - at, 5f, Element.Arcane, false, .03f));
             }
-            Destroy(clone.gameObject);
+            Object.Destroy(clone.gameObject);
             clone = null;
             // The Living Shadow cooldown starts only when the clone ends, scaled by cooldown
             // reduction: with 20% Cdr it is 8s.
@@ -466,9 +466,9 @@ namespace Jalsafen
                 Vector3 fd = u.Pos - at; fd.y = 0f;
                 if (fd.sqrMagnitude > .01f) p.transform.rotation = Quaternion.LookRotation(fd);
                 for (int s = 0; s <= 5; s++) Fx.Magic(Vector3.Lerp(start, at, s / 5f) + Vector3.up, Shadow, 1, .15f, .1f);
-                SlashFx.Spawn(at, fd, 2f, 140f, Edge, idx % 2 == 0 ? 1f : -1f, .12f, ang: idx % 2 == 0 ? 20f : -20f);
+                SlashFx.Spawn(at, fd, 2f, 140f, Edge, idx % 2 == 0 ? 1f : -1f, .12f, tilt: idx % 2 == 0 ? 20f : -20f);
                 Vector3 gDelta = at - start; gDelta.y = 0f;
-                if (gDelta.magnitude > 1f) GroundMark.Cut(start + gDelta * .5f, gDelta, gDelta.magnitude, .22f, width: 1.6f);
+                if (gDelta.magnitude > 1f) GroundMark.Cut(start + gDelta * .5f, gDelta, gDelta.magnitude, 1.6f, life: .22f);
                 p.rig.Play(Pose.Slash, step, idx % 2 == 0 ? 1f : -1f, -1f);
                 p.SwingTrail(step);
                 p.HitEnemy(u, 0.95f, fd, 2f, Element.Physical, Random.value < .25f, .035f, 0f, 0f, 0f, 0f, 3f, .3f);
@@ -506,7 +506,7 @@ namespace Jalsafen
             Sfx.Play("roar", .25f);
             Juice.SlowMo(.35f, .3f);
             ImpactFlash.Spawn(target.Pos + Vector3.up, Edge, 2.4f, .2f, true);
-            SlashFx.Spawn(p.Pos, fd, 2.6f, 170f, Edge, 1f, .2f, speed: 1f, ang: 30f);
+            SlashFx.Spawn(p.Pos, fd, 2.6f, 170f, Edge, 1f, .2f, tilt: 30f);
             // Health is recorded before the opening hit, so that hit also counts toward the
             // detonation bonus.
             markHp = target.hp;
@@ -528,8 +528,8 @@ namespace Jalsafen
             ImpactFlash.Spawn(at + Vector3.up, Edge, 3.5f, .3f, true);
             Fx.Ring(at, Edge, .6f, 36, 9f, true);
             Fx.Burst(at + Vector3.up, Edge, 40, 10f);
-            GroundMark.Cut(at, new Vector3(1f, 0f, 1f), 4.2f, .6f, width: 2.2f);
-            GroundMark.Cut(at, new Vector3(1f, 0f, -1f), 4.2f, .6f, width: 2.2f);
+            GroundMark.Cut(at, new Vector3(1f, 0f, 1f), 4.2f, 2.2f, life: .6f);
+            GroundMark.Cut(at, new Vector3(1f, 0f, -1f), 4.2f, 2.2f, life: .6f);
             Sfx.Play("boom"); Sfx.Play("crit", .8f);
             PixelCamera.Shake(.5f); Juice.Hitstop(.1f);
             if (bonus > 0f)
@@ -585,7 +585,7 @@ namespace Jalsafen
                 if (dir.sqrMagnitude > .01f) p.transform.rotation = Quaternion.LookRotation(dir);
                 p.rig.Play(Pose.Slash, .1f, i % 2 == 0 ? 1f : -1f, -1f);
                 p.SwingTrail(.1f);
-                SlashFx.Spawn(p.Pos, dir, 2.2f, 140f, Shadow, i % 2 == 0 ? 1f : -1f, .13f, ang: i * 15f);
+                SlashFx.Spawn(p.Pos, dir, 2.2f, 140f, Shadow, i % 2 == 0 ? 1f : -1f, .13f, tilt: i * 15f);
                 p.HitEnemy(target, 1.2f, dir, 2f, Element.Physical, true, .05f, 0f, 0f, 0f, 0f, 3f, .4f);
                 Sfx.Play("slash", .8f, .08f);
                 yield return new WaitForSeconds(.09f);

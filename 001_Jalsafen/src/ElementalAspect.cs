@@ -218,8 +218,8 @@ namespace Jalsafen
                 if (cm.solid != null)
                     Art.MeshObject("aspectCrest", cm.solid, new[]
                     {
-                        Art.Mat("white", Tint(look.main), roughness: 0.05f),
-                        Art.Mat("white", Tint(look.accent), roughness: 0.05f),
+                        Art.Mat("white", Tint(look.main), smooth: 0.95f),
+                        Art.Mat("white", Tint(look.accent), smooth: 0.95f),
                     }, head, Vector3.zero);
                 // The outline object is named "outline", the same name the pupil pass below skips.
                 if (cm.outline != null) Art.MeshObject("outline", cm.outline, Art.Outline, head, Vector3.zero);
@@ -238,8 +238,8 @@ namespace Jalsafen
             // the two sub-meshes OrbitMesh always closes with.
             var orbMats = orbGlow
                 ? new[] { LightMat(glowCol, 1.3f) }
-                : new[] { Art.Mat("white", Tint(look.main), roughness: 0.05f),
-                          Art.Mat("white", Tint(look.accent), roughness: 0.05f) };
+                : new[] { Art.Mat("white", Tint(look.main), smooth: 0.95f),
+                          Art.Mat("white", Tint(look.accent), smooth: 0.95f) };
             orbiters = new Transform[n];
             seeds = new float[n];
             for (int i = 0; i < n; i++)
@@ -423,7 +423,7 @@ namespace Jalsafen
                 // Brightness is carried in alpha as well as colour, so unlit pixels are fully
                 // transparent.
                 return new Color(w, w, w, w);
-            }, sharp: true);
+            });
             m = new Material(Art.Unlit);
             m.name = "AspectSigil|" + c;
             m.SetTexture("_BaseMap", tex);
@@ -460,7 +460,7 @@ namespace Jalsafen
                 // rounds to 1, giving 0.2.
                 float v = Mathf.Round(f * f * 5f) / 5f;         // five-step quantization
                 return new Color(v, v, v, v);
-            }, sharp: true);
+            });
             m = new Material(Art.Unlit);
             m.name = "AspectAura|" + key;
             m.SetTexture("_BaseMap", tex);

@@ -55,13 +55,13 @@ namespace Jalsafen
 				if (bladeMats != null && bladeMats[0]) return bladeMats;
 				bladeMats = new Material[3];
 				// steel: ely_metal when the pack is in, else Art.Mat
-				bladeMats[0] = ElyToonMat.Prop("ely_metal", Art.Hex("d4d8e2"), Art.Hex("3a3044"))
+				bladeMats[0] = CyviraToonMat.Prop("ely_metal", Art.Hex("d4d8e2"), Art.Hex("3a3044"))
 					?? Art.Mat("white", Art.Hex("d4d8e2"), null, 0.05f);
 				// gold: ely_gold when present, else the plain gold metal
-				bladeMats[1] = ElyToonMat.Prop("ely_gold", Art.Hex("d8a83a"), Art.Hex("4a3a32"))
+				bladeMats[1] = CyviraToonMat.Prop("ely_gold", Art.Hex("d8a83a"), Art.Hex("4a3a32"))
 					?? Art.Metal("gold", Art.Hex("d8a83a"));
 				// keeper blue cloth with its one orange stripe
-				bladeMats[2] = ElyToonMat.Prop("ely_cloth", Art.Hex("2a3a6a"), Art.Hex("4a3a32"), "white", Art.Hex("ffb04a"))
+				bladeMats[2] = CyviraToonMat.Prop("ely_cloth", Art.Hex("2a3a6a"), Art.Hex("4a3a32"), "white", Art.Hex("ffb04a"))
 					?? Art.Mat("white", Art.Hex("2a3a6a"), null, 0.05f);
 				return bladeMats;
 			}

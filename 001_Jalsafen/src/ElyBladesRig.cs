@@ -916,7 +916,7 @@ namespace Jalsafen
             if (glyphTried && !glyphMats[0]) return false;
             glyphTried = true;
             var pal = Art.Tex("pal_ely_wrathtally");
-            if (!pal || !ElyToonMat.Shader) return false; // pal may fail to precache in GAME mode (S1 hedge)
+            if (!pal || !CyviraToonMat.Shader) return false; // pal may fail to precache in GAME mode (S1 hedge)
             // 352×32 packet: eleven 32 px cells (digits 0..9, then "%"), each 5×7 mask drawn in 4×4 px blocks
             glyphTex = new Texture2D(352, 32, TextureFormat.RGBA32, false, true)
             {
@@ -954,7 +954,7 @@ namespace Jalsafen
                 rim = Mathf.Max(wrathRig.rim, LiveConfig.F("ely.rimMin", 0.35f, 0f, 0.6f));
             for (int q = 0; q < 3; q++)
             {
-                var mat = ElyToonMat.Palette("ely_wrathtally", pal, q + 1, rim);
+                var mat = CyviraToonMat.Palette("ely_wrathtally", pal, q + 1, rim);
                 // A failed palette material clears slot 0, so the next call retries instead of
                 // reporting the cached success.
                 if (!mat) { glyphMats[0] = null; return false; }

@@ -94,7 +94,7 @@ public static class ElyLoot {
         int ilvl = ElyLootMath.AbsLevel(level);
         PalePillar(pos, tier);
         // The drop runs inside the absolution activity scope keyed by cycle.
-        using(Net.ActivityLootScope("absolution", ElyClock.Cycle)) { Loot.DropFrom(pos, ilvl, 6, tier: tier); }
+        using(Net.ActivityLootScope("absolution", ElyClock.Cycle)) { Loot.DropFrom(pos, ilvl, 6, absTier: tier); }
     }
     public static void AbsolutionContents(Vector3 pos, int level, int ilvl, int tier, float mf,
         string cause){
@@ -102,12 +102,12 @@ public static class ElyLoot {
         // 0 means Magic, 1 Rare and 2 Legendary. With leg1 0.05, rolls below 0.05 give Legendary
         // and rolls below 0.55 give Rare.
         int first = ElyLootMath.FirstItemRarity(Random.value, AbsLeg1);
-        LootDrop.SpawnItem(pos, Loot.GenerateAt(pos, ilvl + 1, first == 2 ? Rarity.Legendary : first == 1 ? Rarity.Rare : Rarity.Magic), tag: cause);
-        if(tier >= 2) LootDrop.SpawnItem(pos, Loot.GenerateAt(pos, ilvl + 1, Random.value < AbsLeg2 ? Rarity.Legendary : Rarity.Rare), tag: cause);
+        LootDrop.SpawnItem(pos, Loot.GenerateAt(pos, ilvl + 1, first == 2 ? Rarity.Legendary : first == 1 ? Rarity.Rare : Rarity.Magic), cause: cause);
+        if(tier >= 2) LootDrop.SpawnItem(pos, Loot.GenerateAt(pos, ilvl + 1, Random.value < AbsLeg2 ? Rarity.Legendary : Rarity.Rare), cause: cause);
         if(tier >= 3){
-            LootDrop.SpawnItem(pos, Loot.GenerateAt(pos, ilvl + 1, Random.value < AbsLeg3 ? Rarity.Legendary : Rarity.Rare), tag: cause);
+            LootDrop.SpawnItem(pos, Loot.GenerateAt(pos, ilvl + 1, Random.value < AbsLeg3 ? Rarity.Legendary : Rarity.Rare), cause: cause);
             // The mythic is placed 1.2 units forward so it does not stack on the other drops.
-            if(Random.value < AbsMythic * Loot.MythicMul) LootDrop.SpawnItem(pos + Vector3.forward*1.2f, Loot.Mythic(NightMythic(), ilvl), tag: cause);
+            if(Random.value < AbsMythic * Loot.MythicMul) LootDrop.SpawnItem(pos + Vector3.forward*1.2f, Loot.Mythic(NightMythic(), ilvl), cause: cause);
         }
         Loot.MaybeRelic(pos, ilvl, 0.0015f, cause);
     }
@@ -132,7 +132,7 @@ public static class ElyLoot {
         finally { noPrefix = false; }
         // The place prefix is swapped for the fixed word "Unturned". Mythics are left as they are.
         if(it.power == Power.None && !string.IsNullOrEmpty(it.name) && !it.name.StartsWith("Unturned ", System.StringComparison.Ordinal)) it.name = "Unturned " + it.name;
-        LootDrop.SpawnItem(pos, it, tag: "unturned");
+        LootDrop.SpawnItem(pos, it, cause: "unturned");
     }
 
     /// <summary>One drop of at least Rare quality for the local hero, only in
@@ -140,7 +140,7 @@ public static class ElyLoot {
     public static void RareFloor(Vector3 pos, int ilvl, string cause){
         if(!Here || Net.SharedLootScopeRequired) return;
         var p = Player.I; if(!p || p.ghost) return;
-        LootDrop.SpawnItem(pos, Loot.GenerateAt(pos, ilvl, Loot.RollRarity(p.MagicFind, Rarity.Rare, 20)), tag: cause);
+        LootDrop.SpawnItem(pos, Loot.GenerateAt(pos, ilvl, Loot.RollRarity(p.MagicFind, Rarity.Rare, 20)), cause: cause);
     }
 
     // One of the night pool's mythic powers
@@ -160,12 +160,12 @@ public static class ElyLoot {
     public static void Colossus(Vector3 pos, int level, bool nightWake, bool feeder, bool shared){
         var p = Player.I; if(!p || p.ghost || shared || !Here) return;
         float mf = p.MagicFind;
-        if(Random.value < ElyLootMath.ColossusMythicChance(ColossusMythic, mf, Loot.MythicMul)) LootDrop.SpawnItem(pos + Vector3.right*2f, Loot.Mythic(ColossusPower(nightWake), level + 2), tag: "halcyon");
+        if(Random.value < ElyLootMath.ColossusMythicChance(ColossusMythic, mf, Loot.MythicMul)) LootDrop.SpawnItem(pos + Vector3.right*2f, Loot.Mythic(ColossusPower(nightWake), level + 2), cause: "halcyon");
         // A second mythic is possible only on a night wake during an ember moon. The chance is
         // capped at 1.
-        if(nightWake && ElyClock.EmberMoon && Random.value < Mathf.Min(1f, DeepColossus * Loot.MythicMul)) LootDrop.SpawnItem(pos - Vector3.right*2f, Loot.Mythic(ColossusPower(true), level + 2), tag: "halcyon_moon");
-        if(nightWake) LootDrop.SpawnItem(pos + Vector3.forward*2f, Loot.GenerateAt(pos, level + 2, Loot.RollRarity(mf, Rarity.Rare, 20)), tag: "halcyon_night");
-        if(feeder) LootDrop.SpawnItem(pos - Vector3.forward*2f, Loot.GenerateAt(pos, level + 2, Loot.RollRarity(mf, Rarity.Rare, 20)), tag: "vigil_share");
+        if(nightWake && ElyClock.EmberMoon && Random.value < Mathf.Min(1f, DeepColossus * Loot.MythicMul)) LootDrop.SpawnItem(pos - Vector3.right*2f, Loot.Mythic(ColossusPower(true), level + 2), cause: "halcyon_moon");
+        if(nightWake) LootDrop.SpawnItem(pos + Vector3.forward*2f, Loot.GenerateAt(pos, level + 2, Loot.RollRarity(mf, Rarity.Rare, 20)), cause: "halcyon_night");
+        if(feeder) LootDrop.SpawnItem(pos - Vector3.forward*2f, Loot.GenerateAt(pos, level + 2, Loot.RollRarity(mf, Rarity.Rare, 20)), cause: "vigil_share");
     }
     static Power ColossusPower(bool nightWake)
         => ElyLootMath.ColossusPick(nightWake, Random.value) == 99 ? Power.BothHoursLantern : Power.DawnwardHalo;
@@ -188,7 +188,7 @@ public static class ElyLoot {
     public static bool TakeAltar(){ CapReset(); if(altarTaken >= AltarCap) return false; altarTaken++; return true; }
     public static void AltarChampion(Vector3 pos, int level){
         if(!Here || Net.SharedLootScopeRequired) return;
-        Loot.DropFrom(pos, level, 1); LootDrop.SpawnItem(pos, Loot.GenerateAt(pos, level + 1, Random.value < AltarLeg ? Rarity.Legendary : Rarity.Rare), tag: "altar");
+        Loot.DropFrom(pos, level, 1); LootDrop.SpawnItem(pos, Loot.GenerateAt(pos, level + 1, Random.value < AltarLeg ? Rarity.Legendary : Rarity.Rare), cause: "altar");
     }
 
     // Named Bounty: one rare-or-better floor per cycle.

@@ -11,7 +11,7 @@ namespace Jalsafen
         ///   to build; the caller then falls through to the hand-keyed rows.</summary>
         static Material[] Palette(string sub)
         {
-            if (string.IsNullOrEmpty(sub) || !ElyToonMat.Shader) return null;
+            if (string.IsNullOrEmpty(sub) || !CyviraToonMat.Shader) return null;
             string stem = "ely_" + sub;
             ElySpec.Rig rg; bool mine = ElySpec.TryRigByStem(stem, out rg);
             var pal = Art.Tex(mine && rg.stem == stem && !string.IsNullOrEmpty(rg.palette)
@@ -24,7 +24,7 @@ namespace Jalsafen
             var row = new Material[3];
             for (int i = 0; i < 3; i++)
             {
-                row[i] = ElyToonMat.Palette(i == 1 ? mask : stem, pal, i + 1, rim);
+                row[i] = CyviraToonMat.Palette(i == 1 ? mask : stem, pal, i + 1, rim);
                 if (!row[i]) return null;   // all-or-nothing: a bad ramp drops the whole palette
             }
             return row;
@@ -54,7 +54,7 @@ namespace Jalsafen
         /// <summary>The autoload's palette_ramp(surface, row). Unknown surfaces are porcelain.
         /// <paramref name="surface"/> may be a ramp name or, F.133 phase 2, a recipe-directive stem
         /// (obsidian_x, ash_x, glass_x) — the head selects the ramp, the rest decodes nothing.</summary>
-        public static Material Get(string surface, int row)
+        public static Material Get(string surface, int row = 0)
         {
             if (string.IsNullOrEmpty(surface)) surface = "porcelain";
             if (!cache.TryGetValue(surface, out var tri) || !tri[0]) { tri = Build(surface); cache[surface] = tri; }
@@ -150,7 +150,7 @@ namespace Jalsafen
         {
             var col = Art.Hex(l.hex);
             var emit = l.k > 0 ? Art.Hex(l.emitHex) * l.k : Color.black;
-            var t = ElyToonMat.Row(tex, col, row + 1, emit, 0.35f);
+            var t = CyviraToonMat.Row(tex, col, row + 1, emit, 0.35f);
             return t ? t : (l.metal
                 ? Art.Metal("gold", col, l.k > 0 ? (Color?)emit : null)
                 : Art.Mat(tex, col, l.k > 0 ? (Color?)emit : null, 0.05f));

@@ -161,7 +161,7 @@ namespace Jalsafen
         {
             if (!u || u.dead || u.team != Team.Enemy || u.isProp || Ghosts.Is(u)) return false;
             Enemy e = u as Enemy;
-            return !e || (!e.illusion && e.soulMode == Enemy.SoulMode.None);
+            return !e || (!e.illusion && e.soulMode == SoulMode.None);
         }
 
         static void Deal(Player p, Unit target, float amount, Element el, float knock, Vector3 dir)
@@ -281,7 +281,7 @@ namespace Jalsafen
         {
             if (!Usable(p) || !u || !u.dead) return;
             Enemy e = u as Enemy;
-            if (e && (e.team != Team.Enemy || e.illusion || e.soulMode != Enemy.SoulMode.None || e.isProp)) return;
+            if (e && (e.team != Team.Enemy || e.illusion || e.soulMode != SoulMode.None || e.isProp)) return;
             HandleKill(p, u, true);
         }
 

@@ -26,8 +26,8 @@ public static partial class ElyWorks {
       new Vector3(0.32f, 0.16f, 0.32f), 2200 + i);
     m.Sub(3); // bronze: central post and the hanging prisms
     m.Box(new Vector3(0f, 2.4f, 0f), new Vector3(0.05f, 0.5f, 0.05f));
-    m.Prism(new Vector3(0f, 2.06f, 0f), 0.30f, 0.12f, 0.14f, 8, filled: true);
-    m.Prism(new Vector3(0f, 1.48f, 0f), 0.12f, 0.30f, 0.10f, 8, filled: true);
+    m.Prism(new Vector3(0f, 2.06f, 0f), 0.30f, 0.12f, 0.14f, 8, caps: true);
+    m.Prism(new Vector3(0f, 1.48f, 0f), 0.12f, 0.30f, 0.10f, 8, caps: true);
     return m;
   }
 
@@ -35,7 +35,7 @@ public static partial class ElyWorks {
     var P = MapLayout.ElyLanterns;
     var arborM = M("lantern_arbor", 4, ArborMesh);
     var glassM = M("lantern_glass", 1, () => { var m = new MeshBuilder().Tex(16);
-      m.Prism(new Vector3(0f, 1.58f, 0f), 0.27f, 0.27f, 0.48f, sides: 8, filled: true); return m; });
+      m.Prism(new Vector3(0f, 1.58f, 0f), 0.27f, 0.27f, 0.48f, seg: 8, caps: true); return m; });
     var petalM = M("lantern_petals", 1, () => { var m = new MeshBuilder().Tex(16);
       for (int i = 0; i < 5; i++) { var rot = Quaternion.Euler(0f, i * 72f, 0f);
         m.Box(rot * new Vector3(0f, 0f, 0.32f), new Vector3(0.18f, 0.03f, 0.30f), rot); } return m; });
@@ -187,8 +187,8 @@ public static partial class ElyWorks {
       return m; });
     var bellM = M("bell", 2, () => { var m = new MeshBuilder().Tex(16);
       m.Sub(0); // bronze: the cup and throat stub
-      m.Prism(new Vector3(0f,-0.72f,0f), 0.46f, 0.26f, 0.56f, sides: 8, filled: true);
-      m.Prism(new Vector3(0f,-0.16f,0f), 0.26f, 0.08f, 0.16f, sides: 8, filled: true);
+      m.Prism(new Vector3(0f,-0.72f,0f), 0.46f, 0.26f, 0.56f, seg: 8, caps: true);
+      m.Prism(new Vector3(0f,-0.16f,0f), 0.26f, 0.08f, 0.16f, seg: 8, caps: true);
       m.Sub(1); // gold: the clapper and its crown stud
       m.Box(new Vector3(0f,-0.8f,0f), new Vector3(0.1f,0.22f,0.1f));
       m.Box(new Vector3(0f,0.02f,0f), new Vector3(0.06f,0.14f,0.06f));
@@ -197,7 +197,7 @@ public static partial class ElyWorks {
     for (int i = 0; i < P.Length && i < 7; i++) {
       float yaw = Yaw(P[i], NearestHeart(P[i]));
       Obj("elyVesperArch", archM, bMats, statics, P[i], yaw, true, true);
-      var p = Prop(i, "Vesper Bell", P[i], ir: 0.9f, hp: 2.8f);
+      var p = Prop(i, "Vesper Bell", P[i], radius: 0.9f, height: 2.8f);
       var pivot = new GameObject("bellPivot").transform;
       pivot.SetParent(p.transform, false); pivot.localPosition = new Vector3(0f, 2.85f, 0f);
       pivot.localRotation = Quaternion.Euler(0f, yaw, 0f);
@@ -251,7 +251,7 @@ public static partial class ElyWorks {
       // Stops once the cap is reached; only enemies that accept the send-off count toward it.
       for (int i = 0; i < ens.Count && m < cap; i++) { var e = ens[i];
         if (e && !e.dead && !e.puppet && !e.illusion && e.IsEly && D2(e.Pos, at) <= cr*cr && e.ElyEcoGo(at, 6f)) m++; }
-      Fx.Ring(at + Vector3.up*0.3f, WhiteGold, 3f, 18, 4f, growing: false, u: 0.12f);
+      Fx.Ring(at + Vector3.up*0.3f, WhiteGold, 3f, 18, 4f, hot: false, size: 0.12f);
       if (!ElyRule.Quiet && h && D2(h.Pos, at) < 900f) Hud.Callout(at + Vector3.up*3.8f, "MORNING CALL", WhiteGold, 1.2f);
       if (mine && h) { int dawnCycle = ElyClock.Cycle;
         // The dawnlight reward is given to the striker at most once per cycle per bell.
@@ -264,7 +264,7 @@ public static partial class ElyWorks {
     for (int i = 0; i < ens.Count; i++) { var e = ens[i];
       if (e && !e.dead && !e.puppet && !e.illusion && !e.isBoss && e.IsEly && e.elyNight
           && !e.elyUnturned && D2(e.Pos, at) <= r*r) e.stunT = Mathf.Max(e.stunT, stag); }
-    Fx.Ring(at + Vector3.up*0.4f, Gold, r, Mathf.Max(Floats, Mathf.RoundToInt(40f*MobilePerf.FxScale)), 12f, growing: false, u: 0.16f);
+    Fx.Ring(at + Vector3.up*0.4f, Gold, r, Mathf.Max(Floats, Mathf.RoundToInt(40f*MobilePerf.FxScale)), 12f, hot: false, size: 0.16f);
     Fx.Glow(at + Vector3.up*2.6f, Gold, 14, 1.2f, 1.4f, 0.12f, 0.9f);
     if (!ElyRule.Quiet && h && D2(h.Pos, at) < 900f) Hud.Callout(at + Vector3.up*3.8f, "FALSE DAWN", Gold, 1.3f);
     }
@@ -428,7 +428,7 @@ public static partial class ElyWorks {
     // The ride ends when the rider is no longer the local player, is dead, or is a ghost.
     if (!rider || rider != Player.I || rider.dead || rider.ghost) { EndRide(false); return; } // a ghost is off the tram
     // Channels keep the rider seated; a channel that stops is restarted each tick.
-    if (rider.state != Player.State.Channel) rider.StartChannel(90f, 0f, free: true);
+    if (rider.state != Player.State.Channel) rider.StartChannel(90f, 0f);
     if (moving) rideMoved = true;
     Seat();
     if (halt < 0 || moving) { stepHold = 0f; return; } // in transit: held

@@ -248,7 +248,7 @@ namespace Jalsafen
                 {
                     var en = list[i];
                     if (!en || !InLane(en.Pos, o, d, 14f, 1.2f + en.radius)) continue;
-                    HarmOwned(en, mob, mob * 0.375f, mob * 0.125f, owner, false);
+                    HarmOwned(en, mob, mob * 0.375f, mob * 0.125f, owner, false, Element.Physical);
                 }
                 Fx.Burst(o + d * 7 + Vector3.up * .2f, Ember, 4, 3, 0.1f, 0.4f, 0.5f);
             }

@@ -104,14 +104,13 @@ namespace Jalsafen
         static double blessUntil;
 
         // Ring and prepayment
-        const byte RHalt = 0, RBloom = 1, RDoor = 2, REpitaph = 3, RAltar = 4, RLedger = 5;
+        const byte RingBoard = 0, RingBloom = 1, RingDoor = 2, RingEpitaph = 3, RingAltar = 4, RingLedger = 5;
         static int ringCount;
         static float ringHold;
         static bool ringFired;
         const int RingVis = 8;
 
-        const byte PBlade = 0, PLance = 1, PBulb = 2;
-        sealed class Pending { public bool on; public byte kind; public int idx; public int prev; public int have; public Vector3 at; }
+        const byte KindBlade = 0, KindLance = 1, KindBulb = 2;
 
         // Markers
         const int Markers = 40;
@@ -258,7 +257,7 @@ namespace Jalsafen
                 string rt = en + (row > 0 ? "_rgbn" : "_rgb");
                 if (ArtAssets.Texture(rt))
                 {
-                    rm = ElyToonMat.Row(rt, new Color(1.0417f, 1.0417f, 1.0417f, 1f), 1, Color.black, 0f);
+                    rm = CyviraToonMat.Row(rt, new Color(1.0417f, 1.0417f, 1.0417f, 1f), 1, Color.black, 0f);
                     Texture2D g = row > 0 ? ArtAssets.Texture(en + "_glow") : null;
                     if (rm && g)
                     {
@@ -271,7 +270,7 @@ namespace Jalsafen
             {
                 string pn = en + (row > 0 ? "_n" : (variant != null ? "_" + variant : ""));
                 Texture2D pal = ArtAssets.Texture("pal_" + pn);
-                if (pal && ArtAssets.Texture(en)) rm = ElyToonMat.Palette(en, pal, 1, 0f);
+                if (pal && ArtAssets.Texture(en)) rm = CyviraToonMat.Palette(en, pal, 1, 0f);
             }
             if (rm) rm.name = "ElyWorks|" + mk;
             Material[] set = rm ? new[] { rm } : null;
@@ -348,7 +347,7 @@ namespace Jalsafen
             kmats[key] = m;
             return m;
         }
-        static Material[] Set(int row, string[] surfaces)
+        static Material[] Set(int row, params string[] surfaces)
         {
             Material[] ms = new Material[surfaces.Length];
             for (int i = 0; i < ms.Length; i++) ms[i] = Row(surfaces[i], row);
@@ -575,10 +574,9 @@ namespace Jalsafen
         public static void OnPulse(int i, Vector3 p)
         {
             if (!Ready || i < 0 || i > 11) return;
-            BulbBurst(i, p);
+            BulbBurst(i, p, false);
         }
 
-        public delegate void PropHandler(int owner, Vector3 p, float a, int l, int r, int tm);
         public static void RegisterProp(int type, PropHandler h)
         {
             if (type >= 0 && type < 16) props[type] = h;

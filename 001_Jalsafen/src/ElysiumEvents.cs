@@ -68,7 +68,7 @@ namespace Jalsafen
         /// colour changes never leak between decals. Both texture property names are set so either
         /// URP or built-in style shaders pick up the texture.
         /// </summary>
-        public static Decal Make(string name, bool ring, bool isLane)
+        public static Decal Make(string name, bool ring = false, bool isLane = false)
         {
             var tex = isLane ? LaneTex : (ring ? Rim : Fill);
             var m = Art.NewFadeMat("white", new Color(1f, 1f, 1f, 0f), false);

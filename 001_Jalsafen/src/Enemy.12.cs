@@ -275,7 +275,7 @@ namespace Jalsafen
             if (now - latCrownAt >= recrown && ElyEcoLease(latAlly.Pos))
             {
                 latCrownAt = now;
-                latAlly.ElyEcoWard(latAlly.maxHp * LiveConfig.F("ely.halo.ward", 0.15f, 0.05f, 0.25f));
+                latAlly.ElyEcoWard(latAlly.maxHp * LiveConfig.F("ely.halo.ward", 0.15f, 0.05f, 0.25f), recrown);
                 if (Player.I && (Player.I.Pos - Pos).sqrMagnitude < 30f * 30f)
                 {
                     Fx.Ring(latAlly.Pos, LatGold, Mathf.Max(0.6f, latAlly.radius + 0.3f), 14, 2f, false, 0.08f);

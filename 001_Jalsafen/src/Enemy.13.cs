@@ -6,7 +6,6 @@ namespace Jalsafen
 {
     public partial class Enemy : Unit
     {
-        private float ltFragileUntil;
 
         private void LotusDie(bool credit)
         {
@@ -192,7 +191,7 @@ namespace Jalsafen
             foreach (var o in Active)
             {
                 if (o && !o.dead && !o.puppet && !o.illusion && !o.isProp
-                    && o.kind == EnemyKind.Mandragore && o.LtNight && o.soulMode == Enemy.SoulMode.None)
+                    && o.kind == EnemyKind.Mandragore && o.LtNight && o.soulMode == SoulMode.None)
                 {
                     var dv = o.Pos - ltPondC; dv.y = 0;
                     if (dv.sqrMagnitude <= ring * ring)

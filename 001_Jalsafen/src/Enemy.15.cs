@@ -351,7 +351,7 @@ namespace Jalsafen {
             var list = Active;
             for (int i = 0; i < list.Count; i++) {
                 var e = list[i];
-                if (e && e != this && !e.dead && e.soulMode == SoulMode.Possessed && !e.elyNoBody
+                if (e && e != this && !e.dead && e.soulMode == SoulMode.None && !e.elyNoBody
                     && RmInPath(me, dir, reach, radius + e.radius + 0.2f, e.Pos, out along) && along < best) {
                     best = along; rmBlkPos = e.Pos; rmBlkR = e.radius; rmBlkMon = e; rmBlkHero = false;
                 }
@@ -376,7 +376,7 @@ namespace Jalsafen {
             var list = Active;
             for (int i = 0; i < list.Count; i++) {
                 var e = list[i];
-                if (e && e != this && !e.dead && e.soulMode == SoulMode.Possessed && !e.elyNoBody) {
+                if (e && e != this && !e.dead && e.soulMode == SoulMode.None && !e.elyNoBody) {
                     float r = radius + e.radius + pad;
                     if (RmFlat2(e.Pos, q) < r * r) return true;
                 }

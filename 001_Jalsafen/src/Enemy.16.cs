@@ -21,7 +21,7 @@ namespace Jalsafen
                 if (i >= lst.Count) continue;
                 Enemy e = lst[i];
                 if (!e || e == this || e.dead || e.puppet || e.illusion || e.isProp || e.isBoss) continue;
-                if (e.soulMode != SoulMode.Off) continue;
+                if (e.soulMode != SoulMode.None) continue;
                 Vector3 to = e.Pos - o;
                 // along is the projection onto d and the cross term below is the sideways offset.
                 // Both assume d is flat and of unit length, and each bound is widened by the
@@ -370,7 +370,7 @@ namespace Jalsafen
                 if (!e || e == this || e.dead || e.puppet || e.illusion || e.isProp || e.isBoss) continue;
                 // Only night creatures that have turned are pulled; the Longwalker is excluded.
                 if (!e.IsEly || e.kind == EnemyKind.Longwalker || !e.elyNight || e.elyUnturned || e.elyDormant) continue;
-                if (e.soulMode != SoulMode.Off) continue;
+                if (e.soulMode != SoulMode.None) continue;
                 if (RmFlat2(e.Pos, at) > r2) continue;
                 e.ElyEcoBuff(ElyEcoStat.Move, RmCountBuffKey, mul, 0.6f);
                 if (e.st == S.Idle || e.st == S.Return)

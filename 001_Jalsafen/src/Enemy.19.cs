@@ -397,7 +397,7 @@ namespace Jalsafen
                     // Locals are captured by the delegate so the strike lands where it was
                     // telegraphed, and it only lands if the enemy is still busy when the wind-up
                     // ends.
-                    tg = Telegraph.Rect(lo, ld, llen, lw, 0.7f * wu, tgColor, delegate { if (busy) GameManager.I.StartCoroutine(MeleeRect(lo, ld, llen, lw, 0.09f, DmgFrom, FromEnemy)); }, this);
+                    tg = Telegraph.Rect(lo, ld, llen, lw, 0.7f * wu, tgColor, delegate { if (busy) Game.I.StartCoroutine(MeleeRect(lo, ld, llen, lw, 0.09f, DmgFrom, FromEnemy)); }, this);
                     break;
                 case Archetype.Slam:
                     BeginAttack(target.Pos - Pos);

@@ -103,7 +103,7 @@ namespace Jalsafen
         /// </summary>
         static List<Power> GoblinMythics()
         {
-            var cls = Player.I ? Player.I.cls : PlayerClass.Fighter;
+            var cls = Player.I ? Player.I.cls : PlayerClass.Warrior;
             var seen = new List<Power>();
             foreach (RareId r in System.Enum.GetValues(typeof(RareId)))
             {
@@ -368,7 +368,7 @@ namespace Jalsafen
                             unblockable = true });
                 }
                 lead.StartCoroutine(lead.LodeTravel(lead.Pos, lead.Pos + stampede * len, 0.7f));
-            }, lead, lead.LodeAttackHit(1.2f, 8f, 0f, 0f, aimSide: stampede));
+            }, lead, lead.LodeAttackHit(1.2f, 8f, 0f, 0f, direction: stampede));
         }
         void AuroraDamage(ref Hit h) { if (kind == EnemyKind.PolarRam && h.source) { lodeRamThreat = h.source; LodeHerd(h.source); } }
         void AuroraFlair(float dt)
@@ -505,7 +505,7 @@ namespace Jalsafen
                             lodeChosenTarget = watched;
                         }
                     }
-                    if (dist < 13f) LodeCircle(p.Pos, 2f, 0.7f, 1f, 2f, subject: -1);
+                    if (dist < 13f) LodeCircle(p.Pos, 2f, 0.7f, 1f, 2f, prop: -1);
                     break;
                 case EnemyKind.Gimbal:
                     if (lodeCd <= 0f && dist <= 3.5f + p.radius && Nav.LineOpen(Pos, p.Pos, NavSize.S)
@@ -547,7 +547,7 @@ namespace Jalsafen
                     else if (!lodeHidden && dist < 4.5f) LodeCone(p, 3.5f, 140f, 0.6f, 1f, 4f);
                     break;
                 case EnemyKind.Crucibler:
-                    if (dist < 13f) LodeCircle(p.Pos, 1.8f, 1f, 1f, 0f, subject: 6);
+                    if (dist < 13f) LodeCircle(p.Pos, 1.8f, 1f, 1f, 0f, prop: 6);
                     break;
                 case EnemyKind.Ironclad:
                     if (dist < 6f && lodeCd <= 0f)

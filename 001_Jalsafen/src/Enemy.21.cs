@@ -516,7 +516,7 @@ public partial class Enemy
         for(int i=0;i<Active.Count;i++)
         {
             Enemy e=Active[i];
-            if(!e||e==this||e.dead||e.isProp||e.illusion||e.soulMode!=SoulMode.Normal
+            if(!e||e==this||e.dead||e.isProp||e.illusion||e.soulMode!=SoulMode.None
                 || e.ownerId!=ownerId||e.kind==EnemyKind.Remora
                 || (e.Pos-Pos).sqrMagnitude>range*range)continue;
             // A second match means the host is ambiguous, so the search gives up and returns null

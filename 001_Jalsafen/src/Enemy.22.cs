@@ -205,7 +205,7 @@ namespace Jalsafen
             busy=true;BeginAttack(centre-Pos);int gap=netId&7;
             for(int i=0;i<8;i++) if(i!=gap)
             {
-                var a=centre+Quaternion.Euler(0,i*45,0)*Vector3.forward*8f,b=centre+Quaternion.Euler(0,(i+1)*45,0)*Vector3.forward*8f,d=Flat(b-a);
+                Vector3 a=centre+Quaternion.Euler(0,i*45,0)*Vector3.forward*8f,b=centre+Quaternion.Euler(0,(i+1)*45,0)*Vector3.forward*8f,d=Flat(b-a);
                 Telegraph.Rect(a,d,(b-a).magnitude,.6f,TallyWalk,TgColor,()=>{if(LodeLive&&!Stunned)LodeProp.Make(this,1,(a+b)*.5f,d,(b-a).magnitude,3);});
             }
             float e=0;while(e<TallyWalk&&LodeLive&&!Stunned){e+=Time.deltaTime;yield return null;}LodeFinish(2);
@@ -220,7 +220,7 @@ namespace Jalsafen
         /// A null sender means this peer owns the enemy. Otherwise the enemy must be a puppet owned
         /// by exactly that sender.
         /// </summary>
-        bool LodeMechanicPeer(Player p,string sender)=>p&&p==Player.I&&!p.dead&&!p.ghost&&World.Map==MapId.LodestarReaches&&!dead&&!illusion&&soulMode==SoulMode.Normal&&(sender==null?LodeLive:puppet&&!string.IsNullOrEmpty(sender)&&ownerId==sender);
+        bool LodeMechanicPeer(Player p,string sender)=>p&&p==Player.I&&!p.dead&&!p.ghost&&World.Map==MapId.LodestarReaches&&!dead&&!illusion&&soulMode==SoulMode.None&&(sender==null?LodeLive:puppet&&!string.IsNullOrEmpty(sender)&&ownerId==sender);
         Enemy LodeHookAnchor(string sender)
         {Enemy b=null;int bw=-1;for(int i=0;i<Active.Count;i++){Enemy n=Active[i];if(sender==null?!LodePartner(n):!(n&&n!=this&&LodeRule.Known(n)&&!n.isProp&&n.ownerId==sender))continue;if((n.Pos-Pos).sqrMagnitude>144f)continue;int w=LodeRule.Weight(n);if(w>bw||(w==bw&&(!b||n.netId<b.netId))){b=n;bw=w;}}return b;}
         IEnumerator LodeHookCore(Player p,string sender,System.Action<int,Vector3> counter,bool crownedAtHit,int ticket)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
-using Jalsafen.Lode;
 
 namespace Jalsafen
 {
@@ -35,7 +34,7 @@ public partial class Enemy : Unit
         // keep the old pink tell on the enemy who currently holds first place; the numeric
         // contest above remains the effective rule for every claimant.
         lodeRulePink = lodeAscended || LodeChosen || Time.time < lodeAnchor
-            || Jalsafen.Lode.LodeRule.Heaviest(Pos, 14f) == this;
+            || LodeRule.Heaviest(Pos, 14f) == this;
         if (lodeRig) lodeRig.SetWeighted(lodeRulePink);
         if (crig is AuroralRig au) au.SetWeighted(lodeRulePink);
         if (crig is WanderingMonolithRig mono) mono.SetWeightState(lodeAscended, lodeRulePink);
@@ -59,7 +58,7 @@ public partial class Enemy : Unit
             // belled allies; for example 40% health gives 0.6, or 1.0 with the bonus. Otherwise
             // the score is rule weight.
             float score = hurt ? 1f - e.HpFrac + (e.lodeAscended || e.lodeBell ? .4f : 0f)
-                               : Jalsafen.Lode.LodeRule.Weight(e);
+                               : LodeRule.Weight(e);
             // Allies at 99% health or more are never chosen in a hurt search, so the search
             // returns null when every ally is near full.
             if (hurt && e.HpFrac >= .99f) continue;
@@ -72,11 +71,11 @@ public partial class Enemy : Unit
     /// pick by weight, then by distance, then by id.
     Unit LodeHeaviest(float r)
     {
-        var local = Jalsafen.Lode.LodeRule.Heaviest(Pos, r, this);
+        var local = LodeRule.Heaviest(Pos, r, this);
         if (!Net.LodeShared) return local;
         // With no local pick the score starts at -1 and the distance at float.MaxValue, so any
         // remote hero in range with weight 0 or more wins.
-        int score = local ? Jalsafen.Lode.LodeRule.Weight(local) : -1;
+        int score = local ? LodeRule.Weight(local) : -1;
         float dist = local ? (local.Pos - Pos).sqrMagnitude : float.MaxValue;
         // Only the local player has a network id to compare; a local enemy pick keeps a null id,
         // so on a full tie the enemy pick is kept.

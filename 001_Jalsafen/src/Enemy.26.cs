@@ -337,7 +337,7 @@ namespace Jalsafen {
                 body.SetParent(tip, false);
                 body.localPosition = new Vector3(0, 0, 6.25f);
                 body.localScale = new Vector3(0.34f, 0.34f, 12.5f);
-                body.GetComponent<Renderer>().sharedMaterial = FxArt.OrbShell(cols[i]) ?? Art.UnlitMat("white", new Color(cols[i].r, cols[i].g, cols[i].b, 0.85f), cutout: true, doubleSided: true);
+                body.GetComponent<Renderer>().sharedMaterial = FxArt.OrbShell(cols[i]) ?? Art.UnlitMat("white", new Color(cols[i].r, cols[i].g, cols[i].b, 0.85f), transparent: true);
                 body.GetComponent<Renderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 beams[i] = tip;
             }
@@ -442,7 +442,7 @@ namespace Jalsafen {
             Fx.Burst(Pos + Vector3.up * 2f, Art.Hex("1e1c2a"), 10, 5f, 0.1f, 0.6f);
             if (stolen > 0) Hud.Log("The Glintmagpie got away with " + stolen + " gold.", Art.Hex("ffd34a"));
             // Setting hp to 0 and dead before Die() takes the escaped bird out as a kill.
-            hp = 0; dead = true; Die();
+            hp = 0; dead = true; Die(null);
         }
     }
 }

@@ -18,7 +18,7 @@ namespace Jalsafen
             switch (kind)
             {
                 case EnemyKind.MimicSage:
-                    if (h.source is Player && h.element != Element.None) mimicEl = h.element;
+                    if (h.source is Player && h.element != Element.Physical) mimicEl = h.element;
                     if (poseT > 0)
                     {
                         // Part of the wound is mirrored back at the attacker.

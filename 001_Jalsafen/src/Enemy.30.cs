@@ -461,7 +461,7 @@ namespace Jalsafen
                 // timers.
                 rr.stun = (puppet ? netCode == 6 || netCode == 7 : Stunned || staggerT > 0f || knockdownT > 0f) ? 1f : 0f;
             }
-            if (!puppet && !dead && soulMode == SoulMode.Living
+            if (!puppet && !dead && soulMode == SoulMode.None
                 && team == Team.Enemy && kind == EnemyKind.RiftBastion && st != S.Idle)
                 RiftStopShots();
         }

@@ -73,7 +73,7 @@ namespace Jalsafen
                 // The orb mesh is built once and shared by all enemies.
                 if (!affixOrbMesh) { var b = new MeshBuilder(); b.Blob(Vector3.zero, Vector3.one * 0.42f, 40, 0.1f); affixOrbMesh = b.Build("affixOrb"); }
                 Art.MeshObject("orb", affixOrbMesh, FxArt.OrbShell(ocol) ?? Art.Mat("white", Color.white, new Color(ocol.r * 3, ocol.g * 3, ocol.b * 3), 0.05f), o.transform);
-                if (Player.I) Player.I.NeonTrail(o, ocol);
+                if (Player.I) Player.I.NeonTrail(o, ocol, 0.14f);
                 orbs[k] = o.transform;
             }
         }
@@ -195,7 +195,7 @@ namespace Jalsafen
             }
         }
         // ===== factory / puppet proxies (multiplayer host authority) =====
-        public static Enemy Spawn(EnemyKind kind, Vector3 pos, int level, bool elite, bool corrupted = false, RareId rare = RareId.None)
+        public static Enemy Spawn(EnemyKind kind, Vector3 pos, int level, bool elite = false, bool corrupted = false, RareId rare = RareId.None)
         {
             var go = new GameObject(Def(kind).name);
             Vector3 sp = World.NearestWalkable(pos);
@@ -220,7 +220,7 @@ namespace Jalsafen
         /// <summary>
         /// The initial reward source needs the Home map, no depths source and reward version 3.
         /// </summary>
-        public bool InitialRewardSource { get { return rewardSourceMap == MapId.Home && !rewardSourceDepths && EnemyRewardVersion == 3; } }
+        public bool InitialRewardSource { get { return rewardSourceMap == MapId.LumenVale && !rewardSourceDepths && EnemyRewardVersion == 3; } }
         public bool InitialCombatSource { get { return earlyNaturalVersion == 3 && InitialRewardSource; } }
         public bool InitialCombatOpponent { get { return InitialCombatSource && !dead; } }
         /// <summary>

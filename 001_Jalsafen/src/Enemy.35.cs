@@ -8,7 +8,7 @@ public partial class Enemy : Unit {
     void Setup(EnemyKind k, int lvl, bool isElite, bool isCorrupted, RareId rid) {
         rewardSourceMap = World.Map;
         rewardSourceDepths = WorldGen.InDungeon(Pos);
-        rewardBalanceVersion = World.Map == MapId.BlueshiftMeadow ? 3 : 2;
+        rewardBalanceVersion = World.Map == MapId.LumenVale ? 3 : 2;
         kind = k; level = lvl;
         // Elite is dropped for rares and totems, so a rare or totem never takes an affix, the
         // elite multipliers or the elite aura.
@@ -41,9 +41,9 @@ public partial class Enemy : Unit {
         if (k == EnemyKind.Totem) {
             def.element = World.Map == MapId.Frostfang || World.Map == MapId.StormspireHeights ? Element.Frost :
                 World.Map == MapId.Emberfall || World.Map == MapId.StarfallWastes || World.Map == MapId.AurumSanctum ? Element.Fire :
-                World.Map == MapId.PetalfallShrines ? Element.Nature :
+                World.Map == MapId.PetalfallShrines ? Element.Poison :
                 World.Map == MapId.HollowcrownNecropolis || World.Map == MapId.SleepingGiants ? Element.Frost :
-                World.Map == MapId.SunkenMire ? Element.Slime : Element.Physical;
+                World.Map == MapId.SunkenMire ? Element.Poison : Element.Physical;
             displayName = World.Map == MapId.Frostfang ? "Rime Totem" :
                 World.Map == MapId.Emberfall ? "Pyre Totem" :
                 World.Map == MapId.SunkenMire ? "Bog Idol" :
@@ -97,7 +97,7 @@ public partial class Enemy : Unit {
         navSize = Nav.SizeOf(radius);
         // Slimes become vampires whenever they are neither corrupted nor rare, so elite slimes
         // stack both bonuses; the elite affix is kept in the name.
-        vampire = k == EnemyKind.Slime && !corrupted && rid == RareId.None && World.Map != MapId.BlueshiftMeadow;
+        vampire = k == EnemyKind.Slime && !corrupted && rid == RareId.None && World.Map != MapId.LumenVale;
         if (vampire) {
             maxHp *= 2.2f; dmg *= 1.5f; speed *= 1.1f; xpValue = Mathf.RoundToInt(xpValue * 2.5f);
             displayName = elite ? affix + " Vampire Slime" : "Vampire Slime";

@@ -155,7 +155,7 @@ public partial class Enemy : Unit {
     /// Only overworld creatures that are not being spawned as souls join Active. Removal on disable
     /// is unconditional, and removing an absent item does nothing.
     /// </summary>
-    protected override void OnEnable() { base.OnEnable(); if (!spawningSoul && soulMode == SoulMode.Overworld) Active.Add(this); }
+    protected override void OnEnable() { base.OnEnable(); if (!spawningSoul && soulMode == SoulMode.None) Active.Add(this); }
     protected override void OnDisable() { base.OnDisable(); Active.Remove(this); }
 
     /// <summary>The hero, unless hidden beyond point-blank range and not recently hurt,
@@ -194,12 +194,12 @@ public partial class Enemy : Unit {
         if (beam) beam.SetPositionAndRotation(transform.position +
             (PixelCamera.I ? PixelCamera.I.Forward : Vector3.forward) * (radius + 0.45f),
             Quaternion.identity); // nudged toward the camera
-        if (soulMode != SoulMode.Overworld) SoulLateGlue();
+        if (soulMode != SoulMode.None) SoulLateGlue();
         DriveCreatureAttack();
         if (!puppet) TickViewLag(Time.deltaTime);
         if (mobMotion) mobMotion.SyncRuntime((int)(puppet ? (S)netCode : st), puppet ? codeT : t,
             CoilProgress, ShownRecoverTime, dead, Stunned || puppet && (netCode == 6 || netCode == 7), puppet);
-        if (dead || puppet || isProp || soulMode != SoulMode.Overworld) return;
+        if (dead || puppet || isProp || soulMode != SoulMode.None) return;
         // Only an overworld creature that is alive, locally simulated and not a prop gets pushed
         // out, and only while its position is inside the safe zone.
         if (!World.InSafeZone(Pos)) return;

@@ -136,7 +136,7 @@ namespace Jalsafen
             if (dt <= 0f || dead) {
                 return;
             }
-            if (soulMode != WraithSoul.None) {
+            if (soulMode != SoulMode.None) {
                 SoulTick(dt);
                 return;
             }
@@ -389,7 +389,7 @@ namespace Jalsafen
                         // fresh exchange restarts it.
                         float sinceBack = Time.time - Mathf.Max(lastHurtTime, lastFightT);
                         // On the overworld the leash is tighter; elsewhere the chase runs longer.
-                        bool tether = World.Map == MapId.Overworld && !rare;
+                        bool tether = World.Map == MapId.LumenVale && !rare;
                         float tetherY = tether ? 2f : 3f;
                         float tetherFrac = tether ? 1.15f : 1.6f;
                         float tetherAge = tether ? 4f : 8f;
@@ -431,7 +431,7 @@ namespace Jalsafen
                                             if (hr && hr.hover > 0f) {
                                                 // Ghostly: slide sideways off the player rather than leaping.
                                                 knockVel += hop.normalized * 14f;
-                                                Fx.Magic(Pos + Vector3.up, Elements.Color(def.element == Element.None ? Element.Arcane : def.element), 8, 0.4f, 1f, 0.1f);
+                                                Fx.Magic(Pos + Vector3.up, Elements.Color(def.element == Element.Physical ? Element.Arcane : def.element), 8, 0.4f, 1f, 0.1f);
                                             }
                                             else {
                                                 airborne = true;

@@ -306,7 +306,7 @@ namespace Jalsafen
                 hr.move = 0;
                 if (mv > 0.6f && UnityEngine.Random.value < 0.3f)
                     Fx.Glow(Pos + Vector3.up * (hr.hover + height * 0.4f) - vel.normalized * 0.4f,
-                        def.element != Element.None ? Elements.Color(def.element) : Art.Hex("d8c8f0"),
+                        def.element != Element.Physical ? Elements.Color(def.element) : Art.Hex("d8c8f0"),
                         1, 0.1f, 0.2f, 0.07f, 0.4f);
             }
             if (wsp && visual)
@@ -440,7 +440,7 @@ namespace Jalsafen
         }
 
         // Pop back out of the ground; an eruption blasts everything around it.
-        void Surface(bool erupt, bool hurt = true)
+        void Surface(bool erupt = false, bool hurt = true)
         {
             burrowed = false;
             if (mound) mound.gameObject.SetActive(false);

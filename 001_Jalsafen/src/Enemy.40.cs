@@ -253,7 +253,7 @@ namespace Jalsafen
         /// </summary>
         float SightR(Player target)
         {
-            if (rare || elite || World.Map != MapId.Field) return aggroR;
+            if (rare || elite || World.Map != MapId.LumenVale) return aggroR;
             bool big = target && target.level - level >= 6;
             return big ? 0f : aggroR * 0.75f;
         }
@@ -292,7 +292,7 @@ namespace Jalsafen
             if (Time.time < giveUpT) return false;
             // Rares and off-Field maps ignore the cap. Any enemy is held back while giveUpT is
             // still in the future.
-            return rare || World.Map != MapId.Field || ChasingLocal() < EngageCap;
+            return rare || World.Map != MapId.LumenVale || ChasingLocal() < EngageCap;
         }
         public static int HuntingLocal => ChasingLocal();
         /// <summary>
@@ -335,7 +335,7 @@ namespace Jalsafen
                     tg = Telegraph.Circle(Pos, r, Mathf.Max(0.6f, 0.65f * eb), TgColor, () =>
                     {
                         invuln = 0.35f;
-                        var p = Player.I; if (p && (p.Pos - Pos).magnitude < r) DealDamage(p, dmg);
+                        var p = Player.I; if (p && (p.Pos - Pos).magnitude < r) DealDamage(p, dmg, p.Pos - Pos, 8f);
                         Fx.Dust(Pos, 12, 3, Game.CurrentMapDust);
                         // Offset from the collision position to the transform, passed to Arc.
                         Vector3 host = transform.position - Pos;
@@ -483,7 +483,7 @@ namespace Jalsafen
                         Snd("boom", 0.6f);
                         if (elite) Drops.DropOn(target, Pos, null);
                         // The kamikaze dies from its own blast; an elite drops loot first.
-                        Die();
+                        Die(null);
                     }, this);
                     break;
                 }

@@ -427,7 +427,7 @@ namespace Jalsafen
                          new Color(0.45f, 0.85f, 0.25f, 0.7f));
                 // Non-fire blasts leave a 4-second poison field at 30% damage per hit, which also
                 // slows.
-                var f = GroundField.Spawn(p, r * 0.7f, dmg * 0.3f, 4f, Element.Poison);
+                var f = GroundField.Spawn(p, r * 0.7f, dmg * 0.3f, 4f, Element.Poison, Team.Enemy, this);
                 f.slow = 0.4f;
             }
             Fx.Ring(p, c, 0.5f, 24, 7f);

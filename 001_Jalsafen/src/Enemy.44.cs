@@ -18,7 +18,7 @@ namespace Jalsafen
                 : def.element == Element.Fire ? Art.Hex("ff7a2a") : Art.Hex("ff9a3a");
             // A plain bow arrow gets its own neutral tint; corruption or an element keeps the
             // flavoured colour.
-            if (bowArrow && def.element == Element.None && !corrupted)
+            if (bowArrow && def.element == Element.Physical && !corrupted)
                 c = Art.Hex("c8d6e2");
             GameObject o = bowArrow ? MobProjectileArt.Arrow(c) : new GameObject("orb");
             if (!bowArrow)
@@ -114,7 +114,7 @@ namespace Jalsafen
 
         // Builds the hit for an enemy swing, applying every damage modifier (empower, the Elysium rule,
         // the level gap in the later maps, pack fury) plus the element's and affix's on-hit effects.
-        Hit BuildDealDamageHit(Unit u, float amount, Vector3 dir, float knock, float stun)
+        Hit BuildDealDamageHit(Unit u, float amount, Vector3 dir, float knock, float stun = 0f)
         {
             // Modifiers multiply together, e.g. 10 empowered with fury 1.2 gives 10 × 1.3 × 1.2 =
             // 15.6.

@@ -522,7 +522,7 @@ public partial class Enemy : Unit {
         if (specialT <= 0f && target && (target.Pos - Pos).magnitude < 13f) {
           specialT = 8f;
           Hud.Float(Pos + Vector3.up * (height + 0.8f), "QUAKE STOMP", Art.Hex("ffb04a"), 1.1f);
-          if (hr) hr.Play(Pose.Overhead);
+          if (hr) hr.Play(Pose.Overhead, 1.0f);
           var o = Pos;
           for (int w = 0; w < 2; w++) { // inner ring closes fast on top of you
             int n = w == 0 ? 8 : 13;

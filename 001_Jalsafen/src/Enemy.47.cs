@@ -87,7 +87,7 @@ namespace Jalsafen
             ObserveSharedLoot();
             // Soul-mode enemies leave through SoulDismiss and skip every death effect, reward and
             // corpse below.
-            if (soulMode != SoulMode.Ordinary) { SoulDismiss(false); return; }
+            if (soulMode != SoulMode.None) { SoulDismiss(false); return; }
             if (Beyond && BeyondDieEarly()) return;
             // An illusion only flashes and vanishes. It gives no credit, loot, corpse or death
             // events, and is destroyed at once instead of after the usual delay.
@@ -122,7 +122,7 @@ namespace Jalsafen
             if (kind == EnemyKind.Totem && visual) { visual.localRotation = Quaternion.Euler(78, Random.Range(0f, 360f), 0); var la=visual.GetComponent<Light>(); if(la) la.enabled=false; if(totemGem) totemGem.gameObject.SetActive(false); Hud.Float(Pos+Vector3.up*2.4f,"TOTEM DESTROYED",Art.Hex("ffd34a"),0.9f); }
 
             Snd("die", 0.5f);
-            Color dc = sr && sr.Jelly ? sr.goo : corrupted ? Art.Hex("b48cff") : def.element != Element.None ? Elements.Color(def.element) : kind == default(EnemyKind) ? Art.Hex("8fe08a") : IsEly?(elyNight&&!elyUnturned?Art.Hex("ff9a34"):Art.Hex("e8dcc4")):Art.Hex("e05a4a");
+            Color dc = sr && sr.Jelly ? sr.goo : corrupted ? Art.Hex("b48cff") : def.element != Element.Physical ? Elements.Color(def.element) : kind == default(EnemyKind) ? Art.Hex("8fe08a") : IsEly?(elyNight&&!elyUnturned?Art.Hex("ff9a34"):Art.Hex("e8dcc4")):Art.Hex("e05a4a");
             Fx.Burst(Pos + Vector3.up * height * 0.5f, dc, elite || rare ? 30 : 14, 6f);
             ImpactFlash.Spawn(Pos + Vector3.up * height * 0.5f, dc, rare ? 3f : elite ? 1.4f : 0.8f, rare ? .3f : .12f, elite || rare);
 
@@ -200,7 +200,7 @@ namespace Jalsafen
             if (!lodeCorpseConsumed && !puppet) {
                 // Corpses are recorded only on the Necropolis and LodestarReaches maps. Risen,
                 // rare, split, totem and soulbinder bodies are left out on the Necropolis.
-                if ((World.Map == MapId.HollowcrownNecropolis && !risen && !rare && !splitChild && kind != EnemyKind.Totem && kind != EnemyKind.Soulbinder) || (World.Map == MapId.LodestarReaches && !illusion && soulMode == SoulMode.Ordinary && kind != EnemyKind.LodeMonolith)) {
+                if ((World.Map == MapId.HollowcrownNecropolis && !risen && !rare && !splitChild && kind != EnemyKind.Totem && kind != EnemyKind.Soulbinder) || (World.Map == MapId.LodestarReaches && !illusion && soulMode == SoulMode.None && kind != EnemyKind.LodeMonolith)) {
                     // Keeps a rolling list of recent corpses, dropping the oldest first.
                     if (Fallen.Count > 24) Fallen.RemoveAt(0);
                     Fallen.Add(new FallenFoe { pos = Pos, kind = kind, level = level, t = Time.time, corpse = this, map = World.Map });

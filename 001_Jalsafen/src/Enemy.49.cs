@@ -147,7 +147,7 @@ namespace Jalsafen
                 u.Damage(new Hit
                 {
                     source = trigger ? trigger : this, amount = amount, dir = d, knock = knock, slow = slow,
-                    slowDur = slow > 0f ? TallyWalk : 0f, element = type == 6 ? Element.Fire : Element.None, unblockable = true
+                    slowDur = slow > 0f ? TallyWalk : 0f, element = type == 6 ? Element.Fire : Element.Physical, unblockable = true
                 });
             }
 

@@ -6,7 +6,6 @@ namespace Jalsafen
 {
     public partial class Enemy : Unit
     {
-        public enum SoulMode { None, Thrall, Vessel, Runner }
 
         struct ElyEcoQuery
         {
@@ -41,7 +40,7 @@ namespace Jalsafen
         // ---- enemy attack telegraphs ----
         void SpawnTelegraph(Vector3 c, float r)
         {
-            Color col = Def.element != Element.None ? Elements.Color(Def.element) : new Color(1f, 0.55f, 0.2f);
+            Color col = def.element != Element.Physical ? Elements.Color(def.element) : new Color(1f, 0.55f, 0.2f);
             Telegraph.Circle(c, r, r * 0.18f, col, () =>
             {
                 ImpactFlash.Spawn(c + Vector3.up, Art.Hex("ffb04a"), 1.5f, 0.14f);
@@ -63,16 +62,16 @@ namespace Jalsafen
             st = S.Recover; t = 0f;
         }
 
-        void SpawnSlam(Vector3 c, float r, Unit target, bool chained)
+        void SpawnSlam(Vector3 c, float r, Player target, bool chained)
         {
-            Color col = Def.element != Element.None ? Elements.Color(Def.element) : new Color(1f, 0.55f, 0.2f);
+            Color col = def.element != Element.Physical ? Elements.Color(def.element) : new Color(1f, 0.55f, 0.2f);
             Telegraph.Circle(c, r, r * 0.18f, col, () =>
             {
                 SlashFx.Spawn(Pos, lockDir, 1.6f * Mathf.Max(1f, radius), 140f, Color.Lerp(TgColor, Color.white, 0.25f), 1f, 0.14f, height * 0.7f, 80f);
                 Fx.Dust(c, 16, 4f, Game.CurrentMapDust);
                 Fx.Burst(c + Vector3.up * VesselLungeTime, Art.Hex("c8b8a0"), 14, 6f, 0.14f, 0.5f, 0.6f);
                 Fx.Ring(c, def.element == Element.Frost ? Elements.Color(Element.Frost) : Art.Hex("e0d0b0"), 0.6f, 22, 6f, false, VesselLungeTime);
-                ImpactFlash.Spawn(c + Vector3.up * 0.4f, def.element != Element.None ? Elements.Color(def.element) : Art.Hex("ffe2b0"), 1.4f, 0.14f);
+                ImpactFlash.Spawn(c + Vector3.up * 0.4f, def.element != Element.Physical ? Elements.Color(def.element) : Art.Hex("ffe2b0"), 1.4f, 0.14f);
                 if (def.element == Element.Frost)
                     for (int i = 0; i < 6; i++) { float a = i * Mathf.PI * 2f / 6f; IceSpike.Spawn(c + new Vector3(Mathf.Cos(a), 0, Mathf.Sin(a)) * r * 0.7f, 0.6f, 1.1f); }
                 if (kind == EnemyKind.GlacierGolem)

@@ -523,7 +523,7 @@ namespace Jalsafen
                 var m = Telegraph.Rect(o, d, len, 3f, w, ErCol, () =>
                 {
                     ThistleCarry(o, d, len);
-                    Fx.FireSpray(o + Vector3.up * 1.5f, d, Mathf.Max(6, Mathf.RoundToInt(len * 2.2f * MobilePerf.FxScale)));
+                    Fx.FireSpray(o + Vector3.up * 1.5f, d, Mathf.Max(6, Mathf.RoundToInt(len * 2.2f * MobilePerf.FxScale)), 12f);
                     Combat.Rect(o, d, len, 3f, Team.Enemy, u => ErHit(u, 0.8f, (u.Pos - o).normalized, 2.5f, 0f, 0f, 0f));
                     Snd("swing", 0.45f, 0.08f);
                     if (last) { st = S.Recover; t = 0f; }
@@ -543,7 +543,7 @@ namespace Jalsafen
                 var e = Active[k];
                 // Only live, non-prop, normal-soul Puffseeds in the lane are pushed 8 along it and
                 // stunned for 0.4 seconds.
-                if (!e || e.dead || e.puppet || e.kind != EnemyKind.Puffseed || e.isProp || e.soulMode != SoulMode.Normal) continue;
+                if (!e || e.dead || e.puppet || e.kind != EnemyKind.Puffseed || e.isProp || e.soulMode != SoulMode.None) continue;
                 var rel = e.Pos - o; rel.y = 0f;
                 float along = Vector3.Dot(rel, d);
                 float across = Mathf.Abs(Vector3.Dot(rel, side));

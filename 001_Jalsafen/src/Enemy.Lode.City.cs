@@ -23,7 +23,7 @@ namespace Jalsafen
                         // Partners within 5 units of the strike centre (squared distance 25) also
                         // take a reduced hit, so the swing can harm its own side.
                         for (int j = Active.Count - 1; j >= 0; j--) { Enemy e = Active[j]; if (!LodePartner(e) || (e.Pos - c).sqrMagnitude >= 25f) continue; LodeHit(e, 0.42f, d, 14, 0, 0); } }, this,
-                    attack: LodeAttackHit(1.4f, 14, 0, 0, 0, false, d));
+                    lodeHit: LodeAttackHit(1.4f, 14, 0, 0, 0, false, d));
                 while (!done && tg && LodeLive && !Stunned) yield return null;
                 // If the telegraph ended without firing (cancelled, stunned or owner gone), the
                 // remaining swings are abandoned.
@@ -39,7 +39,7 @@ namespace Jalsafen
         {
             busy = true; BeginAttack(transform.forward);
             for (int i = 0; i < 3 && LodeLive && !Stunned; i++)
-            { bool done = false; Vector3 c = Pos; tg = Telegraph.Circle(c, 3.5f, 0.5f, TgColor, () => { done = true; if (LodeLive) LodeArea(c, 3.5f, .7f, 4, 0, 0); }, this, attack: LodeAttackHit(.7f, 4, 0, 0));
+            { bool done = false; Vector3 c = Pos; tg = Telegraph.Circle(c, 3.5f, 0.5f, TgColor, () => { done = true; if (LodeLive) LodeArea(c, 3.5f, .7f, 4, 0, 0); }, this, lodeHit: LodeAttackHit(.7f, 4, 0, 0));
                 while (!done && tg && LodeLive && !Stunned) yield return null;
                 if (!done) break; }
             LodeFinish(2);
@@ -64,7 +64,7 @@ namespace Jalsafen
                 // with their radius added, take 12% of their max HP as unblockable damage credited
                 // to whoever caused the roll.
                 for (int i = Active.Count - 1; i >= 0; i--) { Enemy e = Active[i]; if (!LodePartner(e)) continue; Vector3 f = e.Pos - o; if (Vector3.Dot(f, d) <= 0 || Vector3.Dot(f, d) >= len || Mathf.Abs(Vector3.Dot(f, Vector3.Cross(Vector3.up, d))) >= 1.1f + e.radius) continue; e.Damage(new Hit { source = instigator, amount = e.maxHp * .12f, stun = 1, dir = d, unblockable = true }); }
-                StartCoroutine(LodeTravel(o, o + d * len, 1)); }, this, attack: LodeAttackHit(1, 8, 0, 0, 0, false, d));
+                StartCoroutine(LodeTravel(o, o + d * len, 1)); }, this, lodeHit: LodeAttackHit(1, 8, 0, 0, 0, false, d));
             while (!fired && tg && LodeLive && !Stunned) yield return null; if (!fired) LodeFinish(2);
         }
         private void CityFlair(float dt)

@@ -485,7 +485,7 @@ namespace Jalsafen
             // The loop runs backward over Active, as Damage may take an enemy out of the list.
             for (int i = Active.Count - 1; i >= 0; i--)
             {
-                Enemy k = Active[i]; if (!k || k == this || k.dead || k.puppet || k.illusion || k.isProp || k.soulMode != SoulMode.Normal) continue;
+                Enemy k = Active[i]; if (!k || k == this || k.dead || k.puppet || k.illusion || k.isProp || k.soulMode != SoulMode.None) continue;
                 if (k.kind != EnemyKind.Sheathling && k.kind != EnemyKind.UnclaimedHand) continue;
                 Vector3 off = k.Pos - o; off.y = 0f;
                 float along = Vector3.Dot(off, d), across = Mathf.Abs(Vector3.Dot(off, side));

@@ -29,7 +29,7 @@ namespace Jalsafen {
                 Vector3 h=Pos+Vector3.up*height;System.Action boom=()=>{
                     ImpactFlash.Spawn(c+Vector3.up,Elements.Color(Element.Frost),1.6f,.14f,true);
                     Fx.Frost(c+Vector3.up*.5f,22,TallyWalk);Fx.Dust(c,10,4,Game.CurrentMapDust);
-                    for(int i=0;i<4;i++)IceSpike.Spawn(c+Random.insideUnitSphere*1.4f);
+                    for(int i=0;i<4;i++)IceSpike.Spawn(c+Random.insideUnitSphere*1.4f,.8f);
                     Snd("boom",.5f,.08f);Snd("ice",.5f,.08f);
                     if(Player.I&&(Player.I.Pos-c).magnitude<RmWideAfter)PixelCamera.Shake(.25f);
                     Combat.Circle(c,2.2f,Team.Enemy,u=>DealDamage(u,dmg*1.1f,u.Pos-c,7,0));

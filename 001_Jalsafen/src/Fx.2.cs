@@ -21,7 +21,7 @@ namespace Jalsafen
             var f = go.AddComponent<PickupFly>();
             f.from = model.position; f.to = p; f.c = c; f.rarity = r;
             // Only Epic and higher rarities get a trail on the carrier.
-            if (r >= Rarity.Epic) p.NeonTrail(go, c, 0.30f, 0.12f);
+            if (r >= Rarity.Legendary) p.NeonTrail(go, c, 0.30f, 0.12f);
         }
         void Update()
         {

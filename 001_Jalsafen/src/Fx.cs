@@ -285,7 +285,7 @@ namespace Jalsafen
             }
         }
 
-        public static void Magic(Vector3 pos, Color c, int count, float radius, float rise = 0.6f, float size = 0.1f)
+        public static void Magic(Vector3 pos, Color c, int count = 12, float radius = 0.5f, float rise = 0.6f, float size = 0.1f)
         {
             for (int i = 0; i < count; i++)
             {
@@ -364,7 +364,7 @@ namespace Jalsafen
             // 1 gives sparks 19 -> 13 and element 14 -> 10.
             if (visual) { sparkN = Mathf.Max(3, Mathf.RoundToInt(sparkN * 0.7f)); elemN = Mathf.Max(2, Mathf.RoundToInt(elemN * 0.7f)); }
             Burst(pos, c, sparkN, 4f + power * 5f, 0.1f + power * 0.06f);
-            if (e != Jalsafen.Element.None) Element(e, pos, elemN, 0.25f + power * 0.3f);
+            if (e != Jalsafen.Element.Physical) Element(e, pos, elemN, 0.25f + power * 0.3f);
             // Pebbles spawn at ground height, y forced to 0, only for hard hits; power 1 gives 5
             // pebbles over radius 0.75.
             if (power >= 0.55f) Debris.Pebbles(new Vector3(pos.x, 0f, pos.z), 2 + Mathf.RoundToInt(power * 3f), 0.45f + power * 0.3f);

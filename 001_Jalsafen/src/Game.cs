@@ -195,8 +195,8 @@ namespace Jalsafen
                 p.hp = p.maxHp;
                 // A new hero has no cosmetic save either; clear what a previous
                 // hero may have worn.
-                Wardrobe.Load(p, null);
-                GearSets.Load(p, null);
+                Wardrobe.Load(p, null, null);
+                GearSets.Load(p, null, null);
             }
 
             // Only real heroes (positive ids) count as linked to an account.
@@ -1271,7 +1271,7 @@ namespace Jalsafen
             Telemetry.Record("boss_credit", 1, "local_colossus");
             Renown.Flag(Player.I, 4);
             Progress(q => q.kind == QuestKind.Boss);
-            long n = Online.AddStat("bosses");
+            long n = Online.AddStat("bosses", 1);
             Online.Submit("bosses", n);
             // The first boss kill and every 25th one are posted to the feed.
             if (n == 1 || n % 25 == 0)

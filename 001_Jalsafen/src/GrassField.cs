@@ -83,7 +83,7 @@ namespace Jalsafen
                 I.ClearChunks();
                 I.ResetInteraction();
             }
-            if (World.Map != MapId.Overworld && World.Map != MapId.SunkenMire
+            if (World.Map != MapId.LumenVale && World.Map != MapId.SunkenMire
                 && World.Map != MapId.GloomrootHollow && World.Map != MapId.StormspireHeights
                 && World.Map != MapId.PetalfallShrines && World.Map != MapId.SleepingGiants
                 && World.Map != MapId.ThornheartJungle && World.Map != MapId.Elysium)
@@ -613,7 +613,7 @@ namespace Jalsafen
             bool dry = false;
             int tile;
             if (!GroundAllows(surface, out tile)) return;
-            if (map == MapId.Overworld)
+            if (map == MapId.LumenVale)
             {   // the overworld plain is denser, thinned per zone
                 jitter = 0.58f + 0.36f * Mathf.Clamp01(cov / 0.9f);
                 Zone z0 = World.ZoneAt(surface);
@@ -633,18 +633,18 @@ namespace Jalsafen
             // Broad noise sets the blade size; each blade adds a little random jitter.
             float broad = Mathf.PerlinNoise(x * 0.12f + 5, z * 0.12f + 9);
             float area = map == MapId.Elysium ? Mathf.Lerp(0.3f, 0.78f, broad * broad) * (1 + cov * 0.4f) * (0.8f + (float)rng.NextDouble() * 0.4f) :
-                map == MapId.Overworld ? Mathf.Lerp(0.28f, 0.52f, broad) * (1 + cov * 0.45f) * density * (0.85f + (float)rng.NextDouble() * 0.3f) :
+                map == MapId.LumenVale ? Mathf.Lerp(0.28f, 0.52f, broad) * (1 + cov * 0.45f) * density * (0.85f + (float)rng.NextDouble() * 0.3f) :
                 Mathf.Lerp(0.22f, 0.62f, broad) * (0.7f + (float)rng.NextDouble() * 0.6f);
-            float height = map == MapId.Elysium ? 0.15f + (float)rng.NextDouble() * 0.09f : map == MapId.Overworld ? 0.13f + (float)rng.NextDouble() * 0.07f : 0.07f + (float)rng.NextDouble() * 0.05f;
+            float height = map == MapId.Elysium ? 0.15f + (float)rng.NextDouble() * 0.09f : map == MapId.LumenVale ? 0.13f + (float)rng.NextDouble() * 0.07f : 0.07f + (float)rng.NextDouble() * 0.05f;
             Color[] pal = dry || Mathf.PerlinNoise(x * 0.03f + 77, z * 0.03f + 41) > 0.6f ? this.dry : lush;
             // Denser mass patches pick a later palette entry.
             float wetness = mass < 0.56f ? 0.25f : mass < 0.72f ? 0.55f : 0.75f;
             // With mass 0.6 the wetness is 0.55, so a 4-colour palette gives index 2 give or take
             // the ±0.1 random spread.
             int colour = Mathf.Min(pal.Length - 1, (int)(Mathf.Clamp01(wetness + ((float)rng.NextDouble() - 0.5f) * 0.2f) * pal.Length));
-            if (map == MapId.Overworld && tile == 1) colour = Mathf.Max(0, colour - 1);   // a shade duller: trodden, paler
+            if (map == MapId.LumenVale && tile == 1) colour = Mathf.Max(0, colour - 1);   // a shade duller: trodden, paler
             Color root = pal[colour], tip = root;
-            double stripeChance = map == MapId.Overworld ? 0.003d : 0.012d;
+            double stripeChance = map == MapId.LumenVale ? 0.003d : 0.012d;
             if (map == MapId.Elysium)
             {
                 tip = Color.Lerp(pal[colour], Art.Hex("c8f0a8"), 0.28f + broad * 0.3f);

@@ -23,7 +23,7 @@ namespace Jalsafen
         private void OnEnable() { All.Add(this); }
         private void OnDisable() { All.Remove(this); }
         // Spawn a glowing ground field. visualDisc false = no floor disc.
-        public static GroundField Spawn(Vector3 pos, float radius, float dps, float life, Element element, Team team, Unit owner, bool permanent = false, bool visualDisc = true)
+        public static GroundField Spawn(Vector3 pos, float radius, float dps, float life, Element element, Team team, Unit owner = null, bool permanent = false, bool visualDisc = true)
         {
             var go = new GameObject("Field_" + element);
             go.transform.position = new Vector3(pos.x, 0.03f, pos.z);

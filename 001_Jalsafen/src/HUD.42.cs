@@ -308,7 +308,7 @@ public partial class Hud:MonoBehaviour{
     /// With side space the bounds reach x=0, so a card may use the strip beside the island. The
     /// island itself is then excluded by MobileNoticeFits19.
     /// </summary>
-    static Rect MobileNoticeBounds23(Rect safe)=>MobileNoticeSideSpace23?Rect.MinMaxRect(0,safe.y,safe.xMax,safe.yMax):safe;
+    static Rect MobileNoticeBounds23(Rect safe)=>MobileNoticeSideSpace23?UnityEngine.Rect.MinMaxRect(0,safe.y,safe.xMax,safe.yMax):safe;
     static Rect MobileNoticeCutout23(float gap){var i=SafeFrame.Island;return new Rect(i.x-gap,i.y-gap,i.width+2f*gap,i.height+2f*gap);}
     static float MobileNoticeAvoidCutout23(float left,float top,float width,float height,float gap){
         // Only a left island (Side 2) shifts the card. Otherwise the left edge is unchanged.

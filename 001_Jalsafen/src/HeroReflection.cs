@@ -36,7 +36,7 @@ namespace Jalsafen {
       }
       // Falls back to a point about 8 m away. If that lands in a safe zone, nothing spawns and the
       // caller gets null.
-      if (!placed) { pos = World.Resolve(World.NearestWalkable(p.Pos + Quaternion.Euler(0, Random.value * 360f, 0) * Vector3.forward * 8f)); if (World.InSafeZone(pos)) return null; }
+      if (!placed) { pos = World.Resolve(World.NearestWalkable(p.Pos + Quaternion.Euler(0, Random.value * 360f, 0) * Vector3.forward * 8f), p.radius); if (World.InSafeZone(pos)) return null; }
       pos.y = 0f;
       var go = new GameObject("Reflection");
       go.transform.position = pos; go.transform.rotation = Quaternion.LookRotation(Flat(p.Pos - pos));

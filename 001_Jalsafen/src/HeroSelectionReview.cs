@@ -28,7 +28,7 @@ namespace Jalsafen {
       var items = new List<CharSave.SItem>();
       foreach (Slot s in new[] { Slot.Weapon, Slot.Offhand, Slot.Helm, Slot.Chest, Slot.Gloves, Slot.Boots }) {
         // The Reaper class gets no offhand item.
-        if (s == Slot.Offhand && cls == PlayerClass.Reaper) continue;
+        if (s == Slot.Offhand && cls == PlayerClass.Soulreaper) continue;
         items.Add(new CharSave.SItem { n = "Local " + rarity + " " + s, slot = (int)s, rar = (int)rarity,
           ilvl = level, fc = (int)cls, eq = true, tier = 3, appearanceBase = Mathf.Clamp(visualBase, 1, ReferenceEquipmentCatalog.BaseCount(s)),
           r = 1, g = 1, b = 1, a = 1, st = new CharSave.SStat[0] });

@@ -22,7 +22,7 @@ namespace Jalsafen
             var band2 = HiveKit.Chitin(band);
             var goldM = Art.Metal("gold", gold);
             var eye = HiveKit.Eye();
-            var wingM = Art.UnlitMat("white", new Color(1f, 0.9f, 0.7f, 0.38f), transparent: true, culloff: false);
+            var wingM = Art.UnlitMat("white", new Color(1f, 0.9f, 0.7f, 0.38f), transparent: true, cullFront: false);
             var abdomen = HiveKit.Chitin(Art.Hex("a83a1a"));
 
             r.root = CreatureRig.Pivot(go.transform, Vector3.zero, "root");
@@ -40,7 +40,7 @@ namespace Jalsafen
                 Box(r.abd, new Vector3(0f, -f * 0.25f, -0.15f - f * 1.15f) * s,
                     new Vector3(w * 1.8f, w * 1.6f, 0.26f) * s, i % 2 == 0 ? band2 : chitin, true);
             }
-            Prism(r.abd, new Vector3(0f, -0.3f, -1.42f) * s, 0.07f * s, 0f, 0.55f * s, 4, goldM, 0.785f, sharp: true)
+            Prism(r.abd, new Vector3(0f, -0.3f, -1.42f) * s, 0.07f * s, 0f, 0.55f * s, 4, goldM, 0.785f)
                 .localRotation = Quaternion.Euler(-100, 0, 0);  // sting at the tail tip
 
             r.head = CreatureRig.Pivot(r.body, new Vector3(0f, 0.08f, 0.48f) * s, "head");

@@ -115,7 +115,7 @@ namespace Jalsafen
             float headH = compact ? 44 : MobileTouch;
             float headGap = compact ? 6 : 8;
             Rect headR = UxDraw.Snap(new Rect(C.x, C.y, C.width, headH));
-            Rect boardR = UxDraw.Snap(Rect.MinMaxRect(C.x, headR.yMax + headGap, C.xMax, C.yMax));
+            Rect boardR = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(C.x, headR.yMax + headGap, C.xMax, C.yMax));
             UxDraw.HLine(j.Frame.x, j.Frame.xMax, headR.yMax + headGap / 2f, UxTokens.Steel);
 
             // The index rail on the left - a list of rows when every board gets at least 44px, otherwise a
@@ -130,10 +130,10 @@ namespace Jalsafen
             float railW = railList
                 ? Mathf.Round(Mathf.Clamp(C.width * 0.25f, UxDhudWing, 220f)) : 116f;
             Rect railR = UxDraw.Snap(new Rect(boardR.x, boardR.y, railW, boardR.height));
-            Rect tableR = UxDraw.Snap(Rect.MinMaxRect(railR.xMax + headGap, boardR.y, boardR.xMax, boardR.yMax));
+            Rect tableR = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(railR.xMax + headGap, boardR.y, boardR.xMax, boardR.yMax));
 
             float tableInset = compact ? 6 : 10;
-            Rect inner = UxDraw.Snap(Rect.MinMaxRect(tableR.x + tableInset, tableR.y + tableInset,
+            Rect inner = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(tableR.x + tableInset, tableR.y + tableInset,
                 tableR.xMax - tableInset, tableR.yMax - tableInset));
             string headline = railList ? "LEADERBOARDS" : UxRkTitles[board];
             float headSize = compact ? 2f : 2.67f;
@@ -299,7 +299,7 @@ namespace Jalsafen
             Rect head = new Rect(inner.x, inner.y, inner.width, headH);
             float footerH = 44f;
             Rect footerR = UxDraw.Snap(new Rect(inner.x, inner.yMax - footerH, inner.width, footerH));
-            Rect bodyR = Rect.MinMaxRect(inner.x, head.yMax + 4f, inner.xMax, footerR.y - rowGap);
+            Rect bodyR = UnityEngine.Rect.MinMaxRect(inner.x, head.yMax + 4f, inner.xMax, footerR.y - rowGap);
 
             // One column truth on every row and the header (§7.1.5): a fixed rank column, a width-adaptive
             // value column held right, the hero between them.
@@ -350,7 +350,7 @@ namespace Jalsafen
             }
 
             // Your standing: the hero's own row, else a guest prompt, else a quiet rule.
-            Rect myR = Rect.MinMaxRect(footerR.x, footerR.y, rightEdge, footerR.yMax);
+            Rect myR = UnityEngine.Rect.MinMaxRect(footerR.x, footerR.y, rightEdge, footerR.yMax);
             // The band shows, in order: your own row, a guest prompt when signed out, or a plain
             // rule when signed in but unranked and the band is wider than 24px.
             Online.Row mine = UxRkMine(data, count);
@@ -369,7 +369,7 @@ namespace Jalsafen
             }
 
             // The body - "Loading..." / offline / empty states, or the rows themselves.
-            Rect bodyC = Rect.MinMaxRect(inner.x, inner.y, inner.xMax, footerR.y - rowGap);
+            Rect bodyC = UnityEngine.Rect.MinMaxRect(inner.x, inner.y, inner.xMax, footerR.y - rowGap);
             // The loading state shows only when no data exists yet. During a refresh, the previous
             // board stays visible instead of flashing to loading.
             if (lbLoading && data == null) { UxRkState(bodyC, board, "LOADING", "Loading...", compact); return; }

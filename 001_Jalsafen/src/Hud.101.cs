@@ -73,8 +73,8 @@ public partial class Hud : MonoBehaviour {
         if (view == 3) UxSetLivePrepare();
         if (view == 5 || uxSdPrevView == 5) uxSetPush = CorePush.Preferences;
         Rect rail = new Rect(24f, 88f, 232f, 584f);
-        Rect pane = Rect.MinMaxRect(rail.xMax + 16f, rail.y, 1256f, rail.yMax);
-        Rect inner = Rect.MinMaxRect(pane.x + UxSdSep, pane.y + UxSdSep, pane.xMax - UxSdSep, pane.yMax - UxSdSep);
+        Rect pane = UnityEngine.Rect.MinMaxRect(rail.xMax + 16f, rail.y, 1256f, rail.yMax);
+        Rect inner = UnityEngine.Rect.MinMaxRect(pane.x + UxSdSep, pane.y + UxSdSep, pane.xMax - UxSdSep, pane.yMax - UxSdSep);
         Rect foot = new Rect(24f, 688f, 1232f, MobileTouch);
         int pages = UxSdLayout(view, inner);
         // The stored page is clamped each frame, because the page count can drop when the layout
@@ -178,7 +178,7 @@ public partial class Hud : MonoBehaviour {
                 Sfx.Play("ui", 0.5f, 0.08f);
             }
         }
-        UxDesk3Parts.Note(Rect.MinMaxRect(rail.x + 10f + 2f, rail.yMax - 10f - 40f, rail.xMax - 10f - 2f, rail.yMax - 10f), "Saved automatically on this device", 14, UxTokens.Muted, TextAnchor.MiddleLeft, 2);
+        UxDesk3Parts.Note(UnityEngine.Rect.MinMaxRect(rail.x + 10f + 2f, rail.yMax - 10f - 40f, rail.xMax - 10f - 2f, rail.yMax - 10f), "Saved automatically on this device", 14, UxTokens.Muted, TextAnchor.MiddleLeft, 2);
     }
 
     void UxSdFoot(int view, int page, int pages, Rect bar) {
@@ -265,7 +265,7 @@ public partial class Hud : MonoBehaviour {
             float actionW = Mathf.Max(220f, Mathf.Ceil(UxVipDeskParts.DisplayWidth(actionText, btnPx) + 40f));
             Rect action = UxDraw.Snap(new Rect(right - actionW, mid - btnH / 2f, actionW, btnH));
             UxVipDeskParts.Button(action, actionText, UxDraw.Kind.Primary, actionOn ? UxSetState(action) : UxDraw.State.Disabled, btnPx, null);
-            UxDesk3Parts.Note(Rect.MinMaxRect(back.xMax + 20f, bar.y, action.x - 20f, bar.yMax), PushShortStatus(), 15, UxTokens.Muted, TextAnchor.MiddleLeft, 2);
+            UxDesk3Parts.Note(UnityEngine.Rect.MinMaxRect(back.xMax + 20f, bar.y, action.x - 20f, bar.yMax), PushShortStatus(), 15, UxTokens.Muted, TextAnchor.MiddleLeft, 2);
             if (actionOn && UxSetClick(action)) {
                 Sfx.Play("ui", 0.5f, 0.08f);
                 if (confirm) {
@@ -398,7 +398,7 @@ public partial class Hud : MonoBehaviour {
                 ctlW = Mathf.Max(UxSdControlWidth(ref spec, inner, card.height, true), Mathf.Min(ctlW, inner - UxSdSep - textW));
         }
         Rect ctl = new Rect(card.xMax - 14f - ctlW, card.y, ctlW, card.height);
-        Rect text = Rect.MinMaxRect(card.x + 14f, card.y, ctlW > 0f ? ctl.x - UxSdSep : card.xMax - 14f, card.yMax);
+        Rect text = UnityEngine.Rect.MinMaxRect(card.x + 14f, card.y, ctlW > 0f ? ctl.x - UxSdSep : card.xMax - 14f, card.yMax);
         UxSdCardText(text, ref spec);
         UxSdControl(view, i, card, ctl, ref spec);
     }

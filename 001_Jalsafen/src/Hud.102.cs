@@ -55,13 +55,13 @@ namespace Jalsafen
             bool compactGrid = panel.height < 300f;
             float headerHeight = compactGrid ? 44f : MobileTouch, headerGap = compactGrid ? 6 : 8;
             Rect header = UxDraw.Snap(new Rect(panel.x, panel.y, panel.width, headerHeight));
-            Rect body = UxDraw.Snap(Rect.MinMaxRect(panel.x, header.yMax + headerGap, panel.xMax, panel.yMax));
+            Rect body = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(panel.x, header.yMax + headerGap, panel.xMax, panel.yMax));
             Rect frame = UxDraw.Snap(new Rect(panel.x - 6, panel.y - minimum / 2f, panel.width + UxSdSep, panel.height + minimum));
             float rail = Mathf.Round(Mathf.Clamp(panel.width * 0.195f, 132f, 200f));
             Rect sidebar = UxDraw.Snap(new Rect(body.x, body.y, rail, body.height));
-            Rect content0 = UxDraw.Snap(Rect.MinMaxRect(sidebar.xMax + headerGap, body.y, body.xMax, body.yMax));
+            Rect content0 = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(sidebar.xMax + headerGap, body.y, body.xMax, body.yMax));
             int pad = compactGrid ? 6 : 10;
-            Rect inner = UxDraw.Snap(Rect.MinMaxRect(content0.x + pad, content0.y + pad, content0.xMax - pad, content0.yMax - pad));
+            Rect inner = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(content0.x + pad, content0.y + pad, content0.xMax - pad, content0.yMax - pad));
             pages = UxSetLayout(view, inner, compactGrid, out content);
             // Clamped each frame because a resize can cut the page count under the stored page.
             uxSetPage[view] = Mathf.Clamp(uxSetPage[view], 0, pages - 1);
@@ -145,7 +145,7 @@ namespace Jalsafen
                 if (!selected && UxSetClick(tab)) { if (i == 4) OpenHudEditor12(); else { hudEditorOpen12 = false; settingsTab = i; } Sfx.Play("ui", 0.5f, 0.08f); }
                 footerY = r.yMax;
             }
-            Rect hint = Rect.MinMaxRect(rail.x + inset + 4, footerY + 10, rail.xMax - inset - 4, rail.yMax - inset - 2);
+            Rect hint = UnityEngine.Rect.MinMaxRect(rail.x + inset + 4, footerY + 10, rail.xMax - inset - 4, rail.yMax - inset - 2);
             if (hint.height >= 32 && hint.width > 40)
             {
                 var w = UxSettingsParts.Wrap(Loc.T("Saved automatically on this device"), hint.width, 13, false, 2);
@@ -172,7 +172,7 @@ namespace Jalsafen
         {
             g = new UxSetGrid { Compact = compact, Gap = compact ? 6 : 8 };
             g.Footer = UxDraw.Snap(new Rect(inner.x, inner.yMax - 44, inner.width, 44));
-            g.Area = UxDraw.Snap(Rect.MinMaxRect(inner.x, inner.y, inner.xMax, g.Footer.y - g.Gap));
+            g.Area = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(inner.x, inner.y, inner.xMax, g.Footer.y - g.Gap));
             float half = (g.Area.width - g.Gap) / 2f, pad = compact ? 10 : 12;
             g.Cols = half >= 170f ? 2 : 1;
             g.HalfInner = (g.Cols == 2 ? half : g.Area.width) - pad * 2f;
@@ -357,7 +357,7 @@ namespace Jalsafen
                 string action = confirm ? "CONFIRM CHOICES" : !CorePush.Configured ? "UNAVAILABLE" : !preferences.Any ? "CHOOSE ALERTS" : CorePush.Permission == "notDetermined" ? "ACTIVATE" : "DEVICE SETTINGS";
                 bool active = confirm || permission;
                 UxDraw.Button(button, action, UxDraw.Kind.Primary, active ? UxSetState(hit) : UxDraw.State.Disabled, fs);
-                Rect note = Rect.MinMaxRect(f.x, f.y, button.x - 10f, f.yMax);
+                Rect note = UnityEngine.Rect.MinMaxRect(f.x, f.y, button.x - 10f, f.yMax);
                 var status = UxSettingsParts.Wrap(Loc.T(PushShortStatus()), note.width, 13, false, 2);
                 UxSettingsParts.Lines(note, cy - status.Lines.Length * 15 / 2f - 1.5f, status.Lines, 13, UxTokens.Muted, TextAnchor.MiddleLeft, false, UxDeskReadPx);
                 if (active && UxSetClick(hit)) { Sfx.Play("ui", 0.5f, 0.08f); if (confirm) CorePush.ConfirmPreferencesFromGesture(); else CorePush.RequestPermissionFromGesture(); }

@@ -79,10 +79,10 @@ public partial class Hud:MonoBehaviour {
         float overlap=0,relayout=0;Rect head,relaid;
         if(board){
             uxSocM=UxSocDeskMetrics();
-            body=Rect.MinMaxRect(20,88,1220,680);
+            body=UnityEngine.Rect.MinMaxRect(20,88,1220,680);
             head=new Rect(28,0,1192,72);
             UxDraw.Panel(panel,uxSocM.Bracket);
-            float line=UxDraw.Hair;UxDraw.Fill(Rect.MinMaxRect(line,line,1240f-line,72),UxTokens.Navy900);
+            float line=UxDraw.Hair;UxDraw.Fill(UnityEngine.Rect.MinMaxRect(line,line,1240f-line,72),UxTokens.Navy900);
             UxDraw.HLine(line,1240f-line,72,UxTokens.Steel);
         } else {
             // Very short screens (under 320) get a smaller inset so the frame still fits.
@@ -90,7 +90,7 @@ public partial class Hud:MonoBehaviour {
             uxSocM=UxSocPhoneMetrics(inset.height<300);
             relayout=uxSocM.Compact?44:MobileTouch;
             head=UxDraw.Snap(new Rect(inset.x,inset.y,inset.width,relayout));
-            body=UxDraw.Snap(Rect.MinMaxRect(inset.x,head.yMax+uxSocM.Gap,inset.xMax,inset.yMax));
+            body=UxDraw.Snap(UnityEngine.Rect.MinMaxRect(inset.x,head.yMax+uxSocM.Gap,inset.xMax,inset.yMax));
             // The frame extends past the inset by half the overlap above and below, and starts 6
             // units further left.
             relaid=UxDraw.Snap(new Rect(inset.x-6,inset.y-overlap/2,inset.width+UxSdSep,inset.height+overlap));
@@ -144,7 +144,7 @@ public partial class Hud:MonoBehaviour {
             if(UxCardHasBack){
                 back=UxDraw.Snap(new Rect(bar.x,bar.center.y-20,MobileTouch,40));backHit=UxMetrics.Hit(back);
                 UxSocialParts.SmallPlate(back,UxSocState(backHit,true));UxDraw.PixelsCentered(back.center,"back",2);
-                title=Rect.MinMaxRect(back.xMax+16,bar.y,bar.xMax,bar.yMax);
+                title=UnityEngine.Rect.MinMaxRect(back.xMax+16,bar.y,bar.xMax,bar.yMax);
             }
             UxSocialParts.DeskBar(title,closeHit,UxCardTitle,m.TitlePx,UxSocState(closeHit,true),end);
             socialEquipmentClose04=closeHit;
@@ -192,11 +192,11 @@ public partial class Hud:MonoBehaviour {
         // columns and the two gaps.
         Rect hero=UxDraw.Snap(new Rect(body.x,body.y,body.width-leftW-middleW-colGap*2,body.height));
         Rect equipment=UxDraw.Snap(new Rect(hero.xMax+colGap,body.y,middleW,body.height));
-        Rect action=UxDraw.Snap(Rect.MinMaxRect(equipment.xMax+colGap,body.y,body.xMax,body.yMax));
+        Rect action=UxDraw.Snap(UnityEngine.Rect.MinMaxRect(equipment.xMax+colGap,body.y,body.xMax,body.yMax));
         UxCardHero(hero,person,gear);
         // The More and Report views replace both the equipment and action columns with one wide
         // panel.
-        if(socialView01==SocialView01.More || socialView01==SocialView01.Report){UxCardMore(UxDraw.Snap(Rect.MinMaxRect(equipment.x,body.y,body.xMax,body.yMax)));return;}
+        if(socialView01==SocialView01.More || socialView01==SocialView01.Report){UxCardMore(UxDraw.Snap(UnityEngine.Rect.MinMaxRect(equipment.x,body.y,body.xMax,body.yMax)));return;}
         // A true result means the equipment panel handled a click this frame, so the actions are
         // skipped.
         if(UxCardEquipment(equipment,gear))return;
@@ -228,7 +228,7 @@ public partial class Hud:MonoBehaviour {
         // Footer height reserves rows for name and status, plus a badge row only when there is a
         // badge to show.
         float footer=name+label+(any?meta+6:0);
-        Rect art=UxDraw.Snap(Rect.MinMaxRect(hero.x,hero.y,hero.xMax,hero.yMax-footer-6));
+        Rect art=UxDraw.Snap(UnityEngine.Rect.MinMaxRect(hero.x,hero.y,hero.xMax,hero.yMax-footer-6));
         UxCardFigure(art,person,gear);
         float y=art.yMax+6;
         UxFont.Text(new Rect(hero.x,y,hero.width,name),Loc.Raw(title),nameText,UxTokens.Ivory,TextAnchor.MiddleCenter,true,13);
@@ -287,7 +287,7 @@ public partial class Hud:MonoBehaviour {
         UxSocialParts.Label(new Rect(panel.x+markSize.x+8,panel.y,panel.width-markSize.x-8,mark),"EQUIPMENT",displaySize,UxTokens.Ivory,TextAnchor.MiddleLeft,true);
         float rule=panel.y+mark+(m.Compact?3:5);
         UxDraw.HLine(panel.x,panel.xMax,rule,UxTokens.Steel);
-        Rect body=UxDraw.Snap(Rect.MinMaxRect(panel.x,rule+(m.Compact?6:m.Desk?14:9),panel.xMax,panel.yMax));
+        Rect body=UxDraw.Snap(UnityEngine.Rect.MinMaxRect(panel.x,rule+(m.Compact?6:m.Desk?14:9),panel.xMax,panel.yMax));
         socialEquipmentGrid04=socialEquipmentCard04=socialEquipmentSelectedIcon04=socialEquipmentDetails04=default(Rect);for(int i=0;i<8;i++)socialEquipmentSlots04[i]=default(Rect);
         if(gear!=UxCardGear.Ready){UxSocEmpty(body,gear==UxCardGear.Private?"privacy":"armor",gear==UxCardGear.Private?"This player's equipment is private.":"Loading player...");return false;}
         SocialProfile person=CoreSocial.Profile;Item selected=SocialEquippedSlot02(socialEquipmentSlot02);
@@ -318,7 +318,7 @@ public partial class Hud:MonoBehaviour {
                 socialItem01=socialEquipment01.IndexOf(item);SocialConsume01();return true;
             }
         }
-        Rect summary=UxDraw.Snap(Rect.MinMaxRect(body.x,grid.yMax+gap+(m.Desk?4:0),body.xMax,body.yMax));
+        Rect summary=UxDraw.Snap(UnityEngine.Rect.MinMaxRect(body.x,grid.yMax+gap+(m.Desk?4:0),body.xMax,body.yMax));
         if(selected==null){UxSocEmpty(summary,"armor","No equipped items to display.");return false;}
         if(UxCardSummary(summary,person,selected))return true;
         return false;

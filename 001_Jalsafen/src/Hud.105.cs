@@ -33,7 +33,7 @@ namespace Jalsafen
             Rect actions = UxDraw.Snap(new Rect(area.x, area.yMax - actionH, area.width, actionH));
             // Detail area sits between the rule under the header and the action bar pinned to the
             // bottom of the card.
-            Rect detail = UxDraw.Snap(Rect.MinMaxRect(area.x, rule + (geometry.Compact ? 5f : 8f), area.xMax, actions.y - (geometry.Compact ? 4f : 8f)));
+            Rect detail = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(area.x, rule + (geometry.Compact ? 5f : 8f), area.xMax, actions.y - (geometry.Compact ? 4f : 8f)));
             int textSize = geometry.Desk ? 15 : geometry.Small;
             float line = textSize + (geometry.Desk ? 7f : 4f);
             this.UxCardBuildDetailLines(item, data, detail.width, textSize);
@@ -134,7 +134,7 @@ namespace Jalsafen
             UxDraw.Panel(r, u.Bracket);
             float pad = u.Pad;
             float padV = u.Compact ? 4f : u.Pad;
-            Rect b = UxDraw.Snap(Rect.MinMaxRect(r.x + pad, r.y + padV, r.xMax - pad, r.yMax - padV));
+            Rect b = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(r.x + pad, r.y + padV, r.xMax - pad, r.yMax - padV));
             // Actions need a loaded profile, a real account id and the social service ready,
             // available and not busy.
             bool act = CoreSocial.Profile != null && person != null && person.accountId > 0 && !CoreSocial.Busy && CoreSocial.Ready && CoreSocial.Available;
@@ -403,7 +403,7 @@ namespace Jalsafen
             float pairGap = u.Desk ? 16f : u.Gap;
             float pairW = u.Desk ? 388f : Mathf.Round(Mathf.Clamp(body.width * 0.3f, UxDhudWing, 280f));
             Rect pair = UxDraw.Snap(new Rect(body.x, body.y, pairW, body.height));
-            Rect journal = UxDraw.Snap(Rect.MinMaxRect(pair.xMax + pairGap, body.y, body.xMax, body.yMax));
+            Rect journal = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(pair.xMax + pairGap, body.y, body.xMax, body.yMax));
             this.UxCardBondPair(pair, person, bond);
             this.UxCardBondJournal(journal, person, bond);
         }
@@ -425,7 +425,7 @@ namespace Jalsafen
             float nameH = u.Small + 8;
             Rect tag = UxDraw.Snap(new Rect(inner.x, inner.yMax - tagH, inner.width, tagH));
             Rect names = UxDraw.Snap(new Rect(inner.x, tag.y - 4f - nameH, inner.width, nameH));
-            Rect room = UxDraw.Snap(Rect.MinMaxRect(inner.x, inner.y, inner.xMax, names.y - 6f));
+            Rect room = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(inner.x, inner.y, inner.xMax, names.y - 6f));
             // The pedestal and portraits are skipped when less than 24 pixels remain above the
             // names.
             if (room.height >= 24f)
@@ -471,7 +471,7 @@ namespace Jalsafen
             }
 
             Rect monument = UxDraw.Snap(new Rect(inner.x, inner.yMax - u.BtnH, inner.width, u.BtnH));
-            Rect body = UxDraw.Snap(Rect.MinMaxRect(inner.x, seg.yMax + u.Gap, inner.xMax, monument.y - u.Gap));
+            Rect body = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(inner.x, seg.yMax + u.Gap, inner.xMax, monument.y - u.Gap));
             if (this.socialBondTab02 == 1)
             {
                 this.UxCardBondBenefits(body, bond);
@@ -552,7 +552,7 @@ namespace Jalsafen
                 UxSocialParts.InsetBox(row, false);
                 float inset = u.Desk ? 14f : u.Compact ? 8f : 10f;
                 float verticalInset = u.Compact ? 3f : inset * 0.6f;
-                Rect content = Rect.MinMaxRect(row.x + inset, row.y + verticalInset, row.xMax - inset, row.yMax - verticalInset);
+                Rect content = UnityEngine.Rect.MinMaxRect(row.x + inset, row.y + verticalInset, row.xMax - inset, row.yMax - verticalInset);
                 string glyph = i == 0 ? "bond" : "armor";
                 int defaultEmblem = u.Desk ? 3 : 2;
                 float texel = UxSocialParts.FitTexel(glyph, new Vector2(40f, Mathf.Min(40f, content.height)), defaultEmblem);
@@ -589,7 +589,7 @@ namespace Jalsafen
             float footH = u.Small + 6;
             float gap = u.Desk ? 12f : u.Compact ? 6f : 8f;
             float nodesH = footH * 2f + 4f;
-            Rect body = UxDraw.Snap(Rect.MinMaxRect(r.x, r.y, r.xMax, r.yMax - nodesH - gap));
+            Rect body = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(r.x, r.y, r.xMax, r.yMax - nodesH - gap));
             float colW = body.width / 4f;
             int nodeSize = u.Desk ? 15 : u.Small;
             float nodeLabelH = nodeSize + 6;

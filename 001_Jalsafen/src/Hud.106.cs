@@ -26,7 +26,7 @@ namespace Jalsafen
             var status = Loc.T("Current group") + ": " + Loc.T(SocialBonuses.BonusTier > 0 ? "Bonus active" : "Bonus inactive");
             var statusMark = UxDraw.Texel(s.Desk ? 8 : 6);
             UxSocialParts.Presence(r.x + statusMark / 2f, r.center.y, statusMark, SocialBonuses.BonusTier > 0 ? 2 : 0);
-            UxFont.Text(Rect.MinMaxRect(r.x + statusMark + 8, r.y, button.x - UxSdSep, r.yMax), Loc.Raw(status), s.Small, SocialBonuses.BonusTier > 0 ? UxTokens.Success : UxTokens.Muted, TextAnchor.MiddleLeft, true);
+            UxFont.Text(UnityEngine.Rect.MinMaxRect(r.x + statusMark + 8, r.y, button.x - UxSdSep, r.yMax), Loc.Raw(status), s.Small, SocialBonuses.BonusTier > 0 ? UxTokens.Success : UxTokens.Muted, TextAnchor.MiddleLeft, true);
             var accent = friend && teammate ? UxTokens.Violet300 : outgoing ? UxTokens.Gold : (Color?)null;
             var hit = UxMetrics.Hit(button);
             UxSocialParts.Button(button, primary, UxDraw.Kind.Primary, UxSocState(hit, primaryEnabled), s.LabelPx, accent);
@@ -52,13 +52,13 @@ namespace Jalsafen
             var crownT = s.Desk ? 2f : s.Compact ? 1.25f : 1.5f;
             var crown = UxDraw.PixelsSize("crown", crownT);
             UxDraw.Pixels(header.x, header.center.y - crown.y / 2f, "crown", crownT);
-            UxFont.Text(Rect.MinMaxRect(header.x + crown.x + 8, header.y, header.xMax, header.yMax),
+            UxFont.Text(UnityEngine.Rect.MinMaxRect(header.x + crown.x + 8, header.y, header.xMax, header.yMax),
                 Loc.Raw(string.Format(Loc.T("Leader: {0}"), SocialPartyLeaderName03())), s.Body, UxTokens.Ivory, TextAnchor.MiddleLeft, true);
             var actionH = s.BtnH;
             var buttonW = s.Desk ? 240f : s.Compact ? 140f : 180f;
             var buttonRow = UxDraw.Snap(new Rect(content.xMax - buttonW, content.yMax - actionH, buttonW, actionH));
-            var notice = UxDraw.Snap(Rect.MinMaxRect(content.x, buttonRow.y, buttonRow.x - UxSdSep, buttonRow.yMax));
-            var cardsRect = UxDraw.Snap(Rect.MinMaxRect(content.x, header.yMax + s.Gap, content.xMax, buttonRow.y - s.Gap));
+            var notice = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(content.x, buttonRow.y, buttonRow.x - UxSdSep, buttonRow.yMax));
+            var cardsRect = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(content.x, header.yMax + s.Gap, content.xMax, buttonRow.y - s.Gap));
             var gap = s.Desk ? 16f : s.Compact ? 6f : 10f;
             // Three equal cards with two gaps between them; e.g. a 600 px row on desktop gives
             // (600 - 32) / 3 ≈ 189.3 px per card.
@@ -85,7 +85,7 @@ namespace Jalsafen
                     UxDraw.Frame(new Rect(card.x + draftMark, card.y + draftMark, card.width - draftMark * 2f, card.height - draftMark * 2f), UxTokens.Violet500, draftMark);
                 }
                 var padding = s.Desk ? 16f : s.Compact ? 6f : 10f;
-                var content3 = Rect.MinMaxRect(card.x + padding, card.y + padding, card.xMax - padding, card.yMax - padding);
+                var content3 = UnityEngine.Rect.MinMaxRect(card.x + padding, card.y + padding, card.xMax - padding, card.yMax - padding);
                 var description = (Loc.T(PartyRuleDescriptions06[i]) ?? "").Replace('\n', ' ');
                 // Description lines allowed per card: the height left after title, chip and
                 // separator, divided by the line height, then clamped to 1..3. At least one line
@@ -217,7 +217,7 @@ namespace Jalsafen
             var des = r.width >= 1000f; var strip = r.height < 200f;
             float g = des ? VipGlyphSize07 : strip ? 10 : 14, bT = des ? 1.5f : 1.25f;
             UxDraw.Panel(r, bT);
-            var inner = Rect.MinMaxRect(r.x + g, r.y + g, r.xMax - g, r.yMax - g);
+            var inner = UnityEngine.Rect.MinMaxRect(r.x + g, r.y + g, r.xMax - g, r.yMax - g);
             var x = des ? 40f : strip ? 30f : 34f;
             var close = UxDraw.Snap(new Rect(inner.xMax - x, inner.y, x, x));
             var closeHit = UxMetrics.Hit(close); socialInviteClose07 = closeHit;
@@ -373,7 +373,7 @@ namespace Jalsafen
             var x = r.x + 10f;
             if (timerIcon) UxSocialCardsParts.Pixels(x, r.center.y - glyph.y / 2f, icon, iconT);
             else UxSocialParts.Pixels(x, r.center.y - glyph.y / 2f, icon, iconT);
-            var label = Rect.MinMaxRect(x + glyph.x + 8f, r.y, r.xMax - 10f, r.yMax);
+            var label = UnityEngine.Rect.MinMaxRect(x + glyph.x + 8f, r.y, r.xMax - 10f, r.yMax);
             UxFont.Text(label, Loc.Raw(text), size, ink, TextAnchor.MiddleCenter, true);
             UxInviteProbe(role, label, text, text, size);
         }
@@ -436,7 +436,7 @@ namespace Jalsafen
                     UxFont.Text(modeR, Loc.Raw(mode16), 13, UxTokens.Violet300, TextAnchor.MiddleCenter, true);
                     // The leader name fills the space between the crown and the chip. It keeps at
                     // least 5 px so the rect is never inverted.
-                    var name = Rect.MinMaxRect(crownX + crown.x + 4f, card.y, Mathf.Max(crownX + crown.x + 9f, chip.x - 6f), card.yMax);
+                    var name = UnityEngine.Rect.MinMaxRect(crownX + crown.x + 4f, card.y, Mathf.Max(crownX + crown.x + 9f, chip.x - 6f), card.yMax);
                     var leader = UxFont.FitString(SocialPartyLeaderName03(), name.width, 14, true);
                     UxFont.Text(name, Loc.Raw(leader), 14, UxTokens.Ivory, TextAnchor.MiddleLeft, true);
                     UxPillProbe("leader", card, name, leader, 14f, fraction);
@@ -445,7 +445,7 @@ namespace Jalsafen
                 }
                 else
                 {
-                    var label = Rect.MinMaxRect(cursorX + 2f, card.y, card.xMax - 8f, card.yMax);
+                    var label = UnityEngine.Rect.MinMaxRect(cursorX + 2f, card.y, card.xMax - 8f, card.yMax);
                     UxSocialParts.Label(label, "SOCIAL", 1.5f, UxTokens.Ivory, TextAnchor.MiddleLeft, true);
                     UxPillProbe("social", card, label, Loc.T("SOCIAL"), 14f, fraction);
                 }

@@ -12,7 +12,7 @@ namespace Jalsafen
             float gap2 = m.Desk ? 16f : m.Gap;
             float left = Mathf.Round((page.width - gap2) * (m.Compact ? 0.52f : 0.56f));
             Rect archive = UxDraw.Snap(new Rect(page.x, page.y, left, page.height));
-            Rect preview = UxDraw.Snap(Rect.MinMaxRect(archive.xMax + gap2, page.y, page.xMax, page.yMax));
+            Rect preview = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(archive.xMax + gap2, page.y, page.xMax, page.yMax));
             UxDraw.Panel(archive, m.Bracket);
             Rect inner = UxSocInner(archive);
             Rect tabsRect = UxDraw.Snap(new Rect(inner.x, inner.y, inner.width, m.SegH));
@@ -28,7 +28,7 @@ namespace Jalsafen
                 return;
             }
             Rect pager = UxDraw.Snap(new Rect(inner.x, inner.yMax - m.SegH, inner.width, m.SegH));
-            Rect listRect = UxDraw.Snap(Rect.MinMaxRect(inner.x, tabsRect.yMax + m.Gap, inner.xMax, pager.y - m.Gap));
+            Rect listRect = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(inner.x, tabsRect.yMax + m.Gap, inner.xMax, pager.y - m.Gap));
             // The number of rows that fit counts one gap fewer than rows, hence the RowGap added
             // to the height. It is at least 1, so the division below and the paging never see
             // zero.
@@ -166,7 +166,7 @@ namespace Jalsafen
             // blocked and muted ids use different cursors.
             if (list >= 0) { this.socialPrivacyList01 = list; this.socialPage01 = 0; CoreSocial.FirstPage(); this.SocialConsume01(); return; }
             Rect pager = UxDraw.Snap(new Rect(inner.x, inner.yMax - m.SegH, inner.width, m.SegH));
-            Rect body = UxDraw.Snap(Rect.MinMaxRect(inner.x, tabsRect.yMax + m.Gap, inner.xMax, pager.y - m.Gap));
+            Rect body = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(inner.x, tabsRect.yMax + m.Gap, inner.xMax, pager.y - m.Gap));
             if (this.socialPrivacyList01 != 0) { UxSocPrivacyPeople(body, pager); return; }
             SocialPrefs prefs = CoreSocial.State?.prefs;
             if (prefs == null)
@@ -306,7 +306,7 @@ namespace Jalsafen
             // starts fresh.
             if (canPrevious && UxSocClick(previous)) { if (this.socialPage01 > 0) this.socialPage01--; else { CoreSocial.PreviousPage(); this.socialPage01 = 0; } }
             else if (canNext && UxSocClick(following)) { if (next) this.socialPage01++; else { CoreSocial.NextPage(); this.socialPage01 = 0; } }
-            UxSocPrivacyStatus(Rect.MinMaxRect(statusRect.xMax + 16f, foot.y, foot.xMax, foot.yMax));
+            UxSocPrivacyStatus(UnityEngine.Rect.MinMaxRect(statusRect.xMax + 16f, foot.y, foot.xMax, foot.yMax));
         }
         private void UxSocPrivacyStatus(Rect r)
         {
@@ -323,7 +323,7 @@ namespace Jalsafen
             float texel = UxSocialParts.FitTexel(icon, new Vector2(18f, 18f), 1.5f);
             Vector2 size = UxSocialParts.PixelsSize(icon, texel);
             UxSocialParts.Pixels(r.x, r.center.y - size.y / 2f, icon, texel);
-            UxFont.Text(Rect.MinMaxRect(r.x + size.x + 8f, r.y, r.xMax, r.yMax), message, m.Small, color, TextAnchor.MiddleLeft, false, 13);
+            UxFont.Text(UnityEngine.Rect.MinMaxRect(r.x + size.x + 8f, r.y, r.xMax, r.yMax), message, m.Small, color, TextAnchor.MiddleLeft, false, 13);
         }
         private void UxSocFriendsPage(Rect page)
         {
@@ -334,7 +334,7 @@ namespace Jalsafen
             BuildSocialRows01();
             float gap = m.Desk ? 16f : m.Gap, left = Mathf.Round((page.width - gap) * (m.Compact ? 0.52f : 0.58f));
             Rect roster = UxDraw.Snap(new Rect(page.x, page.y, left, page.height));
-            Rect detail = UxDraw.Snap(Rect.MinMaxRect(roster.xMax + gap, page.y, page.xMax, page.yMax));
+            Rect detail = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(roster.xMax + gap, page.y, page.xMax, page.yMax));
             // When the list handled a click or a tab change, the detail is not drawn this frame,
             // because the focus may have just changed.
             if (UxSocFriendList(roster)) return;
@@ -349,7 +349,7 @@ namespace Jalsafen
             int next = UxSocTabs(tabs, UxSocFriendTabs, this.socialTab01, SocialPending02() > 0 ? 1 : -1);
             if (next >= 0) { SocialRoute02(next); return true; }
             Rect pager = UxDraw.Snap(new Rect(inner.x, inner.yMax - m.SegH, inner.width, m.SegH));
-            Rect list = UxDraw.Snap(Rect.MinMaxRect(inner.x, tabs.yMax + m.Gap, inner.xMax, pager.y - m.Gap));
+            Rect list = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(inner.x, tabs.yMax + m.Gap, inner.xMax, pager.y - m.Gap));
             int rows = Mathf.Max(1, Mathf.FloorToInt((list.height + m.RowGap) / (m.RowMin + m.RowGap)));
             float h = Mathf.Min(m.Desk ? 88f : 76f, (list.height - (rows - 1) * m.RowGap) / rows);
             int total = this.socialRows01.Count;

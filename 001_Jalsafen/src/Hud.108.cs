@@ -111,7 +111,7 @@ namespace Jalsafen
             if (hasRoom)
             {
                 float blockH = showBlue ? compactH : stackedH;
-                Rect arena = Rect.MinMaxRect(inner.x, contentTop,
+                Rect arena = UnityEngine.Rect.MinMaxRect(inner.x, contentTop,
                     inner.xMax, contentBottom - blockH - 6);
                 // The pedestal width is limited by both arena width and height. For example, a
                 // 300x200 arena gives min(108, 110) = 108. The footprint then sits max(6, 28.08)
@@ -438,13 +438,13 @@ namespace Jalsafen
             UxSocialParts.Label(new Rect(header.x + icon.x + 8, header.y,
                 nameW + 2, header.height), title,
                 nameScale, UxTokens.Ivory, TextAnchor.MiddleLeft, true);
-            Rect status = UxDraw.Snap(Rect.MinMaxRect(header.x + icon.x + 8 + nameW
+            Rect status = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(header.x + icon.x + 8 + nameW
                 + (m.Compact ? 10 : 16), header.y, intent.x
                 - (m.Compact ? 8 : 12), header.yMax));
             // The plan chip is skipped when the header leaves it less than 60 px.
             if (status.width >= 60)
                 UxSocPlanChip(status, state.party.intent, leaderView);
-            Rect body = UxDraw.Snap(Rect.MinMaxRect(inner.x,
+            Rect body = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(inner.x,
                 header.yMax + uxSocM.Gap, inner.xMax, inner.yMax));
             // Member and transfer sheets take the whole body and hide the grid and loot card.
             if (socialPartySheet03 == Hud.SocialPartySheet03.Member
@@ -458,7 +458,7 @@ namespace Jalsafen
             float lootH = m.Desk ? 108 : m.Compact ? 70 : 84;
             Rect loot = UxDraw.Snap(new Rect(body.x, body.yMax - lootH,
                 body.width, lootH));
-            Rect grid = UxDraw.Snap(Rect.MinMaxRect(body.x, body.y,
+            Rect grid = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(body.x, body.y,
                 body.xMax, loot.y - uxSocM.Gap));
             float gap = m.Desk ? 12 : m.Compact ? 6 : 8;
             // Four slots share the width with three gaps. For example, 400 wide with gap 8 gives
@@ -526,7 +526,7 @@ namespace Jalsafen
             Rect cta = UxDraw.Snap(new Rect(inner.center.x - ctaW / 2,
                 inner.yMax - m.BtnH - (m.Desk ? 16 : 4),
                 ctaW, m.BtnH));
-            UxSocEmpty(Rect.MinMaxRect(inner.x, inner.y, inner.xMax, cta.y - 8),
+            UxSocEmpty(UnityEngine.Rect.MinMaxRect(inner.x, inner.y, inner.xMax, cta.y - 8),
                 "group", "Choose companions for your next adventure.");
             if (UxSocButton(cta, "INVITE FRIENDS", UxDraw.Kind.Primary,
                 CoreSocial.Ready && CoreSocial.Available, null))
@@ -566,7 +566,7 @@ namespace Jalsafen
                     TextAnchor.MiddleLeft, true, 13);
                 x += labelW + 8;
             }
-            UxFont.Text(Rect.MinMaxRect(
+            UxFont.Text(UnityEngine.Rect.MinMaxRect(
                 x,
                 r.y + (state == UxDraw.State.Pressed ? pressed : 0),
                 r.xMax - (leader ? 22 : 10), r.yMax),

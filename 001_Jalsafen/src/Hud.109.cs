@@ -12,11 +12,11 @@ namespace Jalsafen
             UxDraw.Card(r, accent: false, m.Bracket);
 
             float inset = m.Desk ? 14 : m.Compact ? 7 : 10;
-            Rect body = Rect.MinMaxRect(r.x + inset, r.y + inset, r.xMax - inset, r.yMax - inset);
+            Rect body = UnityEngine.Rect.MinMaxRect(r.x + inset, r.y + inset, r.xMax - inset, r.yMax - inset);
             float actionH = m.Desk ? 44 : m.Compact ? 34 : 38;
             float actionW = m.Desk ? 200 : m.Compact ? 104 : 140;
             Rect actions = UxDraw.Snap(new Rect(body.xMax - actionW, body.yMax - actionH, actionW, actionH));
-            Rect head = UxDraw.Snap(Rect.MinMaxRect(body.x, actions.y, actions.x - (m.Desk ? 20 : 10), actions.yMax));
+            Rect head = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(body.x, actions.y, actions.x - (m.Desk ? 20 : 10), actions.yMax));
             if (!m.Compact) UxDraw.VLine(actions.x - (m.Desk ? 10 : 5), actions.y + 4, actions.yMax - 4, UxTokens.Steel);
 
             float headPx = m.Desk ? 2.5f : m.Compact ? 1.5f : 1.67f;
@@ -37,7 +37,7 @@ namespace Jalsafen
                 ? System.Array.IndexOf(PartyModes03, socialPartyRequest03.lootMode)
                 : -1;
             string note = pending ? SocialPartyNoticeText03() : UxSocLiveNote;
-            Rect noteRect = Rect.MinMaxRect(body.x + gem.x + 6 + titleW + UxSdSep, textY, body.xMax, textY + textH);
+            Rect noteRect = UnityEngine.Rect.MinMaxRect(body.x + gem.x + 6 + titleW + UxSdSep, textY, body.xMax, textY + textH);
             if (!string.IsNullOrEmpty(note)) {
                 UxFont.Text(noteRect, Loc.Raw(note), m.Small, UxTokens.Gold, TextAnchor.MiddleLeft, true);
             } else if (modeIndex >= 0) {
@@ -101,7 +101,7 @@ namespace Jalsafen
                 void UxSocIntentChoices(Rect body, string current) {
             UxSocM m = uxSocM;
             UxSocialParts.InsetBox(body, selected: false);
-            Rect box = Rect.MinMaxRect(body.x + m.Pad, body.y + m.Pad, body.xMax - m.Pad, body.yMax - m.Pad);
+            Rect box = UnityEngine.Rect.MinMaxRect(body.x + m.Pad, body.y + m.Pad, body.xMax - m.Pad, body.yMax - m.Pad);
             float headPx = m.Desk ? 2.5f : m.Compact ? 1.5f : 2f;
             float textH = UxFont.DisplayHeight(headPx);
             UxSocialParts.Label(new Rect(box.x, box.y, box.width, textH), "ADVENTURE PLAN", headPx, UxTokens.Ivory);
@@ -148,7 +148,7 @@ namespace Jalsafen
             // instead of drawing a missing profile.
             if (p == null) { ResetSocialPartyUI03(); return; }
             UxSocialParts.InsetBox(body, selected: false);
-            Rect box = Rect.MinMaxRect(body.x + m.Pad, body.y + m.Pad, body.xMax - m.Pad, body.yMax - m.Pad);
+            Rect box = UnityEngine.Rect.MinMaxRect(body.x + m.Pad, body.y + m.Pad, body.xMax - m.Pad, body.yMax - m.Pad);
             float actionH = m.BtnH;
             float gap = m.Desk ? 12f : 8f;
             Rect actions = UxDraw.Snap(new Rect(box.x, box.yMax - actionH, box.width, actionH));
@@ -156,7 +156,7 @@ namespace Jalsafen
             float equipW = Mathf.Round(actions.width * 0.30f);
             Rect back = UxDraw.Snap(new Rect(actions.x, actions.y, backW, actionH));
             Rect equip = UxDraw.Snap(new Rect(back.xMax + gap, actions.y, equipW, actionH));
-            Rect transfer = UxDraw.Snap(Rect.MinMaxRect(equip.xMax + gap, actions.y, actions.xMax, actions.yMax));
+            Rect transfer = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(equip.xMax + gap, actions.y, actions.xMax, actions.yMax));
             socialPartyCancel03 = back;
             socialPartyTransfer03 = transfer;
             // The portrait is at least 40 px, and otherwise the smaller of the height above the
@@ -227,7 +227,7 @@ namespace Jalsafen
             UxDraw.Frame(dialog, UxTokens.SteelHi, UxDraw.Hair);
             UxDraw.Brackets(dialog, m.Bracket);
             float inset = m.Desk ? 20 : m.Compact ? 10 : 14;
-            Rect body = Rect.MinMaxRect(dialog.x + inset, dialog.y + inset, dialog.xMax - inset, dialog.yMax - inset);
+            Rect body = UnityEngine.Rect.MinMaxRect(dialog.x + inset, dialog.y + inset, dialog.xMax - inset, dialog.yMax - inset);
             float closeSize = m.Desk ? 40f : 34f;
             Rect close = UxDraw.Snap(new Rect(body.xMax - closeSize, body.y, closeSize, closeSize));
             Rect closeHit = UxMetrics.Hit(close);
@@ -240,7 +240,7 @@ namespace Jalsafen
             float gemPx = m.Compact ? 1.25f : 1.5f;
             Vector2 gem = UxDraw.PixelsSize("gem", gemPx);
             UxDraw.Pixels(body.x, close.center.y - gem.y / 2f, "gem", gemPx);
-            Rect title = Rect.MinMaxRect(body.x + gem.x + 8f, close.y, close.x - 8f, close.yMax);
+            Rect title = UnityEngine.Rect.MinMaxRect(body.x + gem.x + 8f, close.y, close.x - 8f, close.yMax);
             if (string.IsNullOrEmpty(closeNote))
                 UxSocialParts.Label(title, "TRANSFER LEADERSHIP",
                     m.Desk ? 2.5f : m.Compact ? 1.5f : 2f, UxTokens.Ivory);
@@ -278,7 +278,7 @@ namespace Jalsafen
             float actGap = m.Desk ? 12f : 8f;
             float actW = (actions.width - actGap) / 2f;
             Rect cancel = UxDraw.Snap(new Rect(actions.x, actions.y, actW, actions.height));
-            Rect transfer = UxDraw.Snap(Rect.MinMaxRect(cancel.xMax + actGap, actions.y, actions.xMax, actions.yMax));
+            Rect transfer = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(cancel.xMax + actGap, actions.y, actions.xMax, actions.yMax));
             socialPartyCancel03 = cancel;
             socialPartyTransfer03 = transfer;
             if (UxSocButton(cancel, "CANCEL", UxDraw.Kind.Secondary)) { ResetSocialPartyUI03(); SocialConsume01(); return; }
@@ -302,8 +302,8 @@ namespace Jalsafen
             float sendW = m.Desk ? 140 : m.Compact ? 84 : 104;
             Rect form = UxDraw.Snap(new Rect(body.x, body.yMax - inputH, body.width, inputH));
             Rect send = UxDraw.Snap(new Rect(form.xMax - sendW, form.y, sendW, inputH));
-            Rect field = UxDraw.Snap(Rect.MinMaxRect(form.x, form.y, send.x - 8, form.yMax));
-            Rect well = UxDraw.Snap(Rect.MinMaxRect(body.x, body.y, body.xMax, form.y - m.Gap));
+            Rect field = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(form.x, form.y, send.x - 8, form.yMax));
+            Rect well = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(body.x, body.y, body.xMax, form.y - m.Gap));
             UxSocChatWell(well);
             socialChat01 = UxSocField(field, socialChat01, 240, MobileText.Kind.Chat,
                 "social-party-chat", "Group message", false);
@@ -390,7 +390,7 @@ namespace Jalsafen
                 // still drawn, but each element in them is clipped or hidden on its own.
                 if (y + rowH >= inTop && y <= inBot) {
                     bool mine = c.accountId == CoreSocial.Actor;
-                    Rect msg = Rect.MinMaxRect(bx, Mathf.Max(y, inTop), bx + bw, Mathf.Min(y + rowH, inBot));
+                    Rect msg = UnityEngine.Rect.MinMaxRect(bx, Mathf.Max(y, inTop), bx + bw, Mathf.Min(y + rowH, inBot));
                     if (msg.height > 0) {
                         UxDraw.Fill(msg, mine ? UxTokens.Selected : UxTokens.Navy800);
                         UxDraw.Fill(new Rect(msg.x, msg.y, UxDraw.Texel(3), msg.height),

@@ -42,7 +42,7 @@ namespace Jalsafen
             float titleH = compact ? 44f : MobileTouch;
             float pad = compact ? 6 : 8;
             Rect head = UxDraw.Snap(new Rect(r.x, r.y, r.width, titleH));
-            Rect body = UxDraw.Snap(Rect.MinMaxRect(r.x, head.yMax + pad, r.xMax, r.yMax));
+            Rect body = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(r.x, head.yMax + pad, r.xMax, r.yMax));
             UxDraw.HLine(s.Frame.x, s.Frame.xMax, head.yMax + pad / 2f, UxTokens.Steel);
             float hSize = compact ? 2f : 2.67f;
             float hWord = UxJRightWidth(0f, desk, compact);
@@ -69,7 +69,7 @@ namespace Jalsafen
             // it, so the grid gets whatever height is left in the middle.
             Rect view = new Rect(body.x, body.yMax - viewH, body.width, viewH);
             Rect footer = UxDraw.Snap(new Rect(body.x, view.y - pad - footerH, body.width, footerH));
-            Rect grid = UxDraw.Snap(Rect.MinMaxRect(body.x, titleRow.yMax + pad, body.xMax, footer.y - pad));
+            Rect grid = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(body.x, titleRow.yMax + pad, body.xMax, footer.y - pad));
             UxStHeader(titleRow, compact, desk);
             // Both cards use the floored half width, so any odd pixel falls into the gap; the Kick
             // card is aligned to the grid's right edge.
@@ -77,7 +77,7 @@ namespace Jalsafen
             UxStProvider(new Rect(grid.x, grid.y, half, grid.height), twitch, false, compact, desk);
             // A card's action may close the window; stop drawing then.
             if (!StreamEntryVisible) return;
-            UxStProvider(Rect.MinMaxRect(grid.xMax - half, grid.y, grid.xMax, grid.yMax), kick, true, compact, desk);
+            UxStProvider(UnityEngine.Rect.MinMaxRect(grid.xMax - half, grid.y, grid.xMax, grid.yMax), kick, true, compact, desk);
             if (!StreamEntryVisible) return;
             UxStSteps(footer, compact, desk);
             UxStFooter(view, twitch, kick, desk);
@@ -126,10 +126,10 @@ namespace Jalsafen
                 float numberW = Mathf.Ceil(UxFont.Width(i == 0 ? xpChip : mythicChip, bodySize, true)) + 1f;
                 UxFont.Text(new Rect(tx, cb.y, numberW + 1f, cb.height), i == 0 ? xpChip : mythicChip, bodySize, UxTokens.Gold, TextAnchor.MiddleLeft, true);
                 if (i == 1)
-                    UxFont.Text(Rect.MinMaxRect(tx + numberW + 6f, cb.y, cb.xMax - chipPad + 2f, cb.yMax), Loc.Raw(mythicWord), captionSize, UxTokens.Ivory, TextAnchor.MiddleLeft);
+                    UxFont.Text(UnityEngine.Rect.MinMaxRect(tx + numberW + 6f, cb.y, cb.xMax - chipPad + 2f, cb.yMax), Loc.Raw(mythicWord), captionSize, UxTokens.Ivory, TextAnchor.MiddleLeft);
             }
             if (caption) UxFont.Text(labelR, liveLabel, captionSize, UxTokens.Muted, TextAnchor.MiddleRight);
-            Rect head = Rect.MinMaxRect(r.x + 2f, r.y, chipLeft - 16f, r.yMax);
+            Rect head = UnityEngine.Rect.MinMaxRect(r.x + 2f, r.y, chipLeft - 16f, r.yMax);
             // The intro line is drawn only when it gets at least UxSdTextMin of width.
             if (head.width >= UxSdTextMin) {   // fit rule: omitted once the band cannot honour it
                 UxFont.Text(head, "Connect your channel and play live.", compact ? 14 : 16, UxTokens.Ivory, TextAnchor.MiddleLeft, true);
@@ -168,21 +168,21 @@ namespace Jalsafen
             if (compact) {
                 // The compact layout places the status after the name on the plate row, and it is
                 // dropped when 40 px or less is left.
-                Rect row = Rect.MinMaxRect(nameX + nameW + UxSdSep, plate.y, r.xMax - pad, plate.yMax);
+                Rect row = UnityEngine.Rect.MinMaxRect(nameX + nameW + UxSdSep, plate.y, r.xMax - pad, plate.yMax);
                 if (row.width > 40f) {
                     // Status sits right after the provider name.
                     float sx = row.x;
                     UxPanelsParts.Dot(new Vector2(sx + 3f, row.center.y), 6f, statusDot);
-                    UxFont.Text(Rect.MinMaxRect(sx + UxSdSep, row.y, row.xMax, row.yMax), showHandle ? Loc.Raw("@" + state.Channel) : statusText, 13, statusText2, TextAnchor.MiddleLeft, true);
+                    UxFont.Text(UnityEngine.Rect.MinMaxRect(sx + UxSdSep, row.y, row.xMax, row.yMax), showHandle ? Loc.Raw("@" + state.Channel) : statusText, 13, statusText2, TextAnchor.MiddleLeft, true);
                 }
             } else {
                 float y = plate.yMax + 8f;
                 float statusH = 20f;
                 Rect status = new Rect(r.x + pad, y, r.width - pad * 2f, statusH);
                 UxPanelsParts.Dot(new Vector2(status.x + 4f, status.center.y), 6f, statusDot);
-                UxFont.Text(Rect.MinMaxRect(status.x + 14f, status.y, status.xMax, status.yMax), statusText, 14, statusText2, TextAnchor.MiddleLeft, true);
+                UxFont.Text(UnityEngine.Rect.MinMaxRect(status.x + 14f, status.y, status.xMax, status.yMax), statusText, 14, statusText2, TextAnchor.MiddleLeft, true);
                 y += statusH + 4f;
-                Rect info = Rect.MinMaxRect(r.x + pad, y, r.xMax - pad, connect.y - 6f);
+                Rect info = UnityEngine.Rect.MinMaxRect(r.x + pad, y, r.xMax - pad, connect.y - 6f);
                 bool errored = signed && !string.IsNullOrEmpty(state.Error);
                 if (desk) {
                     string detail = StreamEntryDetail01(state, kick);
@@ -258,7 +258,7 @@ namespace Jalsafen
                     float icon = 22f;
                     StreamEntryArt01.StepIcon(UxDraw.Snap(new Rect(col.x + (nodeS - icon) / 2f,
                                                                    by + 2f, icon, icon)), i);
-                    UxPanelsParts.Para(Rect.MinMaxRect(titleX, by, col.xMax, r.yMax), StreamEntryStepBodies01[i], desk ? 14 : 13, UxTokens.Muted, TextAnchor.UpperLeft, 2, false);
+                    UxPanelsParts.Para(UnityEngine.Rect.MinMaxRect(titleX, by, col.xMax, r.yMax), StreamEntryStepBodies01[i], desk ? 14 : 13, UxTokens.Muted, TextAnchor.UpperLeft, 2, false);
                 }
             }
         }
@@ -337,7 +337,7 @@ namespace Jalsafen
             float titleH = compact ? 44f : MobileTouch;
             float pad = compact ? 6 : 8;
             Rect head = UxDraw.Snap(new Rect(inner.x, inner.y, inner.width, titleH));
-            Rect body = UxDraw.Snap(Rect.MinMaxRect(inner.x, head.yMax + pad, inner.xMax, inner.yMax));
+            Rect body = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(inner.x, head.yMax + pad, inner.xMax, inner.yMax));
             UxDraw.HLine(s.Frame.x, s.Frame.xMax, head.yMax + pad / 2f, UxTokens.Steel);
 
             float side = compact ? 28 : 30;
@@ -378,8 +378,8 @@ namespace Jalsafen
             // The detail panel takes 32% of the width, clamped to 210–320 px. For example, a body
             // width of 900 gives 288 px.
             float listW = Mathf.Round(Mathf.Clamp(body.width * 0.32f, 210f, 320f));
-            Rect listP = UxDraw.Snap(Rect.MinMaxRect(body.xMax - listW, body.y, body.xMax, body.yMax));
-            Rect lefP = UxDraw.Snap(Rect.MinMaxRect(body.x, body.y, listP.x - pad, body.yMax));
+            Rect listP = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(body.xMax - listW, body.y, body.xMax, body.yMax));
+            Rect lefP = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(body.x, body.y, listP.x - pad, body.yMax));
             Rect bar = UxDraw.Snap(new Rect(lefP.x, lefP.y, lefP.width, 44f));
             float tw = compact ? 6 : 8;
             float ttw = (bar.width - tw * (pages - 1)) / pages;
@@ -396,7 +396,7 @@ namespace Jalsafen
                 // otherwise the page's first region.
                 if (ti != page && UxJClick(tabR)) { wkPage = page = ti; wkSelected = unlocked / 8 == ti ? unlocked : n; wkScroll = Vector2.zero; Sfx.Play("ui", 0.5f, 0.08f); }
             }
-            Rect grid = UxDraw.Snap(Rect.MinMaxRect(lefP.x, bar.yMax + pad, lefP.xMax, lefP.yMax));
+            Rect grid = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(lefP.x, bar.yMax + pad, lefP.xMax, lefP.yMax));
             // Page change: the leaving page fades out, then the new one fades in. The alpha
             // multiplies into the frame's own, and the colour is restored afterwards.
             int tilePage = uxTrShownPage;

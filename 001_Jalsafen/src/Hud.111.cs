@@ -10,7 +10,7 @@ namespace Jalsafen
         {
             UxDraw.Card(r, false, compact ? 1f : 1.25f);
             float pad = compact ? 8 : 10, gap = compact ? 4 : 6;
-            Rect ir = UxDraw.Snap(Rect.MinMaxRect(r.x + pad, r.y + pad, r.xMax - pad, r.yMax - pad));
+            Rect ir = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(r.x + pad, r.y + pad, r.xMax - pad, r.yMax - pad));
             MapId rid = Regions.All[index];
             MapMeta rm = Regions.Meta(rid);
             float footH = 44f;
@@ -46,7 +46,7 @@ namespace Jalsafen
             Rect head = UxDraw.Snap(new Rect(ir.x, top, ir.width, headH));
             float levW = Mathf.Ceil(UxFont.Width(Loc.T(rm.levels) ?? "", compact ? 13 : 15, true)) + 20f;
             Rect lev = UxDraw.Snap(new Rect(head.x, head.y, levW, head.height));
-            Rect rn = UxDraw.Snap(Rect.MinMaxRect(lev.xMax + gap, head.y, head.xMax, head.yMax));
+            Rect rn = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(lev.xMax + gap, head.y, head.xMax, head.yMax));
             UxVipDeskParts.Chip(lev, false);
             UxFont.Text(lev, rm.levels, compact ? 13 : 15, UxTokens.Ivory,
                 TextAnchor.MiddleCenter, true);
@@ -97,7 +97,7 @@ namespace Jalsafen
                 {
                     UxPanelsParts.Well(box, false);
                 }
-                UxFont.Text(Rect.MinMaxRect(tr.x + MobileTrackDivider, tr.y, box.x - 6f, tr.yMax),
+                UxFont.Text(UnityEngine.Rect.MinMaxRect(tr.x + MobileTrackDivider, tr.y, box.x - 6f, tr.yMax),
                     Renown.StarGoal[4], compact ? 13 : 14,
                     done ? UxTokens.Success : UxTokens.Ivory, TextAnchor.MiddleLeft, true);
             }
@@ -109,8 +109,8 @@ namespace Jalsafen
                 // elsewhere it reaches down to the travel button, and in compact mode it also
                 // covers the title.
                 Rect gr = desk
-                    ? Rect.MinMaxRect(ir.x, ir.y + titleStrip + gap, ir.xMax, head.y - gap)
-                    : Rect.MinMaxRect(ir.x, compact ? ir.y : ir.y + titleStrip + gap, ir.xMax, travel.y - gap);
+                    ? UnityEngine.Rect.MinMaxRect(ir.x, ir.y + titleStrip + gap, ir.xMax, head.y - gap)
+                    : UnityEngine.Rect.MinMaxRect(ir.x, compact ? ir.y : ir.y + titleStrip + gap, ir.xMax, travel.y - gap);
                 UxTrGoalsCard(p, rid, gr, stars, compact);
                 // Off the desk a click on the floating card closes it; a hover-only card is never
                 // closed by a click.
@@ -203,7 +203,7 @@ namespace Jalsafen
                 {
                     UxPanelsParts.Well(tick, false);
                 }
-                UxFont.Text(Rect.MinMaxRect(tick.xMax + 6f, line.y, line.xMax, line.yMax),
+                UxFont.Text(UnityEngine.Rect.MinMaxRect(tick.xMax + 6f, line.y, line.xMax, line.yMax),
                     Renown.StarGoal[i], 13, done ? UxTokens.Success : UxTokens.Ivory,
                     TextAnchor.MiddleLeft, false);
             }

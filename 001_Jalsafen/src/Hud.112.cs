@@ -11,7 +11,7 @@ namespace Jalsafen
         {
             // The legacy column pair: a section blade centred in the
             // panel holds the tab body.
-            var outer = Rect.MinMaxRect(24, 88, 1456, 836);
+            var outer = UnityEngine.Rect.MinMaxRect(24, 88, 1456, 836);
             // Fit a 1496x692 design area inside the outer rect, keeping aspect ratio; the smaller
             // axis ratio wins, so the body never overflows either side.
             var scale = Mathf.Min(outer.width / 1496, outer.height / 692);
@@ -98,7 +98,7 @@ namespace Jalsafen
             // For example, start 3 skips three columns and their three gaps.
             var x = 24 + start * (item + 16);
             // A span of n columns also covers the n - 1 gaps between them.
-            return UxDraw.Snap(Rect.MinMaxRect(x, 96, x + span * item + (span - 1) * 16, UxTabsY1));
+            return UxDraw.Snap(UnityEngine.Rect.MinMaxRect(x, 96, x + span * item + (span - 1) * 16, UxTabsY1));
         }
 
         // A bordered card with its section header. Returns the next y.
@@ -268,7 +268,7 @@ namespace Jalsafen
             }
             var col0 = UxTabsCol(9, 3);
             var perkArea = UxDraw.Snap(
-                Rect.MinMaxRect(24, 96, col0.x - 16, UxTabsY1));
+                UnityEngine.Rect.MinMaxRect(24, 96, col0.x - 16, UxTabsY1));
             UxDraw.Card(perkArea, false, bt);
             // Three group tabs share the width left after 12-px edges and two 12-px gaps.
             var tabArea = (perkArea.width - 24 - 24) / 3;
@@ -312,7 +312,7 @@ namespace Jalsafen
             // group with none still gets one column so the divisions below stay valid.
             var cols = lastf <= 3 ? Mathf.Max(1, lastf) : (lastf <= 6 ? 3 : 4);
             var rows = Mathf.CeilToInt((float)lastf / cols);
-            var tiles = Rect.MinMaxRect(perkArea.x + 12, sep, perkArea.xMax - 12, perkArea.yMax - 14);
+            var tiles = UnityEngine.Rect.MinMaxRect(perkArea.x + 12, sep, perkArea.xMax - 12, perkArea.yMax - 14);
             var tileW = (tiles.width - 12 * (cols - 1)) / cols;
             // With zero perks rows is 0 and the height expression is never used, because the tile
             // loop does not run.
@@ -510,14 +510,14 @@ namespace Jalsafen
             UxVipDeskTabsParts.Lines(new Rect(col3.x + 24, bar.yMax + 16, col3.width - 48, auraH),
                 aura, 20, UxTokens.Ivory, TextAnchor.UpperCenter, 3, false);
             var visTop = bar.yMax + 16 + auraH + 8;
-            var visRect = Rect.MinMaxRect(col3.x + 16, visTop,
+            var visRect = UnityEngine.Rect.MinMaxRect(col3.x + 16, visTop,
                 col3.xMax - 16, col3.yMax - 16);
             // The hero picture is drawn only when more than 60 px remain below the text.
             if(visRect.height > 60) VipHero(visRect, 4);
             // --- column 7: five compact departures ------------------
             var col7 = UxTabsCol(7, 5);
             var endList = UxTabsCard(col7, "WHEN VIP ENDS", bt);
-            var lastCard = UxDraw.Snap(Rect.MinMaxRect(col7.x + 12, UxTabsPrimaryY,
+            var lastCard = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(col7.x + 12, UxTabsPrimaryY,
                 col7.xMax - 12, UxTabsPrimaryY + 116));
             // Five departure rows share the height between the header and the last card, leaving a
             // 32-px margin and the 12-px gap above the card.
@@ -549,7 +549,7 @@ namespace Jalsafen
             var phW = Mathf.Clamp(UxVipDeskParts.DisplayWidth("SEE OPTIONS", 2) + UxCdBar, 180f, 260f);
             var phRect = new Rect(lastCard.xMax - 16 - phW,
                 lastCard.center.y - UxTabsButtonH / 2, phW, UxTabsButtonH);
-            UxVipDeskTabsParts.Text(Rect.MinMaxRect(lastCard.x + 18, lastCard.y + 8,
+            UxVipDeskTabsParts.Text(UnityEngine.Rect.MinMaxRect(lastCard.x + 18, lastCard.y + 8,
                 phRect.x - 18, lastCard.yMax - 8), "Permanent Soulreaper access does not unlock the four extra"
                 + " hero slots. Those require VIP.", 18, UxTokens.Ivory,
                 TextAnchor.MiddleLeft, 4);

@@ -29,7 +29,7 @@ namespace Jalsafen
 			float findSize = compact ? 1.25f : 1.5f;
 			float findWidth = Mathf.Max(76, Mathf.Ceil(Mathf.Max(UxFont.DisplayWidth("CHANGE", findSize), UxFont.DisplayWidth("FIND", findSize))) + 28);
 			Rect findRect = UxDraw.Snap(new Rect(r.xMax - pad - findWidth, rowY, findWidth, act));
-			Rect fieldRect = UxDraw.Snap(Rect.MinMaxRect(r.x + pad, rowY, findRect.x - 8, rowY + act));
+			Rect fieldRect = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(r.x + pad, rowY, findRect.x - 8, rowY + act));
 			if (vipGiftStep == 0)
 			{
 				string typed = vipFriend ?? "";
@@ -94,7 +94,7 @@ namespace Jalsafen
 			// Resolved-account panel below: locked name with a check plate,
 			// or a steel identity medallion with the status or failure reason.
 			rowY = fieldRect.yMax + (compact ? 6 : 10);
-			Rect panel = UxDraw.Snap(Rect.MinMaxRect(r.x + pad, rowY, r.xMax - pad, r.yMax - (compact ? 6 : 10)));
+			Rect panel = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(r.x + pad, rowY, r.xMax - pad, r.yMax - (compact ? 6 : 10)));
 			bool resolved = vipGiftStep > 0 && VipSignedIn && VipStoreAllowed;
 			// A failure shows only at step 0, with no recipient locked and a non-empty GiftError;
 			// sign-in and store gating take priority in the message chain below.
@@ -114,7 +114,7 @@ namespace Jalsafen
 				UxVipTabsParts.Medallion(medRect);
 				UxVipTabsParts.Icon(medRect.center, "person", med * 0.6f);
 			}
-			Rect desc = Rect.MinMaxRect(medRect.xMax + 10, panel.y + 6, panel.xMax - 8, panel.yMax - 6);
+			Rect desc = UnityEngine.Rect.MinMaxRect(medRect.xMax + 10, panel.y + 6, panel.xMax - 8, panel.yMax - 6);
 			// At least one line is always allowed, even when the description area is shorter than
 			// one 13 px pitch.
 			int lines = Mathf.Max(1, Mathf.FloorToInt(desc.height / UxVipTabsParts.Pitch(13)));
@@ -156,7 +156,7 @@ namespace Jalsafen
 			Rect action = new Rect(r.x + pad, r.yMax - (compact ? 6 : 10) - stepPitch, r.width - pad * 2, stepPitch);
 			// The card stops 22 px (plus spacing) above the action button's centre. This leaves
 			// room for content drawn above the button.
-			Rect card = UxDraw.Snap(Rect.MinMaxRect(r.x + pad, ty, r.xMax - pad, action.center.y - 22 - (compact ? 2 : 6)));
+			Rect card = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(r.x + pad, ty, r.xMax - pad, action.center.y - 22 - (compact ? 2 : 6)));
 			UxVtCardLine(card, UxTokens.Selected, UxTokens.Violet300);
 			string price = Loc.T(UxPriceState(StoreCatalog.Data != null && StoreCatalog.Data.items != null ? StoreCatalog.Price(StoreCatalog.Data.items.vip_gift) : "")) ?? "";
 			// Cards 100 px tall or more get the stacked, centred layout; shorter cards use the
@@ -343,7 +343,7 @@ namespace Jalsafen
 
 			float gap = compact ? 6 : 8;
 			Rect showcase = UxDraw.Snap(new Rect(page.x, page.y, Mathf.Round(page.width * (compact ? 0.30f : 0.36f)), page.height));
-			Rect facts = UxDraw.Snap(Rect.MinMaxRect(showcase.xMax + gap, page.y, page.xMax, page.yMax));
+			Rect facts = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(showcase.xMax + gap, page.y, page.xMax, page.yMax));
 
 			// Live showcase of the aura.
 			UxDraw.Panel(showcase, UxVtBracket(compact));
@@ -413,11 +413,11 @@ namespace Jalsafen
 				float x = c.x;
 				UxFont.Text(new Rect(x, y, labelW + 2, row), Loc.Raw(label), 13, UxTokens.Muted);
 				float nx = x + labelW + 8;
-				UxFont.Text(new Rect(nx, y, countW + 2, row), Loc.Raw(count), kSize, Ivory, TextAnchor.MiddleLeft, true, 13);
+				UxFont.Text(new Rect(nx, y, countW + 2, row), Loc.Raw(count), kSize, UxTokens.Ivory, TextAnchor.MiddleLeft, true, 13);
 				// Lowers the smaller total so the baselines line up. For example, sizes 18 and 13
 				// give round(5 × 0.36) = 2 px.
 				float baseline = Mathf.Round((kSize - tSize) * 0.36f);
-				UxFont.Text(new Rect(nx + countW, y + baseline, totalW + 2, row), Loc.Raw(total), tSize, Ivory, TextAnchor.MiddleLeft, true);
+				UxFont.Text(new Rect(nx + countW, y + baseline, totalW + 2, row), Loc.Raw(total), tSize, UxTokens.Ivory, TextAnchor.MiddleLeft, true);
 				string proud = Loc.T(account.equipped ? "EQUIPPED" : account.canEquip ? "UNEQUIPPED" : account.frozen ? "Your aura is currently unavailable." : "VIP REQUIRED") + (account.frozen ? "  -  " + Loc.T("PERMANENT") : "");
 				Color proudTone = account.equipped ? UxTokens.Success : account.canEquip ? UxTokens.Muted : UxTokens.Gold;
 				float proudX = nx + countW + totalW + 16;
@@ -638,7 +638,7 @@ namespace Jalsafen
 				button = UxDraw.Snap(new Rect(row.xMax - w, row.y, w, row.height));
 				string back = Loc.T("Equip aura");
 				float labelW = Mathf.Min(UxFont.Width(back, compact ? 13 : 15, true) + 4, button.x - 10 - row.x);
-				UxFont.Text(new Rect(button.x - 10 - labelW, row.y, labelW, row.height), Loc.Raw(back), compact ? 13 : 15, Ivory, TextAnchor.MiddleRight, true);
+				UxFont.Text(new Rect(button.x - 10 - labelW, row.y, labelW, row.height), Loc.Raw(back), compact ? 13 : 15, UxTokens.Ivory, TextAnchor.MiddleRight, true);
 				Rect hover = UxMetrics.Hit(button);
 				UxVipTabsParts.Switch(button, action.Equipped, UxVipState(hover, action.Enabled), "On", "Off");
 				if (action.Enabled && VipClick(hover))

@@ -13,7 +13,7 @@ namespace Jalsafen
             float pad = compact ? 8f : 10f, sideX = compact ? 12f : 30f;
             Rect bottom = UxDraw.Snap(new Rect(r.x + sideX, r.yMax - pad - titlePx, r.width - sideX * 2f, titlePx));
             Rect top = new Rect(r.x + 10f, bottom.y - (compact ? 3f : 4f) - linePx, r.width - 20f, linePx);
-            Rect stage = Rect.MinMaxRect(r.x + 3f, r.y + 2f, r.xMax - 3f, top.y + (compact ? 2f : 4f));
+            Rect stage = UnityEngine.Rect.MinMaxRect(r.x + 3f, r.y + 2f, r.xMax - 3f, top.y + (compact ? 2f : 4f));
             // The hero and its glow are skipped when the stage is 24px tall or less.
             if (stage.height > 24f)
             {
@@ -111,7 +111,7 @@ namespace Jalsafen
                     float groupWidth = Mathf.Min(r.width - 24f, sealTarget + 8f + UxVipPriceWidth(o.Price, o.Suffix, priceSize));
                     Rect seal = UxDraw.Snap(new Rect(Mathf.Round(r.center.x - groupWidth / 2f), stackBottom + gap + (priceLineHeight - sealTarget) / 2f, sealTarget, sealTarget));
                     UxVipProductMedallion(seal, which);
-                    field = Rect.MinMaxRect(seal.xMax + 8f, stackBottom + gap, r.xMax - UxSdSep, stackBottom + gap + priceLineHeight);
+                    field = UnityEngine.Rect.MinMaxRect(seal.xMax + 8f, stackBottom + gap, r.xMax - UxSdSep, stackBottom + gap + priceLineHeight);
                     priceAlign = TextAnchor.MiddleLeft;
                 }
                 // Wide cards always draw the label through UxVipButton, which shortens or wraps
@@ -139,7 +139,7 @@ namespace Jalsafen
                 if (inline && fits)
                 {
                     visual = UxDraw.Snap(new Rect(r.xMax - pad - labelWidth, top + (button - MobileTrackDivider) / 2f, labelWidth, MobileTrackDivider));
-                    field = Rect.MinMaxRect(r.x + pad, top, visual.x - 8f, top + button);
+                    field = UnityEngine.Rect.MinMaxRect(r.x + pad, top, visual.x - 8f, top + button);
                     terms = new Rect(r.x + pad, top + button + 1f, r.width - 20f, 16f);
                 }
                 else
@@ -509,7 +509,7 @@ namespace Jalsafen
         {
             float gap = compact ? 6f : 8f;
             float panelW = Mathf.Round(Mathf.Clamp(page.width * 0.2f, compact ? VipAtlasHeight07 : 150f, 200f));
-            Rect panel = UxDraw.Snap(new Rect(page.xMax - panelW, page.y, panelW, page.height)), cards = UxDraw.Snap(Rect.MinMaxRect(page.x, page.y, panel.x - gap, page.yMax));
+            Rect panel = UxDraw.Snap(new Rect(page.xMax - panelW, page.y, panelW, page.height)), cards = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(page.x, page.y, panel.x - gap, page.yMax));
             float minCard = compact ? 140f : 180f;
             int cols = Mathf.Clamp(Mathf.FloorToInt((cards.width + gap) / (minCard + gap)), 1, 4), rows = Mathf.Clamp(Mathf.FloorToInt((cards.height + gap) / (112f + gap)), 1, 3);
             UxVtPlanPages(cols * rows);

@@ -142,7 +142,7 @@ namespace Jalsafen
 
             var statusRect = UxDraw.Snap(new Rect(page.x, page.y, left, page.height));
             var daysRect = UxDraw.Snap(new Rect(statusRect.xMax + gap, page.y, middle, page.height));
-            var endsRect = UxDraw.Snap(Rect.MinMaxRect(daysRect.xMax + gap, page.y, page.xMax, page.yMax));
+            var endsRect = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(daysRect.xMax + gap, page.y, page.xMax, page.yMax));
 
             UxVtMineStatus(statusRect, compact);
             UxVtMineDays(daysRect, compact);
@@ -184,7 +184,7 @@ namespace Jalsafen
                 var topGap = infoRect.center.y - 22f - 4f - (r.y + 6);
                 var markSideC = Mathf.Round(Mathf.Min(topGap * 0.62f, r.width * 0.26f));
                 if (topGap > UxHdAccount) VipHero(new Rect(r.x + pad, r.y + 6, markSideC, topGap), 4);
-                contentRect = Rect.MinMaxRect(r.x + pad + markSideC + 8f, r.y + 6, r.xMax - pad, infoRect.center.y - 22f - 2f);
+                contentRect = UnityEngine.Rect.MinMaxRect(r.x + pad + markSideC + 8f, r.y + 6, r.xMax - pad, infoRect.center.y - 22f - 2f);
             }
             else
             {
@@ -193,7 +193,7 @@ namespace Jalsafen
                 var left = r.x + pad + markSide + 8f;
                 actionRect = new Rect(left, r.yMax - 10f - actionH, r.xMax - pad - left, actionH);
                 infoRect = new Rect(left, actionRect.center.y - 44f - actionH / 2f, actionRect.width, actionH);
-                contentRect = Rect.MinMaxRect(left, r.y + UxSdSep, r.xMax - pad, infoRect.center.y - 22f - 2f);
+                contentRect = UnityEngine.Rect.MinMaxRect(left, r.y + UxSdSep, r.xMax - pad, infoRect.center.y - 22f - 2f);
             }
 
             var statusColor = VipActive && !VipSubscriptionPaymentPending && VipSignedIn
@@ -257,7 +257,7 @@ namespace Jalsafen
                     var eyebrow = UxDraw.Snap(new Rect(contentRect.center.x - eyebrowW / 2f, contentY, eyebrowW, 24f));
                     UxVipDeskParts.Chip(eyebrow, false);
                     UxDraw.PixelsCentered(new Vector2(eyebrow.x + UxSdSep, eyebrow.center.y), "gem", 1f);
-                    UxVipTabsParts.Display(Rect.MinMaxRect(eyebrow.x + 20f, eyebrow.y, eyebrow.xMax - 6f, eyebrow.yMax), "VIP MONTHLY", 1.5f, UxTokens.Ivory, TextAnchor.MiddleCenter, true, 1.5f);
+                    UxVipTabsParts.Display(UnityEngine.Rect.MinMaxRect(eyebrow.x + 20f, eyebrow.y, eyebrow.xMax - 6f, eyebrow.yMax), "VIP MONTHLY", 1.5f, UxTokens.Ivory, TextAnchor.MiddleCenter, true, 1.5f);
                     contentY += eyebrowHeight;
                 }
 
@@ -387,7 +387,7 @@ namespace Jalsafen
 
             // Detail lines below the track, kept inside the bottom inset.
             var detailY = labelsY + (compact ? 15f : 16f) + (compact ? 4f : 10f);
-            var detailRect = Rect.MinMaxRect(r.x + titleInset, detailY, r.xMax - titleInset, r.yMax - (compact ? 6 : 10));
+            var detailRect = UnityEngine.Rect.MinMaxRect(r.x + titleInset, detailY, r.xMax - titleInset, r.yMax - (compact ? 6 : 10));
             var leadSize = compact ? 13 : 14;
             var guarantee = VipForever ? UxVtLeadForever : UxVtLeadDays;
             // At least one line is always allowed, even when the detail area is shorter than a
@@ -418,7 +418,7 @@ namespace Jalsafen
             // distance from the bottom edge.
             var footerRect = new Rect(r.x + titleInset, r.yMax - (compact ? 6 : 10) - footerH, r.width - titleInset * 2f, footerH);
             var bodyTop = headerH + (compact ? 5f : 8f);
-            var bodyRect = Rect.MinMaxRect(r.x + titleInset, bodyTop, r.xMax - titleInset, r.yMax - (compact ? 6 : 10));
+            var bodyRect = UnityEngine.Rect.MinMaxRect(r.x + titleInset, bodyTop, r.xMax - titleInset, r.yMax - (compact ? 6 : 10));
 
             var rowGap = 14f;
             var titleSize = compact ? 13 : 14;

@@ -104,7 +104,6 @@ namespace Jalsafen
                     lineHeight == other.lineHeight && density == other.density;
             }
         }
-        enum AuraCampaignPhase08 { Unknown, Active, Closed }
         static class Gate03Art
         {
             internal static Texture2D scenery, logo, panel, input, primary, google, guest;
@@ -315,7 +314,6 @@ namespace Jalsafen
         }
         struct UxPnSurf { public Rect Content, Frame; public bool Desk, Compact; }
         enum UxSetCtl { None, Toggle, Slider, Segments, Stepper, Button, Preview, Stats, Field }
-        struct UxSetGrid { public Rect Area, Footer; public int Cols, Rows; public float CardH, Gap, HalfInner; public bool Compact; }
         struct UxSetSpec { public UxSetCtl Ctl; public string Title, Desc, Desc2, Label, Tag, Icon; public string[] Options; public Color TitleInk, DescInk, Desc2Ink, TagInk; public int Index, TagKind; public float Value, Max; public bool On, Enabled, Wide, CardTap, Primary; }
         struct UxSocM
         {
@@ -323,7 +321,6 @@ namespace Jalsafen
             public float Gap, Pad, BtnH, SegH, RowMin, Bracket, TitlePx, LabelPx, SegPx, IconT, RowGap;
             public int Body, Lead, Small, Name;
         }
-        struct UxTabsAuraAct { public string Label; public bool Enabled, Toggle, On; public int Kind; }
         struct UxVipOffer
         {
             public string Title, Price, Suffix, Label, Kind;

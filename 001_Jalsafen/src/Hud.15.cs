@@ -113,7 +113,7 @@ namespace Jalsafen
 	            var r = hits[i];
 	            // The totals only cover the hits listed. A spike counts only direct hits, never
 	            // damage over time.
-	            total += r.amount; if (r.dot) dot += r.amount; if (r.el == El.Physical) bigEl += r.amount; if (!r.dot) spike = Mathf.Max(spike, r.amount);
+	            total += r.amount; if (r.dot) dot += r.amount; if (r.el == Element.Physical) bigEl += r.amount; if (!r.dot) spike = Mathf.Max(spike, r.amount);
 	            float y = box.y + 44 + (i - (hits.Count - shown)) * VipGlyphSize07;
 	            Color c = Elements.Color(r.el);
 	            Rect(new Rect(box.x + 20, y + 6, 10, 10), c);
@@ -441,7 +441,7 @@ namespace Jalsafen
                 bool special = reward.elemental >= 0;
                 // The sound is "special" for any elemental or for any item of Epic rarity or
                 // above.
-                if (reward.items != null) foreach (var it in reward.items) if (it.rarity >= Rarity.Epic) special = true;
+                if (reward.items != null) foreach (var it in reward.items) if (it.rarity >= Rarity.Legendary) special = true;
                 actSoundPending = true; actSoundSpecial = special; Sfx.Play("ui", 0.35f);
             }
         }

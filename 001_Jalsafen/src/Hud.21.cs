@@ -402,7 +402,7 @@ namespace Jalsafen
             }
             // It opens by itself at most once per account, and only for signed-in players.
             if (aw24Seen || Aw24Visible || ArtAssets.ValidationMode || !Online.SignedIn) { return; }
-            bool safeEntry = Online.Ready && Entitlements.Known && p.state == Player.State.Alive
+            bool safeEntry = Online.Ready && Entitlements.Known && p.state == Player.State.Free
                 && World.InSafeZone(p.Pos) && !Game.Paused && !PauseInputBlocking && !StreamEntryInputBlocking
                 && !Gate03ArrivalLocked && !Boons.Choosing && !vipOpen && !VipNewsVisible && !vipNewsWaitRelease && !settingsOpen && !protOpen && !chatOpen
                 && !NpcModalVisible && !invOpen && !talentsOpen && !mapOpen && !lbOpen && !helpOpen && !featsOpen

@@ -20,7 +20,7 @@ public partial class Hud : MonoBehaviour {
         // Block takes rects in unscaled UI units relative to the safe frame, so the pixel panel is
         // shifted by the frame origin and divided by ui. Fixture drawing skips this so it doesn't
         // reserve real input space.
-        if (!chat09DrawingFixture) Block(Rect.MinMaxRect(
+        if (!chat09DrawingFixture) Block(UnityEngine.Rect.MinMaxRect(
             (panel.x - SafeFrame.Frame.x) / ui, (panel.y - SafeFrame.Frame.y) / ui, (panel.xMax - SafeFrame.Frame.x) / ui, (panel.yMax - SafeFrame.Frame.y) / ui));
         Chat09Fill(panel, new Color(0.035f, 0.03f, 0.07f, 0.94f)); Chat09Border(panel, new Color(0.65f, 0.43f, 0.9f, 0.75f)); Chat09Fill(new Rect(panel.x + 1, panel.y + 1, panel.width - 2, 2 * d), new Color(0.58f, 0.3f, 0.9f, 0.85f));
         Rect close = new Rect(panel.xMax - pad - 44 * d, panel.y + 4 * d, 44 * d, 44 * d);
@@ -129,7 +129,7 @@ public partial class Hud : MonoBehaviour {
             Rect r = new Rect(chat09Frame.x + 16 * d, baseY - shown * lh - h, w, h); if (r.y < minY) break;
             // chat09Panel grows to the union of all drawn previews, starting again with the first
             // one, so it bounds exactly what is on screen.
-            chat09Panel = shown == 0 ? r : Rect.MinMaxRect(Mathf.Min(chat09Panel.x, r.x), Mathf.Min(chat09Panel.y, r.y), Mathf.Max(chat09Panel.xMax, r.xMax), Mathf.Max(chat09Panel.yMax, r.yMax));
+            chat09Panel = shown == 0 ? r : UnityEngine.Rect.MinMaxRect(Mathf.Min(chat09Panel.x, r.x), Mathf.Min(chat09Panel.y, r.y), Mathf.Max(chat09Panel.xMax, r.xMax), Mathf.Max(chat09Panel.yMax, r.yMax));
             Chat09Fill(r, new Color(0.025f, 0.02f, 0.055f, .64f * alpha)); Chat09Link(line, r, LiveClicks, alpha);
             for (int j = 0; j < layout.lines.Length; j++) Chat09Label("preview", new Rect(r.x + 8 * d, r.y + j * lh, r.width - 16 * d, lh), cached.text, layout.lines[j], Chat09Color(line, alpha), null, layout.lines.Length, layout.clipped);
             shown += layout.lines.Length;

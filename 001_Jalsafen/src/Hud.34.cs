@@ -45,7 +45,7 @@ namespace Jalsafen
                     bar = Color.Lerp(rc, Color.white, (Mathf.Sin(Time.unscaledTime * 4f) + 1f) * 0.25f);
                 Rect(new Rect(r.x + 5, r.yMax - 8, r.width - 10, 1), new Color(0, 0, 0, 0.6f));
                 Rect(new Rect(r.x + 5, r.yMax - 7, r.width - 10, 4), bar);
-                if (it.rarity >= Rarity.Epic)
+                if (it.rarity >= Rarity.Legendary)
                 {
                     // The low 8 bits of the hash give a 0..1 phase, so different items' sparks do
                     // not circle the frame in step. Items that hash alike share a phase.
@@ -63,7 +63,7 @@ namespace Jalsafen
                         Rect(new Rect(a.x - sp / 2f, a.y - sp / 2f, sp, sp), spc);
                     }
                 }
-                if (it.power != PowerKind.NONE)
+                if (it.power != Power.None)
                 {
                     Color pc = Loot.Def(it.power).color; pc.a = 1f;
                     // A black diamond one pixel larger is drawn first, so it shows as a 1px

@@ -326,7 +326,7 @@ public partial class Hud : MonoBehaviour {
         L.Add(new KeyValuePair<string, Color>((tooltipRelic ? "Relic" : it.rarity.ToString()) + " " + eraRank
             + " · Item Level " + it.ilvl + ((int)it.slot <= 5 ? " · " + GearStyle.EraNames[(int)GearStyle.EraOf(it)] + " era" : ""), Art.Hex("a09880")));
         if (!it.CanUse(p.cls)) L.Add(new KeyValuePair<string, Color>("Requires " + it.forClass, Art.Hex("ff5a5a")));
-        if (it.slot == EquipSlot.Weapon && it.kills > 0) {
+        if (it.slot == Slot.Weapon && it.kills > 0) {
             int tier = it.VetTier;
             L.Add(new KeyValuePair<string, Color>("Kills " + it.kills.ToString("N0")
                 + (tier <= 0 ? "" : "  ·  " + Item.VetName[tier].ToUpperInvariant() + " (+" + tier * 2 + "% damage)")
@@ -358,7 +358,7 @@ public partial class Hud : MonoBehaviour {
         if (toolEq != null) {
             foreach (StatRoll sr in toolEq.stats)
                 if (it.Get(sr.stat) <= 0f && sr.value > 0f) L.Add(new KeyValuePair<string, Color>("lose: " + Loot.Format(sr), Art.Hex("b05a5a")));
-            if (toolEq.slot == EquipSlot.Weapon && toolEq.VetTier > 0)
+            if (toolEq.slot == Slot.Weapon && toolEq.VetTier > 0)
                 L.Add(new KeyValuePair<string, Color>("lose: " + Item.VetName[toolEq.VetTier].ToUpperInvariant() + " veteran bonus (+" + toolEq.VetTier * 2 + "% damage, " + toolEq.kills.ToString("N0") + " kills)", Art.Hex("b05a5a")));
         }
         int wrap = -1;

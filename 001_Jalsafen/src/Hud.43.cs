@@ -206,7 +206,7 @@ public partial class Hud : MonoBehaviour {
     Rect NoticeScreen10(Rect r){
         Matrix4x4 m=GUI.matrix;
         Vector3 a=m.MultiplyPoint3x4(new Vector3(r.x,r.y,0)),b=m.MultiplyPoint3x4(new Vector3(r.xMax,r.yMax,0));
-        return Rect.MinMaxRect(a.x,a.y,b.x,b.y);
+        return UnityEngine.Rect.MinMaxRect(a.x,a.y,b.x,b.y);
     }
     Rect NoticeFrameRelative10(Rect r){r.position=r.position+SafeFrame.Frame.position;return r;}
     /// <summary>

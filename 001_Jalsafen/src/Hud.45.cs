@@ -196,7 +196,7 @@ namespace Jalsafen {
         // The queued talk is dropped if the nearest NPC changes, input goes quiet, or the window
         // runs out.
         if(npcTalkQueued>=0&&(npcTalkQueued!=near||quiet||Time.unscaledTime>npcTalkQueuedUntil))npcTalkQueued=-1;
-        bool handFree=p.state==Player.State.Idle||p.state==Player.State.Recover;
+        bool handFree=p.state==Player.State.Free||p.state==Player.State.Recover;
         if(npcTalkQueued<0||!handFree){
           if(Waykeeper.I)Waykeeper.I.SetConversation(false);
           if(Curio.I)Curio.I.SetConversation(false);
@@ -273,7 +273,7 @@ namespace Jalsafen {
         // narrower than 8 bubble pixels.
         float labelPx=Mathf.Max(1,Mathf.Round(S*.67f))/ui,capW=Mathf.Max(8*u,PixelFont.Width(cap,labelPx)+6*u),capH=9*u;
         Rect capRect=new Rect(bx+20*u-capW+3*u,by+6*u,capW,capH), bubble=new Rect(bx,by,20*u,15*u);
-        Rect box=Rect.MinMaxRect(bubble.xMin,bubble.yMin,Mathf.Max(bubble.xMax,capRect.xMax),Mathf.Max(bubble.yMax,capRect.yMax));
+        Rect box=UnityEngine.Rect.MinMaxRect(bubble.xMin,bubble.yMin,Mathf.Max(bubble.xMax,capRect.xMax),Mathf.Max(bubble.yMax,capRect.yMax));
         if(TouchControls.Active){
           // On touch, the hit box is padded evenly to at least 44 by 44 so it can be tapped with a
           // finger.

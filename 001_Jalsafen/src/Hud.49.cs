@@ -4,8 +4,6 @@ namespace Jalsafen
 {
     public partial class Hud : MonoBehaviour
     {
-        /// When set, the elementals panel is drawn by the unified layout.
-        static bool UxPetsRouted => Game.Version >= Game.Patch21;
 
         /// The elementals collection: grid on the left, 3D stage in the middle, details on the right.
         bool DrawElementals(Player p)
@@ -217,7 +215,7 @@ namespace Jalsafen
         void DrawStageBackdrop(Rect st, PetDef d, bool known)
         {
             Color ac = known ? d.glow : new Color(0.35f, 0.33f, 0.45f);
-            Color home = Regions.Meta(d.home.Length > 0 ? d.home[0] : MapId.Highlands).color;
+            Color home = Regions.Meta(d.home.Length > 0 ? d.home[0] : MapId.LumenVale).color;
             // a deep vertical gradient — dark up top, warming toward the floor
             const int bands = 14;
             for (int i = 0; i < bands; i++)

@@ -267,7 +267,7 @@ public partial class Hud : MonoBehaviour {
     };
   }
   private static Rect PipUnion10(Rect a, Rect b) {
-    return Rect.MinMaxRect(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y),
+    return UnityEngine.Rect.MinMaxRect(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y),
       Mathf.Max(a.xMax, b.xMax), Mathf.Max(a.yMax, b.yMax));
   }
   private static bool PipFits10(Rect a, Rect safe) {

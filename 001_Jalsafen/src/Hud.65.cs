@@ -478,7 +478,7 @@ namespace Jalsafen
             // Every condition must hold; any blocking state, including combat or death, keeps the
             // layout editor closed.
             return TouchControls.Active && local != null && !local.dead && !Game.Traveling && !Game.PendingMigration
-                && !Game.ChoosingClass && local.state == Player.State.Normal && !local.InCombat && Integrity.Genuine
+                && !Game.ChoosingClass && local.state == Player.State.Free && !local.InCombat && Integrity.Genuine
                 && !Online.SeatLost && !Online.HeroExitActive && !AppUpdate.Required && !StudioIntro21.BlocksInput;
         }
     }

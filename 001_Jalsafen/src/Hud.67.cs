@@ -110,7 +110,7 @@ namespace Jalsafen
             // An empty side is ignored, so union with an unset rect returns the other rect
             // unchanged instead of stretching toward the origin.
             if(!TutorialRect01(a))return b; if(!TutorialRect01(b))return a;
-            return Rect.MinMaxRect(Mathf.Min(a.xMin,b.xMin),Mathf.Min(a.yMin,b.yMin),Mathf.Max(a.xMax,b.xMax),Mathf.Max(a.yMax,b.yMax));
+            return UnityEngine.Rect.MinMaxRect(Mathf.Min(a.xMin,b.xMin),Mathf.Min(a.yMin,b.yMin),Mathf.Max(a.xMax,b.xMax),Mathf.Max(a.yMax,b.yMax));
         }
         /// <summary>
         /// Position is rounded and size is ceiled, so the rect stays pixel-aligned and never
@@ -272,7 +272,7 @@ namespace Jalsafen
             TutorialPointerAvoid01 avoid=default(TutorialPointerAvoid01);
             Vector3 feet=PixelCamera.I.WorldToGUI(p.Pos),head=PixelCamera.I.WorldToGUI(p.Pos+Vector3.up*2.15f);
             float bodyHeight=Mathf.Abs(feet.y-head.y);
-            avoid.Body=Rect.MinMaxRect(h.x-bodyHeight*.36f,Mathf.Min(head.y,feet.y),h.x+bodyHeight*.36f,Mathf.Max(head.y,feet.y));
+            avoid.Body=UnityEngine.Rect.MinMaxRect(h.x-bodyHeight*.36f,Mathf.Min(head.y,feet.y),h.x+bodyHeight*.36f,Mathf.Max(head.y,feet.y));
             // The vital arc rect is avoided only when it was drawn this same frame, so a stale
             // rect from an earlier frame never blocks placement.
             if(VitalArcVisible06&&VitalArcDrawFrame06==Time.frameCount)avoid.Arc=VitalArcRect06;

@@ -85,7 +85,7 @@ public partial class Hud : MonoBehaviour {
             bool engaged = Time.time - u.lastHurtTime < 4f;
             var e = u as Enemy;
             // Enemies whose soulMode is anything but Fixed get no plate at all.
-            if (e != null && e.soulMode != Enemy.SoulMode.Fixed) continue;
+            if (e != null && e.soulMode != SoulMode.None) continue;
             if (e != null && e.elyDormant && !engaged && e.IsEly) continue;
             bool nemesis = p.IsNemesis(u);
             // Ordinary enemies get a plate only while they were hurt in the last 4 seconds.
@@ -250,7 +250,7 @@ public partial class Hud : MonoBehaviour {
             Text(new Rect(tx, pill.y, pill.width - (tx - pill.x), pill.height), nm, 13, rc, TextAnchor.MiddleCenter, false);
             if (it.rarity >= Rarity.Legendary || primal) {
                 Color nc = primal ? Art.Hex("ff8a4a") : rc; nc.a = 1f;
-                bool fresh = it.power != Pow.None && !p.codex.Contains((int)it.power);
+                bool fresh = it.power != Power.None && !p.codex.Contains((int)it.power);
                 PixelFont.Draw(pill.center.x, pill.y - 14f, (primal ? "PRIMAL" : Loot.IsRelic(it) ? "RELIC" : it.rarity == Rarity.Mythic ? "MYTHIC" : "LEGENDARY") + (fresh ? " NEW" : ""), 2f, nc, bold: true, outline: true, center: true);
                 Vector2 s = Perimeter(pill, Mathf.Repeat(Time.unscaledTime * 0.8f, 1f)); // glint crossing the pill
                 Rect(new Rect(s.x - 2, s.y - 2, 4, 4), Color.white);

@@ -387,7 +387,7 @@ namespace Jalsafen
             // An all-blank string such as spaces has no ink, so minX stays infinite and the caller
             // falls back to normal layout.
             if (float.IsInfinity(minX)) return false;
-            bounds = Rect.MinMaxRect(minX, minY, maxX, maxY);
+            bounds = UnityEngine.Rect.MinMaxRect(minX, minY, maxX, maxY);
             return true;
         }
 

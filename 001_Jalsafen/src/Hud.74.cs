@@ -149,7 +149,7 @@ public partial class Hud : MonoBehaviour
                 if(Event.current.isMouse||Event.current.type==EventType.ScrollWheel)Event.current.Use();}
             finally{GUI.matrix=saved;GUI.color=savedColor;GUI.enabled=savedEnabled;ui=savedUi;VW=savedW;VH=savedH;mouse=savedMouse;}}
         Rect NR(float x,float y,float w,float h){return new Rect(vipNewsOrigin.x+x,vipNewsOrigin.y+y,w,h);}
-        Rect NewsPhysical(Rect r){Vector3 a=GUI.matrix.MultiplyPoint3x4(r.min),b=GUI.matrix.MultiplyPoint3x4(r.max);return Rect.MinMaxRect(a.x,a.y,b.x,b.y);}
+        Rect NewsPhysical(Rect r){Vector3 a=GUI.matrix.MultiplyPoint3x4(r.min),b=GUI.matrix.MultiplyPoint3x4(r.max);return UnityEngine.Rect.MinMaxRect(a.x,a.y,b.x,b.y);}
         /// <summary>
         /// The styles are shared, so each call resets size, wrap, alignment and every state colour.
         /// </summary>

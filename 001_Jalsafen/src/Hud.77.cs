@@ -279,7 +279,7 @@ namespace Jalsafen
 			UxDraw.Brackets(panel, uxActBracket);
 			actPanel = panel;
 			UxActPhoneBar(barRect, compact);
-			var body = UxDraw.Snap(Rect.MinMaxRect(content.x, barRect.yMax + gap, content.xMax, content.yMax));
+			var body = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(content.x, barRect.yMax + gap, content.xMax, content.yMax));
 			actBody = body;
 			// For example, a 700-unit body gives a side panel of 245 units; the result is always
 			// between 200 and 320.

@@ -76,7 +76,7 @@ public partial class Hud : MonoBehaviour {
     if (desk) { Rect claimStrip = new Rect(r.x+16, r.yMax-16-UxHdAccount, r.width-32, UxHdAccount), meter = new Rect(r.x+16, claimStrip.y-UxSdSep-20, r.width-32, 20);
       float art = Mathf.Min(meter.y-10-(r.y+16), UxCdFeatureTilesH); Rect icon = new Rect(r.x+16, r.y+16, art, art);
       ActivitiesMissionArt.Draw(icon, id, false);
-      UxActivitiesParts.Lines(Rect.MinMaxRect(icon.xMax+10, r.y+16-2, r.xMax-16, icon.yMax+2), title, 18, UxTokens.Ivory, TextAnchor.UpperLeft, 3, true, 16);
+      UxActivitiesParts.Lines(UnityEngine.Rect.MinMaxRect(icon.xMax+10, r.y+16-2, r.xMax-16, icon.yMax+2), title, 18, UxTokens.Ivory, TextAnchor.UpperLeft, 3, true, 16);
       float cw = Mathf.Ceil(UxFont.Width(count, 17, true))+4; UxFont.Text(new Rect(meter.xMax-cw, meter.y, cw, meter.height), Loc.Raw(count), 17, UxTokens.Ivory, TextAnchor.MiddleRight, true, 16); UxDraw.ProgressBar(new Rect(meter.x, meter.center.y-6, meter.width-cw-10, 12), progress, null, 13);
       if (done) UxActivitiesParts.Badge(claimStrip, "COMPLETED", 2, 16);
       else UxActivitiesParts.PointsChip(new Rect(claimStrip.center.x-40, claimStrip.y, 80, claimStrip.height), "+20", 18); return; }
@@ -127,7 +127,7 @@ public partial class Hud : MonoBehaviour {
     y = preview.yMax + (desk ? 12 : compact ? 4 : 8);
     float answerH = desk ? 48f : 44f, answerGap = desk ? 10f : compact ? 6 : 8;
     Rect answerBar = UxDraw.Snap(new Rect(x, r.yMax-pad-answerH, width, answerH));
-    Rect summary = Rect.MinMaxRect(x, y, x+width, answerBar.y-(desk?12:compact?4:8));
+    Rect summary = UnityEngine.Rect.MinMaxRect(x, y, x+width, answerBar.y-(desk?12:compact?4:8));
     // A summary area about as tall as it is wide stacks the art above the reward rows; otherwise
     // they sit side by side.
     bool tower = summary.height >= summary.width*0.95f;
@@ -209,7 +209,7 @@ public partial class Hud : MonoBehaviour {
     // Before a reveal, an elemental day pays the fallback gold on top of the base amount once all
     // elementals are maxed.
     int gp = actReveal && actReward != null ? actReward.gold : ActMobileBaseGold(); if (!actReveal && oddTarget && ActState != null && ActState.allElementalsMaxed) gp += ActState.elementalFallback;
-    Rect gr = Rect.MinMaxRect(coin.xMax+6, gold.y, gold.xMax-inset, gold.yMax);
+    Rect gr = UnityEngine.Rect.MinMaxRect(coin.xMax+6, gold.y, gold.xMax-inset, gold.yMax);
     // Gold is shown whenever a reveal is active, even at zero; otherwise zero falls back to
     // descriptive words.
     if (gp > 0 || actReveal) { string g = "+" + GroupedCount(gp); int goldSize = labelSize + (desk ? 2 : 1); float amount = Mathf.Ceil(UxFont.Width(g, goldSize, true));
@@ -222,7 +222,7 @@ public partial class Hud : MonoBehaviour {
     // VIP bonus text is the revealed bonus gold, else half the base gold (for example, a base of
     // 300 shows +150), else a flat +50% when there is no base.
     int baseGold = ActMobileBaseGold(); string vipGold = actReveal && actReward != null ? "+" + GroupedCount(actReward.bonusGold) : baseGold > 0 ? "+" + GroupedCount(baseGold / 2) : "+50%";
-    Rect vr = Rect.MinMaxRect(crown.xMax+6, vip.y, vip.xMax-inset, vip.yMax);
+    Rect vr = UnityEngine.Rect.MinMaxRect(crown.xMax+6, vip.y, vip.xMax-inset, vip.yMax);
     int vipSize = labelSize + (desk ? 2 : 1); float gap = Mathf.Ceil(UxFont.Width(vipGold, vipSize, true));
     string vipLabel = ActVip ? "VIP ACTIVE" : "VIP";
     // The long "VIP ACTIVE" label is dropped to "VIP" when it and the amount would not fit
@@ -240,8 +240,8 @@ public partial class Hud : MonoBehaviour {
     // On non-desktop layouts with no status text, a pending collection shows a gold notice
     // instead.
     if (string.IsNullOrEmpty(rxText) && !desk && s != null && s.requiresCollection) { rxText = "Collect your earned rewards. A new cycle begins on the next day you play."; rxInk = UxTokens.Gold; }
-    if (!string.IsNullOrEmpty(rxText) && !desk) UxActivitiesParts.Lines(Rect.MinMaxRect(headerR.x+presenceWidth+UxSdSep, headerR.y, headerR.xMax, headerR.yMax), rxText, 13, rxInk, TextAnchor.MiddleRight, 2, false, 13);
-    float gap = desk ? 12 : compact ? 4 : 6; Rect grid = Rect.MinMaxRect(r.x+pad, headerR.yMax+(desk?8:compact?4:6), r.xMax-pad, r.yMax-pad);
+    if (!string.IsNullOrEmpty(rxText) && !desk) UxActivitiesParts.Lines(UnityEngine.Rect.MinMaxRect(headerR.x+presenceWidth+UxSdSep, headerR.y, headerR.xMax, headerR.yMax), rxText, 13, rxInk, TextAnchor.MiddleRight, 2, false, 13);
+    float gap = desk ? 12 : compact ? 4 : 6; Rect grid = UnityEngine.Rect.MinMaxRect(r.x+pad, headerR.yMax+(desk?8:compact?4:6), r.xMax-pad, r.yMax-pad);
     float cw = (grid.width-gap*6)/7, ch = (grid.height-gap*3)/4; int today = UxActToday;
     // Days 1 to 28 are laid out in a 7 x 4 grid, filled row by row; for example, day 9 (id 8) sits
     // in column 1, row 1.

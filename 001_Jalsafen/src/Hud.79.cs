@@ -492,7 +492,7 @@ public partial class Hud {
         alphas[n], true);
       // chat09Panel becomes the union of the rows actually drawn, so an empty feed leaves it
       // empty.
-      panel = panel.width <= 0f ? r : Rect.MinMaxRect(Mathf.Min(panel.x, r.x),
+      panel = panel.width <= 0f ? r : UnityEngine.Rect.MinMaxRect(Mathf.Min(panel.x, r.x),
         Mathf.Min(panel.y, r.y), Mathf.Max(panel.xMax, r.xMax), Mathf.Max(panel.yMax, r.yMax));
     }
     if (ghost) UxFont.Text(new Rect(band.x, bottom + 2f, band.width, rowH), "ENTER TO CHAT",

@@ -284,14 +284,14 @@ public partial class Hud:MonoBehaviour
         g.Content=UxMetrics.Content(uz,16f);
         Rect c=g.Content;
         g.Bar=UxDraw.Snap(new Rect(c.x,c.y,c.width,UxCdBar));
-        g.Body=UxDraw.Snap(Rect.MinMaxRect(c.x,g.Bar.yMax+14f,c.xMax,c.yMax));
+        g.Body=UxDraw.Snap(UnityEngine.Rect.MinMaxRect(c.x,g.Bar.yMax+14f,c.xMax,c.yMax));
         g.Frame=UxDraw.Snap(new Rect(c.x-8f,c.y-8f,
             c.width+16f,c.height+16f));
         float roster=Mathf.Round(Mathf.Clamp(g.Body.width*0.24f,250f,320f));
         float card=Mathf.Round(Mathf.Clamp(g.Body.width*0.28f,300f,380f));
         g.Roster=UxDraw.Snap(new Rect(g.Body.x,g.Body.y,roster,g.Body.height));
         g.Card=UxDraw.Snap(new Rect(g.Body.xMax-card,g.Body.y,card,g.Body.height));
-        g.Center=UxDraw.Snap(Rect.MinMaxRect(g.Roster.xMax+16f,
+        g.Center=UxDraw.Snap(UnityEngine.Rect.MinMaxRect(g.Roster.xMax+16f,
             g.Body.y,g.Card.x-16f,g.Body.yMax));
         return g;
     }

@@ -128,12 +128,12 @@ public partial class Hud : MonoBehaviour {
         UxDraw.HLine(x0, x1, y, UxTokens.Steel);
         y += UxSdSep;
 
-        bool locked = selected == (int)PlayerClass.Taoist && !Class03TaoistOpen, premium = selected >= (int)PlayerClass.Blackwood;
+        bool locked = selected == (int)PlayerClass.Taoist && !Class03TaoistOpen, premium = selected >= (int)PlayerClass.Soulreaper;
         bool unowned = premium && !Class03OwnsClass24(selected);
-        if (selected == (int)PlayerClass.Wavewalker && unowned && !guest) Aw24PrepareOffer();
-        bool store = selected == (int)PlayerClass.Blackwood && unowned && !guest && Class03StoreAllowed;
-        bool reaperSignIn = selected == (int)PlayerClass.Blackwood && unowned && guest && Class03StoreAllowed;
-        bool awakenedStore = selected == (int)PlayerClass.Wavewalker && unowned;
+        if (selected == (int)PlayerClass.Awakened && unowned && !guest) Aw24PrepareOffer();
+        bool store = selected == (int)PlayerClass.Soulreaper && unowned && !guest && Class03StoreAllowed;
+        bool reaperSignIn = selected == (int)PlayerClass.Soulreaper && unowned && guest && Class03StoreAllowed;
+        bool awakenedStore = selected == (int)PlayerClass.Awakened && unowned;
         if ((unowned && guest) || store) StoreCatalog.Load();
         var access = new UxClassAccess {
             Locked = locked, Premium = premium, Unowned = unowned, Guest = guest, Store = store,

@@ -194,7 +194,7 @@ public partial class Hud {
                                  13, false) > slot.width - 8f)
       showLead = false;
     float heroMaxH = heroBottom - hintH - (showLead ? leadH + 4f : 0f);
-    Rect heroRect = Rect.MinMaxRect(
+    Rect heroRect = UnityEngine.Rect.MinMaxRect(
       slot.x, slot.y, slot.xMax,
       showHint ? heroMaxH - 2f : heroBottom);
     class03HeroFull = class03Hero = heroRect;

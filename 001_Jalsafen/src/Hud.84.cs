@@ -415,7 +415,7 @@ namespace Jalsafen {
             float barH = compact ? 44f : 48f;
             float gap = compact ? 6 : 8;
             Rect barRect = UxDraw.Snap(new Rect(content.x, content.y, content.width, barH));
-            Rect bodyRect = UxDraw.Snap(Rect.MinMaxRect(content.x, barRect.yMax + gap, content.xMax, content.yMax));
+            Rect bodyRect = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(content.x, barRect.yMax + gap, content.xMax, content.yMax));
             UxDraw.HLine(surf.Frame.x, surf.Frame.xMax, barRect.yMax + gap / 2f, UxTokens.Steel);
             float titlePx = compact ? 2f : 2.67f;
             float rightW = UxJRightWidth(0f, surf.Desk, compact);
@@ -434,7 +434,7 @@ namespace Jalsafen {
             }
             float echoW = Mathf.Round(Mathf.Clamp(bodyRect.width * 0.3f, 150f, 300f));
             Rect echoRect = UxDraw.Snap(new Rect(bodyRect.x, bodyRect.y, echoW, bodyRect.height));
-            Rect panelRect = UxDraw.Snap(Rect.MinMaxRect(echoRect.xMax + gap, bodyRect.y, bodyRect.xMax, bodyRect.yMax));
+            Rect panelRect = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(echoRect.xMax + gap, bodyRect.y, bodyRect.xMax, bodyRect.yMax));
             UxDcEcho(p, echoRect, compact, reduce);
             // The stage or panel can close the desk while drawing; stop drawing if it does.
             if (!discordOpen) {
@@ -487,7 +487,7 @@ namespace Jalsafen {
                 UxDraw.Fill(inner, UxTokens.Navy900);
                 UxPanelsParts.PixelsAt(inner.center, "discord", compact ? 3f : 4f);
             }
-            Rect caption = UxDraw.Snap(Rect.MinMaxRect(r.x, stage.yMax, r.xMax, r.yMax));
+            Rect caption = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(r.x, stage.yMax, r.xMax, r.yMax));
             UxDraw.Fill(caption, UxTokens.Navy900);
             UxDraw.HLine(caption.x, caption.xMax, caption.y, UxTokens.Steel);
             float namePx = compact ? 1.5f : 2f;
@@ -511,12 +511,12 @@ namespace Jalsafen {
             UxDraw.Brackets(r, compact ? 1f : 1.25f);
             float pad = compact ? 8 : 12;
             float gap = compact ? 8 : 12;
-            Rect inner = UxDraw.Snap(Rect.MinMaxRect(r.x + pad, r.y + pad, r.xMax - pad, r.yMax - pad));
+            Rect inner = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(r.x + pad, r.y + pad, r.xMax - pad, r.yMax - pad));
             // This first call only measures the state block's height; the second call draws it
             // once the rewards have taken the space above.
             float stateH = UxDcState(p, inner, compact, false);
             Rect state = UxDraw.Snap(new Rect(inner.x, inner.yMax - stateH, inner.width, stateH));
-            UxDcRewardsList(p, Rect.MinMaxRect(inner.x, inner.y, inner.xMax, state.y - gap), compact);
+            UxDcRewardsList(p, UnityEngine.Rect.MinMaxRect(inner.x, inner.y, inner.xMax, state.y - gap), compact);
             UxPanelsParts.Rule(inner.x + 4f, inner.xMax - 4f, Mathf.Round(state.y - gap / 2f));
             UxDcState(p, state, compact, true);
         }
@@ -536,7 +536,7 @@ namespace Jalsafen {
                     TextAnchor.MiddleLeft, compact ? 1f : 1.25f);
                 y += titleH + titleGap;
             }
-            Rect rows = Rect.MinMaxRect(area.x, y, area.xMax, area.yMax);
+            Rect rows = UnityEngine.Rect.MinMaxRect(area.x, y, area.xMax, area.yMax);
             // When a single column of four does not fit, the list uses two columns, with at most
             // two rows each.
             int cols = rows.height >= listH ? 1 : 2;
@@ -569,7 +569,7 @@ namespace Jalsafen {
                 } else {
                     UxJournalParts.IconAt(well.center, UxDcRewardIcons[i], iconPx);
                 }
-                UxFont.Text(Rect.MinMaxRect(well.xMax + 8f, cell.y, cell.xMax, cell.yMax), UxDcRewards[i], textSize,
+                UxFont.Text(UnityEngine.Rect.MinMaxRect(well.xMax + 8f, cell.y, cell.xMax, cell.yMax), UxDcRewards[i], textSize,
                     UxTokens.Ivory, TextAnchor.MiddleLeft, false, 13);
             }
         }

@@ -21,9 +21,9 @@ Rect UxLdFreeSide(Rect content,float sw,float sh){
     // The Gate 03 card takes the scene up to 60% of its width; Gate 24 keeps
     // its card on the right from 53.5% of the scene onwards.
     return end
-        ?Rect.MinMaxRect(Mathf.Max(content.x,left+sceneW*.535f),content.y,
+        ?UnityEngine.Rect.MinMaxRect(Mathf.Max(content.x,left+sceneW*.535f),content.y,
             content.xMax,content.yMax)
-        :Rect.MinMaxRect(content.x,content.y,
+        :UnityEngine.Rect.MinMaxRect(content.x,content.y,
             Mathf.Min(content.xMax,left+sceneW*.6f),content.yMax);
 }
 
@@ -242,7 +242,7 @@ if(icon){
     UxGateParts.Pixels(x,Mathf.Round(r.center.y-s.y*.5f),icon,2f);
     x+=s.x+UxSdSep;
 }
-Rect text=Rect.MinMaxRect(x,r.y+4f,
+Rect text=UnityEngine.Rect.MinMaxRect(x,r.y+4f,
     r.xMax-14f,r.yMax-4f);
 // The placeholder label is drawn under the text field, which is why it shows only while the value
 // is empty.

@@ -403,7 +403,7 @@ namespace Jalsafen
             bool barLive = !overlay && !csBusy;
             UxHeroBar(g, true, barLive, barLive, out manageButton, out signOutButton);
             UxHeroDeskAccount(g);
-            var body = Rect.MinMaxRect(g.Body.x, g.Body.y + UxHdAccount, g.Body.xMax, g.Body.yMax);
+            var body = UnityEngine.Rect.MinMaxRect(g.Body.x, g.Body.y + UxHdAccount, g.Body.xMax, g.Body.yMax);
             float localH = secondPage ? 340 : 304;
             // The column's design height is scaled to fit the body minus the bar height. zoom is
             // the resulting factor.
@@ -411,11 +411,11 @@ namespace Jalsafen
             float zoom = colH / localH;
             var roster = UxDraw.Snap(new Rect(body.x, body.y, g.Col, colH));
             var profile = UxDraw.Snap(new Rect(body.xMax - g.Col, body.y, g.Col, colH));
-            var middle = Rect.MinMaxRect(roster.xMax + UxSdSep, body.y, profile.x - UxSdSep, body.yMax);
+            var middle = UnityEngine.Rect.MinMaxRect(roster.xMax + UxSdSep, body.y, profile.x - UxSdSep, body.yMax);
             string enterLabel = csBusy ? "ENTERING..." : "ENTER THE WORLD";
             float enterW = Mathf.Clamp(UxFont.DisplayWidth(enterLabel, 2.67f) + UxSdBar, 240f, Mathf.Min(middle.width - 8f, 420f));
             var enterRect = UxDraw.Snap(new Rect(middle.center.x - enterW / 2f, body.yMax - UxTabsButtonH - 4f, enterW, UxTabsButtonH));
-            var stage = Rect.MinMaxRect(middle.x, body.y, middle.xMax, enterRect.y - 4f);
+            var stage = UnityEngine.Rect.MinMaxRect(middle.x, body.y, middle.xMax, enterRect.y - 4f);
             SelectionRecord("stage", stage);
             if (selected != null)
             {
@@ -531,7 +531,7 @@ namespace Jalsafen
             g.Gap = g.Compact ? 6 : 8;
             var c = g.Content;
             g.Bar = UxDraw.Snap(new Rect(c.x, c.y, c.width, barH));
-            g.Body = UxDraw.Snap(Rect.MinMaxRect(c.x, g.Bar.yMax + g.Gap + (g.Compact ? 0 : 2), c.xMax, c.yMax));
+            g.Body = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(c.x, g.Bar.yMax + g.Gap + (g.Compact ? 0 : 2), c.xMax, c.yMax));
             g.Frame = UxDraw.Snap(new Rect(c.x - 6f, c.y - g.Vm / 2f, c.width + UxSdSep, c.height + g.Vm));
             // The default column is 27% of body width, clamped to 168 (compact) or 196 up to 240.
             g.Col = Mathf.Round(Mathf.Clamp(g.Body.width * 0.27f, g.Compact ? 168 : 196, 240f));

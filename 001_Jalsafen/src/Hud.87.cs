@@ -227,7 +227,7 @@ namespace Jalsafen
             float gap = g.Compact ? 6f : 8f;
             Rect roster = new Rect(body.x, body.y, g.Col, body.height);
             Rect profile = new Rect(body.xMax - g.Col, body.y, g.Col, body.height);
-            Rect centre = Rect.MinMaxRect(roster.xMax + gap, body.y, profile.x - gap, body.yMax);
+            Rect centre = UnityEngine.Rect.MinMaxRect(roster.xMax + gap, body.y, profile.x - gap, body.yMax);
 
             bool can = !modal && !csBusy;
             UxHeroBar(g, true, can, can, out Rect manageHit, out Rect signHit);
@@ -246,7 +246,7 @@ namespace Jalsafen
             Rect ctaHit = UxMetrics.Hit(cta);
             // The stage fills the centre column from the top of the body down to 4 above the
             // button.
-            Rect stage = Rect.MinMaxRect(centre.x, body.y, centre.xMax, cta.y - 4f);
+            Rect stage = UnityEngine.Rect.MinMaxRect(centre.x, body.y, centre.xMax, cta.y - 4f);
 
             SelectionRecord("stage", stage);
 
@@ -427,7 +427,7 @@ namespace Jalsafen
                 {
                     // The hint sits to the right of the two tabs, in the space a third tab would
                     // take.
-                    UxFont.Text(Rect.MinMaxRect(col.x + pad + 2f * (tabW + 6f), tabY,
+                    UxFont.Text(UnityEngine.Rect.MinMaxRect(col.x + pad + 2f * (tabW + 6f), tabY,
                         col.xMax - pad, tabY + tabH),
                         "VIP slots", 13, UxTokens.Muted, TextAnchor.MiddleLeft, false, 13);
                 }
@@ -548,7 +548,7 @@ namespace Jalsafen
                 float markX = r.x + UxSdSep;
                 UxHeroParts.Pixels(markX, Mathf.Round(r.center.y - markR.y / 2f),
                     plusMark, plusStep);
-                UxHeroParts.Display(Rect.MinMaxRect(markX + markR.x + 10f, r.y,
+                UxHeroParts.Display(UnityEngine.Rect.MinMaxRect(markX + markR.x + 10f, r.y,
                     r.xMax - 8f, r.yMax), "NEW HERO", titleStep,
                     plus ? UxTokens.Ivory : UxTokens.Muted, TextAnchor.MiddleLeft);
                 if (UxHeroTap(hit, input))
@@ -811,7 +811,7 @@ namespace Jalsafen
             UxHeroParts.Pixels(markX, Mathf.Round(petRow.center.y - pawR.y / 2f),
                 paw, markStep);
             float valueX = markX + markColW + 10f;
-            UxHeroParts.TwoRuns(Rect.MinMaxRect(valueX, petRow.y, maxX, petRow.yMax),
+            UxHeroParts.TwoRuns(UnityEngine.Rect.MinMaxRect(valueX, petRow.y, maxX, petRow.yMax),
                 "Pip", UxTokens.Ivory, true, Loc.T(UxHeroPetKind(selected)), false,
                 compact ? 14 : 15, 13);
             y += stroke;

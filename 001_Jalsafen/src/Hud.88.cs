@@ -130,7 +130,7 @@ namespace Jalsafen {
         Rect body = g.Body;
         float gutter = compactSheet ? 6 : 8;
         Rect roster = new Rect(body.x, body.y, g.Col, body.height);
-        Rect detail = Rect.MinMaxRect(
+        Rect detail = UnityEngine.Rect.MinMaxRect(
             roster.xMax + gutter,
             body.y,
             body.xMax,
@@ -155,8 +155,8 @@ namespace Jalsafen {
       // the profile column gets the rest.
       float actionWing = Mathf.Round(Mathf.Clamp(d.width * 0.38f, UxDhudWing, 240f));
       float divider = d.xMax - pad - actionWing;
-      Rect profile = Rect.MinMaxRect(d.x + pad, d.y + pad, divider - pad, d.yMax - pad);
-      Rect action = Rect.MinMaxRect(divider + pad, d.y + pad, d.xMax - pad, d.yMax - pad);
+      Rect profile = UnityEngine.Rect.MinMaxRect(d.x + pad, d.y + pad, divider - pad, d.yMax - pad);
+      Rect action = UnityEngine.Rect.MinMaxRect(divider + pad, d.y + pad, d.xMax - pad, d.yMax - pad);
       UxDraw.VLine(divider, d.y + pad, d.yMax - pad, UxTokens.Steel);
 
       float line = Mathf.Ceil(UxFont.LineHeight(13, false));
@@ -270,7 +270,7 @@ namespace Jalsafen {
     void UxHeroFact(Rect r, Texture2D icon, float iconT, string text, int size) {
       Vector2 box = UxHeroParts.Size(icon, iconT);
       UxHeroParts.Pixels(r.x + 2f, Mathf.Round(r.center.y - box.y / 2f), icon, iconT);
-      UxFont.Text(Rect.MinMaxRect(r.x + 2f + Mathf.Max(box.x, UxSdSep) + 8f, r.y,
+      UxFont.Text(UnityEngine.Rect.MinMaxRect(r.x + 2f + Mathf.Max(box.x, UxSdSep) + 8f, r.y,
                                   r.xMax, r.yMax), text, size, UxTokens.Ivory,
                   TextAnchor.MiddleLeft, false, 13);
     }
@@ -285,7 +285,7 @@ namespace Jalsafen {
       int titleSize = compact ? 14 : 15;
       float titleH = Mathf.Max(iconBox.y, Mathf.Ceil(UxFont.LineHeight(titleSize, true)));
       UxHeroParts.Pixels(area.x, Mathf.Round(y + titleH / 2f - iconBox.y / 2f), shield, iconScale);
-      UxFont.Text(Rect.MinMaxRect(area.x + iconBox.x + 8f, y, area.xMax, y + titleH),
+      UxFont.Text(UnityEngine.Rect.MinMaxRect(area.x + iconBox.x + 8f, y, area.xMax, y + titleH),
                   ok ? "Your heroes are protected" : "Protect your heroes", titleSize,
                   ok ? UxTokens.Success : UxTokens.Ivory, TextAnchor.MiddleLeft, true, 13);
       y += titleH + 4f;
@@ -533,7 +533,7 @@ namespace Jalsafen {
       Rect chip = UxDraw.Snap(new Rect(close.x - UxSdSep - chipW, cy - 20f, chipW, 40f));
       UxVipDeskParts.Chip(chip, false);
       UxDraw.PixelsCentered(new Vector2(chip.x + 14f + coin.x / 2f, chip.center.y), "coin", coinScale);
-      UxFont.Text(Rect.MinMaxRect(chip.x + 14f + coin.x + 8f, chip.y, chip.xMax - 10f, chip.yMax),
+      UxFont.Text(UnityEngine.Rect.MinMaxRect(chip.x + 14f + coin.x + 8f, chip.y, chip.xMax - 10f, chip.yMax),
                   Loc.Raw(gold), 20, UxTokens.Ivory, TextAnchor.MiddleLeft, true, 14);
 
       Rect auto = UxInvDeskAutoRect(chip.x - UxSdSep, cy);

@@ -41,7 +41,7 @@ namespace Jalsafen
             GUI.color = gcol;
             // Non-VIP buttons reserve room on the right so the label does not run under the VIP
             // tag.
-            UxVipDeskParts.Display(Rect.MinMaxRect(ar.x + 14f + gw + 10f, ar.y, ar.xMax - 8f - (vip ? 0f : UxDesk3Parts.VipTagReserve()), ar.yMax), "AUTO-SELL", 1.75f, sell ? UxTokens.GoldHi : vip ? UxTokens.Ivory : UxTokens.Muted, TextAnchor.MiddleLeft, true);
+            UxVipDeskParts.Display(UnityEngine.Rect.MinMaxRect(ar.x + 14f + gw + 10f, ar.y, ar.xMax - 8f - (vip ? 0f : UxDesk3Parts.VipTagReserve()), ar.yMax), "AUTO-SELL", 1.75f, sell ? UxTokens.GoldHi : vip ? UxTokens.Ivory : UxTokens.Muted, TextAnchor.MiddleLeft, true);
             if (!vip) UxDesk3Parts.VipTag(ar);
             if (ar.Contains(mouse))
             {

@@ -89,7 +89,7 @@ namespace Jalsafen {
             float uxTopH = compact ? 44f : MobileTouch;
             float uxTopGap = compact ? 6 : 8;                                    // Gap between top bar and body, so the two read as two, not one.
             var uxInvTop = UxDraw.Snap(new Rect(ccontent.x, ccontent.y, ccontent.width, uxTopH));
-            var uxInvBody = UxDraw.Snap(Rect.MinMaxRect(ccontent.x, uxInvTop.yMax + uxTopGap, ccontent.xMax, ccontent.yMax));
+            var uxInvBody = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(ccontent.x, uxInvTop.yMax + uxTopGap, ccontent.xMax, ccontent.yMax));
             var uxIvVis = UxDraw.Snap(new Rect(ccontent.x - 6, ccontent.y - cdock / 2f, ccontent.width + UxSdSep, ccontent.height + cdock));     // The frame's own outer edge.
             float bodyPad = compact ? 6 : 8;
             float colGap = compact ? 4 : 8;
@@ -112,7 +112,7 @@ namespace Jalsafen {
             // if the floor exceeds it.
             float uxSideW = Mathf.Round(Mathf.Clamp(ccontent.width * 0.36f, bodyPad * 2f + uxRailS * 2f + colGap * 2f + uxCaptionW, ccontent.width * 0.46f));
             var uxSide = UxDraw.Snap(new Rect(uxInvBody.x, uxInvBody.y, uxSideW, uxInvBody.height));
-            var uxMain = UxDraw.Snap(Rect.MinMaxRect(uxSide.xMax + sideGap, uxInvBody.y, uxInvBody.xMax, uxInvBody.yMax));
+            var uxMain = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(uxSide.xMax + sideGap, uxInvBody.y, uxInvBody.xMax, uxInvBody.yMax));
             // Stored in canvas units, so it is without the safe-frame offset. It is reset to -1
             // when the close completes.
             uxInvCardLeft = uxMain.x - sfo.x;     // The card's own left edge in canvas units.
@@ -293,7 +293,7 @@ namespace Jalsafen {
             if (uxA && AutoSell.On && !uxAO) UnityEngine.GUI.color = new Color(1f, 1f, 1f, uxSaveC.a * 0.6f);   // ON but not running: dimmed
             UxInventoryParts.Icon(new Vector2(uxPillR.x + 10f + uxGS / 2f, uxPillR.center.y), !uxA || AutoSell.On ? "gemgold" : "gemoff", uxEmb);
             UnityEngine.GUI.color = uxSaveC;
-            UxFont.Display(Rect.MinMaxRect(uxPillR.x + 10f + uxGS + 6f, uxPillR.y, uxPillR.xMax - 8, uxPillR.yMax), "AUTO-SELL", uxSmall, UxInventoryParts.Faded(uxAO ? UxTokens.GoldHi : uxA ? UxTokens.Ivory : UxTokens.Muted), TextAnchor.MiddleLeft, true, 1f);
+            UxFont.Display(UnityEngine.Rect.MinMaxRect(uxPillR.x + 10f + uxGS + 6f, uxPillR.y, uxPillR.xMax - 8, uxPillR.yMax), "AUTO-SELL", uxSmall, UxInventoryParts.Faded(uxAO ? UxTokens.GoldHi : uxA ? UxTokens.Ivory : UxTokens.Muted), TextAnchor.MiddleLeft, true, 1f);
             if (!uxA) UxInventoryParts.VipTag(uxPillR);
             // A tap opens the auto-sell window even without VIP.
             if (UxInvClick(cHit)) { autoOpen = true; autoOpenT = 0; Sfx.Play("ui", 0.5f, 0.08f); }
@@ -303,7 +303,7 @@ namespace Jalsafen {
             UxDraw.Chamfer(uxCredR, UxTokens.Navy900, uxPL * 2);
             UxDraw.ChamferOutline(uxCredR, UxTokens.Steel, uxPL);
             UxDraw.PixelsCentered(new Vector2(uxCredR.x + 10f + uxCoinSize.x / 2f, uxCredR.center.y), "coin", uxCoinS);
-            UxFont.Text(Rect.MinMaxRect(uxCredR.x + 10f + uxCoinSize.x + 8f, uxCredR.y, uxCredR.xMax - 8, uxCredR.yMax), Loc.Raw(uxGold), uxSZ, UxTokens.Ivory, TextAnchor.MiddleLeft, true, 13);
+            UxFont.Text(UnityEngine.Rect.MinMaxRect(uxCredR.x + 10f + uxCoinSize.x + 8f, uxCredR.y, uxCredR.xMax - 8, uxCredR.yMax), Loc.Raw(uxGold), uxSZ, UxTokens.Ivory, TextAnchor.MiddleLeft, true, 13);
         }
 
         // The hint card under the control that set uxInvHint.

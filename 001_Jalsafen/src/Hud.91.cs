@@ -36,19 +36,19 @@ namespace Jalsafen {
                 // and leaves room for the bars icon.
                 float seam = nr - gw - 6f;
                 UxDraw.VLine(seam, r.y + 8f, r.yMax - 8f, UxTokens.Steel);
-                UxFont.Text(Rect.MinMaxRect(nl, r.y + 3f, seam - 6f, r.y + 23f), Loc.Raw(ll), 14, UxTokens.Ivory, TextAnchor.MiddleLeft, true);
-                UxFont.Text(Rect.MinMaxRect(nl, r.y + 22f, seam - 6f, r.yMax - 3f), p.kit.Title, 13, ca, TextAnchor.MiddleLeft);
-                UxFont.Text(Rect.MinMaxRect(seam + 6f, r.y + 2f, nr, r.y + 23f), Loc.Raw(gs), 15, UxTokens.Violet300, TextAnchor.MiddleCenter, true);
-                UxFont.TextFirstFit(Rect.MinMaxRect(seam + 4f, r.y + 22f, nr + 2f, r.yMax - 3f),
+                UxFont.Text(UnityEngine.Rect.MinMaxRect(nl, r.y + 3f, seam - 6f, r.y + 23f), Loc.Raw(ll), 14, UxTokens.Ivory, TextAnchor.MiddleLeft, true);
+                UxFont.Text(UnityEngine.Rect.MinMaxRect(nl, r.y + 22f, seam - 6f, r.yMax - 3f), p.kit.Title, 13, ca, TextAnchor.MiddleLeft);
+                UxFont.Text(UnityEngine.Rect.MinMaxRect(seam + 6f, r.y + 2f, nr, r.y + 23f), Loc.Raw(gs), 15, UxTokens.Violet300, TextAnchor.MiddleCenter, true);
+                UxFont.TextFirstFit(UnityEngine.Rect.MinMaxRect(seam + 4f, r.y + 22f, nr + 2f, r.yMax - 3f),
                     new[] { "Gear Score", "Power" }, 13, UxTokens.Muted, TextAnchor.MiddleCenter);
             } else {
                 // In the narrow layout the level width is measured first, so the power text can
                 // take whatever space is left.
                 float ln = Mathf.Ceil(UxFont.Width(ll, 14, true)) + 2f;
                 UxFont.Text(new Rect(nl, r.y + 3f, ln, 20f), Loc.Raw(ll), 14, UxTokens.Ivory, TextAnchor.MiddleLeft, true);
-                UxFont.TextFirstFit(Rect.MinMaxRect(nl + ln + 6f, r.y + 3f, nr, r.y + 23f),
+                UxFont.TextFirstFit(UnityEngine.Rect.MinMaxRect(nl + ln + 6f, r.y + 3f, nr, r.y + 23f),
                     new[] { Loc.Raw(Loc.T("Power") + " " + gs), Loc.Raw(gs) }, 14, UxTokens.Violet300, TextAnchor.MiddleRight, true);
-                UxFont.Text(Rect.MinMaxRect(nl, r.y + 22f, nr, r.yMax - 3f), p.kit.Title, 13, ca, TextAnchor.MiddleLeft);
+                UxFont.Text(UnityEngine.Rect.MinMaxRect(nl, r.y + 22f, nr, r.yMax - 3f), p.kit.Title, 13, ca, TextAnchor.MiddleLeft);
             }
             // Opening the stats view closes the wardrobe, so the two are never open together.
             if (UxInvClick(r)) { invStats = !invStats; if (invStats) wardrobeOpen = false; Sfx.Play("ui", 0.5f, 0.08f); }
@@ -84,7 +84,7 @@ namespace Jalsafen {
                 if (ticon) ItemIconFx16.Draw(ir, ticon, it);
                 // plate always has a value here, because it was set whenever it is not null.
                 Color gc = plate.Value;
-                if (it.rarity >= Rarity.Gold) {
+                if (it.rarity >= Rarity.Legendary) {
                     // The low 8 bits of the hash spread the start phase over 0 to 1, so gold items
                     // in one row do not walk in step.
                     float phase = ((it.GetHashCode() & 255) / 255f);  // decorrelate the row
@@ -102,7 +102,7 @@ namespace Jalsafen {
                         UxDraw.Fill(new Rect(ep.x - es / 2f, ep.y - es / 2f, es, es), ek);
                     }
                 }
-                if (it.power != PowerKind.None) {        // power diamond, drawn as a cut diamond
+                if (it.power != Power.None) {        // power diamond, drawn as a cut diamond
                     Color pw = Loot.Def(it.power).color; pw.a = 1f;
                     Vector2 dc = new Vector2(r.x + 9f, r.yMax - 10f - footer);
                     UxInventoryParts.Diamond(dc, 4f, UxTokens.Navy900);
@@ -152,7 +152,7 @@ namespace Jalsafen {
         // it, and the sheet under that.
         void UxInvItems(Player p, Rect right, bool compact, bool stashHere, bool stashDeposit, bool reduce, float alpha, Event e) {
             UxDraw.Panel(right, compact ? 1f : 1.25f);
-            Rect box = Rect.MinMaxRect(right.x + 6f, right.y + 6f, right.xMax - 6f, right.yMax - 6f);
+            Rect box = UnityEngine.Rect.MinMaxRect(right.x + 6f, right.y + 6f, right.xMax - 6f, right.yMax - 6f);
             // Tabs row on top; the grid takes as many rows and columns as fit at the slot pitch,
             // shrinking the cells rather than blanking the grid.
             const float slot = UxSdBar, pitch = UxTabsButtonH;
@@ -169,7 +169,7 @@ namespace Jalsafen {
             Rect row = new Rect(box.x, box.y, box.width, 44f);
             Rect g = UxDraw.Snap(new Rect(box.x + Mathf.Floor((box.width - gw) / 2f), row.yMax + 4f, gw, gh));
             // The sheet strip closing the panel, under the grid.
-            Rect note = UxDraw.Snap(Rect.MinMaxRect(box.x, g.yMax + 4f, box.xMax, box.yMax));
+            Rect note = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(box.x, g.yMax + 4f, box.xMax, box.yMax));
             bool showStash = invStashTab;
             List<Item> src = showStash ? p.inv.stash : p.inv.bag;
             // Bag pages are 30 slots each, rounded up from the bag count: 31 items give 2 pages of

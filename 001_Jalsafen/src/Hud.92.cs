@@ -326,7 +326,7 @@ namespace Jalsafen
             // The button is sized to its word's real width.
             float doneW = Mathf.Max(UxSdBar, Mathf.Ceil(UxFont.DisplayWidth("DONE", 1.25f) + 24f));
             Rect done = UxDraw.Snap(new Rect(rin.xMax - doneW, rin.y + 2f, doneW, barH - 4f));
-            UxFont.Display(Rect.MinMaxRect(rin.x + 6f + gsz.x + 6f, rin.y, done.x - 8f, rin.y + barH), title, compact ? 1.75f : 2f, UxInventoryParts.Faded(UxTokens.Ivory), TextAnchor.MiddleLeft, true, 1.25f);
+            UxFont.Display(UnityEngine.Rect.MinMaxRect(rin.x + 6f + gsz.x + 6f, rin.y, done.x - 8f, rin.y + barH), title, compact ? 1.75f : 2f, UxInventoryParts.Faded(UxTokens.Ivory), TextAnchor.MiddleLeft, true, 1.25f);
             UxDraw.HLine(rin.x, rin.xMax, rin.y + barH + 2f, UxTokens.Steel);
             bottom = rin.y + barH + 6f;
             return done;
@@ -337,7 +337,7 @@ namespace Jalsafen
         {
             UxDraw.Panel(right, compact ? 1f : 1.25f);
 
-            Rect rc = Rect.MinMaxRect(right.x + 6f, right.y + 6f, right.xMax - 6f, right.yMax - 6f);
+            Rect rc = UnityEngine.Rect.MinMaxRect(right.x + 6f, right.y + 6f, right.xMax - 6f, right.yMax - 6f);
             float bgTop;
             Rect done = UxInvViewTitle(rc, "CHARACTER", compact, out bgTop);
             Rect doneB = UxMetrics.Hit(done);
@@ -356,7 +356,7 @@ namespace Jalsafen
             Mathf.RoundToInt(p.FirePct * 100f) + " / " + Mathf.RoundToInt(p.FrostPct * 100f) + " / " + Mathf.RoundToInt(p.ArcanePct * 100f) + "%",
             "+" + Mathf.RoundToInt(p.GoldFind) + "%", "+" + Mathf.RoundToInt(p.MagicFind) + "%",
         };
-            Rect body = Rect.MinMaxRect(rc.x, bgTop, rc.xMax, rc.yMax);
+            Rect body = UnityEngine.Rect.MinMaxRect(rc.x, bgTop, rc.xMax, rc.yMax);
             // Two columns whenever the panel is wide enough.
             int cols = body.width >= 340f ? 2 : 1;
             // Rounds up: 13 stats in 2 columns make 7 rows, filled column by column.
@@ -382,14 +382,14 @@ namespace Jalsafen
         void UxInvWardrobe(Player p, Rect right, bool compact)
         {
             UxDraw.Panel(right, compact ? 1f : 1.25f);
-            Rect rc = Rect.MinMaxRect(right.x + 6f, right.y + 6f, right.xMax - 6f, right.yMax - 6f);
+            Rect rc = UnityEngine.Rect.MinMaxRect(right.x + 6f, right.y + 6f, right.xMax - 6f, right.yMax - 6f);
             float bodyTop;
             Rect done = UxInvViewTitle(rc, "WARDROBE", compact, out bodyTop);
             Rect doneB = UxMetrics.Hit(done);
             UxDraw.Button(done, "DONE", UxDraw.Kind.Secondary, UxInvState(doneB, true), 1.25f);
             if (UxInvClick(doneB)) { wardrobeOpen = false; Sfx.Play("ui", 0.5f); return; }
 
-            Rect body = Rect.MinMaxRect(rc.x, bodyTop, rc.xMax, rc.yMax);
+            Rect body = UnityEngine.Rect.MinMaxRect(rc.x, bodyTop, rc.xMax, rc.yMax);
             // A tall panel keeps one column with the caption beside each row; a short
             // one splits into two columns with the caption above.
             bool tall = body.height >= 264f;
@@ -468,7 +468,7 @@ namespace Jalsafen
                 // The empty hint only shows when there are no looks at all, not when they merely
                 // don't fit.
                 if (shown == 0 && (poses == null || poses.Count == 0))
-                    UxFont.Text(Rect.MinMaxRect(cx + 4f, y, lane.xMax - 4f, y + 44f), "Looks you find land here", 13, UxTokens.Muted, TextAnchor.MiddleLeft, false, 13);
+                    UxFont.Text(UnityEngine.Rect.MinMaxRect(cx + 4f, y, lane.xMax - 4f, y + 44f), "Looks you find land here", 13, UxTokens.Muted, TextAnchor.MiddleLeft, false, 13);
             }
         }
 
@@ -611,7 +611,7 @@ namespace Jalsafen
                 textRight = head.xMax - pagerW - UxSdSep;
             }
             if (!string.IsNullOrEmpty(text))
-                UxFont.Text(Rect.MinMaxRect(head.x + 2f, head.y, textRight, head.yMax), text, 15, ink, TextAnchor.MiddleLeft, true, 13);
+                UxFont.Text(UnityEngine.Rect.MinMaxRect(head.x + 2f, head.y, textRight, head.yMax), text, 15, ink, TextAnchor.MiddleLeft, true, 13);
             return page;
         }
 

@@ -90,16 +90,16 @@ namespace Jalsafen
             float tabsH = compact ? 44f : MobileTouch;
             float gapH = compact ? 6f : 8f;
             Rect toolbar = UxDraw.Snap(new Rect(content.x, content.y, content.width, tabsH));
-            Rect below = UxDraw.Snap(Rect.MinMaxRect(content.x, toolbar.yMax + gapH, content.xMax, content.yMax));
+            Rect below = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(content.x, toolbar.yMax + gapH, content.xMax, content.yMax));
             UxDraw.HLine(surface.Frame.x, surface.Frame.xMax, toolbar.yMax + gapH / 2f, UxTokens.Steel);
 
             // The rail takes about a fifth of the width, held between 132 and 200 px; for example
             // a 900 px content gives 175.5, rounded to 176.
             float railW = Mathf.Round(Mathf.Clamp(content.width * 0.195f, 132f, 200f));
             Rect rail = UxDraw.Snap(new Rect(below.x, below.y, railW, below.height));
-            Rect stage = UxDraw.Snap(Rect.MinMaxRect(rail.xMax + gapH, below.y, below.xMax, below.yMax));
+            Rect stage = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(rail.xMax + gapH, below.y, below.xMax, below.yMax));
             float inset = compact ? 6f : 10f;
-            Rect inner = UxDraw.Snap(Rect.MinMaxRect(stage.x + inset, stage.y + inset, stage.xMax - inset, stage.yMax - inset));
+            Rect inner = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(stage.x + inset, stage.y + inset, stage.xMax - inset, stage.yMax - inset));
 
             float titlePx = compact ? 2f : 2.67f;
             float eyebrowPx = compact ? 1.25f : 1.5f;
@@ -202,7 +202,7 @@ namespace Jalsafen
             float headH = compact ? VipGlyphPitch07 : 36f;
             float gap = compact ? 6f : 8f;
             head = new Rect(inner.x, inner.y, inner.width, headH);
-            area = Rect.MinMaxRect(inner.x, inner.y + headH + gap, inner.xMax, inner.yMax);
+            area = UnityEngine.Rect.MinMaxRect(inner.x, inner.y + headH + gap, inner.xMax, inner.yMax);
         }
 
         int UxJrFeats(Player p, Rect inner, bool compact, int page)

@@ -151,7 +151,7 @@ namespace Jalsafen
             UxFont.Display(new Rect(bar.x + 2f, bar.y, statsRight - bar.x, compact ? 18 : 22), total, compact ? 1.75f : 2f, UxTokens.Gold, TextAnchor.MiddleLeft, true, 1.25f);
             UxFont.Text(new Rect(bar.x + 2f, bar.y + (compact ? 20 : 24), statsRight - bar.x, 16), stats, 13, UxTokens.Muted);
 
-            var list = Rect.MinMaxRect(inner.x, bar.yMax + barGap, inner.xMax, inner.yMax);
+            var list = UnityEngine.Rect.MinMaxRect(inner.x, bar.yMax + barGap, inner.xMax, inner.yMax);
             // With no hits logged, every column would be empty, so one hint replaces all three.
             if (CombatLog.Hits == 0) { UxFont.Text(list, "Hit something - the numbers fill in as you fight.", 15, UxTokens.Muted, TextAnchor.MiddleCenter); return; }
             float colW = (list.width - barGap * 2f) / 3f;
@@ -210,7 +210,7 @@ namespace Jalsafen
             float asideW = Mathf.Round(Mathf.Clamp(inner.width * (desk ? 0.30f : 0.32f), compact ? 150 : 170, desk ? 340 : 230));
             var aside = UxDraw.Snap(new Rect(inner.xMax - asideW, inner.y, asideW, inner.height));
             Rect header, board;
-            UxJrSplit(UxDraw.Snap(Rect.MinMaxRect(inner.x, inner.y, aside.x - gap, inner.yMax)), compact, out header, out board);
+            UxJrSplit(UxDraw.Snap(UnityEngine.Rect.MinMaxRect(inner.x, inner.y, aside.x - gap, inner.yMax)), compact, out header, out board);
 
             float colMin = compact ? 140 : (desk ? 170 : 110);
             // Sets how many tier columns fit, never fewer than 1 or more than the tier count.

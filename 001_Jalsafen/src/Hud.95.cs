@@ -69,7 +69,7 @@ namespace Jalsafen
             float headH = compact ? 44f : MobileTouch;
             float vRow = compact ? 6 : 8;
             Rect head = UxDraw.Snap(new Rect(area.x, area.y, area.width, headH));
-            Rect body = UxDraw.Snap(Rect.MinMaxRect(area.x, head.yMax + vRow, area.xMax, area.yMax));
+            Rect body = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(area.x, head.yMax + vRow, area.xMax, area.yMax));
             UxDraw.HLine(s.Frame.x, s.Frame.xMax, head.yMax + vRow / 2f, UxTokens.Steel);
 
             int cost = Curio.Cost(p.level);
@@ -98,10 +98,10 @@ namespace Jalsafen
             bool portraitOn = body.width >= 700f;
             float pw = portraitOn ? Mathf.Round(Mathf.Clamp(body.width * 0.2f, 140f, 220f)) : 0f;
             Rect portraitR = UxDraw.Snap(new Rect(body.x, body.y, pw, body.height));
-            Rect detailR = UxDraw.Snap(Rect.MinMaxRect(body.xMax - detailW, body.y, body.xMax, body.yMax));
+            Rect detailR = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(body.xMax - detailW, body.y, body.xMax, body.yMax));
             // The desk fills whatever lies between the portrait (or the body's left edge) and the
             // detail column, with one vRow gap on each side.
-            Rect deskBR = UxDraw.Snap(Rect.MinMaxRect(portraitOn ? portraitR.xMax + vRow : body.x, body.y, detailR.x - vRow, body.yMax));
+            Rect deskBR = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(portraitOn ? portraitR.xMax + vRow : body.x, body.y, detailR.x - vRow, body.yMax));
             UxSocialParts.PhoneBar(head, closeR, "ORRIN'S CURIOS", compact ? 2f : 2.67f, UxJState(closeHit, true), compact, goldBR.x);
             UxPanelsParts.Gold(goldBR, goldTxt, gFs, gs, UxTokens.Ivory);
             UxSettingsParts.CloseButton(goldR, UxJState(goldHit, true), compact);
@@ -129,7 +129,7 @@ namespace Jalsafen
             }
 
             // Tab panel — Gamble and Reforge share the detail column, and a Tab change fades old→new over 0.12 s.
-            Rect panel = UxDraw.Snap(Rect.MinMaxRect(deskBR.x, tabList.yMax + vRow, deskBR.xMax, deskBR.yMax));
+            Rect panel = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(deskBR.x, tabList.yMax + vRow, deskBR.xMax, deskBR.yMax));
             int show = uxOrShownTab;
             Color pre = GUI.color;
             // During a tab crossfade the first half fades the old tab out and the second half
@@ -233,7 +233,7 @@ namespace Jalsafen
             UxDraw.Card(r, false, compact ? 1f : 1.25f);
             float pad = compact ? 8 : 12;
             float gap = compact ? 5 : 8;
-            Rect inner = UxDraw.Snap(Rect.MinMaxRect(r.x + pad, r.y + pad, r.xMax - pad, r.yMax - pad));
+            Rect inner = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(r.x + pad, r.y + pad, r.xMax - pad, r.yMax - pad));
             float y = inner.y;
             float cTitle = compact ? 20 : 26;
             // Gamble detail leads with the slot name as a gem title.
@@ -283,7 +283,7 @@ namespace Jalsafen
             // The AUTO strip takes the bottom 44 pt of the panel; the slot grid fills the rest, one gap above it.
             float actionH = 44f;
             Rect stageRow = UxDraw.Snap(new Rect(area.x, area.yMax - actionH, area.width, actionH));
-            Rect grid = Rect.MinMaxRect(area.x, area.y, area.xMax, stageRow.y - gap);
+            Rect grid = UnityEngine.Rect.MinMaxRect(area.x, area.y, area.xMax, stageRow.y - gap);
             float cw = (grid.width - g * 3f) / 4f;
             float ch = (grid.height - g) / 2f;
             int sel = uxOrPick[1];
@@ -324,7 +324,7 @@ namespace Jalsafen
                         float ic = Mathf.Min(28f, c.height - UxPauseSessionTitle);
                         Rect iconR = UxDraw.Snap(new Rect(c.x + 6, c.y + 5, ic, ic));
                         UxOrItemIcon(iconR, eq, p, bright);
-                        UxFont.Text(Rect.MinMaxRect(iconR.xMax + 4, iconR.y, c.xMax - 5, iconR.yMax), Loc.Raw(pct), 13, q >= 0f ? qc : UxTokens.Muted, TextAnchor.MiddleRight, true, 13);
+                        UxFont.Text(UnityEngine.Rect.MinMaxRect(iconR.xMax + 4, iconR.y, c.xMax - 5, iconR.yMax), Loc.Raw(pct), 13, q >= 0f ? qc : UxTokens.Muted, TextAnchor.MiddleRight, true, 13);
                         if (q >= 0f) UxJournalParts.ThinBar(new Rect(c.x + 6, c.yMax - 10, c.width - 12, 5), q, qc);
                     }
                     else
@@ -364,7 +364,7 @@ namespace Jalsafen
             UxDraw.Card(r, false, compact ? 1f : 1.25f);
             float pad = compact ? 8 : 12;
             float gap = compact ? 5 : 8;
-            Rect inner = UxDraw.Snap(Rect.MinMaxRect(r.x + pad, r.y + pad, r.xMax - pad, r.yMax - pad));
+            Rect inner = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(r.x + pad, r.y + pad, r.xMax - pad, r.yMax - pad));
             Item eq = p.inv.Equipped((Slot)slot);
             float q = eq != null ? Loot.AvgRollQuality(eq) : -1f;
             float y = inner.y;
@@ -400,7 +400,7 @@ namespace Jalsafen
             Rect priceR = new Rect(inner.x, actionR.y - gap - priceH, inner.width, priceH);
             UxPanelsParts.Price(priceR, RegionHudCount(rcost), compact ? 15 : 17, compact ? 1.25f : 1.5f, raff ? UxTokens.Gold : UxTokens.Danger, true);
             // The last-reroll flash is a readout, not an ornament: which item was rerolled, before → after quality, so the player can judge whether re-rolling is worth what it costs.
-            Rect flash = Rect.MinMaxRect(inner.x, y, inner.xMax, priceR.y - gap);
+            Rect flash = UnityEngine.Rect.MinMaxRect(inner.x, y, inner.xMax, priceR.y - gap);
             if (Time.unscaledTime - reforgeShowT < 4f && reforgeName != null)
             {
                 // An unchanged quality counts as better.
@@ -501,7 +501,7 @@ namespace Jalsafen
                 }
                 else OpenVip(1);
             }
-            Rect caption = Rect.MinMaxRect(tog.xMax + g, r.y, r.xMax, r.yMax);
+            Rect caption = UnityEngine.Rect.MinMaxRect(tog.xMax + g, r.y, r.xMax, r.yMax);
             if (!vip)
             {
                 UxPanelsParts.Para(new Rect(caption.x, r.y + 4, caption.width, r.height - 4), "Reforge on repeat until the roll you want - VIP", 13, UxTokens.Muted, TextAnchor.UpperLeft, 2, false);
@@ -526,7 +526,7 @@ namespace Jalsafen
                 if (autoTarget > 0.501f && UxJClick(UxMetrics.Hit(minusR))) autoTarget = Mathf.Max(0.5f, autoTarget - 0.05f);
                 if (autoTarget < 0.999f && UxJClick(UxMetrics.Hit(plusR))) autoTarget = Mathf.Min(1f, autoTarget + 0.05f);
                 // Click to step the budget cap to the next share of the player's gold.
-                Rect budgetR = UxDraw.Snap(Rect.MinMaxRect(targetR.xMax + g, r.y, caption.xMax, r.yMax));
+                Rect budgetR = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(targetR.xMax + g, r.y, caption.xMax, r.yMax));
                 string budget = Mathf.RoundToInt(AutoBudget[autoBudgetStep] * 100) + "% · " + RegionHudCount(aBudget);
                 UxPanelsParts.CaptionButton(budgetR, "spend up to", budget, UxTokens.Gold, UxJState(budgetR, true));
                 // Each click moves to the next budget share and wraps from the last back to the
@@ -539,7 +539,7 @@ namespace Jalsafen
             float curQ = Loot.AvgRollQuality(autoItem);
             float stopW = UxPnButtonWidth("STOP", toggleScale, 88);
             Rect stopR = UxDraw.Snap(new Rect(caption.xMax - stopW, r.y, stopW, r.height));
-            UxFont.Text(Rect.MinMaxRect(caption.x, r.y, stopR.x - g, r.yMax), autoTries + " tries  " + autoSpent + " gold  " + Mathf.RoundToInt(curQ * 100) + "%", 13, UxTokens.Success, TextAnchor.MiddleLeft, true, 13);
+            UxFont.Text(UnityEngine.Rect.MinMaxRect(caption.x, r.y, stopR.x - g, r.yMax), autoTries + " tries  " + autoSpent + " gold  " + Mathf.RoundToInt(curQ * 100) + "%", 13, UxTokens.Success, TextAnchor.MiddleLeft, true, 13);
             if (UxPnButton(stopR, "STOP", UxDraw.Kind.Danger, true, toggleScale)) StopAutoReforge(p);
         }
     }

@@ -338,7 +338,7 @@ namespace Jalsafen
             float tot = 0f, phys = 0f, dot = 0f, big = 0f;
             // These totals cover only the last 6 hits at most. Over-time hits do not count toward
             // the largest single hit.
-            for (int i = hits.Count - show; i < hits.Count; i++) { var hh = hits[i]; tot += hh.amount; if (hh.dot) dot += hh.amount; if (hh.el == DamageType.Physical) phys += hh.amount; if (!hh.dot) big = Mathf.Max(big, hh.amount); }
+            for (int i = hits.Count - show; i < hits.Count; i++) { var hh = hits[i]; tot += hh.amount; if (hh.dot) dot += hh.amount; if (hh.el == Element.Physical) phys += hh.amount; if (!hh.dot) big = Mathf.Max(big, hh.amount); }
             // The first matching rule wins. No damage, unused flask charges, mostly over-time
             // damage (over 40%), one hit over 45% of max life, then mostly physical (over 70%),
             // and elemental as the fallback.

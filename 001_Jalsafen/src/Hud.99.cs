@@ -426,7 +426,7 @@ namespace Jalsafen
             string chance = "Next taming chance: " + chancePercent + "%";
             // Prefers the current map when it is one of the homes, else the first home; an empty
             // home list falls back to the field map.
-            MapId fieldHome = d.home.Length > 0 ? d.home[0] : MapId.Field;
+            MapId fieldHome = d.home.Length > 0 ? d.home[0] : MapId.LumenVale;
             foreach (MapId m in d.home)
                 if (m == World.Map) fieldHome = m;
             bool inHome = Array.IndexOf(d.home, World.Map) >= 0;

@@ -129,8 +129,8 @@ namespace Jalsafen
             int delta = Mathf.RoundToInt(GearScore(p) - before);
             Color c = it.Color; c.a = 1;
             Fx.Ring(p.Pos + Vector3.up * 0.1f, c, 0.6f, 20, 3.5f, false, NpcPromptOutTime);
-            Fx.Glow(p.Pos + Vector3.up * 0.8f, c, it.rarity >= Rarity.Epic ? VipGlyphSize07 : 10, 0.6f, 2f, NpcPromptOutTime, 1.2f);
-            if (it.rarity >= Rarity.Epic)
+            Fx.Glow(p.Pos + Vector3.up * 0.8f, c, it.rarity >= Rarity.Legendary ? VipGlyphSize07 : 10, 0.6f, 2f, NpcPromptOutTime, 1.2f);
+            if (it.rarity >= Rarity.Legendary)
             {
                 VisualFx.Reward(p.Pos + Vector3.up, c, 1.4f, 0.18f, true);
                 Sfx.Play("levelup", 0.35f, 0.1f);

@@ -33,7 +33,7 @@ namespace Jalsafen
             {
                 float signW = Mathf.Round(Mathf.Clamp(row.width * NpcPromptDotStep, 88f, row.width * 0.45f));
                 Rect signRect = UxDraw.Snap(new Rect(row.xMax - signW, row.y, signW, row.height));
-                storeRow = UxDraw.Snap(Rect.MinMaxRect(row.x, row.y, signRect.x - 8f, row.yMax));
+                storeRow = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(row.x, row.y, signRect.x - 8f, row.yMax));
                 if (desk) UxLoginDeskParts.Button(signRect, UxClassRetryWordings,
                     UxDraw.Kind.Secondary, UxClassState(signRect, true), px * 0.8f, 0f, out _, false);
                 else UxGateParts.Button(signRect, UxClassRetryWordings,
@@ -206,7 +206,7 @@ namespace Jalsafen
             // these values on the frame that wrote them.
             uxDhudDockLeft = lockHudPlate.x; uxDhudDockTop = lockHudPlate.y;
             uxDhudXpTop = streamBodyHud.y; uxDhudDockFrame = Time.frameCount;
-            streamTotemDockRectPixels = RegionHudPixels(Rect.MinMaxRect(
+            streamTotemDockRectPixels = RegionHudPixels(UnityEngine.Rect.MinMaxRect(
                 lockHudPlate.x, lockHudPlate.y, lockHudPlate.xMax, streamBodyHud.yMax));
             streamTotemHealthRectPixels = RegionHudPixels(UxDhudToHud(streamHp, shell, scale));
             streamTotemEnergyRectPixels = RegionHudPixels(UxDhudToHud(streamEn, shell, scale));
@@ -378,7 +378,7 @@ namespace Jalsafen
             }
             // The whole plate counts as UI even where no control is hit, so clicks on its gaps do
             // not reach the world.
-            if (Rect.MinMaxRect(lockHudPlate.x, lockHudPlate.y, lockHudPlate.xMax, streamBodyHud.yMax).Contains(mouse)) overUI = true;
+            if (UnityEngine.Rect.MinMaxRect(lockHudPlate.x, lockHudPlate.y, lockHudPlate.xMax, streamBodyHud.yMax).Contains(mouse)) overUI = true;
 
             // Charge bar over head
             if (p.ChargeFrac > 0)

@@ -180,7 +180,7 @@ namespace Jalsafen {
             Rect billing = new Rect(restore.xMax + gap, buttonY, buttonWidth, 44);
             Rect cooldown = new Rect(billing.xMax + gap, buttonY, buttonWidth, 44);
             if (mobileCompact) {
-                restore = Rect.MinMaxRect(safe.x + UxSdSep, buttonY, subscribe.x - 6f, safe.yMax - 1f);
+                restore = UnityEngine.Rect.MinMaxRect(safe.x + UxSdSep, buttonY, subscribe.x - 6f, safe.yMax - 1f);
                 float mobileActionsWidth = (safe.xMax - UxSdSep - subscribe.xMax - UxSdSep) * .5f;
                 billing = new Rect(subscribe.xMax + 6f, buttonY, mobileActionsWidth, 44f);
                 cooldown = new Rect(billing.xMax + 6f, buttonY, mobileActionsWidth, 44f);
@@ -213,7 +213,7 @@ namespace Jalsafen {
             Rect art = new Rect(card.x, card.y, card.width, card.height - footerHeight + 3f);
             Rect plate = new Rect(card.x + exactPlateInset, card.yMax - footerHeight, card.width - exactPlateInset * 2f, footerHeight);
             Color rim = index == 2 ? VipPlanGoldRim : VipPlanPurpleRim;
-            Rect glow = Rect.MinMaxRect(card.x - card.width * .08f, card.y - card.height * .08f, card.xMax + card.width * .08f, card.yMax + card.height * .08f);
+            Rect glow = UnityEngine.Rect.MinMaxRect(card.x - card.width * .08f, card.y - card.height * .08f, card.xMax + card.width * .08f, card.yMax + card.height * .08f);
             ScaleMode avatarMode = desktop ? ScaleMode.ScaleToFit : ScaleMode.StretchToFill;
             if (selected && index > 0) {
                 float aura = Time.unscaledTime - vipPlanChosenAt;
@@ -256,7 +256,7 @@ namespace Jalsafen {
             }
             Color markerLine = Art.Hex(index == 2 && selected ? "7a5839" : "4d4966");
             VR(new Rect(plate.x + headingInset, footerY + 17f, plate.width - headingInset * 2f, 1f), markerLine);
-            Rect price = Rect.MinMaxRect(plate.x + 8, footerY + UxPauseSessionTitle, plate.xMax - 8, plate.yMax - (desktop ? 27 : compact ? 13 : 18));
+            Rect price = UnityEngine.Rect.MinMaxRect(plate.x + 8, footerY + UxPauseSessionTitle, plate.xMax - 8, plate.yMax - (desktop ? 27 : compact ? 13 : 18));
             VipPlanText(price, priced ? Loc.Raw(offer.Price) : offer.Status,
                 priced ? Mathf.RoundToInt(20 * scale) : Mathf.RoundToInt(14 * scale), priced ? UxPauseN : 9, priced, priceColor);
             Rect cadence = new Rect(plate.x + 8, plate.yMax - (desktop ? 25 : compact ? 15 : 17), plate.width - 16, 14);

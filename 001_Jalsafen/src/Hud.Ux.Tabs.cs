@@ -60,7 +60,7 @@ namespace Jalsafen {
             Rect status = UxDraw.Snap(new Rect(left.x + 20f, by, inner, 136f));
             UxVipDeskTabsParts.Tile(status, vipGiftStep > 0);
             UxTabsWell(new Rect(status.x + 14f, status.center.y - UxSdBar / 2f, UxSdBar, UxSdBar), vipGiftStep > 0 ? "crown" : "people", -1, bt, false);
-            UxVipDeskTabsParts.Text(Rect.MinMaxRect(status.x + 14f + UxSdBar + 16f, status.y + 8f, status.xMax - 16f, status.yMax - 8f), note, 19, UxTokens.Ivory, TextAnchor.MiddleLeft, 4, false, 18);
+            UxVipDeskTabsParts.Text(UnityEngine.Rect.MinMaxRect(status.x + 14f + UxSdBar + 16f, status.y + 8f, status.xMax - 16f, status.yMax - 8f), note, 19, UxTokens.Ivory, TextAnchor.MiddleLeft, 4, false, 18);
             Rect back = new Rect(left.x + 20f, UxTabsSecondaryY, inner, UxTabsButtonH);
             if (UxTabsButton(back, "BACK", UxDraw.Kind.Secondary, true, null)) {
                 vipGiftStep = 0;
@@ -72,8 +72,8 @@ namespace Jalsafen {
 
             Rect right = UxTabsCol(5, 7);
             float ry = UxTabsCard(right, "30 DAYS OF VIP", bt, UxArt.Get("gift"));
-            Rect offer = UxDraw.Snap(Rect.MinMaxRect(right.x + 16f, UxTabsSecondaryY - 124f, right.xMax - 16f, UxTabsSecondaryY - 16f));
-            Rect hero = Rect.MinMaxRect(right.x + 16f, ry, right.x + 16f + 300f, offer.y - 16f);
+            Rect offer = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(right.x + 16f, UxTabsSecondaryY - 124f, right.xMax - 16f, UxTabsSecondaryY - 16f));
+            Rect hero = UnityEngine.Rect.MinMaxRect(right.x + 16f, ry, right.x + 16f + 300f, offer.y - 16f);
             VipHero(hero, 3);
             float px = hero.xMax + 16f, cw = right.xMax - 20f - px;
             string promise = Loc.T("All VIP benefits for a friend's account.") ?? "";
@@ -96,7 +96,7 @@ namespace Jalsafen {
                 UxTabsWell(new Rect(row.x + UxSdSep, row.center.y - icon / 2f, icon, icon), VipBenefitIcons[i], -1, bt, false);
                 Rect valueBox = new Rect(row.x + UxSdSep + icon + 16f, row.y, UxSdBar, row.height);
                 UxFont.Text(valueBox, Loc.Raw(VipBenefitValues[i]), 30, UxTokens.Gold, TextAnchor.MiddleLeft, true, 18);
-                UxVipDeskTabsParts.Text(Rect.MinMaxRect(valueBox.xMax + 8f, row.y + 6f, row.xMax - 14f, row.yMax - 6f), VipBenefitLabels[i], 20, UxTokens.Ivory, TextAnchor.MiddleLeft, 2, false, 18);
+                UxVipDeskTabsParts.Text(UnityEngine.Rect.MinMaxRect(valueBox.xMax + 8f, row.y + 6f, row.xMax - 14f, row.yMax - 6f), VipBenefitLabels[i], 20, UxTokens.Ivory, TextAnchor.MiddleLeft, 2, false, 18);
             }
             UxVipDeskTabsParts.Tile(offer, false);
             float w = offer.width / 3f;
@@ -184,7 +184,7 @@ namespace Jalsafen {
                 bool active = vipAuraExample == i, hover = VipPointVisible(card) && !TouchControls.Active;
                 UxDraw.Card(card, active || hover, bt);
                 Rect action = UxDraw.Snap(new Rect(card.x + UxSdSep, card.yMax - UxSdSep - 44f, card.width - 24f, 44f));
-                Rect stageRect = Rect.MinMaxRect(card.x + 14f, card.y + 14f, card.xMax - 14f, action.y - 8f);
+                Rect stageRect = UnityEngine.Rect.MinMaxRect(card.x + 14f, card.y + 14f, card.xMax - 14f, action.y - 8f);
                 if (VipAuraStageVisible(stageRect))
                     VipAuraStage(stageRect, VipAuraExampleGold(i), false);
                 UxVipDeskParts.Chip(action, active);
@@ -198,7 +198,7 @@ namespace Jalsafen {
             detY += ch + 16f;
             Rect act = UxDraw.Snap(new Rect(data.xMax - 16f - 360f, detY, 360f, UxTabsButtonH));
             AuraCampaignPhase08 window = VipAuraCurrentPhase08();
-            UxVipDeskTabsParts.Text(Rect.MinMaxRect(px, detY, act.x - 16f, act.yMax), VipAuraDeadline08(window), 20, UxTokens.Gold,
+            UxVipDeskTabsParts.Text(UnityEngine.Rect.MinMaxRect(px, detY, act.x - 16f, act.yMax), VipAuraDeadline08(window), 20, UxTokens.Gold,
                 TextAnchor.MiddleLeft, 2, true, 18);
             UxTabsAuraActionRow(act);
             detY += 68f;
@@ -213,18 +213,18 @@ namespace Jalsafen {
                 Texture2D factIcon = UxTabsIcon(UxTabsAuraFactIcons[i]);
                 if (factIcon) UxVipDeskTabsParts.TexFit(new Vector2(cell.x + UxHdAccount, cell.center.y), factIcon, 32f);
                 string fact = i == 0 ? locked : i == 1 ? "20,000 kills: full gold" : i == 2 ? "Combos intensify the ethereal glow." : "Equippable. Cannot be dropped.";
-                UxVipDeskTabsParts.Text(Rect.MinMaxRect(cell.x + UxCdBar, cell.y + 2f, cell.xMax - UxSdSep, cell.yMax - 2f), fact, 18, UxTokens.Ivory, TextAnchor.MiddleLeft, 2, false, 18);
+                UxVipDeskTabsParts.Text(UnityEngine.Rect.MinMaxRect(cell.x + UxCdBar, cell.y + 2f, cell.xMax - UxSdSep, cell.yMax - 2f), fact, 18, UxTokens.Ivory, TextAnchor.MiddleLeft, 2, false, 18);
             }
             detY += 118f;
             // Permanence text uses the account state only when that state is fresh and has no
             // error.
             string permanence = VipAuraPermanenceFor10(VipAuraAccount05.Current, VipAuraAccount05.Fresh && string.IsNullOrEmpty(VipAuraAccount05.Error), window);
             Rect balance = new Rect(px, data.yMax - 16f - MobileTrackDivider, w, MobileTrackDivider);
-            UxVipDeskTabsParts.Text(Rect.MinMaxRect(px, detY, px + w, balance.y - 4f), permanence, 19, UxTokens.Ivory,
+            UxVipDeskTabsParts.Text(UnityEngine.Rect.MinMaxRect(px, detY, px + w, balance.y - 4f), permanence, 19, UxTokens.Ivory,
                 TextAnchor.MiddleLeft, 2, false, 18);
             Vector2 balIcon = UxDraw.PixelsSize("gem", 1.25f);
             UxDraw.Pixels(px, balance.center.y - balIcon.y / 2f, "gem", 1.25f);
-            UxFont.Text(Rect.MinMaxRect(px + balIcon.x + 10f, balance.y, balance.xMax, balance.yMax), UxDeskReaperDaysLong, 18, UxTokens.Muted, TextAnchor.MiddleLeft, false, 18);
+            UxFont.Text(UnityEngine.Rect.MinMaxRect(px + balIcon.x + 10f, balance.y, balance.xMax, balance.yMax), UxDeskReaperDaysLong, 18, UxTokens.Muted, TextAnchor.MiddleLeft, false, 18);
         }
 
         /// <summary>
@@ -238,7 +238,7 @@ namespace Jalsafen {
                 UxDraw.State state = UxVipState(act, action.Enabled);
                 UxVipDeskTabsParts.Tile(act, state == UxDraw.State.Hover || state == UxDraw.State.Pressed);
                 Rect sw = UxDraw.Snap(new Rect(act.xMax - 14f - 76f, act.center.y - 17f, 76f, 34f));
-                UxVipDeskTabsParts.Title(Rect.MinMaxRect(act.x + 16f, act.y, sw.x - UxSdSep, act.yMax), "EQUIP AURA", 2f, 2f, action.Enabled ? UxTokens.Ivory : UxTokens.Muted, TextAnchor.MiddleLeft, true);
+                UxVipDeskTabsParts.Title(UnityEngine.Rect.MinMaxRect(act.x + 16f, act.y, sw.x - UxSdSep, act.yMax), "EQUIP AURA", 2f, 2f, action.Enabled ? UxTokens.Ivory : UxTokens.Muted, TextAnchor.MiddleLeft, true);
                 UxVipDeskTabsParts.Toggle(sw, action.On, state);
                 click = action.Enabled && VipClick(act);
             }
@@ -342,7 +342,7 @@ namespace Jalsafen {
             float dock = compact ? MobileTouch : UxCdBar, dockGap = compact ? 6 : 8;
             Rect headRow = UxDraw.Snap(new Rect(panel.x, panel.y, panel.width, top));
             Rect dockRow = UxDraw.Snap(new Rect(panel.x, panel.yMax - dock, panel.width, dock));
-            Rect viewport = UxDraw.Snap(Rect.MinMaxRect(panel.x, headRow.yMax + dockGap + (compact ? 0 : 2), panel.xMax, dockRow.y - dockGap - (compact ? 0 : 2)));
+            Rect viewport = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(panel.x, headRow.yMax + dockGap + (compact ? 0 : 2), panel.xMax, dockRow.y - dockGap - (compact ? 0 : 2)));
             Rect shell = UxDraw.Snap(new Rect(panel.x - 6f, panel.y - gap / 2f, panel.width + UxSdSep, panel.height + gap));
             UxDraw.Frame(shell, UxTokens.Steel, UxDraw.Hair);
             UxDraw.HLine(shell.x, shell.xMax, headRow.yMax + dockGap / 2f, UxTokens.Steel);
@@ -361,7 +361,7 @@ namespace Jalsafen {
             UxDraw.Chamfer(top2.Right, UxTokens.Navy900, UxDraw.Hair * 2f);
             UxDraw.ChamferOutline(top2.Right, UxTokens.Steel, UxDraw.Hair);
             UxDraw.PixelsCentered(new Vector2(top2.Right.x + 10f + coinPx.x / 2f, top2.Right.center.y), "coin", vipMoneyScale);
-            UxFont.Text(Rect.MinMaxRect(top2.Right.x + 10f + coinPx.x + 8f, top2.Right.y, top2.Right.xMax - 8f, top2.Right.yMax), Loc.Raw(vipMoney), vipMoneyPx, UxTokens.Ivory, TextAnchor.MiddleLeft, true, 13);
+            UxFont.Text(UnityEngine.Rect.MinMaxRect(top2.Right.x + 10f + coinPx.x + 8f, top2.Right.y, top2.Right.xMax - 8f, top2.Right.yMax), Loc.Raw(vipMoney), vipMoneyPx, UxTokens.Ivory, TextAnchor.MiddleLeft, true, 13);
             if (VipClick(top2.BackHit)) UxVipClose();
             int page = vipTab;
             float pageEnter = 1f;
@@ -451,7 +451,7 @@ namespace Jalsafen {
             // page with an 8 gap gives round(992 × 0.46) = 456.
             float leftw = Mathf.Round((page.width - gap) * 0.46f);
             Rect left = UxDraw.Snap(new Rect(page.x, page.y, leftw, page.height));
-            Rect right = UxDraw.Snap(Rect.MinMaxRect(left.xMax + gap, page.y, page.xMax, page.yMax));
+            Rect right = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(left.xMax + gap, page.y, page.xMax, page.yMax));
             UxVtGiftRecipient(left, compact);
             UxVtGiftOffer(right, compact);
         }

@@ -244,7 +244,7 @@ namespace Jalsafen
                 "Details", desk ? 2.5f : 2, UxTokens.Ivory, TextAnchor.MiddleLeft, true, textPx);
             float ruleY = close.yMax + 8;
             UxActivitiesParts.Rule(panel.x + pad, panel.xMax - pad, ruleY, 1.25f);
-            Rect info = Rect.MinMaxRect(panel.x + pad, ruleY + 8, panel.xMax - pad, panel.yMax - pad);
+            Rect info = UnityEngine.Rect.MinMaxRect(panel.x + pad, ruleY + 8, panel.xMax - pad, panel.yMax - pad);
             UxActInfoLayout(ActMobileInformation(), info.width, titlePx);
             float pitch = UxActivitiesParts.Pitch(titlePx);
             // At least one line always fits. If the text needs paging, the page buttons' height is
@@ -332,8 +332,8 @@ namespace Jalsafen
             float bottom = footer.y - 16;
             // The right column starts at 88 on the calendar. On the missions view it starts at
             // 324, just below the track, which spans 88 + 220 plus a 16 px gap.
-            Rect rightX = UxDraw.Snap(Rect.MinMaxRect(1016, actCalendar ? 88 : 324, 1416, bottom));
-            actBody = Rect.MinMaxRect(footer.x, 88, footer.x + footer.width, bottom);
+            Rect rightX = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(1016, actCalendar ? 88 : 324, 1416, bottom));
+            actBody = UnityEngine.Rect.MinMaxRect(footer.x, 88, footer.x + footer.width, bottom);
             GUI.color = new Color(1, 1, 1, alpha * pageAlpha);
             // Hit rects are cleared before drawing so that only the controls drawn in this frame
             // can be hit.
@@ -342,7 +342,7 @@ namespace Jalsafen
             for (int i = 0; i < actMobileMissions.Length; i++) actMobileMissions[i] = default;
             if (actCalendar)
             {
-                Rect left = UxDraw.Snap(Rect.MinMaxRect(24, 88, rightX.x - 16, bottom));
+                Rect left = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(24, 88, rightX.x - 16, bottom));
                 UxActCalendar(left, false, true);
                 UxActRewardCard(p, rightX, false, true, true);
                 actMobileList = left;
@@ -352,7 +352,7 @@ namespace Jalsafen
             {
                 Rect track = UxDraw.Snap(new Rect(24, 88, 1392, 220));
                 UxActTrack(track, false, true);
-                Rect missions = Rect.MinMaxRect(24, rightX.y, rightX.x - 16, bottom);
+                Rect missions = UnityEngine.Rect.MinMaxRect(24, rightX.y, rightX.x - 16, bottom);
                 UxActDeskMissions(missions);
                 UxActRewardCard(p, rightX, false, true, false);
                 actMobileList = missions;
@@ -378,7 +378,7 @@ namespace Jalsafen
         {
             float hair = UxDraw.Hair;
             Rect bar = new Rect(0, 0, UxActDeskW, 72);
-            UxDraw.Fill(Rect.MinMaxRect(hair, hair, UxActDeskW - hair, 72), UxTokens.Navy900);
+            UxDraw.Fill(UnityEngine.Rect.MinMaxRect(hair, hair, UxActDeskW - hair, 72), UxTokens.Navy900);
             UxDraw.HLine(hair, UxActDeskW - hair, 72, UxTokens.Steel);
             Vector2 gemSize = UxDraw.PixelsSize("gem", 1.5f);
             float title = 28;
@@ -503,7 +503,7 @@ namespace Jalsafen
                 actCompletedSummary = expand;
                 UxActButton(expand, actShowCompleted ? "HIDE" : "SHOW", UxDraw.Kind.Secondary,
                     UxActState(expand, true), 2);
-                UxActivitiesParts.Lines(Rect.MinMaxRect(inner.x, inner.y + 54, inner.xMax, expand.y - 8),
+                UxActivitiesParts.Lines(UnityEngine.Rect.MinMaxRect(inner.x, inner.y + 54, inner.xMax, expand.y - 8),
                     "Complete any 5 missions to open all 5 chests.", 16, UxTokens.Muted,
                     TextAnchor.MiddleLeft, 3, false, 16);
                 if (UxActClick(expand))

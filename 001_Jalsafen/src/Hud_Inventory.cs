@@ -295,7 +295,7 @@ namespace Jalsafen
         ? (bb.value * Loot.Weight(bb.stat)).CompareTo(a.value * Loot.Weight(a.stat))
         : a.implicitStat ? -1 : 1);
       // An item with a special power shows one fewer stat line to leave room for the power line.
-      int shown = it.power != PowerId.None ? 2 : 3;
+      int shown = it.power != Power.None ? 2 : 3;
       bool fineStats = UxFont.MinUnits > 0;
       // In the large-minimum-font mode one more line is dropped, but at least one stat always
       // shows.
@@ -325,7 +325,7 @@ namespace Jalsafen
         }
         sy += lineH;
       }
-      if (it.power != PowerId.None)
+      if (it.power != Power.None)
       {
         Loot.PowerDef pd = Loot.Def(it.power);
         Color pcolor = pd.color; pcolor.a = 1f;

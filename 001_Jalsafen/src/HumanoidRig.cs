@@ -565,7 +565,7 @@ namespace Jalsafen {
             return mesh;
         }
 
-        public static Transform Pivot(string name, Transform parent, Vector3 local) {
+        public static Transform Pivot(string name, Transform parent, Vector3 local = default) {
             var t = new GameObject(name).transform;
             t.SetParent(parent, false);
             t.localPosition = local;

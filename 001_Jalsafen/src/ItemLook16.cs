@@ -49,8 +49,8 @@ namespace Jalsafen
         {
             var primary = AuraColor(it);
             if (it != null && Loot.IsRelic(it)) return Art.Hex("b9a2ff");
-            var element = it != null ? it.ElementOf : Element.None;
-            if (element != Element.None)
+            var element = it != null ? it.ElementOf : Element.Physical;
+            if (element != Element.Physical)
             {
                 var candidate = Elements.Color(element);
                 // The element colour is used only when its summed RGB difference from the primary

@@ -200,7 +200,7 @@ namespace Jalsafen
                 else vetText += " · " + Loc.T("Maximum");
                 d.Veteran = Loc.Raw(vetText);
             }
-            if (it.power != PowerId.None)
+            if (it.power != Power.None)
             {
                 var power = Loot.Def(it.power);
                 d.PowerName = power.name ?? "";

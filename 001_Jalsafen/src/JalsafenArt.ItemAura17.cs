@@ -308,7 +308,7 @@ namespace Jalsafen
                     var origin=r.GetComponentInParent<ReferenceItemVisual>();
                     // Generic item visuals of Epic or higher only swap their energy channels, not
                     // whole renderers.
-                    if(origin&&origin.Item!=null&&origin.Item.rarity>=Rarity.Epic)
+                    if(origin&&origin.Item!=null&&origin.Item.rarity>=Rarity.Legendary)
                         Apply(rig,r,gear,origin.Slot,true);
                 }
             }
@@ -376,7 +376,7 @@ namespace Jalsafen
             var epics=new[]{gear.chestItem,gear.helmItem,gear.weaponItem,
                 gear.handsItem,gear.feetItem,gear.offhandItem};
             for(int i=0;i<epics.Length;i++)
-                if(epics[i]!=null&&epics[i].rarity>=Rarity.Epic
+                if(epics[i]!=null&&epics[i].rarity>=Rarity.Legendary
                     &&(r==null||epics[i].rarity>r.rarity
                     ||epics[i].rarity==r.rarity&&epics[i].ilvl>r.ilvl))r=epics[i];
             return r!=null?r.slot:Slot.Chest;
@@ -455,7 +455,7 @@ namespace Jalsafen
             else
             {
                 var origin=source.GetComponentInParent<ReferenceItemVisual>(true);
-                if(!origin||origin.Item==null||origin.Item.rarity<Rarity.Epic)return false;
+                if(!origin||origin.Item==null||origin.Item.rarity<Rarity.Legendary)return false;
                 slot=origin.Slot;multi=true;
             }
             var materials=source.sharedMaterials;
@@ -514,7 +514,7 @@ namespace Jalsafen
             // Only slots 0 to 5 qualify. Weapon and offhand (slots up to Offhand) need Epic or
             // better. Armour needs Mythic at item level 100 or more.
             if(item==null||(int)item.slot<0||(int)item.slot>=6)return false;
-            return item.slot<=Slot.Offhand?item.rarity>=Rarity.Epic
+            return item.slot<=Slot.Offhand?item.rarity>=Rarity.Legendary
                 :item.rarity==Rarity.Mythic&&!(item.ilvl<100);
         }
         public static int IdentityCode(Item item,PlayerClass cls)

@@ -5,7 +5,7 @@ public static class VitalArcState06 {
     public static float Health(Player p){ if(!p || !Finite(p.hp) || !Finite(p.maxHp) || p.maxHp<=0f) return 0f; return Mathf.Clamp01(p.hp/p.maxHp); }
     public static float Energy(Player p){ if(!p || !Finite(p.energy)) return 0f; return Mathf.Clamp01(p.energy/100f); }
     public static bool UltimateReady(Player p){
-        if(!p || p.kit==null || p.dead || p.Stunned || (p.state!=Player.State.Idle&&p.state!=Player.State.Recover)) return false;
+        if(!p || p.kit==null || p.dead || p.Stunned || (p.state!=Player.State.Free&&p.state!=Player.State.Recover)) return false;
         if(p.kit is WarriorKit w) return w.UltimateReadyReadOnly;
         if(!Finite(p.energy)) return false;
         if(p.kit is TaoistKit t) return t.Overload && (SpellReady(t,t.slot1)||SpellReady(t,t.slot2));
@@ -260,7 +260,7 @@ public class AmbientLife : MonoBehaviour {
         bool alive = p && EnvLook.On("life") && !WorldGen.InDungeon(p.Pos);
         // пыльца и бабочки - только днём
         bool bright = DayNight.I ? DayNight.I.Darkness < .45f : true;
-        bool day = alive && ((World.Map==MapId.Home && bright) || (World.Map==MapId.Elysium && ElyWorld.LocalNight01<.25f));
+        bool day = alive && ((World.Map==MapId.LumenVale && bright) || (World.Map==MapId.Elysium && ElyWorld.LocalNight01<.25f));
         if (day) Pollen(p.Pos, dt); else pollenAcc = 0;
         if (alive && World.Map==MapId.PetalfallShrines) Petals(p.Pos, dt); else petalAcc = 0;
         Butterfly(p, day && !World.InSafeZone(p.Pos), dt);

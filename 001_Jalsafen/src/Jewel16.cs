@@ -16,7 +16,7 @@ namespace Jalsafen
             Color gemCol = ItemLook16.AuraColor(item);
             // A piece with no power and no element has no aura of its own, so the stone falls back
             // to grey for Common and below, and to the rarity colour otherwise.
-            if (item.power == Power.None && item.ElementOf == Element.None) gemCol = item.rarity <= Rarity.Common ? Art.Hex("8a8f9c") : Loot.RarityColor(item.rarity);
+            if (item.power == Power.None && item.ElementOf == Element.Physical) gemCol = item.rarity <= Rarity.Common ? Art.Hex("8a8f9c") : Loot.RarityColor(item.rarity);
             var gem = Surface(shader, owned, null, gemCol, 0f, 0.9f);
             // Glow by tier: none at tier 0, 0.3 at tiers 1–2, and 0.55 from tier 3.
             gem.SetColor("_Glow", gemCol * (craft >= 3 ? 0.55f : craft >= 1 ? 0.3f : 0f));

@@ -128,17 +128,6 @@ namespace Jalsafen
         public Element element;
     }
 
-    public enum ElyPhase
-    {
-        Day,
-        Omen,
-        Vesper,
-        Turning,
-        Night,
-        FirstLight,
-        Morning
-    }
-
     /// <summary>
     /// The role order sets each role's integer value. Appending keeps existing stored numbers
     /// valid.

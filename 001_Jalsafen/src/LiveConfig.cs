@@ -13,7 +13,7 @@ namespace Jalsafen
     public static class LiveConfig
     {
         // A tuning value by key - the default when unset or not finite, clamped otherwise.
-        public static float F(string key, float def, float min, float max)
+        public static float F(string key, float def = 0f, float min = float.MinValue, float max = float.MaxValue)
         {
             float v;
             // NaN or infinite values fall back to def, since Clamp cannot bring them into range.

@@ -250,7 +250,7 @@ namespace Jalsafen
             n.key = key;
         }
 
-        public static string T(string s)
+        public static string T(this string s)
         {
             if (string.IsNullOrEmpty(s)) return s;
             // Raw strings are checked before the language, so the marker never shows in English

@@ -1245,7 +1245,7 @@ namespace Jalsafen
             return Store(key, m, twoSided);
         }
 
-        public static Material Glow(Color c, float k)
+        public static Material Glow(Color c, float k = CoreK)
         {
             var key = new MatKey { s = "glow", tint = c, k = k, mode = 5 };
             var m = Cached(key); if (m != null) return m;

@@ -437,7 +437,7 @@ namespace Jalsafen
             // uv and the two triangles.
             for (int i = 0; i < Capacity; i++) { int v = i * 4, t = i * 6; uv[v] = new Vector2(0, 0); uv[v + 1] = Vector2.up; uv[v + 2] = Vector2.one; uv[v + 3] = Vector2.right; tri[t] = v; tri[t + 1] = v + 1; tri[t + 2] = v + 2; tri[t + 3] = v; tri[t + 4] = v + 2; tri[t + 5] = v + 3; }
             mesh.vertices = vertices; mesh.uv = uv; mesh.colors32 = colors; mesh.triangles = tri;
-            material = LodeSceneryFX.Material("softdisc", Color.white, 0f, false);
+            material = LodeSceneryFX.Material("softdisc", Color.white, 0f, false, 0f);
             material.name = "LodeStampDecal"; material.SetFloat("_Core", 0f); material.SetFloat("_Glow", .6f); material.SetFloat("_Body", .6f); material.SetFloat("_LodeGround", 1f);
             gameObject.AddComponent<MeshFilter>().sharedMesh = mesh; renderer = gameObject.AddComponent<MeshRenderer>(); renderer.sharedMaterial = material; renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; renderer.receiveShadows = false; Upload();
         }

@@ -34,7 +34,7 @@ namespace Jalsafen
         }
 
         /// <summary>Quad strip between coaxial rings; caps are the first & last rings.</summary>
-        public static void Loft(MeshBuilder m, Vector3[][] rings, Vector3 inside, int subSide, int subTop, float topNy = 0.4f)
+        public static void Loft(MeshBuilder m, Vector3[][] rings, Vector3 inside, int subSide = 0, int subTop = 0, float topNy = 0.4f)
         {
             // Every ring must have the same count as rings[0], in matching order, or quads will
             // twist or index out of range.

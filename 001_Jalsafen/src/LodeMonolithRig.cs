@@ -67,7 +67,7 @@ namespace Jalsafen
             M.ringB=Art.MeshObject("ringB",ringMeshB,gold,M.body,new Vector3(0,7,-.1f)*scale).transform;
             M.ringB.localScale=Vector3.one*scale;
             if(withCrater){
-                var cr=Art.MeshObject("crater",craterMesh,new[]{LodeKit.Surface("lode_magnetite"),LodeKit.Surface("lode_ivory"),LodeKit.Surface("lode_rust")},M.root);
+                var cr=Art.MeshObject("crater",craterMesh,new[]{LodeKit.Surface("lode_magnetite",Color.white),LodeKit.Surface("lode_ivory",Color.white),LodeKit.Surface("lode_rust",Color.white)},M.root);
                 cr.transform.localScale=Vector3.one*scale;
                 Art.AddOutline(cr,4e-2f/Mathf.Max(.3f,scale));
             }

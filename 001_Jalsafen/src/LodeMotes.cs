@@ -25,7 +25,7 @@ namespace Jalsafen
         /// <summary>When an allied monster dies, its motes are stored by a nearby works or else released.</summary>
         public static void OnDeath(Enemy e, bool credit)
         {
-            if (!LodeRule.On || !e || e.illusion || e.soulMode != MonsterMode.Ally || e.LodeSuppressMotes || LodeRule.Demagnetized(e)) return;
+            if (!LodeRule.On || !e || e.illusion || e.soulMode != SoulMode.None || e.LodeSuppressMotes || LodeRule.Demagnetized(e)) return;
             int w = LodeRule.Weight(e);
             // Rare gives 6 and monoliths give 4; otherwise weight 1-2 gives 1, 3-4 gives 2 and 5
             // or more gives 3.

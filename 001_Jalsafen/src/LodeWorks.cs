@@ -445,7 +445,7 @@ public static class LodeWorks{
                     }
                 }else scaleHold[i]=0;
             }else scaleHold[i]=0;
-            if(p.state==Player.State.Normal&&Time.time>=slingReady[i]){
+            if(p.state==Player.State.Free&&Time.time>=slingReady[i]){
                 // Pads launch to their partner; the 6 s cooldown stops the landing pad from
                 // launching straight back.
                 if((p.Pos-slingA[i]).sqrMagnitude<1.2f*1.2f){slingReady[i]=Time.time+6;p.LodeLaunch(slingB[i]);}

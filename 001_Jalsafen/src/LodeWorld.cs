@@ -428,7 +428,7 @@ namespace Jalsafen
             Nav.SetBlocked(r, c.closed > 0);
         }
 
-        public static void Set(int id, bool open, bool ringOut, Unit activator = null)
+        public static void Set(int id, bool open, bool ringOut = false, Unit activator = null)
         {
             if (id < 0 || id >= gates.Count) return;
             Gate g = gates[id];

@@ -15,8 +15,8 @@ namespace Jalsafen {
         static float cleanupAt;
         static State Get(Enemy e){State s;if(!states.TryGetValue(e,out s)){s=new State();states.Add(e,s);}return s;}
         static bool Try(Enemy e,out State s){if(!e){s=null;return false;}return states.TryGetValue(e,out s);}
-        public static bool Owned(Enemy e)=>e && !e.dead && !e.puppet && !e.illusion && e.soulMode==SoulChoice.Keep && e.team==Team.Enemy;
-        public static bool Known(Enemy e)=>e && !e.dead && !e.illusion && e.soulMode==SoulChoice.Keep && e.team==Team.Enemy;
+        public static bool Owned(Enemy e)=>e && !e.dead && !e.puppet && !e.illusion && e.soulMode==SoulMode.None && e.team==Team.Enemy;
+        public static bool Known(Enemy e)=>e && !e.dead && !e.illusion && e.soulMode==SoulMode.None && e.team==Team.Enemy;
         public static bool Demagnetized(Enemy e)=>e && Try(e,out var s) && s.demag>Time.time;
         /// <summary>
         /// Remaining magnet and demagnetize times are returned relative to now and clamped to 0..10
@@ -134,7 +134,7 @@ namespace Jalsafen {
             // The hero is pulled only by a target at least 3 weight heavier within 7 units.
             if(!target||Weight(target)-Weight(p)<3||!Nav.LineOpen(p.Pos,target.Pos,Nav.SizeOf(p.radius),false,false))return Vector3.zero;
             float m=Mathf.Min(LiveConfig.F("lode.heroPullCap",0.9f,0,2),LiveConfig.F("lode.heroPull",0.2f,0,.5f)*(Weight(target)-Weight(p)));
-            if(p.state!=HeroState.Idle)m*=.5f;
+            if(p.state!=Player.State.Free)m*=.5f;
             return Flat(target.Pos-p.Pos).normalized*m;
         }
         public static void Bend(ref Vector3 knockDir,float speed,Enemy target,Unit source){

@@ -494,8 +494,8 @@ public static class Loot {
    : kind == 1 ? "elite" : kind == 0 ? (night ? "night" : gearMul > 1f ? (World.Map == MapId.LodestarReaches && Player.I != null && Player.I.Lodestar ? "crown" : "sweet") : "monster") : "chest";
   float magicFind = Player.I != null ? Player.I.MagicFind : 0;
   bool zeroGearWisp = kind == 2 && earlyColossus && EarlyJourneyBalance01.Includes(World.Map);
-  bool earlySourceLive = zeroGearWisp && World.Map == MapId.Emberstead && sourcePolicyVersion == 3;
-  bool firstSource = (initialSource || earlySourceLive) && World.Map == MapId.Emberstead && sourcePolicyVersion == 3;
+  bool earlySourceLive = zeroGearWisp && World.Map == MapId.LumenVale && sourcePolicyVersion == 3;
+  bool firstSource = (initialSource || earlySourceLive) && World.Map == MapId.LumenVale && sourcePolicyVersion == 3;
   // The drop level gets 0 or 1 added. An early-source colossus on Emberstead is capped at level 6.
   int lvl = (earlySourceLive ? Mathf.Min(Mathf.Max(1, level), 6) : zeroGearWisp ? EarlyJourneyBalance01.ColossusLootLevel(World.Map, level) : level) + UnityEngine.Random.Range(0, 2);
   switch (kind) {
@@ -573,7 +573,7 @@ public static class Loot {
     ElyLoot.AbsolutionContents(pos, level, lvl, Mathf.Clamp(absTier, 1, 3), magicFind, cause); break; } }
  public static int NamedRareExtraBaseItems(MapId sourceMap, int sourcePolicyVersion = 3) {
   // Emberstead on source policy 3 gets no extra base items, and every other source gets 2.
-  return sourceMap == MapId.Emberstead && sourcePolicyVersion == 3 ? 0 : 2; }
+  return sourceMap == MapId.LumenVale && sourcePolicyVersion == 3 ? 0 : 2; }
  // rift reward chest: Legendary odds climb with how deep the run goes;
  // from the configured floor level on, the chest is at least Rare
  public static float RiftChestLegend(int level) {

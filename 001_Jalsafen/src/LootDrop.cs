@@ -641,7 +641,7 @@ namespace Jalsafen
                         mb.Sub(1); mb.Prism(new Vector3(0, 0.08f, 0), 0.12f, 0.08f, 0.05f, 6, 0, true);
                         return Finish(mb, new[] { metal, gemM }, parent, it);
                     }
-                    if (wearer == PlayerClass.Mage) // a spell tome
+                    if (wearer == PlayerClass.Taoist) // a spell tome
                     {
                         mb.Sub(0);
                         mb.Box(new Vector3(0, 0.08f, 0), new Vector3(0.18f, 0.14f, 0.55f));

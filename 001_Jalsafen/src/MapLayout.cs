@@ -312,7 +312,7 @@ namespace Jalsafen
         {
             // Wilds has no layout. Fewer than four zone points also gives null, because every map
             // indexes z[0] to z[3].
-            if (map == MapId.Wilds || z == null || z.Length < 4) return null;
+            if (map == MapId.LumenVale || z == null || z.Length < 4) return null;
             // The seed is unique per map id. For example id 3 gives 9100 + 111 = 9211.
             var s   = new Spec { seed = 9100 + (int)map * 37 };
 
@@ -430,7 +430,7 @@ namespace Jalsafen
             // gives nothing if the spawn cell is closed.
             s.Disc(camp, 19f, 0.4f); // causeway pad — the land under the spawn is always whole
             for (int i = 0; i < 4; i++) s.Disc(z[i], 21f, 0.5f);
-            var A2 = P(0, -38), B2 = P(-78, 4), C2 = P(80, 12), D2 = P(-8, 8), E2 = P(26, 24), F2 = P(14, 60);
+            Vector3 A2 = P(0, -38), B2 = P(-78, 4), C2 = P(80, 12), D2 = P(-8, 8), E2 = P(26, 24), F2 = P(14, 60);
             s.Disc(A2, 11f, 0.45f).Disc(B2, 10f, 0.45f).Disc(C2, 9f, 0.45f).Disc(D2, 13f, 0.45f).Disc(E2, 9f, 0.45f).Disc(F2, 9f, 0.45f);
             float w = 3.6f;
             s.Line(w, 0.25f, camp, A2);
@@ -519,10 +519,10 @@ namespace Jalsafen
             s.wild = Wild.Void;
             s.clearLakes = true;
             var camp2 = P(0,-42); var mid = P(0,0); var high = P(0,44);
-            var L1 = z[0]+P(-8,-6), l1 = z[0]+P(12,8);
-            var L2 = z[1]+P(-8,-6), l2 = z[1]+P(12,10);
-            var R1 = z[2]+P(-8, 4), rr1 = z[2]+P(10,-8);
-            var R2 = z[3]+P(-7,-6), rr2 = z[3]+P(9, 8);
+            Vector3 L1 = z[0]+P(-8,-6), l1 = z[0]+P(12,8);
+            Vector3 L2 = z[1]+P(-8,-6), l2 = z[1]+P(12,10);
+            Vector3 R1 = z[2]+P(-8, 4), rr1 = z[2]+P(10,-8);
+            Vector3 R2 = z[3]+P(-7,-6), rr2 = z[3]+P(9, 8);
             s.Disc(camp,18f,0.4f).Disc(camp2,10f,0.4f).Disc(mid,ElyToySanctuaryR,0.45f).Disc(high,9f,0.4f);
             foreach (var p in new[]{L1,L2,R1,R2}) s.Disc(p,ElyToySanctuaryR,0.45f);
             foreach (var p in new[]{l1,l2,rr1,rr2})s.Disc(p,9.5f,0.45f);
@@ -635,7 +635,7 @@ namespace Jalsafen
             s.wild = Wild.Water;
             s.Disc(camp,20f,0.5f);
             for (int i = 0; i < 4; i++) s.Disc(z[i],ArenaHex,0.55f);
-            var t1=P(0,-36), t2=P(32,14), t3=P(-12,24), bow=P(-34,72), rim=P(36,LodeFallOuter);
+            Vector3 t1=P(0,-36), t2=P(32,14), t3=P(-12,24), bow=P(-34,72), rim=P(36,LodeFallOuter);
             s.Disc(t1,ElyToySanctuaryR,0.5f).Disc(t2,10f,0.5f).Disc(t3,11f,0.5f).Disc(bow,8f,0.5f).Disc(rim,8f,0.5f);
             float fw=5f;
             s.Line(fw,0.55f,camp,t1);
@@ -811,7 +811,7 @@ namespace Jalsafen
             s.name = "Sky Isles";
             s.wild = Wild.Sky;
             s.clearLakes = true;
-            var s1=P(0,-42), core=P(-2,-4), b2=P(-14,22), b3=P(22,66), bow=P(-74,2);
+            Vector3 s1=P(0,-42), core=P(-2,-4), b2=P(-14,22), b3=P(22,66), bow=P(-74,2);
             s.Disc(camp,18f,0.35f).Disc(s1,11f,0.4f).Disc(core,10f,0.4f).Disc(b2,10f,0.4f).Disc(b3,9f,0.4f).Disc(bow,8f,0.4f);
             for (int i = 0; i < 4; i++) s.Disc(z[i], 19f,0.4f);
             float bw=2.8f;

@@ -88,14 +88,14 @@ internal static class MeadowProps
             if (!bedMesh) bedMesh = BedMesh();
             // Meshes and materials are made once and then shared by every prop; the plain material
             // is used when the toon one comes back null.
-            kerbMat = kerbMat ? kerbMat : (ElyToonMat.Prop("ely_stone", Art.Hex("d8cfbc"), Art.Hex("3a3044")) ?? Art.Mat("ely_stone", Art.Hex("d8cfbc"), null, 0.05f));
-            flowerMat = flowerMat ? flowerMat : (ElyToonMat.Prop("ely_petal", Art.Hex("f2ead8"), Art.Hex("5a5266")) ?? Art.Mat("ely_petal", Art.Hex("f2ead8"), null, 0.05f));
+            kerbMat = kerbMat ? kerbMat : (CyviraToonMat.Prop("ely_stone", Art.Hex("d8cfbc"), Art.Hex("3a3044")) ?? Art.Mat("ely_stone", Art.Hex("d8cfbc"), null, 0.05f));
+            flowerMat = flowerMat ? flowerMat : (CyviraToonMat.Prop("ely_petal", Art.Hex("f2ead8"), Art.Hex("5a5266")) ?? Art.Mat("ely_petal", Art.Hex("f2ead8"), null, 0.05f));
             Art.MeshObject("bed", bedMesh, new[] { kerbMat, flowerMat }, go.transform, Vector3.zero, false);
         }
         else
         {
             if (!mortarMesh) mortarMesh = MortarMesh();
-            mortarMat = mortarMat ? mortarMat : (ElyToonMat.Prop("ely_stone", Art.Hex("a89ec0"), Art.Hex("3a3044")) ?? Art.Mat("ely_stone", Art.Hex("a89ec0"), null, 0.05f));
+            mortarMat = mortarMat ? mortarMat : (CyviraToonMat.Prop("ely_stone", Art.Hex("a89ec0"), Art.Hex("3a3044")) ?? Art.Mat("ely_stone", Art.Hex("a89ec0"), null, 0.05f));
             Art.AddOutline(Art.MeshObject("mortar", mortarMesh, mortarMat, go.transform, Vector3.zero, true), 0.04f);
         }
         return go.transform;

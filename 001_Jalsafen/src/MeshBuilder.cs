@@ -18,7 +18,7 @@ namespace Jalsafen
         /// <summary>
         /// A 32-pixel texture gives a uvScale of 0.5, so one texture tile spans 2 world units.
         /// </summary>
-        public MeshBuilder Tex(int texSize) { uvScale = 16f / texSize; return this; }
+        public MeshBuilder Tex(int texSize = 32) { uvScale = 16f / texSize; return this; }
         Vector2 PlanarUV(Vector3 p, Vector3 nn)
         {
             var a = new Vector3(Mathf.Abs(nn.x), Mathf.Abs(nn.y), Mathf.Abs(nn.z));

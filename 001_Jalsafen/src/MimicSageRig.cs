@@ -40,7 +40,7 @@ namespace Jalsafen
             r.disc = CreatureRig.Pivot(r.root, new Vector3(0, 0.85f, 0) * k, "disc");
             // levitation disc: a wide oct-leaning tetra slab with glowing half-moon grooves cut around it,
             // Escher halves of heaven and earth locked together
-            FluidRig.Prism(r.disc, new Vector3(0, -0.06f, 0) * k, 0.66f * k, 0.72f * k, 0.08f * k, 12, matMet, 0f, wedge: true, cap: true);      // underside
+            FluidRig.Prism(r.disc, new Vector3(0, -0.06f, 0) * k, 0.66f * k, 0.72f * k, 0.08f * k, 12, matMet, 0f);      // underside
             FluidRig.Prism(r.disc, new Vector3(0, 0.02f, 0) * k, 0.64f * k, 0.64f * k, 0.02f * k, 12, r.panes, 0f);                              // glossy face
             FluidRig.Prism(r.disc, new Vector3(0, 0.025f, 0) * k, 0.50f * k, 0.48f * k, 0.02f * k, 12, r.rune, 15f);                             // inset glow layer
             FluidRig.Prism(r.disc, new Vector3(0, 0.03f, 0) * k, 0.46f * k, 0.46f * k, 0.02f * k, 12, r.panes);                                  // safety
@@ -60,7 +60,7 @@ namespace Jalsafen
             // robe: wedge shoulder yoke angled out, narrower waist, canted front opening
             for (int i = -1; i <= 1; i += 2)
                 FluidRig.Box(r.body, new Vector3(i * 0.15f, 0.08f, 0.1f) * k, new Vector3(0.38f, 0.15f, 0.17f) * k, matLight, true).localRotation = Quaternion.Euler(0, i * -24, 0);
-            FluidRig.Prism(r.body, new Vector3(0, 0.02f, 0) * k, 0.32f * k, 0.22f * k, 0.26f * k, 8, matRobe, 0f, wedge: true, cap: true);        // hips
+            FluidRig.Prism(r.body, new Vector3(0, 0.02f, 0) * k, 0.32f * k, 0.22f * k, 0.26f * k, 8, matRobe, 0f);        // hips
             FluidRig.Prism(r.body, new Vector3(0, 0.24f, 0) * k, 0.22f * k, 0.16f * k, 0.34f * k, 6, matRobe, 0f, true, true);                   // torso
             FluidRig.Box(r.body, new Vector3(0, 0.27f, 0.1f) * k, new Vector3(0.36f, 0.06f, 0.2f) * k, matStripe);                                  // violet chest belt
 
@@ -69,12 +69,12 @@ namespace Jalsafen
             FluidRig.Box(r.head, new Vector3(0, -0.02f, 0.13f) * k, new Vector3(0.07f, 0.09f, 0.06f) * k, matSkin);                             // nose
             for (int i = -1; i <= 1; i += 2) FluidRig.Box(r.head, new Vector3(i * 0.07f, 0.035f, 0.125f) * k, new Vector3(0.05f, 0.025f, 0.02f) * k, r.eyes);
             // bushy wedge brows drooping downward to the sides
-            r.browL = Chain.Build(r.head, new Vector3(-0.1f, 0.08f, 0.12f) * k, 2, 0.1f * k, new Vector3(0.04f, 0f, 0.03f) * k, new[] { matBeard }, wedge: false, droop: 1.8f);
-            r.browR = Chain.Build(r.head, new Vector3(0.1f, 0.08f, 0.12f) * k, 2, 0.1f * k, new Vector3(0.04f, 0f, 0.03f) * k, new[] { matBeard }, wedge: false, droop: 1.8f);
-            r.beard = Chain.Build(r.head, new Vector3(0, -0.09f, 0.1f) * k, 4, 0.12f * k, new Vector3(0.18f, 0f, 0.08f) * k, new[] { matBeard }, wedge: true, droop: 1.4f);
+            r.browL = Chain.Build(r.head, new Vector3(-0.1f, 0.08f, 0.12f) * k, 2, 0.1f * k, new Vector3(0.04f, 0f, 0.03f) * k, new[] { matBeard }, outline: false, stiff: 1.8f);
+            r.browR = Chain.Build(r.head, new Vector3(0.1f, 0.08f, 0.12f) * k, 2, 0.1f * k, new Vector3(0.04f, 0f, 0.03f) * k, new[] { matBeard }, outline: false, stiff: 1.8f);
+            r.beard = Chain.Build(r.head, new Vector3(0, -0.09f, 0.1f) * k, 4, 0.12f * k, new Vector3(0.18f, 0f, 0.08f) * k, new[] { matBeard }, outline: true, stiff: 1.4f);
 
             r.hat = CreatureRig.Pivot(r.head, new Vector3(0, 0.12f, -0.03f) * k, "hat");
-            FluidRig.Prism(r.hat, Vector3.zero, 0.33f * k, 0.30f * k, 0.04f * k, 10, matHat, 0f, wedge: true, cap: true);                           // brim
+            FluidRig.Prism(r.hat, Vector3.zero, 0.33f * k, 0.30f * k, 0.04f * k, 10, matHat, 0f);                           // brim
             FluidRig.Prism(r.hat, new Vector3(0, 0.04f, 0) * k, 0.19f * k, 0.02f * k, 0.30f * k, 10, matTrim, 0f, true, true);                      // brim trim
             FluidRig.Prism(r.hat, new Vector3(0, 0.05f, 0) * k, 0.20f * k, 0.18f * k, 0.06f * k, 10, matStripe, 0f, false, true);                    // lean cone crown
             r.charm = CreatureRig.Pivot(r.hat, new Vector3(0, 0.34f, 0) * k, "charm");

@@ -60,7 +60,7 @@ namespace Jalsafen
             }
         }
 
-        public Transform Pivot(string name, Transform parent, Vector3 local)
+        public Transform Pivot(string name, Transform parent, Vector3 local = default)
         {
             // The prefix is added only when it is missing, so names never carry it twice.
             var pivot = new GameObject(name.StartsWith("anatomy_") ? name : "anatomy_" + name).transform;
@@ -88,11 +88,11 @@ namespace Jalsafen
         }
 
         public void Box(Transform parent, Vector3 center, Vector3 size, Material material,
-            Vector3 angles = default, bool outline = true)
+            Vector3 angles = default, bool shade = true)
         {
             var rotation = Quaternion.Euler(angles);
             Use(parent, material).Box(center, size, rotation);
-            if (outline && SilhouetteShape(size))
+            if (shade && SilhouetteShape(size))
                 groups[parent].silhouette.Box(center, size, rotation);
         }
 
@@ -114,7 +114,7 @@ namespace Jalsafen
         }
 
         public void Wedge(Transform parent, Vector3 center, Vector3 size, float topScale,
-            Material material, Vector3 angles = default, bool outline = true)
+            Material material, Vector3 angles = default, bool shade = true)
         {
             var builder = Use(parent, material);
             var rotation = Quaternion.Euler(angles);
@@ -130,7 +130,7 @@ namespace Jalsafen
                     (i & 2) == 0 ? -h.y : h.y, ((i & 4) == 0 ? -h.z : h.z) * s);
             }
             WedgeFaces(builder, c);
-            if (outline && SilhouetteShape(size)) WedgeFaces(groups[parent].silhouette, c);
+            if (shade && SilhouetteShape(size)) WedgeFaces(groups[parent].silhouette, c);
         }
 
         private static void WedgeFaces(MeshBuilder b, Vector3[] c)

@@ -392,7 +392,7 @@ namespace Jalsafen
         }
 
         float StrideScale => bodyScale * Mathf.Max(.2f, enemy.transform.localScale.x);
-        bool Worn => enemy.soulMode == Enemy.SoulMode.Vessel;
+        bool Worn => enemy.soulMode == SoulMode.Vessel;
 
         void TravelLeg(ref Joint j, float travel)
         {
@@ -1104,7 +1104,7 @@ namespace Jalsafen
             }
             // Enhanced humanoids take keyed strike poses only while the muscle pose is relaxed and
             // an attack is in progress. Archers and other muscle poses keep the additive path.
-            if (Enhanced && human && family != FamilyId.Archer && prep + strike > .001f && human.CurrentPose == Muscle.Pose.Relaxed)
+            if (Enhanced && human && family != FamilyId.Archer && prep + strike > .001f && human.CurrentPose == Pose.None)
             {
                 if (j.role == Role.Arm || j.role == Role.Torso || j.role == Role.Hips || j.role == Role.Head || j.role == Role.Leg)
                 { EnhancedHumanStrike(ref j, prep, strike, recovery); return; }
@@ -1445,7 +1445,7 @@ namespace Jalsafen
         void DriveWrists(float prep, float strike)
         {
             // Only under a relaxed melee hand; archers keep their bow grip.
-            if (!human.weapon || human.CurrentPose != Muscle.Pose.Relaxed ||
+            if (!human.weapon || human.CurrentPose != Pose.None ||
                 family == FamilyId.Archer) return;
             float s = LastPhase == MobMotionPhase.Windup ? prep :
                 LastPhase == MobMotionPhase.Contact ? 1 :

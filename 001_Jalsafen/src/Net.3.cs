@@ -267,7 +267,7 @@ public partial class Net : MonoBehaviour
         if(!ValidLodeAttack(h)||h.dc!=0||h.me!=0||h.it!=0||h.gd!=0||h.ns!=0||h.vp!=0)return;Enemy source=LodeAttackSource(m.id,h.o,true);if(!source)return;
         CapLodeAttack(h,source);
         Color color=new Color(m.crr,m.cg,m.cb,1f);if(!epMesh){var mb=new MeshBuilder();mb.Blob(Vector3.zero,new Vector3(.22f,.22f,.22f),33,.05f,false);epMesh=mb.Build("ep");}
-        var body=Art.MeshObject("ep",epMesh,FxArt.OrbShell(color)??Art.Mat("white",color,color*2.5f,.05f));
+        var body=Art.MeshObject("ep",epMesh,FxArt.OrbShell(color)??Art.Mat("white",color,color*2.5f,.05f),null);
         Projectile shot=Projectile.Spawn(body,new Vector3(m.x,0,m.z),new Vector3(m.dx,0,m.dz),m.sp,m.rg,Team.Enemy,source,null,0,null);
         shot.color=color;shot.mirrored=true;shot.homing=h.hm;shot.lodeHomingHero=h.hu;
         shot.onHit=(unit,p)=>{if(unit==Player.I&&!Player.I.ghost&&LodeAttackSource(m.id,h.o,true,source)==source)unit.Damage(LodeReceivedHit(h,source,p.vel,projectile:true));};

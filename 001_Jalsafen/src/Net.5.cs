@@ -420,9 +420,9 @@ namespace Jalsafen
             buf.Add((e.elite ? 1 : 0) | (e.corrupted ? 2 : 0) | (e.elite ? (e.AffixIndex + 1) << 2 : 0)
                 | e.EarlyBalanceWireFlags
                 | (RoomPv >= 5 && World.Map == MapId.LodestarReaches && e.IsLode && !e.puppet
-                    && e.soulMode == EnemyAi.SoulMode.Normal ? e.StanceFlags() : 0)
+                    && e.soulMode == SoulMode.None ? e.StanceFlags() : 0)
                 | (ElyShared && e.IsEly && !e.puppet
-                    && e.soulMode == EnemyAi.SoulMode.Normal ? e.ElyStanceFlags() : 0));
+                    && e.soulMode == SoulMode.None ? e.ElyStanceFlags() : 0));
             buf.Add((int)e.rareId);
             buf.Add(Mathf.Round(v.x * 10f) / 10f);
             buf.Add(Mathf.Round(v.z * 10f) / 10f);

@@ -1065,7 +1065,7 @@ public partial class Net : MonoBehaviour
     {
         // Only Epic-or-better items are announced. One arriving within 0.4 s of the last is
         // dropped, not queued.
-        if (!I || !Connected || it == null || it.rarity < Rarity.Epic || Time.unscaledTime - lastDropShare < 0.4f)
+        if (!I || !Connected || it == null || it.rarity < Rarity.Legendary || Time.unscaledTime - lastDropShare < 0.4f)
         {
             return;
         }

@@ -743,7 +743,7 @@ namespace Jalsafen
                     }
                     else
                     {
-                        AddChat(m.n, m.m, mine);
+                        AddChat(m.n, m.m, mine, false);
                         // The VIP mark is set on the line that AddChat just appended, so nothing
                         // may append between the two calls.
                         if (m.vip == 1) Chat[Chat.Count - 1].vip = true;

@@ -64,10 +64,10 @@ namespace Jalsafen
             bool flat = h < r * 1.3f;
             P(root, new Vector3(0, h * 0.42f, 0), new Vector3(r * 1.8f, h * 0.62f, r * (flat ? 2.2f : 1.8f)), m);
             P(root, new Vector3(0, h * 0.84f, r * 0.35f), new Vector3(r * 1.1f, h * 0.3f, r), d);
-            P(root, new Vector3(0, h * 0.86f, r * 0.86f), new Vector3(r * 0.8f, Mathf.Max(0.05f, h * 0.06f), 0.05f), g, shadows: false);
-            P(root, new Vector3(0, h * 0.42f, r * (flat ? 1.11f : 0.91f)), Vector3.one * Mathf.Max(0.12f, r * 0.34f), core, shadows: false);
+            P(root, new Vector3(0, h * 0.86f, r * 0.86f), new Vector3(r * 0.8f, Mathf.Max(0.05f, h * 0.06f), 0.05f), g);
+            P(root, new Vector3(0, h * 0.42f, r * (flat ? 1.11f : 0.91f)), Vector3.one * Mathf.Max(0.12f, r * 0.34f), core);
             if (variant == 1 || variant == 3)
-                P(root, new Vector3(0, h * 0.74f, 0), new Vector3(r * 1.9f, Mathf.Max(0.05f, h * 0.05f), r * 1.9f), Art.Metal("gold", Art.Hex("e8b840")), shadows: false);
+                P(root, new Vector3(0, h * 0.74f, 0), new Vector3(r * 1.9f, Mathf.Max(0.05f, h * 0.05f), r * 1.9f), Art.Metal("gold", Art.Hex("e8b840")));
         }
 
         protected override void Animate(float dt)

@@ -107,7 +107,7 @@ namespace Jalsafen
             {
                 healCd = 10f;
                 p.Heal(p.maxHp * (0.04f + 0.01f * stars), true);
-                Fx.Ring(p.Pos + Vector3.up * 0.1f, def.glow, 0.4f, 24, 4f, wave: 0.1f);
+                Fx.Ring(p.Pos + Vector3.up * 0.1f, def.glow, 0.4f, 24, 4f, size: 0.1f);
                 Fx.Glow(p.Pos + Vector3.up, def.glow, 16, 0.6f, 1.6f, 0.12f, 1.2f);
                 if (model) model.PlayOnce(model.Has("emote") ? "emote" : "pet");          // glad to help friends
             }
@@ -167,9 +167,9 @@ namespace Jalsafen
                     {
                         Combat.Circle(at, 2.4f, Team.Player, u =>
                             u.Damage(new Hit { amount = amt * 1.5f, source = p, dir = u.Pos - at, knock = 6f, element = Element.Fire, burnDps = amt * 0.15f, burnDur = 2f, unblockable = true, sfx = "" }));
-                        ImpactFlash.Spawn(at + Vector3.up * 0.6f, Art.Hex("ff8a3a"), 2.2f, 0.18f, soft: true);
-                        Fx.Burst(at + Vector3.up * 0.5f, Art.Hex("ffb04a"), 22, 7f, 0.16f, 0.5f, flat: 0.6f);
-                        Fx.Ring(at + Vector3.up * 0.1f, Art.Hex("ff6a2a"), 0.4f, 26, 6f, wave: 0.12f);
+                        ImpactFlash.Spawn(at + Vector3.up * 0.6f, Art.Hex("ff8a3a"), 2.2f, 0.18f, withLight:false);
+                        Fx.Burst(at + Vector3.up * 0.5f, Art.Hex("ffb04a"), 22, 7f, 0.16f, 0.5f, up: 0.6f);
+                        Fx.Ring(at + Vector3.up * 0.1f, Art.Hex("ff6a2a"), 0.4f, 26, 6f, size: 0.12f);
                         Fx.Dust(at, 10, 3f);
                         Sfx.Play("boom", 0.45f, 0.08f); PixelCamera.Shake(0.12f);
                     }
@@ -214,10 +214,10 @@ namespace Jalsafen
                 }
                 u.Damage(h);
                 ImpactFlash.Spawn(u.Pos + Vector3.up * 0.7f, c, 0.7f + 0.10f * d.rarity);
-                Fx.Burst(u.Pos + Vector3.up * 0.7f, c, 6, 4f, 0.1f, 0.3f, flat: 0.6f);
+                Fx.Burst(u.Pos + Vector3.up * 0.7f, c, 6, 4f, 0.1f, 0.3f, up: 0.6f);
                 if (def.shot == "root") Fx.Dust(u.Pos, 6, 2f, Art.Hex("5a8a3a"));              // thorns through the ground
                 // and a little something extra on some of them
-                if (def.shot == "amber") Fx.Burst(u.Pos + Vector3.up * 0.3f, Art.Hex("ffaa2a"), 8, 2.5f, 0.12f, 0.5f, flat: 0.6f);
+                if (def.shot == "amber") Fx.Burst(u.Pos + Vector3.up * 0.3f, Art.Hex("ffaa2a"), 8, 2.5f, 0.12f, 0.5f, up: 0.6f);
                 if (def.shot == "time") Fx.Ring(u.Pos + Vector3.up * 0.1f, c, 0.3f, 18, 2.4f, false, 0.08f);
                 if (def.shot == "prism")
                 {
@@ -247,7 +247,7 @@ namespace Jalsafen
                     }
                 }
             };
-            Fx.Burst(from, c, 4, 3f, 0.08f, 0.2f, flat: 0.6f);
+            Fx.Burst(from, c, 4, 3f, 0.08f, 0.2f, up: 0.6f);
             Sfx.Play("magic", lobbed ? 0.35f : 0.25f, 0.3f);
         }
     }

@@ -277,7 +277,7 @@ public static class Pets {
     // The follower is rebuilt whenever the encoded kind, stars or shininess change, so a star-up
     // or shiny upgrade respawns it.
     if (code == 0) { if (pf) UnityEngine.Object.Destroy(pf.gameObject); }
-    else if (!pf || pf.code != code) { if (pf) UnityEngine.Object.Destroy(pf.gameObject); PetFollower.Local = PetFollower.Spawn(code, p); }
+    else if (!pf || pf.code != code) { if (pf) UnityEngine.Object.Destroy(pf.gameObject); PetFollower.Local = PetFollower.Spawn(code, p, null); }
     // wild spawner
     if (World.Map != lastMap) { lastMap = World.Map; spawnT = Mathf.Max(spawnT, 45f); }
     if (p.dead || Game.Traveling) return;

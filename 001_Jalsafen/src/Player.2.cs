@@ -42,7 +42,7 @@ namespace Jalsafen
                 else if (state == State.Windup || state == State.Charging) rig.StopPose();
 
                 if (!kit.CanStart(slot, ex)) return false;
-                Begin(slot, ex);
+                Begin(slot, ex, 0);
                 // The cooldown is cleared so the next replayed cast is never blocked by local
                 // cooldown timing.
                 if (abilities[slot] != null) abilities[slot].cdLeft = 0f;

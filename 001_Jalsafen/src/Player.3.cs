@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using Net;
 
 namespace Jalsafen {
     public partial class Player : Unit {
@@ -82,7 +81,7 @@ namespace Jalsafen {
             dashExtra = 1; // a perfect dodge guarantees the follow-up slide
             Color pc = kit.TrailColor;
             Hud.Float(Pos + Vector3.up * 2.6f, "PERFECT DODGE", Color.white, 1.1f);
-            ImpactFlash.Spawn(Pos + Vector3.up, pc, 2f, 0.2f, flip: true);
+            ImpactFlash.Spawn(Pos + Vector3.up, pc, 2f, 0.2f);
             Fx.Ring(Pos, pc, 0.5f, 24, 6f);
             Fx.Glow(Pos + Vector3.up, pc, 16, 0.8f, 1.5f, 0.12f);
             if (visual)
@@ -280,12 +279,12 @@ namespace Jalsafen {
             // Black is the "no glow" value, so high-rarity pieces fall back to their power colour,
             // or failing that the item colour.
             if (look.weaponRank > 0 && look.weaponGlow == Color.black)
-                look.weaponGlow = w.power != PowerId.None ? Loot.Def(w.power).color : w.Color;
+                look.weaponGlow = w.power != Power.None ? Loot.Def(w.power).color : w.Color;
             // Look reports -1 for an empty slot, and the rig takes tier 0 instead.
             if (look.weaponTier < 0) look.weaponTier = 0;
-            look.weaponElement = w != null ? w.ElementOf : Element.None;
+            look.weaponElement = w != null ? w.ElementOf : Element.Physical;
             // powered gear with no element of its own reads as Arcane
-            if (w != null && w.power != PowerId.None && look.weaponElement == Element.None) look.weaponElement = Element.Arcane;
+            if (w != null && w.power != Power.None && look.weaponElement == Element.Physical) look.weaponElement = Element.Arcane;
             var o = inv.Equipped(Slot.Offhand);
             look.offhandItem = o;
             Look(o, out look.offTier, out look.offTint, out look.offGlow);
@@ -294,11 +293,11 @@ namespace Jalsafen {
             // Same colour rule as the weapon cue.
             look.offRank = o == null ? 0 : o.rarity == Rarity.Mythic ? 2 : o.rarity == Rarity.Legendary ? 1 : 0;
             if (look.offRank > 0 && look.offGlow == Color.black)
-                look.offGlow = o.power != PowerId.None ? Loot.Def(o.power).color : o.Color;
+                look.offGlow = o.power != Power.None ? Loot.Def(o.power).color : o.Color;
             // the offhand shows its element too
-            look.offElement = o != null ? o.ElementOf : Element.None;
-            if (o != null && o.power != PowerId.None && look.offElement == Element.None) look.offElement = Element.Arcane;
-            var helm = inv.Equipped(Slot.Helm), chest = inv.Equipped(Slot.Chest), hands = inv.Equipped(Slot.Gloves), feet = inv.Equipped(Slot.Boots);
+            look.offElement = o != null ? o.ElementOf : Element.Physical;
+            if (o != null && o.power != Power.None && look.offElement == Element.Physical) look.offElement = Element.Arcane;
+            Item helm = inv.Equipped(Slot.Helm), chest = inv.Equipped(Slot.Chest), hands = inv.Equipped(Slot.Gloves), feet = inv.Equipped(Slot.Boots);
             look.helmItem = helm; look.chestItem = chest; look.handsItem = hands; look.feetItem = feet;
             Look(helm, out look.helmTier, out look.helmTint, out look.helmGlow);
             Look(chest, out look.chestTier, out look.chestTint, out look.chestGlow);
@@ -310,7 +309,7 @@ namespace Jalsafen {
             var best = Rarity.Common;
             foreach (var kv in inv.equipped) { var it = kv.Value; if (it == null || it.rarity < Rarity.Legendary) continue; look.auraCount++; if (it.rarity == Rarity.Mythic) look.auraMythic = true;
                 // colour = the item's power colour if it has one, else its glow/rarity colour
-                Color ac = it.power != PowerId.None ? Loot.Def(it.power).color : it.Glow;
+                Color ac = it.power != Power.None ? Loot.Def(it.power).color : it.Glow;
                 if (ac == Color.black) ac = it.Color;
                 // The >= means a later piece of equal rarity takes the main aura and pushes the
                 // earlier one to aura2. With two Legendaries, the second one seen becomes aura and
@@ -381,7 +380,7 @@ namespace Jalsafen {
                 // running Warrior plays at 0.16 × 1.3 ≈ 0.21.
                 Sfx.Play(terrain, (vel.sqrMagnitude > 25f ? 0.16f : 0.1f) * heft, 0.15f);
                 var f = Pos + transform.right * (left ? -0.14f : 0.14f);
-                if (terrain == "stepMud") { Fx.Ring(f, new Color(0.55f, 0.5f, 0.35f, 0.8f), 0.15f, 8, 1.6f, growTime: 0.07f); Fx.Burst(f + Vector3.up * 0.1f, new Color(0.35f, 0.3f, 0.2f), 3, 2f, 0.07f, 0.3f, 0.8f); }
+                if (terrain == "stepMud") { Fx.Ring(f, new Color(0.55f, 0.5f, 0.35f, 0.8f), 0.15f, 8, 1.6f, size: 0.07f); Fx.Burst(f + Vector3.up * 0.1f, new Color(0.35f, 0.3f, 0.2f), 3, 2f, 0.07f, 0.3f, 0.8f); }
                 else if (terrain == "stepSnow" && Random.value < 0.6f) Fx.Dust(f, 1, 0.9f, new Color(1, 1, 1, 0.8f));
                 else if (World.Map == MapId.Emberfall && terrain == "step" && Random.value < 0.25f) Fx.Glow(f + Vector3.up * 0.05f, Art.Hex("ff8a3a"), 1, 0.05f, 0.6f, 0.06f, 0.5f);
                 // Class dust only appears while moving faster than 5 units per second, and never
@@ -411,15 +410,15 @@ namespace Jalsafen {
             // The trail is the class colour, pulled toward the weapon's / offhand's power
             // colour when that piece carries a power.
             Color trailCol = kit.TrailColor, trailOffCol = kit.TrailColor;
-            var w0 = inv != null ? inv.Equipped(Slot.Weapon) : null, o0 = inv != null ? inv.Equipped(Slot.Offhand) : null;
-            if (w0 != null && w0.power != PowerId.None) trailCol = Color.Lerp(kit.TrailColor, Loot.Def(w0.power).color, 0.6f);
-            if (o0 != null && o0.power != PowerId.None) trailOffCol = Color.Lerp(kit.TrailColor, Loot.Def(o0.power).color, 0.6f);
+            Item w0 = inv != null ? inv.Equipped(Slot.Weapon) : null, o0 = inv != null ? inv.Equipped(Slot.Offhand) : null;
+            if (w0 != null && w0.power != Power.None) trailCol = Color.Lerp(kit.TrailColor, Loot.Def(w0.power).color, 0.6f);
+            if (o0 != null && o0.power != Power.None) trailOffCol = Color.Lerp(kit.TrailColor, Loot.Def(o0.power).color, 0.6f);
             // An unpowered weapon leans the trail toward its affinity glow, and the trail
             // widens with the affinity tier.
             var aff = Affinity.ForWeapon(w0);
             // Affinity pulls harder with tier. At tier 2 the main trail blends 0.15 + 0.16 = 0.31
             // toward the glow, and the offhand 0.22.
-            if (w0 != null && w0.power == PowerId.None && !aff.plasma) { trailCol = Color.Lerp(trailCol, aff.glow, 0.15f + aff.tier * 0.08f); trailOffCol = Color.Lerp(trailOffCol, aff.glow, 0.10f + aff.tier * 0.06f); }
+            if (w0 != null && w0.power == Power.None && !aff.plasma) { trailCol = Color.Lerp(trailCol, aff.glow, 0.15f + aff.tier * 0.08f); trailOffCol = Color.Lerp(trailOffCol, aff.glow, 0.10f + aff.tier * 0.06f); }
             // At tier 2 the width scales are 1.18 and 1.24.
             float wpnScale = 1f + aff.tier * 0.09f, offScale = 1f + aff.tier * 0.12f;
             // Bows and staves never get a main trail, and neither does a rig without a weapon tip.
@@ -435,9 +434,9 @@ namespace Jalsafen {
 
         // equipping gear pops a sound + a read-out, so you FEEL the upgrade
         void OnEquipItem(Item it) {
-            Color c = it.power != PowerId.None ? Loot.Def(it.power).color : it.Color;
-            ImpactFlash.Spawn(Pos + Vector3.up * 1.2f, c, it.rarity >= Rarity.Legendary ? 1.8f : 0.9f, 0.14f, flip: it.rarity >= Rarity.Legendary);
-            Fx.Ring(Pos, c, 0.4f, it.rarity >= Rarity.Legendary ? 24 : 12, 5f, growTime: 0.12f);
+            Color c = it.power != Power.None ? Loot.Def(it.power).color : it.Color;
+            ImpactFlash.Spawn(Pos + Vector3.up * 1.2f, c, it.rarity >= Rarity.Legendary ? 1.8f : 0.9f, 0.14f);
+            Fx.Ring(Pos, c, 0.4f, it.rarity >= Rarity.Legendary ? 24 : 12, 5f, size: 0.12f);
             if (it.rarity >= Rarity.Legendary) {
                 Fx.Glow(Pos + Vector3.up, c, 20, 0.6f, 2f, 0.12f);
                 Sfx.Play(it.rarity == Rarity.Mythic ? "rare" : "legendary", 0.5f, 0f);
@@ -458,7 +457,7 @@ namespace Jalsafen {
                 }
                 // t advances by 0.05, and the 0.026 tolerance is about half a step. The ring fires
                 // on the single step nearest 0.45, even with float drift.
-                if (Mathf.Abs(t - 0.45f) < 0.026f) Fx.Ring(Pos, Color.white, 0.4f, 24, 9f, growTime: 0.12f);
+                if (Mathf.Abs(t - 0.45f) < 0.026f) Fx.Ring(Pos, Color.white, 0.4f, 24, 9f, size: 0.12f);
                 yield return new WaitForSeconds(0.05f);
             }
         }

@@ -330,10 +330,10 @@ namespace Jalsafen
                 hp = maxHp; energy = MaxEnergy;
                 Sfx.Play("levelup", 0.9f, 0f);
                 Fx.Glow(Pos, Art.Hex("ffe08a"), 60, 1.2f, 4f, 0.14f, 1.4f);
-                Fx.Ring(Pos, Art.Hex("ffe08a"), 1f, 32, 6f, radiateOut: true, dt: 0.16f);
+                Fx.Ring(Pos, Art.Hex("ffe08a"), 1f, 32, 6f, hot: true, size: 0.16f);
                 ImpactFlash.Spawn(Pos + Vector3.up, Art.Hex("ffe08a"), 2.4f, 0.3f);
                 PixelCamera.Shake(0.3f);
-                if (rig && state == State.Idle) rig.Play(Pose.Raise, 0.6f, 1f, -1f);
+                if (rig && state == State.Free) rig.Play(Pose.Raise, 0.6f, 1f, -1f);
                 StartCoroutine(LevelPillar());
                 Juice.SlowMo(0.25f, 0.5f);
                 Hud.Callout(Pos + Vector3.up * 3.2f, "LEVEL UP!", Art.Hex("ffe08a"));
@@ -489,7 +489,7 @@ namespace Jalsafen
                     auraT = 1f;
                     // The aura hits everyone in a 3.2 radius once per second rather than every
                     // frame.
-                    Combat.Circle(Pos, 3.2f, Team.Player, u => HitEnemy(u, 0.35f, u.Pos - Pos, 0, Element.Fire, false, 0, 0, 0, 0, 0, 0.5f, cond: 0f));
+                    Combat.Circle(Pos, 3.2f, Team.Player, u => HitEnemy(u, 0.35f, u.Pos - Pos, 0, Element.Fire, false, 0, 0, 0, 0, 0, 0.5f, bleed: 0f));
                 }
             }
             if (Has(Power.FrozenCrown) && frozenCrownT > 0f) frozenCrownT -= dt;

@@ -232,7 +232,7 @@ namespace Jalsafen
         }
 
         // ---- channel (kits call this for hold-to-do-X abilities) ----
-        public void StartChannel(float duration, float moveMul, bool invulnerable, System.Action<float> tick, System.Action end)
+        public void StartChannel(float duration, float moveMul, bool invulnerable = false, System.Action<float> tick = null, System.Action end = null)
         {
             state = State.Channel; stateT = 0; stateDur = duration;
             chanMoveMul = moveMul; chanInvuln = invulnerable; chanTick = tick; chanEnd = end;

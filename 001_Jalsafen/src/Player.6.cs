@@ -38,7 +38,7 @@ namespace Jalsafen
             if (WorldGen.InHoney(Pos) && !Has(Power.Skaterunners))
             {
                 speed *= 0.6f;
-                if (vel.sqrMagnitude > 1 && Random.value < 0.25f) Fx.Burst(Pos + Vector3.up * 0.1f, Art.Hex("e8a030"), 1, 1.2f, size: 0.09f, outward: 0.4f, grav: 0.8f);
+                if (vel.sqrMagnitude > 1 && Random.value < 0.25f) Fx.Burst(Pos + Vector3.up * 0.1f, Art.Hex("e8a030"), 1, 1.2f, size: 0.09f, up: 0.4f);
                 Hud.Tip("honey", "Honey", "Honey slows you down and nothing can knock you out of it. Burn it with fire to harden it into fast, slick caramel!", "f6c453");
             }
 
@@ -104,7 +104,7 @@ namespace Jalsafen
             transform.position = World.MoveBody24(start, raw - start, radius, out _);
 
             float oldYaw = transform.eulerAngles.y;
-            if ((state == State.Normal || state == State.Channel || (state == State.Recover && stateT > 0.06f)) && vel.sqrMagnitude > 0.3f)
+            if ((state == State.Free || state == State.Channel || (state == State.Recover && stateT > 0.06f)) && vel.sqrMagnitude > 0.3f)
                 transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(vel), 1700 * dt);
 
             if (rig && dt > 0)
@@ -120,12 +120,12 @@ namespace Jalsafen
                 bool reversing = speedOld > BaseSpeed * 0.8f &&
                     (wantDir == Vector3.zero || Vector3.Dot(wantDir, prevVel / Mathf.Max(0.01f, speedOld)) < -0.2f);
                 skidT -= dt;
-                if (reversing && state == State.Normal && skidT <= 0 && !World.InSafeZone(Pos))
+                if (reversing && state == State.Free && skidT <= 0 && !World.InSafeZone(Pos))
                 {
                     skidT = 0.12f;
                     Fx.Dust(Pos - prevVel.normalized * 0.2f, 2, 2f, Game.CurrentMapDust);
                 }
-                if (speedOld < 0.5f && speedNow > 2f && state == State.Normal && !World.InSafeZone(Pos)) Fx.Dust(Pos - fwd * 0.3f, 3, 1.6f, Game.CurrentMapDust);
+                if (speedOld < 0.5f && speedNow > 2f && state == State.Free && !World.InSafeZone(Pos)) Fx.Dust(Pos - fwd * 0.3f, 3, 1.6f, Game.CurrentMapDust);
                 prevVel = vel;
             }
 
@@ -154,7 +154,7 @@ namespace Jalsafen
 
             var fwdY = transform.forward; fwdY.y = 0;
             var aim = aimDir; aim.y = 0;
-            float targetLook = state == State.Normal && aim.sqrMagnitude > 0.01f
+            float targetLook = state == State.Free && aim.sqrMagnitude > 0.01f
                 ? Vector3.SignedAngle(fwdY, aim, Vector3.up) : 0f;
             rig.lookYaw = Mathf.Lerp(rig.lookYaw, targetLook, 12 * dt);
             // Hurt posture fades in below 30% hp and is full at 0. At 15% hp it reaches 0.5.

@@ -66,6 +66,32 @@ public class Projectile : MonoBehaviour {
 		return p;
 	}
 
+	static Mesh boltMesh;
+	/// <summary>An enemy bolt built from its damage: an orb in the element's colour (or the given
+	/// one) when no visual is passed, damage on contact, frost slowing and fire burning.</summary>
+	public static Projectile Spawn(Vector3 pos, Vector3 dir, float speed, float dmg, Element element, Team team,
+			GameObject visual, Unit owner, bool frost = false, bool fire = false, bool poison = false, Color? color = null) {
+		Color c = color ?? Elements.Color(element);
+		if (!visual) {
+			visual = new GameObject("orb");
+			if (!boltMesh) { var mb = new MeshBuilder(); mb.Blob(Vector3.zero, Vector3.one * 0.22f, 3, 0.10f, false); boltMesh = mb.Build("orb"); }
+			Art.MeshObject("orb", boltMesh, FxArt.OrbShell(c) ?? Art.Mat("white", Color.white, new Color(c.r * 3f, c.g * 3f, c.b * 3f), 0.05f),
+				visual.transform, Vector3.zero, false);
+		}
+		var p = Spawn(visual, pos, dir, speed, 13f, team, owner);
+		p.color = c;
+		p.onHit = (u, pp) => {
+			// A shot that outlives its shooter does nothing on contact.
+			if (!owner) return;
+			var h = new Hit { amount = dmg, source = owner, dir = pp.vel, knock = 3f, element = element, projectile = true };
+			if (frost) { h.slow = 0.3f; h.slowDur = 1.5f; }
+			if (fire) { h.burnDps = dmg * 0.12f; h.burnDur = 3f; }
+			u.Damage(h);
+		};
+		p.onEnd = (pp) => Fx.Element(poison ? Element.Poison : element, pp.transform.position + Vector3.up, 6, 0.3f);
+		return p;
+	}
+
 	void Update() {
 		if (ended) return;
 		float dt = Time.deltaTime;

@@ -90,7 +90,7 @@ namespace Jalsafen
             Fx.Spray(front, flat + Vector3.up * 0.15f, Art.Hex("e6f4ff"), 3 + Mathf.RoundToInt(power * 4), 9 + power * 4f, 0.20f, 0.06f, 0.22f);
             // Nature affinity: a faint green puff at the strike.
             if (Random.value < 0.6f) Fx.Glow(at, Art.Hex("b6ffb0"), 1, 0.1f, 0.6f, 0.07f, 0.45f);
-            if (crit) Fx.Ring(at - Vector3.up * (u.height * 0.55f), Art.Hex("e6fbff"), 0.2f, 10, 3f, force: false, lift: 0.08f);
+            if (crit) Fx.Ring(at - Vector3.up * (u.height * 0.55f), Art.Hex("e6fbff"), 0.2f, 10, 3f, hot: false, size: 0.08f);
             float prowess = p.Prowess;
             // Below 0.3 prowess only the base effects play. At 0.6 and above, the affinity spray
             // is added.
@@ -233,7 +233,7 @@ namespace Jalsafen
                 fullPinged = true;
                 Hud.Tip("affinity", "Weapon affinity", "Your bow shapes your shots and your ultimate: its element sets the colour and effect, its rarity sets the power.", "ff5ae0");
                 ImpactFlash.Spawn(str, aff.core, 0.9f * aff.size, 0.10f, false);
-                Fx.Ring(str - Vector3.up * 0.9f, aff.glow, 0.3f, 16, 4f, force: false, lift: 0.08f);
+                Fx.Ring(str - Vector3.up * 0.9f, aff.glow, 0.3f, 16, 4f, hot: false, size: 0.08f);
                 Sfx.Play("charge", 0.45f, 0.08f);
             }
         }
@@ -273,7 +273,7 @@ namespace Jalsafen
                     {
                         Vector3 at = u.Pos;
                         ImpactFlash.Spawn(at + Vector3.up, Art.Hex("7fd8ff"), 1.8f, 0.15f, true);
-                        Fx.Ring(at, Art.Hex("7fd8ff"), 0.5f, 20, 6f, force: true, lift: 0.16f);
+                        Fx.Ring(at, Art.Hex("7fd8ff"), 0.5f, 20, 6f, hot: true, size: 0.16f);
                         Combat.Circle(at, 2.6f, Team.Player, v => { if (v != u) p.HitEnemy(v, 0.9f, v.Pos - at, 5f, Element.Physical, false, 0, 0, 0, 0, 0, 3f, 0, true); });
                         Sfx.Play("boom", 0.4f);
                     }
@@ -334,7 +334,7 @@ namespace Jalsafen
                 Combat.Circle(u.Pos, 2.4f, Team.Player, v => p.HitEnemy(v, 0.7f * a.power, v.Pos - u.Pos, 4f, Element.Fire, false, 0, 0, 0, 0, 0, 3f, 0, true));
             }
             else if (a.el == Element.Frost && full) Fx.Frost(center, 12, 0.8f);
-            else if (a.el == Element.Water) Fx.Burst(center, a.glow, 8, 5f, size: 0.1f, life: 0.4f, lift: 0.6f);
+            else if (a.el == Element.Water) Fx.Burst(center, a.glow, 8, 5f, size: 0.1f, life: 0.4f, up: 0.6f);
         }
 
         IEnumerator Volley(bool ex, Vector3 dir, float delay)
@@ -407,7 +407,7 @@ namespace Jalsafen
                 }
                 yield return new WaitForSeconds(0.12f);
                 Combat.Circle(c, 4.6f, Team.Player, u => p.HitEnemy(u, 0.95f, u.Pos - c, 1.5f, Element.Fire, false, 0, 0, 0, 0.3f, 1f, 1f, 0, true));
-                Fx.Ring(c, Art.Hex("ff9a5a"), 4.14f, 24, 1f, force: true, lift: 0.12f);
+                Fx.Ring(c, Art.Hex("ff9a5a"), 4.14f, 24, 1f, hot: true, size: 0.12f);
                 for (int i = 0; i < 4; i++) { var off = Random.insideUnitCircle * 4.6f; ImpactFlash.Spawn(c + new Vector3(off.x, 0.3f, off.y), Art.Hex("ff9a5a"), 0.6f, 0.1f, i == 0); }
                 Sfx.Play("hit", 0.6f, 0.2f); PixelCamera.Shake(0.18f);
                 yield return new WaitForSeconds(0.28f);

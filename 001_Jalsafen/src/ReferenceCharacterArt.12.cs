@@ -632,7 +632,7 @@ namespace Jalsafen
             return Mathf.Clamp((int)era - 4, 0, 3);
         }
 
-        static void Crystal20(Orn o, Vector3 at, Vector3 euler, float h, float w)
+        static void Crystal20(this Orn o, Vector3 at, Vector3 euler, float h, float w)
         {
             /* One jewel form: a two-stage point, always a solid long
                diamond. */

@@ -84,7 +84,7 @@ namespace Jalsafen
             // rather than a parameter. An ascended item uses its identity colour here.
             gemColor20 = cmpArch >= 0 ? cmpColor : GemColor20(item);
             var go = Art.MeshObject("Ornament", mesh, ChannelMaterials(channels, era2, SlotString(slot), st, gear,
-                cmpArch >= 0 ? cmpColor : GearStyle.GlowOf(era2, item.Glow), craft), container, Vector3.zero, doubleSided: true);
+                cmpArch >= 0 ? cmpColor : GearStyle.GlowOf(era2, item.Glow), craft), container, Vector3.zero);
             // Bind takes the cache key, linking the spawned object to the mesh it shares.
             go.AddComponent<ReferenceItemVisual>().Bind(item, slot, key, null);
         }
@@ -106,7 +106,7 @@ namespace Jalsafen
                     : ch == "#gemhi" ? GemLight20()
                     : ch == "#glow" ? GlowMaterial(glow, craft)
                     : Surface(ch == "#hard" ? GearStyle.HardOf(era) : ch == "#trim" ? GearStyle.TrimOf(era) : ch == "#soft" ? GearStyle.SoftOf(era) : ch,
-                              slot, st, gear, clad: false);
+                              slot, st, gear, qualityOverlay: false);
             }
             return mats;
         }

@@ -240,7 +240,7 @@ namespace Jalsafen
             {
                 // Only Epic or higher can drive the aura. If nothing equipped qualifies, the
                 // method returns before any component is added.
-                if (item == null || item.rarity < ItemRarity.Epic) continue;
+                if (item == null || item.rarity < Rarity.Legendary) continue;
                 // The comparisons are strict, so on equal rarity and equal ilvl the earlier slot
                 // in the array wins, with chest first.
                 if (strongest == null || item.rarity > strongest.rarity

@@ -405,7 +405,7 @@ namespace Jalsafen
             // The cache key is the final colour, alpha included, so each k gets its own material.
             // The !m check rebuilds entries whose Unity material has been destroyed.
             if (!glassMats.TryGetValue(c, out Material m) || !m)
-            { m = Art.UnlitMat("white", c, render: true, cutout: false); glassMats[c] = m; }
+            { m = Art.UnlitMat("white", c, transparent: true); glassMats[c] = m; }
             return m;
         }
 
@@ -417,7 +417,7 @@ namespace Jalsafen
             // check replaces destroyed materials.
             if (!flameMats.TryGetValue(glow, out Material m) || !m)
             {
-                m = FxArt.Shell(Color.Lerp(Color.white, glow, 0.55f), fillInt: 0.65f, power: 1.3f, intensity: 1.9f, anim: 0.9f);
+                m = FxArt.Shell(Color.Lerp(Color.white, glow, 0.55f), fill: 0.65f, rimPow: 1.3f, glow: 1.9f, core: 0.9f);
                 flameMats[glow] = m;
             }
             return m;

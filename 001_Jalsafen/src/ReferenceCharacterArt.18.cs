@@ -429,7 +429,7 @@ namespace Jalsafen
                     new Vector3(h, len, t), new Vector3(0, 0, a));
             }
         }
-        static void ChainLine(Orn o, int c, Vector3 a, Vector3 b, int glowEvery = 0)
+        static void ChainLine(this Orn o, int c, Vector3 a, Vector3 b, int glowEvery = 0)
         {
             var d = b - a;
             // The link count comes from the length over a 0.052 pitch, at least 1 so the lerp

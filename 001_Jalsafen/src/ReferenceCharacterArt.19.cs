@@ -19,7 +19,7 @@ namespace Jalsafen
         /// This method builds an open frame, with a top and bottom slab, four corner posts and a
         /// core block. All of it scales with s around c.
         /// </summary>
-        private static void SoulCage(Orn o, int frame, int core, UnityEngine.Vector3 c, float s)
+        private static void SoulCage(this Orn o, int frame, int core, UnityEngine.Vector3 c, float s)
         {
             o.Box(1, c + new UnityEngine.Vector3(0f, s * 0.55f, 0f), new UnityEngine.Vector3(s * 1.1f, s * 0.3f, s * 1.1f));
             o.Box(1, c - new UnityEngine.Vector3(0f, s * 0.55f, 0f), new UnityEngine.Vector3(s * 0.9f, s * 0.25f, s * 0.9f));

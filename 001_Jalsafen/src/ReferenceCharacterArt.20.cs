@@ -384,8 +384,8 @@ namespace Jalsafen
             // Runs after the switch, so the two top-tier arm columns are added for every style.
             if (ladder5 && arm)
             {
-                o.Column(3, new Vector3(0.08f, 0.18f, -0.06f), new Vector3(-22.5f, 0, -22.5f), 0.18f, 0.05f);
-                o.Column(3, new Vector3(0.02f, 0.18f, 0.08f), new Vector3(22.5f, 0, -22.5f), 0.15f, 0.045f);
+                o.Column(3, new Vector3(0.08f, 0.18f, -0.06f), new Vector3(-22.5f, 0, -22.5f), 0.18f, 0.05f, 0.05f);
+                o.Column(3, new Vector3(0.02f, 0.18f, 0.08f), new Vector3(22.5f, 0, -22.5f), 0.15f, 0.045f, 0.045f);
             }
         }
 

@@ -129,12 +129,12 @@ namespace Jalsafen
             return ReaperPalette20[(Mathf.Clamp(b, 1, 5) - 1) * 3 + d];
         }
 
-        static void Bx(Orn o, int c, float x, float y, float z, float sx, float sy, float sz, float rz = 0, float rx = 0) { o.Box(c, new Vector3(x, y, z), new Vector3(sx, sy, sz), new Vector3(rx, 0, rz)); }
+        static void Bx(this Orn o, int c, float x, float y, float z, float sx, float sy, float sz, float rz = 0, float rx = 0) { o.Box(c, new Vector3(x, y, z), new Vector3(sx, sy, sz), new Vector3(rx, 0, rz)); }
         /// <summary>
         /// Draws the box once on each side, then restores o.side so the caller's mirroring state is
         /// unchanged.
         /// </summary>
-        static void Sx(Orn o, int c, float x, float y, float z, float sx, float sy, float sz, float rz = 0, float rx = 0)
+        static void Sx(this Orn o, int c, float x, float y, float z, float sx, float sy, float sz, float rz = 0, float rx = 0)
         { float s = o.side; o.side = 1; Bx(o, c, x, y, z, sx, sy, sz, rz, rx); o.side = -1; Bx(o, c, x, y, z, sx, sy, sz, rz, rx); o.side = s; }
         static void SCol(Orn o, int c, Vector3 at, Vector3 euler, float len, float w0, float w1)
         { float s = o.side; o.side = 1; o.Column(c, at, euler, len, w0, w1); o.side = -1; o.Column(c, at, euler, len, w0, w1); o.side = s; }
@@ -143,7 +143,7 @@ namespace Jalsafen
         /// Three overlapping boxes approximate a beveled octagonal block. Each one is inset by bv
         /// along a different axis, and slightly shortened in height to avoid coplanar faces.
         /// </summary>
-        static void Oct(Orn o, int c, float x, float y, float z, float w, float h, float dz, float bv)
+        static void Oct(this Orn o, int c, float x, float y, float z, float w, float h, float dz, float bv)
         {
             Bx(o, c, x, y, z, w, h, dz - bv * 2, 0, 0);
             Bx(o, c, x, y, z, w - bv * 2, h - 0.004f, dz, 0, 0);
@@ -154,7 +154,7 @@ namespace Jalsafen
         /// Three stacked boxes narrow toward the top: full width, 0.66 and 0.36. They are offset
         /// sideways to look flickering.
         /// </summary>
-        static void Flame20(Orn o, int c, float x, float y, float z, float h, float w)
+        static void Flame20(this Orn o, int c, float x, float y, float z, float h, float w)
         {
             Bx(o, c, x, y + h * 0.2f, z, w, h * 0.4f, w, 0, 0);
             Bx(o, c, x + w * 0.1f, y + h * 0.55f, z, w * 0.66f, h * 0.34f, w * 0.66f, 0, 0);
@@ -170,7 +170,7 @@ namespace Jalsafen
             if (lit) Bx(o, 3, x, y + h + 0.045f, z, 0.055f, 0.09f, 0.055f, 0);
         }
 
-        static void FatChain(Orn o, int c, Vector3 a, Vector3 b, int glowEvery = 0)
+        static void FatChain(this Orn o, int c, Vector3 a, Vector3 b, int glowEvery = 0)
         {
             Vector3 dlt = b - a;
             // Link count comes from a spacing of 0.085. A span of 0.34 gives 4 links plus the end
@@ -193,7 +193,7 @@ namespace Jalsafen
             }
         }
 
-        static void Crow20(Orn o, int dark, int beak, float x, float y, float z)
+        static void Crow20(this Orn o, int dark, int beak, float x, float y, float z)
         {
             Bx(o, dark, x, y + 0.08f, z, 0.15f, 0.14f, 0.26f, 0, 0);
             Bx(o, dark, x, y + 0.2f, z + 0.12f, 0.11f, 0.11f, 0.11f, 0, 0);

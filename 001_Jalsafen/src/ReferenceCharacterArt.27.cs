@@ -316,25 +316,6 @@ namespace Jalsafen
             "offhand" => g.offGlow, "weapon" => g.weaponGlow, _ => Color.black,
         };
 
-        static readonly Dictionary<string, Material> awShells =
-            new Dictionary<string, Material>();
-        static float awEyesZ = -1f;
-        static readonly Color AwgWhite = Art.Hex("f4f1ea"), AwgShade = Art.Hex("d9d3c6"),
-            AwgNavy = Art.Hex("1b2146"), AwgHair = Art.Hex("232a55"),
-            AwgViolet = Art.Hex("a46bff");
-
-        /// <summary>
-        /// Each row gives three indices for one base; PCount and PDark are used here as index
-        /// values.
-        /// </summary>
-        static readonly int[,] awChestByBase = {
-            { 2, 3, 14 }, { 6, 7, 9 }, { 4, PCount, 15 }, { 0, PDark, 5 } };
-        static readonly int[,] awHeadByBase = {
-            { 0, 1, 14 }, { 2, 7, 4 }, { 6, PCount, 5 }, { 8, PDark, PGlass } };
-
-        static readonly Dictionary<string, int> awHairMode =
-            new Dictionary<string, int>();
-
         sealed class AwPartMesh
         {
             public Mesh mesh;
@@ -342,13 +323,6 @@ namespace Jalsafen
             public Vector3 pos, rot;
             public float spin, pulse, sway;
         }
-        static readonly Dictionary<string, AwPartMesh[]> awWardrobe =
-            new Dictionary<string, AwPartMesh[]>();
-
-        static readonly Color AwInk = Art.Hex("191726"), AwStraw = Art.Hex("cfae6a"),
-            AwKhaki = Art.Hex("8c7c58"), AwWood = Art.Hex("6e4b2e"),
-            AwSaffron = Art.Hex("e2892c"), AwCrimson = Art.Hex("a3262e"),
-            AwBone = Art.Hex("e9dfc8"), AwSteelBlue = Art.Hex("3b4a6b");
 
         /// <summary>
         /// Quietly does nothing when holder or mesh is missing; mirroring flips the local X scale.
@@ -404,18 +378,18 @@ namespace Jalsafen
             }
 
             public void B(string c, float x, float y, float z, float sx, float sy, float sz,
-                float ex = 0, float ey = 0, float ez = 0)
+                float rotX = 0, float rotY = 0, float rotZ = 0)
             {
                 M(c).Box(P(x, y, z), new Vector3(sx, sy, sz) * k,
-                    Quaternion.Euler(Sn(ex), ey, Sn(ez)));
+                    Quaternion.Euler(Sn(rotX), rotY, Sn(rotZ)));
             }
             public void P2(string c, float x, float y, float z, float sx, float sy, float sz,
-                float ex = 0, float ey = 0, float ez = 0)
+                float rotX = 0, float rotY = 0, float rotZ = 0)
             {
-                B(c, x, y, z, sx, sy, sz, ex, ey, ez);
+                B(c, x, y, z, sx, sy, sz, rotX, rotY, rotZ);
                 // The mirrored copy flips X along with Y and Z rotation so the pair is symmetric
                 // across the YZ plane.
-                B(c, -x, y, z, sx, sy, sz, ex, -ey, -ez);
+                B(c, -x, y, z, sx, sy, sz, rotX, -rotY, -rotZ);
             }
             public void Pr(string c, float x, float y, float z, float r0, float r1, float h,
                 int n = 8, float ex = 0, float ey = 0, float ez = 0)
@@ -463,7 +437,7 @@ namespace Jalsafen
                 M(c).Box(P(p.x, p.y, p.z), size * k, q);
             }
             public Vector3 Chain(string c, float x, float y, float z,
-                float w, float t, float seg, int n, float pitch, float step,
+                float w, float t, float seg, int n, float pitch, float step = 0f,
                 float roll = 0f, float taper = 1f, float grow = 0f, string tip = null,
                 float rollStep = 0f)
             {
@@ -500,7 +474,7 @@ namespace Jalsafen
                 }
             }
             public void ArcH(string c, float y, float cz, float rx, float rz,
-                float from, float to, int n, float h, float t, float tilt)
+                float from, float to, int n, float h, float t, float tilt = 0f)
             {
                 float ln = Mathf.PI * (rx + rz) / n * 1.1f;
                 for (int i = 0; i < n; i++)
@@ -523,7 +497,7 @@ namespace Jalsafen
                     B(c, start + w * (i + 0.5f) / n, y, z, size, size, t, 0, 0, 45);
             }
             public void Spike(string c, float x, float y, float z, float r, float h,
-                float pitch, float roll, int n = 4)
+                float pitch, float roll = 0f, int n = 4)
                 => Pr(c, x, y, z, r, 0, h, n, pitch, 0, roll);
 
             /// <summary>

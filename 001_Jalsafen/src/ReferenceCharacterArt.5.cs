@@ -29,8 +29,8 @@ namespace Jalsafen
                     if (crest == 0)
                     {
                         // Mirrored pairs flip both the x position and the sideways angle.
-                        Hd.Chain("gold2", 0.35f, 0.48f, -0.02f, 0.11f, 0.11f, 0.11f, 6, 118f, 36f, 22f, 0.9f, back: 0f);
-                        Hd.Chain("gold2", -0.35f, 0.48f, -0.02f, 0.11f, 0.11f, 0.11f, 6, 118f, 36f, -22f, 0.9f, back: 0f);
+                        Hd.Chain("gold2", 0.35f, 0.48f, -0.02f, 0.11f, 0.11f, 0.11f, 6, 118f, 36f, 22f, 0.9f, rollStep: 0f);
+                        Hd.Chain("gold2", -0.35f, 0.48f, -0.02f, 0.11f, 0.11f, 0.11f, 6, 118f, 36f, -22f, 0.9f, rollStep: 0f);
                     }
                     else if (crest == 1)
                     { 
@@ -84,7 +84,7 @@ namespace Jalsafen
                     Hd.B("shell", 0f, 0.33f, 0.275f, 0.46f, 0.2f, 0.07f);
                     Hd.B("shell2", 0f, 0.18f, 0.28f, 0.38f, 0.12f, 0.08f);
                     Hd.B("shell", 0f, 0.07f, 0.285f, 0.26f, 0.1f, 0.08f);
-                    Hd.P2("glow", 0.115f, 0.33f, 0.315f, 0.14f, 0.05f, 0.02f, angle: 22.5f);
+                    Hd.P2("glow", 0.115f, 0.33f, 0.315f, 0.14f, 0.05f, 0.02f, rotZ: 22.5f);
                     // Five teeth, spaced 0.07 apart, are centred on the middle of the face.
                     for (int i = -2; i <= 2; i++)
                     {
@@ -141,21 +141,21 @@ namespace Jalsafen
                     AwHairCap(Hd, "hair");
                     AwSpikes(Hd, "hair", 1.5f * pulse, 1.15f);
                     AwBangs(Hd, "hair", 0.26f);
-                    Hd.Chain("hair", 0f, 0.6f, -0.02f, 0.2f, 0.18f, 0.16f, 4, 176f, 0f, 8f, 0.84f, back: 16f);
-                    Hd.Chain("hair", -0.2f, 0.54f, -0.08f, 0.15f, 0.14f, 0.14f, 4, 170f, -6f, -10f, 0.84f, back: -18f);
-                    Hd.Chain("hair", 0.2f, 0.54f, -0.08f, 0.15f, 0.14f, 0.14f, 4, 170f, -6f, 10f, 0.84f, back: 18f);
-                    Hd.P2("dark", 0.1f, 0.345f, 0.245f, 0.13f, 0.04f, 0.02f, angle: -22.5f);
+                    Hd.Chain("hair", 0f, 0.6f, -0.02f, 0.2f, 0.18f, 0.16f, 4, 176f, 0f, 8f, 0.84f, rollStep: 16f);
+                    Hd.Chain("hair", -0.2f, 0.54f, -0.08f, 0.15f, 0.14f, 0.14f, 4, 170f, -6f, -10f, 0.84f, rollStep: -18f);
+                    Hd.Chain("hair", 0.2f, 0.54f, -0.08f, 0.15f, 0.14f, 0.14f, 4, 170f, -6f, 10f, 0.84f, rollStep: 18f);
+                    Hd.P2("dark", 0.1f, 0.345f, 0.245f, 0.13f, 0.04f, 0.02f, rotZ: -22.5f);
                     if (g > 0)
                     {
                         G.pulse = 0.09f;
                         // The centre plume gains a link every two tiers through integer division.
                         // For example, g = 1 gives 4 and g = 3 gives 5.
                         G.Chain("energy2", 0f, 0.66f, -0.04f, 0.2f, 0.16f, 0.2f, 4 + g / 2,
-                            178f, 0f, -6f, 0.84f, back: 14f);
+                            178f, 0f, -6f, 0.84f, rollStep: 14f);
                         G.Chain("energy2", -0.26f, 0.5f, -0.2f, 0.14f, 0.1f, 0.18f, 4,
-                            160f, -6f, -14f, 0.84f, back: -14f);
+                            160f, -6f, -14f, 0.84f, rollStep: -14f);
                         G.Chain("energy2", 0.26f, 0.5f, -0.2f, 0.14f, 0.1f, 0.18f, 4,
-                            160f, -6f, 14f, 0.84f, back: 14f);
+                            160f, -6f, 14f, 0.84f, rollStep: 14f);
                     }
                     break;
 
@@ -211,7 +211,7 @@ namespace Jalsafen
                     Hd.Pr("bone", 0f, 0.43f, 0.12f, 0.3f, 0.22f, 0.06f, 8);
                     // A red strip runs under the glow slit on the same side of the mask.
                     Hd.P2("red", 0.12f, 0.26f, 0.31f, 0.07f, 0.36f, 0.02f);
-                    Hd.P2("glow", 0.12f, 0.32f, 0.315f, 0.12f, 0.045f, 0.02f, angle: 22.5f);
+                    Hd.P2("glow", 0.12f, 0.32f, 0.315f, 0.12f, 0.045f, 0.02f, rotZ: 22.5f);
                     for (int i = -2; i <= 2; i++)
                     {
                         Hd.B("dark", i * 0.07f, 0.12f, 0.32f, 0.025f, 0.08f, 0.02f);
@@ -236,7 +236,7 @@ namespace Jalsafen
                     // Snout plates are tilted 11° on their last argument.
                     Hd.B("scale", 0f, 0.47f, 0.33f, 0.3f, 0.07f, 0.16f, 11f);
                     Hd.B("scale2", 0f, 0.49f, 0.43f, 0.18f, 0.055f, 0.08f, 11f);
-                    Hd.P2("glow", 0.11f, 0.49f, 0.41f, 0.06f, 0.04f, 0.03f, angle: 22.5f);
+                    Hd.P2("glow", 0.11f, 0.49f, 0.41f, 0.06f, 0.04f, 0.03f, rotZ: 22.5f);
                     Hd.Spike("bone", -0.2f, 0.4f, 0.36f, 0.04f, 0.13f, 180f, 0f, 4);
                     Hd.Spike("bone", 0.2f, 0.4f, 0.36f, 0.04f, 0.13f, 180f, 0f, 4);
                     for (int i = -1; i <= 1; i++)
@@ -249,10 +249,10 @@ namespace Jalsafen
                         // and shorter by 0.05.
                         Hd.P2(i % 2 == 0 ? "scale2" : "bone", 0.37f + i * 0.012f,
                             0.3f - i * 0.075f, -0.02f - i * 0.05f, 0.03f, 0.09f,
-                            0.26f - i * 0.05f, angle: -22.5f);
+                            0.26f - i * 0.05f, rotZ: -22.5f);
                     }
                     Hd.P2("bone", 0.15f, 0.56f, 0.1f, 0.05f, 0.05f, 0.05f,
-                        angle: 45f);
+                        rotZ: 45f);
                     Hd.Chain("bone", 0.26f, 0.54f, -0.04f, 0.095f, 0.095f, 0.15f * pulse, 4,
                         126f, -7f, 16f, 0.84f);
                     Hd.Chain("bone", -0.26f, 0.54f, -0.04f, 0.095f, 0.095f, 0.15f * pulse, 4,

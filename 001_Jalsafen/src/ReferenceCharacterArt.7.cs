@@ -261,7 +261,7 @@ namespace Jalsafen
                 c.Chain(k % 2 == 0 ? "glow" : "glow2", -side, baseY, -0.30f, w, 0.060f, len / 2f, 2, 132f + k * 10f, 20f, -lift, 0.6f);
             }
         }
-        private static void AwDisc(AwCut f, int kind, float r, bool inner)
+        private static void AwDisc(AwCut f, int kind, float r, bool inner = false)
         {
             // The disc stands upright behind the head; the star kind does not spin.
             f.pos = new Vector3(0f, 0.82f, -0.50f); f.rot = new Vector3(90f, 0f, 0f); f.spin = kind == 1 ? 0f : 12f;

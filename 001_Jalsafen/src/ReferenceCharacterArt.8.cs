@@ -33,7 +33,7 @@ namespace Jalsafen
                     // changes.
                     AwHemFlames(H, t >= 3 ? "glow" : "alt", mk - 0.01f, 0.6f, 18f, 0.2f, 118f);
                     // The ribbon colour changes to glow at tier 3.
-                    AwTails(C, "main", 0.1f, 0.1f - mk, 3, 0.36f, tailCurl: 4f, tailSpread: 6f, ribbonColor: t >= 3 ? "glow" : "alt");
+                    AwTails(C, "main", 0.1f, 0.1f - mk, 3, 0.36f, pitch: 4f, step: 6f, hem: t >= 3 ? "glow" : "alt");
                     AwBack(C, "main", 0.68f, 0.62f, 0.08f, -0.265f);
                     AwBell(A, "main", 0.5f, 0.14f, t >= 1 ? "alt" : null);
                     if (t >= 2)
@@ -163,7 +163,7 @@ namespace Jalsafen
                     if (t >= 1)
                     {
                         T.B("dark", -0.4f, 0.44f, 0.012f, 0.07f, 0.12f, 0.44f); // wallet chain
-                        T.Chain("dark", -0.44f, 0.4f, -0.1f, 0.08f, 0.03f, 0.14f, 2, 20f, rotY: 10f, rotZ: -8f);
+                        T.Chain("dark", -0.44f, 0.4f, -0.1f, 0.08f, 0.03f, 0.14f, 2, 20f, step: 10f, roll: -8f);
                     }
                     if (t >= 2)
                     {
@@ -195,8 +195,8 @@ namespace Jalsafen
                     AwCape(C, "main", 0.92f, bR, 4, 0.06f, 5f, 4f, t >= 3 ? "glow" : null);
                     // Left and right chains mirror each other by sign on x and rotZ. Edit them as
                     // a pair.
-                    C.Chain("main", 0.62f, 0.6f, -0.08f, 0.22f, 0.26f, 0.3f, 2, 4f, rotY: 6, rotZ: 9, ampMul: 1.05f);
-                    C.Chain("main", -0.62f, 0.6f, -0.08f, 0.22f, 0.26f, 0.3f, 2, 4f, rotY: 6, rotZ: -9, ampMul: 1.05f);
+                    C.Chain("main", 0.62f, 0.6f, -0.08f, 0.22f, 0.26f, 0.3f, 2, 4f, step: 6, roll: 9, taper: 1.05f);
+                    C.Chain("main", -0.62f, 0.6f, -0.08f, 0.22f, 0.26f, 0.3f, 2, 4f, step: 6, roll: -9, taper: 1.05f);
                     C.ArcH("main", 0.8f, -0.06f, 0.36f, 0.36f, 70f, 180f, PDark, 0.22f, 0.05f, 16f); // hood ribs
                     AwSash(H, t >= 1 ? "alt" : "shade", 0.09f, 0f, -1f);
                     if (t >= 1)
@@ -217,7 +217,7 @@ namespace Jalsafen
                         C.ArcH("trim", 0.93f, -0.06f, 0.385f, 0.385f, 70f, 180f, PDark, 0.04f, 0.06f, 16f); // orange edge rim
                         // Three segments divide the cape length minus 0.1, so bR = 1.36 gives
                         // segments of 0.42 each. The seam therefore follows the cape length.
-                        C.Chain("alt", 0f, 0.6f, -0.25f, 0.8f, 0.02f, (bR - 0.1f) / 3f, 3, 5f, rotY: 4, ampMul: 1.0f, cliffMin: 0.06f); // palm seam
+                        C.Chain("alt", 0f, 0.6f, -0.25f, 0.8f, 0.02f, (bR - 0.1f) / 3f, 3, 5f, step: 4, taper: 1.0f, grow: 0.06f); // palm seam
                     }
                     if (m > 0)
                     {
@@ -288,7 +288,7 @@ namespace Jalsafen
                         AwCollar(T, "white", 0.24f, 20f, 0.37f, 70f);
                         // Four segments split the cape length minus 0.1, so cpR = 1.4 gives 0.325
                         // each. The chain then tracks the cape.
-                        C.Chain("glow", 0f, 0.5f, -0.3f, 0.08f, 0.02f, (cpR - 0.1f) / 4f, 4, 9f, rotY: 6f);
+                        C.Chain("glow", 0f, 0.5f, -0.3f, 0.08f, 0.02f, (cpR - 0.1f) / 4f, 4, 9f, step: 6f);
                     }
                     if (m > 0)
                     {
@@ -311,8 +311,8 @@ namespace Jalsafen
                     H.Wrap(t >= 1 ? "straw" : "shade", 0.05f, 0.035f, 0.4f, 0.315f, 0.12f, 0.09f);
                     H.P2("straw", 0.2f, 0.14f, -0.4f, 0.3f, 0.14f, 0.1f, rotZ: 22.5f);
                     H.Pr("straw", 0f, 0f, -0.4f, 0.09f, 0.09f, 0.14f, 8);
-                    H.Chain("straw", -0.1f, -0.02f, -0.4f, 0.09f, 0.06f, 0.2f, 2, 6f, rotY: 6, rotZ: 6);
-                    H.Chain("straw", 0.1f, -0.02f, -0.4f, 0.09f, 0.06f, 0.2f, 2, 6f, rotY: 6, rotZ: -6);
+                    H.Chain("straw", -0.1f, -0.02f, -0.4f, 0.09f, 0.06f, 0.2f, 2, 6f, step: 6, roll: 6);
+                    H.Chain("straw", 0.1f, -0.02f, -0.4f, 0.09f, 0.06f, 0.2f, 2, 6f, step: 6, roll: -6);
                     AwSkirtBell(H, "plate", -0.04f, -0.42f, 2, 0.08f, 20f, 180f, "main");
                     // This factor scales the blade offsets and lengths together so the spear grows
                     // as a whole at tier 3.
@@ -340,8 +340,8 @@ namespace Jalsafen
                     if (t >= 3)
                     {
                         C.B("wood", 0.22f, 0.86f, -0.34f, 0.06f, 1.56f, 0.06f);
-                        C.Chain("main", -0.02f, 1.6f, -0.34f, 0.42f, 0.03f, 0.24f, 3, 0f, rotY: 4f);
-                        C.Chain("glow", -0.25f, 1.6f, -0.335f, 0.04f, 0.035f, 0.24f, 3, 0f, rotY: 4f);
+                        C.Chain("main", -0.02f, 1.6f, -0.34f, 0.42f, 0.03f, 0.24f, 3, 0f, step: 4f);
+                        C.Chain("glow", -0.25f, 1.6f, -0.335f, 0.04f, 0.035f, 0.24f, 3, 0f, step: 4f);
                         C.B("alt", -0.02f, 1.62f, -0.34f, 0.5f, 0.06f, 0.05f);
                     }
                     if (m > 0)
@@ -421,8 +421,8 @@ namespace Jalsafen
                         C.P2("dark", 0.34f, 0.665f, -0.06f, 0.56f, 0.07f, 0.56f, rotZ: -11.25f);
                         // This cape only exists at tier 3, so it always gets the glow edge.
                         AwCape(C, "dark", 0.92f, 1.3f, 4, 0.07f, 6f, 5f, "glow");
-                        C.Chain("dark", 0.62f, 0.6f, -0.08f, 0.22f, 0.26f, 0.3f, 2, 4f, rotY: 6, rotZ: 9, ampMul: 1.05f);
-                        C.Chain("dark", -0.62f, 0.6f, -0.08f, 0.22f, 0.26f, 0.3f, 2, 4f, rotY: 6, rotZ: -9, ampMul: 1.05f);
+                        C.Chain("dark", 0.62f, 0.6f, -0.08f, 0.22f, 0.26f, 0.3f, 2, 4f, step: 6, roll: 9, taper: 1.05f);
+                        C.Chain("dark", -0.62f, 0.6f, -0.08f, 0.22f, 0.26f, 0.3f, 2, 4f, step: 6, roll: -9, taper: 1.05f);
                         C.P2("trim", 0.5f, 0.72f, -0.06f, 0.3f, 0.04f, 0.4f, rotZ: -11.25f);
                         C.ArcH("alt", 0.78f, -0.06f, 0.37f, 0.37f, 70f, 180f, PDark, 0.16f, 0.1f, 10f);
                     }
@@ -521,8 +521,8 @@ namespace Jalsafen
                     {
                         // The plate chain and the glow chain share their shape values, offset
                         // slightly outward. Change both together.
-                        A.Chain("plate", 0.36f, 0.3f, -0.02f, 0.34f, 0.05f, 0.22f, 3, 160f, rotY: 6f, rotZ: 30f, ampMul: 0.78f);
-                        A.Chain("glow", 0.39f, 0.3f, -0.06f, 0.05f, 0.03f, 0.22f, 3, 160f, rotY: 6f, rotZ: 30f, ampMul: 0.78f);
+                        A.Chain("plate", 0.36f, 0.3f, -0.02f, 0.34f, 0.05f, 0.22f, 3, 160f, step: 6f, roll: 30f, taper: 0.78f);
+                        A.Chain("glow", 0.39f, 0.3f, -0.06f, 0.05f, 0.03f, 0.22f, 3, 160f, step: 6f, roll: 30f, taper: 0.78f);
                     }
                     if (m > 0)
                     {
@@ -589,7 +589,7 @@ namespace Jalsafen
                     if (t >= 1)
                     {
                         T.B("alt", -0.36f, 0.5f, 0.012f, 0.05f, 0.16f, 0.3f); // wallet clip
-                        T.Chain("alt", 0.1f, 0.62f, -0.26f, 0.09f, 0.03f, 0.5f, 2, 30f, rotZ: 0f); // tie chain
+                        T.Chain("alt", 0.1f, 0.62f, -0.26f, 0.09f, 0.03f, 0.5f, 2, 30f, roll: 0f); // tie chain
                     }
                     if (t >= 2)
                     {

@@ -26,7 +26,7 @@ public static class ReferenceMetalFinish {
             slot == "hands" ? gear.handsItem : slot == "feet" ? gear.feetItem :
             slot == "weapon" ? gear.weaponItem :
             slot == "offhand" ? gear.offhandItem : null;
-        if (item == null || item.rarity < Rarity.Uncommon || item.rarity > Rarity.Mythic)
+        if (item == null || item.rarity < Rarity.Magic || item.rarity > Rarity.Mythic)
             return false;
         rarity = item.rarity;
         return true;

@@ -274,7 +274,7 @@ namespace Jalsafen
                     // material built for a part is used by every bow.
                     if (!ArrowMaterials.TryGetValue(part, out Material arrowMaterial))
                     { // Shared by every nocked arrow.
-                        arrowMaterial = new Material(metal != null ? Art.Metal(metal) : Art.Mat("wood", Color.white));
+                        arrowMaterial = new Material(metal != null ? Art.Metal(metal, Color.white) : Art.Mat("wood", Color.white));
                         arrowMaterial.name = "NockedArrow/" + part;
                         Texture2D arrowTexture = ArtAssets.Texture(part);
                         if (arrowTexture) arrowMaterial.mainTexture = arrowTexture;
@@ -296,7 +296,7 @@ namespace Jalsafen
             var head = new MeshBuilder(); head.Tex(64);
             head.xf = Matrix4x4.TRS(new Vector3(0f, 0f, 0.79f) * scale, Quaternion.Euler(90f, 0f, 0f), Vector3.one);
             head.Prism(Vector3.zero, 0.055f * scale, 0f, 0.12f * scale, 4, Mathf.PI * 0.25f, true);
-            Art.MeshObject("point", head.Build("nockedPoint"), Art.Metal("steel"), heldArrow, Vector3.zero, false);
+            Art.MeshObject("point", head.Build("nockedPoint"), Art.Metal("steel", Color.white), heldArrow, Vector3.zero, false);
             root.SetActive(false);
         }
         public void PresentArrow(Projectile projectile, Transform visual, float arrowScale = 1f)

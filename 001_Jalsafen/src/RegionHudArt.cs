@@ -95,8 +95,8 @@ namespace Jalsafen
             // on an empty background.
             if (!frame) return rect;
 
-            // Region_First gets no regional tint, only the frame and the level dividers.
-            if (map != MapId.Region_First)
+            // The first region (Lumen Vale) gets no regional tint, only the frame and the level dividers.
+            if (map != MapId.LumenVale)
             {
                 ResolvePalette(); ResolveMasks();
                 int index = Mathf.Clamp((int)map, 0, bases.Length - 1);

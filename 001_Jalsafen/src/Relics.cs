@@ -212,7 +212,7 @@ namespace Jalsafen
                 if (d < 0f || d > 32f) continue;
                 // Lateral distance from the beam axis must be within 1.3 plus the enemy radius.
                 if ((o - dir * d).magnitude > 1.3f + e.radius) continue;
-                p.HitEnemy(e, 9f, dir, spinMul: 10f, Element.Fire, true, .08f, .6f, 0f, 0f, 0f, 3f, 0f, true);
+                p.HitEnemy(e, 9f, dir, knock: 10f, Element.Fire, true, .08f, .6f, 0f, 0f, 0f, 3f, 0f, true);
                 ImpactFlash.Spawn(e.Pos + Vector3.up * e.height * .6f, sun, 1.6f, .14f, false);
                 Fx.Burst(e.Pos + Vector3.up * e.height * .6f, gold, 14, 9f, .14f, .5f, 1.0f);
             }

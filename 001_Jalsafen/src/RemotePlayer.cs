@@ -329,7 +329,7 @@ namespace Jalsafen
             r.rig.idleStyle = (int)c;
 
             Fx.Glow(at + Vector3.up, Art.Hex("8ff3ff"), 18, 0.6f, 2.5f, 0.12f, 1.2f);
-            ImpactFlash.Spawn(at + Vector3.up, r.ClassColor, 1.2f, 0.2f, playSound: true);
+            ImpactFlash.Spawn(at + Vector3.up, r.ClassColor, 1.2f, 0.2f);
             return r;
         }
 
@@ -824,7 +824,7 @@ namespace Jalsafen
 
             if (slot == 5)
             {
-                ImpactFlash.Spawn(Pos + Vector3.up, col, 2.4f, 0.25f, playSound: true);
+                ImpactFlash.Spawn(Pos + Vector3.up, col, 2.4f, 0.25f);
                 Fx.Ring(Pos, col, 0.6f, 26, 7f, false, 0.16f);
             }
             if (slot == 2) Fx.Dust(Pos, 6, 2.5f, Game.CurrentMapDust);
@@ -840,7 +840,7 @@ namespace Jalsafen
         public void Vanish()
         {
             Fx.Glow(Pos + Vector3.up, Art.Hex("8ff3ff"), 18, 0.6f, 2.5f, 0.12f, 1.2f);
-            ImpactFlash.Spawn(Pos + Vector3.up, ClassColor, 1.2f, 0.2f, playSound: true);
+            ImpactFlash.Spawn(Pos + Vector3.up, ClassColor, 1.2f, 0.2f);
             UnityEngine.Object.Destroy(gameObject);
         }
     }

@@ -100,7 +100,7 @@ public sealed class SavedHeroPreviewModel : IDisposable {
       style.weapon = template.Weapon;
       style.offhand = template.Offhand;
       HumanoidRig rig = HumanoidRig.Build(sourceRoot, style, result.Gear);
-      if (seasonSet) SeasonWardrobeArt.Attach(rig, result.Class, style.scale);
+      if (seasonSet) SeasonWardrobeArt.Attach(rig, result.Class, style.scale, 255, null);
       result.Hero = result.CopyGraphics(sourceRoot, result.Root, layer, seasonSet);
       // CopyOf works only while the copies map is filled, so every lookup must happen before the
       // map is cleared at the end.

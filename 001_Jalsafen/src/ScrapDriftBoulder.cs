@@ -85,7 +85,7 @@ namespace Jalsafen
             {
                 for (int i = 0; i < all.Count; i++)
                 {
-                    if (!(all[i] is Enemy e) || !e || e.dead || e.puppet || e.illusion || e.soulMode != SoulMode.Normal) continue;
+                    if (!(all[i] is Enemy e) || !e || e.dead || e.puppet || e.illusion || e.soulMode != SoulMode.None) continue;
                     Vector3 sep = e.Pos - next;
                     if (sep.sqrMagnitude > (e.radius + 0.9f) * (e.radius + 0.9f) || !Mark(e)) continue;
                     // Enemies take triple damage and cannot block it, unlike the hero.

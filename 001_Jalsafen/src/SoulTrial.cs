@@ -176,7 +176,7 @@ namespace Jalsafen
             // class is forced anyway afterwards.
             for (int tries = 0; tries < 12 && (it == null ||
                 ((s == Slot.Weapon || s == Slot.Offhand) && it.forClass != p.cls)); tries++)
-                it = Loot.Generate(40, pw == Power.None ? Rarity.Rare : Rarity.Epic, s, pw);
+                it = Loot.Generate(40, pw == Power.None ? Rarity.Rare : Rarity.Legendary, s, pw);
             // If every roll fails, the slot keeps whatever it already held.
             if (it == null) return;
             if (s == Slot.Weapon || s == Slot.Offhand)

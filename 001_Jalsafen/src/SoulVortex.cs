@@ -16,7 +16,7 @@ namespace Jalsafen
         float ang;
 
         public static void Spawn(Vector3 at, float radius, Color c, float life,
-            bool inward, Transform target = null)
+            bool inward = false, Transform target = null)
         {
             var go = new GameObject("SoulVortex");
             var v = go.AddComponent<SoulVortex>();

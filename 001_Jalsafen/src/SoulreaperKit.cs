@@ -177,7 +177,7 @@ namespace Jalsafen
             // No soul comes from non-Enemy units, destroyed objects, illusions, or the kit's own
             // spirits (any soulMode other than None). Without the soulMode check, killing thralls
             // or runners would feed souls back in.
-            if (u is not Enemy e || !e || e.soulMode != Enemy.SoulMode.None || e.illusion) return;
+            if (u is not Enemy e || !e || e.soulMode != SoulMode.None || e.illusion) return;
             int tier = e.rare ? 2 : (e.elite ? 1 : 0);
             // Elite and rare foes always drop a soul. A normal foe drops only by the DropChance
             // roll, unless it died during a Harvest, which sets harvesting for its duration.
@@ -200,7 +200,7 @@ namespace Jalsafen
             {
                 gateT -= dt;
                 if (Time.frameCount % 3 == 0) Fx.Glow(gatePos + Vector3.up * Random.value * 2f, Teal, 1, 0.5f, 0.8f, 0.09f, 0.5f);
-                if (gateT <= 0f && gateFx) { Destroy(gateFx); gateFx = null; Fx.Magic(gatePos + Vector3.up, Teal, 8, 0.5f, 1f, 0.1f); }
+                if (gateT <= 0f && gateFx) { Object.Destroy(gateFx); gateFx = null; Fx.Magic(gatePos + Vector3.up, Teal, 8, 0.5f, 1f, 0.1f); }
             }
             // If the vessel vanished outside EndShift, this puts the player's body and attack
             // timings back.
@@ -351,7 +351,7 @@ namespace Jalsafen
                 Enemy sc = strongest as Enemy;
                 // n counts targets struck, not hit, so three bodies in the circle are enough even
                 // if some hits fail.
-                if (n >= 3 && sc && sc.soulMode == Enemy.SoulMode.None && p.Has(Power.ReapersCrescent))
+                if (n >= 3 && sc && sc.soulMode == SoulMode.None && p.Has(Power.ReapersCrescent))
                     AddSoul(sc.kind, sc.rare ? 2 : (sc.elite ? 1 : 0), sc.Pos + Vector3.up * sc.height * 0.6f);
                 Sfx.Play("heavy", 0.7f, 0.05f);
                 Sfx.Play("slash", 0.6f, 0.08f);
@@ -376,7 +376,7 @@ namespace Jalsafen
             // Every swing reopens the 0.95s window, so the next press has to come within it to go
             // on with the combo.
             comboT = 0.95f;
-            p.SwingTrail();
+            p.SwingTrail(0.2f);
         }
 
         private void Chain(bool ex)
@@ -443,7 +443,7 @@ namespace Jalsafen
             // The gate is cleared before the teleport, so a dash during the snap-back cannot reuse
             // it.
             gateT = 0f;
-            if (gateFx) { Destroy(gateFx); gateFx = null; }
+            if (gateFx) { Object.Destroy(gateFx); gateFx = null; }
             Afterimage.Spawn(p.visual, Teal, 0.4f);
             p.transform.position = World.BodyLanding24(gatePos, from, p.radius);
             p.invuln = Mathf.Max(p.invuln, 0.35f);
@@ -470,9 +470,9 @@ namespace Jalsafen
                 // the window closes in Tick.
                 gatePos = p.Pos; gateT = 3f;
                 // A new EX dash replaces any live gate glyph.
-                if (gateFx) Destroy(gateFx);
+                if (gateFx) Object.Destroy(gateFx);
                 gateFx = SoulGateFx.Build(gatePos);
-                Destroy(gateFx, 3.5f);
+                Object.Destroy(gateFx, 3.5f);
                 SoulSigil.Spawn(gatePos, 1.4f, Teal, 3f, true, 1.5f);
                 SoulPillar.Spawn(gatePos, 3.5f, 0.35f, Teal, 0.45f);
                 Hud.Tip("soul_gate", "SOUL GATE", "Dash again within 3 seconds to snap back to the gate, healed.", "5ef0c8");
@@ -512,7 +512,7 @@ namespace Jalsafen
             Vector3 at = World.NearestWalkable(AimPoint(7f), 60);
             // A higher tier adds 3s per tier on top of the base life.
             float life = ThrallLife + s.tier * 3f;
-            var t = Enemy.SpawnSoul(s.kind, at, p.level, s.tier, Enemy.SoulMode.Thrall, this, life);
+            var t = Enemy.SpawnSoul(s.kind, at, p.level, s.tier, SoulMode.Thrall, this, life);
             thralls.Add(t);
             ArrangeEscort();
             Color gc = Enemy.ThrallGreen(s.tier);
@@ -665,7 +665,7 @@ namespace Jalsafen
             vesselAtkT = vesselLungeT = 0f;
             // The vessel's own lifetime outlasts the shift by 1s, so it does not expire before
             // EndShift dismisses it.
-            vessel = Enemy.SpawnSoul(shiftSoul.kind, p.Pos, p.level, shiftSoul.tier, Enemy.SoulMode.Vessel, this, shiftMax + 1f);
+            vessel = Enemy.SpawnSoul(shiftSoul.kind, p.Pos, p.level, shiftSoul.tier, SoulMode.Vessel, this, shiftMax + 1f);
             vessel.transform.rotation = p.transform.rotation;
             // the body: your own form hides while you wear the host, and the basic attack takes on the host's timing
             worn = true;
@@ -841,7 +841,7 @@ namespace Jalsafen
                 Vector3 at = origin + right * off - dir * (Random.value * 1.5f);
                 // The last runner is Exalted, every fourth from the first is Greater, and the rest
                 // are plain.
-                var e = Enemy.SpawnSoul(kind, at, p.level, i == n - 1 ? 2 : (i % 4 == 0 ? 1 : 0), Enemy.SoulMode.Runner, this, 1.5f);
+                var e = Enemy.SpawnSoul(kind, at, p.level, i == n - 1 ? 2 : (i % 4 == 0 ? 1 : 0), SoulMode.Runner, this, 1.5f);
                 e.Run(dir, 17f + Random.value * 3f);
                 runners.Add(e);
                 yield return new WaitForSeconds(0.06f);
@@ -864,7 +864,7 @@ namespace Jalsafen
                     // full.
                     if (thralls.Count >= MaxThralls && thralls[0]) thralls[0].SoulDismiss(true);
                     thralls.RemoveAll(t => !t);
-                    Enemy t = Enemy.SpawnSoul(kind, at, p.level, tier, Enemy.SoulMode.Thrall, this, 6f + tier * 2f);
+                    Enemy t = Enemy.SpawnSoul(kind, at, p.level, tier, SoulMode.Thrall, this, 6f + tier * 2f);
                     thralls.Add(t);
                     stay++;
                 }
@@ -886,7 +886,7 @@ namespace Jalsafen
             SoulFx.Burst(attacker.Pos, Teal, 1.2f);
             SoulPillar.Spawn(attacker.Pos, 4f, 0.4f + attacker.radius * 0.3f, Teal, 0.5f);
             // Only a real monster yields a soul. Spirits of the kit still take the counter hit.
-            if (attacker is Enemy e && e.soulMode == Enemy.SoulMode.None) AddSoul(e.kind, e.rare ? 2 : (e.elite ? 1 : 0), e.Pos + Vector3.up * e.height * 0.6f);
+            if (attacker is Enemy e && e.soulMode == SoulMode.None) AddSoul(e.kind, e.rare ? 2 : (e.elite ? 1 : 0), e.Pos + Vector3.up * e.height * 0.6f);
             Vector3 away = attacker.Pos - p.Pos; away.y = 0f;
             SlashFx.Spawn(attacker.Pos - away.normalized * 0.6f, away, 2f, 160f, Teal, 1f, 0.18f, attacker.height * 0.6f, 30f);
             SlashFx.Spawn(attacker.Pos - away.normalized * 0.6f, away, 2f, 160f, Pale, -1f, 0.18f, attacker.height * 0.6f, -30f);

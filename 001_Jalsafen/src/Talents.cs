@@ -94,7 +94,7 @@ namespace Jalsafen
             if (Has(p, TalentId.Momentum) && sinceDash < 1.2f) m *= 1.3f;
             // A null target skips the execute bonus.
             if (Has(p, TalentId.ExecutionersEye) && target && target.HpFrac < 0.35f) m *= 1.2f;
-            if (Has(p, TalentId.ElementalAttunement) && el != Element.None) m *= 1.2f;
+            if (Has(p, TalentId.ElementalAttunement) && el != Element.Physical) m *= 1.2f;
             // Style rank 5 is treated as S rank.
             if (Has(p, TalentId.Showstopper) && p.StyleRank >= 5) m *= 1.1f;
             return m;

@@ -699,7 +699,7 @@ public class TaoistKit : ClassKit
                 Vector3 at = s.u ? s.u.Pos : s.fx ? s.fx.transform.position : p.Pos;
                 Fx.Frost(at + Vector3.up, 20, 1.2f);
                 ImpactFlash.Spawn(at + Vector3.up, FrostC, 1.3f, 0.12f, false);
-                GroundField f = GroundField.Spawn(at, 2.6f, p.WeaponDamage * 0.2f, 4f, Element.Frost, Team.Player, p, lingering: true);
+                GroundField f = GroundField.Spawn(at, 2.6f, p.WeaponDamage * 0.2f, 4f, Element.Frost, Team.Player, p);
                 f.slick = true; f.slow = 0.25f;
                 if (s.fx) s.fx.Shatter();
                 shackles.RemoveAt(i);
@@ -756,7 +756,7 @@ public class TaoistKit : ClassKit
         p.StartCoroutine(RaiseWall(mid, side, len, n, P, G));
         Combat.Rect(mid - side * len * 0.5f, side, len, 1.8f, Team.Player, u =>
             p.HitEnemy(u, 0.9f * P, Aim, 0f, Element.Frost, false, 0.03f, 0f, 1.3f, 0f, 0f, 3f, 0f, true));
-        GroundField f = GroundField.Spawn(mid + Aim * 2.2f, 3f + len * 0.05f, p.WeaponDamage * 0.15f * P, 6f, Element.Frost, Team.Player, p, lingering: true);
+        GroundField f = GroundField.Spawn(mid + Aim * 2.2f, 3f + len * 0.05f, p.WeaponDamage * 0.15f * P, 6f, Element.Frost, Team.Player, p);
         f.slick = true; f.slow = 0.2f;
         ImpactFlash.Spawn(mid + Vector3.up, FrostC, 2f + G, 0.16f, true);
         PixelCamera.Shake(0.2f);
@@ -823,7 +823,7 @@ public class TaoistKit : ClassKit
         ImpactFlash.Spawn(c + Vector3.up, StormC, 3f + G * 1.5f, 0.22f, true);
         Fx.Ring(c, StormC, 0.5f, 36, r * 2.4f, true, 0.14f);
         Fx.Magic(c + Vector3.up, Color.white, 30, r * 0.6f, 3f, 0.12f);
-        GroundMark.Scorch(c, r * 0.8f, new Color(0.25f, 0.1f, 0.35f, 0.5f), sizeMul: 3f);
+        GroundMark.Scorch(c, r * 0.8f, new Color(0.25f, 0.1f, 0.35f, 0.5f));
         Sfx.Play("zap", 1f, 0.08f); Sfx.Play("boom", 0.7f, 0.08f);
         PixelCamera.Shake(0.35f);
         int hitN = 0;
@@ -950,7 +950,7 @@ public class TaoistKit : ClassKit
         Fx.Ring(c, GoldC, 0.5f, 30, r * 4.5f, true, 0.16f);
         for (int i = 1; i <= 3; i++) Fx.Ring(c + Vector3.up * i * 2.4f, Color.Lerp(GoldC, Color.white, 0.4f), r * (0.6f + 0.2f * i), 14, 2f + i, true, 0.1f);
         // The sun column also burns the GROUND.
-        GroundMark.Scorch(c, r * 1.2f, sizeMul: 4f);
+        GroundMark.Scorch(c, r * 1.2f);
         Sfx.Play("boom", main ? 1f : 0.6f, 0.08f); Sfx.Play("fire", 0.8f, 0.08f);
         PixelCamera.Shake(main ? 0.45f : 0.2f);
         if (main) Juice.Hitstop(0.06f);
@@ -1014,7 +1014,7 @@ public class TaoistKit : ClassKit
         var rock = new GameObject("FallingStar");
         // Destroyed after 6s in any case; the end of the roll destroys it sooner.
         UnityEngine.Object.Destroy(rock, 6f);
-        var m = new MeshBuilder(); m.Blob(Vector3.zero, Vector3.one * size, 11, 0.25f, harden: true);
+        var m = new MeshBuilder(); m.Blob(Vector3.zero, Vector3.one * size, 11, 0.25f);
         Art.MeshObject("rock", m.Build("fstar"), Art.Mat("obsidian", Color.white, new Color(3f, 1f, 0.25f), 0.05f), rock.transform, Vector3.zero);
         var grad = new MeshBuilder(); grad.Blob(Vector3.zero, Vector3.one * size * 1.35f, 12, 0.15f);
         if (FxArt.Ready && !starCorona) starCorona = FxArt.Shell(new Color(1f, 0.42f, 0.1f), 0.12f, 1.4f, 1.7f, 0.6f);
@@ -1036,7 +1036,7 @@ public class TaoistKit : ClassKit
         ImpactFlash.Spawn(land + Vector3.up, FlameC, 3f + G, 0.25f, true);
         Fx.Fire(land, 30, 1.5f, 3f, 0.3f);
         Fx.Ring(land, FlameC, 0.4f, 26, 7f, true, 0.14f);
-        GroundMark.Crack(land, 1.6f + G, sizeMul: 3f);
+        GroundMark.Crack(land, 1.6f + G);
         Sfx.Play("boom", 1f, 0.08f); PixelCamera.Shake(0.4f);
         Net.RequestDepthsPvpImpact(p, pvp, land);
         Combat.Circle(land, 2.2f, Team.Player, u =>
@@ -1066,8 +1066,8 @@ public class TaoistKit : ClassKit
             if (field <= 0f)        // drops flame and scorch marks as it rolls
             {
                 field = 0.35f;
-                GroundField.Spawn(pos, 1.1f, p.WeaponDamage * 0.6f * P, 3f, Element.Fire, Team.Player, p, lingering: true);
-                GroundMark.Scorch(pos, 1f, sizeMul: 3f);
+                GroundField.Spawn(pos, 1.1f, p.WeaponDamage * 0.6f * P, 3f, Element.Fire, Team.Player, p);
+                GroundMark.Scorch(pos, 1f);
             }
             yield return null; t += Time.deltaTime;
         }
@@ -1133,7 +1133,7 @@ public class TaoistKit : ClassKit
         // Grand: a small seal where you land.
         if (G > 0.35f) InvokeSeal.Spawn(to, orbs, col, 0.4f, 1.6f);
         // A field of the leading element where you left (Storm leaves Water).
-        GroundField.Spawn(from, 1.6f, p.WeaponDamage * 0.5f, 2.5f, e == Element.Arcane ? Element.Water : e, Team.Player, p, lingering: true);
+        GroundField.Spawn(from, 1.6f, p.WeaponDamage * 0.5f, 2.5f, e == Element.Arcane ? Element.Water : e, Team.Player, p);
         // The elemental bursts below only happen on a charged dash.
         if (!p.dashEx) return;
         switch (e)

@@ -109,7 +109,7 @@ public class Telegraph : MonoBehaviour {
 		bool detachedSourceStillVisible = profile.HasValue && profile.Value.lodeDetached && e &&
 			(e.kind == EnemyKind.DynamoOx || e.kind == EnemyKind.Ballastback);
 		if (!e || e.netId == 0 || e.puppet || (e.dead && !detachedSourceStillVisible) || e.illusion
-			|| (e.IsLode && e.soulMode != EnemySoulMode.Local)) return null;
+			|| (e.IsLode && e.soulMode != SoulMode.None)) return null;
 		return e;
 	}
 
@@ -144,7 +144,7 @@ public class Telegraph : MonoBehaviour {
 		return tg;
 	}
 
-	public static Telegraph Circle(Vector3 c, float r, float time, Color col, System.Action done, Unit owner = null, Hit? lodeHit = null) {
+	public static Telegraph Circle(Vector3 c, float r, float time, Color col, System.Action done = null, Unit owner = null, Hit? lodeHit = null) {
 		var tg = Make(Shape.Circle, c, Quaternion.identity, Disc(), "circle", time, col, done, owner);
 		tg.transform.localScale = new Vector3(r, 1, r);
 		tg.lodeHit = lodeHit;
@@ -158,7 +158,7 @@ public class Telegraph : MonoBehaviour {
 	}
 
 	public static Telegraph Rect(Vector3 origin, Vector3 dir, float len, float width, float time, Color col,
-			System.Action done, Unit owner = null, Hit? lodeHit = null) {
+			System.Action done = null, Unit owner = null, Hit? lodeHit = null) {
 		dir.y = 0; if (dir.sqrMagnitude < .0001f) dir = Vector3.forward;
 		var tg = Make(Shape.Rect, origin, Quaternion.LookRotation(dir.normalized), Quad(), "frame", time, col, done, owner);
 		tg.lodeHit = lodeHit;

@@ -153,7 +153,7 @@ namespace Jalsafen
             string[] map;
             if (!Maps.TryGetValue(id, out map)) return null;
             Colours(ink, out var main, out var accent);
-            var o = (Color32)main, d = (Color32)accent;
+            Color32 o = (Color32)main, d = (Color32)accent;
             var w = map[0].Length;
             var h = map.Length;
             var px = new Color32[w * h];

@@ -235,7 +235,7 @@ public class VeilspinnerRig:AuroralRig
    {
     // Each profile point is (height, half-width); a and b are the left edge, c and d the right, so
     // the sheet spans -0.44..+0.44 at most.
-    var a=new Vector2(-prof[i].y,prof[i].x),b=new Vector2(-prof[i+1].y,prof[i+1].x),
+    Vector2 a=new Vector2(-prof[i].y,prof[i].x),b=new Vector2(-prof[i+1].y,prof[i+1].x),
      c=new Vector2(prof[i+1].y,prof[i+1].x),d=new Vector2(prof[i].y,prof[i].x);
     // V is height remapped from 0.45..1.55 into 0..1; the lowest point, 0.48, gives about 0.03.
     B.QuadUV(new Vector3(a.x,a.y,-.01f),new Vector3(b.x,b.y,-.01f),new Vector3(c.x,c.y,-.01f),new Vector3(d.x,d.y,-.01f),

@@ -31,9 +31,9 @@ namespace Jalsafen
             r.hot = new Material(Art.Mat("white", Art.Hex("5a2a10"), Color.black, 0.05f));
             // Three translucent materials, one per submesh index 0..2 used by the plate faces.
             var shell = new[] {
-                Art.UnlitMat("white", new Color(0.86f, 0.44f, 0.06f, 0.55f), transparent: true, culloff: false),
-                Art.UnlitMat("white", new Color(1f, 0.66f, 0.16f, 0.5f), transparent: true, culloff: false),
-                Art.UnlitMat("white", new Color(1f, 0.86f, 0.5f, 0.45f), transparent: true, culloff: false) };
+                Art.UnlitMat("white", new Color(0.86f, 0.44f, 0.06f, 0.55f), transparent: true, cullFront: false),
+                Art.UnlitMat("white", new Color(1f, 0.66f, 0.16f, 0.5f), transparent: true, cullFront: false),
+                Art.UnlitMat("white", new Color(1f, 0.86f, 0.5f, 0.45f), transparent: true, cullFront: false) };
             r.root = CreatureRig.Pivot(go.transform, Vector3.zero, "root");
             r.body = CreatureRig.Pivot(r.root, new Vector3(0, 1.75f, 0) * s, "body");
             Box(r.body, new Vector3(0f, 0.15f, 0f) * s, new Vector3(0.74f, 0.9f, 0.5f) * s, bronze, true);
@@ -60,7 +60,7 @@ namespace Jalsafen
             r.halberd = CreatureRig.Pivot(r.shR, new Vector3(0, -0.84f, 0.08f) * s, "halberd");
             Box(r.halberd, new Vector3(0, 0.4f, 0) * s, new Vector3(0.07f, 2.6f, 0.07f) * s, dark, true);
             Box(r.halberd, new Vector3(0, 1.55f, 0.24f) * s, new Vector3(0.05f, 0.55f, 0.42f) * s, gold, true);
-            Prism(r.halberd, new Vector3(0, 1.7f, 0) * s, 0.07f * s, 0f, 0.45f * s, 4, gold, 0.785f, sharp: true);
+            Prism(r.halberd, new Vector3(0, 1.7f, 0) * s, 0.07f * s, 0f, 0.45f * s, 4, gold, 0.785f);
             r.legL = CreatureRig.Pivot(r.body, new Vector3(-0.2f, -0.7f, 0) * s, "legL");
             r.legR = CreatureRig.Pivot(r.body, new Vector3(0.2f, -0.7f, 0) * s, "legR");
             foreach (var l in new[] { r.legL, r.legR })

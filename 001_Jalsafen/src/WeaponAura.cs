@@ -18,11 +18,11 @@ namespace Jalsafen
         public static void Attach(Transform holder, Item item)
         {
             // Only Epic and rarer weapons get an aura.
-            if (holder == null || item == null || item.rarity < Rarity.Epic) return;
+            if (holder == null || item == null || item.rarity < Rarity.Legendary) return;
             // a humanoid with a live rig carries its own aura; this version
             // stays the fallback for plain meshes.
             if (holder.gameObject.activeInHierarchy && holder.GetComponentInParent<HumanoidRig>() && ItemLook16.On && !LiveConfig.Off("ascendant") && ItemAuraWorld17.Available) return;
-            Color c = item.power != ItemPower.None ? Loot.Def(item.power).color : item.Glow;
+            Color c = item.power != Power.None ? Loot.Def(item.power).color : item.Glow;
             // A near-black glow or power colour falls back to the base item colour.
             if (c.maxColorComponent < 0.01f) c = item.Color;
             MeshFilter[] filters = holder.GetComponentsInChildren<MeshFilter>(true);

@@ -714,7 +714,7 @@ namespace Jalsafen
             if (v < ao[i]) ao[i] = v;
         }
 
-        public static void AddBox(Vector3 center, Vector2 size, float yawDeg)
+        public static void AddBox(Vector3 center, Vector2 size, float yawDeg = 0f)
         {
             float yaw = yawDeg * Mathf.Deg2Rad;
             // Half extents come from the full size; cos/sin of yaw are cached for every rotation

@@ -176,7 +176,7 @@ public class Shrine:MonoBehaviour{
         }
         ImpactFlash.Spawn(transform.position+Vector3.up*2,col,2.6f,0.25f);
         Fx.Ring(transform.position,col,0.6f,30,7f);
-        Fx.Glow(p.Pos,col,30,1f,3f,0.12f,ttl:1.2f);
+        Fx.Glow(p.Pos,col,30,1f,3f,0.12f,life: 1.2f);
         Sfx.Play("legendary",0.6f,0.08f);
         Hud.Banner(Name(kind).ToUpper(),kind==Kind.Fury?"+40% damage for 30s":kind==Kind.Haste?"+30% attack & move speed for 30s":kind==Kind.Fortune?"+100% magic & gold find for 60s":"Life and energy restored, +regeneration",col);
     }
@@ -236,7 +236,7 @@ public class BrushPatch:MonoBehaviour{
         // Only a player moving faster than 1 unit per second inside radius r sets off the rustle.
         if(d.magnitude<r&&p.vel.sqrMagnitude>1f){
             rustle=1f;
-            if(UnityEngine.Random.value<0.25f)Fx.Glow(p.Pos+Vector3.up*0.6f,Art.Hex("8ac870"),1,0.4f,0.5f,0.07f,ttl:0.6f);
+            if(UnityEngine.Random.value<0.25f)Fx.Glow(p.Pos+Vector3.up*0.6f,Art.Hex("8ac870"),1,0.4f,0.5f,0.07f,life: 0.6f);
         }
         // Rustle decays from 1 to 0 over half a second once the player stops moving through the
         // brush.
@@ -255,9 +255,9 @@ public class VolatilePod:Unit{
     public static VolatilePod Spawn(Vector3 at,MapId map){
         var go=new GameObject("Pod");go.transform.position=at;go.transform.SetParent(WorldGen.DynRoot,true);
         var p=go.AddComponent<VolatilePod>();
-        // Mirrormere pods use Light. Any map not listed falls through to Poison.
+        // Mirrormere pods use Arcane. Any map not listed falls through to Poison.
         bool prism=map==MapId.Mirrormere;
-        p.element=map==MapId.Emberfall?Element.Fire:map==MapId.Frostfang?Element.Frost:prism?Element.Light:Element.Poison;
+        p.element=map==MapId.Emberfall?Element.Fire:map==MapId.Frostfang?Element.Frost:prism?Element.Arcane:Element.Poison;
         p.team=Team.Enemy;p.isProp=true;p.level=1;p.maxHp=p.hp=30;p.radius=0.55f;p.height=1.2f;
         p.displayName=map==MapId.Emberfall?"Ember Pod":map==MapId.Frostfang?"Frost Crystal":prism?"Prism Geode":"Spore Pod";
         var vis=new GameObject("Visual");vis.transform.SetParent(go.transform,false);p.visual=vis.transform;

@@ -556,7 +556,7 @@ public static class WorldEvents {
             Enemy e = actors[i];
             // Bosses, illusions, monsters in another world mode and anything outside the front are
             // never touched.
-            if (!e || e.dead || !e.IsEly || e.isBoss || e.illusion || e.soulMode != WorldMode.Normal || Flat2(e.Pos - noonC) > scanR2) continue;
+            if (!e || e.dead || !e.IsEly || e.isBoss || e.illusion || e.soulMode != SoulMode.None || Flat2(e.Pos - noonC) > scanR2) continue;
             if (NoonIndex(e) >= 0) continue;
             if (e.puppet) {
                 // A mirrored monster is tracked only when it is already night-turned or its stance
@@ -1346,7 +1346,7 @@ public static class WorldEvents {
             try {
                 for (int i = 0; i < units.Count; i++) {
                     Enemy en = units[i] as Enemy;
-                    if (!en || en.dead || en.puppet || en.illusion || en.soulMode != WorldMode.Normal) continue;
+                    if (!en || en.dead || en.puppet || en.illusion || en.soulMode != SoulMode.None) continue;
                     if ((en.Pos - a).sqrMagnitude > radius * radius) continue;
                     // The impact takes 15% of max HP from elites and rares and 40% from others;
                     // rain takes triple base damage.
@@ -1368,7 +1368,7 @@ public static class WorldEvents {
     }
 
     public static void LodeObserveObjective(Enemy objective) {
-        if (World.Map != MapId.LodestarReaches || !objective || objective.dead || objective.kind != EnemyKind.LodeMonolith || objective.illusion || objective.soulMode != WorldMode.Normal) return;
+        if (World.Map != MapId.LodestarReaches || !objective || objective.dead || objective.kind != EnemyKind.LodeMonolith || objective.illusion || objective.soulMode != SoulMode.None) return;
         // Seeing the same Monolith again changes nothing.
         if (drawingObjective == objective) return;
         // A different Monolith is adopted only when none is being tracked or the tracked one is

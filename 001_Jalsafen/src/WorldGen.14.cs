@@ -223,7 +223,7 @@ namespace Jalsafen
             ScatterBiomeProps();
             ScatterLateProps();
             // Only these maps get brushes, placed after nature and props have claimed their spots.
-            if (World.Map == MapId.Lumen || World.Map == MapId.SunkenMire || World.Map == MapId.GloomrootHollow ||
+            if (World.Map == MapId.LumenVale || World.Map == MapId.SunkenMire || World.Map == MapId.GloomrootHollow ||
                 World.Map == MapId.StormspireHeights || World.Map == MapId.PetalfallShrines || World.Map == MapId.SleepingGiants ||
                 World.Map == MapId.ThornheartJungle)
                 BuildBrushes();

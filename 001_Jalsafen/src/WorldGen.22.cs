@@ -208,7 +208,7 @@ namespace Jalsafen
 
         // Props must not hang in the holes of a circular/odd-shaped map, and must
         // keep a clear radius from any POINT OF INTEREST so the vague hints stay readable.
-        static bool FreeForScatter(Vector3 p, float margin)
+        static bool FreeForScatter(Vector3 p, float margin = 0f)
         {
             // Each exclusion below grows by margin, so larger props keep farther away from every
             // feature.
@@ -512,6 +512,8 @@ namespace Jalsafen
             Mesh mesh = AuthoredMesh(key, scale);
             return mesh ? Place(mesh, mats, position, yaw, 1f, shadows) : null;
         }
+        static GameObject Authored(string key, Material[] mats, Vector3 position, float yaw)
+            => Authored(key, mats, position, yaw, Vector3.one);
 
         static void DressLandmark(MapId map)
         {

@@ -160,7 +160,7 @@ public static partial class WorldGen {
     static void DressGroundEdges() {
         if (edgeBits.Count == 0) return;
         Material[] tuftMats, rocksMat;
-        if (World.Map == MapId.VerdantRealm) {
+        if (World.Map == MapId.LumenVale) {
             tuftMats = new[] { Mat("leaves", Hex("8fbf5a")) }; rocksMat = new[] { Mat("rock", Hex("b8b0a0")) };
         } else if (World.Map == MapId.Frostfang) {
             tuftMats = new[] { Mat("foliage", Hex("c8d8e8")) }; rocksMat = new[] { Mat("frostrock", Hex("d8e4f4")) };
@@ -204,7 +204,7 @@ public static partial class WorldGen {
 
     static void BuildLakes() {
         foreach (var l in Lakes) {
-            if (l.kind == 0 && World.Map == MapId.VerdantRealm) LakeLife.Create(l.center, l.r);
+            if (l.kind == 0 && World.Map == MapId.LumenVale) LakeLife.Create(l.center, l.r);
             // Void pits are handled by their own builder and get no lake map mark here.
             if (l.kind == 4) { BuildVoidPit(l); continue; }
             if (l.kind == 3) {   // mire: reeds, duckweed, fallen logs and rising vapour
@@ -275,7 +275,7 @@ public static partial class WorldGen {
                 dock.Box(new(0, 0.05f, 0), new(1.6f, 0.15f, 6)); // planks
                 for (int i = 0; i < 4; i++) { dock.Box(new(-0.7f, -0.2f, -2.5f + i * 1.7f), new(0.2f, 0.7f, 0.2f)); dock.Box(new(0.7f, -0.2f, -2.5f + i * 1.7f), new(0.2f, 0.7f, 0.2f)); }
                 Build(dock, new[] { Mat("wood") }, l.center + new Vector3(-6, 0, 9), 35, "pier", true);
-                if (World.Map == MapId.VerdantRealm) {
+                if (World.Map == MapId.LumenVale) {
                     var padMesh = new MeshBuilder().Tex(16);
                     padMesh.Prism(Vector3.zero, 0.42f, 0.42f, 0.02f, 9, 0, true); // a flat disc: lily pad
                     var padHi = padMesh.Build("lilypad");

@@ -164,7 +164,7 @@ namespace Jalsafen
                     if (!FreeForScatter(p) || World.Map == MapId.Amberhold || World.Map == MapId.LodestarReaches) continue;
                     var z = World.ZoneAt(p);
                     string zn = z != null ? z.name : "";
-                    float dens = B.treeDensity * 0.7f + Art.ValueNoise(p.x * 0.05f, p.z * 0.05f, 33) * B.treeDensity;
+                    float dens = B.treeDensity * 0.7f + Art.ValueNoise(p.x * 0.05f, p.z * 0.05f, 33, 1024) * B.treeDensity;
                     dens *= 0.7f;
                     if (zn == "Howling Woods" || zn == "Whitepine Woods" || zn == "Burning Grove") dens = 0.36f;
                     if (zn == "Lumen Meadow" || zn == "Glacier Lake") dens = 0.04f;
@@ -172,9 +172,9 @@ namespace Jalsafen
                     // A 15-unit band along the map edge is always dense (0.85). This overrides
                     // every zone setting above.
                     if (Mathf.Abs(p.x) > World.Half - 15 || Mathf.Abs(p.z) > World.Half - 15) dens = 0.85f;   // forested open world
-                    bool shaftRealm = World.Map == MapId.VerdantArk || World.Map == MapId.Frostfang || World.Map == MapId.SunkenMire || World.Map == MapId.GloomrootHollow ||
+                    bool shaftRealm = World.Map == MapId.LumenVale || World.Map == MapId.Frostfang || World.Map == MapId.SunkenMire || World.Map == MapId.GloomrootHollow ||
                                       World.Map == MapId.StormspireHeights || World.Map == MapId.PetalfallShrines;
-                    float sh = Art.ValueNoise(p.x * 0.028f, p.z * 0.028f, 77);
+                    float sh = Art.ValueNoise(p.x * 0.028f, p.z * 0.028f, 77, 1024);
                     if (shaftRealm && sh > 0.66f && zn != "Lumen Meadow" && zn != "Glacier Lake" && zn != "Ruins of Kael")
                     {
                         // Where the noise marks deep woods in these realms, density is raised to
@@ -297,13 +297,13 @@ namespace Jalsafen
                 {
                     if (B.flowers && Random.value < 0.15f)
                         Foliage.Add(Dyn(Place(flowers[0], new Material[] { Art.Mat("leaves"), Art.Mat("white", flowerCols[Random.Range(0, flowerCols.Length)]) }, p, Random.value * 360, Random.Range(0.8f, 1.3f))), 0, 0.4f, Color.white);
-                    else if (World.Map == MapId.VerdantArk || Random.value < 0.35f)
+                    else if (World.Map == MapId.LumenVale || Random.value < 0.35f)
                         Foliage.Add(Dyn(Place(tufts[Random.Range(0, 3)], tuftMats[t], p, Random.value * 360, Random.Range(0.8f, 1.6f))), 0, 0.4f, MatCol(B.tuft));
                 }
             }
         }
         // ---- biome strangeness: shader-free variety meshes ---
-        static Vector3 RandomFree(float margin)
+        static Vector3 RandomFree(float margin = 0f)
         {
             // A 4-unit inset keeps results away from the edge. After 12 failed tries the function
             // returns (9999, 0, 9999), far outside the map, so callers must treat that as "no spot
@@ -312,7 +312,7 @@ namespace Jalsafen
             for (int a = 0; a < 12; a++)
             {
                 Vector3 p = new Vector3(Random.Range(-half, half), 0, Random.Range(-half, half));
-                if (FreeForScatter(p, margin) && !World.Blocked(p)) return p;
+                if (FreeForScatter(p, margin) && !World.Blocked(p, margin)) return p;
             }
             return new Vector3(9999, 0, 9999);
         }

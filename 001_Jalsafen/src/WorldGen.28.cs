@@ -24,8 +24,8 @@ namespace Jalsafen
                     {
                         var bushMats = new[] { Art.Mat("leaves", Art.Hex("8ac870")) };
                         var bushAltMats = new[] { Art.Mat("leaves", Art.Hex("7ab860")) };
-                        var capMats = new[] { Art.Mat("plaster", Art.Hex("f0e8d0")), Art.Mat("cloth", Art.Hex("d03a2a"), e: new Color(0.15f, 0.02f, 0.01f)) };
-                        var glowMats = new[] { Art.Mat("plaster", Art.Hex("e0f0ff")), Art.Mat("cloth", Art.Hex("6ae0ff"), e: new Color(PoolAlpha, 1.2f, 1.6f)) };
+                        var capMats = new[] { Art.Mat("plaster", Art.Hex("f0e8d0")), Art.Mat("cloth", Art.Hex("d03a2a"), emission: new Color(0.15f, 0.02f, 0.01f)) };
+                        var glowMats = new[] { Art.Mat("plaster", Art.Hex("e0f0ff")), Art.Mat("cloth", Art.Hex("6ae0ff"), emission: new Color(PoolAlpha, 1.2f, 1.6f)) };
                         for (int i = 0; i < GroveCap; i++)
                         {
                             Vector3 p = RandomFree();
@@ -36,7 +36,7 @@ namespace Jalsafen
                             float s = Random.Range(0.7f, 1.3f);
                             // Every fifth bush (i = 0, 5, 10, ...) takes the alternate leaf
                             // colour, to break up the repeated tint.
-                            Place(bushMesh, i % 5 == 0 ? bushAltMats : bushMats, p, rot, s, solid: true);
+                            Place(bushMesh, i % 5 == 0 ? bushAltMats : bushMats, p, rot, s, shadows: true);
                             // The contact radius scales with the prop. At s = 1.2 a bush gets 0.75
                             // * 1.2 = 0.9.
                             GroundContact(p, 0.75f * s, 0.26f);
@@ -53,7 +53,7 @@ namespace Jalsafen
                             float s = Random.Range(0.8f, 1.6f);
                             // Mushrooms are not solid, so players walk through them, unlike the
                             // bushes.
-                            Place(mushroomMesh, glow ? glowMats : capMats, p, rot, s, solid: false);
+                            Place(mushroomMesh, glow ? glowMats : capMats, p, rot, s, shadows: false);
                             GroundContact(p, 0.32f * s, 0.2f);
                         }
                         break;
@@ -68,11 +68,11 @@ namespace Jalsafen
                             if (p.x > 9000f) continue;
                             float rot = Random.value * 360f;
                             float s = Random.Range(0.6f, 1.6f);
-                            Place(driftMesh, snowMats, p, rot, s, solid: false);
+                            Place(driftMesh, snowMats, p, rot, s, shadows: false);
                             GroundContact(p, 1.1f * s, 0.16f);
                         }
                         // Solid icicle rocks, each with a blocking circle and a map mark.
-                        var rockMats = new[] { Art.Mat("frostrock"), Art.Mat("ice", Color.white, e: new Color(PoolAlpha, 0.8f, 1.2f), gloss: 0.7f) };
+                        var rockMats = new[] { Art.Mat("frostrock"), Art.Mat("ice", Color.white, emission: new Color(PoolAlpha, 0.8f, 1.2f), smooth: 0.7f) };
                         for (int i = 0; i < 80; i++)
                         {
                             // This uses a larger clearance than the default scatter, because these
@@ -80,7 +80,7 @@ namespace Jalsafen
                             Vector3 p = RandomFree(0.5f);
                             if (p.x > 9000f) continue;
                             float s = Random.Range(0.8f, 1.6f);
-                            Place(icicleRockMesh, rockMats, p, Random.value * 360f, s, solid: true);
+                            Place(icicleRockMesh, rockMats, p, Random.value * 360f, s, shadows: true);
                             // The blocking circle and the map mark share the radius 0.8 * s, so at
                             // s = 1.5 both are 1.2.
                             World.AddCircle(p, 0.8f * s);
@@ -91,7 +91,7 @@ namespace Jalsafen
                 case MapId.SunkenMire:
                     {
                         var canopyMats = new[] { Art.Mat("leaves", Art.Hex("5a7a4a")) };
-                        var capMats = new[] { Art.Mat("plaster", Art.Hex("e0f0d0")), Art.Mat("cloth", Art.Hex("8aff6a"), e: new Color(0.6f, 2f, 0.4f)) };
+                        var capMats = new[] { Art.Mat("plaster", Art.Hex("e0f0d0")), Art.Mat("cloth", Art.Hex("8aff6a"), emission: new Color(0.6f, 2f, 0.4f)) };
                         var stumpMats = new[] { Art.Mat("bark", Art.Hex("4a4030")) };
                         for (int i = 0; i < 200; i++)
                         {
@@ -99,7 +99,7 @@ namespace Jalsafen
                             if (p.x > 9000f) continue;
                             float rot = Random.value * 360f;
                             float s = Random.Range(0.7f, 1.3f);
-                            Place(bushMesh, canopyMats, p, rot, s, solid: true); // bushes solid, 0.75 at s=1
+                            Place(bushMesh, canopyMats, p, rot, s, shadows: true); // bushes solid, 0.75 at s=1
                             GroundContact(p, 0.75f * s, 0.26f);
                         }
                         for (int i = 0; i < 160; i++)
@@ -108,7 +108,7 @@ namespace Jalsafen
                             if (p.x > 9000f) continue;
                             float rot = Random.value * 360f;
                             float s = Random.Range(0.8f, 1.8f);
-                            Place(mushroomMesh, capMats, p, rot, s, solid: false); // mushrooms walk-through
+                            Place(mushroomMesh, capMats, p, rot, s, shadows: false); // mushrooms walk-through
                             GroundContact(p, 0.32f * s, 0.2f);
                         }
                         for (int i = 0; i < 70; i++)
@@ -117,7 +117,7 @@ namespace Jalsafen
                             if (p.x > 9000f) continue;
                             float rot = Random.value * 360f;
                             float s = Random.Range(0.8f, 1.4f);
-                            Place(stumpMesh, stumpMats, p, rot, s, solid: true);
+                            Place(stumpMesh, stumpMats, p, rot, s, shadows: true);
                             GroundContact(p, 0.45f * s, 0.28f);
                         }
                         break;
@@ -131,11 +131,11 @@ namespace Jalsafen
                             if (p.x > 9000f) continue;
                             float rot = Random.value * 360f;
                             float s = Random.Range(0.8f, 1.4f);
-                            Place(stumpMesh, stumpMats, p, rot, s, solid: true);
+                            Place(stumpMesh, stumpMats, p, rot, s, shadows: true);
                             GroundContact(p, 0.45f * s, 0.28f);
                         }
                         // Blast craters: glowing obsidian rims with rising smoke.
-                        var rockMats = new[] { Art.Mat("obsidian", Color.white, e: new Color(0.4f, 0.1f, 0.02f)) };
+                        var rockMats = new[] { Art.Mat("obsidian", Color.white, emission: new Color(0.4f, 0.1f, 0.02f)) };
                         for (int i = 0; i < 24; i++)
                         {
                             // Craters ask for the widest clearance of any scatter, since their rim
@@ -144,7 +144,7 @@ namespace Jalsafen
                             if (p.x > 9000f) continue;
                             float rot = Random.value * 360f;
                             float s = Random.Range(0.9f, 1.4f);
-                            Place(craterMesh, rockMats, p, rot, s, solid: true);   // r ~1.3 scaled
+                            Place(craterMesh, rockMats, p, rot, s, shadows: true);   // r ~1.3 scaled
                             GroundContact(p, 1.3f * s, 0.18f);
                             // Each crater gets its own smoke emitter under DynRoot at the crater
                             // centre. With false, the emitter keeps its local values when
@@ -162,7 +162,7 @@ namespace Jalsafen
 
         // Free-point search restricted to zones with a level range outside dungeons,
         // clear for scatter and not blocked. Vector3.zero once the search gives up.
-        static Vector3 FeaturePoint(float margin)
+        static Vector3 FeaturePoint(float margin = 0f)
         {
             // Candidate zones are those whose level range is not a single value and whose centre
             // is outside a dungeon.
@@ -202,16 +202,16 @@ namespace Jalsafen
                 Shrine.Spawn(p, shrineKinds[i % shrineKinds.Length]);
                 mapMarks.Add(new Vector4(p.x, p.z, 1.3f, 7f));
             }
-            // Any map not listed here gets Earth vents.
+            // Any map not listed here gets plain Physical vents.
             Element vent = map switch
             {
                 MapId.Emberfall or MapId.StarfallWastes or MapId.AurumSanctum or MapId.SleepingGiants
                     or MapId.HellforgeBastion or MapId.WyrmspinePeaks => Element.Fire,
                 MapId.Frostfang or MapId.StormspireHeights or MapId.HollowcrownNecropolis => Element.Frost,
                 MapId.ShatteredRift or MapId.PetalfallShrines or MapId.StarweaveObservatory
-                    or MapId.MidnightCarnival or MapId.SandsOfAeon or MapId.FallenHeaven => Element.Slow,
-                MapId.TidewreckShoals => Element.Nature,
-                _ => Element.Earth,
+                    or MapId.MidnightCarnival or MapId.SandsOfAeon or MapId.FallenHeaven => Element.Poison,
+                MapId.TidewreckShoals => Element.Poison,
+                _ => Element.Physical,
             };
             // The "map >= ShatteredRift" fallback depends on the declaration order of MapId.
             // Reordering the enum changes vent counts and force. Maps from BeyondMapStart on get 0
@@ -513,8 +513,8 @@ namespace Jalsafen
                 var toadZone = World.Zones.Find(z => z.name == "Toadstool Marsh");
                 if (toadZone != null)
                     BuildToadstools(toadZone.center, toadZone.radius * 0.7f, 16,
-                        Art.Mat("cloth", Art.Hex("c8603a"), e: new Color(0.1f, 0.03f, 0.01f)),
-                        Art.Mat("cloth", Art.Hex("e0bc54"), e: new Color(0.1f, 0.08f, 0.02f)),
+                        Art.Mat("cloth", Art.Hex("c8603a"), emission: new Color(0.1f, 0.03f, 0.01f)),
+                        Art.Mat("cloth", Art.Hex("e0bc54"), emission: new Color(0.1f, 0.08f, 0.02f)),
                         minScale: 1f, maxScale: 2.6f, walk: false);
             }
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using static Jalsafen.Props;
 
 namespace Jalsafen {
 public static partial class WorldGen {
@@ -355,29 +354,9 @@ public static partial class WorldGen {
         public int crown;
     }
 
-    struct GvTuft {
-        public Vector3 at;
-        public int part;
-        public float size;
-    }
-
-    public struct HoneyPool {
-        public Vector3 p;
-        public float r;
-        public float until;
-        public float caramel;
-        public string witnessId;
-        public int witnessSequence;
-    }
-
     struct LodeDecorMesh {
         public Mesh mesh;
         public Material[] mats;
-    }
-
-    struct Round {
-        public int from, to;
-        public Vector3 a, b;
     }
 
     enum WallStyle { Stone, Crystal, Timber, Metal, Furnace, Reliquary }

@@ -1,7 +1,7 @@
 using UnityEngine;
 using System;
-using static ElysiumArt;
-using static ElyWorld;
+using static Jalsafen.ElysiumArt;
+using static Jalsafen.ElyWorld;
 using static Jalsafen.MapLayout;
 using Jalsafen;
 namespace Jalsafen

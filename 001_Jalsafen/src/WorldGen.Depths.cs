@@ -191,9 +191,9 @@ namespace Jalsafen
                 {
                     var bp = CellPos(ci.x, ci.y);
                     var mb = new MeshBuilder().Tex(32);
-                    mb.Prism(Vector3.zero, 0.30f, 0.22f, 1.1f, 6, 0f, equal: true);
-                    mb.Prism(new Vector3(0f, 1.1f, 0f), 0.45f, 0.35f, 0.25f, 8, 0f, equal: true);
-                    Build(mb, new[] { Art.Mat("metal", Art.Hex("3a3a44"), null, 0.05f) }, bp, 0f, "depthsBrazier", host: true);
+                    mb.Prism(Vector3.zero, 0.30f, 0.22f, 1.1f, 6, 0f);
+                    mb.Prism(new Vector3(0f, 1.1f, 0f), 0.45f, 0.35f, 0.25f, 8, 0f);
+                    Build(mb, new[] { Art.Mat("metal", Art.Hex("3a3a44"), null, 0.05f) }, bp, 0f, "depthsBrazier");
                     World.AddCircle(bp, 0.4f);
                     var fg = new GameObject("fire"); fg.transform.SetParent(DynRoot, false);
                     fg.transform.position = bp + Vector3.up * 1.4f;
@@ -215,7 +215,7 @@ namespace Jalsafen
                 var cp = CellPos(rr.xMin + 1, rr.yMax - 2);
                 var inward = DungeonRooms[i] - cp;
                 float yaw = Mathf.Atan2(inward.x, inward.z) * Mathf.Rad2Deg;
-                DepthsChest.Spawn(cp, yaw, Regions.Meta(map).color, DepthsLevel + 1, DynRoot, host: true);
+                DepthsChest.Spawn(cp, yaw, Regions.Meta(map).color, DepthsLevel + 1, DynRoot);
             }
 
             BuildDepthsAnnexDetails(map);
@@ -418,7 +418,7 @@ namespace Jalsafen
             Occlusion.Register(Build(mb, new[] {
                 wallMat, Art.Mat("white", new Color(0.035f, 0.028f, 0.055f),
                     meta.color * 0.08f, 0.05f), Art.Mat("metal", theme.trim, meta.color * 0.12f, 0.05f)
-            }, p, 0f, "depthsGate", host: true), 4.1f, 2.6f);
+            }, p, 0f, "depthsGate"), 4.1f, 2.6f);
             World.AddBox(p + new Vector3(-1.6f, 0f, 0f), new Vector2(0.8f, 0.8f));
             World.AddBox(p + new Vector3(1.6f, 0f, 0f), new Vector2(0.8f, 0.8f));
             // Return landing behind the gate; if it ends up too close, try two rings of
@@ -511,7 +511,7 @@ namespace Jalsafen
         static void ReliefBar25(MeshBuilder m, float x, float y, float width, float height, float tilt = 0f)
         { m.Box(new Vector3(x, y, 0f), new Vector3(width, height, 0.22f), UnityEngine.Quaternion.Euler(0f, 0f, tilt)); }
         static void ReliefSpire25(MeshBuilder m, float x, float y, float width, float height, int sides = 4)
-        { m.Prism(new Vector3(x, y, 0f), width, 0.025f, height, sides, 45f, equal: true); }
+        { m.Prism(new Vector3(x, y, 0f), width, 0.025f, height, sides, 45f); }
         static void ReliefRing25(MeshBuilder m, float radius, int sides, float y, float tilt = 0f)
         {
             for (int i = 0; i < sides; i++)

@@ -488,7 +488,7 @@ namespace Jalsafen
             }
 
             bool camp = ElyWorldState.Sanctuary(pos) ||
-                        ElyLight.RefillKindAt(pos) == (int)NightCache.K.Camp;
+                        ElyLight.RefillKindAt(pos) == (int)ElyLightKind.Camp;
             // Leaving camp or a sanctuary at night tops dl up to the floor, once per cycle.
             if (elyInCamp && !camp && night && elyCampExitCycle != c)
             {
@@ -505,8 +505,8 @@ namespace Jalsafen
             {
                 bool sunFace = ElyMythics.SunFace(this);
                 float drain = 0f;
-                int refill = camp ? (int)NightCache.K.Camp : ElyLight.RefillKindAt(pos);
-                if (refill == (int)NightCache.K.Lantern || refill == (int)NightCache.K.Camp)
+                int refill = camp ? (int)ElyLightKind.Camp : ElyLight.RefillKindAt(pos);
+                if (refill == (int)ElyLightKind.Lantern || refill == (int)ElyLightKind.Camp)
                     drain += LiveConfig.F("ely.dl.lantern", 4f, 0f, 8f);
                 else if (refill >= 0)
                     drain += LiveConfig.F("ely.dl.statue", 3f, 0f, 6f);

@@ -32,7 +32,8 @@ namespace DrariRa.Launcher {
         }
       }
       try { WindowsRuntime.ValidateArguments(args); } catch (Exception failure) { MessageBox.Show(failure.Message, "DrariRa"); return; }
-      string sid = WindowsIdentity.GetCurrent().User.Value;
+      // Mono has no Windows user SID; the user name keeps the mutex per user there.
+      string sid; try { sid = WindowsIdentity.GetCurrent().User.Value; } catch (NotImplementedException) { sid = Environment.UserName; }
       // The mutex is per user and per session ("Local\" plus the user SID), so only one launcher
       // runs for each user. A handoff waits up to 15 s for the previous instance to release it,
       // while a normal start gives up at once.

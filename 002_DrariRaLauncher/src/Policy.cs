@@ -71,7 +71,8 @@ namespace DrariRa.Launcher {
 			Policy.CreateDirectory(root);
 			var security = new System.Security.AccessControl.DirectorySecurity();
 			security.SetAccessRuleProtection(true, false);
-			var user = System.Security.Principal.WindowsIdentity.GetCurrent().User;
+			// Mono has neither a Windows user SID nor directory ACLs (SetAccessControl is unsupported), so there is nothing to restrict.
+			System.Security.Principal.SecurityIdentifier user; try { user = System.Security.Principal.WindowsIdentity.GetCurrent().User; } catch (NotImplementedException) { return; }
 			var system = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.LocalSystemSid, null);
 			foreach (var owner in new[] { user, system }) {
 				security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(owner, System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.InheritanceFlags.ContainerInherit | System.Security.AccessControl.InheritanceFlags.ObjectInherit, System.Security.AccessControl.PropagationFlags.None, System.Security.AccessControl.AccessControlType.Allow));
