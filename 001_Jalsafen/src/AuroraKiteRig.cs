@@ -162,7 +162,7 @@ namespace Jalsafen
             if (!AuroraKit.TryMesh("kite_stalks", out shared))
             {
                 var mb = new MeshBuilder().Tex(32);
-                for (int side = -1; side <= 1; side += 2) mb.Tube(new[] { new Vector3(side * .12f, .06f, .34f), new Vector3(side * .15f, .22f, .4f), new Vector3(side * .17f, .31f, .42f) }, new[] { .04f, .034f, .03f }, 4);
+                for (int side = -1; side <= 1; side += 2) mb.Tube(new[] { new Vector3(side * .12f, .06f, .34f), new Vector3(side * .15f, .22f, .4f), new Vector3(side * .17f, .31f, .42f) }, new[] { .04f, .034f, .03f }, 4, 0f, true, true);
                 shared = AuroraKit.Keep("kite_stalks", mb);
             }
             AuroraKit.Part(body, "head", shared, slate, .04f);
@@ -172,7 +172,7 @@ namespace Jalsafen
             {
                 var piv = CreatureRig.Pivot(body, new Vector3(side * .32f, -.06f, .3f), side < 0 ? "arml" : "armr"); piv.localRotation = Quaternion.Euler(0, side * 16f, 0);
                 var key = "kite_claw" + (side < 0 ? "L" : "R");
-                if (!AuroraKit.TryMesh(key, out shared)) { var mb = new MeshBuilder().Tex(32); mb.Sub(0); mb.Tube(new[] { Vector3.zero, new Vector3(side * .07f, .07f, .16f), new Vector3(side * .03f, .02f, .32f) }, new[] { .07f, .06f, .05f }, 4); mb.Sub(1); var tip = new Vector3(side * .02f, -.34f, .44f); mb.Slab(new[] { tip, new Vector3(side * .02f + .17f, -.06f, .38f), new Vector3(side * .02f + .08f, -.10f, .36f), new Vector3(side * .03f, .04f, .32f), new Vector3(side * .02f - .08f, -.10f, .36f), new Vector3(side * .02f - .17f, -.06f, .38f) }, new Vector3(0, .2f, 1), .06f); shared = AuroraKit.Keep(key, mb); }
+                if (!AuroraKit.TryMesh(key, out shared)) { var mb = new MeshBuilder().Tex(32); mb.Sub(0); mb.Tube(new[] { Vector3.zero, new Vector3(side * .07f, .07f, .16f), new Vector3(side * .03f, .02f, .32f) }, new[] { .07f, .06f, .05f }, 4, 0f, true, true); mb.Sub(1); var tip = new Vector3(side * .02f, -.34f, .44f); mb.Slab(new[] { tip, new Vector3(side * .02f + .17f, -.06f, .38f), new Vector3(side * .02f + .08f, -.10f, .36f), new Vector3(side * .03f, .04f, .32f), new Vector3(side * .02f - .08f, -.10f, .36f), new Vector3(side * .02f - .17f, -.06f, .38f) }, new Vector3(0, .2f, 1), .06f); shared = AuroraKit.Keep(key, mb); }
                 AuroraKit.Part(piv, "claw", shared, new[] { slate, frost }, .04f);
                 if (side < 0) armL = Rest(piv); else armR = Rest(piv);
             }

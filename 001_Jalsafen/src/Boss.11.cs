@@ -20,7 +20,9 @@ namespace Jalsafen
 
         private struct Floater { public Transform t; public Vector3 home; public float phase; public float spin; public float amp; }
 
-        enum S { Dormant, Awakening, Fight, Dead, Idle, Sleep, Arrive }
+        // Idle (a watcher's copy), Sleep (the Halcyon) and Arrive (the chained Meridian) are the
+        // Dormant state under each fight's own name; Intro is the Halcyon's Awakening.
+        enum S { Dormant, Awakening, Fight, Dead, Idle = Dormant, Sleep = Dormant, Arrive = Dormant, Intro = Awakening }
         static readonly Dictionary<(float, float, float), Mesh> beamBoxes = new Dictionary<(float, float, float), Mesh>();
 
         IEnumerator Signature(Player p)

@@ -137,7 +137,7 @@ namespace Jalsafen
             // When shared loot is observed, the bonus item is not spawned here, but the tip still
             // shows.
             if (!SharedLootObserved)
-                LootDrop.SpawnItem(Pos + Vector3.right * 1.5f, Loot.Generate(level + 2, Loot.RollRarity(mf, Rarity.Rare, 20f)), note: "amber_seal");
+                LootDrop.SpawnItem(Pos + Vector3.right * 1.5f, Loot.Generate(level + 2, Loot.RollRarity(mf, Rarity.Rare, 20f)), cause: "amber_seal");
             Hud.Tip("sealdue", "Seal-breaker", "Your fire melted the Amber Heart's seal: a shard of it pays you one more item.", "f6c453");
         }
         void SealAmber()

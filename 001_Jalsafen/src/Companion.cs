@@ -86,7 +86,7 @@ namespace Jalsafen
             // Build is redone only when this string changes, so every field that alters her look
             // belongs here. The VIP variant counts only for the local pet, matching the vipCoat:
             // !remote passed to BuildVisual.
-            return StageFor(p.level) + "|" + a.adj + "|" + (a.tier >= 3 ? 1 : 0) + "|" + (Relics.Active(p) ? 1 : 0) + "|" + (!remote && Entitlements.Vip ? VipLook.Variant : 0);
+            return StageFor(p.level) + "|" + a.adj + "|" + (a.tier >= 3 ? 1 : 0) + "|" + (Relics.Active(p) != Power.None ? 1 : 0) + "|" + (!remote && Entitlements.Vip ? VipLook.Variant : 0);
         }
 
         /// <summary>Bring the fox out if she isn't here yet.</summary>

@@ -1,9 +1,6 @@
 using System;
 using UnityEngine;
-using PartyLootArt06 = Jalsafen.PartyGoldActions02;
-using static Jalsafen.PartyGoldTooltip01;
-using static Jalsafen.PartyGoldChrome02;
-using static Jalsafen.PartyGoldProbe07;
+using static Jalsafen.SocialPrivacy02;
 
 namespace Jalsafen
 {

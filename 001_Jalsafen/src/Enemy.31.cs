@@ -220,7 +220,7 @@ namespace Jalsafen {
             }
             // On map 11 and later, a lower-level player loses 8% per level of gap, capped at 40%.
             // A gap of 3 scales damage by .76, and a gap of 5 or more by .6.
-            if (World.Map >= 11 && h.source is Player attacker && attacker.level < level) {
+            if ((int)World.Map >= 11 && h.source is Player attacker && attacker.level < level) {
                 h.amount *= 1f - Mathf.Min(.4f, .08f * (level - attacker.level));
             }
             if (puppet && kind == EnemyKind.TopiaryStag && ltCycle == 1 && h.projectile && !h.isDot) {

@@ -27,7 +27,7 @@ namespace Jalsafen
                     if (dist < 2.6f && lodeMode != 2 && LodeToken(false, .8f)) { lodeMode = 1; BeginAttack(to);
                         tg = Telegraph.Circle(Pos, 2.2f, .8f, TgColor,
                             () => LodeDischarge(), this,
-                            attack: LodeAttackHit(1, 3, 0, 0)); }
+                            lodeHit: LodeAttackHit(1, 3, 0, 0)); }
                     break;
                 case EnemyKind.Rodtender:
                     if (dist < 3.5f) LodeCone(p, 3, 90, .6f, .9f, 2, 0);
@@ -57,7 +57,7 @@ namespace Jalsafen
             for (int s = -1; s <= 1; s += 2) { Vector3 ray = Quaternion.Euler(0, s * 20, 0) * d;
                 Telegraph.Rect(o, ray, RmWideAfter, 1.4f, .8f, TgColor,
                     () => { if (LodeLive) Combat.Rect(o, ray, RmWideAfter, 1.4f, Team.Enemy, u => LodeHit(u, TallyWalk, ray, 3, 0, 0)); }, this,
-                    attack: LodeAttackHit(TallyWalk, 3, 0, 0, 0, false, ray)); }
+                    lodeHit: LodeAttackHit(TallyWalk, 3, 0, 0, 0, false, ray)); }
             yield break;
         }
 
@@ -93,7 +93,7 @@ namespace Jalsafen
             { lodeStacks = 0; stunT = Mathf.Max(stunT, 2.5f); Vector3 c=Pos;
               Telegraph.Circle(c, 5, .8f, TgColor,
                     () => { if (LodeLive) LodeArea(c, 5, 1.3f, 7, 1, 0); }, null,
-                    attack: LodeAttackHit(1.3f, 7, 0, 0, 0, true)); }
+                    lodeHit: LodeAttackHit(1.3f, 7, 0, 0, 0, true)); }
         }
 
         private void CoilFlair(float dt)

@@ -170,7 +170,7 @@ namespace Jalsafen
             Camera.clearFlags = CameraClearFlags.SolidColor;
             Camera.backgroundColor = Color.clear;
             Camera.allowMSAA = Camera.useOcclusionCulling = Camera.allowHDR = false;
-            UniversalAdditionalCameraData data = cameraGo.GetUniversalAdditionalCameraData();
+            UniversalAdditionalCameraData data = Camera.GetUniversalAdditionalCameraData();
             data.renderShadows = data.renderPostProcessing = data.requiresColorTexture = data.requiresDepthTexture = false;
             data.antialiasing = AntialiasingMode.None;
 

@@ -1,5 +1,4 @@
 using UnityEngine;
-using static Jalsafen.GameData;
 
 namespace Jalsafen
 {

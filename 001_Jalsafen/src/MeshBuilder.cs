@@ -48,7 +48,7 @@ namespace Jalsafen
         }
         public void Quad(Vector3 a, Vector3 b, Vector3 c, Vector3 d) { Tri(a, b, c); Tri(a, c, d); }
         /// <summary>Quad with explicitly given corner UVs.</summary>
-        public void QuadUV(Vector3 a, Vector3 b, Vector3 c, Vector3 d, Vector2 ua, Vector2 ub, Vector2 uc, Vector2 ud)
+        public MeshBuilder QuadUV(Vector3 a, Vector3 b, Vector3 c, Vector3 d, Vector2 ua, Vector2 ub, Vector2 uc, Vector2 ud)
         {
             a = xf.MultiplyPoint3x4(a); b = xf.MultiplyPoint3x4(b); c = xf.MultiplyPoint3x4(c); d = xf.MultiplyPoint3x4(d);
             var nrm = Vector3.Cross(b - a, c - a).normalized;
@@ -57,6 +57,7 @@ namespace Jalsafen
             for (int k = 0; k < 4; k++) { n.Add(nrm); col.Add(color); }
             uv.Add(ua); uv.Add(ub); uv.Add(uc); uv.Add(ud);
             var s = subs[cur]; s.Add(i); s.Add(i + 1); s.Add(i + 2); s.Add(i); s.Add(i + 2); s.Add(i + 3);
+            return this;
         }
         public void Box(Vector3 center, Vector3 size) { Box(center, size, Quaternion.identity); }
         public void Box(Vector3 center, Vector3 size, Quaternion rot)

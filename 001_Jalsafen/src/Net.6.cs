@@ -404,7 +404,7 @@ public partial class Net : MonoBehaviour
         }
 
         // When FxArt.OrbShell returns null, a plain emissive material is used instead.
-        var go = Art.MeshObject("ep", epMesh, FxArt.OrbShell(c) ?? Art.Mat("white", c, c * 2.5f, 0.05f));
+        var go = Art.MeshObject("ep", epMesh, FxArt.OrbShell(c) ?? Art.Mat("white", c, c * 2.5f, 0.05f), null);
         // Enemy team: only the local player can feel this one.
         var p = Projectile.Spawn(go, new Vector3(m.x, 0, m.z), new Vector3(m.dx, 0, m.dz), m.sp, m.rg,
             Team.Enemy, null, null);

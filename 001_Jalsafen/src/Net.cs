@@ -324,7 +324,7 @@ namespace Jalsafen
         public const string EmoteTag = "§e:";
         static int activityHero = 0; static int activityBindingGeneration; static float activityQuestAt; static float activitySourceRequestAt;
         static bool activityBossActive, activityBossWitnessBorn;
-        static ActivityOrigin activityOrigin = new ActivityOrigin { map = -1 };
+        static ActivityOrigin activityOrigin = new ActivityOrigin { map = (MapId)(-1) };
         static bool partyXpEnabled32; static string partyXpNonce32, partyXpEpoch32, partyXpToken32, partyXpSeat32;
         static int partyXpHero32, partyXpAccount32, partyXpGeneration32; static MapId partyXpMap32;
         static long partyXpClock32; static double partyXpClockAt32;

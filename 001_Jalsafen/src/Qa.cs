@@ -17,6 +17,9 @@ namespace Jalsafen {
 
     public static class QaProf {
         public const long Now = 0L;
+        // The profiler is compiled out of this build: sampling is off and every stamp is Now.
+        public const bool On = false;
+        public static long T() => Now;
         public enum S {
             EnemyUpdate,
             EnemyLate,

@@ -129,13 +129,13 @@ namespace Jalsafen
             return ReaperPalette20[(Mathf.Clamp(b, 1, 5) - 1) * 3 + d];
         }
 
-        static void Bx(this Orn o, int c, float x, float y, float z, float sx, float sy, float sz, float rz = 0, float rx = 0) { o.Box(c, new Vector3(x, y, z), new Vector3(sx, sy, sz), new Vector3(rx, 0, rz)); }
+        static void Bx(this Orn o, int c, float x, float y, float z, float sx, float sy, float sz, float zRot = 0, float rx = 0) { o.Box(c, new Vector3(x, y, z), new Vector3(sx, sy, sz), new Vector3(rx, 0, zRot)); }
         /// <summary>
         /// Draws the box once on each side, then restores o.side so the caller's mirroring state is
         /// unchanged.
         /// </summary>
-        static void Sx(this Orn o, int c, float x, float y, float z, float sx, float sy, float sz, float rz = 0, float rx = 0)
-        { float s = o.side; o.side = 1; Bx(o, c, x, y, z, sx, sy, sz, rz, rx); o.side = -1; Bx(o, c, x, y, z, sx, sy, sz, rz, rx); o.side = s; }
+        static void Sx(this Orn o, int c, float x, float y, float z, float sx, float sy, float sz, float zRot = 0, float rx = 0)
+        { float s = o.side; o.side = 1; Bx(o, c, x, y, z, sx, sy, sz, zRot, rx); o.side = -1; Bx(o, c, x, y, z, sx, sy, sz, zRot, rx); o.side = s; }
         static void SCol(Orn o, int c, Vector3 at, Vector3 euler, float len, float w0, float w1)
         { float s = o.side; o.side = 1; o.Column(c, at, euler, len, w0, w1); o.side = -1; o.Column(c, at, euler, len, w0, w1); o.side = s; }
 

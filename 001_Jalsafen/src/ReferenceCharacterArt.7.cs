@@ -145,10 +145,10 @@ namespace Jalsafen
             // Link length is len divided by n, so n must be at least one.
             c.Chain(ch, 0f, 0.640f, -0.27f, w, 0.040f, len / n, n, pitch, step, 0f, 1f, grow, hem);
         }
-        private static void AwTails(AwCut c, string ch, float y, float len, int n, float w = 0.33f, float pitch = 5f, float step = 5f, string hem = null)
+        private static void AwTails(AwCut c, string ch, float y, float len, int n, float w = 0.33f, float tailCurl = 5f, float tailSpread = 5f, string ribbonColor = null)
         {
-            c.Chain(ch, 0.175f, y, -0.262f, w, 0.035f, len / n, n, pitch, step, 3f, 1f, 0.02f, hem);
-            c.Chain(ch, -0.175f, y, -0.262f, w, 0.035f, len / n, n, pitch, step, -3f, 1f, 0.02f, hem);
+            c.Chain(ch, 0.175f, y, -0.262f, w, 0.035f, len / n, n, tailCurl, tailSpread, 3f, 1f, 0.02f, ribbonColor);
+            c.Chain(ch, -0.175f, y, -0.262f, w, 0.035f, len / n, n, tailCurl, tailSpread, -3f, 1f, 0.02f, ribbonColor);
         }
         private static void AwBell(AwCut c, string ch, float len, float flare = 0.12f, string cuff = null)
         {

@@ -33,7 +33,7 @@ namespace Jalsafen
                     // changes.
                     AwHemFlames(H, t >= 3 ? "glow" : "alt", mk - 0.01f, 0.6f, 18f, 0.2f, 118f);
                     // The ribbon colour changes to glow at tier 3.
-                    AwTails(C, "main", 0.1f, 0.1f - mk, 3, 0.36f, pitch: 4f, step: 6f, hem: t >= 3 ? "glow" : "alt");
+                    AwTails(C, "main", 0.1f, 0.1f - mk, 3, 0.36f, tailCurl: 4f, tailSpread: 6f, ribbonColor: t >= 3 ? "glow" : "alt");
                     AwBack(C, "main", 0.68f, 0.62f, 0.08f, -0.265f);
                     AwBell(A, "main", 0.5f, 0.14f, t >= 1 ? "alt" : null);
                     if (t >= 2)

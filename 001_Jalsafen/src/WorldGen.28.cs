@@ -515,7 +515,7 @@ namespace Jalsafen
                     BuildToadstools(toadZone.center, toadZone.radius * 0.7f, 16,
                         Art.Mat("cloth", Art.Hex("c8603a"), emission: new Color(0.1f, 0.03f, 0.01f)),
                         Art.Mat("cloth", Art.Hex("e0bc54"), emission: new Color(0.1f, 0.08f, 0.02f)),
-                        minScale: 1f, maxScale: 2.6f, walk: false);
+                        minS: 1f, maxS: 2.6f, lights: false);
             }
 
             if (map == MapId.Emberfall)

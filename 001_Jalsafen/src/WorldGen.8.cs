@@ -86,7 +86,7 @@ namespace Jalsafen
 				// colour or alpha reaches every shade together.
 				GameObject puppet = Art.MeshObject("elyGuestShade", shade, stuff, DynRoot, yarn, false);
 				puppet.SetActive(false);
-				Shade(puppet.transform, yarn, k, stuff);
+				ElyWorld.Shade(puppet.transform, yarn, k, stuff);
 			}
 		}
 		private static void BuildVesperStatues()

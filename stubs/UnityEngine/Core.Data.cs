@@ -332,8 +332,9 @@ namespace UnityEngine
                 switch (e.ValueKind)
                 {
                     case JsonValueKind.Null:
+                        // null empties a string or a collection; a nested object keeps what it holds.
                         if (t.IsValueType) return false;
-                        value = typeof(Object).IsAssignableFrom(t) || ElementType(t) == null && t != typeof(string) ? current : null;
+                        value = t == typeof(string) || ElementType(t) != null ? null : current;
                         return true;
                     case JsonValueKind.True:
                     case JsonValueKind.False:

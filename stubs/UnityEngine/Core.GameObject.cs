@@ -69,8 +69,12 @@ namespace UnityEngine
         {
             if (!activeSelfValue || building || destroyed) return;
             foreach (var c in ComponentList.ToArray())
+            {
+                if (!activeInHierarchy) return;
                 if (c is MonoBehaviour mb && !mb.destroyed) Loop.Activated(mb);
-            foreach (var child in transform.ChildrenSnapshot()) child.gameObject.Activate();
+            }
+            foreach (var child in transform.ChildrenSnapshot())
+                if (activeInHierarchy) child.gameObject.Activate();
         }
 
         void Deactivate()

@@ -356,7 +356,6 @@ namespace UnityEngine
             quitDone = true;
             foreach (var mb in Snapshot())
                 if (mb.awoken) Call(mb, HooksOf(mb.GetType()).OnApplicationQuit);
-            Application.RaiseQuitting();
             PlayerPrefs.Save();
         }
 

@@ -236,7 +236,7 @@ namespace UnityEngine
                 foreach (var go in GameObject.AllInScene())
                     if (inactive || go.activeInHierarchy)
                         foreach (var c in go.ComponentList)
-                            if (c is T tc && (inactive || !(c is Behaviour b) || b.enabled)) found.Add(tc);
+                            if (c is T tc && !c.destroyed) found.Add(tc);
             }
             else if (typeof(T).IsAssignableFrom(typeof(GameObject)))
             {

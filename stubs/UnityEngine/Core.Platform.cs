@@ -76,12 +76,6 @@ namespace UnityEngine
 
         public static void Quit() => Host.QuitRequested = true;
         public static void Quit(int exitCode) => Host.QuitRequested = true;
-
-        public static event Action quitting;
-        internal static void RaiseQuitting()
-        {
-            try { quitting?.Invoke(); } catch (Exception e) { Debug.LogException(e); }
-        }
     }
 
     public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5 }

@@ -22,7 +22,7 @@ namespace UnityEngine
         static readonly int ScrollbarHint = "Scrollbar".GetHashCode();
         const float WheelStep = 20f;
 
-        static GUISkin s_Skin;
+        static GUISkin s_Skin, s_DefaultSkin;
         static Matrix4x4 s_Matrix = Matrix4x4.identity;
         static readonly List<Clip> s_Clips = new List<Clip>();
         static readonly List<ScrollFrame> s_Scrolls = new List<ScrollFrame>();
@@ -42,7 +42,7 @@ namespace UnityEngine
 
         public static GUISkin skin
         {
-            get { Sync(); return s_Skin ??= GUISkin.CreateDefault(); }
+            get { Sync(); return s_Skin != null ? s_Skin : s_DefaultSkin ??= GUISkin.CreateDefault(); }
             set { Sync(); s_Skin = value; }
         }
 
@@ -267,9 +267,11 @@ namespace UnityEngine
         }
 
         // A single-line field: a click takes the keyboard, and while it has it typed characters are added at the end
-        // (up to maxLength, when above 0) and Backspace takes the last one off. Return is left to the game.
+        // (up to maxLength, when above 0; longer text is cut to it) and Backspace takes the last one off. Return is
+        // left to the game.
         static string Edit(int id, Rect position, string text, int maxLength, GUIStyle style)
         {
+            if (maxLength > 0 && text.Length > maxLength) text = text.Substring(0, maxLength);
             Event e = Event.current;
             switch (TypeFor(id))
             {

@@ -50,7 +50,7 @@ namespace UnityEngine
             Loop.Focus(focused);
         }
 
-        /// <summary>The player is closing: OnApplicationQuit, Application.quitting, PlayerPrefs saved.</summary>
+        /// <summary>The player is closing: OnApplicationQuit, then PlayerPrefs saved.</summary>
         public static void Quit()
         {
             QuitRequested = true;

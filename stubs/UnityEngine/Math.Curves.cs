@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: AnimationCurve, Keyframe and Gradient, real (Hermite curves, blended or fixed gradients).
+// Stand-in for the Unity engine: AnimationCurve, Keyframe and Gradient, real (Hermite curves, blended or fixed gradients), written from the game's callers and Unity's documented behaviour.
 using System;
 
 namespace UnityEngine
@@ -24,7 +24,6 @@ namespace UnityEngine
         Keyframe[] m_Keys;
 
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
-        public AnimationCurve() { m_Keys = new Keyframe[0]; }
 
         // Keys are kept sorted by time; the getter hands out a copy as Unity does.
         public Keyframe[] keys
@@ -35,18 +34,6 @@ namespace UnityEngine
                 m_Keys = value == null ? new Keyframe[0] : (Keyframe[])value.Clone();
                 Array.Sort(m_Keys, (a, b) => a.time.CompareTo(b.time));
             }
-        }
-
-        public int length => m_Keys.Length;
-        public Keyframe this[int index] => m_Keys[index];
-
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-        public int AddKey(Keyframe key)
-        {
-            for (int i = 0; i < m_Keys.Length; i++) if (m_Keys[i].time == key.time) return -1;
-            var list = new System.Collections.Generic.List<Keyframe>(m_Keys) { key };
-            keys = list.ToArray();
-            return Array.FindIndex(m_Keys, k => k.time == key.time);
         }
 
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
@@ -101,7 +88,6 @@ namespace UnityEngine
     {
         Blend = 0,
         Fixed = 1,
-        PerceptualBlend = 2,
     }
 
     [Serializable]
@@ -167,11 +153,6 @@ namespace UnityEngine
                 if (mode == GradientMode.Fixed) return k[i].color;
                 float span = k[i].time - k[i - 1].time;
                 float t = span > 0f ? (time - k[i - 1].time) / span : 1f;
-                if (mode == GradientMode.PerceptualBlend)
-                {
-                    Color a = k[i - 1].color.linear, b = k[i].color.linear;
-                    return Color.LerpUnclamped(a, b, t).gamma;
-                }
                 return Color.LerpUnclamped(k[i - 1].color, k[i].color, t);
             }
             return k[k.Length - 1].color;

@@ -15,6 +15,9 @@ namespace UnityEngine
         public int frequency { get; private set; }
         public float length => frequency > 0 ? samples / (float)frequency : 0f;
 
+        /// <summary>The samples are always in memory here, so loading succeeds at once.</summary>
+        public bool LoadAudioData() => true;
+
         /// <summary>A clip of lengthSamples frames of channels interleaved samples, all silent until SetData.</summary>
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {

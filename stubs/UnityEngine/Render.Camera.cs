@@ -26,10 +26,6 @@ namespace UnityEngine
 
         /// <summary>Enabled cameras on active objects, in creation order.</summary>
         public static Camera[] allCameras => Live().ToArray();
-        public static int allCamerasCount => Live().Count;
-
-        /// <summary>The camera being rendered: none, since nothing renders.</summary>
-        public static Camera current => null;
 
         static List<Camera> Live()
         {

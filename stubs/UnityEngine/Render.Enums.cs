@@ -28,8 +28,6 @@ namespace UnityEngine
 
     public enum LineTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3, Static = 4 }
 
-    public enum LineAlignment { View = 0, TransformZ = 1 }
-
     public enum MotionVectorGenerationMode { Camera = 0, Object = 1, ForceNoMotion = 2 }
 
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Rectangle = 3, Disc = 4 }
@@ -52,15 +50,11 @@ namespace UnityEngine
 
     public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
 
-    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
-
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
 
     public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
 
     public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
-
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10, Edge = 12 }
 
     public enum ParticleSystemVertexStream
     {
@@ -99,16 +93,11 @@ namespace UnityEngine.Rendering
         DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10
     }
 
-    public enum BlendOp { Add = 0, Subtract = 1, ReverseSubtract = 2, Min = 3, Max = 4 }
-
     public enum CullMode { Off = 0, Front = 1, Back = 2 }
 
     public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
 
     public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
-
-    [Flags]
-    public enum ColorWriteMask { Alpha = 1, Blue = 2, Green = 4, Red = 8, All = 15 }
 }
 
 namespace UnityEngine.Experimental.Rendering

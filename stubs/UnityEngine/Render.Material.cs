@@ -63,18 +63,8 @@ namespace UnityEngine
         public static void SetGlobalFloatArray(int nameID, float[] values) => globals.SetFloatArray(nameID, values);
         public static void SetGlobalMatrixArray(int nameID, Matrix4x4[] values) => globals.SetMatrixArray(nameID, values);
 
-        public static float GetGlobalFloat(string name) => globals.GetFloat(PropertyToID(name));
-        public static float GetGlobalFloat(int nameID) => globals.GetFloat(nameID);
-        public static int GetGlobalInt(string name) => (int)globals.GetFloat(PropertyToID(name));
-        public static int GetGlobalInt(int nameID) => (int)globals.GetFloat(nameID);
         public static Vector4 GetGlobalVector(string name) => globals.GetVector(PropertyToID(name));
         public static Vector4 GetGlobalVector(int nameID) => globals.GetVector(nameID);
-        public static Color GetGlobalColor(string name) => PropertyStore.ToColor(globals.GetVector(PropertyToID(name)));
-        public static Color GetGlobalColor(int nameID) => PropertyStore.ToColor(globals.GetVector(nameID));
-        public static Matrix4x4 GetGlobalMatrix(string name) => globals.GetMatrix(PropertyToID(name));
-        public static Matrix4x4 GetGlobalMatrix(int nameID) => globals.GetMatrix(nameID);
-        public static Texture GetGlobalTexture(string name) => globals.GetTexture(PropertyToID(name));
-        public static Texture GetGlobalTexture(int nameID) => globals.GetTexture(nameID);
 
         public static void EnableKeyword(string keyword) { lock (globalKeywords) globalKeywords.Add(keyword); }
         public static void DisableKeyword(string keyword) { lock (globalKeywords) globalKeywords.Remove(keyword); }
@@ -144,7 +134,6 @@ namespace UnityEngine
         public void SetVectorArray(int id, Vector4[] v) => Put(new Entry { id = id, kind = Kind.Array, arr = (Vector4[])v.Clone() });
         public void SetFloatArray(int id, float[] v) => Put(new Entry { id = id, kind = Kind.Array, arr = (float[])v.Clone() });
         public void SetMatrixArray(int id, Matrix4x4[] v) => Put(new Entry { id = id, kind = Kind.Array, arr = (Matrix4x4[])v.Clone() });
-        public T[] GetArray<T>(int id) => TryGet(id, Kind.Array, out var e) && e.arr is T[] t ? (T[])t.Clone() : null;
 
         /// <summary>Tiling (xy) and offset (zw) of a texture property; (1,1,0,0) until set.</summary>
         public Vector4 GetST(int id) => TryGet(id, Kind.ST, out var e) ? e.v : new Vector4(1f, 1f, 0f, 0f);
@@ -244,12 +233,6 @@ namespace UnityEngine
         public void SetTextureScale(int nameID, Vector2 value) => props.SetScale(nameID, value);
         public void SetTextureOffset(string name, Vector2 value) => props.SetOffset(Shader.PropertyToID(name), value);
         public void SetTextureOffset(int nameID, Vector2 value) => props.SetOffset(nameID, value);
-        public void SetVectorArray(string name, Vector4[] values) => props.SetVectorArray(Shader.PropertyToID(name), values);
-        public void SetVectorArray(int nameID, Vector4[] values) => props.SetVectorArray(nameID, values);
-        public void SetFloatArray(string name, float[] values) => props.SetFloatArray(Shader.PropertyToID(name), values);
-        public void SetFloatArray(int nameID, float[] values) => props.SetFloatArray(nameID, values);
-        public void SetMatrixArray(string name, Matrix4x4[] values) => props.SetMatrixArray(Shader.PropertyToID(name), values);
-        public void SetMatrixArray(int nameID, Matrix4x4[] values) => props.SetMatrixArray(nameID, values);
 
         public float GetFloat(string name) => props.GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => props.GetFloat(nameID);
@@ -361,8 +344,5 @@ namespace UnityEngine
         public Matrix4x4 GetMatrix(int nameID) => props.GetMatrix(nameID);
         public Texture GetTexture(string name) => props.GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => props.GetTexture(nameID);
-        public Vector4[] GetVectorArray(int nameID) => props.GetArray<Vector4>(nameID);
-        public float[] GetFloatArray(int nameID) => props.GetArray<float>(nameID);
-        public Matrix4x4[] GetMatrixArray(int nameID) => props.GetArray<Matrix4x4>(nameID);
     }
 }

@@ -208,8 +208,6 @@ namespace UnityEngine
         public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(GetTriangles(submesh)); }
         public void GetIndices(List<int> indices, int submesh) { indices.Clear(); indices.AddRange(Indices(submesh)); }
         public uint GetIndexCount(int submesh) => (uint)Sub(submesh).indexCount;
-        public uint GetIndexStart(int submesh) => (uint)Sub(submesh).indexStart;
-        public uint GetBaseVertex(int submesh) => (uint)Sub(submesh).baseVertex;
         public MeshTopology GetTopology(int submesh) => Sub(submesh).topology;
         public SubMeshDescriptor GetSubMesh(int index) => Sub(index);
 
@@ -245,8 +243,6 @@ namespace UnityEngine
 
         /// <summary>Nothing is uploaded; markNoLongerReadable only clears isReadable, and the data stays readable here.</summary>
         public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
-
-        public void Optimize() { }
 
         public void RecalculateBounds() => RecalculateBounds(MeshUpdateFlags.Default);
 

@@ -37,7 +37,7 @@ namespace UnityEngine
 
         internal Settings set = new Settings();
         List<Particle> particles = new List<Particle>();
-        bool playing, paused, emitting;
+        bool playing, paused;
         double clock = -1;
 
         public ParticleSystem()
@@ -54,23 +54,16 @@ namespace UnityEngine
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
 
         public bool isPlaying { get { Step(); return playing && !paused; } }
-        public bool isPaused => paused;
-        public bool isStopped => !playing && particleCount == 0;
-        public bool isEmitting => playing && !paused && emitting;
         public int particleCount { get { Step(); return particles.Count; } }
-        public float time { get; set; }
 
         public void Play() => Play(true);
-        public void Play(bool withChildren) { Step(); playing = true; paused = false; emitting = true; }
-        public void Pause() => Pause(true);
-        public void Pause(bool withChildren) { Step(); paused = true; }
+        public void Play(bool withChildren) { Step(); playing = true; paused = false; }
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
 
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             Step();
-            emitting = false;
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) { particles.Clear(); playing = false; }
         }
 
@@ -131,24 +124,23 @@ namespace UnityEngine
 
         public void Simulate(float t, bool withChildren, bool restart, bool fixedTimeStep)
         {
-            if (restart) { particles.Clear(); time = 0f; }
+            if (restart) particles.Clear();
             Advance(t);
             paused = true; playing = true;
         }
 
-        /// <summary>Ages the particles by the scaled time that passed since the last look, while playing.</summary>
+        /// <summary>Ages the particles by the scaled time that passed since the last look (stopped systems let theirs live out; paused ones hold).</summary>
         void Step()
         {
             double now = Time.timeAsDouble;
             if (clock < 0) clock = now;
             float dt = (float)(now - clock);
             clock = now;
-            if (playing && !paused && dt > 0f) Advance(dt * set.simulationSpeed);
+            if (!paused && dt > 0f && particles.Count > 0) Advance(dt * set.simulationSpeed);
         }
 
         void Advance(float dt)
         {
-            time += dt;
             Vector3 g = new Vector3(0f, -9.81f, 0f);
             for (int i = particles.Count - 1; i >= 0; i--)
             {
@@ -183,8 +175,6 @@ namespace UnityEngine
             public float startLifetime { get => life; set { life = value; startLifetimeSet = true; } }
             public float rotation { get => rot; set { rot = value; rotationSet = true; } }
             public Vector3 rotation3D { get => rot3; set { rot3 = value; rotation3DSet = true; } }
-            public void ResetPosition() => positionSet = false;
-            public void ResetVelocity() => velocitySet = false;
         }
 
         [Serializable]
@@ -328,10 +318,8 @@ namespace UnityEngine
         public float lengthScale { get; set; } = 2f;
         public float cameraVelocityScale { get; set; }
         public float minParticleSize { get; set; }
-        public float maxParticleSize { get; set; } = 0.5f;
         public Mesh mesh { get; set; }
 
         public void SetActiveVertexStreams(List<ParticleSystemVertexStream> streams) => this.streams = new List<ParticleSystemVertexStream>(streams);
-        public void GetActiveVertexStreams(List<ParticleSystemVertexStream> streams) { streams.Clear(); streams.AddRange(this.streams); }
     }
 }

@@ -16,20 +16,12 @@ namespace UnityEngine
         public bool forceRenderingOff { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public bool staticShadowCaster { get; set; }
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
         public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
-        public Transform probeAnchor { get; set; }
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
-        public uint renderingLayerMask { get; set; } = 1;
         public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public int lightmapIndex { get; set; } = -1;
 
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
-        public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
 
         public Material sharedMaterial
         {
@@ -95,9 +87,7 @@ namespace UnityEngine
         }
         public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex) => GetPropertyBlock(dest);
 
-        /// <summary>Bounds in local space; the world bounds follow through the transform.</summary>
-        public virtual Bounds localBounds { get => LocalBounds(); set { } }
-
+        /// <summary>Bounds in local space (world space where LocalIsWorld); the world bounds follow through the transform.</summary>
         internal virtual Bounds LocalBounds() => new Bounds(Vector3.zero, Vector3.zero);
         internal virtual bool LocalIsWorld => false;
 
@@ -136,9 +126,6 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
-        public int subMeshStartIndex { get; set; }
-
         internal override Bounds LocalBounds()
         {
             var f = GetComponent<MeshFilter>();
@@ -149,24 +136,9 @@ namespace UnityEngine
 
     public class SkinnedMeshRenderer : Renderer
     {
-        Bounds? userBounds;
-
         public Mesh sharedMesh { get; set; }
-        public Transform[] bones { get; set; } = new Transform[0];
-        public Transform rootBone { get; set; }
-        public bool updateWhenOffscreen { get; set; }
-        public override Bounds localBounds { get => LocalBounds(); set => userBounds = value; }
 
-        internal override Bounds LocalBounds() => userBounds ?? (sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero));
-
-        /// <summary>No skinning runs: the baked mesh is the shared mesh as it is.</summary>
-        public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
-
-        public void BakeMesh(Mesh mesh, bool useScale)
-        {
-            if (mesh == null || sharedMesh == null) return;
-            mesh.CombineMeshes(new[] { new CombineInstance { mesh = sharedMesh, transform = Matrix4x4.identity } }, sharedMesh.subMeshCount <= 1, false);
-        }
+        internal override Bounds LocalBounds() => sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
     }
 
     public class MeshFilter : Component
@@ -215,10 +187,7 @@ namespace UnityEngine
         public Color startColor { get => colorGradient.Evaluate(0f); set => SetEnds(value, endColor); }
         public Color endColor { get => colorGradient.Evaluate(1f); set => SetEnds(startColor, value); }
         public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
         public LineTextureMode textureMode { get; set; } = LineTextureMode.Stretch;
-        public LineAlignment alignment { get; set; } = LineAlignment.View;
-        public bool generateLightingData { get; set; }
 
         void SetEnds(Color a, Color b)
         {
@@ -245,13 +214,6 @@ namespace UnityEngine
             Array.Copy(positions, points, Math.Min(positions.Length, points.Length));
         }
 
-        public int GetPositions(Vector3[] positions)
-        {
-            int n = Math.Min(positions.Length, points.Length);
-            Array.Copy(points, positions, n);
-            return n;
-        }
-
         internal override bool LocalIsWorld => useWorldSpace;
 
         internal override Bounds LocalBounds()
@@ -264,63 +226,19 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>The trail keeps the points it passes through while emitting; points fade out after <see cref="time"/> seconds.</summary>
+    /// <summary>The trail's settings, kept; no trail points are made since nothing draws them.</summary>
     public class TrailRenderer : Renderer
     {
-        readonly List<Vector3> points = new List<Vector3>();
-        readonly List<float> stamps = new List<float>();
-
         public float time { get; set; } = 5f;
         public bool emitting { get; set; } = true;
         public bool autodestruct { get; set; }
         public float minVertexDistance { get; set; } = 0.1f;
-        public AnimationCurve widthCurve { get; set; } = AnimationCurve.Linear(0f, 1f, 1f, 1f);
-        public float widthMultiplier { get; set; } = 1f;
-        public float startWidth { get => widthCurve.Evaluate(0f); set => widthCurve = AnimationCurve.Linear(0f, value, 1f, endWidth); }
-        public float endWidth { get => widthCurve.Evaluate(1f); set => widthCurve = AnimationCurve.Linear(0f, startWidth, 1f, value); }
+        public float startWidth { get; set; } = 1f;
+        public float endWidth { get; set; } = 1f;
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
-        public Gradient colorGradient { get; set; } = new Gradient();
-        public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
-        public LineTextureMode textureMode { get; set; } = LineTextureMode.Stretch;
-        public LineAlignment alignment { get; set; } = LineAlignment.View;
-
-        /// <summary>Points younger than <see cref="time"/>, and the current position while emitting if it moved far enough.</summary>
-        public int positionCount { get { Sample(); return points.Count; } }
-
-        public Vector3 GetPosition(int index) { Sample(); return points[index]; }
-
-        public int GetPositions(Vector3[] positions)
-        {
-            Sample();
-            int n = Math.Min(positions.Length, points.Count);
-            points.CopyTo(0, positions, 0, n);
-            return n;
-        }
-
-        public void AddPosition(Vector3 position) { points.Add(position); stamps.Add(Time.time); }
-
-        public void Clear() { points.Clear(); stamps.Clear(); }
-
-        void Sample()
-        {
-            float now = Time.time;
-            while (stamps.Count > 0 && now - stamps[0] > time) { stamps.RemoveAt(0); points.RemoveAt(0); }
-            if (!emitting || !enabled || transform == null) return;
-            Vector3 p = transform.position;
-            if (points.Count == 0 || (points[points.Count - 1] - p).magnitude >= minVertexDistance) AddPosition(p);
-        }
 
         internal override bool LocalIsWorld => true;
-
-        internal override Bounds LocalBounds()
-        {
-            Sample();
-            if (points.Count == 0) return new Bounds(transform != null ? transform.position : Vector3.zero, Vector3.zero);
-            var b = Mesh.BoundsOf(points.ToArray(), 0, points.Count);
-            b.Expand(Math.Max(startWidth, endWidth) * widthMultiplier);
-            return b;
-        }
+        internal override Bounds LocalBounds() => new Bounds(transform != null ? transform.position : Vector3.zero, Vector3.zero);
     }
 }

@@ -5,54 +5,44 @@ using Unity.Collections;
 
 namespace UnityEngine.Rendering
 {
-    // What a render target names: a texture, an RTHandle or a shader property id.
-    public struct RenderTargetIdentifier : IEquatable<RenderTargetIdentifier>
+    // What a render target names: a texture (directly or through an RTHandle) or an id.
+    public struct RenderTargetIdentifier
     {
         public readonly Texture texture;
         public readonly int nameID;
 
         public RenderTargetIdentifier(Texture tex) { texture = tex; nameID = -1; }
         public RenderTargetIdentifier(int nameID) { texture = null; this.nameID = nameID; }
-        public RenderTargetIdentifier(string name) { texture = null; nameID = Shader.PropertyToID(name); }
 
         public static implicit operator RenderTargetIdentifier(Texture tex) => new RenderTargetIdentifier(tex);
-        public static implicit operator RenderTargetIdentifier(int nameID) => new RenderTargetIdentifier(nameID);
-        public static implicit operator RenderTargetIdentifier(string name) => new RenderTargetIdentifier(name);
 
-        public bool Equals(RenderTargetIdentifier other) => ReferenceEquals(texture, other.texture) && nameID == other.nameID;
-        public override bool Equals(object obj) => obj is RenderTargetIdentifier o && Equals(o);
-        public override int GetHashCode() => (texture != null ? texture.GetHashCode() : 0) ^ nameID;
-        public static bool operator ==(RenderTargetIdentifier a, RenderTargetIdentifier b) => a.Equals(b);
-        public static bool operator !=(RenderTargetIdentifier a, RenderTargetIdentifier b) => !a.Equals(b);
         public override string ToString() => texture != null ? "RenderTargetIdentifier(" + texture.name + ")" : "RenderTargetIdentifier(id " + nameID + ")";
     }
 
     // A recorded command list. Executing it draws nothing here; it keeps the commands in order.
-    public class CommandBuffer : IDisposable
+    public class CommandBuffer
     {
-        public readonly struct Command
+        internal readonly struct Command
         {
-            public readonly string name;
-            public readonly object[] args;
-            public Command(string name, object[] args) { this.name = name; this.args = args; }
+            internal readonly string name;
+            internal readonly object[] args;
+            internal Command(string name, object[] args) { this.name = name; this.args = args; }
             public override string ToString() => name + "(" + string.Join(", ", args) + ")";
         }
 
         readonly List<Command> commands = new List<Command>();
 
         public string name { get; set; } = "Unnamed command buffer";
-        public IReadOnlyList<Command> Commands => commands;
+        internal IReadOnlyList<Command> Commands => commands;
 
         internal void Record(string command, params object[] args) => commands.Add(new Command(command, args));
 
         public void Clear() => commands.Clear();
         public void Release() => commands.Clear();
-        public void Dispose() => Release();
 
         public void SetRenderTarget(RenderTargetIdentifier rt) => Record(nameof(SetRenderTarget), rt);
         public void SetRenderTarget(RenderTargetIdentifier color, RenderTargetIdentifier depth) => Record(nameof(SetRenderTarget), color, depth);
         public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor) => Record(nameof(ClearRenderTarget), clearDepth, clearColor, backgroundColor);
-        public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor, float depth) => Record(nameof(ClearRenderTarget), clearDepth, clearColor, backgroundColor, depth);
         public void SetViewport(Rect pixelRect) => Record(nameof(SetViewport), pixelRect);
         public void EnableScissorRect(Rect scissor) => Record(nameof(EnableScissorRect), scissor);
         public void DisableScissorRect() => Record(nameof(DisableScissorRect));
@@ -60,34 +50,25 @@ namespace UnityEngine.Rendering
         public void SetGlobalFloat(int nameID, float value) => Record(nameof(SetGlobalFloat), nameID, value);
         public void SetGlobalFloat(string name, float value) => SetGlobalFloat(Shader.PropertyToID(name), value);
         public void SetGlobalVector(int nameID, Vector4 value) => Record(nameof(SetGlobalVector), nameID, value);
-        public void SetGlobalVector(string name, Vector4 value) => SetGlobalVector(Shader.PropertyToID(name), value);
         public void SetGlobalMatrix(int nameID, Matrix4x4 value) => Record(nameof(SetGlobalMatrix), nameID, value);
         public void SetGlobalMatrix(string name, Matrix4x4 value) => SetGlobalMatrix(Shader.PropertyToID(name), value);
         public void SetGlobalTexture(int nameID, RenderTargetIdentifier value) => Record(nameof(SetGlobalTexture), nameID, value);
         public void SetGlobalTexture(string name, RenderTargetIdentifier value) => SetGlobalTexture(Shader.PropertyToID(name), value);
 
-        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material) => DrawMesh(mesh, matrix, material, 0, -1, null);
-        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex) => DrawMesh(mesh, matrix, material, submeshIndex, -1, null);
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex, int shaderPass) => DrawMesh(mesh, matrix, material, submeshIndex, shaderPass, null);
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex, int shaderPass, MaterialPropertyBlock properties)
             => Record(nameof(DrawMesh), mesh, matrix, material, submeshIndex, shaderPass, properties);
 
         public void DrawRenderer(Renderer renderer, Material material) => DrawRenderer(renderer, material, 0, -1);
-        public void DrawRenderer(Renderer renderer, Material material, int submeshIndex) => DrawRenderer(renderer, material, submeshIndex, -1);
         public void DrawRenderer(Renderer renderer, Material material, int submeshIndex, int shaderPass)
             => Record(nameof(DrawRenderer), renderer, material, submeshIndex, shaderPass);
 
-        public void DrawProcedural(Matrix4x4 matrix, Material material, int shaderPass, MeshTopology topology, int vertexCount)
-            => DrawProcedural(matrix, material, shaderPass, topology, vertexCount, 1, null);
         public void DrawProcedural(Matrix4x4 matrix, Material material, int shaderPass, MeshTopology topology, int vertexCount, int instanceCount)
             => DrawProcedural(matrix, material, shaderPass, topology, vertexCount, instanceCount, null);
         public void DrawProcedural(Matrix4x4 matrix, Material material, int shaderPass, MeshTopology topology, int vertexCount, int instanceCount, MaterialPropertyBlock properties)
             => Record(nameof(DrawProcedural), matrix, material, shaderPass, topology, vertexCount, instanceCount, properties);
 
         public void Blit(Texture source, RenderTargetIdentifier dest) => Record(nameof(Blit), new RenderTargetIdentifier(source), dest);
-        public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest) => Record(nameof(Blit), source, dest);
-        public void Blit(Texture source, RenderTargetIdentifier dest, Material mat) => Record(nameof(Blit), new RenderTargetIdentifier(source), dest, mat);
-        public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest, Material mat) => Record(nameof(Blit), source, dest, mat);
 
         public override string ToString() => name;
     }
@@ -95,34 +76,28 @@ namespace UnityEngine.Rendering
     // A render texture wrapped for the render pipeline.
     public class RTHandle
     {
-        internal RTHandle(RenderTexture rt, Texture external)
+        internal RTHandle(RenderTexture rt)
         {
             this.rt = rt;
-            externalTexture = external;
-            nameID = new RenderTargetIdentifier(rt != null ? rt : external);
+            nameID = new RenderTargetIdentifier(rt);
         }
 
         public RenderTexture rt { get; private set; }
-        public Texture externalTexture { get; private set; }
         public RenderTargetIdentifier nameID { get; private set; }
 
         // Drops the wrapper. A wrapped RenderTexture stays its owner's to destroy.
         public void Release()
         {
             rt = null;
-            externalTexture = null;
             nameID = default;
         }
 
         public static implicit operator RenderTargetIdentifier(RTHandle handle) => handle != null ? handle.nameID : default;
-        public static implicit operator Texture(RTHandle handle) => handle != null ? (handle.rt != null ? handle.rt : handle.externalTexture) : null;
-        public static implicit operator RenderTexture(RTHandle handle) => handle?.rt;
     }
 
     public static class RTHandles
     {
-        public static RTHandle Alloc(RenderTexture texture) => new RTHandle(texture, null);
-        public static RTHandle Alloc(Texture texture) => texture is RenderTexture rt ? new RTHandle(rt, null) : new RTHandle(null, texture);
+        public static RTHandle Alloc(RenderTexture texture) => new RTHandle(texture);
     }
 
     public static class CoreUtils
@@ -158,22 +133,15 @@ namespace UnityEngine.Rendering
         int layerBytes;
         int layerCount;
 
-        internal AsyncGPUReadbackRequest(byte[] data, int layerBytes, int layerCount, bool error, int width, int height, int depth)
+        internal AsyncGPUReadbackRequest(byte[] data, int layerBytes, int layerCount, bool error)
         {
             this.data = data;
             this.layerBytes = layerBytes;
             this.layerCount = layerCount;
             hasError = error;
-            this.width = width;
-            this.height = height;
-            this.depth = depth;
         }
 
-        public bool done => true;
         public bool hasError { get; }
-        public int width { get; }
-        public int height { get; }
-        public int depth { get; }
 
         public NativeArray<T> GetData<T>(int layer = 0) where T : struct
         {
@@ -202,7 +170,7 @@ namespace UnityEngine.Rendering
             int bpp = BytesPerPixel(format);
             if (src == null || bpp == 0 || width <= 0 || height <= 0 || depth <= 0 || x < 0 || y < 0
                 || x + width > Math.Max(1, src.width >> mip) || y + height > Math.Max(1, src.height >> mip))
-                return new AsyncGPUReadbackRequest(null, 0, 0, true, width, height, depth);
+                return new AsyncGPUReadbackRequest(null, 0, 0, true);
             int layerBytes = width * height * bpp;
             var data = new byte[layerBytes * depth];
             if (src is Texture2D tex && mip == 0 && format == TextureFormat.RGBA32)
@@ -217,7 +185,7 @@ namespace UnityEngine.Rendering
                         data[o] = c.r; data[o + 1] = c.g; data[o + 2] = c.b; data[o + 3] = c.a;
                     }
             }
-            return new AsyncGPUReadbackRequest(data, layerBytes, depth, false, width, height, depth);
+            return new AsyncGPUReadbackRequest(data, layerBytes, depth, false);
         }
 
         static int BytesPerPixel(TextureFormat format)

@@ -12,7 +12,6 @@ namespace UnityEngine.Rendering
     public static class RenderPipelineManager
     {
         public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
-        public static event Action<ScriptableRenderContext, Camera> endCameraRendering;
     }
 }
 
@@ -82,7 +81,6 @@ namespace UnityEngine.Rendering.Universal
 
         public float shadowDistance { get => m_ShadowDistance; set => m_ShadowDistance = Mathf.Max(0f, value); }
         public int mainLightShadowmapResolution { get; set; } = 2048;
-        public int additionalLightsShadowmapResolution { get; set; } = 2048;
         public float renderScale { get => m_RenderScale; set => m_RenderScale = Mathf.Clamp(value, 0.1f, 2f); }
         public int shadowCascadeCount { get => m_ShadowCascadeCount; set => m_ShadowCascadeCount = Mathf.Clamp(value, 1, 4); }
         public float cascadeBorder { get => m_CascadeBorder; set => m_CascadeBorder = value; }
@@ -96,8 +94,6 @@ namespace UnityEngine.Rendering.Universal
         }
 
         public ColorGradingMode colorGradingMode { get; set; } = ColorGradingMode.LowDynamicRange;
-        public bool supportsCameraDepthTexture { get; set; }
-        public bool supportsCameraOpaqueTexture { get; set; }
 
         // The renderer every camera of this pipeline records into.
         internal ScriptableRenderer scriptableRenderer { get; } = new UniversalRenderer();
@@ -123,7 +119,7 @@ namespace UnityEngine.Rendering.Universal
     public abstract class ScriptableRenderPass
     {
         public RenderPassEvent renderPassEvent { get; set; } = RenderPassEvent.AfterRenderingOpaques;
-        public ScriptableRenderPassInput input { get; private set; }
+        internal ScriptableRenderPassInput input { get; private set; }
 
         // The camera textures this pass needs the renderer to produce.
         public void ConfigureInput(ScriptableRenderPassInput passInput) { input = passInput; }
@@ -137,8 +133,6 @@ namespace UnityEngine.Rendering.Universal
     public class UniversalCameraData : ContextItem
     {
         public Camera camera;
-
-        public override void Reset() { camera = null; }
     }
 
     // The camera's textures for the frame being recorded.
@@ -153,12 +147,6 @@ namespace UnityEngine.Rendering.Universal
 
         public RenderGraphModule.TextureHandle activeColorTexture => isActiveTargetBackBuffer ? backBufferColor : cameraColor;
         public RenderGraphModule.TextureHandle activeDepthTexture => isActiveTargetBackBuffer ? backBufferDepth : cameraDepth;
-
-        public override void Reset()
-        {
-            cameraColor = cameraDepth = cameraDepthTexture = backBufferColor = backBufferDepth = default;
-            isActiveTargetBackBuffer = false;
-        }
     }
 
     public class UniversalAdditionalCameraData : MonoBehaviour
@@ -172,18 +160,16 @@ namespace UnityEngine.Rendering.Universal
         public CameraOverrideOption requiresDepthOption { get; set; } = CameraOverrideOption.UsePipelineSettings;
         public CameraOverrideOption requiresColorOption { get; set; } = CameraOverrideOption.UsePipelineSettings;
 
-        static UniversalRenderPipelineAsset Asset => GraphicsSettings.currentRenderPipeline as UniversalRenderPipelineAsset;
-
-        // Setting either one overrides the pipeline's choice for this camera.
+        // Setting either one overrides the pipeline's choice for this camera (the pipeline's own choice is off here).
         public bool requiresDepthTexture
         {
-            get => requiresDepthOption == CameraOverrideOption.UsePipelineSettings ? Asset != null && Asset.supportsCameraDepthTexture : requiresDepthOption == CameraOverrideOption.On;
+            get => requiresDepthOption == CameraOverrideOption.On;
             set => requiresDepthOption = value ? CameraOverrideOption.On : CameraOverrideOption.Off;
         }
 
         public bool requiresColorTexture
         {
-            get => requiresColorOption == CameraOverrideOption.UsePipelineSettings ? Asset != null && Asset.supportsCameraOpaqueTexture : requiresColorOption == CameraOverrideOption.On;
+            get => requiresColorOption == CameraOverrideOption.On;
             set => requiresColorOption = value ? CameraOverrideOption.On : CameraOverrideOption.Off;
         }
 
@@ -191,7 +177,7 @@ namespace UnityEngine.Rendering.Universal
         {
             get
             {
-                UniversalRenderPipelineAsset asset = Asset;
+                var asset = GraphicsSettings.currentRenderPipeline as UniversalRenderPipelineAsset;
                 if (asset != null) return asset.scriptableRenderer;
                 return fallbackRenderer ??= new UniversalRenderer();
             }

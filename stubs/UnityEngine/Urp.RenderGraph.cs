@@ -18,10 +18,9 @@ namespace UnityEngine.Rendering
     // One block of per-frame data that a ContextContainer holds, one instance per type.
     public abstract class ContextItem
     {
-        public abstract void Reset();
     }
 
-    public class ContextContainer : IDisposable
+    public class ContextContainer
     {
         readonly Dictionary<Type, ContextItem> items = new Dictionary<Type, ContextItem>();
 
@@ -34,22 +33,6 @@ namespace UnityEngine.Rendering
                 items.Add(typeof(T), item);
             }
             return (T)item;
-        }
-
-        public T Create<T>() where T : ContextItem, new()
-        {
-            if (items.ContainsKey(typeof(T))) throw new InvalidOperationException("Type " + typeof(T).FullName + " has already been created.");
-            var item = new T();
-            items.Add(typeof(T), item);
-            return item;
-        }
-
-        public bool Contains<T>() where T : ContextItem, new() => items.ContainsKey(typeof(T));
-
-        public void Dispose()
-        {
-            foreach (ContextItem item in items.Values) item.Reset();
-            items.Clear();
         }
     }
 
@@ -76,26 +59,20 @@ namespace UnityEngine.Rendering.RenderGraphModule
     {
         public int width;
         public int height;
-        public int slices;
         public string name;
         public bool clearBuffer;
         public Color clearColor;
         public GraphicsFormat colorFormat;
         public DepthBits depthBufferBits;
         public FilterMode filterMode;
-        public TextureWrapMode wrapMode;
-        public bool useDynamicScale;
 
         public TextureDesc(int width, int height, bool dynamicResolution = false, bool xrReady = false)
         {
             this = default;
             this.width = width;
             this.height = height;
-            slices = 1;
-            useDynamicScale = dynamicResolution;
             clearColor = Color.black;
             filterMode = FilterMode.Point;
-            wrapMode = TextureWrapMode.Repeat;
             name = "";
         }
     }
@@ -103,7 +80,7 @@ namespace UnityEngine.Rendering.RenderGraphModule
     // A texture the graph knows: made from a description or imported from an RTHandle.
     internal sealed class TextureResource
     {
-        static int lastId;
+        static int lastId = -1;
         // Graph textures that wrap no RTHandle are named in command lists by this id (below zero, apart from shader property ids).
         internal readonly int id = --lastId;
         internal TextureDesc desc;
@@ -116,12 +93,9 @@ namespace UnityEngine.Rendering.RenderGraphModule
 
         internal TextureHandle(TextureResource resource) { this.resource = resource; }
 
-        public static TextureHandle nullHandle => default;
-
         public bool IsValid() => resource != null;
 
         public static implicit operator RTHandle(TextureHandle texture) => texture.resource?.imported;
-        public static implicit operator Texture(TextureHandle texture) => texture.resource?.imported;
         public static implicit operator RenderTargetIdentifier(TextureHandle texture)
         {
             if (texture.resource == null) return default;
@@ -219,10 +193,7 @@ namespace UnityEngine.Rendering.RenderGraphModule
     {
         readonly List<RenderGraphPass> passes = new List<RenderGraphPass>();
 
-        public string name { get; }
         internal IReadOnlyList<RenderGraphPass> recordedPasses => passes;
-
-        public RenderGraph(string name = "RenderGraph") { this.name = name; }
 
         public TextureHandle CreateTexture(in TextureDesc desc) => new TextureHandle(new TextureResource { desc = desc });
 

@@ -14,7 +14,6 @@ namespace UnityEngine.Rendering
     {
         protected T m_Value;
 
-        public VolumeParameter() { }
         public VolumeParameter(T value, bool overrideState = false) { m_Value = value; this.overrideState = overrideState; }
 
         public virtual T value { get => m_Value; set => m_Value = value; }
@@ -26,14 +25,7 @@ namespace UnityEngine.Rendering
             value = x;
         }
 
-        public static implicit operator T(VolumeParameter<T> prop) => prop.m_Value;
-
         public override string ToString() => value + " (" + overrideState + ")";
-    }
-
-    public class BoolParameter : VolumeParameter<bool>
-    {
-        public BoolParameter(bool value, bool overrideState = false) : base(value, overrideState) { }
     }
 
     public class FloatParameter : VolumeParameter<float>
@@ -66,13 +58,6 @@ namespace UnityEngine.Rendering
 
     public class ColorParameter : VolumeParameter<Color>
     {
-        public bool hdr;
-        public bool showAlpha = true;
-        public ColorParameter(Color value, bool hdr, bool showAlpha, bool showEyeDropper, bool overrideState = false) : base(value, overrideState)
-        {
-            this.hdr = hdr;
-            this.showAlpha = showAlpha;
-        }
         public ColorParameter(Color value, bool overrideState = false) : base(value, overrideState) { }
     }
 
@@ -115,39 +100,20 @@ namespace UnityEngine.Rendering
 
         public T Add<T>(bool overrides = false) where T : VolumeComponent => (T)Add(typeof(T), overrides);
 
-        public VolumeComponent Add(Type type, bool overrides = false)
+        VolumeComponent Add(Type type, bool overrides)
         {
-            if (Has(type)) throw new InvalidOperationException("Component already exists in the volume");
+            if (components.Exists(c => c.GetType() == type)) throw new InvalidOperationException("Component already exists in the volume");
             var component = (VolumeComponent)CreateInstance(type);
             component.SetAllOverridesTo(overrides);
             components.Add(component);
             return component;
         }
-
-        public bool Has<T>() where T : VolumeComponent => Has(typeof(T));
-        public bool Has(Type type)
-        {
-            foreach (VolumeComponent c in components) if (c.GetType() == type) return true;
-            return false;
-        }
-
-        public bool TryGet<T>(out T component) where T : VolumeComponent
-        {
-            foreach (VolumeComponent c in components)
-                if (c.GetType() == typeof(T)) { component = (T)c; return true; }
-            component = null;
-            return false;
-        }
-
-        public void Remove<T>() where T : VolumeComponent => components.RemoveAll(c => c.GetType() == typeof(T));
     }
 
     public class Volume : MonoBehaviour
     {
         public bool isGlobal { get; set; } = true;
         public float priority { get; set; }
-        public float weight { get; set; } = 1f;
-        public float blendDistance { get; set; }
         public VolumeProfile sharedProfile { get; set; }
     }
 }
@@ -195,62 +161,46 @@ namespace UnityEngine.Rendering.Universal
         public MinFloatParameter intensity = new MinFloatParameter(0f, 0f);
         public ClampedFloatParameter scatter = new ClampedFloatParameter(0.7f, 0f, 1f);
         public MinFloatParameter clamp = new MinFloatParameter(65472f, 0f);
-        public ColorParameter tint = new ColorParameter(Color.white, false, false, true);
         public BloomFilterModeParameter filter = new BloomFilterModeParameter(BloomFilterMode.Gaussian);
         public DownscaleParameter downscale = new DownscaleParameter(BloomDownscaleMode.Half);
         public ClampedIntParameter maxIterations = new ClampedIntParameter(6, 2, 8);
-
-        public bool IsActive() => intensity.value > 0f;
     }
 
     public sealed class Vignette : VolumeComponent
     {
-        public ColorParameter color = new ColorParameter(Color.black, false, false, true);
-        public Vector4Parameter center = new Vector4Parameter(new Vector4(0.5f, 0.5f, 0f, 0f));
+        public ColorParameter color = new ColorParameter(Color.black);
         public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, 0f, 1f);
         public ClampedFloatParameter smoothness = new ClampedFloatParameter(0.2f, 0.01f, 1f);
-        public BoolParameter rounded = new BoolParameter(false);
-
-        public bool IsActive() => intensity.value > 0f;
     }
 
     public sealed class Tonemapping : VolumeComponent
     {
         public TonemappingModeParameter mode = new TonemappingModeParameter(TonemappingMode.None);
-
-        public bool IsActive() => mode.value != TonemappingMode.None;
     }
 
     public sealed class ColorAdjustments : VolumeComponent
     {
         public FloatParameter postExposure = new FloatParameter(0f);
         public ClampedFloatParameter contrast = new ClampedFloatParameter(0f, -100f, 100f);
-        public ColorParameter colorFilter = new ColorParameter(Color.white, true, false, true);
-        public ClampedFloatParameter hueShift = new ClampedFloatParameter(0f, -180f, 180f);
+        public ColorParameter colorFilter = new ColorParameter(Color.white);
         public ClampedFloatParameter saturation = new ClampedFloatParameter(0f, -100f, 100f);
     }
 
     public sealed class WhiteBalance : VolumeComponent
     {
         public ClampedFloatParameter temperature = new ClampedFloatParameter(0f, -100f, 100f);
-        public ClampedFloatParameter tint = new ClampedFloatParameter(0f, -100f, 100f);
     }
 
     public sealed class SplitToning : VolumeComponent
     {
-        public ColorParameter shadows = new ColorParameter(Color.grey, false, false, true);
-        public ColorParameter highlights = new ColorParameter(Color.grey, false, false, true);
+        public ColorParameter shadows = new ColorParameter(Color.grey);
+        public ColorParameter highlights = new ColorParameter(Color.grey);
         public ClampedFloatParameter balance = new ClampedFloatParameter(0f, -100f, 100f);
     }
 
     public sealed class ShadowsMidtonesHighlights : VolumeComponent
     {
         public Vector4Parameter shadows = new Vector4Parameter(new Vector4(1f, 1f, 1f, 0f));
-        public Vector4Parameter midtones = new Vector4Parameter(new Vector4(1f, 1f, 1f, 0f));
         public Vector4Parameter highlights = new Vector4Parameter(new Vector4(1f, 1f, 1f, 0f));
-        public MinFloatParameter shadowsStart = new MinFloatParameter(0f, 0f);
-        public MinFloatParameter shadowsEnd = new MinFloatParameter(0.3f, 0f);
-        public MinFloatParameter highlightsStart = new MinFloatParameter(0.55f, 0f);
-        public MinFloatParameter highlightsEnd = new MinFloatParameter(1f, 0f);
     }
 }

@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+using UnityEngine;
+
+namespace Jalsafen
+{
+    public partial class Hud : MonoBehaviour
+    {
+        const int TouchJoystick26=100;
+        Item touchMenuItem;
+        Player trialOwner37;
+        Rect touchCancel26;
+        Rect touchConfirm26;
+        Rect touchConfirmNo26;
+        Rect touchConfirmYes26;
+        Rect touchHide26;
+        Rect touchInspector26;
+        Rect touchLastBounds26;
+        Rect touchLastFrame26;
+        Rect touchMenuAt;
+        Rect touchMenuRect;
+        Rect touchMinus26;
+        Rect touchNext26;
+        Rect touchPlus26;
+        Rect touchPressedRect26;
+        Rect touchPrevious26;
+        Rect touchResetAll26;
+        Rect touchResetSelected26;
+        Rect touchSave26;
+        Rect touchShow26;
+        Rect touchSlider26;
+        Rect touchTop26;
+        Rect trialDetails37;
+        Rect trialExit37;
+        Rect trialIndicator37;
+        Rect trialSafe26;
+        TouchEditAction26 touchAction26;
+        TouchEditGesture26 touchGesture26;
+        TrialLayout26 trialLayout26;
+        Vector2 hudEditorScroll12;
+        Vector2 hudTouchStart12;
+        Vector2 touchOffset26;
+        Vector2 touchStart26;
+        bool hudEditorOpen12;
+        bool hudTouchMoved12;
+        bool hudTouchTracking12;
+        bool touchHelpEx;
+        bool touchMoved26;
+        bool touchOwns26;
+        bool touchResetConfirm26;
+        bool touchToolsHidden26;
+        bool touchWaitRelease26;
+        bool trialAwakened26;
+        bool trialDetailsOpen37;
+        bool trialGrounds26;
+        float hudTouchScrollStart12;
+        float touchDefaultRadius26;
+        float touchEditMessageUntil26;
+        float touchOriginalScale26;
+        float touchUnit26;
+        float touchWidth26;
+        float trialDensity37;
+        int touchHelpSkill;
+        int touchLastHeight26;
+        int touchLastWidth26;
+        int touchOwner26;
+        string touchEditMessage26;
+    }
+}
