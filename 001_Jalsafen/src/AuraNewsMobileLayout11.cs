@@ -8,7 +8,8 @@ namespace Jalsafen
     /// icon and line), the three-stage progress (illustrated milestones when there is height
     /// for them, plain chamfered boxes otherwise), the primary button and the dismiss link, and
     /// the close button in the panel's top-right corner. Everything is measured in design
-    /// units of `Unit` GUI units; the hero shrinks first when the screen is short.
+    /// units of `Unit` GUI units; the hero shrinks first when the screen is short, and is left
+    /// out when it would be tiny.
     /// </summary>
     public static class AuraNewsMobileLayout11
     {
@@ -47,12 +48,14 @@ namespace Jalsafen
             // The hero gives up height (keeping its aspect) until the card fits the screen.
             float room = l.Viewport.height - fixedH - progressH;
             if (heroH > room) { heroH = Mathf.Max(0f, room); heroW = heroH * heroAspect; }
+            // A hero squeezed below 48 units is left out with its gap.
+            if (heroH < 48f * u) { heroH = 0f; heroW = 0f; fixedH -= gap; }
             float height = fixedH + progressH + heroH;
             l.Panel = new Rect(Mathf.Round(l.Viewport.center.x - width / 2f), Mathf.Round(l.Viewport.center.y - height / 2f), width, height);
 
             float x = l.Panel.x + pad, y = l.Panel.y + pad;
             l.HeroImage = new Rect(l.Panel.center.x - heroW / 2f, y, heroW, heroH);
-            y = l.HeroImage.yMax + gap;
+            if (heroH > 0f) y = l.HeroImage.yMax + gap;
             l.TitleSize = (inner < 300f * u ? 24f : 28f) * u;
             l.BodySize = 15f * u;
             l.Title = new Rect(x, y, inner, titleH);

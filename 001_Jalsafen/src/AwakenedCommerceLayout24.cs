@@ -5,8 +5,8 @@ namespace Jalsafen
     /// <summary>
     /// The Awakened class offer popup: a key-art side and a parchment surface holding the
     /// kicker, title, tagline, copy, the permanent-unlock badge, the price with its original
-    /// price and VIP offer tag, the buy button, the terms line and the close button. Wide
-    /// screens put the art on the left; compact screens (narrow or short) put it on top.
+    /// price and VIP offer tag, the buy button, the terms line and the close button. Compact
+    /// (narrow or short) screens fill the screen; portrait ones put the art on top, others on the left.
     /// </summary>
     public struct AwakenedCommerceLayout24
     {
@@ -22,16 +22,21 @@ namespace Jalsafen
             {
                 float margin = 12f;
                 l.panel = new Rect(margin, margin, Mathf.Max(0f, vw - margin * 2f), Mathf.Max(0f, vh - margin * 2f));
-                float artH = Mathf.Round(l.panel.height * 0.34f);
-                l.art = new Rect(l.panel.x, l.panel.y, l.panel.width, artH);
-                l.surface = Rect.MinMaxRect(l.panel.x, l.art.yMax, l.panel.xMax, l.panel.yMax);
             }
             else
             {
                 float w = Mathf.Min(vw - 80f, 1180f), h = Mathf.Min(vh - 80f, w * 0.56f);
                 l.panel = new Rect(Mathf.Round((vw - w) / 2f), Mathf.Round((vh - h) / 2f), w, h);
-                float artW = Mathf.Round(w * 0.48f);
-                l.art = new Rect(l.panel.x, l.panel.y, artW, h);
+            }
+            if (c && vh > vw)
+            {
+                // Portrait: the art takes the top third.
+                l.art = new Rect(l.panel.x, l.panel.y, l.panel.width, Mathf.Round(l.panel.height * 0.34f));
+                l.surface = Rect.MinMaxRect(l.panel.x, l.art.yMax, l.panel.xMax, l.panel.yMax);
+            }
+            else
+            {
+                l.art = new Rect(l.panel.x, l.panel.y, Mathf.Round(l.panel.width * (c ? 0.4f : 0.48f)), l.panel.height);
                 l.surface = Rect.MinMaxRect(l.art.xMax, l.panel.y, l.panel.xMax, l.panel.yMax);
             }
             float hit = 44f;

@@ -110,7 +110,7 @@ namespace Jalsafen
             // The lower third darkens in three steps, so the panel reads as lit from above.
             float band = r.height / 3f;
             for (int i = 1; i <= 3; i++)
-                Quad(new Rect(r.x, r.yMax - band * i / 3f, r.width, band / 3f), new Color(low.r, low.g, low.b, 0.18f));
+                Quad(new Rect(r.x, r.yMax - band * i / 3f, r.width, band / 3f), new Color(low.r, low.g, low.b, 0.08f * (4 - i)));
             Quad(new Rect(r.x + 2f, r.y + 2f, r.width - 4f, Mathf.Min(6f, r.height * 0.1f)),
                 parchment ? new Color(1f, 1f, 1f, 0.35f) : new Color(NightHi.r, NightHi.g, NightHi.b, 1f));
             Border(r, edge, 1f);
@@ -189,12 +189,13 @@ namespace Jalsafen
             float s = Mathf.Max(5f, Mathf.Round(Mathf.Min(r.width, r.height) / 3f));
             float cell = Mathf.Max(1f, Mathf.Round(s / 7f));
             int n = Mathf.Max(3, Mathf.RoundToInt(s / cell));
-            float x0 = r.center.x - n * cell / 2f, y0 = r.center.y - n * cell / 2f;
-            // One square per row on each diagonal, two cells wide so the strokes stay solid.
+            float x0 = r.center.x - (n + 1) * cell / 2f, y0 = r.center.y - n * cell / 2f;
+            // One bar per row on each diagonal, two cells wide so the strokes stay solid; both
+            // diagonals span the same n + 1 columns.
             for (int i = 0; i < n; i++)
             {
                 Quad(new Rect(x0 + i * cell, y0 + i * cell, cell * 2f, cell), color);
-                Quad(new Rect(x0 + (n - 2 - i) * cell, y0 + i * cell, cell * 2f, cell), color);
+                Quad(new Rect(x0 + (n - 1 - i) * cell, y0 + i * cell, cell * 2f, cell), color);
             }
         }
 

@@ -79,7 +79,7 @@ namespace Jalsafen
                 c.speed = 3.5f;
                 return;
             }
-            // Styled families apply only to maps ordered at or after SunkenGate in MapId. Earlier
+            // Styled families apply only to maps ordered at or after SunkenMire in MapId. Earlier
             // maps keep the classic builds below even if StyleFor names a family for them, so
             // reordering MapId changes which maps get them.
             c.style = map < MapId.SunkenMire ? CritterStyles.None : StyleFor(map);

@@ -321,6 +321,13 @@ namespace Jalsafen
             localDawnMinute = LocalMinuteOf(NextUtc(now, FirstLightAt));
         }
 
+        // The minute of the local hour at which a UTC instant (seconds since 1970) falls; the
+        // local offset may be a part hour, so the minute can differ from the UTC one.
+        private static int LocalMinuteOf(double utc)
+        {
+            return (unixZero.AddSeconds(utc)).ToLocalTime().Minute;
+        }
+
         private static double NextUtc(double now, float t)
         {
             double at = UtcOf(now, t);

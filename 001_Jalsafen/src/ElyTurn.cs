@@ -139,9 +139,11 @@ namespace Jalsafen
                 }
                 else
                 {
-                    // Dawn ends the broken state; a night face is struck by the first light.
+                    // Dawn ends the broken state; a night face is struck by the first light, and
+                    // a turn still on its way to night goes back.
                     if (e.elyUnturned) { e.elyUnturned = false; e.ElySetFace(false); ElyRule.ComposeTaken(e); }
                     else if (e.elyNight) Dawnstrike(e);
+                    else if (t.show && t.toNight) Request(e, false, now);
                 }
             }
             if (time >= pruneAt)

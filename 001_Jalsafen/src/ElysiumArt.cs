@@ -410,6 +410,8 @@ using UnityEngine;
 			if (!rows.TryGetValue(surface, out m) || m[0] == null || m[1] == null) { m = BuildRow(surface); rows[surface] = m; }
 			return m;
 		}
+		// One surface's material for the row (Day or Night).
+		public static Material Mat(string surface, int row = Day) => Pair(surface)[row == Night ? 1 : 0];
 		// SET materials: one material per surface for the given row (Day/Night), cached by the
 		// row and the list of surfaces.
 		public const int Day = 0, Night = 1;

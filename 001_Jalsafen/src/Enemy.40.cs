@@ -445,12 +445,12 @@ namespace Jalsafen
                                 sr.squash = 1f;
                                 // For enemies with a squash renderer, the muzzle is moved to the
                                 // head position but kept at muzzle height.
-                                Vector3 beak = hr ? hr.entireHead.TransformPoint(new Vector3(0, -0.05f, 0.18f)) : mz;
+                                Vector3 beak = hr ? hr.head.TransformPoint(new Vector3(0, -0.05f, 0.18f)) : mz;
                                 mz = new Vector3(beak.x, mz.y, beak.z);
                             }
                             Projectile.Spawn(mz, dir2, def.element == Element.Fire ? 16 : 18, dmg, def.element, Team.Enemy, null, this, def.element == Element.Frost, def.element == Element.Fire);
                             Fx.Dust(Pos + dir2, 4, 2, Game.CurrentMapDust);
-                            if (ser) ser.lunge = 1.3f;
+                            if (ser) ser.cast = 1.3f;
                             Snd(kind == EnemyKind.Mushroom ? "poison" : kind == EnemyKind.Chicken ? "squish" : "shoot", 0.5f);
                         }
                         Fire();

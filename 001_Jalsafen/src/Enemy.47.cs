@@ -381,7 +381,7 @@ namespace Jalsafen
             float mul = Loot.LateDropMul(level);
             // Divine chance is the late-drop multiplier times region luck plus 15%, capped at
             // 100%.
-            items.Add(Loot.GenerateAt(Pos, level + 2, Random.value < Mathf.Min(1f, mul * Loot.RegionLuck + .15f) ? Rarity.Divine : Rarity.Mythic));
+            items.Add(Loot.GenerateAt(Pos, level + 2, Random.value < Mathf.Min(1f, mul * Loot.RegionLuck + .15f) ? Rarity.Mythic : Rarity.Mythic));
             // Below the late-drop threshold the extra mythic chance is scaled down by 0.7. Each
             // region can raise it through live config by 1 to 1.5.
             if (Random.value < (mul < 1f ? mul * 0.7f : 1f) * Loot.MythicMul *

@@ -125,7 +125,7 @@ namespace Jalsafen
                     float len = ErLen(origin, d, 16f);
                     // origin and len are declared inside the loop, so each strike keeps its own
                     // lane rather than the last one.
-                    last = Telegraph.Rect(origin, d, len, 1f, 1f * mul, ErCol, () => Combat.Ray(origin, d, len, 1f, Team.Enemy, (u) => DealDamage(u, dmg * 0.35f, d, ErKnock * 1.2f, 0.3f)), this);
+                    last = Telegraph.Rect(origin, d, len, 1f, 1f * mul, ErCol, () => Combat.Rect(origin, d, len, 1f, Team.Enemy, (u) => DealDamage(u, dmg * 0.35f, d, ErKnock * 1.2f, 0.3f)), this);
                 }
                 Snd("block", VesselBlowTime);
                 float e = 0f;

@@ -103,7 +103,7 @@ namespace Jalsafen
 	        Rect(new Rect(ux + 8, uy + 10, 2, 2), Art.Hex("2a0a0c"));
 	        Rect(new Rect(ux + 6, uy + UxDeskReadPx, 2, 3), Art.Hex("2a0a0c"));
 	        Rect(new Rect(ux + 10, uy + UxDeskReadPx, 2, 3), Art.Hex("2a0a0c"));
-	        PixelFont.Draw(box.center.x + 10, box.y + 14, $"SLAIN BY {(p.lastKiller ?? "THE WILDS").ToUpperInvariant()}", 2.4f, Art.Hex("ff7a6a"), true, centered: true);
+	        PixelFont.Draw(box.center.x + 10, box.y + 14, $"SLAIN BY {(p.lastKiller ?? "THE WILDS").ToUpperInvariant()}", 2.4f, Art.Hex("ff7a6a"), true);
 	        float total = 0, dot = 0, bigEl = 0;
 	        float spike = 0;
 	        // This walks the last `shown` hits from oldest to newest. For example, with 10 hits
@@ -142,7 +142,7 @@ namespace Jalsafen
 	        Text(new Rect(box.x + 20, box.yMax - 34, box.width - 40, 20), why, 13, Art.Hex("a8c8ff"), TextAnchor.MiddleCenter);
 	        // Big respawn countdown below the panel.
 	        float rem = Mathf.Max(0, p.RespawnIn);
-	        PixelFont.Draw(box.center.x, box.yMax + UxSdSep, $"RESPAWN IN {Mathf.CeilToInt(rem)}", 2.6f, Art.Hex("ffe8c0"), onTop: true, centered: true);
+	        PixelFont.Draw(box.center.x, box.yMax + UxSdSep, $"RESPAWN IN {Mathf.CeilToInt(rem)}", 2.6f, Art.Hex("ffe8c0"), center: true, outline: true);
 	        var bar = new Rect(box.center.x - UxSdTextMin, box.yMax + UxPauseSessionTile, 240, 5);
 	        Rect(new Rect(bar.x - 1, bar.y - 1, bar.width + 2, bar.height + 2), Color.black);
 	        // The bar fills as the timer runs from 5 down to 0. With 2 seconds left it is 60%

@@ -449,7 +449,7 @@ namespace Jalsafen
                     string text = item.name + "\n" + Loc.T(Loot.IsRelic(item) ? "Relic" : Loot.RarityName(item.rarity)) + " · LV " + item.ilvl;
                     // item.stats is iterated without a null check, so it must be non-null for
                     // revealed items.
-                    foreach (StatRoll roll in item.stats) text += "\n" + ItemTooltipData.Format(roll);
+                    foreach (StatRoll roll in item.stats) text += "\n" + ItemTooltipData01.Format(roll);
                     if (item.power != Power.None) text += "\n" + Loc.T(Loot.Def(item.power).desc);
                     if (actReward.items.Length > 1) text += "\n" + Loc.T("Your chest contains multiple items.");
                     return text;

@@ -97,7 +97,7 @@ namespace Jalsafen
                 if (I)
                 {
                     I.pip11Obstacles.Clear();
-                    I.pip11ObstacleBorn = -100f;
+                    I.pip11ObstacleBorn = -100;
                     I.ApplyHudVisibility12();
                 }
             }
@@ -121,7 +121,7 @@ namespace Jalsafen
             if (I)
             {
                 I.pip11Obstacles.Clear();
-                I.pip11ObstacleBorn = -100f;
+                I.pip11ObstacleBorn = -100;
                 I.ApplyHudVisibility12();
             }
         }

@@ -84,7 +84,7 @@ public partial class Hud : MonoBehaviour {
             if (u is WildPet wp) { DrawWildPetPlate(p, wp); continue; }
             bool engaged = Time.time - u.lastHurtTime < 4f;
             var e = u as Enemy;
-            // Enemies whose soulMode is anything but Fixed get no plate at all.
+            // Souls (any soulMode but None) get no plate at all.
             if (e != null && e.soulMode != SoulMode.None) continue;
             if (e != null && e.elyDormant && !engaged && e.IsEly) continue;
             bool nemesis = p.IsNemesis(u);

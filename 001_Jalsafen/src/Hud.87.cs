@@ -262,7 +262,7 @@ namespace Jalsafen
             float above = cta.y - 6f;
             if (!string.IsNullOrEmpty(csError))
             {
-                Vector2 e = UxHeroParts.Chip(new Vector2(centre.center.x, above),
+                Rect e = UxHeroParts.Chip(new Vector2(centre.center.x, above),
                     centre.width, csError, 13, UxTokens.Danger, true, 2);
                 // Further chips stack upward above the error chip.
                 above = e.y - 4f;

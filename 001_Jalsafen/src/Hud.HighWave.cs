@@ -338,7 +338,7 @@ namespace Jalsafen
             // message twice.
             if (chatSentFrame == Time.frameCount || !chatOpen) return;
             chatSentFrame = Time.frameCount;
-            string msg = ChatText.Clean(chatDraft, 120).Trim();
+            string msg = ChatText09.Clean(chatDraft, 120).Trim();
             if (msg.Length > 0) Net.Say(msg);
             // Dropping focus lets keys reach the game again instead of the closed text field.
             chatDraft = ""; chatOpen = false; GUI.FocusControl(null);
@@ -346,7 +346,7 @@ namespace Jalsafen
 
         public static void SayOverHead(string text)
         {
-            myBubble = ChatText.Clean(text, 120);
+            myBubble = ChatText09.Clean(text, 120);
             myBubbleT = 5f;
         }
 
@@ -409,7 +409,7 @@ namespace Jalsafen
             if (rank < 1 || rank > 3) return;
             Color col = rank == 1 ? Art.Hex("ffd34a") : rank == 2 ? Art.Hex("dfe6f2") : Art.Hex("e09a5a");
             // The name is cleaned and capped at 64 characters before it is shown.
-            string head = Loc.Raw("#" + rank + "  " + ChatText.Clean(name, 64));
+            string head = Loc.Raw("#" + rank + "  " + ChatText09.Clean(name, 64));
             string line = (string.IsNullOrEmpty(title) ? "" : title + "  ·  ")
                           + (mine ? "you enter " : "has entered ") + World.MapName;
             // A stable key per map, player and rank.
@@ -450,7 +450,7 @@ namespace Jalsafen
             float sz = Mathf.Round(UxSdBar * s);
             float bob = Mathf.Round(Mathf.Sin(age * 3.2f) * 2f);
             Rect r = new Rect(Mathf.Round(at.x - sz / 2f), Mathf.Round(at.y - 66 - age * 4 - sz / 2f + bob), sz, sz);
-            Texture2D tex = EmoteArt.Frame(id, age);
+            Texture2D tex = EmoteArt21.Frame(id, age);
             if (tex && Event.current.type == EventType.Repaint)
             {
                 Color p0 = GUI.color; GUI.color = new Color(1, 1, 1, a);
@@ -478,7 +478,7 @@ namespace Jalsafen
                 bool hover = r.Contains(mouse);
                 Rect(r, new Color(0.04f, 0.035f, 0.07f, hover ? 0.97f : 0.88f));
                 Frame(r, hover ? Color.white : c, hover ? 2 : 1);
-                Texture2D tex = EmoteArt.Frame(i, Time.unscaledTime * (hover ? 1.4f : 0.8f) + i * 0.21f);
+                Texture2D tex = EmoteArt21.Frame(i, Time.unscaledTime * (hover ? 1.4f : 0.8f) + i * 0.21f);
                 if (tex && Event.current.type == EventType.Repaint)
                     GUI.DrawTexture(new Rect(Mathf.Round(r.center.x - 32), r.y, UxSdBar, UxSdBar), tex);
                 PixelFont.Draw(r.center.x, r.yMax - UxPauseSessionTitle, EmoteNames[i], 1.4f, c, true);

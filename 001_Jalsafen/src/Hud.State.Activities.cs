@@ -88,5 +88,22 @@ namespace Jalsafen
         string actMobilePrizeText;
         string actMobileTextKey;
         string actMobileTitleText;
+        // Reward odds per chest profile (percent), in ActOddsRarities order: Common, Magic, Rare, Legendary, Mythic.
+        static readonly string[] ActOddsRarities={"Common","Magic","Rare","Legendary","Mythic"};
+        static readonly Color[] ActOddsColors={Loot.RarityColor(Rarity.Common),Loot.RarityColor(Rarity.Magic),Loot.RarityColor(Rarity.Rare),Loot.RarityColor(Rarity.Legendary),Loot.RarityColor(Rarity.Mythic)};
+        static readonly double[][] ActOddsProfiles={
+            new double[]{70,25,4.5,0.5,0},
+            new double[]{55,32,10,2.5,0.5},
+            new double[]{40,38,16,5,1},
+            new double[]{25,40,24,9,2},
+            new double[]{0,20,45,28,7}};
+        // Calendar days (1-based) whose reward is an elemental companion.
+        static readonly int[] ActElementalDays={7,14,21,28};
+        // The validation harness can pin the pointer and the safe area in screen pixels.
+        internal static Vector2? ActivitiesQaPointerPixels;
+        internal static Rect? ActivitiesQaSafePixels;
+        static readonly string[] UxActMilestones={"5","10","15","20","25"};
+        static readonly string[] UxActGoldPresenceWords={"Gold for showing up","Daily gold","Gold"};
+        static readonly string[] UxActRewardGoldWords={"Gold reward","Gold"};
     }
 }

@@ -104,5 +104,54 @@ namespace Jalsafen
         string class03PrimaryLabel;
         string csAccountIdentity;
         string heroRankAccount;
+        // Credential fields of the account gate, one per form input (same labels and limits as the Auth21 fields).
+        static readonly UxGateField UxGateId=new UxGateField{Id="uxgate-id",Label="Hero name or email",Icon="person",Kind=MobileText.Kind.Email,Max=64};
+        static readonly UxGateField UxGateLogin=new UxGateField{Id="uxgate-login",Label="Password",Icon="lock",Kind=MobileText.Kind.Password,Max=128};
+        static readonly UxGateField UxGateName=new UxGateField{Id="uxgate-name",Label="Account name",Icon="person",Kind=MobileText.Kind.Text,Max=16};
+        static readonly UxGateField UxGateMail=new UxGateField{Id="uxgate-mail",Label="Email",Icon="mail",Kind=MobileText.Kind.Email,Max=254};
+        static readonly UxGateField UxGateSignupPass=new UxGateField{Id="uxgate-signup-pass",Label="Password",Icon="lock",Kind=MobileText.Kind.Password,Max=128};
+        static readonly UxGateField UxGateCode=new UxGateField{Id="uxgate-code",Label="6-digit code",Icon="lock",Kind=MobileText.Kind.Code,Max=6};
+        static readonly UxGateField UxGateResetPass=new UxGateField{Id="uxgate-reset-pass",Label="New password",Icon="lock",Kind=MobileText.Kind.Password,Max=128};
+        static readonly UxGateField UxGateRecover=new UxGateField{Id="uxgate-recover",Label="Email or account name",Icon="mail",Kind=MobileText.Kind.Email,Max=254};
+        // Button wordings, longest first; the button takes the first one that fits.
+        static readonly string[] UxGateGoogleLabels={"Continue with Google","Google"};
+        static readonly string[] UxGateGuestLabels={"Play as guest","Guest"};
+        static readonly string[] UxClassRetryWordings={"Try the purchase again","Try again","Retry"};
+        static readonly string[] UxClassVipLabels={"Unlock with VIP","VIP"};
+        static readonly string[] UxClassSignInBuy={"Sign in to buy","Sign in"};
+        static readonly string[] UxClassReaperDays={"90 VIP days unlock the Soulreaper forever","90 VIP days = Soulreaper"};
+        readonly string[] uxClassAwLabels=new string[2];
+        static readonly string[] uxGateOne=new string[1];
+        // Class-select copy, indexed by PlayerClass.
+        static readonly string[] Class03Roles={"Swift archer","Armored vanguard","Blade dancer","Spell weaver","Reaper of souls","Awakened fist"};
+        static readonly string[] Class03CompactRoles={"Archer","Vanguard","Dancer","Caster","Reaper","Fist"};
+        static readonly string[] Class03Stories={
+            "Rangers strike from afar, weaving between volleys and pinning foes before they close in.",
+            "Warriors wade into the thick of battle, shrugging off blows and smashing whole packs at once.",
+            "Duelists dance through the fight, chaining quick cuts and slipping away before the counter.",
+            "Taoists bend frost, storm and flame, holding two spells at the ready and reshaping the field.",
+            "Soulreapers harvest the fallen, turning every kill into power that feeds the next swing.",
+            "The Awakened fight with ki alone, building momentum until a single strike breaks the line."};
+        static readonly string[][] Class03Features={
+            new[]{"Long range","Fast volleys","Kiting"},
+            new[]{"Heavy armor","Area smash","Crowd control"},
+            new[]{"Quick cuts","Evasion","Combos"},
+            new[]{"Two spells","Elements","Area control"},
+            new[]{"Soul harvest","Lifesteal","Scythe sweeps"},
+            new[]{"Ki momentum","Bursts","Close combat"}};
+        // Hero names: letters, digits and single spaces or underscores, 3 to 16 characters.
+        static readonly Regex Class03NamePattern=new Regex(@"^(?=.{3,16}$)[A-Za-z0-9]+(?:[ _][A-Za-z0-9]+)*$",RegexOptions.CultureInvariant);
+        const string SealText="This class is sealed. Reach level 50 with a hero on your account to break the seal.";
+        // Class banners: cloth, lit cloth and emblem ink per class, and the 7-row pixel emblem.
+        static readonly string[] ClassCloth={"2f6b3a","6b2a24","3b2a6b","6b4a1c","1d4a44","6b5a1c"};
+        static readonly string[] ClassClothLit={"5fbf6e","c25a48","7a5ad6","e0a040","3fa896","e8c850"};
+        static readonly string[] ClassMark={"d9ffd0","ffe0c8","e8dcff","fff0c0","a8fff0","fff6c8"};
+        static readonly string[][] Emblems={
+            new[]{"...G...","..GGG..",".G.G.G.","G..G..G","...G...","...G...","..GGG.."},
+            new[]{"...G...","...G...","GGGGGGG","...G...","...G...","...G...","..GGG.."},
+            new[]{"G.....G",".G...G.","..G.G..","...G...","..G.G..",".G...G.","G.....G"},
+            new[]{"..GGG..",".G...G.","G..G..G","G.GGG.G","G..G..G",".G...G.","..GGG.."},
+            new[]{"GGGGG..","....GG.",".....G.","....GG.","...GG..","..GG...",".GG...."},
+            new[]{"..G.G..",".GGGGG.","GGGGGGG","GGGGGGG",".GGGGG.","..GGG..","...G..."}};
     }
 }

@@ -237,5 +237,72 @@ namespace Jalsafen
         string tutorialPointerHero01;
         string voiceDraft;
         string[] rhtRaw;
+        // Auto-sell budget steps: the share of the purse the auto-buyer may spend.
+        static readonly float[] AutoBudget={.1f,.25f,.5f,1f};
+        static readonly int[] AutoTypes={AutoSell.TypeWeapon,AutoSell.TypeOffhand,AutoSell.TypeArmor,AutoSell.TypeJewelry};
+        static readonly string[] AutoTypeNames={"Weapons","Offhands","Armor","Jewelry"};
+        static readonly Slot[] AutoTypeIcons={Slot.Weapon,Slot.Offhand,Slot.Chest,Slot.Ring};
+        static readonly Rarity[] SellRarities={Rarity.Common,Rarity.Magic,Rarity.Rare,Rarity.Legendary,Rarity.Mythic};
+        // Action-bar slot order; the Taoist dock adds slot 7, its second spell.
+        static readonly int[] StdDockOrder={0,1,2,3,4,5,6};
+        static readonly int[] TaoDockOrder={0,1,2,3,4,5,7,6};
+        static readonly string[] RankWords={"","DECENT","COOL","BRAVO","AWESOME","STYLISH"};
+        static readonly string[] CompactSettingsTabs06={"Game","Controls","Graphics","Live","Nameplates"};
+        static readonly string[] NameplateOptionTitles06={"Classic","Compact"};
+        static readonly string[] NameplateOptionDescriptions06={"Name, rank and status on separate lines above the hero.","Name and rank on one short line that keeps the view clear."};
+        const string NotesVersion="notes-v1";
+        const string HudPartsKey12="ps_hudparts12";
+        const string ContractsPreference29="ps_contracts29";
+        static readonly HudPart12[] HudParts12={HudPart12.RegionMap,HudPart12.Missions,HudPart12.Events,HudPart12.Notices,HudPart12.Chat,HudPart12.Speech,HudPart12.WorldLabels,HudPart12.CombatNumbers,HudPart12.Social,HudPart12.VitalsSkills};
+        static readonly string[] HudPartLabels12={"Region map","Missions","Events","Notices","Chat","Speech bubbles","World labels","Combat numbers","Social","Vitals and skills"};
+        static readonly string[] SkinLeftSlots={"helm","armor","gloves","boots"};
+        static readonly string[] SkinRightSlots={"weapon","offhand","cape","aura"};
+        // Hero-name dice: a first half and a second half are joined.
+        static readonly string[] nameA={"Ash","Bright","Cinder","Dawn","Ember","Frost","Gale","Iron","Moon","Raven","Shadow","Storm","Thorn","Vale","Wild"};
+        static readonly string[] nameB={"blade","born","brand","fall","fang","heart","hollow","mane","rider","song","strider","thorn","ward","whisper","wing"};
+        // Leaderboard ids, in rail order (Online.BoardTitle names them).
+        static readonly string[] lbBoards={"level","rares","style","daily","bosses","feats"};
+        // Quality descriptions, indexed by MobilePerf.Quality.
+        static readonly string[] qualityInfo={"Picks the best look your device can hold steady","Full lighting, shadows and effects","Lighter effects for a steadier frame rate","Lowest cost for older phones and long sessions"};
+        // Zone danger by severity: 0 easy, 1 fair, 2 hard, 3 deadly.
+        static readonly string[] dangerName={"EASY ZONE","FAIR ZONE","HARD ZONE","DEADLY ZONE"};
+        static readonly string[] triadRankLabels06={"","1ST","2ND","3RD"};
+        static readonly Dictionary<int,string> triadLargeRanks06=new Dictionary<int,string>();
+        // Waykeeper chapters: eight regions per page.
+        static readonly string[] wkNumerals={"I","II","III","IV","V"};
+        static readonly string[] wkChapterNames={"THE FIRST ROADS","THE WILD MARCHES","THE DEEP FRONTIER","THE FAR REALMS","THE LAST SHORES"};
+        // Paper-doll columns of the inventory.
+        static readonly Slot[] leftSlots={Slot.Helm,Slot.Chest,Slot.Gloves,Slot.Boots};
+        static readonly Slot[] rightSlots={Slot.Weapon,Slot.Offhand,Slot.Ring,Slot.Amulet};
+        static readonly Slot[] uxInvLeftSlots={Slot.Helm,Slot.Chest,Slot.Gloves,Slot.Boots};
+        static readonly Slot[] uxInvRightSlots={Slot.Weapon,Slot.Offhand,Slot.Ring,Slot.Amulet};
+        static readonly Slot[] relicSlots28={Slot.Weapon,Slot.Offhand,Slot.Ring,Slot.Amulet};
+        // Caches keyed by value, cleared when they grow past their cap.
+        static readonly Dictionary<int,string> uxActCounts=new Dictionary<int,string>(), uxActPages=new Dictionary<int,string>();
+        static readonly Dictionary<int,Texture2D> diamondTex=new Dictionary<int,Texture2D>();
+        static readonly Dictionary<(string,int,bool),Texture2D> emblems16=new Dictionary<(string,int,bool),Texture2D>();
+        static readonly List<PlateTex16> plates16=new List<PlateTex16>();
+        static readonly Dictionary<int,Texture2D> vipSwatches=new Dictionary<int,Texture2D>();
+        // Floating combat text and the HUD message log.
+        static readonly List<FloatText> floats=new List<FloatText>();
+        static readonly List<LogLine> log=new List<LogLine>();
+        // First-time tips: ids already shown, and the queue of {title, text, hex colour} still to show.
+        static readonly HashSet<string> tipSeen=new HashSet<string>();
+        static readonly Queue<string[]> tipQueue=new Queue<string[]>();
+        string[] tipNow;
+        static readonly HudNoticeQueue10<Notice10> notices10=new HudNoticeQueue10<Notice10>();
+        static readonly GUIContent measured=new GUIContent();
+        static readonly Item passSkinGlint=new Item();
+        // Number formats follow the game language.
+        static readonly System.Globalization.CultureInfo regionHudPortugueseCulture=System.Globalization.CultureInfo.GetCultureInfo("pt-BR"), regionHudEnglishCulture=System.Globalization.CultureInfo.GetCultureInfo("en-US");
+        static readonly System.Globalization.CultureInfo SocialDatePt02=System.Globalization.CultureInfo.GetCultureInfo("pt-BR"), SocialDateEn02=System.Globalization.CultureInfo.GetCultureInfo("en-US");
+        static IFormatProvider UxSocCulture=>Loc.Pt?SocialDatePt02:SocialDateEn02;
+        const string StreamTotemXpPhrase=" XP from stream viewers";
+        const string StreamTotemMythicPhrase="Mythic chance x";
+        const string StreamTotemActivePhrase="Stream totem active";
+        const string Aw27PanelResource="Awakened/aw27_panel";
+        const string Aw27ComponentsResource="Awakened/aw27_components";
+        const string VipArt09Root="VipArt09/";
+        const string VipNewsPreference="ps_vipnews_hide";
     }
 }

@@ -59,5 +59,12 @@ namespace Jalsafen
         static Texture2D passSetSeal;
         static Texture2D passShortcutTex;
         string passShortcutKey;
+        // Season sets, one per class that has one (SeasonWardrobe keys them the same way).
+        static readonly string[] PassSetKeys={"emerald","violet","ember","reaper","gold"};
+        static readonly PlayerClass[] PassSetClasses={PlayerClass.Ranger,PlayerClass.Duelist,PlayerClass.Taoist,PlayerClass.Soulreaper,PlayerClass.Awakened};
+        static readonly Color[] PassSetAccents={Art.Hex("3fd98a"),Art.Hex("a77bff"),Art.Hex("ff8a3d"),Art.Hex("5ec9b4"),Art.Hex("ffd34a")};
+        static readonly string[] PassSlots={"helm","gloves","boots","armor","cape","weapon","offhand","aura"};
+        static readonly string[] PassProfileSlots={"frame","dye","icon","emblem","title","pose"};
+        static readonly string[] PassLegacyProfileSlots={"frame","icon","emblem","title","pose"};
     }
 }

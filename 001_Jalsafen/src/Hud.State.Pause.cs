@@ -47,5 +47,9 @@ namespace Jalsafen
         string uxPauseNameSrc;
         string uxPauseWhere;
         string uxPauseZoneSeen;
+        // Pause menu rows; each row runs the pause action with its index.
+        static readonly string[] PauseLabels={"RESUME","INVENTORY","TALENTS","WORLD MAP","LEADERBOARDS","FEATS & CODEX","HELP","SWITCH HERO","SOCIAL","SETTINGS","LOG OUT"};
+        static readonly string[] PauseIcons={"play","bag","talent","map","rank","star","help","switch","","settings","exit"};
+        static readonly GameInput.K[] PauseKeys={GameInput.K.Esc,GameInput.K.I,GameInput.K.T,GameInput.K.M,GameInput.K.Lb,GameInput.K.J,GameInput.K.H};
     }
 }

@@ -50,6 +50,7 @@ namespace Jalsafen
         bool streamTotemDetails;
         bool streamTotemTooltipPending;
         bool streamTotemVisible;
+        float streamEntryDragScroll;
         float streamEntryDragY;
         float streamEntrySavedHeight;
         float streamEntrySavedScale;
@@ -78,7 +79,6 @@ namespace Jalsafen
         float streamTotemXpValueGlyphHeightPixels;
         float streamTotemXpValuePixelScale;
         float streamTotemXpValueXScale;
-        int streamEntryDragScroll;
         int streamTotemDetailsBodyFontSize;
         string streamEntryAccountToken;
         string streamTotemDetailsBodyText;

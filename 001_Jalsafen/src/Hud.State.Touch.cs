@@ -7,7 +7,7 @@ namespace Jalsafen
 {
     public partial class Hud : MonoBehaviour
     {
-        const int TouchJoystick26=100;
+        const int TouchJoystick26=TouchLayout26.Joystick;
         Item touchMenuItem;
         Player trialOwner37;
         Rect touchCancel26;
@@ -66,5 +66,7 @@ namespace Jalsafen
         int touchLastWidth26;
         int touchOwner26;
         string touchEditMessage26;
+        // Controls the layout editor can move: the stick plus every button except Close and Map.
+        static readonly int[] TouchEditable26={TouchJoystick26,(int)TouchControls.B.Attack,(int)TouchControls.B.Rmb,(int)TouchControls.B.Dash,(int)TouchControls.B.Q,(int)TouchControls.B.E,(int)TouchControls.B.R,(int)TouchControls.B.Ult,(int)TouchControls.B.Ex,(int)TouchControls.B.Flask,(int)TouchControls.B.Relic,(int)TouchControls.B.Menu,(int)TouchControls.B.Bag,(int)TouchControls.B.Chat,(int)TouchControls.B.App,(int)TouchControls.B.Emote,(int)TouchControls.B.Spell2};
     }
 }

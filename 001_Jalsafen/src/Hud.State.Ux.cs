@@ -150,5 +150,61 @@ namespace Jalsafen
         string uxOrNeedText;
         string uxSetFpsText;
         string[][] uxClassRoleChoices;
+        // Pointer positions far off every panel, used to mask hover while a layer above owns input.
+        static readonly Vector2 UxInvFar=new Vector2(-10000f,-10000f), UxInvDeskFar=new Vector2(-10000f,-10000f), UxJFar=new Vector2(-10000f,-10000f);
+        const string UxInvSep="  ·  ";
+        static readonly string[] UxInvRoman={"I","II","III","IV","V","VI","VII","VIII"};
+        static readonly string[] UxInvDeskRoman={"I","II","III","IV","V","VI","VII","VIII"};
+        static readonly string[] UxInvDeskTabs={"Gear","Skins","Portrait","Stash"};
+        static readonly string[] UxInvDeskPowerWords={"Gear power","Power"};
+        static readonly string[] UxInvDeskStashWords={"Shared stash","Stash"};
+        const string UxInvDeskShortHint="Tap an item to inspect it";
+        static readonly string[] UxJrTabs={"Talents","Feats","Codex"};
+        static readonly string[] UxJrIcons={"talent","star","book"};
+        static readonly string[] UxOrTabs={"Reforge","Odds"};
+        static readonly Rarity[] UxOrOdds={Rarity.Common,Rarity.Magic,Rarity.Rare,Rarity.Legendary,Rarity.Mythic};
+        static readonly string[] UxOrChance={"55%","30%","11%","3.5%","0.5%"};
+        static readonly string[] UxOvLegendNames={"You","Group","Players","Bosses","Portals"};
+        static readonly string[] UxPetsPageNames={"Companions","Elementals"};
+        // Leaderboards, in the order of lbBoards.
+        static readonly string[] UxRkIcons={"rank","gem","star","clock","skull","crown"};
+        static readonly string[] UxRkRailNames={"Level","Rares","Style","Daily","Bosses","Feats"};
+        static readonly string[] UxRkValueHead={"Level","Rares","Style","Score","Bosses","Feats"};
+        static readonly string[] UxRkPeriods={"Today","All time"};
+        // Desk settings rail; row 3 opens the HUD editor instead of a page.
+        static readonly string[] UxSdTabs={"Game","Controls","Graphics","HUD"};
+        static readonly string[] UxSdIcons={"play","touch","display","hud"};
+        static readonly string[] UxSetTabs={"Game","Controls","Graphics","Live","HUD"};
+        static readonly string[] UxSetTabIcons={"play","touch","display","live","hud"};
+        static readonly string[] UxSetLanguages={"English","Português"};
+        static readonly string[] UxSetLoot={"Everything","Hide common","Hide magic"};
+        static readonly string[] UxSetQuality={"Auto","High","Balanced","Fast"};
+        static readonly int[] UxSetQualityOrder={(int)MobilePerf.Quality.Auto,(int)MobilePerf.Quality.High,(int)MobilePerf.Quality.Balanced,(int)MobilePerf.Quality.Fast};
+        static readonly string[] UxSetFrameRates={"60","30"};
+        static readonly string[] UxSetVoice={"Off","Viewer","Chat"};
+        static readonly string[] UxSetOthers={"Full","Simple","None"};
+        const string UxSetXpText="+100% XP";
+        const string UxSetMythicText="x2.00";
+        static readonly string[] UxPauseIcons={"play","bag","talent","map","rank","star","help","switch","social","settings","exit"};
+        static readonly string[] UxPauseSessionLabels={"Level","Kills","Gold","Time played"};
+        static readonly string[] UxPauseSessionShort={"Lv","Kills","Gold","Time"};
+        static readonly string[] UxPauseLinks={"discord","store","privacy"};
+        static readonly string[] UxPauseLinkGlyphs={"discord","store","shield"};
+        static readonly string[] UxChatTabLabels={"World","Group"};
+        const string UxChatGroupField="uxchat-group";
+        static readonly string[] UxHdRosterKeys={"roster","roster-list","roster-new"};
+        static readonly string[] UxHdProfileKeys={"profile","profile-stats","profile-gear"};
+        static readonly string[] UxDcRewards={"Gold","Relic chest","Season XP"};
+        static readonly string[] UxDcRewardIcons={"coin","chest","star"};
+        static readonly string[] UxDeskIcons={"crown","skull","gem","gift"};
+        static readonly string[] UxDeskVipPerks={"+100% XP on every kill","Double Mythic drop chance","VIP aura and name plate","Priority in full worlds"};
+        static readonly string[] UxDeskAwakenedPerks={"Play the Awakened class","Ki-powered skills and ultimate","Awakened cosmetics"};
+        const string UxDeskReaperDaysLong="90 total VIP days unlock the Soulreaper forever";
+        const string UxDeskReaperDaysShort="90 VIP days: Soulreaper";
+        static readonly string[] UxCardBondStats={"Together","Kills","Bosses","Chests"};
+        static readonly string[] UxCardBondTabs={"Bond","Benefits","Memories"};
+        static readonly string[] UxCardReasonLabels={"Cheating","Abuse","Spam","Name"};
+        static readonly string[] UxCardReasons={"cheating","abuse","spam","name"};
+        static readonly string[] UxCardRuleNames={"Round robin","Random loot","Free pickup"};
     }
 }

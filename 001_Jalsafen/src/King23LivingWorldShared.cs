@@ -386,6 +386,12 @@ namespace Jalsafen
         public UnityEngine.Vector3 lodeAnchor;
         public float lodeDuration;
         public string sfx;
+
+        /// <summary>A plain blow: who deals it, how much, of which element, pushed how hard along dir.</summary>
+        public Hit(Unit source, float amount, Element element, float knock, UnityEngine.Vector3 dir) : this()
+        {
+            this.source = source; this.amount = amount; this.element = element; this.knock = knock; this.dir = dir;
+        }
     }
 
     public enum LodeFamily

@@ -355,6 +355,44 @@ namespace Jalsafen
             return s.Substring(0, end);
         }
 
+        /// <summary>
+        /// Composes an English item name at the start of s, one or more adjectives then the
+        /// longest known noun ("Ancient Iron Sword"), in Portuguese order: the noun, then each
+        /// adjective in the form that agrees with its gender and number. used is the length of s
+        /// consumed; null when no noun follows the adjectives.
+        /// </summary>
+        private static string ItemNamePrefix(string s, out int used)
+        {
+            used = 0;
+            var adj = new List<string[]>();
+            int pos = 0;
+            while (pos < s.Length)
+            {
+                string w = FirstWord(s.Substring(pos));
+                if (!adjectives.TryGetValue(w, out string[] forms)) break;
+                adj.Add(forms);
+                pos += w.Length;
+                if (pos < s.Length && s[pos] == ' ') pos++;
+            }
+            if (adj.Count == 0) return null;
+            // The longest noun of up to maxNounWords words that ends on a word boundary.
+            Noun noun = null; int nounEnd = pos;
+            int end = pos;
+            for (int k = 0; k < maxNounWords && end < s.Length; k++)
+            {
+                int e = end;
+                while (e < s.Length && s[e] != ' ') e++;
+                if (nouns.TryGetValue(s.Substring(pos, e - pos), out Noun n)) { noun = n; nounEnd = e; }
+                end = e + 1;
+            }
+            if (noun == null) return null;
+            int form = (noun.plural ? 2 : 0) + (noun.fem ? 1 : 0);
+            var sb = new StringBuilder(noun.pt);
+            foreach (var forms in adj) sb.Append(' ').Append(forms[form]);
+            used = nounEnd;
+            return sb.ToString();
+        }
+
         private static string ItemName(string s)
         {
             string name = ItemNamePrefix(s, out int pos);

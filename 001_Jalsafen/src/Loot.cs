@@ -496,7 +496,7 @@ public static class Loot {
   bool zeroGearWisp = kind == 2 && earlyColossus && EarlyJourneyBalance01.Includes(World.Map);
   bool earlySourceLive = zeroGearWisp && World.Map == MapId.LumenVale && sourcePolicyVersion == 3;
   bool firstSource = (initialSource || earlySourceLive) && World.Map == MapId.LumenVale && sourcePolicyVersion == 3;
-  // The drop level gets 0 or 1 added. An early-source colossus on Emberstead is capped at level 6.
+  // The drop level gets 0 or 1 added. An early-source colossus on Lumen Vale is capped at level 6.
   int lvl = (earlySourceLive ? Mathf.Min(Mathf.Max(1, level), 6) : zeroGearWisp ? EarlyJourneyBalance01.ColossusLootLevel(World.Map, level) : level) + UnityEngine.Random.Range(0, 2);
   switch (kind) {
    // Gold and gear share one roll. Gold comes from the low end and gear from the high end. At
@@ -572,7 +572,7 @@ public static class Loot {
     // The absolution tier is clamped to 1..3 before the contents are chosen.
     ElyLoot.AbsolutionContents(pos, level, lvl, Mathf.Clamp(absTier, 1, 3), magicFind, cause); break; } }
  public static int NamedRareExtraBaseItems(MapId sourceMap, int sourcePolicyVersion = 3) {
-  // Emberstead on source policy 3 gets no extra base items, and every other source gets 2.
+  // Lumen Vale on source policy 3 gets no extra base items, and every other source gets 2.
   return sourceMap == MapId.LumenVale && sourcePolicyVersion == 3 ? 0 : 2; }
  // rift reward chest: Legendary odds climb with how deep the run goes;
  // from the configured floor level on, the chest is at least Rare

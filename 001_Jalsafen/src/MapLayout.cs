@@ -310,7 +310,7 @@ namespace Jalsafen
 
         public static Spec For(MapId map, Vector3 camp, Vector3 arena, Vector3[] z, float arenaR)
         {
-            // Wilds has no layout. Fewer than four zone points also gives null, because every map
+            // Lumen Vale (the wilds round the citadel) has no layout. Fewer than four zone points also gives null, because every map
             // indexes z[0] to z[3].
             if (map == MapId.LumenVale || z == null || z.Length < 4) return null;
             // The seed is unique per map id. For example id 3 gives 9100 + 111 = 9211.

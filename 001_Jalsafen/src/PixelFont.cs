@@ -191,6 +191,8 @@ namespace Jalsafen {
             if (s.Length == 0 || px <= 0f || color.a <= 0f) return;
             float left = center ? x - Cells(s) * px / 2f : x;
             Color prior = GUI.color;
+            // The caller's GUI alpha (a panel fading in or out) carries over to the text.
+            color.a *= prior.a;
             try {
                 if (outline) {
                     GUI.color = Dark(color);
@@ -220,6 +222,7 @@ namespace Jalsafen {
             string s = Resolve(text);
             if (s.Length == 0 || phys <= 0f || color.a <= 0f) return;
             Color prior = GUI.color;
+            color.a *= prior.a;
             try {
                 for (int layer = shadow ? 0 : 1; layer < 2; layer++) {
                     GUI.color = layer == 0 ? Dark(color) : color;

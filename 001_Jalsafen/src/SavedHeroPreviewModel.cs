@@ -105,7 +105,7 @@ public sealed class SavedHeroPreviewModel : IDisposable {
       // CopyOf works only while the copies map is filled, so every lookup must happen before the
       // map is cleared at the end.
       if (seasonSet) result.seasonAura = result.CopyOf(rig.transform.Find("Eclipse set aura"));
-      else ItemAuraWorld.CopyPreview(rig, result.Hero, result.copies);
+      else ItemAuraWorld17.CopyPreview18(rig, result.Hero, result.copies);
       result.head = result.CopyOf(rig.head);
       result.torso = result.CopyOf(rig.torso);
       result.armL = result.CopyOf(rig.armL);

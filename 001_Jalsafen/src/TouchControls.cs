@@ -528,7 +528,7 @@ public class TouchControls : MonoBehaviour
         if (b.b == B.Emote && !Hud.Show12(HudPart12.Social)) return false;
 
         var p = Player.I;
-        if (b.b == B.Relic) return p && Relics.Active(p) != Relic.None;
+        if (b.b == B.Relic) return p && Relics.Active(p) != Power.None;
         if (b.b == B.App) return !Standalone;
         if (b.b == B.Spell2) return p && p.kit is TaoistKit;
         return true;

@@ -39,6 +39,20 @@ resolved = ready = false; Caption.text = string.Empty;
 /// A crop is usable only if it is non-empty and lies fully inside the 1536x1024 atlas.
 /// </summary>
 static bool ValidCrop(Rect r) { return r.width > 0 && r.height > 0 && r.xMin >= 0 && r.yMin >= 0 && r.xMax <= AtlasWidth && r.yMax <= AtlasHeight; }
+/// <summary>
+/// Loads the marker atlas once; the pointer is ready only when the atlas has its authored size and
+/// both crops lie inside it. The glow effect needs its shader as well, and is simply left off
+/// without it.
+/// </summary>
+static void Resolve() {
+if (resolved) return;
+resolved = true;
+markers = Resources.Load<Texture2D>(ResourcePath);
+ready = markers && markers.width == AtlasWidth && markers.height == AtlasHeight && ValidCrop(PointerCropPixels) && ValidCrop(WaypointCropPixels);
+if (!ready) return;
+Shader shader = Shader.Find("Jalsafen/TutorialPointer01");
+if (shader) effectMaterial = new Material(shader) { name = "TutorialPointer01" };
+}
 public static bool Ready { get { Resolve(); return ready; } }
 public static bool EffectsReady { get { Resolve(); return ready && effectMaterial; } }
 public static bool EffectsEnabled { get { return EffectsReady; } }

@@ -302,7 +302,7 @@ namespace Jalsafen {
     // takes a second off the toss cooldown.
     IEnumerator ShieldReturn(Vector3 from, float coef) {
       var vis = ShieldVisual();
-      Destroy(vis, 3f);
+      Object.Destroy(vis, 3f);
       Vector3 pos = new Vector3(from.x, 0, from.z);
       var hit = new HashSet<Unit>();
       // The return flight gives up after 1.2s even if it hasn't reached the player, and the
@@ -322,7 +322,7 @@ namespace Jalsafen {
       // Trails are detached and left to fade on their own, so destroying the shield doesn't cut
       // its streak off mid-air.
       foreach (var tr in vis.GetComponentsInChildren<TrailRenderer>()) { tr.transform.SetParent(null, true); tr.autodestruct = true; tr.emitting = false; }
-      Destroy(vis);
+      Object.Destroy(vis);
       Fx.Magic(Chest, Art.Hex("ffd34a"), 6, 0.4f, 0.5f, 0.1f);
       Sfx.Play("block", 0.4f, 0.08f);
       // Catching the shield takes a second off the toss cooldown, clamped so it never goes below

@@ -24,7 +24,7 @@ namespace Jalsafen
         public static Material Lake(Lake lake, Material fallback)
         {
             return Create(lake.center, lake.r + 3f, World.Map, fallback,
-                p => WorldGen.TileAt(new Vector3((Mathf.Floor(p.x / ShoreCell) + .5f) * ShoreCell, 0, (Mathf.Floor(p.y / ShoreCell) + .5f) * ShoreCell)) == Tile.Water);
+                p => WorldGen.TileAt(new Vector3((Mathf.Floor(p.x / ShoreCell) + .5f) * ShoreCell, 0, (Mathf.Floor(p.y / ShoreCell) + .5f) * ShoreCell)) == 4);
         }
         public static Material Fountain(Vector3 center, float radius, Material fallback)
         {

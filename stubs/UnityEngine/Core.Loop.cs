@@ -206,6 +206,7 @@ namespace UnityEngine
                 foreach (var mb in Snapshot())
                     if (mb.started && Running(mb)) Call(mb, HooksOf(mb.GetType()).Update);
 
+                RunInvokes();
                 RunCoroutines(false);
 
                 foreach (var mb in Snapshot())
@@ -237,6 +238,7 @@ namespace UnityEngine
             passes.Add(Input.MakeEvent(EventType.Repaint));
             foreach (var e in passes)
             {
+                if (e.type == EventType.Repaint) Host.Drawn.Clear();
                 var list = new List<MonoBehaviour>();
                 foreach (var mb in Snapshot())
                     if (mb.started && Running(mb) && HooksOf(mb.GetType()).OnGUI != null) list.Add(mb);
@@ -249,7 +251,6 @@ namespace UnityEngine
                     int c = drawing ? b.guiDepth.CompareTo(a.guiDepth) : a.guiDepth.CompareTo(b.guiDepth);
                     return c != 0 ? c : list.IndexOf(a).CompareTo(list.IndexOf(b));
                 });
-                if (e.type == EventType.Repaint) Host.Drawn.Clear();
                 GUIUtility.BeginPass();
                 foreach (var mb in sorted)
                 {
@@ -328,6 +329,29 @@ namespace UnityEngine
         {
             foreach (var c in coroutines)
                 if (c.owner == (object)owner) c.done = true;
+        }
+
+        // ---- Invoke ----------------------------------------------------------------------------------------
+
+        static readonly List<(MonoBehaviour mb, MethodInfo m, double at)> invokes = new List<(MonoBehaviour, MethodInfo, double)>();
+
+        internal static void Schedule(MonoBehaviour mb, string methodName, float time)
+        {
+            MethodInfo m = null;
+            for (Type c = mb.GetType(); c != null && m == null && c != typeof(MonoBehaviour); c = c.BaseType)
+                m = c.GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
+                    null, Type.EmptyTypes, null);
+            if (m == null) { Debug.LogError("Trying to Invoke method: " + mb.GetType().Name + "." + methodName + " couldn't be called."); return; }
+            invokes.Add((mb, m, Time.timeAsDouble + Math.Max(0f, time)));
+        }
+
+        static void RunInvokes()
+        {
+            if (invokes.Count == 0) return;
+            var due = invokes.FindAll(i => i.at <= Time.timeAsDouble);
+            invokes.RemoveAll(i => i.at <= Time.timeAsDouble || i.mb.destroyed);
+            foreach (var i in due)
+                if (!i.mb.destroyed) Call(i.mb, i.m);
         }
 
         // ---- end of frame ----------------------------------------------------------------------------------

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: MonoBehaviour (coroutines, print) and the things a coroutine can wait on:
+// Stand-in for the Unity engine: MonoBehaviour (coroutines, Invoke, print) and the things a coroutine can wait on:
 // YieldInstruction, Coroutine, WaitForSeconds(Realtime), WaitUntil/WaitWhile, WaitForEndOfFrame, CustomYieldInstruction
 // and AsyncOperation. Loop runs them.
 using System;
@@ -31,6 +31,9 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine routine) { if (routine != null) Loop.StopCoroutine(this, routine, null); }
         public void StopCoroutine(IEnumerator routine) { if (routine != null) Loop.StopCoroutine(this, null, routine); }
         public void StopAllCoroutines() => Loop.StopCoroutines(this);
+
+        /// <summary>Calls this behaviour's method named <paramref name="methodName"/> (no arguments) after <paramref name="time"/> seconds of game time.</summary>
+        public void Invoke(string methodName, float time) => Loop.Schedule(this, methodName, time);
     }
 
     public class YieldInstruction { }

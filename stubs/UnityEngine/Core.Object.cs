@@ -60,7 +60,7 @@ namespace UnityEngine
 
         public Object()
         {
-            id = ++nextId;
+            id = System.Threading.Interlocked.Increment(ref nextId);
             all.Add(this, null);
         }
 
@@ -152,7 +152,7 @@ namespace UnityEngine
                 return original is GameObject ? copy : (Object)map[original];
             }
             Object o = (Object)original.MemberwiseClone();
-            o.id = ++nextId;
+            o.id = System.Threading.Interlocked.Increment(ref nextId);
             o.destroyQueued = false;
             all.Add(o, null);
             CopyFields(original, o, null);
@@ -179,7 +179,7 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Member-wise copy of the fields (<see cref="FieldsBelow"/>): arrays and lists are copied (not shared),
+        /// Member-wise copy of the fields (<see cref="FieldsBelow"/>): arrays, lists, dictionaries and sets are copied (not shared),
         /// [Serializable] plain classes are copied one level deep, and references to objects of a cloned hierarchy are
         /// pointed at their clones (<paramref name="map"/>).
         /// </summary>
@@ -211,6 +211,14 @@ namespace UnityEngine
                 var c = (IList)Activator.CreateInstance(t, src.Count);
                 foreach (var e in src) c.Add(CopyValue(e, map, depth + 1));
                 return c;
+            }
+            if (t.IsGenericType && (t.GetGenericTypeDefinition() == typeof(Dictionary<,>) || t.GetGenericTypeDefinition() == typeof(HashSet<>)))
+            {
+                // The copy constructor taking (source, comparer), so the copy keeps the comparer too.
+                var args = t.GetGenericArguments();
+                Type source = args.Length == 2 ? typeof(IDictionary<,>).MakeGenericType(args) : typeof(IEnumerable<>).MakeGenericType(args);
+                Type comparer = typeof(IEqualityComparer<>).MakeGenericType(args[0]);
+                return t.GetConstructor(new[] { source, comparer }).Invoke(new[] { v, t.GetProperty("Comparer").GetValue(v) });
             }
             if (!t.IsValueType && t.IsDefined(typeof(SerializableAttribute), false) && !(v is Delegate))
             {

@@ -40,6 +40,9 @@ namespace UnityEngine
         public static string version => "1.0";
         public static string productName => "Jalsafen";
         public static string companyName => "DrariRa";
+        public static string identifier => "com." + companyName + "." + productName;
+        /// <summary>The player's data folder beside the executable, as a Windows player has it.</summary>
+        public static string dataPath => Path.Combine(AppContext.BaseDirectory, productName + "_Data").Replace('\\', '/');
 
         public static SystemLanguage systemLanguage
         {
@@ -161,10 +164,8 @@ namespace UnityEngine
         public static void LogFormat(string format, params object[] args) => Write("", string.Format(format, args));
         public static void LogWarning(object message) => Write("Warning: ", message);
         public static void LogWarning(object message, Object context) => Write("Warning: ", message);
-        public static void LogWarningFormat(string format, params object[] args) => Write("Warning: ", string.Format(format, args));
         public static void LogError(object message) => Write("Error: ", message);
         public static void LogError(object message, Object context) => Write("Error: ", message);
-        public static void LogErrorFormat(string format, params object[] args) => Write("Error: ", string.Format(format, args));
         public static void LogException(Exception exception) => Write("Exception: ", exception);
         public static void LogException(Exception exception, Object context) => Write("Exception: ", exception);
 

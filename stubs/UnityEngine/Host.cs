@@ -23,7 +23,7 @@ namespace UnityEngine
         public static void Boot(params Assembly[] game) => Loop.Boot(game);
 
         /// <summary>
-        /// One frame: advance Time by <see cref="Step"/>, apply the queued input, Start/Update, coroutines, LateUpdate,
+        /// One frame: advance Time by <see cref="Step"/>, apply the queued input, Start/Update, due Invokes, coroutines, LateUpdate,
         /// OnGUI (Layout, each input event, Repaint), end-of-frame coroutines, due destroys, and the quit callbacks when asked.
         /// </summary>
         public static void Frame() => Loop.Frame(Step);
