@@ -481,7 +481,7 @@ namespace Jalsafen
                         if (p && !p.dead && (p.Pos - centre).magnitude < hr2) DealDamage(p, dmg * 1.4f, p.Pos - centre + Vector3.up, 12f);
                         Fx.Explode(centre, hr2, Game.CurrentMapDust);
                         Snd("boom", 0.6f);
-                        if (elite) Drops.DropOn(target, Pos, null);
+                        if (elite) using (Net.ActivityLootScope("enemy", netId, null, SharedLootObserved)) Loot.DropFrom(Pos, level, 1);
                         // The kamikaze dies from its own blast; an elite drops loot first.
                         Die(null);
                     }, this);

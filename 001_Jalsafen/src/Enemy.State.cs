@@ -107,6 +107,38 @@ namespace Jalsafen
             }
         }
 
+        /// <summary>Thistlemane's night signature, opened at half health and again every 20 s:
+        /// it roars the court alight, and eight fires ring it, each landing a beat after the
+        /// last, each leaving a burning patch.</summary>
+        IEnumerator ThistleBurnt()
+        {
+            erHalfDue = false;
+            erCourtNext = Time.time + 20f;
+            busy = true;
+            BeginAttack(transform.forward);
+            float wm = ElyRule.WindupMul(this);
+            AttackTokens.TakeHeavy(this, 2f * wm);
+            if (erRig) erRig.roar = 1f;
+            Vector3 o = Pos;
+            float ring = radius + 5f;
+            Telegraph last = null;
+            for (int k = 0; k < 8; k++)
+            {
+                float a = k * Mathf.PI / 4f;
+                Vector3 c = ErClamp(o, o + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * ring);
+                last = Telegraph.Circle(c, 2.4f, (1.2f + 0.1f * k) * wm, ErCol, () =>
+                {
+                    Fx.Fire(c + Vector3.up * 0.3f, Mathf.Max(3, Mathf.RoundToInt(8f * MobilePerf.FxScale)), TallyWalk, 1.4f, 0.14f);
+                    Combat.Circle(c, 2.4f, Team.Enemy, u => ErHit(u, 1.2f, u.Pos - c, 3f));
+                    GroundField.Spawn(c, 1.8f, dmg * 0.2f, 4f, Element.Fire, Team.Enemy, this);
+                }, this);
+            }
+            tg = last;
+            Snd("roar", 0.6f, 0.08f);
+            while (last && !dead && !Stunned) yield return null;
+            ErEnd();
+        }
+
         // The rares whose own moves are not in this build walk in like any foe; their fights run
         // from ErTick and ElyRareDamage.
         void RiverChase(Player p, Vector3 to, float dist, float dt, ref Vector3 desired, ref float spdMul)

@@ -406,6 +406,16 @@ namespace Jalsafen
             }
         }
 
+        /// <summary>A blast of radius r: a flash, fire at the heart, a hot ring at the edge and the
+        /// ground's dust thrown out; the counts grow with the size of the blast.</summary>
+        public static void Explode(Vector3 pos, float r, Color dust)
+        {
+            ImpactFlash.Spawn(pos + Vector3.up * 0.6f, new Color(1f, 0.62f, 0.24f), Mathf.Max(0.8f, r * 0.6f), 0.14f);
+            Fire(pos + Vector3.up * 0.4f, Mathf.RoundToInt(6 + r * 3f), r * 0.4f, 2f, 0.24f);
+            Ring(pos, new Color(1f, 0.55f, 0.2f), r * 0.5f, Mathf.RoundToInt(12 + r * 4f), r * 2f);
+            Dust(pos, Mathf.RoundToInt(8 + r * 3f), r * 1.2f, dust);
+        }
+
         public static void Dust(Vector3 pos, int count, float speed = 1.5f, Color? col = null)
         {
             Color c = col ?? new Color(0.82f, 0.76f, 0.62f, 0.7f);

@@ -95,7 +95,7 @@ public partial class Hud {
       }
       // The Taoist tile is sealed until the level-50 unlock opens; classes 4 and 5 carry the
       // premium badge.
-      bool sealed24 = cls == (int)Cls.taoist && !Class03TaoistOpen;
+      bool sealed24 = cls == (int)PlayerClass.Taoist && !Class03TaoistOpen;
       bool premium24 = cls >= 4;
       UxDraw.State state = UxClassState(rect, canInteract);
       UxClassParts.EntryCard(rect, selected == cls, state, g.Compact);
@@ -163,7 +163,7 @@ public partial class Hud {
     Rect slot = g.Center;
     // The name plate shows only for signed-in players on a class they may create: not a sealed
     // Taoist, and a premium class only when owned.
-    bool createPlate = !guest && (selected != (int)Cls.taoist || Class03TaoistOpen) &&
+    bool createPlate = !guest && (selected != (int)PlayerClass.Taoist || Class03TaoistOpen) &&
                        (selected < 4 || Class03OwnsClass24(selected));
     string draftName = (csName ?? "").Trim();
     string nameErr = "";
@@ -328,7 +328,7 @@ public partial class Hud {
     UxDraw.HLine(cx, right, dividerY, UxTokens.Steel);
     float lower = dividerY + (compact ? 6 : 9);
 
-    bool sealed24 = selected == (int)Cls.taoist && !Class03TaoistOpen;
+    bool sealed24 = selected == (int)PlayerClass.Taoist && !Class03TaoistOpen;
     bool premiumClass = selected >= 4, premiumUnowned = premiumClass && !Class03OwnsClass24(selected);
     // The awakened offer is prepared only for a signed-in player who does not own class 5 yet.
     if (selected == 5 && premiumUnowned && !guest) Aw24PrepareOffer();

@@ -108,7 +108,7 @@ namespace Jalsafen
             float barH = compact ? 44f : MobileTouch;
             float gap = compact ? 6f : 8f;
             var bar = UxDraw.Snap(new Rect(c.x, c.y, c.width, barH));
-            var t = UxDraw.Snap(Rect.MinMaxRect(c.x, bar.yMax + gap + (compact ? 0f : 2f), c.xMax,
+            var t = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(c.x, bar.yMax + gap + (compact ? 0f : 2f), c.xMax,
                                                 c.yMax - (compact ? 2f : 0f)));
             var host = UxDraw.Snap(new Rect(c.x - 6f, c.y - gutter / 2f, c.width + 12f, c.height + gutter));
             UxDraw.Frame(host, UxTokens.Steel, UxDraw.Hair);
@@ -141,7 +141,7 @@ namespace Jalsafen
                                              Mathf.Round(usable * (compact ? 0.22f : 0.24f)), t.height));
             // The card takes whatever width is left, so rounding in the other columns never leaves
             // a gap at the right edge.
-            var card = UxDraw.Snap(Rect.MinMaxRect(stage.xMax + kGap, t.y, t.xMax, t.yMax));
+            var card = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(stage.xMax + kGap, t.y, t.xMax, t.yMax));
 
             // An out-of-range pick falls back to the equipped pet, or to the first pet when none
             // is equipped.

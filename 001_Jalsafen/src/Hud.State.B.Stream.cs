@@ -15,7 +15,7 @@ namespace Jalsafen
             "Start streaming DrariRa on that channel.",
             "Play while you are live to earn the streamer bonuses."
         };
-        static readonly string[] StreamEntryMobileStepBodies01 = { "Link your channel.", "Stream DrariRa.", "Earn the bonuses." };
+        static readonly string[] StreamEntryMobileStepBodies01 = { "Link a channel.", "Stream DrariRa.", "Earn bonuses." };
 
         /// <summary>
         /// The stream totem's detail lines, each following the number it describes:

@@ -31,11 +31,5 @@ namespace Jalsafen
         static string chatDraft;
         static string myBubble;
         string chat09Draft;
-        // Emotes, indexed by the emote id sent over the network (keys 1 to 5).
-        public static readonly string[] EmoteNames={"WAVE","CHEER","ANGRY","LOVE","LAUGH"};
-        static readonly string[] EmoteHex={"ffd98a","8affc0","ff5a5a","ff4d7a","7fb2ff"};
-        static readonly string[] EmoteVerbs={"waves","cheers","is angry","sends love","laughs"};
-        static readonly string[] EmoteVerbsYou={"wave","cheer","are angry","send love","laugh"};
-        static readonly GameInput.K[] EmoteKeys={GameInput.K.N1,GameInput.K.N2,GameInput.K.N3,GameInput.K.N4,GameInput.K.N5};
     }
 }

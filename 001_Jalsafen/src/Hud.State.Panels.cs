@@ -237,12 +237,6 @@ namespace Jalsafen
         string tutorialPointerHero01;
         string voiceDraft;
         string[] rhtRaw;
-        // Auto-sell budget steps: the share of the purse the auto-buyer may spend.
-        static readonly float[] AutoBudget={.1f,.25f,.5f,1f};
-        static readonly int[] AutoTypes={AutoSell.TypeWeapon,AutoSell.TypeOffhand,AutoSell.TypeArmor,AutoSell.TypeJewelry};
-        static readonly string[] AutoTypeNames={"Weapons","Offhands","Armor","Jewelry"};
-        static readonly Slot[] AutoTypeIcons={Slot.Weapon,Slot.Offhand,Slot.Chest,Slot.Ring};
-        static readonly Rarity[] SellRarities={Rarity.Common,Rarity.Magic,Rarity.Rare,Rarity.Legendary,Rarity.Mythic};
         // Action-bar slot order; the Taoist dock adds slot 7, its second spell.
         static readonly int[] StdDockOrder={0,1,2,3,4,5,6};
         static readonly int[] TaoDockOrder={0,1,2,3,4,5,7,6};
@@ -260,8 +254,6 @@ namespace Jalsafen
         // Hero-name dice: a first half and a second half are joined.
         static readonly string[] nameA={"Ash","Bright","Cinder","Dawn","Ember","Frost","Gale","Iron","Moon","Raven","Shadow","Storm","Thorn","Vale","Wild"};
         static readonly string[] nameB={"blade","born","brand","fall","fang","heart","hollow","mane","rider","song","strider","thorn","ward","whisper","wing"};
-        // Leaderboard ids, in rail order (Online.BoardTitle names them).
-        static readonly string[] lbBoards={"level","rares","style","daily","bosses","feats"};
         // Quality descriptions, indexed by MobilePerf.Quality.
         static readonly string[] qualityInfo={"Picks the best look your device can hold steady","Full lighting, shadows and effects","Lighter effects for a steadier frame rate","Lowest cost for older phones and long sessions"};
         // Zone danger by severity: 0 easy, 1 fair, 2 hard, 3 deadly.
@@ -276,7 +268,6 @@ namespace Jalsafen
         static readonly Slot[] rightSlots={Slot.Weapon,Slot.Offhand,Slot.Ring,Slot.Amulet};
         static readonly Slot[] uxInvLeftSlots={Slot.Helm,Slot.Chest,Slot.Gloves,Slot.Boots};
         static readonly Slot[] uxInvRightSlots={Slot.Weapon,Slot.Offhand,Slot.Ring,Slot.Amulet};
-        static readonly Slot[] relicSlots28={Slot.Weapon,Slot.Offhand,Slot.Ring,Slot.Amulet};
         // Caches keyed by value, cleared when they grow past their cap.
         static readonly Dictionary<int,string> uxActCounts=new Dictionary<int,string>(), uxActPages=new Dictionary<int,string>();
         static readonly Dictionary<int,Texture2D> diamondTex=new Dictionary<int,Texture2D>();
@@ -290,19 +281,59 @@ namespace Jalsafen
         static readonly HashSet<string> tipSeen=new HashSet<string>();
         static readonly Queue<string[]> tipQueue=new Queue<string[]>();
         string[] tipNow;
-        static readonly HudNoticeQueue10<Notice10> notices10=new HudNoticeQueue10<Notice10>();
         static readonly GUIContent measured=new GUIContent();
         static readonly Item passSkinGlint=new Item();
-        // Number formats follow the game language.
-        static readonly System.Globalization.CultureInfo regionHudPortugueseCulture=System.Globalization.CultureInfo.GetCultureInfo("pt-BR"), regionHudEnglishCulture=System.Globalization.CultureInfo.GetCultureInfo("en-US");
-        static readonly System.Globalization.CultureInfo SocialDatePt02=System.Globalization.CultureInfo.GetCultureInfo("pt-BR"), SocialDateEn02=System.Globalization.CultureInfo.GetCultureInfo("en-US");
         static IFormatProvider UxSocCulture=>Loc.Pt?SocialDatePt02:SocialDateEn02;
-        const string StreamTotemXpPhrase=" XP from stream viewers";
-        const string StreamTotemMythicPhrase="Mythic chance x";
-        const string StreamTotemActivePhrase="Stream totem active";
         const string Aw27PanelResource="Awakened/aw27_panel";
         const string Aw27ComponentsResource="Awakened/aw27_components";
         const string VipArt09Root="VipArt09/";
         const string VipNewsPreference="ps_vipnews_hide";
+        // Pixel glyphs: each string is one row, top to bottom.
+        // Google G: 'R','Y','G','B' are the brand colours.
+        static readonly string[] gIcon={"...RRRR...",".RR....R..","R.........","Y.........","Y....BBBBB","Y.......B.","G.......B.",".G.....B..","..GG..B...","....GG...."};
+        // Shield: 'M' the main colour, 'W' highlight, 'D' shade.
+        static readonly string[] shieldIcon={"MMMMMMMMM","MWWMMMMDM","MWMMMMMDM","MWMMMMMDM","MMMMMMMDM",".MMMMMDM.",".MMMMMDM.","..MMMDM..","...MDM...","....M...."};
+        static readonly string[] selectionPawPixels={".#...#.","###.###",".#...#.","...#...",".#####.","#######",".#####."};
+        static readonly string[] starG={"..#..",".###.","#####",".###.",".#.#."};
+        static readonly string[] StarPix={"..#..","..#..","#####",".###.",".#.#."};
+        // 14x9 Discord mark, baked into discordTex.
+        static readonly string[] DiscordMark={"..##......##..",".############.","##############","###..####..###","###..####..###","##############","##############",".###......###.","..#........#.."};
+        // 7x7 talent tier glyphs, indexed like Talents.TierName.
+        static readonly string[][] tierGlyph={
+            new[]{"...#...","..###..",".#####.","...#...","...#...","..###..",".#...#."},
+            new[]{".##.##.","#######","#######",".#####.","..###..","...#...","......."},
+            new[]{"....##.","...##..","..####.","....##.","...##..","..##...",".#....."},
+            new[]{"......#",".....#.","#...#..",".#.#...","..#....",".#.#...","#...#.."},
+            new[]{"...#...","...#...","#######",".#####.","..###..",".##.##.",".#...#."},
+            new[]{"...#...","..###..",".#####.","#######",".#####.","..###..","...#..."},
+        };
+        // 8x8 menu glyphs: bag, map, talent, settings.
+        static readonly string[][] menuIcons={
+            new[]{"..####..",".#....#.","########","#......#","#..##..#","#......#","#......#","########"},
+            new[]{"#..##..#","##.##.##","#.####.#","#..##..#","#.####.#","##.##.##","#..##..#","........"},
+            new[]{"...##...","..####..",".######.","########","...##...","...##...","..####..","........"},
+            new[]{"..#..#..","########",".#.##.#.","########",".#.##.#.","########","..#..#..","........"},
+        };
+        // 9x9 patron glyphs; an unknown patron falls back to Duo.
+        static readonly Dictionary<Patron,string[]> patronGlyph=new Dictionary<Patron,string[]>{
+            {Patron.Ember,new[]{"....#....","...###...","..#####..","..##.##..",".###.###.",".##...##.",".###.###.","..#####..","...###..."}},
+            {Patron.Rime,new[]{"....#....","#...#...#",".#..#..#.","..#.#.#..","#########","..#.#.#..",".#..#..#.","#...#...#","....#...."}},
+            {Patron.Tide,new[]{".........","..##.....",".#..#..#.","#....##..",".........","..##.....",".#..#..#.","#....##..","........."}},
+            {Patron.Storm,new[]{"....###..","...###...","..###....",".######..","....###..","...###...","..##.....",".#.......","........."}},
+            {Patron.Thorn,new[]{"....#....","...###...","#..###..#",".#.###.#.","..#####..","...###...","...###...","...###...","..#####.."}},
+            {Patron.Duo,new[]{"..##.##..",".#..#..#.","#...#...#","#...#...#",".#..#..#.","..##.##..","....#....","...###...","..#####.."}},
+        };
+        // Class accents, indexed by PlayerClass.
+        static readonly Color[] classAccent={Art.Hex("8fdc6a"),Art.Hex("ff7a5a"),Art.Hex("c48aff"),Art.Hex("ffb347"),Art.Hex("5ee6c8"),AwakenedFx.Ki};
+        // Element marks on the boss bar.
+        static readonly Color MarkFlame=Art.Hex("ff8a4a"), MarkFrost=Art.Hex("8ad8ff"), MarkStorm=Art.Hex("c8a0ff");
+        // Patch notes shown once per NotesVersion.
+        static readonly string[] notes={"New: Awakened class, fighting with ki alone.","Season pass sets for every class.","Parties: loot rules, invitations and a shared chronicle.","Touch controls can be moved and resized from settings."};
+        // The zone whose card is showing; zone cards now go through the notice queue.
+        Zone zoneCard;
+        // Loot labels sort nearest first, measured from labelFrom.
+        int NearerDrop(LootDrop a,LootDrop b)=>(a.transform.position-labelFrom).sqrMagnitude.CompareTo((b.transform.position-labelFrom).sqrMagnitude);
+        readonly Dictionary<UxVipLinesKey,string[]> uxVipLines=new Dictionary<UxVipLinesKey,string[]>();
+        string uxInviteShown;
     }
 }

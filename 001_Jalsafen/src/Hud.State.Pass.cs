@@ -66,5 +66,7 @@ namespace Jalsafen
         static readonly string[] PassSlots={"helm","gloves","boots","armor","cape","weapon","offhand","aura"};
         static readonly string[] PassProfileSlots={"frame","dye","icon","emblem","title","pose"};
         static readonly string[] PassLegacyProfileSlots={"frame","icon","emblem","title","pose"};
+        static readonly Color MobilePaid=Art.Hex("3a2466"), MobileFree=Art.Hex("1d2a44");
+        static readonly Color MobileMissionCard=Art.Hex("161329"), MobileMissionComplete=Art.Hex("17301f"), MobileMissionCompleteEdge=Art.Hex("6ee39a");
     }
 }

@@ -171,8 +171,6 @@ namespace Jalsafen
             "Anyone can pick up any drop.\nFastest hands win."};
         static readonly string[] UxSocLootLabels={"Turns","Random","Free"};
         static readonly string[] UxSocIntentKeys={"quest","farm","boss","chill"};
-        static readonly string[] SocialPrivacyNames02={"Friend requests","Group invites","Profile visibility"};
-        static readonly string[] SocialPrivacyHelp02={"Who can send you a friend request.","Who can invite you to a group.","Who can see your heroes and chronicle."};
         static readonly string[] UxSocPrivacyTabs={"Requests","Invites","Profile"};
         static readonly string[] UxSocPrivacyIcons={"person","group","eye"};
         static readonly string[] UxSocChronicleTabs={"Journey","Achievements"};
@@ -180,6 +178,5 @@ namespace Jalsafen
         static readonly string[] UxSocGroupViews={"Group","Find"};
         static readonly string[] UxSocRailLabels={"Friends","Group","Chat","Privacy"};
         static readonly string[] UxSocRailIcons={"person","group","chat","shield"};
-        static readonly string[] socialIcons={"person","group","chat"};
     }
 }

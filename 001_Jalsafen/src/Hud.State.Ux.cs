@@ -16,8 +16,6 @@ namespace Jalsafen
         const float UxDeskPriceFromBottom=200f;
         const float UxDeskReadPx=15f;
         const float UxDhudWing=150f;
-        const float UxGhCss=1f;
-        const float UxGhUnit=1f;
         const float UxHdAccount=30f;
         const float UxHdZoom=1.5f;
         const float UxOrDeskH=640f;
@@ -206,5 +204,51 @@ namespace Jalsafen
         static readonly string[] UxCardReasonLabels={"Cheating","Abuse","Spam","Name"};
         static readonly string[] UxCardReasons={"cheating","abuse","spam","name"};
         static readonly string[] UxCardRuleNames={"Round robin","Random loot","Free pickup"};
+        // The touch HUD in the UX look, switched by live config like the desk HUD.
+        static bool UxHudOn=>TouchControls.Active&&LiveConfig.F("ux.hud",0f,0f,1f)>0.5f;
+        // The UX settings pages draw their own close button while they are showing (drawn this frame
+        // or the last).
+        bool UxSettingsOwnsClose=>settingsOpen&&(uxSdFrame>=Time.frameCount-1||uxSetFrame>=Time.frameCount-1);
+        // UX game HUD space: CSS pixels of the safe frame. UxGhUnit is frame pixels per CSS pixel;
+        // UxGhCss is GUI units per CSS pixel under the HUD scale.
+        static float UxGhUnit=>UxMetrics.Unit;
+        float UxGhCss=>UxGhUnit/ui;
+        static Matrix4x4 UxGhCssMatrix=>Matrix4x4.TRS(new Vector3(SafeFrame.Frame.x,SafeFrame.Frame.y,0f),Quaternion.identity,new Vector3(UxGhUnit,UxGhUnit,1f));
+        Vector2 UxGhToCss(Vector2 gui)=>gui*(ui/UxGhUnit);
+        Rect UxGhToCss(Rect gui){float k=ui/UxGhUnit;return new Rect(gui.x*k,gui.y*k,gui.width*k,gui.height*k);}
+        // Frame pixels (relative to the safe frame) back to GUI units.
+        Rect UxGhFromFramePixels(Rect px)=>new Rect(px.x/ui,px.y/ui,px.width/ui,px.height/ui);
+        static Color UxGhAlpha(Color c,float alpha){c.a*=alpha;return c;}
+        // Legacy HUD colours were GUI.color tints; UxDraw bakes colours into sRGB swatches, so under the
+        // linear colour space a legacy colour is encoded back to gamma to keep its old look.
+        static Color UxGhLegacy(Color c)=>QualitySettings.activeColorSpace==ColorSpace.Linear
+            ?new Color(Mathf.LinearToGammaSpace(c.r),Mathf.LinearToGammaSpace(c.g),Mathf.LinearToGammaSpace(c.b),c.a):c;
+        // The UX HUD draws the system touch buttons (menu, chat, emote, bag, app) as ringed discs with
+        // their pixel glyph; ability buttons keep the default drawing.
+        bool UxGhTouchButton(Player p,TouchControls.Btn cb,float k,float unT)
+        {
+            string glyph=cb.b==TouchControls.B.Menu?"menu":cb.b==TouchControls.B.Chat?"chat":cb.b==TouchControls.B.Emote?"emote"
+                :cb.b==TouchControls.B.Bag?"bag":cb.b==TouchControls.B.App?"app":null;
+            if(glyph==null)return false;
+            Vector2 at=cb.c*k;float rr=cb.r*k;
+            bool held=TouchControls.Pressed(cb.b);
+            if(held)rr*=0.92f;
+            UxGameHudParts.RingedDisc(at,rr,Mathf.Max(1f,2f*k),held?UxTokens.Gold:UxTokens.Steel,UxTokens.Navy900,held?0.92f:0.78f);
+            // The glyph is about ten cells wide, so a texel of a fifth of the radius fills the disc.
+            UxGameHudParts.PixelsCentered(at,glyph,Mathf.Max(1f,Mathf.Round(rr/5f)));
+            return true;
+        }
+        // The guest strip takes the notice slot under the region HUD (the link-email card yields to it).
+        bool uxGuestUp;
+        void UxGhGuestLayout(Player p)
+        {
+            uxGuestUp=UxHudOn&&p&&!p.dead&&Online.Guest&&!Online.SignedIn&&!Game.Trial&&!invOpen&&Show12(HudPart12.Notices);
+            if(!uxGuestUp)return;
+            float unit=UxGhUnit;
+            Rect safe=SafeFrame.Frame;
+            Rect header=NoticeFrameRelative10(new Rect(regionHudRect.x*regionHudScale,regionHudRect.y*regionHudScale,regionHudRect.width*regionHudScale,regionHudRect.height*regionHudScale));
+            float w=Mathf.Min(300f*unit,safe.width-16f*unit);
+            noticeProtect10=new Rect(Mathf.Clamp(header.x,safe.x+8f*unit,safe.xMax-w-8f*unit),header.yMax+6f*unit,w,44f*unit);
+        }
     }
 }

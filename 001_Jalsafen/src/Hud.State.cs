@@ -19,6 +19,5 @@ namespace Jalsafen
         public static Hud I;
         public static bool MouseOverUI;
         static int hudMin;
-        // Set in Awake; other classes reach the live HUD through it.
     }
 }

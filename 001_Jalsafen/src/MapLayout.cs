@@ -830,6 +830,33 @@ namespace Jalsafen
 
         // Amberhold: hex cells of floor in two mirrored halves around the heart, with
         // the amber rivers running out from it.
+        // Salt flats over the mirror sea: the pier camp, the six zone flats in mirrored pairs up
+        // both shores, the cathedral on the centre line and the throne at the far end, joined by
+        // salt causeways.
+        static void MirrorFlats(Spec s, Vector3 camp, Vector3 A, Vector3[] z)
+        {
+            s.name = "Mirror Flats";
+            s.wild = Wild.Water;
+            s.clearLakes = true;
+            var zones = MirrorZones;
+            var nave = MirrorCathedral;
+            s.Disc(camp, 18f, 0.2f);
+            s.Cell(nave, 24f, 0.06f);
+            s.Cell(A, 22f, 0.04f);
+            foreach (var zc in zones) s.Cell(zc, 26f, 0.1f);
+            for (int side = -1; side <= 1; side += 2)
+            {
+                // k is 0 for the west shore and 1 for the east, picking each mirrored pair.
+                int k = side >= 0 ? 1 : 0;
+                var low = zones[k]; var mid = zones[2 + k]; var high = zones[4 + k];
+                s.Line(5.5f, 0.12f, camp, low, mid, high, A);
+                s.Line(4.5f, 0.12f, low, nave, mid);
+                s.Road(camp, low, mid, high, A);
+            }
+            s.Line(6f, 0.08f, camp, nave, A);
+            s.Road(camp, nave, A);
+        }
+
         static void AmberHive(Spec s, Vector3 camp, Vector3 A, Vector3[] z)
         {
             s.name = "Amber Hive";

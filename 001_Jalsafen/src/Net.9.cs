@@ -597,6 +597,8 @@ public partial class Net : MonoBehaviour {
     /// volatile flags make changes visible to the main loop.
     /// </summary>
     private sealed class NativeLink {
+        // One receive buffer: a frame longer than this arrives in pieces (64 KiB).
+        public const int MaxInbound = 64 * 1024;
         public readonly ClientWebSocket socket = new ClientWebSocket();
         public Task lifetime;
         public readonly ConcurrentQueue<string> incoming = new ConcurrentQueue<string>();

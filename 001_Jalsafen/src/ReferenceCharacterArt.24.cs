@@ -13,7 +13,7 @@ namespace Jalsafen
             // GearEra values, and ei must stay inside the range of ReaperBoneTex and
             // ReaperChainTex.
             int ei = (int)era;
-            bool eraRich = ei >= (int)GearEra.Reliquary;
+            bool eraRich = ei >= (int)GearEra.Forged;
             int tier = Tier20(era);
             // The craft flags build on each other: craft 1 sets formedMetal, 2 adds emblazoned, 3
             // adds soulBound and 4 adds master. Craft 0 or below leaves all of them false.

@@ -335,7 +335,7 @@ public static partial class ReferenceCharacterArt {
             Attach(ReferenceEquipmentCatalog.AnatomyKey(cls, zone), part.transform, 1f, st, g, "anatomy", 0f, false);
             string key = ArmourKey(cls, chest, Slot.Chest, zone);
             BindArmour(AttachArmour(key, part.transform, chest, g.chestItem, st, g, "chest", zone), g.chestItem, Slot.Chest, key);
-            Ornament(part.transform, zone == "torso" ? OrnamentSocket.Chest : OrnamentSocket.Hips, 1f, chest, g.chestItem, Slot.Chest, st, g, cls);
+            Ornament(part.transform, zone == "torso" ? OrnamentSocket.Torso : OrnamentSocket.Hips, 1f, chest, g.chestItem, Slot.Chest, st, g, cls);
             AddModuleOutline(cls5 + "_" + Token(chest, key) + "_" + zone, part);
         }
 

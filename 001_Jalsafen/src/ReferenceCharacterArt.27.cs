@@ -23,9 +23,9 @@ namespace Jalsafen
                       (slot == "weapon" || slot == "offhand");
             Item item = SlotItem(slot, gear);
             // Era remapping applies only when gear was specified and the slot resolves to an item;
-            // otherwise the era defaults to Plate and is unused.
+            // otherwise the era defaults to Rustic and is unused.
             bool forged = !living && gear.equipmentSpecified && item != null;
-            GearEra era = forged ? GearStyle.EraOf(item) : GearEra.Plate;
+            GearEra era = forged ? GearStyle.EraOf(item) : GearEra.Rustic;
             // Soul bodies wearing unforged cloth or leather swap to soul variants before the
             // reaper pass below, which then sees the swapped cloth name.
             if (soul && !forged && !living)

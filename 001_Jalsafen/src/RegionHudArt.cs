@@ -59,7 +59,7 @@ namespace Jalsafen
 
         public static Texture2D FrameTexture { get { Resolve(); return frame; } }
         // The frame crop's width over its height in texels; DefaultAspect until the frame loads.
-        private static float FrameAspect { get { Resolve(); return frame ? frame.width * FrameCrop.width / (frame.height * FrameCrop.height) : DefaultAspect; } }
+        public static float FrameAspect { get { Resolve(); return frame ? frame.width * FrameCrop.width / (frame.height * FrameCrop.height) : DefaultAspect; } }
         /// <summary>
         /// The crops are written with a top-left origin, while texture coordinates start at the
         /// bottom; for example y 0.2 with height 0.6 becomes v 0.2 (1 - 0.8).
