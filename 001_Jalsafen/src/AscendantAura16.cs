@@ -29,7 +29,7 @@ namespace Jalsafen {
 			Item helmItem = null;
 			foreach (var v in r.GetComponentsInChildren<ReferenceItemVisual>(true)) {
 				Item it = v.Item;
-				if (it == null || v.Slot == Slot.None || v.Slot == Slot.Offhand || !ItemLook16.Ascendant(it)) continue;
+				if (it == null || v.Slot == Slot.Weapon || v.Slot == Slot.Offhand || !ItemLook16.Ascendant(it)) continue;
 				// Visuals are grouped by their parent so pieces mounted on the same bone weld into
 				// one hull and glow with one item's colours, those of the first visual seen.
 				Transform key = v.transform.parent != null ? v.transform.parent : v.transform;

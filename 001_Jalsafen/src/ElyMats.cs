@@ -36,8 +36,8 @@ namespace Jalsafen
         static bool RimExempt(ref ElySpec.Rig r)
         {
             if (LiveConfig.F("ely.rimAuthored", 1f, 0f, 1f) < .5f) return false;
-            return !(!r.colossus && r.rare == RareId.None && r.kind >= EnemyKind.ElySleeperDrum
-                && r.kind <= EnemyKind.ElyEditedOne);
+            return !(!r.colossus && r.rare == RareId.None && r.kind >= EnemyKind.Puffseed
+                && r.kind <= EnemyKind.Mossward);
         }
 
         static readonly Dictionary<string, Material[]> cache = new Dictionary<string, Material[]>();

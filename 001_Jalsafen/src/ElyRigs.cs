@@ -23,7 +23,7 @@ namespace Jalsafen
 
         public static ElyBornRig BuildBorn(Transform parent, Enemy owner, EnemyKind kind, float scale, bool corrupted)
         {
-            if (kind < EnemyKind.ElyApertureFair || kind > EnemyKind.ElyExitSign) return null;
+            if (kind < EnemyKind.Seepling || kind > EnemyKind.Lanternbearer) return null;
             if (!ElySpec.TryRig(kind, out var rg)) return null;
             return ElyBornRig.Build(parent, owner, rg, scale, corrupted);
         }
@@ -32,7 +32,7 @@ namespace Jalsafen
         // arriving travel. NOT a motion certification.
         public static bool BornQaSu(Enemy e, float su)
         {
-            if (!e || e.kind < EnemyKind.ElyApertureFair || e.kind > EnemyKind.ElyExitSign) return false;
+            if (!e || e.kind < EnemyKind.Seepling || e.kind > EnemyKind.Lanternbearer) return false;
             var b = e.GetComponentInChildren<ElyBornRig>(true);
             if (!b) return false;
             b.qaSu = su >= 0f ? Mathf.Clamp01(su) : -1f;
@@ -41,7 +41,7 @@ namespace Jalsafen
 
         public static ElyBrinkRig BuildBrink(Transform parent, Enemy owner, EnemyKind kind, float scale, bool corrupted)
         {
-            if (kind < EnemyKind.ElyLifeboatCrux || kind > EnemyKind.ElyRatioStrut) return null;
+            if (kind < EnemyKind.Pipechoir || kind > EnemyKind.Pyrehowdah) return null;
             if (!ElySpec.TryRig(kind, out var rg)) return null;
             return ElyBrinkRig.Build(parent, owner, rg, scale, corrupted);
         }
@@ -50,7 +50,7 @@ namespace Jalsafen
         // drive — NOT motion; tests/render QA only.
         public static bool BrinkQaSu(Enemy e, float su)
         {
-            if (!e || e.kind < EnemyKind.ElyLifeboatCrux || e.kind > EnemyKind.ElyRatioStrut) return false;
+            if (!e || e.kind < EnemyKind.Pipechoir || e.kind > EnemyKind.Pyrehowdah) return false;
             var b = e.GetComponentInChildren<ElyBrinkRig>(true);
             if (!b) return false;
             b.qaSu = su >= 0f ? Mathf.Clamp01(su) : -1f;
@@ -60,7 +60,7 @@ namespace Jalsafen
 
         public static ElyDoorRig BuildDoor(Transform parent, Enemy owner, EnemyKind kind, float scale, bool corrupted)
         {
-            if (kind < EnemyKind.ElyContainershipSilhouette || kind > EnemyKind.ElyVerticalEventHorizon) return null;
+            if (kind < EnemyKind.SleepingCoffer || kind > EnemyKind.VigilStatue) return null;
             if (!ElySpec.TryRig(kind, out var rg)) return null;
             return ElyDoorRig.Build(parent, owner, rg, scale, corrupted);
         }
@@ -78,7 +78,7 @@ namespace Jalsafen
 
         public static ElyLatticeRig BuildLattice(Transform parent, Enemy owner, EnemyKind kind, float scale, bool corrupted)
         {
-            if (kind < EnemyKind.ElyFoldedLens || kind > EnemyKind.ElyNestedOpens) return null;
+            if (kind < EnemyKind.Tessera || kind > EnemyKind.Cairnwyrm) return null;
             if (!ElySpec.TryRig(kind, out var rg)) return null;
             return ElyLatticeRig.Build(parent, owner, rg, scale, corrupted);
         }
@@ -94,14 +94,14 @@ namespace Jalsafen
 
         public static ElyLotusRig BuildLotus(Transform parent, Enemy owner, EnemyKind kind, float scale, bool corrupted)
         {
-            if (kind < EnemyKind.ElyPersonalHexagon || kind > EnemyKind.ElyTheLastPetal) return null;
+            if (kind < EnemyKind.LotusSaint || kind > EnemyKind.TopiaryStag) return null;
             if (!ElySpec.TryRig(kind, out var rg)) return null;
             return ElyLotusRig.Build(parent, owner, rg, scale, corrupted);
         }
 
         public static bool LotusQaSu(Enemy e, float su)
         {
-            if (!e || e.kind < EnemyKind.ElyPersonalHexagon || e.kind > EnemyKind.ElyTheLastPetal) return false;
+            if (!e || e.kind < EnemyKind.LotusSaint || e.kind > EnemyKind.TopiaryStag) return false;
             var b = e.GetComponentInChildren<ElyLotusRig>(true);
             if (!b) return false;
             b.qaSu = su >= 0f ? Mathf.Clamp01(su) : -1f;
@@ -154,7 +154,7 @@ namespace Jalsafen
         // S18.4 SHALLOWS — Meadow bronze chorus lineage.
         public static ElyShallowsRig BuildShallows(Transform parent, Enemy owner, EnemyKind kind, float scale, bool corrupted)
         {
-            if (kind < EnemyKind.ElyShallowPort || kind > EnemyKind.ElyTheBrokenDeep) return null;
+            if (kind < EnemyKind.Skimstrider || kind > EnemyKind.Lilyhippo) return null;
             if (!ElySpec.TryRig(kind, out var rg)) return null;
             return ElyShallowsRig.Build(parent, owner, rg, scale, corrupted);
         }

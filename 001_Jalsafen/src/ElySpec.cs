@@ -39,9 +39,9 @@ namespace Jalsafen
         // Prefab stems are kind-named.
         public static string KindStem(EnemyKind k)
         {
-            // Kinds from RivalFox onward map to slots 0..KindCount-1. Kinds outside that range get
+            // Kinds from Puffseed (the first Elysium kind) onward map to slots 0..KindCount-1. Kinds outside that range get
             // an empty stem rather than an exception.
-            int i = (int)k - (int)EnemyKind.RivalFox;
+            int i = (int)k - (int)EnemyKind.Puffseed;
             if (i < 0 || i >= KindCount) return "";
             if (stems == null) stems = new string[KindCount];
             // Stems are built once per kind and cached, so repeat calls do not allocate.
@@ -86,7 +86,7 @@ namespace Jalsafen
             // Rigs are built lazily on first lookup. Every Try method checks rigs, which assumes
             // InitRigs fills rareRigs and colossusRig in the same pass.
             if (rigs == null) InitRigs();
-            int i = (int)k - (int)EnemyKind.RivalFox;
+            int i = (int)k - (int)EnemyKind.Puffseed;
             // Out-of-range ids and slots without a valid rig both return false with a default rig.
             if (i >= 0 && i < rigs.Length && rigs[i].Valid) { r = rigs[i]; return true; }
             r = default(Rig); return false;
@@ -95,8 +95,8 @@ namespace Jalsafen
         public static bool TryRareRig(RareId id, out Rig r)
         {
             if (rigs == null) InitRigs();
-            // Rare ids are offsets from GoldenRival into rareRigs.
-            int i = (int)id - (int)RareId.GoldenRival;
+            // Rare ids are offsets from Thistlemane (the first Elysium rare) into rareRigs.
+            int i = (int)id - (int)RareId.Thistlemane;
             if (i >= 0 && i < rareRigs.Length && rareRigs[i].Valid) { r = rareRigs[i]; return true; }
             r = default(Rig); return false;
         }

@@ -103,7 +103,9 @@ namespace Jalsafen
             if (!SpendEmbers(p, cost)) return;
             // Each altar has its own base level, 234 or 240, and LevelAt scales it by position.
             int lvl = LevelAt(ap, a == 0 ? 234 : 240);
-            EnemyKind k = a == 0 ? EnemyKind.FlameSphinx : EnemyKind.ArchonArtisan;
+            // The champion is the night camps' heavy, the Unmasked, whose camps sit at these same
+            // two levels (231-234 and 240-244).
+            EnemyKind k = EnemyKind.Unmasked;
             // The foe appears 3 units beyond the altar, on the far side from the player.
             Enemy e = SpawnFoe(k, ap + (ap - p.Pos).normalized * 3f, lvl);
             if (!e) return;

@@ -641,7 +641,7 @@ namespace Jalsafen {
         }
 
         // ================= shared kit =================
-        private bool IsLatticeKind => kind >= EnemyKind.LatticeGarland && kind <= EnemyKind.LatticeKnot;
+        private bool IsLatticeKind => kind >= EnemyKind.Tessera && kind <= EnemyKind.Cairnwyrm;
         private Color LatCol => rare ? Telegraph.RareColor : Telegraph.EnemyColor;
         private bool LatNight => elyNight && !elyUnturned;
         private bool LatHeld => false;   // never frozen in place

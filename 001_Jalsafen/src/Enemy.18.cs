@@ -485,23 +485,23 @@ namespace Jalsafen
         bool ShallowsQaFire(string attack) { return false; }
 
         /// <summary>
-        /// Relies on the water-region kinds being declared contiguously from KoiShadow to
-        /// WakeDancer in EnemyKind.
+        /// Relies on the water-region kinds being declared contiguously from Puffseed to
+        /// Lanternbearer in EnemyKind.
         /// </summary>
-        public static bool IsElyKind(EnemyKind k) { return k >= EnemyKind.KoiShadow && k <= EnemyKind.WakeDancer; }
+        public static bool IsElyKind(EnemyKind k) { return k >= EnemyKind.Puffseed && k <= EnemyKind.Lanternbearer; }
         public bool IsEly { get { return IsElyKind(kind); } }
         /// <summary>
-        /// Same contiguity rule for RareId: every rare declared between ElyFlock and ElyBloom
+        /// Same contiguity rule for RareId: every rare declared between Thistlemane and VesperBride
         /// counts as a water-region rare.
         /// </summary>
-        public static bool IsElyRare(RareId r) { return r >= RareId.ElyFlock && r <= RareId.ElyBloom; }
+        public static bool IsElyRare(RareId r) { return r >= RareId.Thistlemane && r <= RareId.VesperBride; }
         /// <summary>
-        /// Families are fixed-size runs of kinds counted from KoiShadow: four each for Meadow,
+        /// Families are fixed-size runs of kinds counted from Puffseed: four each for Meadow,
         /// Shallows, Blades, Lotus, Lattice, Door and Brink (offsets 0-27), two for Roamers
-        /// (28-29), and every later kind up to WakeDancer is Born. Reordering or inserting
+        /// (28-29), and every later kind up to Lanternbearer is Born. Reordering or inserting
         /// EnemyKind values shifts every family after the change.
         /// </summary>
-        public static ElyFamily ElyFamilyOf(EnemyKind k) { if (!IsElyKind(k)) return ElyFamily.None; int i=(int)k-(int)EnemyKind.KoiShadow; if(i<4)return ElyFamily.Meadow;if(i<8)return ElyFamily.Shallows;if(i<12)return ElyFamily.Blades;if(i<16)return ElyFamily.Lotus;if(i<20)return ElyFamily.Lattice;if(i<24)return ElyFamily.Door;if(i<28)return ElyFamily.Brink;if(i<30)return ElyFamily.Roamers;return ElyFamily.Born; }
+        public static ElyFamily ElyFamilyOf(EnemyKind k) { if (!IsElyKind(k)) return ElyFamily.None; int i=(int)k-(int)EnemyKind.Puffseed; if(i<4)return ElyFamily.Meadow;if(i<8)return ElyFamily.Shallows;if(i<12)return ElyFamily.Blades;if(i<16)return ElyFamily.Lotus;if(i<20)return ElyFamily.Lattice;if(i<24)return ElyFamily.Door;if(i<28)return ElyFamily.Brink;if(i<30)return ElyFamily.Roamers;return ElyFamily.Born; }
         public ElyFamily ElyFam { get { return ElyFamilyOf(kind); } }
         /// <summary>
         /// A water-region rare reports Bride only for VesperBride and Rare otherwise; all other

@@ -87,8 +87,8 @@ namespace Jalsafen
             // The night table is checked separately because it may be shorter than the day table.
             if (i < 0 || i >= elyNightNames.Length) { n = default(ElyNightDef); return false; }
             Archetype arch = elyArch[i];
-            // Melee and lunge saints move 8% faster at night; all others keep their speed.
-            float speed = arch == Archetype.Melee || arch == Archetype.Lunge ? 1.08f : 1f;
+            // Slam (melee) and lunge saints move 8% faster at night; all others keep their speed.
+            float speed = arch == Archetype.Slam || arch == Archetype.Lunge ? 1.08f : 1f;
             n = new ElyNightDef { name = elyNightNames[i], overlay = ElyOverlayKey(i), speed = speed, window = elyWindow[i], role = elyRole[i], element = elyNightEl[i] };
             return true;
         }

@@ -236,8 +236,8 @@ namespace Jalsafen {
                         Enemy ally = null; float best = 0;
                         foreach (var e in Active) {
                             // Candidate allies must be within 12 units, since 144 is 12 squared.
-                            // Support units and anything off the map or returning are skipped.
-                            if (e == this || e.dead || e.def.arch == Archetype.Support || e.st == S.OffMap || e.st == S.Return || (e.Pos - Pos).sqrMagnitude > 144f) continue;
+                            // Support units and anything idle (out of the fight) or returning are skipped.
+                            if (e == this || e.dead || e.def.arch == Archetype.Support || e.st == S.Idle || e.st == S.Return || (e.Pos - Pos).sqrMagnitude > 144f) continue;
                             // The score is max HP minus 5 per unit of distance, and only positive
                             // scores count. For example, an ally with 40 HP at 10 units scores −10
                             // and is never chosen.

@@ -722,6 +722,37 @@ namespace Jalsafen
                         dmg = 0f, speed = 5.4f, range = 0f, xp = 60f,
                         radius = 0.45f, height = 1.4f, aggro = RmWideAfter,
                     };
+                // The small hop kinds sit beside Slime, Magma Slime and Spiderling: a Chicken is a
+                // lighter Slime, a Mushroom a poison Magma Slime, a Skeleton a bony hopper a little
+                // tougher than a Slime, and a Bat a Spiderling on wings.
+                case EnemyKind.Chicken:
+                    return new EnemyDef
+                    {
+                        name = "Chicken", arch = Archetype.Hop, hp = 20f, dmg = 5f,
+                        speed = 4.2f, range = 1.5f, xp = 6f, radius = 0.35f,
+                        height = 0.7f, aggro = 8.5f,
+                    };
+                case EnemyKind.Mushroom:
+                    return new EnemyDef
+                    {
+                        name = "Mushroom", arch = Archetype.Hop, hp = 36f, dmg = 8f,
+                        speed = 3.2f, range = 1.8f, xp = RmWideAfter, radius = 0.55f,
+                        height = 1f, aggro = 9f, element = Element.Poison,
+                    };
+                case EnemyKind.Skeleton:
+                    return new EnemyDef
+                    {
+                        name = "Skeleton", arch = Archetype.Hop, hp = 44f, dmg = 9f,
+                        speed = 4.2f, range = 1.8f, xp = 14f, radius = 0.45f,
+                        height = 1.6f, aggro = 10f,
+                    };
+                case EnemyKind.Bat:
+                    return new EnemyDef
+                    {
+                        name = "Bat", arch = Archetype.Hop, hp = 24f, dmg = 5f,
+                        speed = 6.2f, range = 1.4f, xp = 6f, radius = 0.3f,
+                        height = 0.6f, aggro = 12f,
+                    };
             }
 
             // Kinds the switch does not cover are looked up in the second table; when BeyondDef

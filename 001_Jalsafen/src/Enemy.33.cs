@@ -97,7 +97,7 @@ namespace Jalsafen
                             orbs[k].position = p + Vector3.up * 1.0f;
                             // One shared cooldown covers all orbs, so a target takes at most one
                             // orb hit every 0.7 s.
-                            if (orbHitT <= 0 && target && st != S.Dead && st != S.Return)
+                            if (orbHitT <= 0 && target && st != S.Idle && st != S.Return)
                             {
                                 if ((target.Pos - p).magnitude < 0.45f + target.radius)
                                 {

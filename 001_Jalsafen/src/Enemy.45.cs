@@ -90,7 +90,7 @@ public partial class Enemy : Unit {
           Hud.Banner(howlStage == 1 ? "THE CHOIR SINGS" : "THE GOD STIRS", "Aurelion calls the seraphs", Art.Hex("ffe08a"));
           Snd("roar", 1f);
           for (int i = 0; i < 2; i++)
-            Spawn(howlStage == 1 ? EnemyKind.SeraphWarden : EnemyKind.SeraphLancer,
+            Spawn(howlStage == 1 ? EnemyKind.HaloSentinel : EnemyKind.SeraphKnight,
               Pos + Random.insideUnitSphere * 5f, Mathf.Max(1, level - 3)).Aggro();
         }
         // Only fires while the target is within 16 units; target is null-checked first.

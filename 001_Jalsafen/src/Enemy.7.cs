@@ -462,7 +462,7 @@ public partial class Enemy : Unit {
         bkEcoT -= dt;
         if (bkEcoT > 0f) return;
         bkEcoT = 0.75f;
-        var partner = ElyEcoNearest(EnemyKind.Masquer, 7f, ElyEcoNeed.Idle | (BkNight ? ElyEcoNeed.Night : ElyEcoNeed.Day));
+        var partner = ElyEcoNearest(EnemyKind.Masquer, 7f, ElyEcoNeed.Calm | (BkNight ? ElyEcoNeed.Night : ElyEcoNeed.Day));
         if (!partner) return;
         Vector3 mid = (Pos + partner.Pos) * 0.5f; mid.y = 0f;
         Vector3 off = Pos - mid; off.y = 0f;

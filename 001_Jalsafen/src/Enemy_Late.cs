@@ -210,7 +210,7 @@ namespace Jalsafen {
             // Death or stun overrides any phase and snaps the rig to idle.
             if(dead||Stunned){crig.DriveAttack(CreatureAttackPhase.Idle,0);return;}
             if(phase==(int)S.Windup){crig.DriveAttack(CreatureAttackPhase.Windup,CoilProgress);return;}
-            if(phase==(int)S.Active){crig.DriveAttack(CreatureAttackPhase.Active,0);return;}
+            if(phase==(int)S.Lunge){crig.DriveAttack(CreatureAttackPhase.Active,0);return;}
             if(phase==(int)S.Recover){ // preserve any pre-hit delay; start visible release immediately post-hit.
                 float release=creatureRecoverFromWindup?.1f:0;
                 // After a windup, the first 0.1 s of Recover finishes the strike pose. At time

@@ -70,9 +70,9 @@ namespace Jalsafen
         /// </summary>
         public static bool IsLodeKind(EnemyKind k) { return k >= EnemyKind.Scrapling && k <= EnemyKind.LodeMonolith; }
         /// <summary>
-        /// Same ordering rule for rares: OreLord through Generatrix must stay contiguous.
+        /// Same ordering rule for rares: Gravemoor through Gloamhull must stay contiguous.
         /// </summary>
-        public static bool IsLodeRare(RareId r) { return r >= RareId.OreLord && r <= RareId.Generatrix; }
+        public static bool IsLodeRare(RareId r) { return r >= RareId.Gravemoor && r <= RareId.Gloamhull; }
         public bool IsLode { get { return kind >= EnemyKind.Scrapling && kind <= EnemyKind.LodeMonolith; } }
 
         // Family of any Lode kind (None for non-Lode kinds).

@@ -507,10 +507,10 @@ namespace Jalsafen
             {
                 return;
             }
-            // Helper kinds rotate coffer, Penumbra, Vessel by the same counter.
+            // Helper kinds rotate the Door family: coffer, crane, statue by the same counter.
             EnemyKind addKind = erAddNext % 3 == 0 ? EnemyKind.SleepingCoffer
-                : erAddNext % 3 == 1 ? EnemyKind.Penumbra
-                : EnemyKind.Vessel;
+                : erAddNext % 3 == 1 ? EnemyKind.Papercrane
+                : EnemyKind.VigilStatue;
             erAddNext++;
             Vector3 dir = DoorDir(door);
             Vector3 at = ErClamp(Pos, Pos + dir * (radius + 1.8f));

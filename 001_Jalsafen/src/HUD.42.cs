@@ -130,7 +130,7 @@ public partial class Hud:MonoBehaviour{
     // Deterministic per-index value in [0,1) — no global RNG touched.
     static float Hash16(int i,int s){unchecked{uint h=(uint)i*374761393u+(uint)s*668265263u+1013904223u;h=(h^(h>>13))*1274126177u;return ((h^(h>>16))&0xFFFFFF)/16777216f;}}
     // Label styles from the skin font, cached per size and weight.
-    GUIStyle Style16(int size,bool bold){
+    GUIStyle Style16(int size,bool bold=false){
         Font font=GUI.skin.label.font!=null?GUI.skin.label.font:GUI.skin.font;
         // A font change invalidates every cached style, because each style has the old font baked
         // in.

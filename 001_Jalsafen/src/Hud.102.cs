@@ -50,7 +50,7 @@ namespace Jalsafen
             if (view == 5 || uxSetPrevView == 5) uxSetPush = CorePush.Preferences;
 
             int minimum = vH < 320f ? 4 : 8;
-            Rect panel = UxMetrics.Content(u, minimum), content;
+            Rect panel = UxMetrics.Content(u, minimum); UxSetGrid content;
             int pages;
             bool compactGrid = panel.height < 300f;
             float headerHeight = compactGrid ? 44f : MobileTouch, headerGap = compactGrid ? 6 : 8;

@@ -15,7 +15,7 @@ namespace Jalsafen
             Color tone = item.Color;
             tone.a = 1f;
             UxInventoryParts.SlotFrame(selectedIcon, tone, false, false, false);
-            this.UxCardItemIcon(person, item, item.slot, this.UxCardInset(selectedIcon, Mathf.Round(slot * NpcPromptOutTime)));
+            this.UxCardItemIcon(person, item, item.slot, UxCardInset(selectedIcon, Mathf.Round(slot * NpcPromptOutTime)));
             this.socialEquipmentSelectedIcon04 = selectedIcon;
             float textX = selectedIcon.xMax + 10f;
             float textW = area.xMax - textX;
@@ -438,8 +438,8 @@ namespace Jalsafen
                 float size = Mathf.Min(width * 1.1f, caption * 0.8f);
                 Rect selfFace = UxDraw.Snap(new Rect(room.center.x - width * 0.5f - size / 2f, room.y, size, caption));
                 Rect personFace = UxDraw.Snap(new Rect(room.center.x + width * 0.5f - size / 2f, room.y, size, caption));
-                if (useSelf) this.UxSocPortrait(self, this.SocialDisplayName01(self), selfFace, false);
-                this.UxSocPortrait(person, this.SocialDisplayName01(person), personFace, false);
+                if (useSelf) this.UxSocPortrait(self, SocialDisplayName01(self), selfFace, false);
+                this.UxSocPortrait(person, SocialDisplayName01(person), personFace, false);
                 float heroicPx = UxSocialParts.FitTexel("bond", new Vector2(room.width * 0.2f, room.height * 0.2f), u.Desk ? 4 : 3);
                 Color weight = GUI.color;
                 // At tier 0 the bond emblem is drawn faded; GUI.color is restored right after so
@@ -450,9 +450,9 @@ namespace Jalsafen
             }
 
             float captionW = names.width / 2f - 4f;
-            UxFont.Text(new Rect(names.x, names.y, captionW, nameH), useSelf ? Loc.Raw(this.SocialDisplayName01(self)) : "You", u.Small, UxTokens.Ivory, TextAnchor.MiddleCenter, true, 13);
-            UxFont.Text(new Rect(names.center.x + 4f, names.y, captionW, nameH), Loc.Raw(this.SocialDisplayName01(person)), u.Small, UxTokens.Ivory, TextAnchor.MiddleCenter, true, 13);
-            UxSocialParts.Label(tag, this.SocialTierName01(tier), tierScale, UxTokens.Violet300, TextAnchor.MiddleCenter, true);
+            UxFont.Text(new Rect(names.x, names.y, captionW, nameH), useSelf ? Loc.Raw(SocialDisplayName01(self)) : "You", u.Small, UxTokens.Ivory, TextAnchor.MiddleCenter, true, 13);
+            UxFont.Text(new Rect(names.center.x + 4f, names.y, captionW, nameH), Loc.Raw(SocialDisplayName01(person)), u.Small, UxTokens.Ivory, TextAnchor.MiddleCenter, true, 13);
+            UxSocialParts.Label(tag, SocialTierName01(tier), tierScale, UxTokens.Violet300, TextAnchor.MiddleCenter, true);
         }
 
         private void UxCardBondJournal(Rect r, SocialProfile person, SocialBond bond)
@@ -510,7 +510,7 @@ namespace Jalsafen
             int valueSize = u.Desk ? 22 : u.Lead + 2;
             for (int i = 0; i < 4; i++)
             {
-                UxSocialCardsParts.StatTile(UxDraw.Snap(new Rect(r.x + (i % 2) * (tileW + gap), r.y + (i / 2) * (tileH + gap), tileW, tileH)), UxCardBondStats[i], this.SocialBondAmount02(amounts[i], targets[i]), u.Small, valueSize, false);
+                UxSocialCardsParts.StatTile(UxDraw.Snap(new Rect(r.x + (i % 2) * (tileW + gap), r.y + (i / 2) * (tileH + gap), tileW, tileH)), UxCardBondStats[i], SocialBondAmount02(amounts[i], targets[i]), u.Small, valueSize, false);
             }
 
             float footer = r.y + tileH * 2f + gap * 2f;
@@ -527,12 +527,12 @@ namespace Jalsafen
 
             // Progress toward the next tier is the least complete of the four stats; at the top
             // tier it is full.
-            float progress = tier == 4 ? 1f : Mathf.Min(new float[] { this.SocialBondFraction02(bond.encounters, bond.nextEncounters), this.SocialBondFraction02(bond.days, bond.nextDays), this.SocialBondFraction02(bond.regions, bond.nextRegions), this.SocialBondFraction02(bond.types, bond.nextTypes) });
+            float progress = tier == 4 ? 1f : Mathf.Min(new float[] { SocialBondFraction02(bond.encounters, bond.nextEncounters), SocialBondFraction02(bond.days, bond.nextDays), SocialBondFraction02(bond.regions, bond.nextRegions), SocialBondFraction02(bond.types, bond.nextTypes) });
             // Path position spans tiers 1 to 4 as 0..1, e.g. tier 2 at half progress gives (1 +
             // 0.5) / 3 = 0.5; tier 0 stays at the start.
             float progressIndex = tier == 0 ? 0f : Mathf.Clamp01(((tier - 1) + progress) / 3f);
             // Narrow or compact layouts use numerals instead of tier names so the four labels fit.
-            for (int i = 0; i < 4; i++) this.uxCardTierLabels[i] = vertical ? this.uxCardRoman[i] : this.SocialTierName01(i + 1);
+            for (int i = 0; i < 4; i++) this.uxCardTierLabels[i] = vertical ? this.uxCardRoman[i] : SocialTierName01(i + 1);
             // The path is pinned to the bottom, but never above the tiles and note.
             UxSocialCardsParts.TierPath(UxDraw.Snap(new Rect(r.x, Mathf.Max(footer, r.yMax - pathTop), r.width, pathTop)), this.uxCardTierLabels, tier, progressIndex, labelSize, heroicSize);
         }
@@ -638,7 +638,7 @@ namespace Jalsafen
 
             float resultY = body.yMax + gap;
             UxFont.Text(new Rect(r.x, resultY, r.width, footH), Loc.Raw(unlocked.ToString() + " / 4 " + Loc.T("milestones unlocked")), u.Body, UxTokens.Ivory, TextAnchor.MiddleLeft, true, 13);
-            string latestText = latest > 0L ? Loc.T("Last milestone") + " · " + this.SocialChronicleDate02(latest, false) : Loc.T("Your shared milestones will appear here.");
+            string latestText = latest > 0L ? Loc.T("Last milestone") + " · " + SocialChronicleDate02(latest, false) : Loc.T("Your shared milestones will appear here.");
             UxFont.Text(new Rect(r.x, resultY + footH + 4f, r.width, footH), Loc.Raw(latestText), u.Small, UxTokens.Muted, TextAnchor.MiddleLeft, false, 13);
         }
     }

@@ -379,8 +379,8 @@ namespace Jalsafen
             // locally.
             bool more = this.socialTab01 == 0 && (CoreSocial.State?.friendIds?.Length ?? 0) > (CoreSocial.PageCursor + 1L) * 30L;
             bool previous = this.socialPage01 > 0 || CoreSocial.PreviousPageAvailable;
-            bool next = !CoreSocial.PagePending && (this.socialPage01 + 1 < pages || more);
-            int delta = UxSocPager(pager, this.socialPage01, pages, previous, next);
+            bool nextPage = !CoreSocial.PagePending && (this.socialPage01 + 1 < pages || more);
+            int delta = UxSocPager(pager, this.socialPage01, pages, previous, nextPage);
             // Paging past the local pages moves the server block and restarts at local page 0.
             // This is the same scheme as the blocked and muted list.
             if (delta < 0) { if (this.socialPage01 > 0) this.socialPage01--; else { CoreSocial.PreviousPage(); this.socialPage01 = 0; } }

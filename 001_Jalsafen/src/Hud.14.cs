@@ -179,7 +179,7 @@ namespace Jalsafen
         /// Ranks 1–5 have their own colours. Any other value, including 0, falls back to white.
         /// </summary>
         public static Color RankColor(int r) => r switch { 1 => Art.Hex("a0a0b0"), 2 => Art.Hex("6ac8ff"), 3 => Art.Hex("6aff9a"), 4 => Art.Hex("ffb04a"), 5 => Art.Hex("ff4a8a"), _ => Color.white };
-        void FancyText(float x, float y, string s, float px, Color c, bool center)
+        void FancyText(float x, float y, string s, float px, Color c, bool center = true)
         {
             float tw = PixelFont.Width(s, px);
             float lx = center ? x - tw / 2 : x;

@@ -187,7 +187,7 @@ namespace Jalsafen
 	        return new Vector2(r.x, r.yMax - d);
 	    }
 
-	    void Tooltip(Vector2 bottomLeft, string text, Color title, bool above)
+	    void Tooltip(Vector2 bottomLeft, string text, Color title, bool above = true)
 	    {
 	        // The whole text is localized before splitting on newlines, and each line is then
 	        // passed through Loc.Raw.

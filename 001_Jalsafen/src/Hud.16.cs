@@ -16,7 +16,7 @@ public partial class Hud {
         }
         return false;
     }
-    bool ActButton(Rect r, string label, bool enabled, bool primary) {
+    bool ActButton(Rect r, string label, bool enabled, bool primary = false) {
         bool hover = enabled && r.Contains(mouse);
         ActivitiesArt.Button(r, enabled, hover, primary);
         ActText(r, label, primary ? actCompact ? 18 : 31 : 16, enabled ? ActInk : ActMuted, true, false, TextAnchor.MiddleCenter);
@@ -206,7 +206,7 @@ public partial class Hud {
         style.normal.textColor = style.focused.textColor = style.active.textColor = style.hover.textColor = color;
         GUI.Label(r, actMeasure, style);
     }
-    bool ActMobileButton(Rect r, string text, bool enabled, bool primary) {
+    bool ActMobileButton(Rect r, string text, bool enabled, bool primary = false) {
         bool hover = enabled && r.Contains(mouse);
         ActivitiesArt.MobileButton(r, enabled, hover, primary);
         float padding = primary ? 10f : 7f;

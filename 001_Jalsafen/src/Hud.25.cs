@@ -532,7 +532,7 @@ namespace Jalsafen {
           }
         }
         var footer = new Rect(area.xMax - cta, actionY, cta, MobileTouch);
-        DrawPassCheckoutFooter(footer, primaryUntilFirst: true, open: true);
+        DrawPassCheckoutFooter(footer, showSelection: true, mobile: true);
         return;
       }
       var reader = new Rect(area.xMax - cta - 1, actionY, cta, MobileTouch);

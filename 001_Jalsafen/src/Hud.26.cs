@@ -378,7 +378,7 @@ public partial class Hud : MonoBehaviour
         if (c.system) return ChatText09.Clean(Loc.T(c.text), 1024);
         return (c.vip ? "[VIP] " : "") + ChatText09.Clean(c.name, 64) + ": " + ChatText09.Clean(c.text, 120);
     }
-    Color Chat09Color(Net.ChatLine c, float a)
+    Color Chat09Color(Net.ChatLine c, float a = 1f)
     {
         Color color = c.url != null ? new Color(0.72f, 0.55f, 1f, a) : c.system ? new Color(0.6f, 0.9f, 1f, a)
             : c.mine ? new Color(1f, 0.9f, 0.6f, a) : new Color(0.95f, 0.93f, 0.88f, a);
@@ -418,7 +418,7 @@ public partial class Hud : MonoBehaviour
         clicked = false;
         return true;
     }
-    void Chat09Link(Net.ChatLine c, Rect r, bool enabled, float alpha)
+    void Chat09Link(Net.ChatLine c, Rect r, bool enabled, float alpha = 1f)
     {
         if (c.url == null) return;
         Chat09Fill(new Rect(r.x, r.y, 2f, r.height), new Color(0.57f, 0.27f, 1f, alpha));

@@ -76,7 +76,7 @@ public partial class Hud : MonoBehaviour
 
     /// <summary>Same warm chamfer language as the class screen: four 45-degree diagonals,
     /// not four vertical terminals.</summary>
-    void Gate03Outline(Rect r, Color color, float width)
+    void Gate03Outline(Rect r, Color color, float width = 1f)
     {
         // The chamfer is at most 24% of the height, so on short boxes the diagonals never meet and
         // the vertical edges keep some length.

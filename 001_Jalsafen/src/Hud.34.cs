@@ -151,7 +151,7 @@ namespace Jalsafen
         }
 
         // a beveled slot: a 2px outer shade and a snipped inner corner
-        void ChamferBox(Rect r, Color fill, Color edge, float t)
+        void ChamferBox(Rect r, Color fill, Color edge, float t = 2f)
         {
             // The two caps leave 2px corners uncovered and the 1px ring fills half of them, which
             // gives the snipped corners.
@@ -392,7 +392,7 @@ namespace Jalsafen
         }
 
         // A two-tone beveled command key with a black drop shadow.
-        bool BigAction(Rect r, string label, Color baseC, Color hiC, bool enabled)
+        bool BigAction(Rect r, string label, Color baseC, Color hiC, bool enabled = true)
         {
             bool on = enabled && r.Contains(mouse), down = on && GameInput.LMB;
             // The shadow is the full button size offset by (3, 5), drawn before the face.
@@ -520,7 +520,7 @@ namespace Jalsafen
                 // An occupied slot is active when its cosmetic is being located. An empty slot is
                 // active when it is the slot filter.
                 bool active = (profileCosmetic != null && inventoryCosmeticId == profileCosmetic.id) || (profileCosmetic == null && inventoryCosmeticSlot == pSlot);
-                SkinCell(r, pSlot, profileCosmetic, player, active, equippedSlotFrame: true, detailedEquipment: true, 1f);
+                SkinCell(r, pSlot, profileCosmetic, player, active, equip: true, usable: true, 1f);
                 PixelFont.Draw(r.center.x, r.yMax + 9f, Loc.Upper(PassSlotName(pSlot)), 1.6f, hover || active ? IC.text : IC.label, true, true, true);
                 if (!hover || !InventoryAppearanceInput || !battlePass.Available) continue;
                 // Right-click or a long press removes the worn cosmetic and is checked before the

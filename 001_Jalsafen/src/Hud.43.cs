@@ -180,7 +180,7 @@ public partial class Hud : MonoBehaviour {
     /// <summary>
     /// The key joins title and subtitle, so identical banners share a key in the queue.
     /// </summary>
-    public static void ProgressBanner(string title,string sub,Color color,string group=null){QueueNotice10("progress:"+title+"\n"+sub,title,sub,color,50,ToastLife,group,-1,-1);}
+    public static void ProgressBanner(string title,string sub,Color color,string group=null,string sound=null){QueueNotice10("progress:"+title+"\n"+sub,title,sub,color,50,ToastLife,group,-1,-1,0,sound);}
     bool NoticeCine10{get{
         if(Game.Trial||!Show12(HudPart12.Events)||Onboarding.Cines.Count==0)return false;
         float age=Time.unscaledTime-Onboarding.Cines.Peek().at;

@@ -405,7 +405,7 @@ namespace Jalsafen
             return true;
         }
 
-        bool DrawNpcConversationClose(Rect hit, float unit)
+        bool DrawNpcConversationClose(Rect hit, float unit = 1f)
         {
             bool hover = hit.Contains(mouse);
             float buttonSize = Mathf.Min(hit.width, 40f * unit);
@@ -528,7 +528,7 @@ namespace Jalsafen
                 strip.height / whole.height * uv.height), true);
         }
 
-        void DrawNpcConversationFrame(Rect rect, Color fill, bool ivory, float unit, bool main)
+        void DrawNpcConversationFrame(Rect rect, Color fill, bool ivory = false, float unit = 1f, bool main = false)
         {
             float cut = (main ? 10 : 7) * unit;
             NpcConversationCutFill(rect, fill, cut);

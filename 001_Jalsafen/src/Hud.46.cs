@@ -522,16 +522,16 @@ namespace Jalsafen
                 float finality = justDone ? Mathf.Clamp01(1f - popElapsed / 1.2f) : 0f;
                 if (!chest)
                 {
-                    ix = ObChip(ix, trackTop, "+" + xp + " XP", Art.Hex("b48cff"), diamond: false, swept: finality) + 6;
-                    ix = ObChip(ix, trackTop, "+" + gold, Art.Hex("ffd34a"), diamond: true, swept: finality) + 6;
+                    ix = ObChip(ix, trackTop, "+" + xp + " XP", Art.Hex("b48cff"), coin: false, glow: finality) + 6;
+                    ix = ObChip(ix, trackTop, "+" + gold, Art.Hex("ffd34a"), coin: true, glow: finality) + 6;
                 }
                 else
                 {
                     ix = ObChip(ix, trackTop,
                         Onboarding.ChestRarity[ch] == Rarity.Legendary ? "LEGENDARY ITEM"
                         : Onboarding.ChestRarity[ch] == Rarity.Rare ? "RARE ITEM" : "MAGIC ITEM", rarityColor,
-                        diamond: false, swept: .3f + .3f * Mathf.Sin(now * 4f)) + 6;
-                    ix = ObChip(ix, trackTop, "+ GOLD", Art.Hex("ffd34a"), diamond: true, swept: 0f) + 6;
+                        coin: false, glow: .3f + .3f * Mathf.Sin(now * 4f)) + 6;
+                    ix = ObChip(ix, trackTop, "+ GOLD", Art.Hex("ffd34a"), coin: true, glow: 0f) + 6;
                 }
                 // Sparkle toasts anchor just right of the reward label.
                 obAnchor = new Vector2(kx + 60, trackTop + 10);

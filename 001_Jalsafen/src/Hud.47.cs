@@ -334,7 +334,7 @@ namespace Jalsafen
             return x + w;
         }
 
-        private void ObDiamond(Vector2 c, float r, Color col, bool filled, float unit)
+        private void ObDiamond(Vector2 c, float r, Color col, bool filled = true, float unit = 1f)
         {
             // Radius is rounded before use so the cache key and the draw offset agree on the same
             // integer size.

@@ -380,7 +380,7 @@ namespace Jalsafen
 
         // One tap on a card. Lower rarities sell at once; a rare needs a second tap on the
         // same item within the window; legendary and above asks in a dialog.
-        bool SellByHand(Player p, Item it, ref Item armedItem, ref float armedAt, float window)
+        bool SellByHand(Player p, Item it, ref Item armedItem, ref float armedAt, float window = 3f)
         {
             // A legendary or higher item opens the confirmation dialog instead of selling. Any
             // armed rare is cleared.

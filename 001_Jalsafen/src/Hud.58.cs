@@ -74,7 +74,7 @@ namespace Jalsafen
                     Rect nameRect = new Rect(portrait.xMax + 8f, r.center.y - UxSdSep, name, 24f);
                     Rect badgeRect = new Rect(nameRect.xMax + 8f, r.center.y - UxSdSep, label, 24f);
                     SocialText01(nameRect, leader, badge, SocialArt02.Ivory, true,
-                        align: TextAnchor.MiddleLeft);
+                        alignment: TextAnchor.MiddleLeft);
                     DrawSocialPartyLeaderBadge03(badgeRect);
                     return;
                 }
@@ -102,7 +102,7 @@ namespace Jalsafen
                 titleRect.width - glyph - 6f, 44f);
             int count = st.members?.Length ?? 0;
             SocialText01(textRect, Loc.Upper(Loc.T("Group")) + " " + count + " / 4",
-                title, SocialArt02.Ivory, true, align: TextAnchor.MiddleLeft);
+                title, SocialArt02.Ivory, true, alignment: TextAnchor.MiddleLeft);
             if (PartyButton04(intent, SocialIntentName02(st.party.intent), null,
                 socialIntent01, lead && !CoreSocial.Busy, 16f, 20f, "header"))
             {
@@ -133,7 +133,7 @@ namespace Jalsafen
                 float s = Mathf.Min(104f, body.height * 0.55f);
                 SocialArt02.Icon(new Rect(body.center.x - s * 0.5f, body.y + 4f, s, s), "party-invite", Color.white);
                 SocialText01(new Rect(body.x + UxPauseSessionTitle, body.yMax - 58f, body.width - 36f, MobileTouch),
-                    "Choose companions for your next adventure.", UxPauseSessionTitle, SocialArt02.Ivory, false, align: TextAnchor.MiddleCenter);
+                    "Choose companions for your next adventure.", UxPauseSessionTitle, SocialArt02.Ivory, false, alignment: TextAnchor.MiddleCenter);
                 if (PartyButton04(new Rect(SocialFooter02.center.x - 112f, SocialFooter02.y, 224f, 44f),
                     "Invite friends", "friend", true, CoreSocial.Ready && CoreSocial.Available)) SocialRoute02(0);
                 return;
@@ -210,10 +210,10 @@ namespace Jalsafen
                 SocialDrawPortrait02(member, p, true);
                 float tx = p.xMax + 4f, w = inner.xMax - tx - 2f;
                 Rect(new Rect(tx - 2f, inner.y, w + 4f, inner.height), new Color(.020f, .030f, .055f, .72f));
-                SocialText01(new Rect(tx, r.y + 4f, w, 21f), SocialDisplayName01(member), 14f, SocialArt02.Ivory, true, align: TextAnchor.MiddleLeft);
-                SocialText01(new Rect(tx, r.y + 25f, w, 19f), Loc.T("LV ") + member.level, 13f, SocialArt02.Muted, true, align: TextAnchor.MiddleLeft);
+                SocialText01(new Rect(tx, r.y + 4f, w, 21f), SocialDisplayName01(member), 14f, SocialArt02.Ivory, true, alignment: TextAnchor.MiddleLeft);
+                SocialText01(new Rect(tx, r.y + 25f, w, 19f), Loc.T("LV ") + member.level, 13f, SocialArt02.Muted, true, alignment: TextAnchor.MiddleLeft);
                 SocialText01(new Rect(tx, r.y + 44f, w, 22f), Loc.T("Power") + " " + SocialPartyPower03(member),
-                    13f, SocialArt02.Gold, true, align: TextAnchor.MiddleLeft);
+                    13f, SocialArt02.Gold, true, alignment: TextAnchor.MiddleLeft);
                 if (lead) SocialArt02.Icon(new Rect(p.x, p.y, UxPauseSessionTitle, UxPauseSessionTitle), "vip", SocialArt02.Gold);
             }
             else
@@ -226,14 +226,14 @@ namespace Jalsafen
                 float power = Mathf.Min(70f, meta.width * NpcPromptDotStep);
                 float textWidth = meta.width - power - 8f;
                 SocialText01(new Rect(meta.x + 5f, meta.y + 1f, textWidth, 23f), SocialDisplayName01(member),
-                    UxPauseSessionTitle, SocialArt02.Ivory, true, align: TextAnchor.MiddleLeft);
+                    UxPauseSessionTitle, SocialArt02.Ivory, true, alignment: TextAnchor.MiddleLeft);
                 SocialText01(new Rect(meta.x + 5f, meta.y + 25f, textWidth, 19f),
                     Loc.T(((PlayerClass)Mathf.Clamp(member.classId, 0, 5)).ToString()) + " · " + Loc.T("LV ")
-                    + member.level, 13f, SocialArt02.Muted, true, align: TextAnchor.MiddleLeft);
+                    + member.level, 13f, SocialArt02.Muted, true, alignment: TextAnchor.MiddleLeft);
                 SocialText01(new Rect(meta.xMax - power, meta.y + 1f, power - 4f, UxPauseSessionTitle), "Power",
-                    13f, SocialArt02.Violet, false, align: TextAnchor.MiddleRight);
+                    13f, SocialArt02.Violet, false, alignment: TextAnchor.MiddleRight);
                 SocialText01(new Rect(meta.xMax - power, meta.y + UxPauseSessionTitle, power - 4f, 27f),
-                    SocialPartyPower03(member), 19f, SocialArt02.Ivory, true, align: TextAnchor.MiddleRight);
+                    SocialPartyPower03(member), 19f, SocialArt02.Ivory, true, alignment: TextAnchor.MiddleRight);
                 if (lead) DrawSocialPartyLeaderBadge03(new Rect(inner.xMax - 78f, inner.y + 2f, 76f, 23f));
             }
             if (lead) Frame(new Rect(r.x + 1f, r.y + 1f, r.width - 2f, r.height - 2f),
@@ -254,7 +254,7 @@ namespace Jalsafen
             SocialArt02.Icon(new Rect(r.x + 3f, r.y + 2f, 19f, r.height - 4f), "vip", SocialArt02.Gold);
             Rect text = new Rect(r.x + 25f, r.y + 1f, r.width - 28f, r.height - 2f);
             SocialText01(text, "Leader", 13f, SocialArt02.Gold, false,
-                align: TextAnchor.MiddleLeft);
+                alignment: TextAnchor.MiddleLeft);
             PartyChromeProbe04("leader-badge", r, text, Loc.T("Leader"), 13f, TextAnchor.MiddleLeft);
         }
         private void DrawSocialPartyVacancy02(Rect r, bool compact)
@@ -263,7 +263,7 @@ namespace Jalsafen
             float icon = compact ? 26f : 38f;
             SocialArt02.Icon(new Rect(r.center.x - icon * 0.5f, r.y + (compact ? 2f : 10f), icon, icon), "party-invite", SocialArt02.Muted);
             SocialText01(new Rect(r.x + 4f, r.yMax - (compact ? 30f : 37f), r.width - 8f, compact ? 28f : 34f),
-                "Invite", compact ? 14f : 17f, SocialArt02.Ivory, false, align: TextAnchor.MiddleCenter);
+                "Invite", compact ? 14f : 17f, SocialArt02.Ivory, false, alignment: TextAnchor.MiddleCenter);
             if (SocialCardHit02(r)) SocialRoute02(0);
         }
         private bool SocialCardHit02(Rect r)

@@ -393,7 +393,7 @@ public partial class Hud : MonoBehaviour {
             float numberH = StreamEntryHeight01(number, VipGlyphSize07, badge, true);
             // This number is drawn inside its badge. Vertically centre its
             // actual line box rather than the badge's full layout height.
-            StreamEntryText01(new Rect(x, y + (UxHdAccount - numberH) / 2f, badge, numberH), number, VipGlyphSize07, StreamEntryInk01, "step-number", pixel: true, anchor: TextAnchor.UpperCenter);
+            StreamEntryText01(new Rect(x, y + (UxHdAccount - numberH) / 2f, badge, numberH), number, VipGlyphSize07, StreamEntryInk01, "step-number", pixel: true, align: TextAnchor.UpperCenter);
             float textX = x + badge + 6f, textW = columnWidth - badge - UxSdSep;
             int titleSize = dense ? 22 : 28, bodySize = dense ? 12 : 13;
             float titleH = StreamEntryHeight01(StreamEntryStepTitles01[i], titleSize, textW, true);
@@ -448,7 +448,7 @@ public partial class Hud : MonoBehaviour {
         DrawStreamEntryMobileBonuses01(bonuses, dense);
         if (StreamEntryButton01(close, "X", "close", false, true, true)) CloseStreamEntry01();
 
-        var twitch = StreamEntryAccount01(false), kick = StreamEntryAccount01(true);
+        var twitch = StreamEntryAccount01(false); var kick = StreamEntryAccount01(true);
         DrawStreamEntryMobileProvider01(new Rect(content.x, content.y, providerW, providerH), twitch, false, dense);
         DrawStreamEntryMobileProvider01(new Rect(tallMobile ? content.x : content.x + providerW + gap, tallMobile ? content.y + providerH + gap : content.y, providerW, providerH), kick, true, dense);
         DrawStreamEntryMobileSteps01(new Rect(content.x, content.y + availableProviderH + gap, content.width, stepsH), dense, tallMobile);
@@ -513,7 +513,7 @@ public partial class Hud : MonoBehaviour {
     // Savings are calculated from catalogue prices rather than copied into
     // the UI, so a price change cannot leave a stale percentage on screen.
     static VipPlanOffer GetVipPlanOffer(int index) {
-        var selected = StripeVipProduct(index), baseline = StripeVipProduct(0);
+        var selected = StripeVipProduct(index); var baseline = StripeVipProduct(0);
         int savings = 0;
         // Savings need both the selected plan and the monthly baseline enabled with positive
         // prices. The monthly plan itself shows none.

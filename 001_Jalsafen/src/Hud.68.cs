@@ -302,7 +302,7 @@ namespace Jalsafen
             VipText(new Rect(r.x + w + 8, r.y + (compact ? (r.height < 26 ? 8 : 11) : 13), r.width - w - 8, compact ? 16 : 18), Loc.Raw(suffix), unit, VMuted, false, TextAnchor.MiddleLeft, false);
         }
 
-        private void VipBuyButton(Rect r, string kind, string label, bool toGift, bool enabled)
+        private void VipBuyButton(Rect r, string kind, string label, bool toGift, bool enabled = true)
         {
             bool ready = StoreCatalog.Data is { open: true };
             bool needsLogin = enabled && VipStoreAllowed && !VipSignedIn;

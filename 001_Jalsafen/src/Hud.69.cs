@@ -260,7 +260,7 @@ namespace Jalsafen {
 			GUI.DrawTexture(new R(originX, originY, cell * 12, cell * 12), tex);
 		}
 
-		private void VipAuraStage(Rect drawRect, float goldMix, bool animated) {
+		private void VipAuraStage(Rect drawRect, float goldMix, bool animated = true) {
 			if (!vipAuraStage03) vipAuraStage03 = gameObject.AddComponent<VipAuraPreviewStage03>();
 			vipAuraStage03.Request(Mathf.CeilToInt(drawRect.width * ui), Mathf.CeilToInt(drawRect.height * ui), goldMix, animated);
 			// Thumbnails come in three tiers picked from goldMix: below 0.1 is tier 0, below 0.9

@@ -23,10 +23,10 @@ public partial class Hud : MonoBehaviour {
                 // Name fallback order: character name, then account name if signed in, then the
                 // class title.
                 string who = !string.IsNullOrEmpty(Online.CharName) ? Online.CharName : (spoke ? Online.UserName : p.kit.Title);
-                Rect plate = DrawHeroPlate(at, who, p.level, p.cls, frac: 1f, rank: OwnHeroPlateRank(),
+                Rect plate = DrawHeroPlate(at, who, p.level, p.cls, alpha: 1f, rank: OwnHeroPlateRank(),
                     living: true, vip: Entitlements.Vip, hasBadge: spoke);
                 string live = TwitchLink.LiveChannel(Online.SignedIn ? Online.UserName : "");
-                if (live != null) LiveBadge(at.x, plate.y - 3f, live, 1f, 1.8f, alignRight: false, site: TwitchLink.LiveSite(Online.UserName));
+                if (live != null) LiveBadge(at.x, plate.y - 3f, live, 1f, 1.8f, site: TwitchLink.LiveSite(Online.UserName));
             }
             if (Waykeeper.I) NpcPlate(p, Waykeeper.I.transform.position + Vector3.up * 3.6f, "ILSA", "TRAVEL", Art.Hex("8ff3ff"));
             if (Curio.I) NpcPlate(p, Curio.I.transform.position + Vector3.up * 3.2f, "ORRIN", "GAMBLE · REFORGE", Art.Hex("ffd27a"));

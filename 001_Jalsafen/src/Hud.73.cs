@@ -156,7 +156,7 @@ namespace Jalsafen
             return enabled && VipClick(r);
         }
 
-        private void VipMobileBuy07(Rect r, string kind, string label, bool toGift, bool enabled)
+        private void VipMobileBuy07(Rect r, string kind, string label, bool toGift, bool enabled = true)
         {
             bool productList = StoreCatalog.Data != null && StoreCatalog.Data.open;
             bool openAccount = enabled && VipStoreAllowed && !VipSignedIn;

@@ -294,7 +294,7 @@ namespace Jalsafen
 				var listRect = UxDraw.Snap(UnityEngine.Rect.MinMaxRect(body.x, body.y,
 					rewardRect.x - gap, body.yMax));
 				UxActCalendar(listRect, compact, false);
-				UxActRewardCard(p, rewardRect, compact, false, calendarPage: true);
+				UxActRewardCard(p, rewardRect, compact, false, header: true);
 				actMobileList = listRect;
 				actMobileRewardPanel = rewardRect;
 				actMobileTrack = actMobileTrackFill = default(Rect);
@@ -455,7 +455,7 @@ namespace Jalsafen
 				// Drawing is not limited by the hitbox array; a page larger than the array draws
 				// cards that have no stored rect.
 				if (i < actMobileMissions.Length) actMobileMissions[i] = rect;
-				UxActMissionCard(rect, mission, featureFirst: false);
+				UxActMissionCard(rect, mission, desk: false);
 			}
 			return pages;
 		}

@@ -74,10 +74,10 @@ public partial class Hud : MonoBehaviour {
     // to the bar.
     string title = Activities.MissionNames[id], count = UxActCount(value, target); float progress = (float)value/target;
     if (desk) { Rect claimStrip = new Rect(r.x+16, r.yMax-16-UxHdAccount, r.width-32, UxHdAccount), meter = new Rect(r.x+16, claimStrip.y-UxSdSep-20, r.width-32, 20);
-      float art = Mathf.Min(meter.y-10-(r.y+16), UxCdFeatureTilesH); Rect icon = new Rect(r.x+16, r.y+16, art, art);
-      ActivitiesMissionArt.Draw(icon, id, false);
-      UxActivitiesParts.Lines(UnityEngine.Rect.MinMaxRect(icon.xMax+10, r.y+16-2, r.xMax-16, icon.yMax+2), title, 18, UxTokens.Ivory, TextAnchor.UpperLeft, 3, true, 16);
-      float cw = Mathf.Ceil(UxFont.Width(count, 17, true))+4; UxFont.Text(new Rect(meter.xMax-cw, meter.y, cw, meter.height), Loc.Raw(count), 17, UxTokens.Ivory, TextAnchor.MiddleRight, true, 16); UxDraw.ProgressBar(new Rect(meter.x, meter.center.y-6, meter.width-cw-10, 12), progress, null, 13);
+      float art = Mathf.Min(meter.y-10-(r.y+16), UxCdFeatureTilesH); Rect deskIcon = new Rect(r.x+16, r.y+16, art, art);
+      ActivitiesMissionArt.Draw(deskIcon, id, false);
+      UxActivitiesParts.Lines(UnityEngine.Rect.MinMaxRect(deskIcon.xMax+10, r.y+16-2, r.xMax-16, deskIcon.yMax+2), title, 18, UxTokens.Ivory, TextAnchor.UpperLeft, 3, true, 16);
+      float deskCw = Mathf.Ceil(UxFont.Width(count, 17, true))+4; UxFont.Text(new Rect(meter.xMax-deskCw, meter.y, deskCw, meter.height), Loc.Raw(count), 17, UxTokens.Ivory, TextAnchor.MiddleRight, true, 16); UxDraw.ProgressBar(new Rect(meter.x, meter.center.y-6, meter.width-deskCw-10, 12), progress, null, 13);
       if (done) UxActivitiesParts.Badge(claimStrip, "COMPLETED", 2, 16);
       else UxActivitiesParts.PointsChip(new Rect(claimStrip.center.x-40, claimStrip.y, 80, claimStrip.height), "+20", 18); return; }
     // Cards at least UxCdFeatureTilesH tall use the stacked cell layout with the icon at the top;
@@ -105,7 +105,7 @@ public partial class Hud : MonoBehaviour {
     // Outside a reveal, the calendar names the selected day; the points track names the milestone,
     // for example selection 3 gives 60 points.
     return actCalendar ? Loc.T("DAY") + " " + actSelected : Loc.T("REWARD OF") + " " + (actSelected*20) + " " + Loc.T("POINTS"); }
-  void UxActRewardCard(Player p, Rect r, bool compact, bool desk, bool header) {
+  void UxActRewardCard(Player p, Rect r, bool compact, bool desk, bool header = false) {
     UxDraw.Card(r, false, uxActBracket);
     float pad = desk ? 16 : compact ? 6 : 9, x = r.x + pad, width = r.width - pad*2, y = r.y + pad;
     int titleSize = desk ? 16 : 13;

@@ -386,7 +386,7 @@ namespace Jalsafen
             Frame(new Rect(win.x - 3, win.y - 3, win.width + 6, win.height + 6), reg.color, 2);
             if (CloseX(win)) { depthsClosed = true; return true; }
             DrawSigil(World.Map, win.x + 50, win.y + 60, 4);
-            FancyText(win.x + 96, win.y + 18, WorldGen.DepthsName.ToUpperInvariant(), 2.4f, reg.color);
+            FancyText(win.x + 96, win.y + 18, WorldGen.DepthsName.ToUpperInvariant(), 2.4f, reg.color, false);
             Text(new Rect(win.x + 96, win.y + 44, win.width - 110, 20), atGate ? ("Lv " + WorldGen.DepthsLevel + "-" + (WorldGen.DepthsLevel + 2) + "  ·  " + (hasRoutes ? "Two new routes and a Warden vault" : "halls, elites and a Warden")) : (WorldGen.WardenSlain ? "The Warden is slain." : "The way back to the surface."), 14, Art.Hex("c8c0b0"));
             if (hasRoutes) Text(new Rect(win.x + 96, win.y + 67, win.width - 110, 20), offersPvp ? "PvP · Party allies are protected" : "Follow the marked paths to the vault", 15, offersPvp ? Art.Hex("ffae94") : Art.Hex("e8c88a"));
             if (requiresOptIn) Text(new Rect(win.x + 96, win.y + 89, win.width - 110, 20), "Defeat can drop eligible bag items.", 14, Art.Hex("ffae94"));

@@ -380,7 +380,7 @@ namespace Jalsafen {
             }
             uxDcClosing = true;
             uxDcCloseAt = Time.unscaledTime;
-            ConsumeInput();
+            Class03ConsumeInput();
             Sfx.Play("ui", 0.5f, 0.08f);
         }
 

@@ -117,7 +117,7 @@ public partial class Hud : MonoBehaviour {
 				float pk; if (!chipPeak.TryGetValue(ch.key, out pk) || ch.t > pk + 0.05f) pk = ch.t;
 				chipPeak[ch.key] = pk;
 				float innerW = UxOvChipWidth(ch, S, TouchControls.Active);
-				var cell = UxDraw.Snap(new Rect(gx, py, innerW, S)), r = new Rect(cell.x, cell.y, S, S);
+				var cell = UxDraw.Snap(new Rect(gx, py, innerW, S)); var r = new Rect(cell.x, cell.y, S, S);
 				bool flash = ch.t < 3f && Mathf.Repeat(Time.unscaledTime * 4f, 1f) < .35f;
 				var gc = UxGhLegacy(ch.c);
 				UxOverlayParts.Strip(cell, ch.bad ? UxTokens.Danger : UxTokens.Steel);

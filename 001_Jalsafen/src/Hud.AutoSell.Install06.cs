@@ -223,8 +223,8 @@ public partial class Hud {
 			Rect sub=new Rect(rc2.x,rc2.y+rh*.57f-10f*z,rc2.width,20f*z);
 			if(never){
 				Text(sub,"never sold",j(14f),Art.Hex("ff8ab0"),TextAnchor.MiddleCenter,true);
-				float tx=rc2.center.x,by=rc2.yMax-18*z;
-				Frame(new Rect(tx-6*z,by-13*z,12*z,9*z),Hud.IC.label,2f*z);Rect(new Rect(tx-9*z,by-6*z,18*z,12*z),Hud.IC.label);Rect(new Rect(tx-1*z,by-2*z,2*z,4*z),Hud.IC.shade);
+				float tx=rc2.center.x,lockY=rc2.yMax-18*z;
+				Frame(new Rect(tx-6*z,lockY-13*z,12*z,9*z),Hud.IC.label,2f*z);Rect(new Rect(tx-9*z,lockY-6*z,18*z,12*z),Hud.IC.label);Rect(new Rect(tx-1*z,lockY-2*z,2*z,4*z),Hud.IC.shade);
 			}else{
 				Text(sub,on?"sold":"kept",j(14f),on?Art.Hex("ffe08a"):Hud.IC.dim,TextAnchor.MiddleCenter,true);
 				AutoCheck(new Rect(rc2.center.x-14*z,rc2.yMax-36*z,28*z,28*z),on,rc,hr);

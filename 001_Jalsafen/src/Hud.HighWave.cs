@@ -413,7 +413,7 @@ namespace Jalsafen
             string line = (string.IsNullOrEmpty(title) ? "" : title + "  ·  ")
                           + (mine ? "you enter " : "has entered ") + World.MapName;
             // A stable key per map, player and rank.
-            QueueNotice("arrival:" + World.Map + ":" + name + ":" + rank,
+            QueueNotice10("arrival:" + World.Map + ":" + name + ":" + rank,
                         head, line, col, 20, ToastLife, null, (int)World.Map, -1, 15d,
                         rank == 1 ? "legendary" : "ui", rank == 1 ? 0.6f : 0.5f);
         }
@@ -500,7 +500,7 @@ namespace Jalsafen
             // applied to the position by hand here. Its scale passes separately as m00, at least
             // 1, so it is never scaled twice.
             Vector3 sp = m.MultiplyPoint3x4(new Vector3(at.x, at.y, 0f));
-            DrawChatBubble(new Vector2(sp.x, sp.y), text, alpha, SafeFrame.Frame, TouchControls.Active, Mathf.Max(1f, Mathf.Abs(m.m00)), Matrix4x4.identity);
+            DrawChatBubble09(new Vector2(sp.x, sp.y), text, alpha, SafeFrame.Frame, TouchControls.Active, Mathf.Max(1f, Mathf.Abs(m.m00)), Matrix4x4.identity);
         }
 
         void DrawRemotes(Player p)

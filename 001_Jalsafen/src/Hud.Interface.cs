@@ -23,7 +23,7 @@ namespace Jalsafen
         }
 
         // Awakened row with signed-out SIGN IN access. Input is owned by the mobile or desk caller.
-        void UxClassAwakenedRow(Rect row, int sel, bool guest, bool input, bool desk, float px)
+        void UxClassAwakenedRow(Rect row, int sel, bool guest, bool input, bool desk, float px = 2f)
         {
             bool held = Event.current.type == EventType.MouseDown && Event.current.button == 0;
             string storeLabel = UxClassAwakenedLabel(guest, out bool storeEnabled, out bool offersSignIn);
@@ -567,7 +567,7 @@ namespace Jalsafen
             GUI.DrawTexture(new Rect(b.x + 14, b.y + 16, UxCdBar, UxCdBar), Icon(a));
             Frame(new Rect(b.x + 12, b.y + 14, 60, 60), a.color, 2);
             style.wordWrap = false;
-            Text(new Rect(b.x + UxCdFeatureTilesH, b.y + 16, b.width - 96, 24), a.name, 20, Color.white, align: TextAnchor.UpperLeft);
+            Text(new Rect(b.x + UxCdFeatureTilesH, b.y + 16, b.width - 96, 24), a.name, 20, Color.white, a: TextAnchor.UpperLeft);
             string info = "KEY " + key + (cd > .3f ? "   CD " + UxFormat.Num(cd, "0.#") + "S" : "")
                 + (a.energyCost > 0 ? "   COST " + a.energyCost : "");
             // The key line is scaled down from 1.8 only when it would overflow the text column; it
@@ -575,12 +575,12 @@ namespace Jalsafen
             float ks = Mathf.Min(1.8f, 1.8f * (b.width - 96) / Mathf.Max(1, PixelFont.Width(info, 1.8f)));
             PixelFont.Draw(b.x + UxCdFeatureTilesH, b.y + 46, info, ks, Art.Hex("a09880"));
             style.wordWrap = true;
-            Text(new Rect(b.x + 14, b.y + UxCdFeatureTilesH, b.width - 28, dh + 4), desc, 15, Art.Hex("e0d8c8"), align: TextAnchor.UpperLeft);
+            Text(new Rect(b.x + 14, b.y + UxCdFeatureTilesH, b.width - 28, dh + 4), desc, 15, Art.Hex("e0d8c8"), a: TextAnchor.UpperLeft);
             if (ex != null)
             {
                 float sep = b.y + UxCdFeatureTilesH + dh + UxSdSep;
                 Rect(new Rect(b.x + 14, sep - 6, b.width - 28, 1), new Color(1f, .83f, .3f, .3f));
-                Text(new Rect(b.x + 14, sep, b.width - 28, eh + 4), ex, 14, Art.Hex("ffd34a"), align: TextAnchor.UpperLeft);
+                Text(new Rect(b.x + 14, sep, b.width - 28, eh + 4), ex, 14, Art.Hex("ffd34a"), a: TextAnchor.UpperLeft);
             }
             // The shared style is left with word wrap off, as it was set before the name was
             // drawn.

@@ -422,7 +422,7 @@ namespace Jalsafen
             DrawSigil(World.Map, r.x + 22f, r.y - 28f, 4.6f, 1f);
             FancyText(r.x + 52f, r.y - 46f, meta.title.ToUpperInvariant(), 2.6f, rc, false);
             Text(new Rect(r.x + 52f, r.y - 23f, r.width - 110f, 18f), meta.levels, 13, Art.Hex("b9c9d2"));
-            Text(new Rect(r.x, r.y - 42f, r.width, 24), "M: close", 13, Art.Hex("8a8070"), anchor: UnityEngine.TextAnchor.UpperRight);
+            Text(new Rect(r.x, r.y - 42f, r.width, 24), "M: close", 13, Art.Hex("8a8070"), a: UnityEngine.TextAnchor.UpperRight);
             // Full UV, so the whole baked map fills r and the dots use the whole-map mapping.
             Rect src = new Rect(0, 0, 1, 1);
             if (WorldGen.Minimap) GUI.DrawTextureWithTexCoords(r, WorldGen.Minimap, src);
@@ -437,14 +437,14 @@ namespace Jalsafen
                 int d = z.maxLvl - p.level;
                 // Relative difficulty: cyan fixed level / red / orange / cream / green / grey
                 Color rgb = z.minLvl == z.maxLvl ? Art.Hex("8ff3ff") : d >= 5 ? Art.Hex("ff4a3a") : d >= 3 ? Art.Hex("ffa04a") : d >= -3 ? Art.Hex("f0e8d8") : d >= -5 ? Art.Hex("7ae08a") : Art.Hex("8a8a8a");
-                Text(new Rect(lp.x - 120, lp.y - 12, 240, 20), z.name, 15, Color.white, anchor: UnityEngine.TextAnchor.MiddleCenter);
-                Text(new Rect(lp.x - 120, lp.y + 6, 240, 18), rng, 12, rgb, anchor: UnityEngine.TextAnchor.MiddleCenter);
+                Text(new Rect(lp.x - 120, lp.y - 12, 240, 20), z.name, 15, Color.white, a: UnityEngine.TextAnchor.MiddleCenter);
+                Text(new Rect(lp.x - 120, lp.y + 6, 240, 18), rng, 12, rgb, a: UnityEngine.TextAnchor.MiddleCenter);
             }
             DrawMapLegend(new Vector2(r.xMax + 28f, r.y), rc);
             // The safe-area name goes 24 px below its point so it does not overlap a zone label
             // there.
             Vector2 ma = WorldGen.WorldToMap(World.SafeCenter);
-            Text(new Rect(r.x + ma.x * r.width - 120, r.y + (1f - ma.y) * r.height + 24, 240, 20), World.SafeName, 15, Art.Hex("8ff3ff"), anchor: UnityEngine.TextAnchor.MiddleCenter);
+            Text(new Rect(r.x + ma.x * r.width - 120, r.y + (1f - ma.y) * r.height + 24, 240, 20), World.SafeName, 15, Art.Hex("8ff3ff"), a: UnityEngine.TextAnchor.MiddleCenter);
             DrawMapDots(p, r, src);
         }
 
@@ -471,7 +471,7 @@ namespace Jalsafen
             }
         }
 
-        void DrawSigil(MapId m, float cx, float cy, float px, float alpha, bool shimmer = true)
+        void DrawSigil(MapId m, float cx, float cy, float px, float alpha = 1f, bool shimmer = true)
         {
             // The region's shield crest, centred on (cx, cy).
             float s = px * 9f;

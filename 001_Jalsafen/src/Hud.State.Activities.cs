@@ -5,6 +5,7 @@ using UnityEngine;
 
 namespace Jalsafen
 {
+    // Hud state: the activities (daily chests, calendar, missions) screens.
     public partial class Hud : MonoBehaviour
     {
         static readonly Color ActGold=Art.Hex("ffd35a");

@@ -5,6 +5,7 @@ using UnityEngine;
 
 namespace Jalsafen
 {
+    // Hud state: chat and emotes.
     public partial class Hud : MonoBehaviour
     {
         const float EmoteLife=2.5f;

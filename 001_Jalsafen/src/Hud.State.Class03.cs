@@ -5,6 +5,7 @@ using UnityEngine;
 
 namespace Jalsafen
 {
+    // Hud state: class select, hero select and the account gate.
     public partial class Hud : MonoBehaviour
     {
         static readonly Color Class03Ink=Art.Hex("f4ead8");
@@ -81,7 +82,7 @@ namespace Jalsafen
         float class03PickedAt;
         float class03PrimaryHover;
         float class03Scale;
-        float csLastClick;
+        float csLastClick=-9f;
         float csRetry;
         float gateLayoutScale;
         float gateOpenT;
@@ -139,8 +140,9 @@ namespace Jalsafen
             new[]{"Two spells","Elements","Area control"},
             new[]{"Soul harvest","Lifesteal","Scythe sweeps"},
             new[]{"Ki momentum","Bursts","Close combat"}};
-        // Hero names: letters, digits and single spaces or underscores, 3 to 16 characters.
-        static readonly Regex Class03NamePattern=new Regex(@"^(?=.{3,16}$)[A-Za-z0-9]+(?:[ _][A-Za-z0-9]+)*$",RegexOptions.CultureInvariant);
+        // Hero names, as the classic create screen checks them: 2-16 characters, a letter first, then
+        // letters, digits, spaces, underscores or hyphens.
+        static readonly Regex Class03NamePattern=new Regex(@"^[A-Za-z][A-Za-z0-9 _-]{1,15}$",RegexOptions.CultureInvariant);
         const string SealText="This class is sealed. Reach level 50 with a hero on your account to break the seal.";
         // Class banners: cloth, lit cloth and emblem ink per class, and the 7-row pixel emblem.
         static readonly string[] ClassCloth={"2f6b3a","6b2a24","3b2a6b","6b4a1c","1d4a44","6b5a1c"};

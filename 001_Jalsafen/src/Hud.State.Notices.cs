@@ -5,6 +5,7 @@ using UnityEngine;
 
 namespace Jalsafen
 {
+    // Hud state: notices, banners and push settings.
     public partial class Hud : MonoBehaviour
     {
         ChatText09.Layout noticeSubLines10;
@@ -51,8 +52,8 @@ namespace Jalsafen
         static MapId? bannerRegion;
         static Player noticeOwner10;
         static bool noticeOwnerKnown10;
-        static float bannerT;
-        static float urgentBorn10;
+        static float bannerT=99f;
+        static float urgentBorn10=-100f;
         static string bannerGlyph16;
         static string bannerSub;
         static string bannerTitle;

@@ -5,6 +5,7 @@ using UnityEngine;
 
 namespace Jalsafen
 {
+    // Hud state: NPC prompts and talks, and the Pip speech bubbles.
     public partial class Hud : MonoBehaviour
     {
         const float NpcFadeInTime=0.22f;

@@ -5,6 +5,7 @@ using UnityEngine;
 
 namespace Jalsafen
 {
+    // Hud state: inventory, talents, leaderboards, map and the other classic panels, and shared glyphs.
     public partial class Hud : MonoBehaviour
     {
         const float ToastLife=3f;
@@ -179,7 +180,7 @@ namespace Jalsafen
         float tutorialPointerPlateWidth01;
         float tutorialPointerVipWidth01;
         float vitalArcGlow06;
-        float volume;
+        float volume=-1f;
         float wkScrollStart;
         float xpShimmer;
         int autoSpent;
@@ -197,8 +198,8 @@ namespace Jalsafen
         int settingsTab;
         int streakShown;
         int talentFocus;
-        int wkPage;
-        int wkSelected;
+        int wkPage=-1;
+        int wkSelected=-1;
         int xpBarLevel;
         long xpSeen;
         public bool invOpen;
@@ -222,10 +223,10 @@ namespace Jalsafen
         static float hurtK;
         static float lbNext;
         static float ultAt;
-        static int contractsEnabled29;
-        static int hudParts12;
+        static int contractsEnabled29=-1;
+        static int hudParts12=-1;
         static int lbBoard;
-        static int liveClicks;
+        static int liveClicks=-1;
         static int petPick;
         static string ultName;
         string inventoryCosmeticId;
@@ -325,15 +326,17 @@ namespace Jalsafen
         };
         // Class accents, indexed by PlayerClass.
         static readonly Color[] classAccent={Art.Hex("8fdc6a"),Art.Hex("ff7a5a"),Art.Hex("c48aff"),Art.Hex("ffb347"),Art.Hex("5ee6c8"),AwakenedFx.Ki};
-        // Element marks on the boss bar.
-        static readonly Color MarkFlame=Art.Hex("ff8a4a"), MarkFrost=Art.Hex("8ad8ff"), MarkStorm=Art.Hex("c8a0ff");
+        // 5x5 element watermarks on the gems: flame, frost and storm.
+        static readonly string[] MarkFlame={"..#..",".##..",".###.","#####",".###."};
+        static readonly string[] MarkFrost={"#.#.#",".###.","#####",".###.","#.#.#"};
+        static readonly string[] MarkStorm={"..##.",".##..","####.","..##.",".##.."};
         // Patch notes shown once per NotesVersion.
         static readonly string[] notes={"New: Awakened class, fighting with ki alone.","Season pass sets for every class.","Parties: loot rules, invitations and a shared chronicle.","Touch controls can be moved and resized from settings."};
         // The zone whose card is showing; zone cards now go through the notice queue.
         Zone zoneCard;
         // Loot labels sort nearest first, measured from labelFrom.
         int NearerDrop(LootDrop a,LootDrop b)=>(a.transform.position-labelFrom).sqrMagnitude.CompareTo((b.transform.position-labelFrom).sqrMagnitude);
-        readonly Dictionary<UxVipLinesKey,string[]> uxVipLines=new Dictionary<UxVipLinesKey,string[]>();
+        static readonly Dictionary<UxVipLinesKey,string[]> uxVipLines=new Dictionary<UxVipLinesKey,string[]>();
         string uxInviteShown;
     }
 }

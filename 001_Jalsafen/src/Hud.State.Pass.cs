@@ -5,6 +5,7 @@ using UnityEngine;
 
 namespace Jalsafen
 {
+    // Hud state: the battle pass and its mobile screens.
     public partial class Hud : MonoBehaviour
     {
         const float MobileTrackDivider=26f;

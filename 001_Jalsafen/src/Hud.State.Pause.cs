@@ -5,6 +5,7 @@ using UnityEngine;
 
 namespace Jalsafen
 {
+    // Hud state: the pause menu.
     public partial class Hud : MonoBehaviour
     {
         const float UxPauseSessionTile=44f;

@@ -5,6 +5,7 @@ using UnityEngine;
 
 namespace Jalsafen
 {
+    // Hud state: the region HUD (minimap, online count, onboarding).
     public partial class Hud : MonoBehaviour
     {
         GUIStyle regionHudLabel;

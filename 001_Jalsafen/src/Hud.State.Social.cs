@@ -5,6 +5,7 @@ using UnityEngine;
 
 namespace Jalsafen
 {
+    // Hud state: the social menu, party and chronicle screens.
     public partial class Hud : MonoBehaviour
     {
         static readonly Color SocialPaperInk02=Art.Hex("3a2a1e");

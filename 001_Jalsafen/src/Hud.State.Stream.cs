@@ -5,6 +5,7 @@ using UnityEngine;
 
 namespace Jalsafen
 {
+    // Hud state: stream entry and the stream totem.
     public partial class Hud : MonoBehaviour
     {
         static readonly Color StreamEntryGold01=Art.Hex("ffd34a");

@@ -5,6 +5,7 @@ using UnityEngine;
 
 namespace Jalsafen
 {
+    // Hud state: item tooltips (tip01) and first-time tips.
     public partial class Hud : MonoBehaviour
     {
         static readonly Color Tip01Gold=Art.Hex("ffd34a");

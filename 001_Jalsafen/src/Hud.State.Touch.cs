@@ -5,6 +5,7 @@ using UnityEngine;
 
 namespace Jalsafen
 {
+    // Hud state: touch controls, the touch layout editor and trials.
     public partial class Hud : MonoBehaviour
     {
         const int TouchJoystick26=TouchLayout26.Joystick;

@@ -5,6 +5,7 @@ using UnityEngine;
 
 namespace Jalsafen
 {
+    // Hud state: the UX pages (settings, journal, inventory, VIP desk, overlay, game HUD) and their tables.
     public partial class Hud : MonoBehaviour
     {
         const float UxActDeskH=720f;
@@ -22,15 +23,15 @@ namespace Jalsafen
         const float UxSdBar=64f;
         const float UxSdH=720f;
         const float UxSdSep=12f;
-        const float UxSdTextMin=96f;
+        const float UxSdTextMin=120f;
         const float UxSdW=1280f;
         const float UxStDeskH=470f;
         const float UxStDeskW=940f;
         const float UxTabsButtonH=52f;
-        const float UxTabsPrimaryY=560f;
-        const float UxTabsSecondaryY=624f;
-        const float UxTabsX1=1256f;
-        const float UxTabsY1=148f;
+        const float UxTabsPrimaryY=704f;
+        const float UxTabsSecondaryY=768f;
+        const float UxTabsX1=1456f;
+        const float UxTabsY1=836f;
         const int UxCdBar=56;
         Color uxDhudTipColor;
         Dictionary<char, Color> uxHeroGoogleInk;
@@ -192,8 +193,9 @@ namespace Jalsafen
         const string UxChatGroupField="uxchat-group";
         static readonly string[] UxHdRosterKeys={"roster","roster-list","roster-new"};
         static readonly string[] UxHdProfileKeys={"profile","profile-stats","profile-gear"};
-        static readonly string[] UxDcRewards={"Gold","Relic chest","Season XP"};
-        static readonly string[] UxDcRewardIcons={"coin","chest","star"};
+        // Discord rewards; row 0 shows the Echo pet itself instead of an icon.
+        static readonly string[] UxDcRewards={"Echo, an Elemental only linked heroes get (+XP)","The role of your strongest class","Your level role, and Top 10 if you get there","Your mythic drops and new Elementals in the Hall of Fame"};
+        static readonly string[] UxDcRewardIcons={"pip","combat","level","medal"};
         static readonly string[] UxDeskIcons={"crown","skull","gem","gift"};
         static readonly string[] UxDeskVipPerks={"+100% XP on every kill","Double Mythic drop chance","VIP aura and name plate","Priority in full worlds"};
         static readonly string[] UxDeskAwakenedPerks={"Play the Awakened class","Ki-powered skills and ultimate","Awakened cosmetics"};

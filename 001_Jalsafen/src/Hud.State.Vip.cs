@@ -5,6 +5,7 @@ using UnityEngine;
 
 namespace Jalsafen
 {
+    // Hud state: VIP store, aura news and VIP pages, and their glyph tables.
     public partial class Hud : MonoBehaviour
     {
         const float VipPlanDesktopHeight=720f;
@@ -214,8 +215,9 @@ namespace Jalsafen
         static readonly float[] UxVtAuraNodes={0f,.05f,.25f,.5f,1f};
         static readonly string[] UxVtGiftSteps={"Find a friend","Pay","Sent"};
         static readonly string[] UxTabsGiftSteps={"Find","Pay","Sent"};
-        const string UxVtLeadDays="Every VIP day counts toward the Soulreaper.";
-        const string UxVtLeadForever="The Soulreaper is yours forever.";
+        // Lead lines, longest first; the first that fits is drawn.
+        static readonly string[] UxVtLeadDays={"Every VIP day counts toward the Soulreaper.","Every day counts toward the Soulreaper."};
+        static readonly string[] UxVtLeadForever={"The Soulreaper is yours forever.","Soulreaper: yours forever."};
         static readonly string[] UxVtTermsRenew={"Your VIP renews every month until you cancel. Cancel anytime in the store.","Renews monthly. Cancel anytime."};
         static readonly string[] UxVtTermsCancelled={"Your subscription is cancelled. VIP stays active until the end of the paid period.","Cancelled. VIP runs to the end of the period."};
         // Aura news art: source rects in the news atlas (pixels) and the matching copy.

@@ -263,7 +263,7 @@ namespace Jalsafen {
             VipPlanText(cadence, VipPlanCycles[index],
                 compact ? 10 : 12, 9, false, priceColor);
         }
-        bool VipPlanButton(Rect hit, string title, bool primary, bool enabled) {
+        bool VipPlanButton(Rect hit, string title, bool primary, bool enabled = true) {
             enabled = enabled && GUI.enabled && !VipBusy; bool hot = enabled && VipPointVisible(hit);
             string skin = primary ? "button-primary" : "button-secondary";
             if (!enabled) skin += ".disabled"; else if (hot) skin += GameInput.LMB ? ".pressed" : ".hover";

@@ -251,7 +251,7 @@ namespace Jalsafen
             if(Ghosts.Active)return;
             floats.Add(new FloatText{pos=pos,text=text,color=c,life=0.9f,scale=scale,drift=new Vector2(0,-26),crit=true});
         }
-        public static void Float(Vector3 pos,string text,Color c,float scale)
+        public static void Float(Vector3 pos,string text,Color c,float scale=1f)
         {
             if(Ghosts.Active)return;
             floats.Add(new FloatText{pos=pos,text=text,color=c,life=1.4f,scale=scale,drift=new Vector2(0,-40)});

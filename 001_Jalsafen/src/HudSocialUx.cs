@@ -462,7 +462,7 @@ namespace Jalsafen
             return 0;
         }
 
-        bool UxSocButton(Rect r, string label, UxDraw.Kind kind, bool enabled, Color? tone = null)
+        bool UxSocButton(Rect r, string label, UxDraw.Kind kind, bool enabled = true, Color? tone = null)
         {
             Rect hit = UxMetrics.Hit(r);
             UxSocialParts.Button(r, label, kind, UxSocState(hit, enabled), uxSocM.LabelPx, tone);
@@ -539,7 +539,7 @@ namespace Jalsafen
 
         // ---------------------------------------------------------------- pieces
 
-        void UxSocPortrait(SocialProfile person, string name, Rect r, bool bust)
+        void UxSocPortrait(SocialProfile person, string name, Rect r, bool bust = true)
         {
             Texture portrait = person != null ? SocialPortrait02(person, r, bust) : null;
             if (portrait)

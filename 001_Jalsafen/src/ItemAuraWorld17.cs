@@ -205,8 +205,8 @@ namespace Jalsafen
                 case Slot.Offhand: return g.offhandItem;
                 case Slot.Helm: return g.helmItem;
                 case Slot.Chest: return g.chestItem;
-                case Slot.Hands: return g.handsItem;
-                case Slot.Feet: return g.feetItem;
+                case Slot.Gloves: return g.handsItem;
+                case Slot.Boots: return g.feetItem;
                 default: return null;
             }
         }

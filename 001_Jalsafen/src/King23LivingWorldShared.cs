@@ -343,7 +343,13 @@ namespace Jalsafen
         UnclaimedHand,
         CinderFinch,
         Unmasked,
-        Lanternbearer
+        Lanternbearer,
+        // Small hop kinds named by the Hop attack (Enemy.40.cs) and the depths roster (Spawner.cs);
+        // appended so that no stored kind number moves.
+        Chicken,
+        Mushroom,
+        Skeleton,
+        Bat
     }
 
     /// <summary>

@@ -504,12 +504,12 @@ namespace Jalsafen
             }
             if (code == 3)
             {
-                // A recovery entered straight from a windup first returns
-                // briefly toward travel.
+                // A recovery entered straight from a windup first passes
+                // briefly through the contact pose (the strike finishing), as creature rigs do.
                 float ret = recoveryFromWindup ? .1f : 0;
-                // With ret 0.1, elapsed 0.05 is ReturnToTravel at progress 0.5. At elapsed 0.6
+                // With ret 0.1, elapsed 0.05 is Contact at progress 0.5. At elapsed 0.6
                 // with recoverySeconds 1.1 it is Recovery at (0.6 - 0.1) / 1.0 = 0.5.
-                LastPhase = elapsed < ret ? MobMotionPhase.ReturnToTravel : MobMotionPhase.Recovery;
+                LastPhase = elapsed < ret ? MobMotionPhase.Contact : MobMotionPhase.Recovery;
                 phaseProgress = elapsed < ret ? elapsed / Mathf.Max(.01f, ret)
                     : Mathf.Clamp01((elapsed - ret) / Mathf.Max(.05f, recoverySeconds - ret));
                 return;

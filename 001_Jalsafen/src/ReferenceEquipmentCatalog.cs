@@ -3091,7 +3091,7 @@ namespace Jalsafen
             PlayerClass cls, Slot slot, ReferenceEquipmentQuality quality, string part = null)
         {
             // Base items have no quality part and return null, as do slots outside the switch.
-            if (quality == ReferenceEquipmentQuality.Base) return null;
+            if (quality == ReferenceEquipmentQuality.Common) return null;
             string tier = QualityName(quality);
             // Per-part overrides are checked before the generic identity. This lets a single part
             // point to a re-authored model while the rest of the tier keeps the shared keys.
@@ -3179,7 +3179,7 @@ namespace Jalsafen
         {
             // A missing table row is not an error here, and it yields identity. Only a row that
             // exists but is too short is treated as corrupt.
-            if (!spec.Present || spec.Quality == ReferenceEquipmentQuality.Base
+            if (!spec.Present || spec.Quality == ReferenceEquipmentQuality.Common
                 || !qualityFamilyFits.TryGetValue(ClassKey(spec.Class) + "/" + QualityPartName(spec, part), out Matrix4x4[] fits))
                 return Matrix4x4.identity;
             // Bases are 1-based. Offhand rows carry four entries and the other rows five, matching

@@ -81,7 +81,7 @@ namespace Jalsafen
             RestoreBowBody(); releaseHandBlend = 0f;
             // Any non-idle pose, swing or dash counts as full action; only idle uses the rig's aim
             // amount.
-            float aiming = rig.CurrentPose != Pose.Idle || rig.swing >= 0f || rig.dashP >= 0f ? 1f : Mathf.Clamp01(rig.aim);
+            float aiming = rig.CurrentPose != Pose.None || rig.swing >= 0f || rig.dashP >= 0f ? 1f : Mathf.Clamp01(rig.aim);
             // Spring-settled contact blending only in pooled mode — Legacy keeps the linked formula.
             if (!AnimClock.Legacy) aiming = Mathf.Max(aiming, rig.SettleWeight);
             lastAction = aiming;
@@ -168,7 +168,7 @@ namespace Jalsafen
                     // lower arm shows no leftover solve.
                     drawArm.RestoreLower();
                     // The draw arm only follows the string while idle and not dashing.
-                    float weight = rig.CurrentPose == Pose.Idle && rig.dashP < 0f ? Mathf.Clamp01(rig.aim) : 0f;
+                    float weight = rig.CurrentPose == Pose.None && rig.dashP < 0f ? Mathf.Clamp01(rig.aim) : 0f;
                     if (weight > 0.001f)
                     {
                         Vector3 forward = FireDirection();

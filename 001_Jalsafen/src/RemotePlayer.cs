@@ -786,13 +786,13 @@ namespace Jalsafen
                 else if (cls == PlayerClass.Warrior)
                 {
                     swingSide = -swingSide;
-                    rig.Play(slot == 1 ? Pose.WarHead : slot == 0 ? Pose.Slash : Pose.WarSmash,
+                    rig.Play(slot == 1 ? Pose.Throw : slot == 0 ? Pose.Slash : Pose.Overhead,
                     slot == 0 ? 0.28f : 0.4f, swingSide, -1f);
                 }
                 else
                 {
                     swingSide = -swingSide;
-                    rig.Play(slot == 1 ? Pose.DuelLunge : slot == 0 ? Pose.Slash : Pose.WarSmash,
+                    rig.Play(slot == 1 ? Pose.Thrust : slot == 0 ? Pose.Slash : Pose.Overhead,
                     slot == 0 ? 0.22f : 0.3f, swingSide, -1f);
                 }
             }

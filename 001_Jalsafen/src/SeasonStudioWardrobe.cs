@@ -100,10 +100,10 @@ namespace Jalsafen
         // Hide the class's own armour renderers on this bone that the studio piece covers.
         internal static void HideUnderlyingArmour(Transform bone, int slot)
         {
-            // The helm is mapped to Slot.Armor. Armor, and any other slot, hides Slot.Body.
-            Slot covered = slot == BootsIndex ? Slot.Legs
-                : slot == GlovesIndex ? Slot.Arms
-                : slot == HelmIndex ? Slot.Armor : Slot.Body;
+            // The helm is mapped to Slot.Helm. Armor, and any other slot, hides Slot.Chest.
+            Slot covered = slot == BootsIndex ? Slot.Boots
+                : slot == GlovesIndex ? Slot.Gloves
+                : slot == HelmIndex ? Slot.Helm : Slot.Chest;
             foreach (Transform part in bone)
             {
                 string n = part.name;

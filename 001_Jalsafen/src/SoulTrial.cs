@@ -157,9 +157,9 @@ namespace Jalsafen
             var cb = p.inv.onChanged;
             p.inv.onChanged = null;
             p.inv.bag.Clear();
-            Equip(p, Slot.Weapon, p.cls == PlayerClass.Awakened ? Power.Vitality : Power.Reaping);
-            Equip(p, Slot.Offhand, p.cls == PlayerClass.Awakened ? Power.Iron : Power.Binding);
-            Equip(p, Slot.Chest, p.cls == PlayerClass.Awakened ? Power.Rimestep : Power.Undying);
+            Equip(p, Slot.Weapon, p.cls == PlayerClass.Awakened ? Power.SealedRiftblade : Power.ReapersCrescent);
+            Equip(p, Slot.Offhand, p.cls == PlayerClass.Awakened ? Power.HundredBlows : Power.DrownedLantern);
+            Equip(p, Slot.Chest, p.cls == PlayerClass.Awakened ? Power.WhiteCaptainHaori : Power.GravewardShroud);
             foreach (var s in new[] { Slot.Helm, Slot.Gloves, Slot.Boots, Slot.Ring, Slot.Amulet })
                 Equip(p, s, Power.None);
             p.inv.onChanged = cb;

@@ -693,7 +693,7 @@ public class TouchControls : MonoBehaviour
         foreach (var f in fingers.Values) Drive(f);
 
         // An armed Ex holds its key every frame until a cast or dash disarms it in LateUpdate.
-        if (ExArmed) held[(int)GameInput.K.Ex] = true;
+        if (ExArmed) held[(int)GameInput.K.Shift] = true;
     }
 
     static bool PrimaryMouseHeld() => Input.GetMouseButton(0);
@@ -822,7 +822,7 @@ public class TouchControls : MonoBehaviour
                 break;
             case B.Flask: held[(int)GameInput.K.T] = true; break;
             case B.Relic: held[(int)GameInput.K.G] = true; break;
-            case B.Spell2: held[(int)GameInput.K.RBracket] = true; break;
+            case B.Spell2: held[(int)GameInput.K.Spell2] = true; break;
             case B.Menu: held[(int)GameInput.K.Esc] = true; break;
             case B.Close: held[(int)GameInput.K.Esc] = true; break;
             case B.Bag: held[(int)GameInput.K.Tab] = true; break;
@@ -915,7 +915,7 @@ public class TouchControls : MonoBehaviour
         else lastAimT = -9f;
         held[(int)k] = true;
         // A skill released while Ex is armed casts its Ex form this frame and then spends the arm.
-        if (ExArmed) { held[(int)GameInput.K.Ex] = true; exDisarmNext = true; }
+        if (ExArmed) { held[(int)GameInput.K.Shift] = true; exDisarmNext = true; }
     }
 
     void LateUpdate()

@@ -1,9 +1,15 @@
+using System.Text.RegularExpressions;
 using UnityEngine;
 
 namespace Jalsafen
 {
     public partial class Hud
     {
+        /// <summary>An account name: 3-16 letters, numbers or _, as the sign-up hint says.</summary>
+        static readonly Regex NameRx = new Regex(@"\A[A-Za-z0-9_]{3,16}\z", RegexOptions.CultureInvariant);
+        /// <summary>An email address: one @, a local part and a dotted domain, no spaces.</summary>
+        static readonly Regex MailRx = new Regex(@"\A[^@\s]+@[^@\s]+\.[^@\s]+\z", RegexOptions.CultureInvariant);
+
         /// <summary>
         /// A null input is treated as an empty string, so the name pattern decides the result and
         /// no exception is thrown.

@@ -20,6 +20,14 @@ namespace Jalsafen {
         const string Ellipsis = "…";
 
         /// <summary>
+        /// Shrink floors by text role, passed as Text's floor: a caption shrinks down to the design
+        /// floor that Text defaults to, and no lower.
+        /// </summary>
+        public static class Roles {
+            public const int Capition = 13;
+        }
+
+        /// <summary>
         /// Statics are cleared before scene load so a play session with domain reload disabled
         /// starts with no stale font or style.
         /// </summary>

@@ -564,8 +564,8 @@ public static class WorldEvents {
                 if ((e.elyNight && !e.elyUnturned) || (e.ElyStanceIn & 2) != 0)
                     NoonAdd(e, 0);   // A mirrored monster: only tracked here, its owner turns it
             } else {
-                // Kinds from Fable onward are never turned.
-                if (e.kind >= EnemyKind.Fable) continue;
+                // Kinds from Seepling onward (the Born, night-only) are never turned.
+                if (e.kind >= EnemyKind.Seepling) continue;
                 if (e.elyNight || e.elyUnturned || e.elyDawnstruck) continue;
                 if (e.pack != null && e.pack.Spawning) continue;
                 if (ElyTurn.Busy(e)) continue;
