@@ -167,12 +167,12 @@ namespace Jalsafen
                 // A send counts as saved only if the party revision moved past the one sent and
                 // the server state matches the request: the new loot mode with a newer policy
                 // revision, or the target as leader and still a member. Anything else, including
-                // an unchanged revision, ends as ActionFailed.
+                // an unchanged revision, ends as RequestFailed.
                 var success = party.revision > socialPartyRequest03.partyRevision && (socialPartyRequest03.command == SocialPartyCommand03.LootMode ? policyRevision > socialPartyRequest03.lootPolicyRevision && canonicalMode == socialPartyRequest03.lootMode : party.leaderAccountId == socialPartyRequest03.targetAccountId && SocialPartyMember03(socialPartyRequest03.targetAccountId) != null);
                 // Pending and the stored request are cleared before the result is shown, so each
                 // send produces exactly one notice. On success the sheet closes; on failure it
                 // stays open and the checks below run.
-                socialPartyPending03 = false; socialPartyNotice03 = success ? socialPartyRequest03.command == SocialPartyCommand03.LootMode ? SocialPartyNotice03.RuleSaved : SocialPartyNotice03.TransferConfirmed : SocialPartyNotice03.ActionFailed; socialPartyRequest03 = default; if (success) { socialPartySheet03 = SocialPartySheet03.None; return; }
+                socialPartyPending03 = false; socialPartyNotice03 = success ? socialPartyRequest03.command == SocialPartyCommand03.LootMode ? SocialPartyNotice03.RulesApplied : SocialPartyNotice03.LeaderTransferred : SocialPartyNotice03.RequestFailed; socialPartyRequest03 = default; if (success) { socialPartySheet03 = SocialPartySheet03.None; return; }
             }
             // A chosen member who has left the party invalidates the Member or Transfer sheet, so
             // everything is reset.

@@ -65,7 +65,7 @@ namespace Jalsafen
             if(!TouchLayout26.Editing)return;
             Player p=Player.I;
             // Any state that forbids editing cancels the draft and closes the settings entirely.
-            if(!p||p.dead||!TouchControls.Active||Game.Traveling||Game.PendingMigration||Game.ChoosingClass||!Integrity.Genuine||Online.SeatLost||Online.HeroExitActive||AppUpdate.Required||StudioIntro21.BlocksInput||p.state!=Player.St.Normal||p.InCombat)
+            if(!p||p.dead||!TouchControls.Active||Game.Traveling||Game.PendingMigration||Game.ChoosingClass||!Integrity.Genuine||Online.SeatLost||Online.HeroExitActive||AppUpdate.Required||StudioIntro21.BlocksInput||p.state!=Player.State.Free||p.InCombat)
             { CloseTouchLayoutEditor26(false);settingsOpen=false;return; }
             settingsOpen=true;
             TouchEditMeasure26();

@@ -121,8 +121,8 @@ namespace Jalsafen
             // The index rail on the left - a list of rows when every board gets at least 44px, otherwise a
             // narrow tile grid - and the page on the right.
             int boardCount = lbBoards.Length;
-            float railGap = compact ? 2 : UxTokens.Space8;
-            float rowGap = compact ? 4 : UxTokens.Space8;
+            float railGap = compact ? 2 : UxTokens.S8;
+            float rowGap = compact ? 4 : UxTokens.S8;
             // The list layout is used when each board's share of the rail height is at least 44px.
             // For example, 400px of height with 8px gaps across 8 boards gives (400 - 16 + 8) / 8
             // = 49, so the list is used.
@@ -305,7 +305,7 @@ namespace Jalsafen
             // value column held right, the hero between them.
             float rankW = compact ? 48 : 60;
             float valueW = Mathf.Round(Mathf.Clamp(inner.width * 0.24f, 96f, 200f));
-            float nameX = inner.x + rankW + UxTokens.Space8;
+            float nameX = inner.x + rankW + UxTokens.S8;
             float valueX = inner.xMax - 10f - valueW;
 
             Online.Board data = lbData;
@@ -496,19 +496,19 @@ namespace Jalsafen
         {
             // The card is measured, not fixed: the glyph, both lines and the margins are a fixed stack.
             // The detail line wraps to the space the card allows.
-            float cardMax = Mathf.Min(area.width - UxTokens.Space24, compact ? 300f : 380f);
+            float cardMax = Mathf.Min(area.width - UxTokens.S24, compact ? 300f : 380f);
             float glyph = compact ? 40f : 52f;
             float titlePx = compact ? 1.75f : 2f;
             float titleH = UxFont.DisplayHeight(titlePx) + UxFont.DisplayAccent(titlePx);
-            int lines = UxJournalParts.LineCount(Loc.T(line) ?? "", cardMax - UxTokens.Space16 * 2f, 15, false, 2);
+            int lines = UxJournalParts.LineCount(Loc.T(line) ?? "", cardMax - UxTokens.S16 * 2f, 15, false, 2);
             float pad = compact ? 12 : 18;
             float heightC = pad * 2f + glyph + 10f + titleH + 8f + lines * 19;
             // When the stack does not fit, the glyph shrinks; the title stays one measured line.
-            if (heightC > area.height - UxTokens.Space8)
+            if (heightC > area.height - UxTokens.S8)
             {
                 // The glyph gives up the overflow first but never goes below 28px. The card can
                 // still exceed the area if the text alone is too tall.
-                glyph = Mathf.Max(28f, glyph - (heightC - (area.height - UxTokens.Space8)));
+                glyph = Mathf.Max(28f, glyph - (heightC - (area.height - UxTokens.S8)));
                 heightC = pad * 2f + glyph + 10f + titleH + 8f + lines * 19;
             }
             Rect r = UxDraw.Snap(new Rect(area.center.x - cardMax / 2f, area.center.y - heightC / 2f, cardMax, heightC));
@@ -524,10 +524,10 @@ namespace Jalsafen
             UxJournalParts.IconAt(med.center, id, p);
             ry += glyph + 10f;
             UxFont.Display(new Rect(r.x + UxSdSep, ry + UxFont.DisplayAccent(titlePx),
-                r.width - UxTokens.Space24, UxFont.DisplayHeight(titlePx)), title, titlePx, UxTokens.Ivory,
+                r.width - UxTokens.S24, UxFont.DisplayHeight(titlePx)), title, titlePx, UxTokens.Ivory,
                 TextAnchor.MiddleCenter, true, 1.25f);
             ry += titleH + 8f;
-            UxJournalParts.Para(new Rect(r.x + UxTokens.Space16, 0f, r.width - UxTokens.Space16 * 2f, 0f), ry,
+            UxJournalParts.Para(new Rect(r.x + UxTokens.S16, 0f, r.width - UxTokens.S16 * 2f, 0f), ry,
                 Loc.T(line) ?? "", 15, UxTokens.Muted, TextAnchor.MiddleCenter, false, 2, 19f);
         }
 

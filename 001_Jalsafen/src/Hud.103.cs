@@ -732,7 +732,7 @@ public partial class Hud : MonoBehaviour
     {
         get
         {
-            bool routed = socialView01 == SocialView01.Home || socialView01 == SocialView01.More || socialView01 == SocialView01.Report || socialView01 == SocialView01.Equipment || socialView01 == SocialView01.Bond || UxCardRulesAlone;
+            bool routed = socialView01 == SocialView01.Player || socialView01 == SocialView01.More || socialView01 == SocialView01.Report || socialView01 == SocialView01.Equipment || socialView01 == SocialView01.Bond || UxCardRulesAlone;
             if (!routed) return false;
             if (!TouchControls.Active) return true;
             Rect frame = SafeFrame.Frame;

@@ -116,10 +116,10 @@ public partial class Hud:MonoBehaviour {
         else UxCardPlayerPage(body);
         GUI.color=new Color(1,1,1,shown);
     }
-    bool UxCardHasBack{get{return socialView01!=SocialView01.Profile || socialEquipmentDetails02 || UxCardRulesAlone;}}
+    bool UxCardHasBack{get{return socialView01!=SocialView01.Player || socialEquipmentDetails02 || UxCardRulesAlone;}}
     void UxCardBar(Rect bar,bool desk) {
         UxSocM m=uxSocM;
-        bool player=!UxCardRulesAlone && (socialView01==SocialView01.Profile || socialView01==SocialView01.Equipment);
+        bool player=!UxCardRulesAlone && (socialView01==SocialView01.Player || socialView01==SocialView01.Equipment);
         bool action=!UxCardRulesAlone && socialView01!=SocialView01.Bond;
         SocialProfile person=SocialShown01();bool another=UxCardAnother(person);
         string more=player?"More options":null;
@@ -171,7 +171,7 @@ public partial class Hud:MonoBehaviour {
     void UxCardBack() {
         // On the profile page back first leaves item details and stays on the card; any other
         // state falls through to the general social escape.
-        if(socialView01==SocialView01.Profile && socialEquipmentDetails02) {
+        if(socialView01==SocialView01.Player && socialEquipmentDetails02) {
             socialEquipmentDetails02=false;socialDetailPage01=0;SocialConsume01();
         } else SocialEscape01();
     }

@@ -156,7 +156,7 @@ namespace Jalsafen
             this.uxCardActionLabels[2] = "Adventure bond";
             this.uxCardActionLabels[3] = muted ? "Unmute player" : "Mute player";
             this.uxCardActionLabels[4] = "Report player";
-            UxDraw.Kind[] kindByRow = new UxDraw.Kind[] { UxDraw.Kind.Primary, UxDraw.Kind.Secondary, UxDraw.Kind.Secondary, UxDraw.Kind.Secondary, UxDraw.Kind.Destructive };
+            UxDraw.Kind[] kindByRow = new UxDraw.Kind[] { UxDraw.Kind.Primary, UxDraw.Kind.Secondary, UxDraw.Kind.Secondary, UxDraw.Kind.Secondary, UxDraw.Kind.Danger };
             float buttonH = u.BtnH;
             const int rows = 5;
             // Row pitch is spread to fill the panel but clamped between 44 and 64 (72 on desktop);
@@ -336,8 +336,8 @@ namespace Jalsafen
                 Rect rowRect = UxDraw.Snap(new Rect(gridX + (i % 2) * (cellW + gap), topY + (i / 2) * rowH, cellW, buttonH));
                 Rect rowHit = UxMetrics.Hit(rowRect);
                 string op = this.uxCardMoreOps[i];
-                // A pending confirm and report are drawn as destructive.
-                UxDraw.Kind kind = this.socialConfirm01 == op || op == "report" ? UxDraw.Kind.Destructive : UxDraw.Kind.Secondary;
+                // A pending confirm and report are drawn as danger.
+                UxDraw.Kind kind = this.socialConfirm01 == op || op == "report" ? UxDraw.Kind.Danger : UxDraw.Kind.Secondary;
                 UxSocialParts.Button(rowRect, this.uxCardMoreLabels[i], kind, UxSocState(rowHit, enabled), morePx);
                 if (!enabled || !UxSocClick(rowHit)) continue;
                 if (op == "requests")

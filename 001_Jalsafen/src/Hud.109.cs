@@ -9,7 +9,7 @@ namespace Jalsafen
     {
                 void UxSocLootCard(Rect r, SocialState s, bool leader, int memberCount) {
             UxSocM m = uxSocM;
-            UxDraw.Card(r, accent: false, m.Bracket);
+            UxDraw.Card(r, lit: false, m.Bracket);
 
             float inset = m.Desk ? 14 : m.Compact ? 7 : 10;
             Rect body = UnityEngine.Rect.MinMaxRect(r.x + inset, r.y + inset, r.xMax - inset, r.yMax - inset);
@@ -100,7 +100,7 @@ namespace Jalsafen
 
                 void UxSocIntentChoices(Rect body, string current) {
             UxSocM m = uxSocM;
-            UxSocialParts.InsetBox(body, selected: false);
+            UxSocialParts.InsetBox(body, lit: false);
             Rect box = UnityEngine.Rect.MinMaxRect(body.x + m.Pad, body.y + m.Pad, body.xMax - m.Pad, body.yMax - m.Pad);
             float headPx = m.Desk ? 2.5f : m.Compact ? 1.5f : 2f;
             float textH = UxFont.DisplayHeight(headPx);
@@ -147,7 +147,7 @@ namespace Jalsafen
             // The member can leave the party while their card is open; the sheet then resets
             // instead of drawing a missing profile.
             if (p == null) { ResetSocialPartyUI03(); return; }
-            UxSocialParts.InsetBox(body, selected: false);
+            UxSocialParts.InsetBox(body, lit: false);
             Rect box = UnityEngine.Rect.MinMaxRect(body.x + m.Pad, body.y + m.Pad, body.xMax - m.Pad, body.yMax - m.Pad);
             float actionH = m.BtnH;
             float gap = m.Desk ? 12f : 8f;
@@ -164,7 +164,7 @@ namespace Jalsafen
             float portSize = Mathf.Max(40f, Mathf.Min(actions.y - gap - box.y, box.width * 0.30f));
             Rect port = UxDraw.Snap(new Rect(box.x, box.y, portSize, portSize));
             UxSocialParts.PortraitFrame(
-                port, rare: false, accent: p.accountId == CoreSocial.State.party.leaderAccountId);
+                port, selected: false, leader: p.accountId == CoreSocial.State.party.leaderAccountId);
             float portInset = UxDraw.Hair * 2;
             UxSocPortrait(p, SocialDisplayName01(p),
                 new Rect(port.x + portInset, port.y + portInset, port.width - portInset * 2, port.height - portInset * 2));
@@ -263,7 +263,7 @@ namespace Jalsafen
             for (int i = 0; i < 2; i++) {
                 SocialProfile p = i == 0 ? leader : target;
                 Rect port = UxDraw.Snap(new Rect(i == 0 ? body.x : body.x + pairW + arrowW, portraitY - side / 2, side, side));
-                UxSocialParts.PortraitFrame(port, rare: i == 1, accent: i == 0);
+                UxSocialParts.PortraitFrame(port, selected: i == 1, leader: i == 0);
                 float portInset = UxDraw.Hair * 2;
                 if (p != null) UxSocPortrait(p, SocialDisplayName01(p), new Rect(port.x + portInset, port.y + portInset, port.width - portInset * 2, port.height - portInset * 2));
                 Rect nameR = new Rect(port.xMax + 8, portraitY - 14, Mathf.Max(20, pairW - side - 10), 28f);
@@ -320,7 +320,7 @@ namespace Jalsafen
 
                 void UxSocChatWell(Rect r) {
             UxSocM m = uxSocM;
-            UxSocialParts.InsetBox(r, selected: false);
+            UxSocialParts.InsetBox(r, lit: false);
             socialChatViewport02 = r;
             SocialState s = CoreSocial.State;
             SocialChat[] chat = s.chat ?? Array.Empty<SocialChat>();
@@ -400,7 +400,7 @@ namespace Jalsafen
                     // The portrait is drawn only when it fits completely inside the viewport,
                     // because a frame cut in half would spill into the inset border.
                     if (p.y >= inTop && p.yMax <= inBot) {
-                        UxSocialParts.PortraitFrame(p, rare: false, accent: false);
+                        UxSocialParts.PortraitFrame(p, selected: false, leader: false);
                         float pinset = UxDraw.Hair * 2;
                         string speaker = !string.IsNullOrEmpty(c.heroName) ? c.heroName : c.account;
                         UxSocPortrait(SocialPerson02(c.accountId), speaker,

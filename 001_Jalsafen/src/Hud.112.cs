@@ -214,7 +214,7 @@ namespace Jalsafen
         private void UxTabsWell(Rect r, string icon, int portrait, float bracketT, bool brackets)
         {
             r = UxDraw.Snap(r);
-            if (brackets) UxVipDeskParts.IconWell(r, bracketT);
+            if (brackets) UxVipDeskParts.IconWell(r, bracketT, false);
             else
             {
                 UxDraw.Chamfer(r, UxTokens.Navy800, UxDraw.Hair * 2);
@@ -291,7 +291,7 @@ namespace Jalsafen
             }
             var sep = perkArea.y + 14 + 48 + 12;
             UxVipDeskTabsParts.Text(new Rect(perkArea.x + 20, sep, perkArea.width - 40, 28),
-                UxTabsBenefitSubs[uxTabsGroup], 20, UxTokens.Violet300, TextAnchor.MiddleCenter);
+                UxTabsBenefitSubs[uxTabsGroup], 20, UxTokens.Violet300, TextAnchor.MiddleCenter, 1);
             sep += 38;
             UxVipDeskParts.Rule(perkArea.x + 40, perkArea.xMax - 40, sep);
             sep += 18;

@@ -266,7 +266,7 @@ namespace Jalsafen
 			}
 			var phase = VipAuraCampaignPhase08(current, true);
 			// A signed request that never resolved the clock cannot label the window.
-			if (phase == AuraCampaignPhase08.Pending)
+			if (phase == AuraCampaignPhase08.Unknown)
 			{
 				action.Label = "SYNCHRONIZING";
 				return action;

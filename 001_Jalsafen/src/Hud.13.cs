@@ -244,7 +244,7 @@ namespace Jalsafen
             Unit hot = null;
             float best = float.MaxValue;
             foreach (var u in Unit.All)
-                if (u && !u.dead && u.rare && !u.isBoss && u.team != Team.Ally)
+                if (u && !u.dead && u.rare && !u.isBoss && u.team != Team.Player)
                 {
                     // Squared distances are compared to avoid a square root per unit. The root is
                     // taken once, for the winner only.

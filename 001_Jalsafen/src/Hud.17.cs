@@ -48,7 +48,7 @@ namespace Jalsafen
                 float art = Mathf.Min(cardWidth * 0.57f, Mathf.Max(25, card.height * (tiny ? NpcPromptDotStep : 0.41f)));
                 float artY = card.y + (tiny ? 5 : 12);
                 Rect illustration = new(card.center.x - art * 0.5f, artY, art, art);
-                ActivitiesMissionArt.Draw(illustration, mission);
+                ActivitiesMissionArt.Draw(illustration, mission, false);
                 if (done) ActivitiesArt.Tick(new Rect(illustration.xMax - 16, illustration.yMax - 17, 24, 24));
                 Rect badge = new(card.xMax - (tiny ? 35 : 45), card.y + 4, tiny ? 31 : 40, tiny ? 18 : 25);
                 ChamferBox(badge, Art.Hex("12273b"), Art.Hex("5d98cb"));
@@ -233,7 +233,7 @@ namespace Jalsafen
                 actMobileNextItem = new(panel.xMax - 58, panel.y + 1, 50, 44);
                 Rect counter = new(actMobileNextItem.x, title.y, 50, Mathf.Max(24, title.height));
                 bool hover = actMobileNextItem.Contains(mouse) && !actOdds;
-                ActivitiesArt.MobileButton(counter, true, hover);
+                ActivitiesArt.MobileButton(counter, true, hover, false);
                 ActFittedText(counter, (actRevealIndex + 1) + "/" + actReward.items.Length + " >", short_panel ? 14 : 17, ActInk, false, TextAnchor.MiddleCenter);
                 if (clicked && clickButton == 0 && hover)
                 {

@@ -242,8 +242,8 @@ namespace Jalsafen
         void TickBattlePass()
         {
             // Ticking counts as active while the pass is open, or while the inventory is open on
-            // any tab but Profile.
-            battlePass.Tick(battlePassOpen || (invOpen && inventoryTab != InventoryTab.Profile), invOpen || ActivitiesVisible);
+            // any tab but Equipment.
+            battlePass.Tick(battlePassOpen || (invOpen && inventoryTab != InventoryTab.Equipment), invOpen || ActivitiesVisible);
             if (battlePassOpen && !battlePass.Available) CloseBattlePass();
             // Leaves the Shop tab when the shop stops being available, so the player is never left
             // on a tab that is no longer drawn.
@@ -338,7 +338,7 @@ namespace Jalsafen
             // A piece reward is addressed as the set key plus ":" plus its slot. Any other reward
             // uses its own id.
             var id = reward.kind == "piece" ? PassSetKeys[setIndex] + ":" + reward.slot : reward.id;
-            OpenCharacterAppearance(Array.IndexOf(PassSlots, reward.slot) >= 0 ? InventoryTab.Gear : InventoryTab.Skins,
+            OpenCharacterAppearance(Array.IndexOf(PassSlots, reward.slot) >= 0 ? InventoryTab.Skins : InventoryTab.Portrait,
                 reward.slot, id);
         }
         void OpenPassSetInventory(int setIndex)

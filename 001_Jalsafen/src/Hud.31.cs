@@ -55,7 +55,7 @@ namespace Jalsafen
             if (echoIdx >= 0)
             {
                 DrawStageBackdrop(echoRect, Pets.All[echoIdx], true);
-                var tex = ElementalStage.I.Request(echoIdx, true);
+                var tex = ElementalStage.I.Request(echoIdx, true, false);
                 if (tex)
                 {
                     // The texture keeps a 220:250 aspect ratio. Its height is fitted first, then

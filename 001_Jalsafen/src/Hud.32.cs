@@ -299,7 +299,7 @@ public partial class Hud : MonoBehaviour
         var right = new Rect(left.xMax + 16, top, win.xMax - 26 - (left.xMax + 16), bot - top);
         ChamferBox(left, IC.section, IC.frameIn, 1f);
         ChamferBox(right, IC.section, IC.frameIn, 1f);
-        if (tabMode && inventoryTab != InventoryTab.Gear)
+        if (tabMode && inventoryTab != InventoryTab.Equipment)
         {
             DrawInventoryAppearance(p, left, right, e);
             if (TouchControls.Active) EndInventoryTooltip01(p);

@@ -71,7 +71,7 @@ namespace Jalsafen
                     Diamond(r.x + 11, r.yMax - 17, 4, new Color(0, 0, 0, 0.8f));
                     Diamond(r.x + 11, r.yMax - 17, 3, pc);
                 }
-                if (it.slot == Slot.WEAPON && it.VetTier > 0)
+                if (it.slot == Slot.Weapon && it.VetTier > 0)
                 {
                     // Weapon-only veteran ticks sit bottom-right, clear of the bottom power diamond.
                     for (int v = 0; v < it.VetTier; v++)

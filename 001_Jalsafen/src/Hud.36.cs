@@ -243,7 +243,7 @@ namespace Jalsafen
                 string combo = TaoistKit.OrbName(hr[0]) + " + " + TaoistKit.OrbName(hr[1]) + " + " + TaoistKit.OrbName(hr[2]);
                 string keys = "";
                 foreach (var e in hr)
-                    keys += (e == Element.Arcane ? Keybinds.Label(GameInput.K.G) : e == Element.Frost ? Keybinds.Label(GameInput.K.E) : Keybinds.Label(GameInput.K.C)) + " ";
+                    keys += (e == Element.Arcane ? Keybinds.Label(GameInput.K.E) : e == Element.Frost ? Keybinds.Label(GameInput.K.Q) : Keybinds.Label(GameInput.K.R)) + " ";
                 var tipLines = new List<string>
                 {
                     TaoistKit.SpellName(hs),

@@ -225,11 +225,11 @@ namespace Jalsafen
             // a focused item by accident.
             if (socialEquipmentDetails02) { socialEquipmentDetails02 = false; SocialConsume01(); return; }
             // Only a recorded hub origin restores that hub and its tab. Otherwise Back goes to the
-            // roster when an account id or a remote name is still set, and to the hub when neither
+            // player card when an account id or a remote name is still set, and to the hub when neither
             // is.
             bool returnHome = socialEquipmentReturnSet04 && socialEquipmentReturn04 == SocialView01.Hub;
             socialView01 = returnHome ? SocialView01.Hub :
-                socialAccount01 > 0 || !string.IsNullOrEmpty(socialRemote01) ? SocialView01.Roster : SocialView01.Hub;
+                socialAccount01 > 0 || !string.IsNullOrEmpty(socialRemote01) ? SocialView01.Player : SocialView01.Hub;
             if (returnHome) socialTab01 = socialEquipmentReturnTab04;
             socialFrozen01 = new Rect(); socialConfirm01 = null;
             SocialConsume01();

@@ -310,7 +310,7 @@ namespace Jalsafen
             socialItemLanguage01 = Loc.Pt;
             socialItemWidth01 = width;
             socialItemLines01.Clear();
-            var data = ItemTooltipData01.Build(item);
+            var data = ItemTooltipData01.Build(item, null, false);
             SocialItemLine01(Loc.T(data.Rarity) + " · " + Loc.T(data.Meta), width);
             if (!string.IsNullOrEmpty(data.PrimaryValue)) SocialItemLine01(Loc.T(data.PrimaryLabel) + ": " + Loc.T(data.PrimaryValue), width);
             foreach (var row in data.Rows) SocialItemLine01(Loc.T(row.Text), width);

@@ -215,7 +215,7 @@ namespace Jalsafen
             // Plate sizes are halved, and the well too, so the plate art is built at half
             // resolution and drawn at full size.
             Draw16(r, Plate16(Mathf.RoundToInt(r.width / 2f), Mathf.RoundToInt(r.height / 2f), accent,
-                action ? Art.ButtonAction : Art.ButtonPanel, well / 2), Color.white);
+                action ? NoticeArt16.Action : NoticeArt16.Tracker, well / 2), Color.white);
         }
 
         Rect TrialHeader26()

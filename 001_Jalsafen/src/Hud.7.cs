@@ -24,7 +24,7 @@ public partial class Hud : MonoBehaviour {
                 // class title.
                 string who = !string.IsNullOrEmpty(Online.CharName) ? Online.CharName : (spoke ? Online.UserName : p.kit.Title);
                 Rect plate = DrawHeroPlate(at, who, p.level, p.cls, alpha: 1f, rank: OwnHeroPlateRank(),
-                    living: true, vip: Entitlements.Vip, hasBadge: spoke);
+                    self: true, vip: Entitlements.Vip, raw: spoke);
                 string live = TwitchLink.LiveChannel(Online.SignedIn ? Online.UserName : "");
                 if (live != null) LiveBadge(at.x, plate.y - 3f, live, 1f, 1.8f, site: TwitchLink.LiveSite(Online.UserName));
             }

@@ -95,7 +95,7 @@ public partial class Hud : MonoBehaviour
         // gateway dismissal).  It deliberately does not adopt the historical
         // VIP or chat acknowledgement as a separate in-village default.
         if(!auraNewsMode05&&PlayerPrefs.GetInt(VipNewsPreference,0)==1){vipNewsSeen=true;return;}
-            bool ready=p&&!p.dead&&p.state==Player.St.UI&&!Game.ChoosingClass&&!Game.Traveling&&!Game.Paused&&!PauseInputBlocking&&!StreamEntryInputBlocking&&!Gate03ArrivalLocked&&!Boons.Choosing&&!vipOpen&&!settingsOpen&&!protOpen&&!chatOpen&&!NpcModalVisible&&!invOpen&&!talentsOpen&&!mapOpen&&!lbOpen&&!helpOpen&&!featsOpen&&!elementalsOpen&&!discordOpen&&!devOpen&&!mobileChatSheet&&!Keybinds.Capturing.HasValue&&!Online.SeatLost&&!AppUpdate.Required;
+            bool ready=p&&!p.dead&&p.state==Player.State.Free&&!Game.ChoosingClass&&!Game.Traveling&&!Game.Paused&&!PauseInputBlocking&&!StreamEntryInputBlocking&&!Gate03ArrivalLocked&&!Boons.Choosing&&!vipOpen&&!settingsOpen&&!protOpen&&!chatOpen&&!NpcModalVisible&&!invOpen&&!talentsOpen&&!mapOpen&&!lbOpen&&!helpOpen&&!featsOpen&&!elementalsOpen&&!discordOpen&&!devOpen&&!mobileChatSheet&&!Keybinds.Capturing.HasValue&&!Online.SeatLost&&!AppUpdate.Required;
             // The player must be ready continuously for 0.9 s. Any interruption restarts the wait.
             if(!VipNewsReviewActive)ready&=Online.Ready&&World.InSafeZone(p?p.Pos:Vector3.zero);if(!ready){vipNewsEntryAt=-1;return;}if(vipNewsEntryAt<0f)vipNewsEntryAt=Time.unscaledTime;if(Time.unscaledTime-vipNewsEntryAt<.90f)return;
             // Marks the announcement seen before anything else, so it opens at most once per

@@ -366,7 +366,7 @@ namespace Jalsafen
 			// The tabs never go below 60 units wide, even if they then overlap the title.
 			tabWidth = Mathf.Max(60f, tabWidth);
 			var title = new Rect(heading, bar.y, titleWidth + 2f, bar.height);
-			UxActivitiesParts.Display(title, "ACTIVITIES", displayPixel, UxTokens.Ivory, TextAnchor.MiddleLeft, centered: true);
+			UxActivitiesParts.Display(title, "ACTIVITIES", displayPixel, UxTokens.Ivory, TextAnchor.MiddleLeft, shadow: true);
 			actMobileHeadingBounds = title;
 			var titleEnd = heading + titleWidth;
 			if (resetLabel != null)

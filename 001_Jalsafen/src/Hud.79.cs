@@ -275,7 +275,7 @@ public partial class Hud {
       }
     }
     bool closeOver = close.Contains(m);
-    UxChatParts.Close(close, closeOver && held ? UxDraw.State.Press :
+    UxChatParts.Close(close, closeOver && held ? UxDraw.State.Pressed :
       (closeOver && !TouchControls.Active ? UxDraw.State.Hover : UxDraw.State.Normal));
     if (closeOver && click) {
       // The matrix is restored before the early return. The finally block restores the rest.
@@ -309,7 +309,7 @@ public partial class Hud {
     }
     bool canSend = tab == 0 ? Net.Connected && draft.Trim().Length > 0 : UxChatGroupCanSend;
     bool sendOver = send.Contains(m);
-    UxDraw.Button(send, "SEND", UxDraw.Kind.Primary, canSend ? (sendOver && held ? UxDraw.State.Press :
+    UxDraw.Button(send, "SEND", UxDraw.Kind.Primary, canSend ? (sendOver && held ? UxDraw.State.Pressed :
       (sendOver && !TouchControls.Active ? UxDraw.State.Hover : UxDraw.State.Normal)) :
       UxDraw.State.Disabled, 2f);
     if (sendOver && click && canSend) {

@@ -72,7 +72,7 @@ public partial class Hud:MonoBehaviour
         UxFont.Display(new Rect(header.x+gem.x+8f,header.y,close.x-8f-(header.x+gem.x+8f),header.height),
             "CHAT",UxDhudPx(2f),UxTokens.Ivory,TextAnchor.MiddleLeft,true,1.25f);
         bool closeHot=close.Contains(m);
-        UxChatParts.Close(close,closeHot&&GameInput.UiPointerHeld?UxDraw.State.Pressed:closeHot?UxDraw.State.Hover:UxDraw.State.Default);
+        UxChatParts.Close(close,closeHot&&GameInput.UiPointerHeld?UxDraw.State.Pressed:closeHot?UxDraw.State.Hover:UxDraw.State.Normal);
         // Closing clears the click and drops keyboard focus so the hidden text field does not keep
         // eating keys, and returns before anything else draws this frame.
         if(closeHot&&primary){
@@ -122,7 +122,7 @@ public partial class Hud:MonoBehaviour
         bool canSend=next.Trim().Length>0;
         bool sendHot=send.Contains(m);
         UxDraw.Button(send,"SEND",UxDraw.Kind.Primary,!canSend?UxDraw.State.Disabled:
-            sendHot&&GameInput.UiPointerHeld?UxDraw.State.Pressed:sendHot?UxDraw.State.Hover:UxDraw.State.Default,UxDhudPx(2f));
+            sendHot&&GameInput.UiPointerHeld?UxDraw.State.Pressed:sendHot?UxDraw.State.Hover:UxDraw.State.Normal,UxDhudPx(2f));
         // The send path returns right away, so the message list is not drawn in the same frame as
         // the send.
         if(sendHot&&primary&&canSend){

@@ -99,7 +99,7 @@ public partial class Hud : MonoBehaviour {
         if (csNameFocus) { GUI.FocusControl("heroname"); csNameFocus = false; }
         bool rollable = can && !opening;
         var rs = UxClassState(dice, rollable);
-        UxDraw.Button(dice, "", UxDraw.Kind.Secondary, rs);
+        UxDraw.Button(dice, "", UxDraw.Kind.Secondary, rs, 1.5f);
         UxGateParts.Icon(dice.center + (rs == UxDraw.State.Pressed ? new Vector2(0f, UxDraw.Hair) : Vector2.zero), rollable ? "dice" : "dice-muted", 2f);
         // The mobile keyboard and the field focus are dropped first, or the open editor would
         // write its old text back over the rolled name.
@@ -284,7 +284,7 @@ public partial class Hud : MonoBehaviour {
 
         if (!string.IsNullOrEmpty(offer)) {
             if (prev) y += gap;
-            if (draw) UxLoginDeskParts.Price(new Rect(r.x, y, r.width, MobileTrackDivider), offer, UxClassPriceTerms(a));
+            if (draw) UxLoginDeskParts.Price(new Rect(r.x, y, r.width, MobileTrackDivider), offer, UxClassPriceTerms(a), 18, 13);
             y += MobileTrackDivider; prev = true;
             if ((a.Store || a.ReaperSignIn) && vipLine && detail >= 1) {
                 float n3 = UxGateParts.BlockHeight(UxDeskReaperDaysLong, r.width, 14, 13, UxGateParts.Line(14) * 2f, 2);

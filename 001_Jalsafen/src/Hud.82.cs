@@ -29,7 +29,7 @@ public partial class Hud {
     UxGateParts.Display(new Rect(
       x + gem.x + 6f, g.Bar.y, brandWidth + 2f, g.Bar.height),
       "DRARIRA", brandScale, UxTokens.Ivory, TextAnchor.MiddleLeft,
-      allowSquash: true, fitScale: brandScale);
+      shadow: true, floorPx: brandScale);
 
     // The session seals frame the centered title and fill any wide leftover
     // space.
@@ -61,7 +61,7 @@ public partial class Hud {
     UxDraw.ChamferOutline(bar.Plate, UxTokens.Steel, UxDraw.Hair);
     UxGateParts.Display(
       bar.Plate, title, textScale, UxTokens.Ivory, TextAnchor.MiddleCenter,
-      allowSquash: true, fitScale: 1.25f);
+      shadow: true, floorPx: 1.25f);
     UxDraw.PixelsCentered(
       new Vector2(bar.Plate.center.x, g.Frame.y),
       "gem", g.Compact ? 1.25f : 1.5f);
@@ -118,7 +118,7 @@ public partial class Hud {
           UxGateParts.Display(
             new Rect(textX, blockTop, textRight - textX, textLimit),
             title, titleScale, UxTokens.Muted, TextAnchor.MiddleLeft,
-            allowSquash: true, fitScale: 1.25f);
+            shadow: true, floorPx: 1.25f);
           UxFont.Text(
             new Rect(textX, blockTop + textLimit + 2f, textRight - textX, leanLimit),
             "LEVEL 50", 13,

@@ -65,7 +65,7 @@ namespace Jalsafen {
                     pc = Color.Lerp(pc, UxTokens.Ivory, (Mathf.Sin(Time.unscaledTime * 4f) + 1f) * 0.18f);
                 plate = pc;
             }
-            UxInventoryParts.SlotFrame(r, plate, sel && !equip, pressed);
+            UxInventoryParts.SlotFrame(r, plate, sel && !equip, pressed, false);
             if (sel && equip) UxDraw.ChamferOutline(r, UxTokens.Violet500, UxDraw.Texel(2f));
             float fa = GUI.color.a;
             if (it != null) {

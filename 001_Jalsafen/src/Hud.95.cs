@@ -427,7 +427,7 @@ namespace Jalsafen
             // can stop it. Otherwise, single reforges are blocked while any item is set for
             // automation.
             bool btnOn = vip ? can : (can && autoItem == null);
-            if (UxPnButton(actionR, btn, vip && autoItem == eq && eq != null ? UxDraw.Kind.Danger : UxDraw.Kind.Utility, btnOn, compact ? 1.5f : 2f))
+            if (UxPnButton(actionR, btn, vip && autoItem == eq && eq != null ? UxDraw.Kind.Danger : UxDraw.Kind.Secondary, btnOn, compact ? 1.5f : 2f))
             {
                 if (vip)
                 {
@@ -492,7 +492,7 @@ namespace Jalsafen
             float toggleW = Mathf.Max(UxPnButtonWidth("AUTO OFF", toggleScale, 92), UxPnButtonWidth("AUTO  VIP", toggleScale, 92));
             Rect tog = UxDraw.Snap(new Rect(r.x, r.y, toggleW, r.height));
             string label = vip ? (autoReforge ? "AUTO ON" : "AUTO OFF") : "AUTO  VIP";
-            if (UxPnButton(tog, label, vip && autoReforge ? UxDraw.Kind.Primary : UxDraw.Kind.Passive, true, toggleScale))
+            if (UxPnButton(tog, label, vip && autoReforge ? UxDraw.Kind.Primary : UxDraw.Kind.Secondary, true, toggleScale))
             {
                 if (vip)
                 {

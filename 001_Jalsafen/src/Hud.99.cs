@@ -253,7 +253,7 @@ namespace Jalsafen
                 // Pages past the named list are labelled by their 1-based number.
                 string label = pg < UxPetsPageNames.Length ? UxPetsPageNames[pg] : (pg + 1).ToString();
                 UxDraw.Button(chip, Loc.Raw(label),
-                              on ? UxDraw.Kind.Ghost : UxDraw.Kind.Secondary,
+                              on ? UxDraw.Kind.Primary : UxDraw.Kind.Secondary,
                               on ? UxDraw.State.Normal : UxPetsState(hit, true),
                               chipTop, null);
                 if (!on && UxPetsClick(hit))

@@ -363,7 +363,7 @@ namespace Jalsafen
                 float fade = Mathf.Clamp01((5f - (Time.time - Session.lastDealtT)) / 1.5f);
                 UxFont.Display(new Rect(midX, dockTop - 22, dockWScreen, 16),
                     "DPS " + Mathf.RoundToInt(dps), UxDhudPx(1.8f),
-                    UxChatParts.Alpha(UxTokens.Gold, fade), TextAnchor.MiddleRight, compactWidth: 1.25f);
+                    UxChatParts.Alpha(UxTokens.Gold, fade), TextAnchor.MiddleRight, floorPx: 1.25f);
             }
             DrawStyle(p, midX + dockWScreen + 40f, dockTop - 54f);
             DrawTalentBadge(p, new Vector2(shell.x + (left - 75f) * scale, dockTop - MobileTrackDivider)); // under the class socket
@@ -463,7 +463,7 @@ namespace Jalsafen
                 UxDraw.Fill(new Rect(ir.x, ir.y, ir.width, ir.height * f),
                     UxChatParts.Alpha(UxTokens.Navy900, 0.6f));
                 UxDeskHudParts.Perimeter(r, 1f - f, a.color, h * 2f);
-                UxFont.Display(ir, UxFormat.Num(a.cdLeft, a.cdLeft < 1 ? "0.0" : "0"), slotCenter ? 4 : 3, UxTokens.Ivory, TextAnchor.MiddleCenter, compactWidth: 1.5f);
+                UxFont.Display(ir, UxFormat.Num(a.cdLeft, a.cdLeft < 1 ? "0.0" : "0"), slotCenter ? 4 : 3, UxTokens.Ivory, TextAnchor.MiddleCenter, floorPx: 1.5f);
             }
             // Ready flash: an Ivory fill and a halo stepping outward over 0.45 s.
             float flashT = 1f - Mathf.Clamp01((now - readyAt[i]) / 0.45f);
@@ -530,11 +530,11 @@ namespace Jalsafen
             if (a.exCost > 0)
             {
                 string label = a.exCost >= TouchJoystick26 ? "ULT" : "EX";
-                UxFont.Display(new Rect(r.xMax - 6 - 40, r.yMax - 25, 40, 14), label, 2, exReady ? UxTokens.Gold : UxTokens.Muted, TextAnchor.MiddleRight, compactWidth: 1f);
+                UxFont.Display(new Rect(r.xMax - 6 - 40, r.yMax - 25, 40, 14), label, 2, exReady ? UxTokens.Gold : UxTokens.Muted, TextAnchor.MiddleRight, floorPx: 1f);
             }
             if (a.energyCost > 0)
             {
-                UxFont.Display(new Rect(r.xMax - 6 - 40, r.yMax - 25, 40, 14), Num(a.energyCost), 2, lacking ? UxTokens.Danger : UxTokens.Gold, TextAnchor.MiddleRight, compactWidth: 1f);
+                UxFont.Display(new Rect(r.xMax - 6 - 40, r.yMax - 25, 40, 14), Num(a.energyCost), 2, lacking ? UxTokens.Danger : UxTokens.Gold, TextAnchor.MiddleRight, floorPx: 1f);
             }
         }
 

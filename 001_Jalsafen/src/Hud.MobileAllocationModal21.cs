@@ -30,7 +30,7 @@ public partial class Hud
         gate03BoardScale = 0.8f;
         bool hasGoogle = Online.GoogleSignInSupported && Online.Config != null && Online.Config.google;
         bool isWaiting = gateStep == 5;
-        Form form = isWaiting ? Form.GoogleWaiting : Form.Welcome;
+        Form form = isWaiting ? Form.ProviderWait : Form.Entry;
         Layout l = Compute(VW, VH, safeBottom, form, false, true);
         if (!isWaiting)
         {

@@ -98,8 +98,9 @@ namespace Jalsafen
             new double[]{40,38,16,5,1},
             new double[]{25,40,24,9,2},
             new double[]{0,20,45,28,7}};
-        // Calendar days (1-based) whose reward is an elemental companion.
-        static readonly int[] ActElementalDays={7,14,21,28};
+        // Calendar days (1-based) whose reward is an elemental companion: off the 7th days, which are the
+        // tiered chests (ActTier; day 28 is the final chest with items), starting with day 4 (QA "calendar4").
+        static readonly int[] ActElementalDays={4,11,18,25};
         // The validation harness can pin the pointer and the safe area in screen pixels.
         internal static Vector2? ActivitiesQaPointerPixels;
         internal static Rect? ActivitiesQaSafePixels;

@@ -123,23 +123,24 @@ namespace Jalsafen
         static readonly string[] UxClassReaperDays={"90 VIP days unlock the Soulreaper forever","90 VIP days = Soulreaper"};
         readonly string[] uxClassAwLabels=new string[2];
         static readonly string[] uxGateOne=new string[1];
-        // Class-select copy, indexed by PlayerClass.
-        static readonly string[] Class03Roles={"Swift archer","Armored vanguard","Blade dancer","Spell weaver","Reaper of souls","Awakened fist"};
-        static readonly string[] Class03CompactRoles={"Archer","Vanguard","Dancer","Caster","Reaper","Fist"};
+        // Class-select copy, indexed by PlayerClass: each kit's Role and Lore (RangerKit, WarriorKit, DuelistKit,
+        // TaoistKit, SoulreaperKit, AwakenedKit); the compact role is the Role's first two parts, the features its three.
+        static readonly string[] Class03Roles={"Ranged · Kiting · Control","Melee · Bruiser · Berserk","Melee · Assassin · Mobility","Invoker · 3 Orbs · 10 Spells","Souls · Thralls · Shapeshift","Melee · Ki · Combos"};
+        static readonly string[] Class03CompactRoles={"Ranged · Kiting","Melee · Bruiser","Melee · Assassin","Invoker · 3 Orbs","Souls · Thralls","Melee · Ki"};
         static readonly string[] Class03Stories={
-            "Rangers strike from afar, weaving between volleys and pinning foes before they close in.",
-            "Warriors wade into the thick of battle, shrugging off blows and smashing whole packs at once.",
-            "Duelists dance through the fight, chaining quick cuts and slipping away before the counter.",
-            "Taoists bend frost, storm and flame, holding two spells at the ready and reshaping the field.",
-            "Soulreapers harvest the fallen, turning every kill into power that feeds the next swing.",
-            "The Awakened fight with ki alone, building momentum until a single strike breaks the line."};
+            "A hunter of the Lumen woods. Strikes from afar, slips away with a vault, and pins foes with thorn traps.",
+            "A berserker of the Citadel. Every blow steps into the enemy and fills the FURY meter — unleash it to go Berserk: faster, stronger, burning.",
+            "A shadowblade of the southern courts. Lunges through foes, blinks behind them, and fights beside a Living Shadow that mirrors every strike.",
+            "A sage of the three breaths. Weave Frost, Storm and Flame orbs, INVOKE one of ten spells and chain them - lift a pack with a Sky Cyclone, drop a Falling Star on it, finish with a Bagua Blast.",
+            "A reaper of the lantern. Every monster you fell can leave its soul: raise it to fight at your side as a ghost of itself, or wear it and BECOME the beast for a few heartbeats.",
+            "When the Violet Rift opened, more than monsters spilled out: echoes of heroes from other worlds. The Awakened sees those echoes and learns every technique just by watching."};
         static readonly string[][] Class03Features={
-            new[]{"Long range","Fast volleys","Kiting"},
-            new[]{"Heavy armor","Area smash","Crowd control"},
-            new[]{"Quick cuts","Evasion","Combos"},
-            new[]{"Two spells","Elements","Area control"},
-            new[]{"Soul harvest","Lifesteal","Scythe sweeps"},
-            new[]{"Ki momentum","Bursts","Close combat"}};
+            new[]{"Ranged","Kiting","Control"},
+            new[]{"Melee","Bruiser","Berserk"},
+            new[]{"Melee","Assassin","Mobility"},
+            new[]{"Invoker","3 Orbs","10 Spells"},
+            new[]{"Souls","Thralls","Shapeshift"},
+            new[]{"Melee","Ki","Combos"}};
         // Hero names, as the classic create screen checks them: 2-16 characters, a letter first, then
         // letters, digits, spaces, underscores or hyphens.
         static readonly Regex Class03NamePattern=new Regex(@"^[A-Za-z][A-Za-z0-9 _-]{1,15}$",RegexOptions.CultureInvariant);

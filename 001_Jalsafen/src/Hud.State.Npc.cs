@@ -10,7 +10,7 @@ namespace Jalsafen
     {
         const float NpcFadeInTime=0.22f;
         const float NpcPromptDotStep=0.34f;
-        const float NpcPromptOutTime=0.18f;
+        const float NpcPromptOutTime=0.12f;
         static readonly Color Pip10Ink=Art.Hex("f4ead8");
         static readonly Color Pip10Name=Art.Hex("ffd34a");
         Curio npcCurio;

@@ -283,7 +283,8 @@ namespace Jalsafen
         static readonly Queue<string[]> tipQueue=new Queue<string[]>();
         string[] tipNow;
         static readonly GUIContent measured=new GUIContent();
-        static readonly Item passSkinGlint=new Item();
+        // Season-set skins are painted Legendary (ItemIconForge16), so their glint is a Legendary one.
+        static readonly Item passSkinGlint=new Item{name="Season skin",rarity=Rarity.Legendary};
         static IFormatProvider UxSocCulture=>Loc.Pt?SocialDatePt02:SocialDateEn02;
         const string Aw27PanelResource="Awakened/aw27_panel";
         const string Aw27ComponentsResource="Awakened/aw27_components";

@@ -64,7 +64,8 @@ namespace Jalsafen
         static readonly string[] PassSetKeys={"emerald","violet","ember","reaper","gold"};
         static readonly PlayerClass[] PassSetClasses={PlayerClass.Ranger,PlayerClass.Duelist,PlayerClass.Taoist,PlayerClass.Soulreaper,PlayerClass.Awakened};
         static readonly Color[] PassSetAccents={Art.Hex("3fd98a"),Art.Hex("a77bff"),Art.Hex("ff8a3d"),Art.Hex("5ec9b4"),Art.Hex("ffd34a")};
-        static readonly string[] PassSlots={"helm","gloves","boots","armor","cape","weapon","offhand","aura"};
+        // Gear slots of a season set, in ItemIconForge16's skin order (the index picks the piece).
+        static readonly string[] PassSlots=ItemIconForge16.SkinSlots;
         static readonly string[] PassProfileSlots={"frame","dye","icon","emblem","title","pose"};
         static readonly string[] PassLegacyProfileSlots={"frame","icon","emblem","title","pose"};
         static readonly Color MobilePaid=Art.Hex("3a2466"), MobileFree=Art.Hex("1d2a44");

@@ -171,9 +171,12 @@ namespace Jalsafen
             "Each drop goes to a random member\nnear the kill.",
             "Anyone can pick up any drop.\nFastest hands win."};
         static readonly string[] UxSocLootLabels={"Turns","Random","Free"};
-        static readonly string[] UxSocIntentKeys={"quest","farm","boss","chill"};
-        static readonly string[] UxSocPrivacyTabs={"Requests","Invites","Profile"};
-        static readonly string[] UxSocPrivacyIcons={"person","group","eye"};
+        // Party intents, as CoreSocial accepts them for "party_intent".
+        static readonly string[] UxSocIntentKeys={"explore","rift","boss","help"};
+        // The three privacy lists (socialPrivacyList01: 0 preferences, 1 blocked, 2 muted).
+        static readonly string[] UxSocPrivacyTabs=SocialPrivacy02.SocialPrivacySections02;
+        // UxSocialParts glyph per privacy switch, in SocialPrivacyValue02 order: inspect, friend requests, party invites, online status.
+        static readonly string[] UxSocPrivacyIcons={"armor","friends","group","eye"};
         static readonly string[] UxSocChronicleTabs={"Journey","Achievements"};
         static readonly string[] UxSocFriendTabs={"Friends","Requests","Blocked"};
         static readonly string[] UxSocGroupViews={"Group","Find"};

@@ -172,9 +172,9 @@ namespace Jalsafen
         static readonly string[] UxRkPeriods={"Today","All time"};
         // Desk settings rail; row 3 opens the HUD editor instead of a page.
         static readonly string[] UxSdTabs={"Game","Controls","Graphics","HUD"};
-        static readonly string[] UxSdIcons={"play","touch","display","hud"};
+        static readonly string[] UxSdIcons={"game","controls","graphics","hud"};
         static readonly string[] UxSetTabs={"Game","Controls","Graphics","Live","HUD"};
-        static readonly string[] UxSetTabIcons={"play","touch","display","live","hud"};
+        static readonly string[] UxSetTabIcons={"game","controls","graphics","live","hud"};
         static readonly string[] UxSetLanguages={"English","Português"};
         static readonly string[] UxSetLoot={"Everything","Hide common","Hide magic"};
         static readonly string[] UxSetQuality={"Auto","High","Balanced","Fast"};
@@ -182,8 +182,9 @@ namespace Jalsafen
         static readonly string[] UxSetFrameRates={"60","30"};
         static readonly string[] UxSetVoice={"Off","Viewer","Chat"};
         static readonly string[] UxSetOthers={"Full","Simple","None"};
-        const string UxSetXpText="+100% XP";
-        const string UxSetMythicText="x2.00";
+        // The streamer bonus the Live tab shows: the live.xp and live.mythic values TwitchLink applies while live.
+        static string UxSetXpText=>"+"+Mathf.RoundToInt(LiveConfig.F("live.xp",0.05f,0f,0.5f)*100f)+"%";
+        static string UxSetMythicText=>"x"+LiveConfig.F("live.mythic",1.10f,1.0f,3f).ToString("0.00",System.Globalization.CultureInfo.GetCultureInfo(Loc.Pt?"pt-BR":"en-US"));
         static readonly string[] UxPauseIcons={"play","bag","talent","map","rank","star","help","switch","social","settings","exit"};
         static readonly string[] UxPauseSessionLabels={"Level","Kills","Gold","Time played"};
         static readonly string[] UxPauseSessionShort={"Lv","Kills","Gold","Time"};

@@ -114,46 +114,119 @@ namespace Jalsafen
         string vipMobileIdentity06;
         string vipNewsPending;
         string vipSessionToken;
-        // 12x12 VIP glyphs; each character is a VipInk colour, "." is clear.
+        // 12x12 VIP icons, one character per pixel, top row first; '.' is clear. The ids are the ones the VIP
+        // pages draw; "gift", "chest", "people", "backpack" and "bookmark" come from VipGlyphArt27.
         static readonly Dictionary<string,string[]> VipIcons=new Dictionary<string,string[]>{
-            {"crown",new[]{"............","G....G....G.","GG..GGG..GG.","GGG.GGG.GGG.","GGGGGGGGGGG.","GgGGGVGGGgG.","GGGGVVVGGGG.","GGGGGVGGGGG.","ggggggggggg.","GGGGGGGGGGG.","............","............"}},
-            {"flame",new[]{".....O......",".....OO.....","....OOO.....","...OOROO....","...ORROO.O..","..OORRROOO..","..ORRGRROO..",".OORGGGROO..",".ORRGWGRRO..",".ORGGWGGRO..","..ORGGGRO...","...OOOOO...."}},
-            {"gift",new[]{"...V...V....","....V.V.....",".VVVVVVVVV..",".VVVVGVVVV..",".vvvvGvvvv..","..VVVGVVV...","..VVVGVVV...","..GGGGGGG...","..VVVGVVV...","..VVVGVVV...","..vvvGvvv...","............"}},
-            {"rune",new[]{".....V......","....VVV.....","...VV.VV....","..VV.G.VV...",".VV.GGG.VV..","VV.GGWGG.VV.",".VV.GGG.VV..","..VV.G.VV...","...VV.VV....","....VVV.....",".....V......","............"}},
-            {"skull",new[]{"...WWWWW....","..WWWWWWW...",".WWWWWWWWW..",".WWKKWKKWW..",".WWKKWKKWW..",".WWWWWWWWW..","..WWWKWWW...","..WWWWWWW...","...W.W.W....","...WWWWW....","............","............"}},
-            {"star",new[]{".....G......",".....G......","....GGG.....","....GWG.....","GGGGGWGGGG..",".GGGWWWGG...","..GGGWGG....","..GGG.GGG...",".GGG...GG...",".GG.....G...","............","............"}},
-            {"coin",new[]{"...GGGGG....","..GGggggG...",".GGgGGGgGG..",".GgGGWGGgG..",".GgGWWGGgG..",".GgGGWGGgG..",".GgGGWGGgG..",".GGgGGGgGG..","..GGggggG...","...GGGGG....","............","............"}},
-            {"chest",new[]{"............","..gggggggg..",".gVVVVVVVVg.",".gVVVVVVVVg.",".gggggGgggg.",".gVVVGWGVVg.",".gVVVVGVVVg.",".gVVVVVVVVg.",".gggggggggg.","............","............","............"}},
-            {"clock",new[]{"...VVVVV....","..VWWWWWV...",".VWWWGWWWV..",".VWWWGWWWV..",".VWWWGWWWV..",".VWWWGGGWV..",".VWWWWWWWV..","..VWWWWWV...","...VVVVV....","............","............","............"}},
-            {"shield",new[]{".VVVVVVVVV..",".VWWWWWWWV..",".VWVVGVVWV..",".VWVGGGVWV..",".VWVVGVVWV..","..VWVGVWV...","..VWVVVWV...","...VWVWV....","....VWV.....",".....V......","............","............"}},
-            {"heart",new[]{"............",".RRR...RRR..","RRWRR.RRRRR.","RWRRRRRRRRR.","RRRRRRRRRRR.",".RRRRRRRRR..","..RRRRRRR...","...RRRRR....","....RRR.....",".....R......","............","............"}},
-            {"bolt",new[]{"......GG....",".....GG.....","....GG......","...GGGGGG...","......GG....",".....GG.....","....GG......","...GG.......","..G.........","............","............","............"}},
-            {"close",new[]{"............",".WW......WW.",".WWW....WWW.","..WWW..WWW..","...WWWWWW...","....WWWW....","....WWWW....","...WWWWWW...","..WWW..WWW..",".WWW....WWW.",".WW......WW.","............"}},
+            { "flame", new[] { ".....oo.....", "....oRRo....", "....oRRRo...", "...oRRYRo...", "..oRRYYRRo..", "..oRYYYYRo..", ".oRRYIIYRRo.", ".oRYYIIYYRo.", ".oRYIIIIYRo.", "..oRYIIYRo..", "...oRRRRo...", "....oooo...." } },
+            { "rune", new[] { "...oooooo...", "..oPPPPPPo..", ".oPlIIPPPSo.", "oPlPIPIPPPSo", "oPlPIIPPPPSo", "oPPPIPIPPPSo", "oPPPIPPIPPSo", "oPPPPPPPPPSo", ".oPPPPPPPSo.", "..oSSSSSSo..", "...oooooo...", "............" } },
+            { "crown", new[] { "............", "............", ".o...oo...o.", "oYo.oYYo.oYo", "oGGoGGGGoGGo", "oGGGGLLGGGGo", "oGGGLIILGGGo", "oGGGGLLGGGGo", "oLLLLLLLLLLo", "oBBBBBBBBBBo", ".oooooooooo.", "............" } },
+            { "key", new[] { "............", "............", "............", ".oooo.......", "oGLLGo......", "oLooLGo.....", "oLooLGoooooo", "oGLLGGGGGGGo", ".oooooGoGoGo", "......o.o.o.", "............", "............" } },
+            { "gear", new[] { "....oooo....", ".oo.oTTo.oo.", ".oToTTTToTo.", "..oTTTTTTo..", "ooTTTooTTToo", "oTTTo..oTTTo", "oTTTo..oTTTo", "ooTTTooTTToo", "..oTTTTTTo..", ".oToTTTToTo.", ".oo.oTTo.oo.", "....oooo...." } },
+            { "coins", new[] { "............", "..oooooooo..", ".oLLLLLLLGo.", ".oGGGGGGGGo.", ".oBBBBBBBBo.", ".oLLLLLLLGo.", ".oGGGGGGGGo.", ".oBBBBBBBBo.", ".oLLLLLLLGo.", ".oGGGGGGGGo.", ".oBBBBBBBBo.", "..oooooooo.." } },
+            { "swords", new[] { "oo........oo", "oIo......oIo", ".oIo....oIo.", "..oIo..oIo..", "...oIooIo...", "....oIIo....", "....oIIo....", "...oIooIo...", ".ooBo..oBoo.", ".oGBo..oBGo.", "oGo......oGo", "oo........oo" } },
+            { "armor", new[] { "............", ".ooo....ooo.", "oTTTo..oTTTo", "oTTTToooTTTo", "oTTTTTTTTTTo", ".oTTTllTTTo.", ".oTTlPPlTTo.", ".oTTTllTTTo.", ".oTTTTTTTTo.", ".oSTTTTTTSo.", "..oooooooo..", "............" } },
+            { "burst", new[] { ".....oo.....", ".o..oYYo..o.", ".oo.oYYo.oo.", "..ooYYYYoo..", "..oYYIIYYo..", "ooYYIIIIYYoo", "ooYYIIIIYYoo", "..oYYIIYYo..", "..ooYYYYoo..", ".oo.oYYo.oo.", ".o..oYYo..o.", ".....oo....." } },
+            { "chat", new[] { "............", ".oooooooooo.", "oIIIIIIIIIIo", "oIIIIIIIIIIo", "oIPPIPPIPPIo", "oIIIIIIIIIIo", "oIIIIIIIIIIo", ".ooIooooooo.", "..oIo.......", "..oo........", "............", "............" } },
+            { "taoist", new[] { "............", "....oooo....", "..ooIIIPoo..", ".oIIIIIPPPo.", ".oIIoIPPPPo.", "oIIIIIPPPPPo", "oIIIIPPPPPPo", ".oIIIPPoPPo.", ".oIIIPPPPPo.", "..ooIPPPoo..", "....oooo....", "............" } },
+            { "reaper", new[] { "............", "...oooooo...", "..oIIIIIIo..", ".oIIIIIIIIo.", ".oIooIIooIo.", ".oIooIIooIo.", ".oIIIooIIIo.", "..oIIIIIIo..", "...oIoIoIo..", "...oIIIIIo..", "....ooooo...", "............" } },
+            { "ticket", new[] { "............", "............", ".oooooooooo.", "oLLLLoLLLLLo", "oLGGLoLGGGLo", ".oGGLoLGLGo.", ".oGGLoLGGGo.", "oLGGLoLGLGLo", "oLLLLoLLLLLo", ".oooooooooo.", "............", "............" } },
         };
+        // Palette of the VIP pixel icons, the same inks as the 32px glyph art (VipGlyphArt27).
         static readonly Dictionary<char,Color> VipInk=new Dictionary<char,Color>{
-            {'G',Art.Hex("ffd34a")},{'g',Art.Hex("b8860b")},{'V',Art.Hex("b48cff")},{'v',Art.Hex("6a3aa8")},
-            {'W',Art.Hex("fff6e0")},{'R',Art.Hex("ff5a5a")},{'O',Art.Hex("ff9a3c")},{'K',Art.Hex("1a1030")}};
+            {'o',Art.Hex("171126")},{'G',Art.Hex("c18b43")},{'L',Art.Hex("f6d58d")},{'I',Art.Hex("fff1ce")},
+            {'P',Art.Hex("7842c5")},{'l',Art.Hex("c4a0ff")},{'S',Art.Hex("47246f")},{'B',Art.Hex("704323")},
+            {'R',Art.Hex("ff6a3d")},{'Y',Art.Hex("ffd34a")},{'T',Art.Hex("a9b0c8")}};
         static readonly Dictionary<string,Texture2D> VipIconTextures=new Dictionary<string,Texture2D>();
-        // The mobile atlas draws the same glyphs at 24x24: every cell of the 12x12 grid doubled.
-        static readonly Dictionary<string,string[]> vipMobileGlyphs07=VipGlyphs24(VipIcons);
+        // 24x24 mobile glyphs: the ids the mobile VIP pages draw. At most 12, since each takes a colour and a
+        // white tile of the 6x4 atlas (192x128, pitch 32).
+        static readonly Dictionary<string,string[]> vipMobileGlyphs07=new Dictionary<string,string[]>{
+            { "close", new[] {
+                "........................", "........................", "..oooo............oooo..", "..oooo............oooo..",
+                "ooIIIIoo........ooIIIIoo", "ooIIIIoo........ooIIIIoo", "..ooIIIIoo....ooIIIIoo..", "..ooIIIIoo....ooIIIIoo..",
+                "....ooIIIIooooIIIIoo....", "....ooIIIIooooIIIIoo....", "......ooIIIIIIIIoo......", "......ooIIIIIIIIoo......",
+                "......ooIIIIIIIIoo......", "......ooIIIIIIIIoo......", "....ooIIIIooooIIIIoo....", "....ooIIIIooooIIIIoo....",
+                "..ooIIIIoo....ooIIIIoo..", "..ooIIIIoo....ooIIIIoo..", "ooIIIIoo........ooIIIIoo", "ooIIIIoo........ooIIIIoo",
+                "..oooo............oooo..", "..oooo............oooo..", "........................", "........................" } },
+            { "gift", new[] {
+                "........................", "........................", "....oooo........oooo....", "....oooo........oooo....",
+                "..ooLLGGoo....ooGGLLoo..", "..ooLLGGoo....ooGGLLoo..", "....ooooGGooooGGoooo....", "....ooooGGooooGGoooo....",
+                "..ooooooooooGGoooooooo..", "..ooooooooooGGoooooooo..", "..ooPPllPPooGGooPPPPoo..", "..ooPPllPPooGGooPPPPoo..",
+                "..ooooooooooGGoooooooo..", "..ooooooooooGGoooooooo..", "....ooPPllooGGooPPSSoo..", "....ooPPllooGGooPPSSoo..",
+                "....ooPPllooGGooPPSSoo..", "....ooPPllooGGooPPSSoo..", "....ooPPPPooGGooPPSSoo..", "....ooPPPPooGGooPPSSoo..",
+                "....oooooooooooooooooo..", "....oooooooooooooooooo..", "........................", "........................" } },
+            { "skull", new[] {
+                "........................", "........................", "......oooooooooooo......", "......oooooooooooo......",
+                "....ooIIIIIIIIIIIIoo....", "....ooIIIIIIIIIIIIoo....", "..ooIIIIIIIIIIIIIIIIoo..", "..ooIIIIIIIIIIIIIIIIoo..",
+                "..ooIIooooIIIIooooIIoo..", "..ooIIooooIIIIooooIIoo..", "..ooIIooooIIIIooooIIoo..", "..ooIIooooIIIIooooIIoo..",
+                "..ooIIIIIIooooIIIIIIoo..", "..ooIIIIIIooooIIIIIIoo..", "....ooIIIIIIIIIIIIoo....", "....ooIIIIIIIIIIIIoo....",
+                "......ooIIooIIooIIoo....", "......ooIIooIIooIIoo....", "......ooIIIIIIIIIIoo....", "......ooIIIIIIIIIIoo....",
+                "........oooooooooo......", "........oooooooooo......", "........................", "........................" } },
+            { "crown", new[] {
+                "........................", "........................", "........................", "........................",
+                "..oo......oooo......oo..", "..oo......oooo......oo..", "ooYYoo..ooYYYYoo..ooYYoo", "ooYYoo..ooYYYYoo..ooYYoo",
+                "ooGGGGooGGGGGGGGooGGGGoo", "ooGGGGooGGGGGGGGooGGGGoo", "ooGGGGGGGGLLLLGGGGGGGGoo", "ooGGGGGGGGLLLLGGGGGGGGoo",
+                "ooGGGGGGLLIIIILLGGGGGGoo", "ooGGGGGGLLIIIILLGGGGGGoo", "ooGGGGGGGGLLLLGGGGGGGGoo", "ooGGGGGGGGLLLLGGGGGGGGoo",
+                "ooLLLLLLLLLLLLLLLLLLLLoo", "ooLLLLLLLLLLLLLLLLLLLLoo", "ooBBBBBBBBBBBBBBBBBBBBoo", "ooBBBBBBBBBBBBBBBBBBBBoo",
+                "..oooooooooooooooooooo..", "..oooooooooooooooooooo..", "........................", "........................" } },
+            { "inventory", new[] {
+                "........................", "........................", "........oooooooo........", "........oooooooo........",
+                "......ooBBooooBBoo......", "......ooBBooooBBoo......", "....oooooooooooooooo....", "....oooooooooooooooo....",
+                "..ooGGLLLLLLLLLLLLGGoo..", "..ooGGLLLLLLLLLLLLGGoo..", "..ooGGGGGGGGGGGGGGGGoo..", "..ooGGGGGGGGGGGGGGGGoo..",
+                "..ooBBBBooooooooBBBBoo..", "..ooBBBBooooooooBBBBoo..", "..ooGGGGooLLLLooGGGGoo..", "..ooGGGGooLLLLooGGGGoo..",
+                "..ooGGGGooooooooGGGGoo..", "..ooGGGGooooooooGGGGoo..", "..ooGGGGGGGGGGGGGGGGoo..", "..ooGGGGGGGGGGGGGGGGoo..",
+                "..ooBBBBBBBBBBBBBBBBoo..", "..ooBBBBBBBBBBBBBBBBoo..", "....oooooooooooooooo....", "....oooooooooooooooo...." } },
+            { "taoist", new[] {
+                "........................", "........................", "........oooooooo........", "........oooooooo........",
+                "....ooooIIIIIIPPoooo....", "....ooooIIIIIIPPoooo....", "..ooIIIIIIIIIIPPPPPPoo..", "..ooIIIIIIIIIIPPPPPPoo..",
+                "..ooIIIIooIIPPPPPPPPoo..", "..ooIIIIooIIPPPPPPPPoo..", "ooIIIIIIIIIIPPPPPPPPPPoo", "ooIIIIIIIIIIPPPPPPPPPPoo",
+                "ooIIIIIIIIPPPPPPPPPPPPoo", "ooIIIIIIIIPPPPPPPPPPPPoo", "..ooIIIIIIPPPPooPPPPoo..", "..ooIIIIIIPPPPooPPPPoo..",
+                "..ooIIIIIIPPPPPPPPPPoo..", "..ooIIIIIIPPPPPPPPPPoo..", "....ooooIIPPPPPPoooo....", "....ooooIIPPPPPPoooo....",
+                "........oooooooo........", "........oooooooo........", "........................", "........................" } },
+            { "flame", new[] {
+                "..........oooo..........", "..........oooo..........", "........ooRRRRoo........", "........ooRRRRoo........",
+                "........ooRRRRRRoo......", "........ooRRRRRRoo......", "......ooRRRRYYRRoo......", "......ooRRRRYYRRoo......",
+                "....ooRRRRYYYYRRRRoo....", "....ooRRRRYYYYRRRRoo....", "....ooRRYYYYYYYYRRoo....", "....ooRRYYYYYYYYRRoo....",
+                "..ooRRRRYYIIIIYYRRRRoo..", "..ooRRRRYYIIIIYYRRRRoo..", "..ooRRYYYYIIIIYYYYRRoo..", "..ooRRYYYYIIIIYYYYRRoo..",
+                "..ooRRYYIIIIIIIIYYRRoo..", "..ooRRYYIIIIIIIIYYRRoo..", "....ooRRYYIIIIYYRRoo....", "....ooRRYYIIIIYYRRoo....",
+                "......ooRRRRRRRRoo......", "......ooRRRRRRRRoo......", "........oooooooo........", "........oooooooo........" } },
+            { "cart", new[] {
+                "........................", "........................", "oooo....................", "oooo....................",
+                "ooTToooooooooooooooooooo", "ooTToooooooooooooooooooo", "..ooTTIIIIIIIIIIIIIIIIoo", "..ooTTIIIIIIIIIIIIIIIIoo",
+                "..ooTTIIIIIIIIIIIIIIoo..", "..ooTTIIIIIIIIIIIIIIoo..", "....ooTTIIIIIIIIIIIIoo..", "....ooTTIIIIIIIIIIIIoo..",
+                "....ooTTTTTTTTTTTTTToo..", "....ooTTTTTTTTTTTTTToo..", "......oooooooooooooooo..", "......oooooooooooooooo..",
+                "......ooTToo....ooTToo..", "......ooTToo....ooTToo..", "......oooooo....oooooo..", "......oooooo....oooooo..",
+                "........................", "........................", "........................", "........................" } },
+            { "details", new[] {
+                "........................", "........................", "....oooooooooooooo......", "....oooooooooooooo......",
+                "..ooIIIIIIIIIIIIIIoo....", "..ooIIIIIIIIIIIIIIoo....", "..ooIIooooooooIIIIoo....", "..ooIIooooooooIIIIoo....",
+                "..ooIIIIIIIIIIIIIIoo....", "..ooIIIIIIIIIIIIIIoo....", "..ooIIooooooIIoooooooooo", "..ooIIooooooIIoooooooooo",
+                "..ooIIIIIIIIIIooPPllPPoo", "..ooIIIIIIIIIIooPPllPPoo", "..ooIIooooooIIooPPllPPoo", "..ooIIooooooIIooPPllPPoo",
+                "..ooIIIIIIIIIIIIoooooooo", "..ooIIIIIIIIIIIIoooooooo", "..ooooooooooooooooSSSSoo", "..ooooooooooooooooSSSSoo",
+                "................ooSSSSoo", "................ooSSSSoo", "................oooooooo", "................oooooooo" } },
+            { "star", new[] {
+                "........................", "........................", "..........oooo..........", "..........oooo..........",
+                "........ooYYYYoo........", "........ooYYYYoo........", "........ooYYYYoo........", "........ooYYYYoo........",
+                "ooooooooYYYYYYYYoooooooo", "ooooooooYYYYYYYYoooooooo", "ooYYYYYYYYIIIIYYYYYYYYoo", "ooYYYYYYYYIIIIYYYYYYYYoo",
+                "..ooYYYYYYIIIIYYYYYYoo..", "..ooYYYYYYIIIIYYYYYYoo..", "....ooYYYYYYYYYYYYoo....", "....ooYYYYYYYYYYYYoo....",
+                "....ooYYYYooooYYYYoo....", "....ooYYYYooooYYYYoo....", "..ooYYYYoo....ooYYYYoo..", "..ooYYYYoo....ooYYYYoo..",
+                "..oooooo........oooooo..", "..oooooo........oooooo..", "........................", "........................" } },
+            { "user", new[] {
+                "........................", "........................", "........oooooooo........", "........oooooooo........",
+                "......ooIIIIIIIIoo......", "......ooIIIIIIIIoo......", "......ooIIIIIIIIoo......", "......ooIIIIIIIIoo......",
+                "......ooIIIIIIIIoo......", "......ooIIIIIIIIoo......", "........oooooooo........", "........oooooooo........",
+                "......oooooooooooo......", "......oooooooooooo......", "....ooPPllllllPPPPoo....", "....ooPPllllllPPPPoo....",
+                "..ooPPllllllllPPPPPPoo..", "..ooPPllllllllPPPPPPoo..", "..ooPPllllllPPPPPPPPoo..", "..ooPPllllllPPPPPPPPoo..",
+                "..oooooooooooooooooooo..", "..oooooooooooooooooooo..", "........................", "........................" } },
+            { "calendar", new[] {
+                "........................", "........................", "..oooo..oooo..oooo..oo..", "..oooo..oooo..oooo..oo..",
+                "..oooooooooooooooooooo..", "..oooooooooooooooooooo..", "..ooPPPPPPPPPPPPPPPPoo..", "..ooPPPPPPPPPPPPPPPPoo..",
+                "..oooooooooooooooooooo..", "..oooooooooooooooooooo..", "..ooIIIIIIIIIIIIIIIIoo..", "..ooIIIIIIIIIIIIIIIIoo..",
+                "..ooIIooIIooIIooIIIIoo..", "..ooIIooIIooIIooIIIIoo..", "..ooIIIIIIIIIIIIIIIIoo..", "..ooIIIIIIIIIIIIIIIIoo..",
+                "..ooIIooIIooIIPPPPIIoo..", "..ooIIooIIooIIPPPPIIoo..", "..ooIIIIIIIIIIPPPPIIoo..", "..ooIIIIIIIIIIPPPPIIoo..",
+                "..oooooooooooooooooooo..", "..oooooooooooooooooooo..", "........................", "........................" } },
+        };
         static readonly Dictionary<char,Color32> vipMobileInk07=VipInk32(VipInk);
         static readonly Dictionary<string,int> vipMobileTiles07=new Dictionary<string,int>();
-        static Dictionary<string,string[]> VipGlyphs24(Dictionary<string,string[]> icons)
-        {
-            var glyphs=new Dictionary<string,string[]>();
-            foreach(var icon in icons)
-            {
-                var rows=new string[icon.Value.Length*2];
-                for(int y=0;y<icon.Value.Length;y++)
-                {
-                    var row=new System.Text.StringBuilder(icon.Value[y].Length*2);
-                    foreach(char c in icon.Value[y])row.Append(c).Append(c);
-                    rows[y*2]=rows[y*2+1]=row.ToString();
-                }
-                glyphs[icon.Key]=rows;
-            }
-            return glyphs;
-        }
         static Dictionary<char,Color32> VipInk32(Dictionary<char,Color> ink)
         {
             var ink32=new Dictionary<char,Color32>();
@@ -162,63 +235,85 @@ namespace Jalsafen
         }
         // Offers, indexed 0 = soulreaper, 1 = monthly VIP, 2 = 30-day pass, 3 = gift.
         static readonly string[] MobileOfferKeys06={"soulreaper","vip_month","vip_pass","vip_gift"};
-        static readonly string[] MobileOfferLabels06={"Soulreaper","VIP monthly","VIP 30 days","Gift"};
-        static readonly string[] VipCompactProducts={"SOULREAPER CLASS","VIP MONTHLY","VIP 30-DAY PASS","GIFT VIP"};
-        static readonly string[] VipCompactProductIcons={"skull","crown","clock","gift"};
-        static readonly string[] VipCompactTags={"Permanent class unlock","Renews every month, cancel anytime","30 days, no renewal","Send 30 VIP days to a friend"};
-        static readonly string[] VipCompactPerkTitles={"POWER","LOOT","STYLE"};
-        static readonly string[] VipCompactPerkIcons={"bolt","chest","crown"};
+        static readonly string[] MobileOfferLabels06={"Soulreaper","Monthly VIP","30 days","Gift"};
+        // Names, notes and icons of the desktop store's cards (Hud.68).
+        static readonly string[] VipCompactProducts={"SOULREAPER","MONTHLY VIP","VIP PASS - 30 DAYS","GIFT VIP"};
+        static readonly string[] VipCompactProductIcons={"reaper","crown","ticket","gift"};
+        static readonly string[] VipCompactTags={"Forever","Renews automatically","No automatic renewal","30 days for a friend"};
+        // Benefit groups and their lines, as the desktop benefits tab draws them.
+        static readonly string[] VipCompactPerkTitles={"ACCESS","CONVENIENCE","VIP STYLE"};
+        static readonly string[] VipCompactPerkIcons={"key","chest","crown"};
         static readonly string[][] VipCompactPerks={
-            new[]{"+100% XP on every kill","Faster flask and relic recharge"},
-            new[]{"Double Mythic drop chance","Extra stash page"},
-            new[]{"VIP aura that evolves with your kills","Gold name plate"}};
-        static readonly string[] VipCompactEndTitles={"When VIP ends",null,"Soulreaper stays"};
-        static readonly string[] VipCompactEndCopy={"Your heroes, items and progress are kept.","VIP bonuses stop until you renew.","90 total VIP days unlock the Soulreaper forever."};
-        static readonly string[] VipBenefitIcons={"bolt","chest","flame","crown"};
-        static readonly string[] VipBenefitValues={"x2","x2","+1","VIP"};
-        static readonly string[] VipBenefitLabels={"XP on every kill","Mythic drop chance","Stash page","Aura and name plate"};
-        // Example aura stages by account kills (the aura is complete at 20,000).
-        static readonly int[] VipAuraExampleKills={1000,8000,20000};
-        static readonly string[] VipDockIcons07={"crown","flame","skull","gift","rune"};
-        static readonly string[] VipDockLabels07={"VIP","Aura","Soulreaper","Gift","Rules"};
+            new[]{"Play the Soulreaper while VIP is active.","Taoist at any level.","Without VIP, the Taoist unlocks at level 50.","90 VIP days in total","The Soulreaper forever.","Consecutive days are not required."},
+            new[]{"Auto-reforge: minimum attribute % + gold limit","Same cost and odds as manual reforging","+3 inventory pages","8 hero slots instead of 4","3 saved equipment sets; switch in one click","Auto-collect gold and materials in a larger radius","Auto-sell junk as you pick it up","Deposit in your stash outside town","Damage panel: skill, element and target"},
+            new[]{"VIP rune circle with an exclusive color","Wardrobe: appearances of items you have found","Kill, death and travel effects","Elemental and Pip colors","VIP badge on your name, chat and rankings","VIP role and channel on Discord"}};
+        // What VIP ending leaves, as the "my VIP" tab draws it (labels and details).
+        static readonly string[] VipCompactEndTitles={"Extra inventory pages","Heroes in slots 5-8","Taoists you have already created","Soulreaper without permanent ownership","Other VIP visual effects become inactive"};
+        static readonly string[] VipCompactEndCopy={"Withdraw items only. Nothing is lost.","Stay safely stored until you renew VIP.","Remain playable below level 50. Extra slots still require VIP.","Progress cannot be saved until you renew VIP or buy the class. Your hero is kept.","Your saved equipment sets are preserved. After January 3, your earned aura remains usable without VIP."};
+        // The three headline benefits (the 32px art of VipGlyphArt27).
+        static readonly string[] VipBenefitIcons={"people","backpack","bookmark"};
+        static readonly string[] VipBenefitValues={"+4","+3","3"};
+        static readonly string[] VipBenefitLabels={"Extra hero slots","Extra inventory pages","Saved equipment sets"};
+        // Aura examples by account kills: none, half way (10,000 gives 0.5), full gold at 20,000.
+        static readonly int[] VipAuraExampleKills={0,10000,20000};
+        // Mobile dock, one entry per VIP tab: 0 store, 1 benefits, 2 my VIP, 3 gift, 4 aura.
+        static readonly string[] VipDockIcons07={"crown","star","user","gift","flame"};
+        static readonly string[] VipDockLabels07={"Store","Benefits","My VIP","Gift","Aura"};
         // Card plans, in the order of StripeVipPlanKeys.
         static readonly string[] StripeVipPlanKeys={"vip_month","vip_quarter","vip_year"};
         static readonly decimal[] StripeVipPlanMonths={1m,3m,12m};
         static readonly string[] VipPlanDurations={"1 MONTH","3 MONTHS","12 MONTHS"};
         static readonly string[] VipPlanCycles={"billed monthly","billed every 3 months","billed yearly"};
         static readonly string[] VipPlanIllustrations={"plan-month","plan-quarter","plan-year"};
-        static readonly string[] VipPlanIcons07={"crown","star","gift"};
+        // Mobile plan cards, by offer: 0 soulreaper, 1 monthly, 2 30 days, 3 gift.
+        static readonly string[] VipPlanIcons07={"skull","crown","calendar","gift"};
         static readonly Color VipPlanGoldRim=Art.Hex("ffd34a"), VipPlanPurpleRim=Art.Hex("8a5cff");
         static readonly string[] UxVipBuyWordings={"SUBSCRIBE TO VIP","SUBSCRIBE","BUY"};
-        static readonly string[] UxVipTabLabels={"VIP","Aura","Soulreaper","Gift"};
-        static readonly string[] UxVipTabIcons={"crown","flame","skull","gift"};
-        static readonly string[] UxVtGroups={"Power","Loot","Style"};
+        // Desktop tabs and dock, one per VIP tab: 0 store, 1 benefits, 2 my VIP, 3 gift, 4 aura (UxArt ids).
+        static readonly string[] UxVipTabLabels={"Store","Benefits","My VIP","Gift","Aura"};
+        static readonly string[] UxVipTabIcons={"store","gem","person","gift","crystal"};
+        static readonly string[] UxVtGroups={"ACCESS","CONVENIENCE","VIP STYLE"};
+        // The benefit lines of the benefits tab, one card each; "scythe" and "taoist" show the class portrait.
         static readonly UxVtPerk[] UxVtPerks={
-            new UxVtPerk{Group=0,Icon="bolt",Title="Double XP",Lead="+100% XP",Detail="Every kill gives twice the experience."},
-            new UxVtPerk{Group=0,Icon="heart",Title="Quick recovery",Lead="Faster flask",Detail="Your flask and relic recharge faster."},
-            new UxVtPerk{Group=1,Icon="star",Title="Mythic hunter",Lead="x2 Mythic",Detail="Mythic items drop twice as often."},
-            new UxVtPerk{Group=1,Icon="chest",Title="Extra stash",Lead="+1 page",Detail="One more stash page for your collection."},
-            new UxVtPerk{Group=2,Icon="flame",Title="VIP aura",Lead="Evolving aura",Detail="An aura that grows with your account kills."},
-            new UxVtPerk{Group=2,Icon="crown",Title="Gold name",Lead="Name plate",Detail="A gold name plate above your hero."}};
-        static readonly string[] UxTabsBenefitSubs={"Level faster and fight longer","Find better loot","Stand out in every world"};
-        static readonly string[] UxVtEndTitles={"Your progress is kept",null,null,"Soulreaper",null};
-        static readonly string[] UxVtEndCopy={"Heroes, items and gold stay yours when VIP ends.","XP and drop bonuses pause until you renew.","Your aura is kept but stops evolving.","90 total VIP days unlock the Soulreaper forever.","The days count across every renewal."};
-        static readonly string[] UxTabsEndTitles={"Progress kept","Bonuses pause","Soulreaper"};
-        static readonly string[] UxTabsEndCopy={"Heroes, items and gold stay yours when VIP ends.","XP and drop bonuses pause until you renew.","90 total VIP days unlock the Soulreaper forever."};
-        static readonly string[] UxTabsEndIcons={"shield","clock","skull"};
-        // Class portrait per end row (-1: the icon is drawn instead).
-        static readonly int[] UxTabsEndPortraits={-1,-1,(int)PlayerClass.Soulreaper};
-        static readonly string[] UxTabsAuraFactIcons={"flame","skull","clock","star"};
-        // VIP day track: node positions as fractions of the 90-day rail.
-        static readonly float[] UxVtDayNodes={0f,1f/3f,2f/3f,1f};
-        // Aura track: node positions as fractions of 20,000 account kills.
-        static readonly float[] UxVtAuraNodes={0f,.05f,.25f,.5f,1f};
+            new UxVtPerk{Group=0,Icon="scythe",Title="Soulreaper",Lead="Play the Soulreaper while VIP is active."},
+            new UxVtPerk{Group=0,Icon="taoist",Title="Taoist",Lead="Taoist at any level.",Detail="Without VIP, the Taoist unlocks at level 50."},
+            new UxVtPerk{Group=0,Icon="crown",Title="90 VIP days in total",Lead="The Soulreaper forever.",Detail="Consecutive days are not required."},
+            new UxVtPerk{Group=1,Icon="gear",Title="Auto-reforge",Lead="Auto-reforge: minimum attribute % + gold limit",Detail="Same cost and odds as manual reforging"},
+            new UxVtPerk{Group=1,Icon="backpack",Title="Inventory",Lead="+3 inventory pages"},
+            new UxVtPerk{Group=1,Icon="people",Title="Hero slots",Lead="8 hero slots instead of 4"},
+            new UxVtPerk{Group=1,Icon="sets",Title="Equipment sets",Lead="3 saved equipment sets; switch in one click"},
+            new UxVtPerk{Group=1,Icon="magnet",Title="Auto-collect",Lead="Auto-collect gold and materials in a larger radius"},
+            new UxVtPerk{Group=1,Icon="sell",Title="Auto-sell",Lead="Auto-sell junk as you pick it up"},
+            new UxVtPerk{Group=1,Icon="chest",Title="Stash",Lead="Deposit in your stash outside town"},
+            new UxVtPerk{Group=1,Icon="swords",Title="Damage panel",Lead="Damage panel: skill, element and target"},
+            new UxVtPerk{Group=2,Icon="rune",Title="Rune circle",Lead="VIP rune circle with an exclusive color"},
+            new UxVtPerk{Group=2,Icon="shirt",Title="Wardrobe",Lead="Wardrobe: appearances of items you have found"},
+            new UxVtPerk{Group=2,Icon="burst",Title="Effects",Lead="Kill, death and travel effects"},
+            new UxVtPerk{Group=2,Icon="flame",Title="Colors",Lead="Elemental and Pip colors"},
+            new UxVtPerk{Group=2,Icon="crown",Title="VIP badge",Lead="VIP badge on your name, chat and rankings"},
+            new UxVtPerk{Group=2,Icon="discord",Title="Discord",Lead="VIP role and channel on Discord"}};
+        static readonly string[] UxTabsBenefitSubs={"More classes, more possibilities","Less routine, more adventure","Your style, everywhere"};
+        // When VIP ends: the five rows of the "my VIP" tab.
+        static readonly string[] UxVtEndTitles=VipCompactEndTitles;
+        static readonly string[] UxVtEndCopy=VipCompactEndCopy;
+        static readonly string[] UxTabsEndTitles=VipCompactEndTitles;
+        static readonly string[] UxTabsEndCopy=VipCompactEndCopy;
+        static readonly string[] UxTabsEndIcons={"chest","people","taoist","reaper","armor"};
+        // Class portrait per end row (-1: the icon is drawn instead); rows 2 and 3 show the Taoist and Soulreaper.
+        static readonly int[] UxTabsEndPortraits={-1,-1,3,4,-1};
+        // The aura facts, as VipAuraFacts draws them (HUD.70): deadline, full gold, combos, equippable.
+        static readonly string[] UxTabsAuraFactIcons={"flame","crown","burst","rune"};
+        // VIP day track: the 30, 60 and 90-day nodes as fractions of the 90-day rail ("0" is drawn apart).
+        static readonly float[] UxVtDayNodes={1f/3f,2f/3f,1f};
+        // Aura ladder: one node per kill example (VipAuraExampleKills), as fractions of 20,000 account kills.
+        static readonly float[] UxVtAuraNodes={0f,.5f,1f};
         static readonly string[] UxVtGiftSteps={"Find a friend","Pay","Sent"};
         static readonly string[] UxTabsGiftSteps={"Find","Pay","Sent"};
         // Lead lines, longest first; the first that fits is drawn.
         static readonly string[] UxVtLeadDays={"Every VIP day counts toward the Soulreaper.","Every day counts toward the Soulreaper."};
         static readonly string[] UxVtLeadForever={"The Soulreaper is yours forever.","Soulreaper: yours forever."};
-        static readonly string[] UxVtTermsRenew={"Your VIP renews every month until you cancel. Cancel anytime in the store.","Renews monthly. Cancel anytime."};
+        // Renewal terms as the plan page words them (VipPlanRenewal); plans renew monthly, quarterly or yearly.
+        static readonly string[] UxVtTermsRenew={"Renews automatically. Manage or cancel anytime.","Renews automatically."};
         static readonly string[] UxVtTermsCancelled={"Your subscription is cancelled. VIP stays active until the end of the paid period.","Cancelled. VIP runs to the end of the period."};
         // Aura news art: source rects in the news atlas (pixels) and the matching copy.
         static readonly Rect[] AuraNewsBadgeSources11={new Rect(0,0,96,96),new Rect(96,0,96,96),new Rect(192,0,96,96)};

@@ -268,7 +268,7 @@ namespace Jalsafen {
             VipAuraAccount05.State s = VipAuraAccount05.Current;
             if (!VipAuraAccount05.Fresh || s == null) { a.Label = "SYNCHRONIZING"; return a; }
             AuraCampaignPhase08 window = VipAuraCampaignPhase08(s, true);
-            if (window == AuraCampaignPhase08.Missing) { a.Label = "SYNCHRONIZING"; return a; }
+            if (window == AuraCampaignPhase08.Unknown) { a.Label = "SYNCHRONIZING"; return a; }
             if (!s.owned) {
                 // A recorded acquisition time without ownership is treated as out of sync and
                 // offers a refresh instead of a purchase.

@@ -46,7 +46,7 @@ public partial class Hud
         // With no Apple or Google option, a signed-in player skips the choice page and goes
         // straight to the email form.
         if (!starter && !appleOffered && !googleOffered) ep62Email = true;
-        var view = waiting || reauth ? EmailPopupLayout62.View.WaitLink
+        var view = waiting || reauth ? EmailPopupLayout62.View.Wait
             : starter ? EmailPopupLayout62.View.Choose
             : !ep62Email ? EmailPopupLayout62.View.Choose
             : protStep == 0 ? EmailPopupLayout62.View.Email

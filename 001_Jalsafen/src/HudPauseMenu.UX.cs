@@ -219,7 +219,7 @@ namespace Jalsafen
 					GUI.DrawTexture(UxDraw.Snap(new Rect(pf.x + 2f, pf.y + 2f, pf.width - 4f, pf.height - 4f)), portrait, ScaleMode.ScaleToFit, true);
 				}
 			}
-			UxDraw.Brackets(pf);
+			UxDraw.Brackets(pf, 1.25f);
 			// Name + class/level are change-keyed strings (UxPauseNameLines).
 			UxPauseNameLines(p);
 			float tx = pf.xMax + (f.Merged ? 10f : 14f);
@@ -391,8 +391,8 @@ namespace Jalsafen
 					// The group separator between the two row groups.
 					float gy = Mathf.Round(row.y - f.GroupGap / 2f);
 					UxDraw.HLine(row.x + 6f, row.xMax - 6f, gy, UxTokens.Steel);
-					UxDraw.PixelsCentered(new Vector2(row.x + 3f, gy), "dot");
-					UxDraw.PixelsCentered(new Vector2(row.xMax - 3f, gy), "dot");
+					UxDraw.PixelsCentered(new Vector2(row.x + 3f, gy), "dot", 1.25f);
+					UxDraw.PixelsCentered(new Vector2(row.xMax - 3f, gy), "dot", 1.25f);
 				}
 				else if (inPageIndex > 0 && i != 1)
 				{
@@ -400,7 +400,7 @@ namespace Jalsafen
 				}
 				UxPauseParts.Row(primary ? new Rect(row.x, row.y + 1f, row.width, row.height - 2f) : row, primary, pauseHoverValues[i], pressed);
 				// The last row is the destructive one; for guests it is the account offer.
-				UxPauseParts.Ink glyphInk = primary ? UxPauseParts.Ink.Navy900 : i == 10 ? guest ? UxPauseParts.Ink.Success : UxPauseParts.Ink.Danger : UxPauseParts.Ink.Ivory;
+				UxPauseParts.Ink glyphInk = primary ? UxPauseParts.Ink.OnIvory : i == 10 ? guest ? UxPauseParts.Ink.Success : UxPauseParts.Ink.Danger : UxPauseParts.Ink.Ivory;
 				Color textInk = primary ? UxTokens.Navy900 : i == 10 ? guest ? UxTokens.Success : UxTokens.Danger : UxTokens.Ivory;
 				float ty = pressed ? hair : 0f;
 				string icon = i == 10 && guest ? "account" : UxPauseIcons[i];

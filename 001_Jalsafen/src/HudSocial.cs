@@ -112,9 +112,9 @@ namespace Jalsafen
             // logical unit per pixel.
             float pixelRatio = Mathf.Max(1f, PauseDisplayMetrics.PixelRatio);
             socialSafe01 = SafeFrame.Frame;
-            // The Hub, More and Report views are small context cards. On touch screens they also
+            // The Player, More and Report views are small context cards. On touch screens they also
             // keep clear of the device safe area.
-            bool fixedSocial = socialView01 == SocialView01.Hub
+            bool fixedSocial = socialView01 == SocialView01.Player
                 || socialView01 == SocialView01.More || socialView01 == SocialView01.Report;
             if (fixedSocial && TouchControls.Active)
                 socialSafe01 = SocialContextLayout31.SafeArea(socialSafe01, Screen.safeArea, Screen.height);
@@ -140,11 +140,11 @@ namespace Jalsafen
             float pw = fixedSocial ? Mathf.Min(compact ? 580f : 480f, VW - 16f)
                 : Mathf.Min(compact ? 1000f : (equipmentWide ? 1440f : 1240f) / socialScale, VW - 16f);
             float ph = Mathf.Min(compact ? 358f : (equipmentWide ? 740f : 620f) / socialScale, VH - 16f);
-            if (socialView01 == SocialView01.Hub ||
+            if (socialView01 == SocialView01.Player ||
                 socialView01 == SocialView01.More || socialView01 == SocialView01.Report)
                 ph = Mathf.Min(compact ? 286f : 540f, VH - 16f);
             Rect panel;
-            if (socialView01 == SocialView01.Hub ||
+            if (socialView01 == SocialView01.Player ||
                 socialView01 == SocialView01.More || socialView01 == SocialView01.Report)
             {
                 // The anchor is converted from screen pixels into panel units. The previous frozen
@@ -173,7 +173,7 @@ namespace Jalsafen
                         PartyLootArt06.Panel(panel);
                     else SocialArt02.Panel(panel, compact);
                 }
-                if (socialView01 == SocialView01.Hub) { DrawSocialPlayer01(panel, compact); return; }
+                if (socialView01 == SocialView01.Player) { DrawSocialPlayer01(panel, compact); return; }
                 if (socialView01 == SocialView01.More || socialView01 == SocialView01.Report)
                 { DrawSocialMore01(panel, compact); return; }
                 DrawSocialBoard02(panel, compact);
@@ -338,9 +338,9 @@ namespace Jalsafen
             if (SocialButton01(new Rect(p.xMax - (compact ? 116 : VipAtlasHeight07), p.y + (compact ? 10 : 18), UxCdBar, 44f), "<", null, false, true, 16f, false, UxHdAccount, false, false))
             {
                 // Back returns to the player card when a target account or remote is set, except
-                // from Chat. Otherwise it returns to Browse.
+                // from Chat. Otherwise it returns to the hub.
                 socialView01 = socialView01 != SocialView01.Chat && (socialAccount01 > 0 || !string.IsNullOrEmpty(socialRemote01))
-                    ? SocialView01.Hub : SocialView01.Browse;
+                    ? SocialView01.Player : SocialView01.Hub;
                 SocialConsume01();
             }
             if (SocialButton01(new Rect(p.xMax - (compact ? 56 : 68), p.y + (compact ? 10 : 18), 44f, 44f), "X", null, false, true, 16f, false, UxHdAccount, false, false)) CloseSocial01();

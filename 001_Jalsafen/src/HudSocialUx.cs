@@ -334,7 +334,7 @@ namespace Jalsafen
                 bool leaving = rail == 0 && uxSocFind; // this button cancels find mode while open
 
                 UxSocialParts.Button(b, actionLabel,
-                    leaving ? UxDraw.Kind.Hint : UxDraw.Kind.Field, UxSocState(hit, actionAvailable), m.LabelPx);
+                    UxDraw.Kind.Secondary, UxSocState(hit, actionAvailable), m.LabelPx);
                 if (actionAvailable && UxSocClick(hit))
                 {
                     // The friends action toggles find mode. Leaving find mode also drops the
@@ -349,7 +349,7 @@ namespace Jalsafen
         {
             // Back unwinds one level at a time: first an open party sheet that is not inline, then
             // a pending group intent, and only then the overlay itself.
-            if (socialPartySheet03 != SocialPartySheet03.Closed && !uxSocLootInline)
+            if (socialPartySheet03 != SocialPartySheet03.None && !uxSocLootInline)
             {
                 ResetSocialPartyUI03(); SocialConsume01(); return;
             }

@@ -101,7 +101,7 @@ namespace Jalsafen
         /// An achievement seal: navy face, gold rim and ivory text when current, steel rim and violet
         /// text otherwise.
         /// </summary>
-        public static void Seal(Rect r, string rendered, bool current, int size)
+        public static void Seal(Rect r, string rendered, bool current, int size = 14)
         {
             var s = Hair;
             UxDraw.Chamfer(r, UxTokens.Navy900, s * 2f);

@@ -162,13 +162,13 @@ namespace Jalsafen {
         static readonly GUIContent temp = new GUIContent();
 
         /// <summary>Width of one line of `rendered` at (size, bold).</summary>
-        public static float Width(string rendered, int size, bool bold) {
+        public static float Width(string rendered, int size, bool bold = false) {
             temp.text = rendered ?? "";
             return Style(bold, Lifted(size)).CalcSize(temp).x;
         }
 
         /// <summary>Height of one line for (size, bold) -- font height, independent of content.</summary>
-        public static float LineHeight(int size, bool bold) {
+        public static float LineHeight(int size, bool bold = false) {
             temp.text = "Hg";
             return Style(bold, Lifted(size)).CalcSize(temp).y;
         }

@@ -618,7 +618,7 @@ namespace Jalsafen
 
         // How many wrapped lines the text takes at `width`, counted with
         // the same Wrap the paragraph uses.
-        public static int LineCount(string rendered, float width, int size, bool bold, int maxLines)
+        public static int LineCount(string rendered, float width, int size, bool bold, int maxLines = 2)
         {
             // The early return uses the same rules as Para, so this count always matches what Para
             // draws.

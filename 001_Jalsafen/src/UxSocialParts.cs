@@ -285,7 +285,7 @@ namespace Jalsafen {
             get { float sc = UxFont.Scale; return Mathf.Ceil(1.33f * sc - 0.01f) / sc; }
         }
 
-        public static void Label(Rect r, string text, float px, Color ink, TextAnchor align, bool shadow) {
+        public static void Label(Rect r, string text, float px, Color ink, TextAnchor align = TextAnchor.MiddleLeft, bool shadow = true) {
             float floor = MinPx;
             UxFont.Display(r, text, Mathf.Max(px, floor), ink, align, shadow, floor);
         }
@@ -465,7 +465,7 @@ namespace Jalsafen {
         // `st` splits hover from press. `waiting` is a choice asked and still unanswered -- a soft gold chamfered frame.
         // `dot` is a notification pip.
 
-        public static void Segment(Rect c, string label, float px, bool on, UxDraw.State st, bool waiting, bool dot) {
+        public static void Segment(Rect c, string label, float px, bool on, UxDraw.State st, bool waiting = false, bool dot = false) {
             c = UxDraw.Snap(c);
             bool dim = st == UxDraw.State.Disabled;
             if (on) {

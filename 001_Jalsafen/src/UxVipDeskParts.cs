@@ -321,7 +321,7 @@ public static class UxVipDeskParts {
     }
 
     /// <summary>Divider hairline with small circle dot anchors at both ends</summary>
-    public static void Rule(float x0, float x1, float y, float dotTexel) {
+    public static void Rule(float x0, float x1, float y, float dotTexel = 1.5f) {
         // Divider spans shorter than 8 logical px are skipped entirely.
         if (x1 - x0 < 8) return;
         UxDraw.HLine(x0, x1, y - UxDraw.Hair / 2, UxTokens.Steel);

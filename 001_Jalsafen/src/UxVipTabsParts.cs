@@ -247,7 +247,7 @@ namespace Jalsafen
         }
 
         /// Abzeichen: Stahl-Oktagon-Ring (hell, wenn [lit]) mit Navy-Innenfläche.
-        public static void Medallion(Rect r, bool lit)
+        public static void Medallion(Rect r, bool lit = false)
         {
             r = UxDraw.Snap(r);
             float ring = UxDraw.Hair;
