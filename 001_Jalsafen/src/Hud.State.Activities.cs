@@ -104,7 +104,8 @@ namespace Jalsafen
         // The validation harness can pin the pointer and the safe area in screen pixels.
         internal static Vector2? ActivitiesQaPointerPixels;
         internal static Rect? ActivitiesQaSafePixels;
-        static readonly string[] UxActMilestones={"5","10","15","20","25"};
+        // Daily chest thresholds: chest p opens at (p + 1) * 20 points.
+        static readonly string[] UxActMilestones={"20","40","60","80","100"};
         static readonly string[] UxActGoldPresenceWords={"Gold for showing up","Daily gold","Gold"};
         static readonly string[] UxActRewardGoldWords={"Gold reward","Gold"};
     }

@@ -63,7 +63,8 @@ namespace Jalsafen
         // Season sets, one per class that has one (SeasonWardrobe keys them the same way).
         static readonly string[] PassSetKeys={"emerald","violet","ember","reaper","gold"};
         static readonly PlayerClass[] PassSetClasses={PlayerClass.Ranger,PlayerClass.Duelist,PlayerClass.Taoist,PlayerClass.Soulreaper,PlayerClass.Awakened};
-        static readonly Color[] PassSetAccents={Art.Hex("3fd98a"),Art.Hex("a77bff"),Art.Hex("ff8a3d"),Art.Hex("5ec9b4"),Art.Hex("ffd34a")};
+        // Each set's own colour (PassSetColor).
+        static readonly Color[] PassSetAccents=Array.ConvertAll(PassSetKeys,PassSetColor);
         // Gear slots of a season set, in ItemIconForge16's skin order (the index picks the piece).
         static readonly string[] PassSlots=ItemIconForge16.SkinSlots;
         static readonly string[] PassProfileSlots={"frame","dye","icon","emblem","title","pose"};

@@ -177,10 +177,12 @@ namespace Jalsafen
         static readonly string[] UxSocPrivacyTabs=SocialPrivacy02.SocialPrivacySections02;
         // UxSocialParts glyph per privacy switch, in SocialPrivacyValue02 order: inspect, friend requests, party invites, online status.
         static readonly string[] UxSocPrivacyIcons={"armor","friends","group","eye"};
-        static readonly string[] UxSocChronicleTabs={"Journey","Achievements"};
-        static readonly string[] UxSocFriendTabs={"Friends","Requests","Blocked"};
-        static readonly string[] UxSocGroupViews={"Group","Find"};
-        static readonly string[] UxSocRailLabels={"Friends","Group","Chat","Privacy"};
-        static readonly string[] UxSocRailIcons={"person","group","chat","shield"};
+        static readonly string[] UxSocChronicleTabs={"Memories","Achievements"};
+        static readonly string[] UxSocFriendTabs={"Friends","Requests","Recent"};
+        // Group page views: 0 the group, 1 its chat (uxSocChat).
+        static readonly string[] UxSocGroupViews={"Group","Chat"};
+        // Social rail, in page order: 0 friends, 1 group, 2 chronicle, 3 privacy (UxSocialParts glyphs).
+        static readonly string[] UxSocRailLabels={"Friends","Group","Chronicle","Privacy"};
+        static readonly string[] UxSocRailIcons={"friends","group","chronicle","privacy"};
     }
 }

@@ -159,14 +159,15 @@ namespace Jalsafen
         static readonly string[] UxInvDeskStashWords={"Shared stash","Stash"};
         const string UxInvDeskShortHint="Tap an item to inspect it";
         static readonly string[] UxJrTabs={"Talents","Feats","Codex"};
-        static readonly string[] UxJrIcons={"talent","star","book"};
+        static readonly string[] UxJrIcons={"talents","feats","codex"};
         static readonly string[] UxOrTabs={"Reforge","Odds"};
-        static readonly Rarity[] UxOrOdds={Rarity.Common,Rarity.Magic,Rarity.Rare,Rarity.Legendary,Rarity.Mythic};
-        static readonly string[] UxOrChance={"55%","30%","11%","3.5%","0.5%"};
+        // Orrin's sealed curio odds, as Curio rolls them (and the classic station labels them).
+        static readonly Rarity[] UxOrOdds={Rarity.Magic,Rarity.Rare,Rarity.Legendary};
+        static readonly string[] UxOrChance={"60%","38%","2%"};
         static readonly string[] UxOvLegendNames={"You","Group","Players","Bosses","Portals"};
         static readonly string[] UxPetsPageNames={"Companions","Elementals"};
         // Leaderboards, in the order of lbBoards.
-        static readonly string[] UxRkIcons={"rank","gem","star","clock","skull","crown"};
+        static readonly string[] UxRkIcons={"level","rares","style","daily","bosses","feats"};
         static readonly string[] UxRkRailNames={"Level","Rares","Style","Daily","Bosses","Feats"};
         static readonly string[] UxRkValueHead={"Level","Rares","Style","Score","Bosses","Feats"};
         static readonly string[] UxRkPeriods={"Today","All time"};
@@ -185,11 +186,13 @@ namespace Jalsafen
         // The streamer bonus the Live tab shows: the live.xp and live.mythic values TwitchLink applies while live.
         static string UxSetXpText=>"+"+Mathf.RoundToInt(LiveConfig.F("live.xp",0.05f,0f,0.5f)*100f)+"%";
         static string UxSetMythicText=>"x"+LiveConfig.F("live.mythic",1.10f,1.0f,3f).ToString("0.00",System.Globalization.CultureInfo.GetCultureInfo(Loc.Pt?"pt-BR":"en-US"));
-        static readonly string[] UxPauseIcons={"play","bag","talent","map","rank","star","help","switch","social","settings","exit"};
+        // UxPauseParts glyphs, one per pause row.
+        static readonly string[] UxPauseIcons={"play","bag","talent","map","trophy","star","help","switch","social","gear","exit"};
         static readonly string[] UxPauseSessionLabels={"Level","Kills","Gold","Time played"};
         static readonly string[] UxPauseSessionShort={"Lv","Kills","Gold","Time"};
-        static readonly string[] UxPauseLinks={"discord","store","privacy"};
-        static readonly string[] UxPauseLinkGlyphs={"discord","store","shield"};
+        // The two outward links of the pause footer, as the classic pause menu opens them (DrawPauseSocial).
+        static readonly string[] UxPauseLinks={"https://x.example/drarira","https://photos.example/drarira"};
+        static readonly string[] UxPauseLinkGlyphs={"xmark","insta"};
         static readonly string[] UxChatTabLabels={"World","Group"};
         const string UxChatGroupField="uxchat-group";
         static readonly string[] UxHdRosterKeys={"roster","roster-list","roster-new"};
@@ -197,15 +200,19 @@ namespace Jalsafen
         // Discord rewards; row 0 shows the Echo pet itself instead of an icon.
         static readonly string[] UxDcRewards={"Echo, an Elemental only linked heroes get (+XP)","The role of your strongest class","Your level role, and Top 10 if you get there","Your mythic drops and new Elementals in the Hall of Fame"};
         static readonly string[] UxDcRewardIcons={"pip","combat","level","medal"};
-        static readonly string[] UxDeskIcons={"crown","skull","gem","gift"};
-        static readonly string[] UxDeskVipPerks={"+100% XP on every kill","Double Mythic drop chance","VIP aura and name plate","Priority in full worlds"};
-        static readonly string[] UxDeskAwakenedPerks={"Play the Awakened class","Ki-powered skills and ultimate","Awakened cosmetics"};
-        const string UxDeskReaperDaysLong="90 total VIP days unlock the Soulreaper forever";
+        // Desk store cards: 0 VIP monthly, 1 30-day pass, 2 Awakened, 3 Soulreaper (UxVipDeskParts glyphs).
+        static readonly string[] UxDeskIcons={"crown","pass","awakened","scythe"};
+        // The VIP benefits the cards list (at most three are drawn), in the benefits tab's own words.
+        static readonly string[] UxDeskVipPerks={"8 hero slots instead of 4","+3 inventory pages","3 saved equipment sets; switch in one click"};
+        // The Awakened offer, in the Awakened shop card's own words.
+        static readonly string[] UxDeskAwakenedPerks={"Permanent class","Chain techniques. Unleash your ki.","Free trial in class selection"};
+        const string UxDeskReaperDaysLong="90 accumulated VIP days: the Soulreaper forever.";
         const string UxDeskReaperDaysShort="90 VIP days: Soulreaper";
         static readonly string[] UxCardBondStats={"Together","Kills","Bosses","Chests"};
-        static readonly string[] UxCardBondTabs={"Bond","Benefits","Memories"};
-        static readonly string[] UxCardReasonLabels={"Cheating","Abuse","Spam","Name"};
-        static readonly string[] UxCardReasons={"cheating","abuse","spam","name"};
+        static readonly string[] UxCardBondTabs={"Progress","Benefits","Milestones"};
+        // Report reasons, as CoreSocial accepts them (spam, abuse, cheat, other) and the classic card labels them.
+        static readonly string[] UxCardReasonLabels={"Spam","Harassment","Cheating","Other"};
+        static readonly string[] UxCardReasons={"spam","abuse","cheat","other"};
         static readonly string[] UxCardRuleNames={"Round robin","Random loot","Free pickup"};
         // The touch HUD in the UX look, switched by live config like the desk HUD.
         static bool UxHudOn=>TouchControls.Active&&LiveConfig.F("ux.hud",0f,0f,1f)>0.5f;

@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 
@@ -72,7 +73,8 @@ static class Program
             if (events.TryGetValue(frame, out var list)) foreach (var a in list) a();
             Host.Frame();
             if (print(frame))
-                foreach (var (r, text) in Host.Drawn)
+                // Text drawn more than once in a frame (shadows, outlines) is printed once, with its last rect.
+                foreach (var (r, text) in Host.Drawn.GroupBy(d => d.text).Select(g => g.Last()))
                     Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "frame {0} [{1:0},{2:0} {3:0}x{4:0}] {5}",
                         frame, r.x, r.y, r.width, r.height, text.Replace("\n", "\\n")));
             if (Host.QuitRequested) break;

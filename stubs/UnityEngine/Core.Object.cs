@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: the base object (names, ids, lifetime, `== null` for destroyed objects,
-// Destroy at the end of the frame, Instantiate, the Find* queries), ScriptableObject, Resources and TextAsset.
+// Destroy at the end of the frame, Instantiate, the Find* queries), ScriptableObject, Resources (blank placeholder
+// models from the game's Resources folder; no other assets ship) and TextAsset.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -314,9 +315,22 @@ namespace UnityEngine
     {
         static readonly Dictionary<(Type, string), Object> builtin = new Dictionary<(Type, string), Object>();
 
-        public static Object Load(string path) => null;
-        public static Object Load(string path, Type systemTypeInstance) => null;
-        public static T Load<T>(string path) where T : Object => null;
+        /// The game's Resources folder (Unity gathers every Assets/**/Resources folder): "Resources" beside the program.
+        /// No art ships; the only files there are blank placeholder models, `<path>.prefab`, each an empty model.
+        public static string Root = System.IO.Path.Combine(AppContext.BaseDirectory, "Resources");
+        static readonly Dictionary<string, GameObject> models = new Dictionary<string, GameObject>();
+
+        public static Object Load(string path) => Load(path, typeof(Object));
+        public static Object Load(string path, Type systemTypeInstance)
+        {
+            if (!systemTypeInstance.IsAssignableFrom(typeof(GameObject))) return null;
+            if (models.TryGetValue(path, out var model) && model) return model;
+            if (!System.IO.File.Exists(System.IO.Path.Combine(Root, path + ".prefab"))) return null;
+            model = new GameObject(System.IO.Path.GetFileName(path));
+            Object.DontDestroyOnLoad(model);
+            return models[path] = model;
+        }
+        public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
         public static Object[] LoadAll(string path) => new Object[0];
         public static T[] LoadAll<T>(string path) where T : Object => new T[0];
 

@@ -19,6 +19,7 @@ namespace UnityEngine
         readonly HashSet<(char, int, FontStyle)> requested = new HashSet<(char, int, FontStyle)>();
 
         internal Font(string name) { this.name = name; fontSize = 13; }
+        Font() : this("") { }
 
         /// The default point size of the font (used where a style asks for size 0).
         public int fontSize { get; private set; }
