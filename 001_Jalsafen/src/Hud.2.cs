@@ -203,13 +203,7 @@ public partial class Hud : MonoBehaviour {
     static bool TouchDragPass {
         get {
             if (TouchLayout26.Editing) return false;
-            if (!TouchControls.Active) {
-                // With a mouse, only a press passes to the world, and not while a keybind is being
-                // captured.
-                if (Event.current.type == EventType.MouseDown && !Keybinds.Capturing.HasValue && Player.I)
-                    return !Game.ChoosingClass;
-                return false;
-            }
+            if (!TouchControls.Active) return false;
             if ((I && I.contractsGuiOwned29) || TouchControls.PanelOpen || TouchControls.HideWorldButtons || Game.ChoosingClass || !Player.I)
                 return false;
             var t = Event.current.type;

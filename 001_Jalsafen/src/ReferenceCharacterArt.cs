@@ -92,17 +92,17 @@ namespace Jalsafen
 		static readonly Dictionary<Color, Material> flameMats = new Dictionary<Color, Material>();
 		const int PHaft = 0, PWrap = 1, PRing = 2, PBlade = 3, PSpine = 4, PEdge = 5, PRune = 6,
 			PGem = 7, PChain = 8, PBone = 9, PDark = 10, PGlass = 11, PWax = 12, PCount = 13;
-		static readonly string[] PropPartNames;
-		static readonly string[] ReaperHaftTex;
-		static readonly string[] ReaperRingTex;
-		static readonly string[] ReaperSpineTex;
-		static readonly string[] LanternFrameTex;
+		static readonly string[] PropPartNames = { "haft", "wrap", "ring", "blade", "spine", "edge", "rune", "gem", "chain", "bone", "dark", "glass", "wax" };
+		static readonly string[] ReaperHaftTex = { "ref05_wood", "ref05_wood", "era_bone", "era_spiritwood", "era_iron", "era_silver", "era_starmetal", "lode_iron" };
+		static readonly string[] ReaperRingTex = { "era_bone", "era_horn", "era_bone", "era_crystal", "ref05_quality_bronze", "ref05_gold", "era_aurum", "lode_frostiron" };
+		static readonly string[] ReaperSpineTex = { "era_bone", "era_bone", "era_chitin", "era_runestone", "era_iron", "era_silver", "era_starmetal", "lode_magnetite" };
+		static readonly string[] LanternFrameTex = { "ref05_wood", "era_horn", "era_bone", "era_crystal", "era_iron", "ref05_gold", "era_aurum", "lode_iron" };
 		static readonly Dictionary<string, Mesh[]> reaperProps = new Dictionary<string, Mesh[]>();
-		static readonly string[] ReaperBoneTex;
+		static readonly string[] ReaperBoneTex = { "era_bone", "era_bone", "era_bone", "era_bone", "era_bone", "era_bone", "era_bone", "lode_ivory" };
 		static readonly string[] ReaperHornTex;
-		static readonly string[] ReaperEdgeTex;
+		static readonly string[] ReaperEdgeTex = { "era_flint", "era_bone", "era_flint", "era_crystal", "ref05_steel", "era_silver", "era_starmetal", "lode_magnetite" };
 		static readonly string[] ReaperCordTex;
-		static readonly string[] ReaperChainTex;
+		static readonly string[] ReaperChainTex = { "era_iron", "era_iron", "era_iron", "era_silver", "era_iron", "era_silver", "era_aurum", "lode_iron" };
 		static bool reaperGearWarned;
 		static bool? reaper20Set;
 		static readonly string[] ReaperPalette20;

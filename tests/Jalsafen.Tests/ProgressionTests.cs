@@ -1,0 +1,102 @@
+using Jalsafen;
+using Xunit;
+
+/// Progression: talents (T), feats (J), the journey (tutorial and chest), renown, activities and Pip (P),
+/// each from the game's start.
+public class ProgressionTests
+{
+    [Fact]
+    public void TalentBoardOpensWithTAndClosesWithEsc()
+    {
+        var lines = Play.Run("talents.txt", 1040, "960,1040");
+        var open = lines.At(960);
+        Assert.Contains("One choice per tier. Swap freely anywhere - just not in the middle of a fight.", open);
+        Assert.Contains("Fleetfoot", open);
+        Assert.Contains("T or Esc to close", open);
+        Assert.Contains("Lv 5: talent tier 1 opens", lines.At(1040));
+        Assert.DoesNotContain("Fleetfoot", lines.At(1040));
+    }
+
+    [Fact]
+    public void FeatsBookCountsTheHerosProgress()
+    {
+        var hud = Play.Run("feats.txt", 1000, "1000").At(1000);
+        Assert.Contains("0 / 28 earned", hud);
+        Assert.Contains("Seasoned", hud);
+        Assert.Contains("1 / 10", hud);        // Seasoned: reach level 10
+        Assert.Contains("26 / 10000", hud);    // Hoarder: the daily gift's gold
+        Assert.Contains("J or Esc: close", hud);
+    }
+
+    [Fact]
+    public void JourneyChapterOneEndsWithTheChestOpened()
+    {
+        var lines = Play.Run("journey.txt", 1800, "1000,1250,1480,1800");
+        Assert.Contains("Your hero always faces the mouse - move and aim at the same time.", lines.At(1000));
+        Assert.Contains("Dash out of danger. Dodge right as a hit lands for a Perfect Dodge.", lines.At(1250));
+        Assert.Contains("A chest falls from the sky - walk up to it", lines.At(1480));
+        var hud = lines.At(1800);
+        Assert.Contains(hud, l => l.StartsWith("You picked up: ["));
+        Assert.Contains("114", hud);          // gold: 26 from the daily gift, the rest from the steps and the chest
+        Assert.Contains("Leave the citadel by the south gate", hud);
+    }
+
+    [Fact]
+    public void RenownOfTheRegionShowsItsGoals()
+    {
+        var hud = Play.Run("renown.txt", 1125, "1125").At(1125);
+        Assert.Contains("RENOWN  0/5", hud);
+        Assert.Contains("[ ] Slay 50 monsters", hud);
+        Assert.Contains("[ ] Fell the Colossus", hud);
+    }
+
+    [Fact]
+    public void ActivitiesPanelListsTodaysTasks()
+    {
+        var lines = Play.Run("activities.txt", 1060, "1000,1060");
+        var open = lines.At(1000);
+        Assert.Contains("ACTIVITIES", open);
+        Assert.Contains("Defeat 40 monsters", open);
+        Assert.Contains("0 / 40", open);
+        Assert.Contains("Sign in to keep your rewards across devices.", open);
+        Assert.DoesNotContain("ACTIVITIES", lines.At(1060));
+    }
+
+    [Fact]
+    public void PipRestsAndReturnsWithP()
+    {
+        var lines = Play.Run("pip.txt", 1060, "945,955,1055");
+        Assert.Contains("Pip  ·  Kit", lines.At(945));
+        Assert.Contains("Evolves into Fox at Lv 10", lines.At(945));
+        Assert.DoesNotContain("Pip  ·  Kit", lines.At(955));
+        Assert.Contains("Pip  ·  Kit", lines.At(1055));
+    }
+}
+
+/// The level gates that the progression jobs rest on.
+[Collection("Game statics")]
+public class LevelGateTests
+{
+    [Theory]
+    [InlineData(1, 0)]
+    [InlineData(4, 0)]
+    [InlineData(5, 1)]
+    [InlineData(20, 4)]
+    [InlineData(40, 6)]
+    public void TalentTiersOpenAtTheirLevels(int level, int tiers)
+    {
+        Assert.Equal(tiers, Talents.UnlockedTiers(level));
+    }
+
+    [Theory]
+    [InlineData(1, 0)]
+    [InlineData(9, 0)]
+    [InlineData(10, 1)]
+    [InlineData(24, 1)]
+    [InlineData(25, 2)]
+    [InlineData(99, 3)]
+    public void PipEvolvesAtItsStageLevels(int level, int stage)
+    {
+        Assert.Equal(stage, Companion.StageFor(level));
+    }
+}
