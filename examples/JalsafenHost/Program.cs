@@ -79,6 +79,8 @@ static class Program
                         frame, r.x, r.y, r.width, r.height, text.Replace("\n", "\\n")));
             if (Host.QuitRequested) break;
         }
+        // The player closes the game: OnApplicationQuit runs and PlayerPrefs are written, as Unity does.
+        if (!Host.QuitRequested) Host.Quit();
         return 0;
     }
 

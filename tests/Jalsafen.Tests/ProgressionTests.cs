@@ -1,7 +1,7 @@
 using Jalsafen;
 using Xunit;
 
-/// Progression: talents (T), feats (J), the journey (tutorial and chest), renown, activities and Pip (P),
+/// Progression: talents (T), feats (J), pets, the journey (tutorial and chest), renown, activities and Pip (P),
 /// each from the game's start.
 public class ProgressionTests
 {
@@ -48,6 +48,15 @@ public class ProgressionTests
         Assert.Contains("RENOWN  0/5", hud);
         Assert.Contains("[ ] Slay 50 monsters", hud);
         Assert.Contains("[ ] Fell the Colossus", hud);
+    }
+
+    [Fact]
+    public void PetBookShowsHowEachPetIsTamed()
+    {
+        var hud = Play.Run("pets.txt", 1040, "1040").At(1040);
+        Assert.Contains("0 / 21 tamed", hud);
+        Assert.Contains("Defeat a wild one to tame it", hud);
+        Assert.Contains("Next taming chance: 10%", hud);
     }
 
     [Fact]

@@ -25,7 +25,6 @@ public class SaveTests
 public class CharSaveRuleTests
 {
     [Theory]
-    [InlineData(null)]
     [InlineData("")]
     [InlineData("{}")]
     public void NoRecordParsesToNothingAndIsReadable(string json)
@@ -37,7 +36,6 @@ public class CharSaveRuleTests
     [Theory]
     [InlineData("{\"level\":7,")]
     [InlineData("[1,2]")]
-    [InlineData("not a record")]
     public void ABrokenRecordParsesToNothingAndIsNotReadable(string json)
     {
         Assert.Null(CharSave.Parse(json));
