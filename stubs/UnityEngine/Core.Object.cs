@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine: the base object (names, ids, lifetime, `== null` for destroyed objects,
 // Destroy at the end of the frame, Instantiate, the Find* queries), ScriptableObject, Resources (blank placeholder
-// models from the game's Resources folder; no other assets ship) and TextAsset.
+// models and text assets from the game's Resources folder; no other assets ship) and TextAsset.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -310,19 +310,23 @@ namespace UnityEngine
         public override string ToString() => text;
     }
 
-    /// <summary>No assets ship with this build: every Load finds nothing. Built-in resources are made on request.</summary>
+    /// <summary>Loads what the game's Resources folder holds (see Root); anything else is not found. Built-in resources are made on request.</summary>
     public static class Resources
     {
         static readonly Dictionary<(Type, string), Object> builtin = new Dictionary<(Type, string), Object>();
 
         /// The game's Resources folder (Unity gathers every Assets/**/Resources folder): "Resources" beside the program.
-        /// No art ships; the only files there are blank placeholder models, `<path>.prefab`, each an empty model.
+        /// No art ships; the files there are blank placeholder models, `<path>.prefab`, each an empty model, and text
+        /// assets, `<path>.txt`.
         public static string Root = System.IO.Path.Combine(AppContext.BaseDirectory, "Resources");
         static readonly Dictionary<string, GameObject> models = new Dictionary<string, GameObject>();
 
         public static Object Load(string path) => Load(path, typeof(Object));
         public static Object Load(string path, Type systemTypeInstance)
         {
+            string text = System.IO.Path.Combine(Root, path + ".txt");
+            if (systemTypeInstance.IsAssignableFrom(typeof(TextAsset)) && System.IO.File.Exists(text))
+                return new TextAsset(System.IO.File.ReadAllText(text)) { name = System.IO.Path.GetFileName(path) };
             if (!systemTypeInstance.IsAssignableFrom(typeof(GameObject))) return null;
             if (models.TryGetValue(path, out var model) && model) return model;
             if (!System.IO.File.Exists(System.IO.Path.Combine(Root, path + ".prefab"))) return null;

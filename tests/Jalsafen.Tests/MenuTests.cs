@@ -85,11 +85,16 @@ public class MenuTests
     [Fact]
     public void PortugueseIsKeptForTheNextStart()
     {
+        // The buy button is written in both languages by the code; the heading comes from the table.
         string data = Play.Fresh();
-        Assert.Contains("ENTRAR PARA COMPRAR", Play.Run("language.txt", 960, "960", data).At(960));
+        var first = Play.Run("language.txt", 960, "960", data).At(960);
+        Assert.Contains("ENTRAR PARA COMPRAR", first);
+        Assert.Contains("ESCOLHA SUA CLASSE", first);
         var again = Play.Run("language-again.txt", 230, "230", data).At(230);
         Assert.Contains("ENTRAR PARA COMPRAR", again);
+        Assert.Contains("ESCOLHA SUA CLASSE", again);
         Assert.DoesNotContain("SIGN IN TO BUY", again);
+        Assert.DoesNotContain("CHOOSE YOUR CLASS", again);
     }
 }
 

@@ -2,7 +2,8 @@ using Jalsafen;
 using UnityEngine;
 using Xunit;
 
-/// Travel: the Waykeeper's board at the Waystone (each region gated by level) and the big map (M).
+/// Travel: the Waykeeper's board at the Waystone (each region gated by level), the big map (M), the one
+/// trip a guest makes offline (the Soulreaper trial's) and the Depths under Lumen Vale.
 public class TravelTests
 {
     [Fact]
@@ -27,6 +28,67 @@ public class TravelTests
         Assert.Contains("Lumen Vale Depths", open);
         Assert.Contains("Depths entrance", open);
         Assert.DoesNotContain("M: close", lines.At(1020));
+    }
+
+    [Fact]
+    public void TrialHeroTravelsToHollowcrownNecropolisAndBack()
+    {
+        var lines = Play.Run("travel-trial.txt", 700, "330,700");
+        var there = lines.At(330);
+        Assert.Contains("You arrived at Candle Gate, Hollowcrown Necropolis.", there);
+        Assert.Contains("The King's Road", there);
+        Assert.Contains("Lv 78-87", there);
+        Assert.Contains("DEADLY ZONE", there);
+        var back = lines.At(700);
+        Assert.Contains("You arrived at Jalsafen Citadel, Lumen Vale.", back);
+        Assert.Contains("Jalsafen Citadel", back);
+        Assert.Contains("Lv 1-8", back);
+    }
+
+    [Fact]
+    public void HeroWalksToTheDepthsGateDescendsAndReturns()
+    {
+        var lines = Play.Run("depths.txt", 2500, "2300,2430,2500");
+        var gate = lines.At(2300);
+        Assert.Contains("Howling Woods", gate);
+        Assert.Contains("Lv 10-12  ·  halls, elites and a Warden", gate);
+        Assert.Contains("DESCEND INTO THE DEPTHS", gate);
+        var below = lines.At(2430);
+        Assert.Contains("Lumen Vale Depths", below);
+        Assert.Contains("DEADLY ZONE", below);
+        Assert.Contains("RETURN TO THE SURFACE", below);
+        var up = lines.At(2500);
+        Assert.Contains("Howling Woods", up);
+        Assert.DoesNotContain("Lumen Vale Depths", up);
+    }
+
+    [Fact]
+    public void LodestarAndElysiumStayLockedForALevelOneHero()
+    {
+        var hud = Play.Run("lodestar-elysium.txt", 1120, "1120").At(1120);
+        Assert.Contains("Jalsafen Citadel", hud);
+        Assert.Contains("Lodestar Reaches", hud);
+        Assert.Contains("LV 208", hud);
+        Assert.Contains("The Elysian Fields", hud);
+        Assert.Contains("LV 223", hud);
+    }
+}
+
+/// The Depths that WorldGen digs under a map (here Lumen Vale) and the gate on its surface.
+[Collection("Game statics")]
+public class DepthsRuleTests
+{
+    [Fact]
+    public void DepthsSitOneLevelPastTheMapAndTheirGateStandsInALevelledZone()
+    {
+        WorldGen.Generate(MapId.LumenVale);
+        var levelled = World.Zones.Where(z => z.minLvl != z.maxLvl && z.name != WorldGen.DepthsName).ToList();
+        Assert.Equal(levelled.Max(z => z.maxLvl) + 1, WorldGen.DepthsLevel);
+        var gate = WorldGen.DungeonGate;
+        Assert.False(WorldGen.InDungeon(gate));
+        Assert.False(World.InSafeZone(gate));
+        Assert.Contains(levelled, z => (gate - z.center).magnitude <= z.radius * 0.5f);
+        Assert.True(WorldGen.InDungeon(WorldGen.DungeonStart));
     }
 }
 
