@@ -99,8 +99,8 @@ public static class Boons {
             if (Level(singles[i]) == 0 && owned.Count > 2 && Random.value < 0.3f) {
                 BoonId half = singles.Find(b => Level(b) > 0 && !offer.Contains(b));
                 // Find returns default(BoonId) when nothing matches, so the swap is guarded by
-                // checking the found entry's level again.
-                if (Level(half) > 0) i = singles.IndexOf(half);
+                // checking that the found entry is owned and still in the pool.
+                if (Level(half) > 0 && singles.Contains(half)) i = singles.IndexOf(half);
             }
             // A swap can land on an index already offered; the check skips the duplicate, and the
             // removal below still shrinks the pool so the loop ends.

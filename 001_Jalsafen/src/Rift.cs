@@ -676,7 +676,7 @@ namespace Jalsafen
                     Fx.Glow(pos, Art.Hex("c080ff"), 12, 0.5f, 2.5f, 0.12f, 1.2f);
                     ImpactFlash.Spawn(pos + Vector3.up * 1, Art.Hex("c080ff"), 0.8f, 0.12f, false);
                     bool last = wave == 3 && i == 0;
-                    var e = Enemy.Spawn(kind, pos, lvl, last);
+                    var e = Enemy.Spawn(kind, pos, lvl, last, true);
                     // Removes the network id, so a daily foe stays local to this client and never
                     // enters the shared enemy table.
                     if (e.netId != 0) { Enemy.ByNet.Remove(e.netId); e.netId = 0; }
@@ -702,7 +702,7 @@ namespace Jalsafen
                 pendingSpawns++;
                 // The spawn runs later. The callback checks that the rift still exists, is not a
                 // replica and is not sealed, and it lowers pendingSpawns either way.
-                Spawner.Later(() => { pendingSpawns--; if (this && !replica && !completed) Join(Enemy.Spawn(kind, sp, lvl, elite)); });
+                Spawner.Later(() => { pendingSpawns--; if (this && !replica && !completed) Join(Enemy.Spawn(kind, sp, lvl, elite, true)); });
             }
             if (plan.Exists(s => IsRiven(s.kind))) RivenTip();
             if (execLed)

@@ -109,3 +109,98 @@ public class LevelGateTests
         Assert.Equal(stage, Companion.StageFor(level));
     }
 }
+
+/// Relics (V): no relic is reached offline from the start (they come only from rare chance drops), so
+/// the rules behind V run in-process on a hero who wears two, through the calls that the key
+/// (Relics.TryUse) and the relic panel's SELECT SKILL (Relics.TrySelect) make.
+[Collection("Game statics")]
+public class RelicRuleTests
+{
+    static Player Hero()
+    {
+        var p = Player.Create(World.Spawn + new UnityEngine.Vector3(-30, 0, 30), PlayerClass.Ranger);
+        p.inv.onChanged = null;   // no rebuilt look: a found helm or boots needs a model that does not ship
+        return p;
+    }
+
+    [Fact]
+    public void VUsesThePickedRelicWhileItIsWornElseTheFirstWornOne()
+    {
+        var p = Hero();
+        var crown = Loot.Mythic(Power.RelicUndyingCrown, 10);
+        var boots = Loot.Mythic(Power.RelicRiftwalkers, 10);
+        Assert.Equal(Power.None, Relics.Active(p));
+        Assert.False(Relics.TrySelect(p, boots));              // only a worn relic can be picked
+        Assert.True(p.inv.Equip(boots) && p.inv.Equip(crown));
+        Assert.Equal(Power.RelicUndyingCrown, Relics.Active(p)); // the helm comes before the boots
+        Assert.True(Relics.TrySelect(p, boots));
+        Assert.Equal(Power.RelicRiftwalkers, Relics.Active(p));
+        p.inv.Unequip(Slot.Boots);
+        Assert.Equal(Power.RelicUndyingCrown, Relics.Active(p));
+        UnityEngine.Object.Destroy(p.gameObject);
+    }
+
+    [Fact]
+    public void ARelicFiresOnceThenWaitsOutItsSharedCooldown()
+    {
+        var p = Hero();
+        Assert.True(p.inv.Equip(Loot.Mythic(Power.RelicUndyingCrown, 10)));
+        p.invuln = 0f; p.hp = p.maxHp * 0.2f;
+        Relics.TryUse(p);                                        // Undying: 4 s warded, half the life back
+        Assert.True(p.invuln >= 4f);
+        Assert.Equal(p.maxHp * 0.7f, p.hp, 2);
+        Assert.Equal(45f * (1f - p.Cdr * 0.5f), p.relicCd, 3);
+        p.invuln = 0f; p.hp = p.maxHp * 0.2f;
+        Relics.TryUse(p);                                        // still cooling down: nothing fires
+        Assert.Equal(0f, p.invuln);
+        Assert.Equal(p.maxHp * 0.2f, p.hp, 2);
+        UnityEngine.Object.Destroy(p.gameObject);
+    }
+}
+
+/// Boons: they are offered only when a Shadow Rift wave is cleared (Rift.Update), which no input from
+/// the start reaches reliably, so the draft runs in-process through the calls that the rift
+/// (Boons.Offer) and a click on a card (Boons.Pick) make.
+[Collection("Game statics")]
+public class BoonRuleTests : IDisposable
+{
+    public BoonRuleTests() { Boons.Clear(null); }
+    public void Dispose() { Boons.Clear(null); }
+
+    [Fact]
+    public void AnOfferHoldsThreeNewBlessingsAndAPickedCardIsOwned()
+    {
+        Boons.Offer();
+        Assert.True(Boons.Choosing);
+        Assert.Equal(3, Boons.offer.Distinct().Count());
+        // No duo before both of its patrons are owned.
+        Assert.All(Boons.offer, id => Assert.Equal(Boons.Get(id).patron, Boons.Get(id).patron2));
+        var picked = Boons.offer[1];
+        Boons.Pick(1);
+        Assert.False(Boons.Choosing);
+        Assert.Empty(Boons.offer);
+        Assert.Equal(1, Boons.Level(picked));
+        Boons.Pick(0);                                           // no offer open: nothing is taken
+        Assert.Equal(1, Boons.Count);
+    }
+
+    [Fact]
+    public void MaxedBlessingsLeaveTheDraftAndTheRestAreStillOffered()
+    {
+        // Three blessings taken to their top level, each picked whenever a draft holds it.
+        foreach (var id in new[] { BoonId.KindlingStrikes, BoonId.PhoenixDash, BoonId.Frostbite })
+            for (int i = 0; i < 1000 && Boons.Level(id) < 3; i++)
+            {
+                Boons.Offer();
+                int at = Boons.offer.IndexOf(id);
+                if (at >= 0) Boons.Pick(at);
+            }
+        Assert.Equal(3, Boons.Count);
+        for (int i = 0; i < 20; i++)
+        {
+            Boons.Offer();
+            Assert.Equal(3, Boons.offer.Distinct().Count());
+            Assert.All(Boons.offer, id => Assert.Equal(0, Boons.Level(id)));
+        }
+    }
+}
