@@ -2,7 +2,8 @@ using Jalsafen;
 using Xunit;
 
 /// Loot as a guest Ranger plays it: a sealed curio bought from Orrin drops near his stall and is
-/// picked up, the inventory (I, B, Tab) equips and sells it, and L cycles the loot filter.
+/// picked up, the inventory (I, B, Tab) equips and sells it, L cycles the loot filter, and Orrin
+/// reforges a worn ring with the gold of the first journey steps.
 public class LootTests
 {
     [Fact]
@@ -13,6 +14,14 @@ public class LootTests
         Assert.Contains("Bought a sealed curio (Ring) for 37 gold.", bought);
         Assert.Contains("ORRIN'S CURIOS", bought);
         Assert.Contains(lines.At(1860), t => t.StartsWith("Click an item to re-roll its affix values for 74 gold."));
+    }
+
+    [Fact]
+    public void OrrinReforgesAWornRingWithTheGoldOfTheFirstSteps()
+    {
+        var hud = Play.Run("reforge.txt", 3100, "3100").At(3100);
+        Assert.Contains(hud, t => t.StartsWith("Reforged ") && t.Contains(": roll quality ") && t.EndsWith("% (74 gold)"));
+        Assert.Contains("Reforge on repeat until the roll you want - VIP", hud);   // auto-reforge stays VIP-only
     }
 
     [Fact]
@@ -94,6 +103,19 @@ public class LootRuleTests
         Assert.True(inv.Equip(bow));
         inv.Unequip(Slot.Weapon);
         Assert.Same(bow, inv.Equipped(Slot.Weapon));
+    }
+
+    [Fact]
+    public void AReforgeRerollsOnlyTheAffixValuesAndCostsTwiceTheCurio()
+    {
+        Assert.Equal(-1f, Loot.AvgRollQuality(Loot.StarterWeapon(PlayerClass.Ranger)));   // nothing to reroll
+        Assert.Equal((37, 49), (Curio.Cost(1), Curio.Cost(2)));   // the stall asks twice that: 74 at level 1
+        var it = Loot.Generate(5, Rarity.Rare, Slot.Weapon);
+        var before = it.stats.ToList();
+        Loot.RerollAffixes(it);
+        Assert.Equal(before.Select(s => (s.stat, s.implicitStat)), it.stats.Select(s => (s.stat, s.implicitStat)));
+        Assert.Equal(before.Where(s => s.implicitStat).Select(s => s.value), it.stats.Where(s => s.implicitStat).Select(s => s.value));
+        Assert.True(Loot.AvgRollQuality(it) >= 0f);
     }
 
     [Fact]

@@ -2,14 +2,21 @@ using Jalsafen;
 using Xunit;
 
 /// Contracts as a guest Ranger plays them: slimes slain in Lumen Meadow count for the starting
-/// contract, which pays out on the twelfth.
+/// contract, which pays out on the twelfth and makes way for a bounty.
 public class QuestTests
 {
     [Fact]
-    public void SlainSlimesPayTheMeadowContract()
+    public void SlainSlimesPayTheMeadowContractAndABountyTakesItsPlace()
     {
         var lines = Play.Run("quests.txt", 7500, "every:30");
         Assert.Contains(lines, l => l.Text == "Contract complete: Clear the Meadow: slay Slimes (+253 XP, +40 gold)");
+        // 3 s later a bounty on one of Lumen Vale's bounty foes shows on the folded contract list.
+        var hud = lines.At(7500);
+        int i = hud.FindIndex(t => t.StartsWith("Bounty: slay "));
+        Assert.True(i >= 0, "no bounty on the contract list");
+        Assert.Contains(hud[i], new[] { "Bounty: slay Grey Wolfs", "Bounty: slay Goblin Archers", "Bounty: slay Orc Brutes" });
+        Assert.Equal(hud[i] == "Bounty: slay Orc Brutes" ? "0 / 5" : "0 / 10", hud[i + 1]);
+        Assert.Matches(@"^\d+ XP, \d+ gold$", hud[i + 2]);
     }
 }
 
