@@ -119,7 +119,7 @@ public class RelicRuleTests
     static Player Hero()
     {
         var p = Player.Create(World.Spawn + new UnityEngine.Vector3(-30, 0, 30), PlayerClass.Ranger);
-        p.inv.onChanged = null;   // no rebuilt look: a found helm or boots needs a model that does not ship
+        p.inv.onChanged = null;   // no rebuilt look: a Mythic helm or boots needs authored art that does not ship
         return p;
     }
 
