@@ -423,9 +423,10 @@ public class Online : MonoBehaviour {
     public static bool GoogleSignInSupported { get { return false; } }
     public static bool Protected { get { return Account != null && (!string.IsNullOrEmpty(Account.email) || Account.google); } }
 
-    // No local development server is selected in this build.
+    // A local development server is selected by the JALSAFEN_SERVER environment variable (its address).
     static string EditorForjaUrl() {
-        return null;
+        string url = Environment.GetEnvironmentVariable("JALSAFEN_SERVER");
+        return string.IsNullOrEmpty(url) ? null : url.TrimEnd('/');
     }
 
     public static void Boot() {

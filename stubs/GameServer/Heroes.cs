@@ -1,0 +1,88 @@
+// Plain stand-in for the game's server (a game's server is not rebuilt): each account's heroes and their saves.
+namespace GameServer;
+
+public sealed partial class Server
+{
+    /// One saved hero: the client's `CharRow`.
+    public sealed class Hero
+    {
+        public int id; public int slot; public int level; public string name; public string cls; public string map;
+        public int locked; public string data; public long updated;
+        internal int owner;
+    }
+
+    readonly List<Hero> heroes = new List<Hero>();
+    int nextHero = 1;
+
+    class CharCreate { public string name; public string cls; public string data; public string map; public int level; }
+    class CharPut { public string data; public string map; public string cls; public int level; }
+
+    static long Now => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+
+    /// How many heroes the account may keep: 4, 8 with VIP (call under `gate`).
+    static int Slots(Account a) => Vip(a) ? 8 : 4;
+    static bool Vip(Account a) => a.Owned.Contains("vip") && a.VipUntil > DateTimeOffset.UtcNow;
+
+    partial void MapHeroes(WebApplication app)
+    {
+        app.MapGet("/api/chars", (HttpRequest req) =>
+        {
+            var a = Caller(req);
+            if (a == null) return Unauthorized();
+            lock (gate)
+                return Reply(new { chars = heroes.Where(h => h.owner == a.Id).OrderBy(h => h.slot).ToArray(), max = Slots(a),
+                    owned = a.Owned.ToArray(), vip_until = a.VipUntil.ToUnixTimeMilliseconds(), now = Now });
+        });
+        app.MapPost("/api/chars", async (HttpRequest req) =>
+        {
+            var a = Caller(req);
+            if (a == null) return Unauthorized();
+            var c = await Body<CharCreate>(req);
+            lock (gate)
+            {
+                var mine = heroes.Where(h => h.owner == a.Id).ToList();
+                if (mine.Count >= Slots(a))
+                    return Reply(new { ok = false, error = "slots", detail = "All hero slots are taken." }, 409);
+                if (string.IsNullOrWhiteSpace(c.name) || c.name.Trim().Length > 16)
+                    return Reply(new { ok = false, error = "name", detail = "Give your hero a name (16 characters at most)." }, 400);
+                int slot = Enumerable.Range(0, Slots(a)).First(s => mine.All(h => h.slot != s));
+                var h = new Hero { id = nextHero++, slot = slot, level = Math.Max(1, c.level), name = c.name.Trim(), cls = c.cls,
+                    map = c.map ?? "LumenVale", data = c.data ?? "{}", updated = Now, owner = a.Id };
+                heroes.Add(h);
+                return Reply(new { ok = true, @char = h });
+            }
+        });
+        app.MapGet("/api/chars/{id:int}", (int id, HttpRequest req) =>
+        {
+            var a = Caller(req);
+            if (a == null) return Unauthorized();
+            lock (gate)
+            {
+                var h = heroes.Find(x => x.id == id && x.owner == a.Id);
+                return h == null ? Reply(new { ok = false, error = "not_found", detail = "No such hero." }, 404) : Reply(new { ok = true, @char = h });
+            }
+        });
+        app.MapPut("/api/chars/{id:int}", async (int id, HttpRequest req) =>
+        {
+            var a = Caller(req);
+            if (a == null) return Unauthorized();
+            var p = await Body<CharPut>(req);
+            lock (gate)
+            {
+                var h = heroes.Find(x => x.id == id && x.owner == a.Id);
+                if (h == null) return Reply(new { ok = false, error = "not_found" }, 404);
+                h.data = p.data ?? h.data; h.map = p.map ?? h.map; h.cls = p.cls ?? h.cls; h.level = p.level;
+                h.updated = Now;
+                return Reply(new { ok = true });
+            }
+        });
+        app.MapDelete("/api/chars/{id:int}", (int id, HttpRequest req) =>
+        {
+            var a = Caller(req);
+            if (a == null) return Unauthorized();
+            lock (gate)
+                return heroes.RemoveAll(x => x.id == id && x.owner == a.Id) > 0 ? Reply(new { ok = true })
+                    : Reply(new { ok = false, error = "not_found" }, 404);
+        });
+    }
+}
