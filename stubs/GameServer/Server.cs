@@ -38,6 +38,7 @@ public sealed partial class Server : IDisposable
         MapServices(app);
         MapRooms(app);
         MapSocial(app);
+        MapStreams(app);
         app.StartAsync().GetAwaiter().GetResult();
         Url = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
     }
@@ -58,6 +59,7 @@ public sealed partial class Server : IDisposable
     partial void MapServices(WebApplication app);
     partial void MapRooms(WebApplication app);
     partial void MapSocial(WebApplication app);
+    partial void MapStreams(WebApplication app);
 
     /// A JSON answer with the given status.
     internal static IResult Reply(object body, int status = 200) => Results.Json(body, Json, statusCode: status);
