@@ -137,7 +137,7 @@ namespace Jalsafen
             if ((state == 0 || state == 3) && Time.unscaledTime >= retryAt)
             {
                 state = 1;
-                Open("wss://irc-ws.chat.twitch.tv:443");
+                Open(Environment.GetEnvironmentVariable("JALSAFEN_STREAM_CHAT") ?? "wss://irc-ws.chat.twitch.tv:443");
                 sentHello = false;
             }
         }

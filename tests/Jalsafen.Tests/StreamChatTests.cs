@@ -1,0 +1,45 @@
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Xunit;
+
+/// Stream chat to Pip (StreamChat.cs): the signed-in player's Twitch channel is live, so the game reads its chat (here
+/// the stream chat stand-in, through JALSAFEN_STREAM_CHAT) and `!pip` lines become Pip's words.
+[Collection("Outside programs")]
+public class StreamChatTests
+{
+    [Fact]
+    public async Task PipHearsTheChatsCommandsUntilHerVoiceIsOff()
+    {
+        using var s = new StandIn();
+        var http = new HttpClient { BaseAddress = new Uri(s.Url) };
+        var signUp = await http.PostAsJsonAsync("/api/register", new { username = "pipstreamer", password = "password123" });
+        string token = (await signUp.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString();
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        (await http.PostAsJsonAsync("/api/chars", new { name = "Streamy", cls = "Ranger" })).EnsureSuccessStatusCode();
+        // The streaming site isn't here: the link and the live stream are the test's own calls.
+        s.Server.LinkStream("pipstreamer", "twitch", "PipChannel");
+        s.Server.GoLive("pipstreamer", "twitch", "Pip talks", "DrariRa");
+        string data = Play.Fresh();
+        File.WriteAllText(Path.Combine(data, "PlayerPrefs.json"),
+            "{\"jalsafen_token_forja_local\": [\"s\", \"" + token + "\"], \"jalsafen_user_forja_local\": [\"s\", \"pipstreamer\"]}");
+        using var chat = new Outside("StreamChatServer", "http://127.0.0.1:0",
+            Path.Combine(Outside.Root, "examples/JalsafenHost/input/stream-chat-lines.txt"));
+        string url = chat.WaitFor("listening on ").Split(' ', '\n').First(w => w.StartsWith("ws://")).Trim();
+        Environment.SetEnvironmentVariable("JALSAFEN_STREAM_CHAT", url);
+        List<Play.Line> lines;
+        try { lines = Play.Run("stream-chat.txt", 1400, "1100,1200,1400", data, s.Url); }
+        finally { Environment.SetEnvironmentVariable("JALSAFEN_STREAM_CHAT", null); }
+
+        var voice = lines.At(1100);
+        Assert.Contains("Listening to #pipchannel", voice);
+        Assert.Contains("@mira: hello Pip, nice fox!", voice);
+        Assert.Contains("Off", lines.At(1200));
+        Assert.Contains("Listening to #pipchannel", lines.At(1400));
+        string said = chat.WaitFor("closed #pipchannel\n");
+        Assert.Matches("< NICK justinfan\\d{5}\\n", said);
+        Assert.Contains("< PONG :tmi.twitch.tv", said);
+        // Off closed the first socket while the game ran: the game joined again once Pip's voice was back on.
+        Assert.Matches("closed #pipchannel\\n(.*\\n)*< JOIN #pipchannel\\n", said);
+    }
+}
