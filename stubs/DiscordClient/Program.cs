@@ -25,6 +25,7 @@ static class Program
             await pipe.WaitForConnectionAsync();
             Console.WriteLine("connected");
             try { await Session(pipe); }
+            catch (EndOfStreamException) { }
             catch (Exception e) when (e is IOException || e is JsonException) { Console.WriteLine("dropped: " + e.Message); }
             Console.WriteLine("disconnected");
         }

@@ -69,7 +69,7 @@ public class DiscordTests : IDisposable
     [Fact]
     public async Task ThePresenceFollowsTheHeroAndComesBackWithDiscord()
     {
-        var discord = new Outside("DiscordClient");
+        using var discord = new Outside("DiscordClient");
         discord.WaitFor("serving discord-ipc-0");
         Outside again = null;
         var run = Task.Run(() => Play.Run("guest-ranger.txt", 12000, "12000"));
@@ -84,7 +84,7 @@ public class DiscordTests : IDisposable
             again.WaitFor("activity: Sanctuary · Jalsafen Citadel | Ranger · Lv 1 | images: Ranger, DrariRa | buttons: Play DrariRa, Join the Discord");
             Assert.Contains("Jalsafen Citadel", (await run).At(12000));
         }
-        finally { discord.Dispose(); again?.Dispose(); }
+        finally { again?.Dispose(); }
     }
 
     static readonly Type Ipc = typeof(Jalsafen.Game).Assembly.GetType("Jalsafen.DiscordPresenceIpc");

@@ -28,10 +28,14 @@ public class StreamChatTests
         string url = chat.WaitFor("listening on ").Split(' ', '\n').First(w => w.StartsWith("ws://")).Trim();
         Environment.SetEnvironmentVariable("JALSAFEN_STREAM_CHAT", url);
         List<Play.Line> lines;
-        try { lines = Play.Run("stream-chat.txt", 1400, "1100,1200,1400", data, s.Url); }
+        try { lines = Play.Run("stream-chat.txt", 1400, "every:25", data, s.Url); }
         finally { Environment.SetEnvironmentVariable("JALSAFEN_STREAM_CHAT", null); }
 
+        // The live list and the streamer's banner; the LIVE tab: the linked channel, Pip listening, the line she heard.
+        Assert.Contains(lines, l => l.Text == "Streamy is live on Twitch  ·  twitch.tv/pipchannel");
+        Assert.Contains(lines, l => l.Text == "+5% XP  ·  +10% mythic chance while you stream on Twitch");
         var voice = lines.At(1100);
+        Assert.Contains("twitch.tv/pipchannel", voice);
         Assert.Contains("Listening to #pipchannel", voice);
         Assert.Contains("@mira: hello Pip, nice fox!", voice);
         Assert.Contains("Off", lines.At(1200));
