@@ -1,6 +1,7 @@
 // Plain stand-in for the game's server (a game's server is not rebuilt): the Twitch and Kick channel links and the live
-// list. The streaming sites are not rebuilt either: /start hands out the address of a sign-in page that answers
-// "not available", and a link is completed, and a linked channel goes live, only by a test's own in-process call.
+// list. The streaming sites are not rebuilt either: /start hands out the address of a plain stand-in of the site's
+// sign-in page, which links the account's own name as its channel when it is opened; a linked channel goes live only by
+// a test's own in-process call.
 using System.IO.Compression;
 using System.Security.Cryptography;
 
@@ -16,6 +17,8 @@ public sealed partial class Server
     }
 
     readonly List<StreamLink> streamLinks = new List<StreamLink>();
+    /// The sign-ins that /start handed out and the page has not completed: state -> (account, site).
+    readonly Dictionary<string, (int owner, string site)> streamStarts = new Dictionary<string, (int owner, string site)>();
 
     class StartBody { public string lang; }
 
@@ -65,12 +68,22 @@ public sealed partial class Server
                     if (streamLinks.Exists(x => x.owner == a.Id && x.site == site))
                         return Reply(new { error = "linked", detail = "This channel is already connected." }, 409);
                     string state = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+                    streamStarts[state] = (a.Id, site);
                     return Reply(new { url = $"{req.Scheme}://{req.Host}/api/{site}/authorize?state={state}&lang={body.lang ?? "en"}" });
                 }
             });
-            // The site's sign-in page that /start points at: not rebuilt here.
-            app.MapGet("/api/" + site + "/authorize", () =>
-                Results.Text("The streaming site's sign-in is not available here: a test links a channel with Server.LinkStream.", statusCode: 501));
+            // The site's sign-in page that /start points at, as a plain stand-in: opening it links the channel.
+            app.MapGet("/api/" + site + "/authorize", (string state) =>
+            {
+                lock (gate)
+                {
+                    if (state == null || !streamStarts.Remove(state, out var start) || start.site != site)
+                        return Results.Text("This sign-in link is not valid.", statusCode: 400);
+                    string name = accounts.Find(x => x.Id == start.owner).Name;
+                    streamLinks.Add(new StreamLink { owner = start.owner, site = site, login = name.ToLowerInvariant(), name = name });
+                    return Results.Text("Linked " + site + " channel " + name + ". You can go back to the game.");
+                }
+            });
             app.MapPost("/api/" + site + "/unlink", (HttpRequest req) =>
             {
                 var a = Caller(req);
