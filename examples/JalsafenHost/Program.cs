@@ -1,6 +1,7 @@
 // Does Unity's part for the game: boots it through the stand-in (every [RuntimeInitializeOnLoadMethod] in load-type
 // order), then runs frames at a fixed step, feeding input from a file and printing the text the HUD drew.
-//   dotnet run --project examples/JalsafenHost -- [--frames N | --until-quit] [--screen WxH] [--input FILE] [--print LIST]
+//   dotnet run --project examples/JalsafenHost -- [--frames N | --until-quit] [--screen WxH] [--input FILE] [--print LIST] [--realtime]
+// --realtime: no frame starts before its time on the wall clock (1/60 s a frame), so two hosts on one server meet in time.
 // LIST: frame numbers and ranges, e.g. "600" or "100,200-210" or "every:60". Input file, one event a line
 // ("#" starts a comment): FRAME key down|up|press KEYCODE · FRAME click X Y [BUTTON] · FRAME drag X1 Y1 X2 Y2 · FRAME type TEXT
 // Coordinates are screen pixels from the top-left. A press or click lets go one frame later; a drag takes three frames.
@@ -17,7 +18,7 @@ static class Program
     static int Main(string[] args)
     {
         int frames = 600; bool untilQuit = false; int width = 1920, height = 1080;
-        string inputFile = null, printList = null;
+        string inputFile = null, printList = null; bool realtime = false;
         for (int i = 0; i < args.Length; i++)
         {
             switch (args[i])
@@ -27,6 +28,7 @@ static class Program
                 case "--screen": var wh = args[++i].Split('x'); width = int.Parse(wh[0]); height = int.Parse(wh[1]); break;
                 case "--input": inputFile = args[++i]; break;
                 case "--print": printList = args[++i]; break;
+                case "--realtime": realtime = true; break;
                 default: Console.Error.WriteLine("unknown option " + args[i]); return 2;
             }
         }
@@ -68,8 +70,11 @@ static class Program
         var print = Frames(printList);
         Host.SetScreen(width, height);
         Host.Boot(Assembly.Load("Jalsafen"));
+        var clock = System.Diagnostics.Stopwatch.StartNew();
         for (int frame = 1; untilQuit ? !Host.QuitRequested : frame <= frames; frame++)
         {
+            if (realtime && clock.Elapsed.TotalSeconds < frame / 60.0)
+                System.Threading.Thread.Sleep(TimeSpan.FromSeconds(frame / 60.0 - clock.Elapsed.TotalSeconds));
             if (events.TryGetValue(frame, out var list)) foreach (var a in list) a();
             Host.Frame();
             if (print(frame))
