@@ -30,7 +30,8 @@ public sealed partial class Server
         public Room Room;
         public Account Account;
         public int CharId;
-        public bool Welcomed;
+        public bool Welcomed, Kicked;
+        public int Rank;
         /// What the others read of this hero (the client's PState): from `hello`, then `s` and `ap`.
         public JsonObject State = new JsonObject();
         public readonly Channel<string> Out = Channel.CreateUnbounded<string>();
@@ -52,8 +53,14 @@ public sealed partial class Server
             string map = q["map"].ToString();
             Account account = null;
             lock (gate) if (tokens.TryGetValue(q["token"].ToString(), out var a)) account = a;
-            if (map.Length == 0 || (q["token"].Count > 0 && account == null)) { ctx.Response.StatusCode = 401; return; }
+            if (map.Length == 0) { ctx.Response.StatusCode = 400; return; }
             using var socket = await ctx.WebSockets.AcceptWebSocketAsync();
+            if (q["token"].Count > 0 && account == null)
+            {   // a token that no longer signs in: the client is told so, and the socket closes
+                await socket.SendAsync(Encoding.UTF8.GetBytes("{\"t\":\"err\",\"error\":\"signin_required\"}"), WebSocketMessageType.Text, true, default);
+                await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", default);
+                return;
+            }
             var me = new Member { Id = Convert.ToHexString(RandomNumberGenerator.GetBytes(4)).ToLowerInvariant(),
                 Account = account, Seat = q["seat"].ToString(), CharId = int.TryParse(q["charId"], out int c) ? c : 0 };
             lock (gate)
@@ -64,19 +71,30 @@ public sealed partial class Server
                 foreach (var room in rooms.Values)
                     foreach (var other in room.Members)
                         if (account != null && other.Account == account && other.Seat != me.Seat)
-                        { other.Send(new JsonObject { ["t"] = "kick" }); other.Out.Writer.TryComplete(); }
+                        {
+                            other.Send(new JsonObject { ["t"] = "kick" });
+                            other.Kicked = true;
+                            other.Out.Writer.TryComplete();
+                            Log("room " + room.Map + ": " + account.Name + " plays from another seat; " + other.Name + " (" + other.Id + ") is kicked");
+                        }
                 me.Room.Members.Add(me);
             }
             var writer = Task.Run(async () =>
             {
                 await foreach (string text in me.Out.Reader.ReadAllAsync())
                     try { await socket.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, default); }
-                    catch (WebSocketException) { break; }
+                    catch (Exception) { break; }
                 try { await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", default); } catch { }
             });
             var beat = Task.Run(async () =>
             {
-                while (!writer.IsCompleted) { me.Send(new JsonObject { ["t"] = "rank", ["id"] = me.Id, ["lr"] = Rank(me) }); await Task.Delay(100); }
+                for (int n = 0; !writer.IsCompleted; n++)
+                {
+                    // The place on the board is looked up again every 5 s.
+                    if (n % 50 == 0) lock (gate) me.Rank = Rank(me);
+                    me.Send(new JsonObject { ["t"] = "rank", ["id"] = me.Id, ["lr"] = me.Rank });
+                    await Task.Delay(100);
+                }
             });
             try
             {
@@ -103,13 +121,15 @@ public sealed partial class Server
         });
     }
 
-    /// The hero's place on the all-time level board (0 when unranked or with no boards).
+    /// The account's place on the all-time level board (0 for a guest, when unranked or with no boards).
     int Rank(Member m) => 0;
 
     /// One message from a member (under `gate`).
     void Receive(Member me, JsonObject m)
     {
         string t = (string)m["t"] ?? "";
+        // A window that lost its seat is heard no more.
+        if (me.Kicked) return;
         if (t == "hello") { Hello(me, m); return; }
         if (!me.Welcomed) return;
         switch (t)
@@ -129,9 +149,10 @@ public sealed partial class Server
                 if (line.Length == 0) return;
                 if (line.Length > 120) line = line.Substring(0, 120);
                 m["m"] = line; m["n"] = me.Name; m["vip"] = me.Account != null && Vip(me.Account) ? 1 : 0;
-                Log("room " + me.Room.Map + ": " + me.Name + " says " + line);
                 // Emotes go as chat lines with a tag; only words are kept for later joiners.
-                if (!line.StartsWith("§e:"))
+                bool emote = line.StartsWith("§e:");
+                Log("room " + me.Room.Map + ": " + me.Name + (emote ? " emotes " + line.Substring(3) : " says " + line));
+                if (!emote)
                 {
                     me.Room.History.Add(new JsonObject { ["n"] = me.Name, ["m"] = line });
                     if (me.Room.History.Count > 50) me.Room.History.RemoveAt(0);
@@ -140,7 +161,7 @@ public sealed partial class Server
             case "s":
                 foreach (string k in new[] { "x", "z", "vx", "vz", "y", "an", "hp", "mh", "lv" })
                     me.State[k] = m[k]?.DeepClone();
-                m["lr"] = Rank(me);
+                m["lr"] = me.Rank;
                 break;
             case "ap":
                 foreach (string k in new[] { "av", "ap", "ia", "pet", "lo" })
@@ -169,7 +190,7 @@ public sealed partial class Server
         me.State = new JsonObject
         {
             ["id"] = me.Id, ["n"] = me.Name, ["cls"] = (string)hello["cls"], ["a"] = me.Account?.Name ?? "",
-            ["g"] = me.Account == null ? 1 : 0, ["vip"] = me.Account != null && Vip(me.Account) ? 1 : 0, ["lr"] = Rank(me),
+            ["g"] = me.Account == null ? 1 : 0, ["vip"] = me.Account != null && Vip(me.Account) ? 1 : 0, ["lr"] = me.Rank,
         };
         foreach (string k in new[] { "lv", "x", "z", "av", "ap", "ia", "pet", "lo", "eb", "pvc" })
             me.State[k] = hello[k]?.DeepClone();
@@ -180,7 +201,7 @@ public sealed partial class Server
         me.Welcomed = true;
         me.Send(new JsonObject
         {
-            ["t"] = "w", ["id"] = me.Id, ["pv"] = Math.Min(5, (int?)hello["pv"] ?? 0), ["ps"] = here, ["lr"] = Rank(me),
+            ["t"] = "w", ["id"] = me.Id, ["pv"] = Math.Min(5, (int?)hello["pv"] ?? 0), ["ps"] = here, ["lr"] = me.Rank,
             ["slRequired"] = 0, ["dc"] = 0, ["pvp"] = 0,
         });
         if (room.Members.All(o => o.Id != room.HostId || !o.Welcomed)) room.HostId = me.Id;
@@ -189,6 +210,11 @@ public sealed partial class Server
             me.Send(new JsonObject { ["t"] = "hist", ["h"] = new JsonArray(room.History.Select(l => (JsonNode)l.DeepClone()).ToArray()) });
         foreach (var other in room.Members)
             if (other != me && other.Welcomed) other.Send(new JsonObject { ["t"] = "j", ["p"] = me.State.DeepClone() });
+        // One of the board's top three arrives: the whole room is told, the hero too.
+        if (me.Rank >= 1 && me.Rank <= 3)
+            foreach (var other in room.Members)
+                if (other.Welcomed)
+                    other.Send(new JsonObject { ["t"] = "top", ["id"] = me.Id, ["n"] = me.Name, ["a"] = me.Rank, ["m"] = (string)hello["title"] ?? "" });
         Log("room " + room.Map + ": " + me.Name + " (" + me.Id + ", " + (string)hello["cls"] + ") joined, " +
             room.Members.Count(o => o.Welcomed) + " here, host " + room.HostId);
         Joined(me, hello);

@@ -1,0 +1,185 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Net.Http.Json;
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using Xunit;
+
+/// The websocket rooms of the game's server stand-in: two hosts on one stand-in (frames paced at real time so that
+/// they meet), or one host and a second client that speaks the game's own Net messages.
+public class RoomTests
+{
+    const string SignIn = "120 click 640 330\n130 type Arin\n200 click 650 381\n210 click 600 355\n220 type password1\n" +
+        "230 click 650 414\n420 click 190 156\n500 click 600 545\n510 type Arin\n520 click 998 560\n";
+
+    [Fact]
+    public void TwoHeroesMeetChatWaveAndPart()
+    {
+        using var s = new StandIn();
+        var (arin, bea) = Two(s, "room-coop-arin.txt", "room-coop-bea.txt", 2100, "every:10");
+        var seen = bea.Where(l => l.Frame >= 1400).ToList();
+        // Bea hears what was said before she came, sees Arin on the roster, then Arin's lines, wave and exit.
+        Assert.Contains(seen, l => l.Text == "Arin: hello from Arin");
+        Assert.Contains(seen, l => l.Text == "- earlier in this realm, above -");
+        Assert.Contains(seen, l => l.Text == "LV 1  Arin");
+        Assert.Contains(seen, l => l.Text == "Arin: welcome Bea");
+        Assert.Contains(seen, l => l.Text == "Arin says good game!");
+        // The bubble over Arin's head moves right as Arin walks east.
+        Assert.True(seen.First(l => l.Text == "moved east").X > seen.First(l => l.Text == "welcome Bea").X + 100);
+        var last = bea.At(2100);
+        Assert.Contains("Arin left", last);
+        Assert.Contains("LV 1  Bea  (you)", last);
+        Assert.DoesNotContain("LV 1  Arin", last);
+        Assert.Contains("room LumenVale: Arin says hello from Arin", s.Log);
+    }
+
+    [Fact]
+    public void KillsInTheMeadowLeaveItemsAndShareTheirXp()
+    {
+        using var s = new StandIn();
+        var (arin, bea) = Two(s, "room-fight-arin.txt", "room-fight-bea.txt", 2340, "every:30");
+        // Each slime slain leaves an item for the room, and its XP is signalled to both heroes.
+        Assert.Matches(@"loot LumenVale: \w+ slew foe \d+ \(level \d+\): it leaves a (Ring|Band|Signet|Amulet|Pendant|Talisman)", s.Log);
+        Assert.Matches(@"party LumenVale: the XP of foe \d+ \(reported by \w+\) signalled to Bea", s.Log);
+        Assert.Matches(@"party LumenVale: the XP of foe \d+ \(reported by \w+\) signalled to Arin", s.Log);
+        // An item that a hero picks up was claimed by that hero.
+        var (who, picked) = arin.Select(l => ("Arin", l.Text)).Concat(bea.Select(l => ("Bea", l.Text)))
+            .First(p => p.Text.StartsWith("You picked up: ["));
+        Assert.Matches("loot LumenVale: " + who + " claims the " + picked[16..^1], s.Log);
+        Assert.Matches(@"metrics from Arin: \d+ events, acknowledged", s.Log);
+    }
+
+    [Fact]
+    public void AFoeSlainNearArinPaysItsXpAndItsItemGoesToTheFirstClaimer()
+    {
+        using var s = new StandIn();
+        using var http = new HttpClient { BaseAddress = new Uri(s.Url) };
+        Register(http, "Arin");
+        string token = Register(http, "Cyra");
+        http.DefaultRequestHeaders.Authorization = new("Bearer", token);
+        int charId = (int)Post(http, "/api/chars", new { name = "Cyra", cls = "Ranger" })["char"]["id"];
+        string seat = Guid.NewGuid().ToString("N");
+        using var cyra = new Peer(s.Url, "map=LumenVale&token=" + token + "&seat=" + seat + "&charId=" + charId);
+        cyra.Send(new { t = "hello", name = "Cyra", cls = "Ranger", lv = 1 });
+        string nonce = (string)cyra.Next("av")["n"], epoch = (string)cyra.Next("sl")["epoch"];
+        var host = Task.Run(() => Play.Run(SignIn + "1400 key press Escape\n", 1450, "every:10", server: s.Url));
+        // Cyra slays a slime of hers where Arin stands, in the citadel: Arin is paid its XP, and the item it leaves
+        // lies at Arin's feet, so Arin's client claims it first.
+        string arin = (string)cyra.Next("j")["p"]["id"];
+        var at = cyra.Next("s", m => (string)m["id"] == arin && (int)m["mh"] > 0);
+        float x = (float)at["x"], z = (float)at["z"];
+        cyra.Send(new { t = "e", e = new[] { 77f, (float)Jalsafen.EnemyKind.Slime, 1, x, z, 0, 20, 20, 0, 0, 0, 0 } });
+        cyra.Send(new { t = "av", v = 1, op = "hit", n = nonce, cid = charId, eid = 77, c = Guid.NewGuid().ToString("N"), d = 20f, hp = 0f });
+        cyra.Send(new { t = "k", eid = 77 });
+        string drop = (string)cyra.Next("sl", m => (string)m["op"] == "upsert")["drops"][0]["dropId"];
+        cyra.Next("sl", m => (string)m["op"] == "remove");
+        http.DefaultRequestHeaders.Add("X-Seat", seat);
+        var late = http.PostAsJsonAsync("/api/loot/claim", new { v = 1, charId, disposition = 0, id = Guid.NewGuid().ToString("N"),
+            dropId = drop, nonce, epoch, map = "LumenVale", catalog = "" }).Result;
+        Assert.Equal(409, (int)late.StatusCode);
+        Assert.Equal("claimed", (string)JsonNode.Parse(late.Content.ReadAsStringAsync().Result)["error"]);
+        var lines = host.Result;
+        Assert.Contains(lines, l => l.Text.StartsWith("You picked up: ["));
+        Assert.Matches("loot LumenVale: Arin claims the .* \\(" + drop + "\\)", s.Log);
+        // Arin never fought: the XP of its session is Cyra's kill.
+        Assert.True(int.Parse(lines.Last(l => l.Frame == 1450 && l.X == 414 && l.Y == 130 && l.Text.StartsWith("+")).Text) > 0);
+    }
+
+    [Fact]
+    public void AWindowThatLostItsSeatIsHeardNoMore()
+    {
+        using var s = new StandIn();
+        using var http = new HttpClient { BaseAddress = new Uri(s.Url) };
+        string token = Register(http, "Arin");
+        // Arin's account plays in one window (a second client) and says something; then the host signs in as Arin.
+        using var first = new Peer(s.Url, "map=LumenVale&token=" + token + "&seat=" + Guid.NewGuid().ToString("N"));
+        first.Send(new { t = "hello", name = "Arin", cls = "Ranger", lv = 1 });
+        first.Send(new { t = "m", m = "from the first window" });
+        var host = Task.Run(() => Play.Run(SignIn + "1300 key press Return\n", 1320, "1320", server: s.Url));
+        // The new window takes the seat: the first is kicked, and what it says afterwards reaches no one.
+        first.Next("kick");
+        first.Send(new { t = "m", m = "after the kick" });
+        var chat = host.Result.At(1320);
+        Assert.Contains("Arin: from the first window", chat);
+        Assert.DoesNotContain("Arin: after the kick", chat);
+        Assert.Contains("is kicked", s.Log);
+        Assert.DoesNotContain("after the kick", s.Log);
+    }
+
+    static string Register(HttpClient http, string name) => (string)Post(http, "/api/register", new { username = name, password = "password1" })["token"];
+
+    static JsonNode Post(HttpClient http, string path, object body) =>
+        JsonNode.Parse(http.PostAsJsonAsync(path, body).Result.Content.ReadAsStringAsync().Result);
+
+    /// Runs two hosts side by side on the stand-in (accounts Arin and Bea), each with --realtime.
+    static (List<Play.Line>, List<Play.Line>) Two(StandIn s, string a, string b, int frames, string print)
+    {
+        using var http = new HttpClient { BaseAddress = new Uri(s.Url) };
+        Register(http, "Arin");
+        Register(http, "Bea");
+        var first = Task.Run(() => Host(a, frames, print, s.Url));
+        var second = Task.Run(() => Host(b, frames, print, s.Url));
+        return (first.Result, second.Result);
+    }
+
+    /// Play.Run's host process, with --realtime.
+    static List<Play.Line> Host(string input, int frames, string print, string server)
+    {
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(root.FullName, "test.sh"))) root = root.Parent;
+        string host = new[] { "Release", "Debug" }.Select(c => Path.Combine(root.FullName, "examples/JalsafenHost/bin", c, "net10.0/JalsafenHost.dll"))
+            .Where(File.Exists).OrderByDescending(File.GetLastWriteTimeUtc).First();
+        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var arg in new[] { host, "--frames", frames.ToString(), "--screen", "1280x720", "--input",
+            Path.Combine(root.FullName, "examples/JalsafenHost/input", input), "--print", print, "--realtime" })
+            psi.ArgumentList.Add(arg);
+        psi.Environment["JALSAFEN_DATA"] = Play.Fresh();
+        psi.Environment["JALSAFEN_SERVER"] = server;
+        using var p = Process.Start(psi);
+        var err = p.StandardError.ReadToEndAsync();
+        string output = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        Assert.True(p.ExitCode == 0, err.Result);
+        return Regex.Matches(output, @"^frame (\d+) \[(-?\d+),(-?\d+) (\d+)x(\d+)\] (.*)$", RegexOptions.Multiline)
+            .Select(m => new Play.Line(int.Parse(m.Groups[1].Value), float.Parse(m.Groups[2].Value), float.Parse(m.Groups[3].Value),
+                float.Parse(m.Groups[4].Value), float.Parse(m.Groups[5].Value), m.Groups[6].Value.TrimEnd('\r'))).ToList();
+    }
+
+    /// A second client in a room, speaking the game's Net messages as JSON.
+    sealed class Peer : IDisposable
+    {
+        readonly ClientWebSocket socket = new ClientWebSocket();
+        readonly BlockingCollection<JsonNode> inbox = new BlockingCollection<JsonNode>();
+
+        public Peer(string url, string query)
+        {
+            socket.ConnectAsync(new Uri("ws" + url.Substring(4) + "/api/ws?" + query), default).Wait();
+            Task.Run(async () =>
+            {
+                var buffer = new byte[1 << 16];
+                while (socket.State == WebSocketState.Open)
+                {
+                    var r = await socket.ReceiveAsync(buffer, default);
+                    if (r.MessageType == WebSocketMessageType.Close) break;
+                    inbox.Add(JsonNode.Parse(Encoding.UTF8.GetString(buffer, 0, r.Count)));
+                }
+            });
+        }
+
+        public void Send(object message) =>
+            socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(message), WebSocketMessageType.Text, true, default).Wait();
+
+        /// The next message of type `t` (that `match` accepts), within a minute.
+        public JsonNode Next(string t, Func<JsonNode, bool> match = null)
+        {
+            while (inbox.TryTake(out var m, TimeSpan.FromMinutes(1)))
+                if ((string)m["t"] == t && (match == null || match(m))) return m;
+            throw new TimeoutException("no " + t);
+        }
+
+        public void Dispose() => socket.Abort();
+    }
+}
