@@ -20,6 +20,9 @@ public sealed partial class Server
         public string Map;
         public readonly List<Member> Members = new List<Member>();
         public string HostId = "";
+        /// Who holds the boss fight (`bw`), and at what level.
+        public string BossHolder = "";
+        public int BossLevel;
         /// The last chat lines ({n, m}) for a new joiner.
         public readonly List<JsonObject> History = new List<JsonObject>();
     }
@@ -40,8 +43,8 @@ public sealed partial class Server
 
     readonly Dictionary<string, Room> rooms = new Dictionary<string, Room>();
 
-    /// Messages that also go back to their sender: its chat line, its kills and ownership, its boss claim.
-    static readonly HashSet<string> Echoed = new HashSet<string> { "m", "k", "own", "bw" };
+    /// Messages that also go back to their sender: its chat line, its kills and ownership.
+    static readonly HashSet<string> Echoed = new HashSet<string> { "m", "k", "own" };
 
     partial void MapRooms(WebApplication app)
     {
@@ -170,10 +173,17 @@ public sealed partial class Server
             case "e":
                 Foes(me, m);
                 break;
+            case "bw":
+                Boss(me, (int?)m["rel"] == 1 ? -1 : (int?)m["lv"] ?? 0);
+                return;
+            case "bk": case "br":
+                if (me.Room.BossHolder == me.Id) me.Room.BossHolder = "";
+                break;
         }
         m["id"] = me.Id;
-        m["from"] = me.Id;
         string to = (string)m["to"];
+        // A hit names its sender for the one it is aimed at.
+        if (!string.IsNullOrEmpty(to) || t == "bh") m["from"] = me.Id;
         foreach (var other in me.Room.Members)
             if (other.Welcomed && (string.IsNullOrEmpty(to) ? other != me || Echoed.Contains(t) : other.Id == to))
                 other.Send(m);
@@ -201,7 +211,7 @@ public sealed partial class Server
         me.Welcomed = true;
         me.Send(new JsonObject
         {
-            ["t"] = "w", ["id"] = me.Id, ["pv"] = Math.Min(5, (int?)hello["pv"] ?? 0), ["ps"] = here, ["lr"] = me.Rank,
+            ["t"] = "w", ["id"] = me.Id, ["pv"] = hello["pv"]?.DeepClone(), ["ps"] = here, ["lr"] = me.Rank,
             ["slRequired"] = 0, ["dc"] = 0, ["pvp"] = 0,
         });
         if (room.Members.All(o => o.Id != room.HostId || !o.Welcomed)) room.HostId = me.Id;
@@ -220,6 +230,22 @@ public sealed partial class Server
         Joined(me, hello);
     }
 
+    /// The boss council (under `gate`): the first to claim the fight (`level` > 0) holds it until it lets go (-1) or
+    /// leaves; the room hears who holds it, and a later claimer is told.
+    void Boss(Member me, int level)
+    {
+        var room = me.Room;
+        if (level < 0 ? room.BossHolder != me.Id : room.BossHolder.Length > 0 && room.BossHolder != me.Id)
+        {
+            if (level >= 0) me.Send(new JsonObject { ["t"] = "bw", ["id"] = room.BossHolder, ["lv"] = room.BossLevel });
+            return;
+        }
+        room.BossHolder = level < 0 ? "" : me.Id;
+        room.BossLevel = Math.Max(room.BossLevel, level);
+        foreach (var other in room.Members)
+            if (other.Welcomed) other.Send(new JsonObject { ["t"] = "bw", ["id"] = room.BossHolder, ["lv"] = room.BossLevel });
+    }
+
     /// A member's socket closed (under `gate`): the room hears of it, and a new host is named if it was the host.
     void Leave(Member me)
     {
@@ -227,6 +253,7 @@ public sealed partial class Server
         if (!room.Members.Remove(me) || !me.Welcomed) return;
         foreach (var other in room.Members)
             if (other.Welcomed) other.Send(new JsonObject { ["t"] = "l", ["id"] = me.Id });
+        if (room.BossHolder == me.Id) Boss(me, -1);
         if (room.HostId == me.Id)
         {
             room.HostId = room.Members.FirstOrDefault(o => o.Welcomed)?.Id ?? "";

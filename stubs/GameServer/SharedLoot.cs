@@ -108,11 +108,17 @@ public sealed partial class Server
         if (m["e"] is not JsonArray e) return;
         for (int i = 0; i + 11 < e.Count; i += 12)
         {
-            int id = (int)(float)e[i];
+            int id = (int)(double)e[i];
             if (!me.Room.Foes.TryGetValue(id, out var foe)) me.Room.Foes[id] = foe = new Foe();
             if (foe.KilledAt > 0) continue;
-            foe.Kind = (int)(float)e[i + 1]; foe.Level = (int)(float)e[i + 2]; foe.X = (float)e[i + 3]; foe.Z = (float)e[i + 4];
+            foe.Kind = (int)(double)e[i + 1]; foe.Level = (int)(double)e[i + 2]; foe.X = (float)e[i + 3]; foe.Z = (float)e[i + 4];
         }
+    }
+
+    /// Drops past their time are gone (the client refuses a world that lists one).
+    static void Expire(Room room)
+    {
+        foreach (var old in room.Drops.Where(d => (long)d.Value["expiresAt"] <= Now).Select(d => d.Key).ToList()) room.Drops.Remove(old);
     }
 
     /// A foe's first kill report (under `gate`): it leaves one item for the room, and the others share its XP.
@@ -121,6 +127,7 @@ public sealed partial class Server
         var room = me.Room;
         if (!room.Foes.TryGetValue(eid, out var foe) || foe.KilledAt > 0 || foe.Level < 1) return;
         foe.KilledAt = Now;
+        Expire(room);
         if (room.Members.Any(m => m.Nonce != null))
         {
             int level = Math.Clamp(foe.Level, 1, 300);
@@ -132,7 +139,7 @@ public sealed partial class Server
             {
                 ["dropId"] = id, ["sourceId"] = "enemy:" + eid, ["sourceKind"] = "enemy", ["map"] = room.Map, ["mode"] = "free",
                 ["revision"] = 1, ["expiresAt"] = Now + 600_000, ["policyRevision"] = 1, ["recipientAccountId"] = 0,
-                ["recipientCharId"] = 0, ["gold"] = 0, ["x"] = foe.X, ["z"] = foe.Z, ["pickupRadius"] = 1.5f,
+                ["recipientCharId"] = 0, ["gold"] = 0, ["x"] = foe.X, ["z"] = foe.Z, ["pickupRadius"] = 1.4f,
                 ["eligible"] = true, ["playerTransfer"] = false,
                 ["item"] = new JsonObject
                 {
@@ -146,7 +153,7 @@ public sealed partial class Server
             };
             room.Drops[id] = drop;
             Push(room, "upsert", drop, null);
-            Log("loot " + room.Map + ": " + me.Name + " slew foe " + eid + " (level " + foe.Level + "): it leaves a " + names[style] + " (" + id + ")");
+            Log("loot " + room.Map + ": " + me.Name + " slew foe " + eid + " (level " + foe.Level + "): it leaves a Common " + names[style] + " (" + id + ")");
         }
         if (foe.Identity != null) Share(me, eid, foe);
     }
@@ -201,6 +208,7 @@ public sealed partial class Server
                 if (refusal != null) return refusal;
                 if (me == null) return Reply(new { v = 1, ok = false, error = "not_in_room" }, 404);
                 bool world = q["recover"] != "1" && q["nonce"] == me.Nonce && q["map"] == me.Room.Map;
+                Expire(me.Room);
                 var reply = world
                     ? World(me, "snapshot", new JsonArray(me.Room.Drops.Values.Select(d => (JsonNode)d.DeepClone()).ToArray()), new JsonArray())
                     : Envelope(me);
@@ -218,6 +226,7 @@ public sealed partial class Server
                 var me = Seated(a, claim.charId, req, out var refusal);
                 if (refusal != null) return refusal;
                 if (me == null) return Reply(new { v = 1, ok = false, error = "not_in_room" }, 404);
+                Expire(me.Room);
                 var ledger = ledgers.TryGetValue(me.CharId, out var l) ? l : ledgers[me.CharId] = new List<JsonObject>();
                 var reply = Envelope(me);
                 reply["op"] = "claim"; reply["claimId"] = claim.id;

@@ -42,7 +42,7 @@ public class RoomTests
         using var s = new StandIn();
         var (arin, bea) = Two(s, "room-fight-arin.txt", "room-fight-bea.txt", 2340, "every:30");
         // Each slime slain leaves an item for the room, and its XP is signalled to both heroes.
-        Assert.Matches(@"loot LumenVale: \w+ slew foe \d+ \(level \d+\): it leaves a (Ring|Band|Signet|Amulet|Pendant|Talisman)", s.Log);
+        Assert.Matches(@"loot LumenVale: \w+ slew foe \d+ \(level \d+\): it leaves a Common (Ring|Band|Signet|Amulet|Pendant|Talisman)", s.Log);
         Assert.Matches(@"party LumenVale: the XP of foe \d+ \(reported by \w+\) signalled to Bea", s.Log);
         Assert.Matches(@"party LumenVale: the XP of foe \d+ \(reported by \w+\) signalled to Arin", s.Log);
         // An item that a hero picks up was claimed by that hero.
