@@ -882,8 +882,8 @@ namespace Jalsafen
             if (Store.Delivered.Length > 0)
             {
                 bool vip = Store.Delivered == "VIP";
-                Hud.ProgressBanner(vip ? "VIP UNLOCKED" : "SOULREAPER UNLOCKED",
-                    vip ? "Thank you! Every VIP perk is on." : "Thank you! The Soulreaper is yours forever.",
+                Hud.ProgressBanner(vip ? "VIP UNLOCKED" : Store.Delivered + " UNLOCKED",
+                    vip ? "Thank you! Every VIP perk is on." : "Thank you! The " + (Store.Delivered == "AWAKENED" ? "Awakened" : "Soulreaper") + " is yours forever.",
                     Art.Hex("c3a6ff"));
                 Sfx.Play("levelup", 0.8f);
                 Store.Delivered = "";

@@ -1,7 +1,8 @@
 // Plain stand-in for the game's server (a game's server is not rebuilt): the battle pass as `BattlePassClient`
-// calls it. A season runs eight weeks from the first of each month (claims a week longer), 30 levels of 1000 points;
-// missions advance on the hero's activity events (ActivityDesk.cs). Free-track gold is paid through the hero's award
-// ledger. The premium track is quoted, but its checkout goes to billing, which is not here: nothing is paid or granted.
+// calls it. A season runs eight weeks from the first of each month (claims a week longer): 30 levels, the first at
+// the start and each next one 1000 points on; missions advance on the hero's activity events (ActivityDesk.cs).
+// Free-track gold is paid through the hero's award ledger. The premium track is quoted, but its checkout goes to
+// billing, which is not here: nothing is paid or granted.
 namespace GameServer;
 
 public sealed partial class Server
@@ -18,7 +19,7 @@ public sealed partial class Server
 
     static readonly PassMission[] PassMissions = Enumerable.Range(1, 4).SelectMany(c => new[]
     {
-        new PassMission("w" + c + "-kills", "weekly", c, "kills", 300, 1500, "Derrote 300 monstros", "Defeat 300 monsters"),
+        new PassMission("w" + c + "-kills", "weekly", c, "kills", 200, 1500, "Derrote 200 monstros", "Defeat 200 monsters"),
         new PassMission("w" + c + "-events", "weekly", c, "event", 3, 1000, "Participe de 3 eventos de bioma", "Join 3 biome events"),
     }).Concat(new[]
     {
@@ -49,7 +50,7 @@ public sealed partial class Server
     /// Account id -> the end of its XP boost.
     readonly Dictionary<int, long> passBoosts = new Dictionary<int, long>();
 
-    class PassWrite { public int charId, revision, chapter, level, choice; public string slot, itemId, offer, quoteId; public string[] sets; }
+    class PassWrite { public int charId, revision, chapter, level; public string itemId, offer, quoteId; public string[] sets; }
 
     static long Ms(DateTime t) => new DateTimeOffset(t, TimeSpan.Zero).ToUnixTimeMilliseconds();
     static DateTime SeasonStart { get { var n = DateTime.UtcNow; return new DateTime(n.Year, n.Month, 1, 0, 0, 0, DateTimeKind.Utc); } }
@@ -67,7 +68,7 @@ public sealed partial class Server
         return p;
     }
 
-    static int EarnedLevel(PassBook p) => Math.Min(PassLevels, p.points / PassLevelPoints);
+    static int EarnedLevel(PassBook p) => Math.Min(PassLevels, 1 + p.points / PassLevelPoints);
 
     /// Free track: gold, an XP boost charge every fifth level. Premium track: a set piece for each slot in turn.
     static object PassReward(int level, bool premium) => premium
