@@ -128,19 +128,27 @@ public class OnlineServiceTests
     }
 
     [Fact]
-    public async Task VipFromTheServerOpensTheSoulreaperAndTheTaoist()
+    public async Task VipFromTheServerOpensTheSoulreaperTheTaoistAndTheAura()
     {
         using var s = new StandIn();
         var plain = Task.Run(() => Play.Run("online-class-vip.txt", 400, "400", SignedIn(s, "plain"), s.Url));
         string data = SignedIn(s, "crowned");
         s.Server.GrantVip("crowned", TimeSpan.FromDays(30));
-        var vip = Play.Run("online-class-vip.txt", 400, "400", data, s.Url).At(400);
+        var vip = Play.Run("online-vip-aura.txt", 1200, "400,1000,1090,1200", data, s.Url);
         var locked = (await plain).At(400);
         Assert.Contains("PLAY WITH VIP", locked);
         Assert.Contains("LEVEL 50", locked);
-        Assert.Contains("CREATE SOULREAPER", vip);
-        Assert.DoesNotContain("PLAY WITH VIP", vip);
-        Assert.DoesNotContain("LEVEL 50", vip);
+        Assert.Contains("CREATE SOULREAPER", vip.At(400));
+        Assert.DoesNotContain("PLAY WITH VIP", vip.At(400));
+        Assert.DoesNotContain("LEVEL 50", vip.At(400));
+        Assert.Contains("VIP ACTIVE", vip.At(1000));
+        // The aura campaign ends on January 3, 2027, as the game tells its players; until then a VIP acquires it.
+        if (DateTime.UtcNow < new DateTime(2027, 1, 3))
+        {
+            Assert.Contains("0 / 20,000 account kills  -  UNEQUIPPED", vip.At(1090));
+            Assert.Contains("0 / 20,000 account kills  -  EQUIPPED", vip.At(1200));
+            Assert.Contains("POST /api/vip-aura/equip -> 200", s.Log);
+        }
     }
 
     [Fact]
