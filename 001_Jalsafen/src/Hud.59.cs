@@ -147,7 +147,7 @@ namespace Jalsafen
             if (socialTab01 == 0 && s.friends != null) foreach (var x in s.friends) if (x != null) socialRows01.Add(new SocialListRow01 { accountId = x.accountId, name = SocialDisplayName01(x), detail = Loc.T(x.away ? "Away" : x.online ? "Online" : "Offline") + (x.online && !string.IsNullOrEmpty(x.map) ? " · " + Loc.T(x.map) : "") });
             if (socialTab01 == 1)
             {
-                if (s.incoming != null) foreach (var x in s.incoming) if (x != null) socialRows01.Add(new SocialListRow01 { accountId = x.accountId, name = SocialDisplayName01(x), detail = Loc.T("Friend request"), op = "friend_accept", reject = "friend_reject" });
+                if (s.incoming != null) foreach (var x in s.incoming) if (x != null) socialRows01.Add(new SocialListRow01 { accountId = x.accountId, name = SocialDisplayName01(x), detail = Loc.T("Friend request"), op = "friend_accept", reject = "friend_decline" });
                 // Expired invitations are hidden by comparing against server time rather than the
                 // local clock.
                 if (s.partyInvites != null) foreach (var x in s.partyInvites) if (x != null && x.expiresAt > CoreSocial.ServerNow) socialRows01.Add(new SocialListRow01 { accountId = x.fromAccountId, name = x.fromAccount, detail = Loc.T("Group invitation") + " · " + x.memberCount + " / 4", op = "party_accept", reject = "party_reject", entity = x.id });
