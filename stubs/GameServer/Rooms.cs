@@ -125,7 +125,8 @@ public sealed partial class Server
     }
 
     /// The account's place on the all-time level board (0 for a guest, when unranked or with no boards).
-    int Rank(Member m) => 0;
+    int Rank(Member m) => m.Account == null ? 0
+        : Board("level", false).FindIndex(r => string.Equals(r.name, m.Account.Name, StringComparison.OrdinalIgnoreCase)) + 1;
 
     /// One message from a member (under `gate`).
     void Receive(Member me, JsonObject m)
@@ -250,6 +251,7 @@ public sealed partial class Server
     void Leave(Member me)
     {
         var room = me.Room;
+        if (me.Account != null && roomPresence.TryGetValue(me.Account.Id, out var p) && p.peerId == me.Id) roomPresence.Remove(me.Account.Id);
         if (!room.Members.Remove(me) || !me.Welcomed) return;
         foreach (var other in room.Members)
             if (other.Welcomed) other.Send(new JsonObject { ["t"] = "l", ["id"] = me.Id });

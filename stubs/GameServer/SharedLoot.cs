@@ -47,6 +47,8 @@ public sealed partial class Server
         if (me.Account == null || me.CharId <= 0) return;
         me.Nonce = NewId();
         me.Catalog = (string)hello["slc"] ?? "";
+        // Where the hero stands, for its party bonus lease (SocialParty.cs).
+        roomPresence[me.Account.Id] = new RoomPresence { charId = me.CharId, map = me.Room.Map, nonce = me.Nonce, peerId = me.Id };
         me.Send(new JsonObject { ["t"] = "av", ["v"] = 1, ["op"] = "ready", ["cid"] = me.CharId, ["n"] = me.Nonce,
             ["px"] = 1, ["pxe"] = me.Room.Epoch, ["serverNow"] = Now });
         var ready = Envelope(me);
