@@ -115,7 +115,13 @@ namespace UnityEngine
         }
         internal static void QueueTouch(int fingerId, TouchPhase phase, float x, float y)
         {
-            lock (gate) queue.Add(new Queued { kind = Kind.Touch, button = fingerId, phase = phase, pos = new Vector2(x, y) });
+            lock (gate)
+            {
+                queue.Add(new Queued { kind = Kind.Touch, button = fingerId, phase = phase, pos = new Vector2(x, y) });
+                // As Unity simulates the mouse with touches (on by default), the first finger is mouse button 0.
+                if (fingerId == 0)
+                    queue.Add(new Queued { kind = phase == TouchPhase.Began ? Kind.MouseDown : phase == TouchPhase.Moved ? Kind.MouseMove : Kind.MouseUp, pos = new Vector2(x, y) });
+            }
         }
 
         /// <summary>An event of the given type at the current mouse position with the held modifiers.</summary>
