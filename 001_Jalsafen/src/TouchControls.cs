@@ -809,7 +809,7 @@ public class TouchControls : MonoBehaviour
         switch (b.b)
         {
             case B.Dash:
-                held[(int)GameInput.K.Shift] = true;
+                held[(int)GameInput.K.Space] = true;
                 // A dash or right click while Ex is armed uses the charge: it disarms after this
                 // frame.
                 if (ExArmed) exDisarmNext = true;
@@ -820,7 +820,7 @@ public class TouchControls : MonoBehaviour
             case B.Ex:
                 ExArmed = !ExArmed;
                 break;
-            case B.Flask: held[(int)GameInput.K.T] = true; break;
+            case B.Flask: held[(int)GameInput.K.G] = true; break;
             case B.Relic: held[(int)GameInput.K.G] = true; break;
             case B.Spell2: held[(int)GameInput.K.Spell2] = true; break;
             case B.Menu: held[(int)GameInput.K.Esc] = true; break;
