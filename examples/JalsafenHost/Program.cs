@@ -1,6 +1,6 @@
 // Does Unity's part for the game: boots it through the stand-in (every [RuntimeInitializeOnLoadMethod] in load-type
 // order), then runs frames at a fixed step, feeding input from a file and printing the text the HUD drew.
-//   dotnet run --project examples/JalsafenHost -- [--frames N | --until-quit] [--screen WxH] [--input FILE] [--print LIST]
+//   dotnet run --project examples/JalsafenHost -- [--frames N | --until-quit] [--screen WxH] [--input FILE] [--print LIST] [--development]
 // LIST: frame numbers and ranges, e.g. "600" or "100,200-210" or "every:60". Input file, one event a line
 // ("#" starts a comment): FRAME key down|up|press KEYCODE · FRAME click X Y [BUTTON] · FRAME drag X1 Y1 X2 Y2 · FRAME type TEXT
 // · FRAME touch FINGER down|move|up X Y
@@ -28,6 +28,7 @@ static class Program
                 case "--screen": var wh = args[++i].Split('x'); width = int.Parse(wh[0]); height = int.Parse(wh[1]); break;
                 case "--input": inputFile = args[++i]; break;
                 case "--print": printList = args[++i]; break;
+                case "--development": Host.DevelopmentBuild = true; break;
                 default: Console.Error.WriteLine("unknown option " + args[i]); return 2;
             }
         }

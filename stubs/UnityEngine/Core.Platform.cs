@@ -157,7 +157,7 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static bool isDebugBuild => false;
+        public static bool isDebugBuild => Host.DevelopmentBuild;
 
         public static void Log(object message) => Write("", message);
         public static void Log(object message, Object context) => Write("", message);

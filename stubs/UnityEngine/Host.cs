@@ -13,6 +13,9 @@ namespace UnityEngine
         /// <summary>Set by Application.Quit (and Host.Quit); the frame that sees it runs the quit callbacks.</summary>
         public static bool QuitRequested;
 
+        /// <summary>A development build, as Unity's player reports it (Debug.isDebugBuild); set before Boot.</summary>
+        public static bool DevelopmentBuild;
+
         /// <summary>Text the GUI drew in the last Repaint, with its rect on the screen (top-left origin).</summary>
         public static readonly List<(Rect rect, string text)> Drawn = new List<(Rect rect, string text)>();
 
