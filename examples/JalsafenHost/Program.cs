@@ -1,9 +1,12 @@
 // Does Unity's part for the game: boots it through the stand-in (every [RuntimeInitializeOnLoadMethod] in load-type
 // order), then runs frames at a fixed step, feeding input from a file and printing the text the HUD drew.
-//   dotnet run --project examples/JalsafenHost -- [--frames N | --until-quit] [--screen WxH] [--input FILE] [--print LIST] [--realtime]
+//   dotnet run --project examples/JalsafenHost -- [--frames N | --until-quit] [--screen WxH] [--input FILE] [--print LIST]
+//       [--realtime] [--development]
 // --realtime: no frame starts before its time on the wall clock (1/60 s a frame), so two hosts on one server meet in time.
+// --development: a Unity development build (Debug.isDebugBuild).
 // LIST: frame numbers and ranges, e.g. "600" or "100,200-210" or "every:60". Input file, one event a line
 // ("#" starts a comment): FRAME key down|up|press KEYCODE · FRAME click X Y [BUTTON] · FRAME drag X1 Y1 X2 Y2 · FRAME type TEXT
+// · FRAME touch FINGER down|move|up X Y
 // Coordinates are screen pixels from the top-left. A press or click lets go one frame later; a drag takes three frames.
 using System;
 using System.Collections.Generic;
@@ -29,6 +32,7 @@ static class Program
                 case "--input": inputFile = args[++i]; break;
                 case "--print": printList = args[++i]; break;
                 case "--realtime": realtime = true; break;
+                case "--development": Host.DevelopmentBuild = true; break;
                 default: Console.Error.WriteLine("unknown option " + args[i]); return 2;
             }
         }
@@ -64,6 +68,11 @@ static class Program
                         At(f + 2, () => Host.MouseUp(0, x2, y2));
                         break;
                     case "type": At(f, () => Host.Type(rest)); break;
+                    case "touch":
+                        int finger = int.Parse(n[0]); float hx = F(2), hy = F(3);
+                        var phase = n[1] == "down" ? TouchPhase.Began : n[1] == "up" ? TouchPhase.Ended : TouchPhase.Moved;
+                        At(f, () => Host.Touch(finger, phase, hx, hy));
+                        break;
                     default: throw new FormatException("bad input line: " + raw);
                 }
             }
