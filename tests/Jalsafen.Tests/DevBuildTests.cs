@@ -1,6 +1,3 @@
-using System.Diagnostics;
-using System.Reflection;
-using System.Text.RegularExpressions;
 using Xunit;
 
 /// The development build's tools (GameInput.Dev): with the host's --development the test panel (F5), the
@@ -31,22 +28,6 @@ public class DevBuildTests
     }
 
     /// Play.Run's run of dev.txt, with --development when asked.
-    static List<Play.Line> Run(bool development)
-    {
-        if (!development) return Play.Run("dev.txt", 1000, "770,790,820,860,920,960,1000");
-        string host = (string)typeof(Play).GetMethod("Host", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-        string root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(host), "../../../../.."));
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in new[] { host, "--frames", "1000", "--screen", "1280x720", "--development", "--print",
-                     "770,790,820,860,920,960,1000", "--input", Path.Combine(root, "examples/JalsafenHost/input/dev.txt") })
-            psi.ArgumentList.Add(a);
-        psi.Environment["JALSAFEN_DATA"] = Play.Fresh();
-        using var p = Process.Start(psi);
-        _ = p.StandardError.ReadToEndAsync();
-        string output = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        Assert.Equal(0, p.ExitCode);
-        return Regex.Matches(output, @"^frame (\d+) \[[^\]]*\] (.*)$", RegexOptions.Multiline)
-            .Select(m => new Play.Line(int.Parse(m.Groups[1].Value), 0, 0, 0, 0, m.Groups[2].Value.TrimEnd('\r'))).ToList();
-    }
+    static List<Play.Line> Run(bool development) =>
+        Play.Run("dev.txt", 1000, "770,790,820,860,920,960,1000", options: development ? new[] { "--development" } : new string[0]);
 }

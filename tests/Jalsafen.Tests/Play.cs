@@ -14,14 +14,16 @@ static class Play
     /// Runs `frames` frames at 1280x720 with the given input (lines of the README's input format, or
     /// the name of a file in examples/JalsafenHost/input) and prints the HUD of the frames in `print`.
     /// `data` is the PlayerPrefs folder: a fresh one unless a test keeps one across two starts; `server` is the
-    /// address of the game's server stand-in (JALSAFEN_SERVER), or null to play offline.
-    public static List<Line> Run(string input, int frames, string print, string data = null, string server = null)
+    /// address of the game's server stand-in (JALSAFEN_SERVER), or null to play offline; `options` are more of the
+    /// host's options (`--realtime`, `--development`).
+    public static List<Line> Run(string input, int frames, string print, string data = null, string server = null,
+        params string[] options)
     {
         string file = Path.Combine(Root, "examples/JalsafenHost/input", input);
         if (!File.Exists(file)) { file = Path.GetTempFileName(); File.WriteAllText(file, input); }
         data ??= Fresh();
         var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in new[] { Host(), "--frames", frames.ToString(), "--screen", "1280x720", "--input", file, "--print", print })
+        foreach (var a in new[] { Host(), "--frames", frames.ToString(), "--screen", "1280x720", "--input", file, "--print", print }.Concat(options))
             psi.ArgumentList.Add(a);
         psi.Environment["JALSAFEN_DATA"] = data;
         if (server != null) psi.Environment["JALSAFEN_SERVER"] = server;

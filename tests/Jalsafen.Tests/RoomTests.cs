@@ -1,11 +1,9 @@
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Text.RegularExpressions;
 using Xunit;
 
 /// The websocket rooms of the game's server stand-in: two hosts on one stand-in (frames paced at real time so that
@@ -120,32 +118,9 @@ public class RoomTests
         using var http = new HttpClient { BaseAddress = new Uri(s.Url) };
         Register(http, "Arin");
         Register(http, "Bea");
-        var first = Task.Run(() => Host(a, frames, print, s.Url));
-        var second = Task.Run(() => Host(b, frames, print, s.Url));
+        var first = Task.Run(() => Play.Run(a, frames, print, server: s.Url, options: "--realtime"));
+        var second = Task.Run(() => Play.Run(b, frames, print, server: s.Url, options: "--realtime"));
         return (first.Result, second.Result);
-    }
-
-    /// Play.Run's host process, with --realtime.
-    static List<Play.Line> Host(string input, int frames, string print, string server)
-    {
-        var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(root.FullName, "test.sh"))) root = root.Parent;
-        string host = new[] { "Release", "Debug" }.Select(c => Path.Combine(root.FullName, "examples/JalsafenHost/bin", c, "net10.0/JalsafenHost.dll"))
-            .Where(File.Exists).OrderByDescending(File.GetLastWriteTimeUtc).First();
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var arg in new[] { host, "--frames", frames.ToString(), "--screen", "1280x720", "--input",
-            Path.Combine(root.FullName, "examples/JalsafenHost/input", input), "--print", print, "--realtime" })
-            psi.ArgumentList.Add(arg);
-        psi.Environment["JALSAFEN_DATA"] = Play.Fresh();
-        psi.Environment["JALSAFEN_SERVER"] = server;
-        using var p = Process.Start(psi);
-        var err = p.StandardError.ReadToEndAsync();
-        string output = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        Assert.True(p.ExitCode == 0, err.Result);
-        return Regex.Matches(output, @"^frame (\d+) \[(-?\d+),(-?\d+) (\d+)x(\d+)\] (.*)$", RegexOptions.Multiline)
-            .Select(m => new Play.Line(int.Parse(m.Groups[1].Value), float.Parse(m.Groups[2].Value), float.Parse(m.Groups[3].Value),
-                float.Parse(m.Groups[4].Value), float.Parse(m.Groups[5].Value), m.Groups[6].Value.TrimEnd('\r'))).ToList();
     }
 
     /// A second client in a room, speaking the game's Net messages as JSON.
