@@ -316,21 +316,36 @@ namespace UnityEngine
         static readonly Dictionary<(Type, string), Object> builtin = new Dictionary<(Type, string), Object>();
 
         /// The game's Resources folder (Unity gathers every Assets/**/Resources folder): "Resources" beside the program.
-        /// No art ships; the files there are blank placeholder models, `<path>.prefab`, each an empty model, and text
-        /// assets, `<path>.txt`.
+        /// No art ships; the files there are blank placeholder models, `<path>.prefab` (an empty model, or one holding
+        /// the one rigid mesh that its text names), blank textures, `<path>.png`, and text assets, `<path>.txt`.
         public static string Root = System.IO.Path.Combine(AppContext.BaseDirectory, "Resources");
         static readonly Dictionary<string, GameObject> models = new Dictionary<string, GameObject>();
 
         public static Object Load(string path) => Load(path, typeof(Object));
         public static Object Load(string path, Type systemTypeInstance)
         {
-            string text = System.IO.Path.Combine(Root, path + ".txt");
+            string text = System.IO.Path.Combine(Root, path + ".txt"), png = System.IO.Path.Combine(Root, path + ".png");
             if (systemTypeInstance.IsAssignableFrom(typeof(TextAsset)) && System.IO.File.Exists(text))
                 return new TextAsset(System.IO.File.ReadAllText(text)) { name = System.IO.Path.GetFileName(path) };
+            if (systemTypeInstance.IsAssignableFrom(typeof(Texture2D)) && System.IO.File.Exists(png))
+            {
+                var texture = new Texture2D(1, 1) { name = System.IO.Path.GetFileName(path) };
+                return texture.LoadImage(System.IO.File.ReadAllBytes(png)) ? texture : null;
+            }
             if (!systemTypeInstance.IsAssignableFrom(typeof(GameObject))) return null;
             if (models.TryGetValue(path, out var model) && model) return model;
-            if (!System.IO.File.Exists(System.IO.Path.Combine(Root, path + ".prefab"))) return null;
+            string prefab = System.IO.Path.Combine(Root, path + ".prefab");
+            if (!System.IO.File.Exists(prefab)) return null;
             model = new GameObject(System.IO.Path.GetFileName(path));
+            // "one rigid mesh of N surfaces": the model holds one mesh, empty, with N submeshes.
+            string blank = System.IO.File.ReadAllText(prefab);
+            var surfaces = System.Text.RegularExpressions.Regex.Match(blank, @"one rigid mesh of (\d+) surface");
+            if (surfaces.Success)
+            {
+                var mesh = model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = model.name, subMeshCount = int.Parse(surfaces.Groups[1].Value) };
+                // "one triangle on the first": a unit triangle on surface 0, for the code that measures that surface.
+                if (blank.Contains("one triangle on the first")) { mesh.vertices = new[] { Vector3.zero, Vector3.right, Vector3.up }; mesh.SetTriangles(new[] { 0, 1, 2 }, 0); }
+            }
             Object.DontDestroyOnLoad(model);
             return models[path] = model;
         }
