@@ -114,15 +114,23 @@ namespace Jalsafen
 		static Item reaperSkinChest;
 		static readonly Color ReaperSkinLight1;
 		static readonly Color ReaperSkinAura1;
-		static readonly HashSet<string> textureKeys = new HashSet<string>();
+		// The authored Reference05 textures (32x32 PNGs): the material markers that a model's surfaces may carry.
+		static readonly HashSet<string> textureKeys = new HashSet<string> {
+			"ref05_skin", "ref05_hair_brown", "ref05_hair_lavender", "ref05_dark", "ref05_straw", "ref05_wood",
+			"ref05_leather", "ref05_leather_soul", "ref05_cloth_green", "ref05_cloth_red", "ref05_cloth_purple",
+			"ref05_cloth_cream", "ref05_cloth_soul", "ref05_steel", "ref05_gold", "ref05_quality_steel_blue",
+			"ref05_quality_bronze", "ref05_quality_obsidian", "ref05_quality_jade"
+		};
 		static readonly Dictionary<string, Material> materials = new Dictionary<string, Material>();
 		static readonly Dictionary<string, Mesh> outlineMeshes = new Dictionary<string, Mesh>();
 		static readonly Dictionary<string, QualityGeometry> qualityMeshes = new Dictionary<string, QualityGeometry>();
 		static readonly Dictionary<Mesh, string[]> qualitySurfaceKeys = new Dictionary<Mesh, string[]>();
 		static Mesh stringUnit;
 		internal const string BodyBindingPrefix = "body|";
-		static readonly float[] HeadHalf;
-		static readonly float[] HeadTop;
+		// Per class (Ranger, Warrior, Duelist, Taoist): the head's half-width and top in head space, where the
+		// season helm frame that matches the reference helms sits (SeasonWardrobeArt.Helm).
+		static readonly float[] HeadHalf = { .28f, .28f, .28f, .40f };
+		static readonly float[] HeadTop = { .49f, .49f, .49f, .505f };
 
 		/// <summary>
 		/// BladeY and BladeZ map a position km along the blade (0 at the guard, 1 at the tip) to
