@@ -237,7 +237,7 @@ public readonly struct ReferenceEquipmentSpec
         UsesQualityReplacement = !EraCut && quality >= ReferenceEquipmentQuality.Magic
             && slot >= Slot.Helm && slot <= Slot.Boots;
         BaseModelKey = ReferenceEquipmentCatalog.BaseModelKey(cls, slot, index);
-        HasCape = slot == Slot.Chest && (cls == PlayerClass.Warrior || cls == PlayerClass.Duelist);
+        HasCape = slot == Slot.Chest && (cls == PlayerClass.Ranger || cls == PlayerClass.Duelist);
         // Only Taoist off-hands with a base index above 1 use the orb anchors.
         UsesOrb = slot == Slot.Offhand && cls == PlayerClass.Taoist && index > 1;
         // Era-cut pieces keep their base model key and skip the quality and power keys.
@@ -251,7 +251,7 @@ public readonly struct ReferenceEquipmentSpec
     {
         if (!Present) return null;
         if (Slot == Slot.Chest) {
-            // Only Warrior and Duelist chests carry a cape; others get null rather than an error.
+            // Only Ranger and Duelist chests carry a cape; others get null rather than an error.
             if (part == "cape" && !HasCape) return null;
             // The ranger draw sleeve is split into upper and lower arm parts.
             if (Class == PlayerClass.Ranger && part == "arm_r")

@@ -3206,11 +3206,12 @@ namespace Jalsafen
         }
 
         /// <summary>The legacy family insert that is seamed into a quality replacement
-        /// ("eq05_warrior_family_chest_b02"): one per class, armour slot and base. Null when the
-        /// spec has no quality replacement or its class has no family inserts.</summary>
+        /// ("eq05_warrior_family_chest_b02"): one per class, armour slot and base; a chest's goes
+        /// into its torso. Null when the spec has no quality replacement or its class has no family
+        /// inserts.</summary>
         public static string FamilyInsertKey(ReferenceEquipmentSpec spec, string part = null)
         {
-            if (!spec.UsesQualityReplacement) return null;
+            if (!spec.UsesQualityReplacement || (spec.Slot == Slot.Chest && part != "torso")) return null;
             string key = "eq05_" + ClassKey(spec.Class) + "_family_" + SlotKey(spec.Slot) + "_b"
                 + spec.BaseIndex.ToString("00", System.Globalization.CultureInfo.InvariantCulture);
             return qualitySourceMaterials.ContainsKey(key) ? key : null;
