@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine: the base object (names, ids, lifetime, `== null` for destroyed objects,
 // Destroy at the end of the frame, Instantiate, the Find* queries), ScriptableObject, Resources (blank placeholder
-// models and text assets from the game's Resources folder; no other assets ship) and TextAsset.
+// models and textures and text assets from the game's Resources folder; no other assets ship) and TextAsset.
 using System;
 using System.Collections;
 using System.Collections.Generic;
