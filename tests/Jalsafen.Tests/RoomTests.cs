@@ -10,8 +10,10 @@ using Xunit;
 /// they meet), or one host and a second client that speaks the game's own Net messages.
 public class RoomTests
 {
+    /// Arin's sign-in and first hero (as in room-coop-arin.txt), NOT NOW on the VIP aura news, x on the Awakened offer.
     const string SignIn = "120 click 640 330\n130 type Arin\n200 click 650 381\n210 click 600 355\n220 type password1\n" +
-        "230 click 650 414\n420 click 190 156\n500 click 600 545\n510 type Arin\n520 click 998 560\n";
+        "230 click 650 414\n420 click 190 156\n500 click 600 545\n510 type Arin\n520 click 998 560\n" +
+        "680 click 890 666\n860 click 1200 70\n";
 
     [Fact]
     public void TwoHeroesMeetChatWaveAndPart()
@@ -38,7 +40,7 @@ public class RoomTests
     public void KillsInTheMeadowLeaveItemsAndShareTheirXp()
     {
         using var s = new StandIn();
-        var (arin, bea) = Two(s, "room-fight-arin.txt", "room-fight-bea.txt", 2340, "every:30");
+        var (arin, bea) = Two(s, "room-fight-arin.txt", "room-fight-bea.txt", 2460, "every:30");
         // Each slime slain leaves an item for the room, and its XP is signalled to both heroes.
         Assert.Matches(@"loot LumenVale: \w+ slew foe \d+ \(level \d+\): it leaves a Common (Ring|Band|Signet|Amulet|Pendant|Talisman)", s.Log);
         Assert.Matches(@"party LumenVale: the XP of foe \d+ \(reported by \w+\) signalled to Bea", s.Log);
