@@ -3,6 +3,7 @@
 //   dotnet run --project examples/JalsafenHost -- [--frames N | --until-quit] [--screen WxH] [--input FILE] [--print LIST]
 // LIST: frame numbers and ranges, e.g. "600" or "100,200-210" or "every:60". Input file, one event a line
 // ("#" starts a comment): FRAME key down|up|press KEYCODE · FRAME click X Y [BUTTON] · FRAME drag X1 Y1 X2 Y2 · FRAME type TEXT
+// · FRAME type-stdin (types the next line of standard input, waiting for it: e.g. a code the server stand-in mailed)
 // Coordinates are screen pixels from the top-left. A press or click lets go one frame later; a drag takes three frames.
 using System;
 using System.Collections.Generic;
@@ -62,6 +63,7 @@ static class Program
                         At(f + 2, () => Host.MouseUp(0, x2, y2));
                         break;
                     case "type": At(f, () => Host.Type(rest)); break;
+                    case "type-stdin": At(f, () => Host.Type(Console.In.ReadLine() ?? "")); break;
                     default: throw new FormatException("bad input line: " + raw);
                 }
             }

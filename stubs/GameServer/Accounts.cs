@@ -1,4 +1,5 @@
-// Plain stand-in for the game's server (a game's server is not rebuilt): accounts, passwords, tokens, the boot calls
+// Plain stand-in for the game's server (a game's server is not rebuilt): accounts, passwords, tokens, the boot calls,
+// sign-up, recovery and email link by a 6-digit code (the mail is an outside service: its text is printed on the log),
 // and the entitlements that only a test's own in-process call grants.
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
@@ -40,6 +41,16 @@ public sealed partial class Server
     static readonly Regex NameRule = new Regex("^[A-Za-z0-9_]{3,16}$");
 
     class Cred { public string username; public string password; }
+    /// The client's `Online.Body`.
+    class Form { public string username; public string email; public string password; public string code; public string id; public string purpose; public string current; }
+
+    /// A sign-up waiting for its code, by email (lowercase): the account is made when the code comes back.
+    readonly Dictionary<string, (Account account, string code)> signups = new Dictionary<string, (Account, string)>();
+    /// Codes sent to prove an email: a password reset (by account id) and an email being linked (by account id).
+    readonly Dictionary<int, string> resets = new Dictionary<int, string>();
+    readonly Dictionary<int, (string email, string code)> links = new Dictionary<int, (string, string)>();
+
+    static readonly Regex MailRule = new Regex(@"^[^@\s]+@[^@\s]+\.[^@\s]+$");
 
     /// The account by name or email, ignoring case (call under `gate`).
     Account Find(string id) => string.IsNullOrWhiteSpace(id) ? null : accounts.Find(a =>
@@ -53,6 +64,19 @@ public sealed partial class Server
         tokens[token] = a;
         return token;
     }
+
+    /// Makes a 6-digit code and sends it: the mail service is outside, so its text goes to the log.
+    string Mail(string address)
+    {
+        string code = RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
+        Log("mail to " + address + ": code " + code);
+        return code;
+    }
+
+    /// The address as the client may show it to whoever typed a name: "a***@example.com".
+    static string Masked(string email) => email[0] + "***" + email.Substring(email.IndexOf('@'));
+
+    static IResult Fail(string error, string detail, int status = 400) => Reply(new { ok = false, error, detail }, status);
 
     /// Creates an account (call under `gate`).
     Account Create(string name, string email, string password)
@@ -77,6 +101,7 @@ public sealed partial class Server
 
     partial void MapAccounts(WebApplication app)
     {
+        MapSeat(app);
         app.MapGet("/api/daily", () => Reply(new { ok = true, date = DateTime.UtcNow.ToString("yyyy-MM-dd") }));
         app.MapGet("/api/auth/config", () => Reply(new { google = false, email = true, country = "" }));
 
@@ -124,6 +149,112 @@ public sealed partial class Server
                 return Reply(new { token = Issue(a), user = a.Dto() });
             }
         });
+
+        app.MapPost("/api/auth/signup", async (HttpRequest req) =>
+        {
+            var f = await Body<Form>(req);
+            string name = (f.username ?? "").Trim(), email = (f.email ?? "").Trim();
+            lock (gate)
+            {
+                if (!NameRule.IsMatch(name)) return Fail("name", "3-16 letters, numbers or _.");
+                if (Find(name) != null) return Fail("taken", "That name is taken.", 409);
+                if (!MailRule.IsMatch(email)) return Fail("email", "That email looks incomplete.");
+                if (Find(email) != null) return Fail("email_taken", "That email already has a hero - sign in instead.", 409);
+                if ((f.password ?? "").Length < 8) return Fail("password", "At least 8 characters.");
+                var a = new Account { Name = name, Email = email };
+                a.SetPassword(f.password);
+                signups[email.ToLowerInvariant()] = (a, Mail(email));
+                return Reply(new { ok = true, verify = true, email });
+            }
+        });
+        app.MapPost("/api/auth/verify", async (HttpRequest req) =>
+        {
+            var f = await Body<Form>(req);
+            string key = (f.email ?? "").Trim().ToLowerInvariant();
+            lock (gate)
+            {
+                if (!signups.TryGetValue(key, out var s) || s.code != (f.code ?? "").Trim())
+                    return Fail("code", "Wrong code - check the latest email.");
+                if (Find(s.account.Name) != null || Find(s.account.Email) != null)
+                    return Fail("taken", "That name is taken.", 409);
+                signups.Remove(key);
+                s.account.Id = accounts.Count + 1;
+                accounts.Add(s.account);
+                return Reply(new { ok = true, token = Issue(s.account), user = s.account.Dto() });
+            }
+        });
+        app.MapPost("/api/auth/resend", async (HttpRequest req) =>
+        {
+            var f = await Body<Form>(req);
+            string key = (f.email ?? "").Trim().ToLowerInvariant();
+            lock (gate)
+            {
+                if (f.purpose != "signup" || !signups.TryGetValue(key, out var s))
+                    return Fail("not_found", "No sign-up is waiting for that email.", 404);
+                signups[key] = (s.account, Mail(s.account.Email));
+                return Reply(new { ok = true, email = s.account.Email });
+            }
+        });
+        app.MapPost("/api/auth/forgot", async (HttpRequest req) =>
+        {
+            var f = await Body<Form>(req);
+            lock (gate)
+            {
+                var a = Find(f.id);
+                if (a == null) return Fail("not_found", "No hero goes by that name or email.", 404);
+                if (a.Email == null) return Fail("no_email", "No email is linked to that hero.");
+                resets[a.Id] = Mail(a.Email);
+                return Reply(new { ok = true, email = Masked(a.Email) });
+            }
+        });
+        app.MapPost("/api/auth/reset", async (HttpRequest req) =>
+        {
+            var f = await Body<Form>(req);
+            lock (gate)
+            {
+                var a = Find(f.id);
+                if (a == null || !resets.TryGetValue(a.Id, out var code) || code != (f.code ?? "").Trim())
+                    return Fail("code", "Wrong code - check the latest email.");
+                if ((f.password ?? "").Length < 8) return Fail("password", "At least 8 characters.");
+                resets.Remove(a.Id);
+                a.SetPassword(f.password);
+                return Reply(new { ok = true, token = Issue(a), user = a.Dto() });
+            }
+        });
+        app.MapPost("/api/account/email", async (HttpRequest req) =>
+        {
+            var a = Caller(req);
+            if (a == null) return Unauthorized();
+            var f = await Body<Form>(req);
+            string email = (f.email ?? "").Trim();
+            lock (gate)
+            {
+                if (!MailRule.IsMatch(email)) return Fail("email", "That email looks incomplete.");
+                if (a.HasPassword && !a.PasswordIs(f.password)) return Fail("password", "That password is not right.", 401);
+                var other = Find(email);
+                if (other != null && other != a) return Fail("email_taken", "That email already guards another hero.", 409);
+                links[a.Id] = (email, Mail(email));
+                return Reply(new { ok = true, verify = true, email });
+            }
+        });
+        app.MapPost("/api/account/email/verify", async (HttpRequest req) =>
+        {
+            var a = Caller(req);
+            if (a == null) return Unauthorized();
+            var f = await Body<Form>(req);
+            lock (gate)
+            {
+                if (!links.TryGetValue(a.Id, out var l) || l.code != (f.code ?? "").Trim() ||
+                    !string.Equals(l.email, (f.email ?? "").Trim(), StringComparison.OrdinalIgnoreCase))
+                    return Fail("code", "Wrong code - check the latest email.");
+                links.Remove(a.Id);
+                a.Email = l.email;
+                return Reply(new { ok = true, user = a.Dto() });
+            }
+        });
+        // Google sign-in is an outside sign-in service: not here (the config says google false).
+        app.MapPost("/api/auth/google/link", () => Fail("unavailable", "Google sign-in is not available.", 501));
+
         app.MapGet("/api/me", (HttpRequest req) =>
         {
             var a = Caller(req);
@@ -131,8 +262,13 @@ public sealed partial class Server
         });
         app.MapPost("/api/logout", (HttpRequest req) =>
         {
+            var a = Caller(req);
             string auth = req.Headers.Authorization.ToString();
-            lock (gate) if (auth.StartsWith("Bearer ")) tokens.Remove(auth.Substring(7).Trim());
+            lock (gate)
+            {
+                if (a != null) ReleaseSeat(a, SeatOf(req));
+                if (auth.StartsWith("Bearer ")) tokens.Remove(auth.Substring(7).Trim());
+            }
             return Reply(new { ok = true });
         });
     }

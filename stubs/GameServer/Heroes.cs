@@ -71,6 +71,8 @@ public sealed partial class Server
             {
                 var h = heroes.Find(x => x.id == id && x.owner == a.Id);
                 if (h == null) return Reply(new { ok = false, error = "not_found" }, 404);
+                // Only the device that holds the seat saves: another one took the account.
+                if (!SeatHeld(a, SeatOf(req))) return Reply(new { ok = false, error = "seat_lost", detail = "Your account is playing elsewhere." }, 409);
                 h.data = p.data ?? h.data; h.map = p.map ?? h.map; h.cls = p.cls ?? h.cls; h.level = p.level;
                 h.updated = Now;
                 return Reply(new { ok = true });
