@@ -13,6 +13,14 @@ public sealed partial class Server
 
     readonly List<Hero> heroes = new List<Hero>();
     int nextHero = 1;
+    int failSaves;
+
+    /// Test hook, in-process only (no endpoint or setting reaches it): the next `count` saves answer 503, as a
+    /// server under load does, so a test sees the client retry.
+    public void FailSaves(int count)
+    {
+        lock (gate) failSaves = count;
+    }
 
     class CharCreate { public string name; public string cls; public string data; public string map; public int level; }
     class CharPut { public string data; public string map; public string cls; public int level; }
@@ -30,8 +38,13 @@ public sealed partial class Server
             var a = Caller(req);
             if (a == null) return Unauthorized();
             lock (gate)
-                return Reply(new { chars = heroes.Where(h => h.owner == a.Id).OrderBy(h => h.slot).ToArray(), max = Slots(a),
+            {
+                var mine = heroes.Where(h => h.owner == a.Id).OrderBy(h => h.slot).ToArray();
+                // A hero beyond the slots the account has now (VIP ran out) is kept, locked.
+                foreach (var h in mine) h.locked = h.slot >= Slots(a) ? 1 : 0;
+                return Reply(new { chars = mine, max = Slots(a),
                     owned = a.Owned.ToArray(), vip_until = a.VipUntil.ToUnixTimeMilliseconds(), now = Now });
+            }
         });
         app.MapPost("/api/chars", async (HttpRequest req) =>
         {
@@ -73,6 +86,7 @@ public sealed partial class Server
                 if (h == null) return Reply(new { ok = false, error = "not_found" }, 404);
                 // Only the device that holds the seat saves: another one took the account.
                 if (!SeatHeld(a, SeatOf(req))) return Reply(new { ok = false, error = "seat_lost", detail = "Your account is playing elsewhere." }, 409);
+                if (failSaves > 0) { failSaves--; return Reply(new { ok = false, error = "busy", detail = "Try again soon." }, 503); }
                 h.data = p.data ?? h.data; h.map = p.map ?? h.map; h.cls = p.cls ?? h.cls; h.level = p.level;
                 h.updated = Now;
                 return Reply(new { ok = true });

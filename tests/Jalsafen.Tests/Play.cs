@@ -14,18 +14,23 @@ static class Play
     /// Runs `frames` frames at 1280x720 with the given input (lines of the README's input format, or
     /// the name of a file in examples/JalsafenHost/input) and prints the HUD of the frames in `print`.
     /// `data` is the PlayerPrefs folder: a fresh one unless a test keeps one across two starts; `server` is the
-    /// address of the game's server stand-in (JALSAFEN_SERVER), or null to play offline.
-    public static List<Line> Run(string input, int frames, string print, string data = null, string server = null)
+    /// address of the game's server stand-in (JALSAFEN_SERVER), or null to play offline; `stdin` gives the lines
+    /// that the input's `type-stdin` events type (read as the host asks for them, e.g. waiting for a mailed code).
+    public static List<Line> Run(string input, int frames, string print, string data = null, string server = null,
+        IEnumerable<string> stdin = null)
     {
         string file = Path.Combine(Root, "examples/JalsafenHost/input", input);
         if (!File.Exists(file)) { file = Path.GetTempFileName(); File.WriteAllText(file, input); }
         data ??= Fresh();
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true,
+            RedirectStandardInput = stdin != null };
         foreach (var a in new[] { Host(), "--frames", frames.ToString(), "--screen", "1280x720", "--input", file, "--print", print })
             psi.ArgumentList.Add(a);
         psi.Environment["JALSAFEN_DATA"] = data;
         if (server != null) psi.Environment["JALSAFEN_SERVER"] = server;
         using var p = Process.Start(psi);
+        if (stdin != null)
+            Task.Run(() => { try { foreach (var l in stdin) p.StandardInput.WriteLine(l); } finally { p.StandardInput.Close(); } });
         var err = p.StandardError.ReadToEndAsync();
         string output = p.StandardOutput.ReadToEnd();
         p.WaitForExit();

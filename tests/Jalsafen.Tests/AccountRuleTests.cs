@@ -1,0 +1,76 @@
+using System.Net.Http.Json;
+using System.Text.RegularExpressions;
+using Xunit;
+
+/// The rules the account jobs rest on, through the host against the stand-in: a taken name, the seat held by
+/// another device, a dead token cleared at the start, a failed save retried, what the account owns opening classes.
+public class AccountRuleTests
+{
+    [Fact]
+    public void ATakenNameCannotBeClaimedAtSignUp()
+    {
+        using var s = new StandIn();
+        Account.Register(s, "bram", "bram-pass1");
+        // An email that has no account leads to the sign-up form, whose name field has the focus.
+        var hud = Play.Run("120 click 600 320\n130 type new@example.com\n200 click 653 381\n260 type bram\n", 340, "340",
+            server: s.Url).At(340);
+        Assert.Contains("taken", hud);
+        Assert.DoesNotContain("POST /api/auth/signup", s.Log);
+    }
+
+    [Fact]
+    public void TheSeatHeldElsewhereIsAskedForAndCancelStaysOnTheList()
+    {
+        using var s = new StandIn();
+        string token = Account.Register(s, "bram", "bram-pass1");
+        Account.Hero(s, token, "Bramble");
+        var claim = new HttpRequestMessage(HttpMethod.Post, s.Url + "/api/seat") { Content = JsonContent.Create(new { seat = "phone", take = false }) };
+        claim.Headers.Add("Authorization", "Bearer " + token);
+        claim.Headers.Add("User-Agent", "DrariRa/1.0 (Android; App)");
+        Account.Http.Send(claim).EnsureSuccessStatusCode();
+        var lines = Play.Run("200 click 640 632\n300 click 449 443\n", 420, "290,420", Account.SignedIn(token, "bram"), s.Url);
+        Assert.Contains("Your account is playing on DrariRa · Android right now.", lines.At(290));
+        Assert.Contains("Manage heroes", lines.At(420));
+        Assert.DoesNotContain("PLAY HERE", lines.At(420));
+        Assert.DoesNotContain(lines.At(420), t => t.Contains("returns to"));
+        Assert.DoesNotContain("PUT /api/chars", s.Log);
+    }
+
+    [Fact]
+    public void ADeadTokenIsClearedAtTheStart()
+    {
+        using var s = new StandIn();
+        string data = Account.SignedIn("0badc0de", "bram");
+        var hud = Play.Run("", 300, "300", data, s.Url).At(300);
+        Assert.Contains("NEXT", hud);
+        Assert.Contains("GET /api/me -> 401", s.Log);
+        Assert.Contains("\"jalsafen_token_forja_local\":[\"s\",\"\"]", File.ReadAllText(Path.Combine(data, "PlayerPrefs.json")));
+    }
+
+    [Fact]
+    public void AFailedSaveIsRetried()
+    {
+        using var s = new StandIn();
+        string token = Account.Register(s, "bram", "bram-pass1");
+        Account.Hero(s, token, "Bramble");
+        s.Server.FailSaves(1);
+        // A new hero is saved as it enters; the 503 is retried 5-6 s later.
+        var lines = Play.Run("200 click 640 632\n1000 key press Escape\n", 1040, "every:20", Account.SignedIn(token, "bram"), s.Url);
+        Assert.Contains(lines, l => l.Text == "Reconnecting...");
+        Assert.Matches("PUT /api/chars/1 -> 503(.|\n)*PUT /api/chars/1 -> 200", s.Log);
+        Assert.Contains("Connected", lines.At(1040));
+    }
+
+    [Fact]
+    public void WhatTheAccountOwnsOpensTheClasses()
+    {
+        using var s = new StandIn();
+        Account.Register(s, "bram", "bram-pass1");
+        s.Server.Grant("bram", "class_soulreaper");
+        s.Server.GrantVip("bram", TimeSpan.FromDays(30));
+        var lines = Play.Run("account-classes.txt", 580, "490,530,580", server: s.Url);
+        Assert.Contains("CREATE TAOIST", lines.At(490));
+        Assert.Contains("CREATE SOULREAPER", lines.At(530));
+        Assert.DoesNotContain("CREATE AWAKENED", lines.At(580));   // VIP does not open the Awakened
+    }
+}
