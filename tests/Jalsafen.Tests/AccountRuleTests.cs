@@ -68,9 +68,9 @@ public class AccountRuleTests
         Account.Register(s, "bram", "bram-pass1");
         s.Server.Grant("bram", "class_soulreaper");
         s.Server.GrantVip("bram", TimeSpan.FromDays(30));
-        var lines = Play.Run("account-classes.txt", 580, "490,530,580", server: s.Url);
-        Assert.Contains("CREATE TAOIST", lines.At(490));
-        Assert.Contains("CREATE SOULREAPER", lines.At(530));
-        Assert.DoesNotContain("CREATE AWAKENED", lines.At(580));   // VIP does not open the Awakened
+        var lines = Play.Run("account-classes.txt", 680, "590,630,680", server: s.Url);
+        Assert.Contains("CREATE TAOIST", lines.At(590));
+        Assert.Contains("CREATE SOULREAPER", lines.At(630));
+        Assert.DoesNotContain("CREATE AWAKENED", lines.At(680));   // VIP does not open the Awakened
     }
 }

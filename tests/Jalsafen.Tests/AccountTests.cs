@@ -29,10 +29,10 @@ public class AccountTests
     {
         using var s = new StandIn();
         Account.SignUp(s, "cara_vell", "cara@example.com", "secret123");
-        var lines = Play.Run("account-signin.txt", 500, "190,350,500", server: s.Url);
+        var lines = Play.Run("account-signin.txt", 600, "190,410,600", server: s.Url);
         Assert.Contains("welcome back", lines.At(190));
-        Assert.Contains("Wrong name or password.", lines.At(350));
-        Assert.Contains("Account: cara_vell", lines.At(500));
+        Assert.Contains("Wrong name or password.", lines.At(410));
+        Assert.Contains("Account: cara_vell", lines.At(600));
     }
 
     [Fact]
@@ -51,10 +51,10 @@ public class AccountTests
     {
         using var s = new StandIn();
         Account.Register(s, "bram", "bram-pass1");
-        var lines = Play.Run("account-email.txt", 700, "450,560,700", server: s.Url, stdin: Account.Codes(s, "bram@example.com", 1));
-        Assert.Contains("Protect your heroes", lines.At(450));
-        Assert.Contains("bram@example.com", lines.At(560));
-        Assert.Contains("Your heroes are protected", lines.At(700));
+        var lines = Play.Run("account-email.txt", 800, "550,660,800", server: s.Url, stdin: Account.Codes(s, "bram@example.com", 1));
+        Assert.Contains("Protect your heroes", lines.At(550));
+        Assert.Contains("bram@example.com", lines.At(660));
+        Assert.Contains("Your heroes are protected", lines.At(800));
     }
 
     [Fact]
@@ -62,13 +62,13 @@ public class AccountTests
     {
         using var s = new StandIn();
         Account.Register(s, "bram", "bram-pass1");
-        var lines = Play.Run("account-heroes.txt", 3000, "2040,2660,2740,3000", server: s.Url);
-        Assert.Equal(new[] { "Warrior", "Duelist", "Ranger" }, lines.At(2040).Where(t => t is "Warrior" or "Duelist" or "Ranger"));
-        Assert.Contains("4 / 4 slots", lines.At(2660));
-        Assert.Contains("All slots are taken", lines.At(2660));
-        Assert.Contains("3 / 4 slots", lines.At(2740));
-        Assert.Contains("1 slot available", lines.At(2740));
-        Assert.Contains("Bramwall returns to Lumen Vale.", lines.At(3000));
+        var lines = Play.Run("account-heroes.txt", 3100, "2140,2760,2840,3100", server: s.Url);
+        Assert.Equal(new[] { "Warrior", "Duelist", "Ranger" }, lines.At(2140).Where(t => t is "Warrior" or "Duelist" or "Ranger"));
+        Assert.Contains("4 / 4 slots", lines.At(2760));
+        Assert.Contains("All slots are taken", lines.At(2760));
+        Assert.Contains("3 / 4 slots", lines.At(2840));
+        Assert.Contains("1 slot available", lines.At(2840));
+        Assert.Contains("Bramwall returns to Lumen Vale.", lines.At(3100));
         Assert.Contains("DELETE /api/chars/4 -> 200", s.Log);
     }
 
@@ -77,12 +77,12 @@ public class AccountTests
     {
         using var s = new StandIn();
         Account.Register(s, "bram", "bram-pass1");
-        var lines = Play.Run("account-classes.txt", 580, "490,530,580", server: s.Url);
-        Assert.Contains("SEALED UNTIL LV 50", lines.At(490));
-        Assert.Contains("TEST MODE", lines.At(530));
-        Assert.Contains("BUY", lines.At(530));
-        Assert.DoesNotContain("CREATE SOULREAPER", lines.At(530));
-        Assert.Contains("TEST MODE", lines.At(580));
+        var lines = Play.Run("account-classes.txt", 680, "590,630,680", server: s.Url);
+        Assert.Contains("SEALED UNTIL LV 50", lines.At(590));
+        Assert.Contains("TEST MODE", lines.At(630));
+        Assert.Contains("BUY", lines.At(630));
+        Assert.DoesNotContain("CREATE SOULREAPER", lines.At(630));
+        Assert.Contains("TEST MODE", lines.At(680));
     }
 
     [Fact]
@@ -91,9 +91,9 @@ public class AccountTests
         using var s = new StandIn();
         Account.Register(s, "bram", "bram-pass1");
         string data = Play.Fresh();
-        var first = Play.Run("account-save.txt", 2000, "1840,2000", data, s.Url);
-        string gold = first.At(1840).Single(t => t.StartsWith("Gold  "));
-        Assert.Contains("Account: bram", first.At(2000));
+        var first = Play.Run("account-save.txt", 2100, "1940,2100", data, s.Url);
+        string gold = first.At(1940).Single(t => t.StartsWith("Gold  "));
+        Assert.Contains("Account: bram", first.At(2100));
         Assert.True(Regex.Matches(s.Log, "PUT /api/chars/1 -> 200").Count >= 3);   // new hero, autosave, final save
         var back = Play.Run("account-save-again.txt", 740, "640,740", data, s.Url);
         Assert.Contains("Bramble returns to Lumen Vale.", back.At(640));
@@ -108,12 +108,12 @@ public class AccountTests
     {
         using var s = new StandIn();
         Account.Register(s, "bram", "bram-pass1");
-        var first = Task.Run(() => Play.Run("account-seat.txt", 3200, "3200", server: s.Url));
+        var first = Task.Run(() => Play.Run("account-seat.txt", 3300, "3300", server: s.Url));
         Account.Until(s, "POST /api/chars -> 200");
-        var second = Play.Run("account-seat-2.txt", 800, "450,800", server: s.Url);
-        Assert.Contains("Your account is playing on DrariRa · Windows right now.", second.At(450));
-        Assert.Contains("Bramble returns to Lumen Vale.", second.At(800));
-        Assert.Contains("Your account was opened in another window.", first.Result.At(3200));
+        var second = Play.Run("account-seat-2.txt", 900, "550,900", server: s.Url);
+        Assert.Contains("Your account is playing on DrariRa · Windows right now.", second.At(550));
+        Assert.Contains("Bramble returns to Lumen Vale.", second.At(900));
+        Assert.Contains("Your account was opened in another window.", first.Result.At(3300));
         Assert.Single(Regex.Matches(s.Log, "PUT /api/chars/1 -> 409"));
     }
 
