@@ -42,7 +42,7 @@ public sealed partial class Server
 
     class Cred { public string username; public string password; }
     /// The client's `Online.Body`.
-    class Form { public string username; public string email; public string password; public string code; public string id; public string purpose; public string current; }
+    class Form { public string username; public string email; public string password; public string code; public string id; public string purpose; }
 
     /// A sign-up waiting for its code, by email (lowercase): the account is made when the code comes back.
     readonly Dictionary<string, (Account account, string code)> signups = new Dictionary<string, (Account, string)>();
