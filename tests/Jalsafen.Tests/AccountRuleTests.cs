@@ -65,9 +65,9 @@ public class AccountRuleTests
     public void WhatTheAccountOwnsOpensTheClasses()
     {
         using var s = new StandIn();
-        Account.Register(s, "bram", "bram-pass1");
-        s.Server.Grant("bram", "class_soulreaper");
-        s.Server.GrantVip("bram", TimeSpan.FromDays(30));
+        Account.Register(s, "dena", "dena-pass1");
+        s.Server.Grant("dena", "class_soulreaper");
+        s.Server.GrantVip("dena", TimeSpan.FromDays(30));
         var lines = Play.Run("account-classes.txt", 680, "590,630,680", server: s.Url);
         Assert.Contains("CREATE TAOIST", lines.At(590));
         Assert.Contains("CREATE SOULREAPER", lines.At(630));

@@ -61,7 +61,7 @@ public class AccountTests
     public void HeroesAreCreatedUpToTheSlotLimitDeletedAndEntered()
     {
         using var s = new StandIn();
-        Account.Register(s, "bram", "bram-pass1");
+        Account.Register(s, "cole", "cole-pass1");
         var lines = Play.Run("account-heroes.txt", 3100, "2140,2760,2840,3100", server: s.Url);
         Assert.Equal(new[] { "Warrior", "Duelist", "Ranger" }, lines.At(2140).Where(t => t is "Warrior" or "Duelist" or "Ranger"));
         Assert.Contains("4 / 4 slots", lines.At(2760));
@@ -76,7 +76,7 @@ public class AccountTests
     public void ThePaidClassesAreLockedWithTheirTrialsAndTheTaoistIsSealed()
     {
         using var s = new StandIn();
-        Account.Register(s, "bram", "bram-pass1");
+        Account.Register(s, "dena", "dena-pass1");
         var lines = Play.Run("account-classes.txt", 680, "590,630,680", server: s.Url);
         Assert.Contains("SEALED UNTIL LV 50", lines.At(590));
         Assert.Contains("TEST MODE", lines.At(630));
@@ -89,11 +89,11 @@ public class AccountTests
     public void TheHeroComesBackAsTheCloudSaveKeptIt()
     {
         using var s = new StandIn();
-        Account.Register(s, "bram", "bram-pass1");
+        Account.Register(s, "eryn", "eryn-pass1");
         string data = Play.Fresh();
         var first = Play.Run("account-save.txt", 2100, "1940,2100", data, s.Url);
         string gold = first.At(1940).Single(t => t.StartsWith("Gold  "));
-        Assert.Contains("Account: bram", first.At(2100));
+        Assert.Contains("Account: eryn", first.At(2100));
         Assert.True(Regex.Matches(s.Log, "PUT /api/chars/1 -> 200").Count >= 3);   // new hero, autosave, final save
         var back = Play.Run("account-save-again.txt", 740, "640,740", data, s.Url);
         Assert.Contains("Bramble returns to Lumen Vale.", back.At(640));
@@ -107,7 +107,7 @@ public class AccountTests
     public void ASecondDeviceTakesTheSeatAndTheFirstStopsSaving()
     {
         using var s = new StandIn();
-        Account.Register(s, "bram", "bram-pass1");
+        Account.Register(s, "fenn", "fenn-pass1");
         var first = Task.Run(() => Play.Run("account-seat.txt", 3300, "3300", server: s.Url));
         Account.Until(s, "POST /api/chars -> 200");
         var second = Play.Run("account-seat-2.txt", 900, "550,900", server: s.Url);
