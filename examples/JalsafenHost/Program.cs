@@ -6,7 +6,8 @@
 // --development: a Unity development build (Debug.isDebugBuild).
 // LIST: frame numbers and ranges, e.g. "600" or "100,200-210" or "every:60". Input file, one event a line
 // ("#" starts a comment): FRAME key down|up|press KEYCODE · FRAME click X Y [BUTTON] · FRAME drag X1 Y1 X2 Y2 · FRAME type TEXT
-// · FRAME touch FINGER down|move|up X Y
+// · FRAME touch FINGER down|move|up X Y · FRAME type-stdin (types the next line of standard input, waiting for it: e.g. a
+// code the server stand-in mailed)
 // Coordinates are screen pixels from the top-left. A press or click lets go one frame later; a drag takes three frames.
 using System;
 using System.Collections.Generic;
@@ -73,6 +74,7 @@ static class Program
                         var phase = n[1] == "down" ? TouchPhase.Began : n[1] == "up" ? TouchPhase.Ended : TouchPhase.Moved;
                         At(f, () => Host.Touch(finger, phase, hx, hy));
                         break;
+                    case "type-stdin": At(f, () => Host.Type(Console.In.ReadLine() ?? "")); break;
                     default: throw new FormatException("bad input line: " + raw);
                 }
             }
