@@ -18,7 +18,9 @@ public sealed partial class Server : IDisposable
     public string Url { get; }
 
     /// The answers' JSON keeps the names as the client's [Serializable] classes spell them.
-    internal static readonly JsonSerializerOptions Json = new JsonSerializerOptions { PropertyNamingPolicy = null, IncludeFields = true };
+    /// (No HTML escaping: the answers go to the game, and a URL in them reads as it is.)
+    internal static readonly JsonSerializerOptions Json = new JsonSerializerOptions { PropertyNamingPolicy = null, IncludeFields = true,
+        Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     Server(string url, TextWriter log)
     {
