@@ -54,8 +54,10 @@ public class AccountRuleTests
         string token = Account.Register(s, "bram", "bram-pass1");
         Account.Hero(s, token, "Bramble");
         s.Server.FailSaves(1);
-        // A new hero is saved as it enters; the 503 is retried 5-6 s later.
-        var lines = Play.Run("200 click 640 632\n1000 key press Escape\n", 1040, "every:20", Account.SignedIn(token, "bram"), s.Url);
+        // A new hero is saved as it enters; the 503 is retried 5-6 s later. NOT NOW and x dismiss the VIP aura news and
+        // the Awakened offer that follows it (as in account-save.txt); Esc opens the pause menu ("Connected").
+        var lines = Play.Run("200 click 640 632\n400 click 890 666\n640 click 1200 70\n1000 key press Escape\n", 1040, "every:20",
+            Account.SignedIn(token, "bram"), s.Url);
         Assert.Contains(lines, l => l.Text == "Reconnecting...");
         Assert.Matches("PUT /api/chars/1 -> 503(.|\n)*PUT /api/chars/1 -> 200", s.Log);
         Assert.Contains("Connected", lines.At(1040));

@@ -62,13 +62,13 @@ public class AccountTests
     {
         using var s = new StandIn();
         Account.Register(s, "cole", "cole-pass1");
-        var lines = Play.Run("account-heroes.txt", 3100, "2140,2760,2840,3100", server: s.Url);
-        Assert.Equal(new[] { "Warrior", "Duelist", "Ranger" }, lines.At(2140).Where(t => t is "Warrior" or "Duelist" or "Ranger"));
-        Assert.Contains("4 / 4 slots", lines.At(2760));
-        Assert.Contains("All slots are taken", lines.At(2760));
-        Assert.Contains("3 / 4 slots", lines.At(2840));
-        Assert.Contains("1 slot available", lines.At(2840));
-        Assert.Contains("Bramwall returns to Lumen Vale.", lines.At(3100));
+        var lines = Play.Run("account-heroes.txt", 3300, "2340,2960,3040,3300", server: s.Url);
+        Assert.Equal(new[] { "Warrior", "Duelist", "Ranger" }, lines.At(2340).Where(t => t is "Warrior" or "Duelist" or "Ranger"));
+        Assert.Contains("4 / 4 slots", lines.At(2960));
+        Assert.Contains("All slots are taken", lines.At(2960));
+        Assert.Contains("3 / 4 slots", lines.At(3040));
+        Assert.Contains("1 slot available", lines.At(3040));
+        Assert.Contains("Bramwall returns to Lumen Vale.", lines.At(3300));
         Assert.Contains("DELETE /api/chars/4 -> 200", s.Log);
     }
 
@@ -95,11 +95,11 @@ public class AccountTests
         string gold = first.At(1940).Single(t => t.StartsWith("Gold  "));
         Assert.Contains("Account: eryn", first.At(2100));
         Assert.True(Regex.Matches(s.Log, "PUT /api/chars/1 -> 200").Count >= 3);   // new hero, autosave, final save
-        var back = Play.Run("account-save-again.txt", 740, "640,740", data, s.Url);
-        Assert.Contains("Bramble returns to Lumen Vale.", back.At(640));
-        Assert.Contains("LV 1  ·  RANGER", back.At(640));
-        Assert.Contains(gold, back.At(640));
-        var hud = back.At(740);
+        var back = Play.Run("account-save-again.txt", 940, "840,940", data, s.Url);
+        Assert.Contains("Bramble returns to Lumen Vale.", back.At(840));
+        Assert.Contains("LV 1  ·  RANGER", back.At(840));
+        Assert.Contains(gold, back.At(840));
+        var hud = back.At(940);
         Assert.Equal("27", hud[hud.IndexOf("Gear Score") + 1]);
     }
 
@@ -110,11 +110,14 @@ public class AccountTests
         Account.Register(s, "fenn", "fenn-pass1");
         var first = Task.Run(() => Play.Run("account-seat.txt", 3300, "3300", server: s.Url));
         Account.Until(s, "POST /api/chars -> 200");
-        var second = Play.Run("account-seat-2.txt", 900, "550,900", server: s.Url);
+        var second = Play.Run("account-seat-2.txt", 1100, "550,1100", server: s.Url);
         Assert.Contains("Your account is playing on DrariRa · Windows right now.", second.At(550));
-        Assert.Contains("Bramble returns to Lumen Vale.", second.At(900));
+        Assert.Contains("Bramble returns to Lumen Vale.", second.At(1100));
         Assert.Contains("Your account was opened in another window.", first.Result.At(3300));
-        Assert.Single(Regex.Matches(s.Log, "PUT /api/chars/1 -> 409"));
+        // The first learns of it from its next autosave, refused, or from its room (the stand-in's kick), whichever comes
+        // first, and stops saving: no save of it is refused twice.
+        Assert.Matches(@"PUT /api/chars/1 -> 409|fenn plays from another seat; Bramble \(\w+\) is kicked", s.Log);
+        Assert.True(Regex.Matches(s.Log, "PUT /api/chars/1 -> 409").Count <= 1);
     }
 
     [Fact]
