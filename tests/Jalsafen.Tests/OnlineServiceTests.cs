@@ -1,5 +1,4 @@
 using System.Net.Http.Json;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -11,20 +10,10 @@ public class OnlineServiceTests
     static readonly HttpClient Http = new HttpClient();
 
     /// Registers an account as a second client would and returns its token.
-    static string Register(StandIn s, string name)
-    {
-        var reply = Http.PostAsJsonAsync(s.Url + "/api/register", new { username = name, password = "password1" }).Result;
-        return JsonDocument.Parse(reply.Content.ReadAsStringAsync().Result).RootElement.GetProperty("token").GetString();
-    }
+    static string Register(StandIn s, string name) => Account.Register(s, name, "password1");
 
     /// A fresh data folder whose PlayerPrefs hold the account's token, as the game stores it after signing in.
-    static string SignedIn(StandIn s, string name)
-    {
-        string data = Play.Fresh();
-        File.WriteAllText(Path.Combine(data, "PlayerPrefs.json"), "{\"jalsafen_token_forja_local\": [\"s\", \"" + Register(s, name)
-            + "\"], \"jalsafen_user_forja_local\": [\"s\", \"" + name + "\"]}");
-        return data;
-    }
+    static string SignedIn(StandIn s, string name) => Account.SignedIn(Register(s, name), name);
 
     /// Runs the host while watching the stand-in's log: once `when` matches it, `then` gets the match.
     static List<Play.Line> RunWhile(StandIn s, string input, int frames, string print, string data, string when, Action<Match> then)

@@ -1,6 +1,3 @@
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
-using System.Text.Json;
 using Xunit;
 
 /// Stream chat to Pip (StreamChat.cs): the signed-in player's Twitch channel is live, so the game reads its chat (here
@@ -9,20 +6,15 @@ using Xunit;
 public class StreamChatTests
 {
     [Fact]
-    public async Task PipHearsTheChatsCommandsUntilHerVoiceIsOff()
+    public void PipHearsTheChatsCommandsUntilHerVoiceIsOff()
     {
         using var s = new StandIn();
-        var http = new HttpClient { BaseAddress = new Uri(s.Url) };
-        var signUp = await http.PostAsJsonAsync("/api/register", new { username = "pipstreamer", password = "password123" });
-        string token = (await signUp.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString();
-        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        (await http.PostAsJsonAsync("/api/chars", new { name = "Streamy", cls = "Ranger" })).EnsureSuccessStatusCode();
+        string token = Account.Register(s, "pipstreamer", "password123");
+        Account.Hero(s, token, "Streamy");
         // The streaming site isn't here: the link and the live stream are the test's own calls.
         s.Server.LinkStream("pipstreamer", "twitch", "PipChannel");
         s.Server.GoLive("pipstreamer", "twitch", "Pip talks", "DrariRa");
-        string data = Play.Fresh();
-        File.WriteAllText(Path.Combine(data, "PlayerPrefs.json"),
-            "{\"jalsafen_token_forja_local\": [\"s\", \"" + token + "\"], \"jalsafen_user_forja_local\": [\"s\", \"pipstreamer\"]}");
+        string data = Account.SignedIn(token, "pipstreamer");
         using var chat = new Outside("StreamChatServer", "http://127.0.0.1:0",
             Path.Combine(Outside.Root, "examples/JalsafenHost/input/stream-chat-lines.txt"));
         string url = chat.WaitFor("listening on ").Split(' ', '\n').First(w => w.StartsWith("ws://")).Trim();
