@@ -6,7 +6,12 @@ sealed class StandIn : IDisposable
 
     public readonly GameServer.Server Server;
 
-    public StandIn() { Server = GameServer.Server.Start("http://127.0.0.1:0", log); }
+    public StandIn()
+    {
+        // Tests wait on host processes from pool threads; the stand-in's requests must not queue behind them.
+        ThreadPool.SetMinThreads(64, 64);
+        Server = GameServer.Server.Start("http://127.0.0.1:0", log);
+    }
 
     public string Url => Server.Url;
 
