@@ -59,12 +59,12 @@ public class SocialTests
         Assert.Contains("Warrior · LV 3", first.At(800));
         Assert.Contains("REQUEST SENT", first.At(800));
         Assert.Equal(new[] { a.Id }, Ids(b.Act("friend_accept", a.Id).GetProperty("state").GetProperty("friendIds")));
-        var again = Play.Run("social-friends-again.txt", 1140, "620,690,860,1020,1140", data, s.Url);
-        Assert.Contains("Online · Lumen Vale", again.At(620));
-        Assert.Contains("FRIENDS", again.At(690));
-        Assert.Contains("ADD FRIEND", again.At(860));
-        Assert.Contains("Add someone you enjoyed playing with.", again.At(1020));
-        Assert.Contains("Player not found.", again.At(1140));
+        var again = Play.Run("social-friends-again.txt", 1220, "700,770,940,1100,1220", data, s.Url);
+        Assert.Contains("Online · Lumen Vale", again.At(700));
+        Assert.Contains("FRIENDS", again.At(770));
+        Assert.Contains("ADD FRIEND", again.At(940));
+        Assert.Contains("Add someone you enjoyed playing with.", again.At(1100));
+        Assert.Contains("Player not found.", again.At(1220));
         Assert.Empty(Ids(b.State().GetProperty("friendIds")));
         Assert.Contains("social: alice1 friend_remove #" + b.Id + " -> ok", s.Log);
     }
@@ -81,17 +81,17 @@ public class SocialTests
         var joined = b.Act("party_accept", entity: invite.GetProperty("id").GetString(), revision: invite.GetProperty("partyRevision").GetInt64());
         var party = joined.GetProperty("state").GetProperty("party");
         b.Act("party_chat", text: "Ready when you are", party: party.GetProperty("id").GetString(), revision: party.GetProperty("revision").GetInt64());
-        var lines = Play.Run("social-party-again.txt", 1240, "740,1090,1140,1240", data, s.Url);
-        var group = lines.At(740);
+        var lines = Play.Run("social-party-again.txt", 1320, "820,1170,1220,1320", data, s.Url);
+        var group = lines.At(820);
         Assert.Contains("GROUP 2 / 4", group);
         Assert.Contains("Bodo", group);
         Assert.Contains(group, l => l.EndsWith("Ready when you are"));
         Assert.Contains(group, l => l.EndsWith("On my way"));
         Assert.Contains("Loot: Round robin", group);
-        Assert.Contains("1 / 10", lines.At(1090));
-        Assert.Contains("Current group: Bonus inactive", lines.At(1090));
-        Assert.Contains("Loot: Random loot", lines.At(1140));
-        Assert.Contains("Choose companions for your next adventure.", lines.At(1240));
+        Assert.Contains("1 / 10", lines.At(1170));
+        Assert.Contains("Current group: Bonus inactive", lines.At(1170));
+        Assert.Contains("Loot: Random loot", lines.At(1220));
+        Assert.Contains("Choose companions for your next adventure.", lines.At(1320));
         Assert.Matches(@"GET /api/social/bonus\?charId=\d+&nonce= -> 200", s.Log);
         Assert.Equal(new[] { b.Id }, b.State().GetProperty("members").EnumerateArray().Select(m => m.GetProperty("accountId").GetInt32()));
     }
@@ -145,7 +145,7 @@ public class SocialTests
         Assert.Contains("Off", first.At(670));
         Assert.DoesNotContain("Off", first.At(760));
         Assert.Contains("Changes confirmed", first.At(760));
-        var again = Play.Run("social-privacy-again.txt", 700, "700", data, s.Url).At(700);
+        var again = Play.Run("social-privacy-again.txt", 780, "780", data, s.Url).At(780);
         Assert.Contains("Equipment inspection", again);
         Assert.Contains("On", again);
         Assert.DoesNotContain("Off", again);
