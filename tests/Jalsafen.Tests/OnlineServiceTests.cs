@@ -146,12 +146,12 @@ public class OnlineServiceTests
         using var s = new StandIn();
         s.Server.LiveFile = Path.Combine(AppContext.BaseDirectory, "../../../../../examples/JalsafenHost/input/online-live-server.txt");
         string data = SignedIn(s, "watcher");
-        var first = Play.Run("online-live.txt", 1300, "every:30", data, s.Url);
+        var first = Play.Run("online-live.txt", 1300, "every:5", data, s.Url);
         Assert.Contains(first, l => l.Text == "Shadow Rifts are closed for maintenance tonight.");
         Assert.Contains(first, l => l.Text == "WELL RESTED");            // notices16 off: the titled toasts
         var cached = Directory.GetFiles(data, "loc_pt_*.txt").Single();
         Assert.Contains("GET /loc/pt.txt?v=" + Path.GetFileNameWithoutExtension(cached)[7..] + " -> 200", s.Log);
-        var again = Play.Run("online-live-again.txt", 700, "every:30", data, s.Url);
+        var again = Play.Run("online-live-again.txt", 700, "every:5", data, s.Url);
         Assert.Contains(again, l => l.Text == "Arden returns to Lumen Vale.");
         Assert.DoesNotContain(again, l => l.Text == "Shadow Rifts are closed for maintenance tonight.");
         Assert.Equal(1, Count(s.Log, "GET /loc/pt.txt"));
