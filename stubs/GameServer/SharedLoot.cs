@@ -94,10 +94,19 @@ public sealed partial class Server
                     removedId == null ? new JsonArray() : new JsonArray(removedId)));
     }
 
-    /// An activity report (under `gate`): hits name the foe's identity, which party XP needs.
+    /// An activity report of the hero's binding (under `gate`): the contracts and their rewards (Contracts.cs), and
+    /// hits, which name the foe's identity that party XP needs.
     void Activity(Member me, JsonObject m)
     {
-        if ((string)m["op"] != "hit" || me.Nonce == null || (string)m["n"] != me.Nonce) return;
+        if (me.Nonce == null || (string)m["n"] != me.Nonce || (int?)m["cid"] != me.CharId) return;
+        switch ((string)m["op"])
+        {
+            case "contracts": Contracts(me, m); return;
+            case "sources": Sources(me, m); return;
+            case "loot": RewardLoot(me, m); return;
+            case "hit": break;
+            default: return;
+        }
         string c = (string)m["c"];
         if (c == null || c.Length != 32 || !me.Room.Foes.TryGetValue((int?)m["eid"] ?? 0, out var foe)) return;
         foe.Identity ??= c;

@@ -4,6 +4,7 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using Xunit;
 
 /// The websocket rooms of the game's server stand-in: two hosts on one stand-in (frames paced at real time so that
@@ -107,6 +108,23 @@ public class RoomTests
         Assert.DoesNotContain("Arin: after the kick", chat);
         Assert.Contains("is kicked", s.Log);
         Assert.DoesNotContain("after the kick", s.Log);
+    }
+
+    [Fact]
+    public void ASignedInHerosContractIsConfirmedByTheServerAndPaysOut()
+    {
+        using var s = new StandIn();
+        using var http = new HttpClient { BaseAddress = new Uri(s.Url) };
+        Register(http, "Orla");
+        var lines = Play.Run("room-contract.txt", 11100, "every:30", server: s.Url);
+        // The server's policy for the meadow contract is the one the client computes, so it pays what a guest's pays.
+        Assert.Matches(@"contract LumenVale: Orla's contract \w+ \(kind 1, goal 12\) registered: version 3 in LumenVale, " +
+            "source level 8, made at level 1, reward level 2, 253 XP, 1 item", s.Log);
+        Assert.Contains(lines, l => l.Text == "Contract complete: Clear the Meadow: slay Slimes (+253 XP, +40 gold)");
+        // The contract that takes its place is confirmed in turn, without an item (version 3, not a starting one).
+        Assert.Contains(lines, l => Regex.IsMatch(l.Text, @"^\d+ XP, \d+ gold$"));
+        // The reward, salvaged by the loot filter where it fell, is reported to the server.
+        Assert.Matches(@"Orla collects the reward of contract \w+: .+ \(salvaged into \d+ gold\)", s.Log);
     }
 
     static string Register(HttpClient http, string name) => (string)Post(http, "/api/register", new { username = name, password = "password1" })["token"];
