@@ -5,7 +5,11 @@
 // to the room as `sl` upserts and removals, `/api/loot/state` (world snapshot and each hero's grant ledger),
 // `/api/loot/claim` (a drop is claimed once, by the first claimer; `seat_lost` 409 where the account plays from
 // another seat) and `/api/loot/drop` (player drops are not offered: `playerDrops` false). The room's catalog is the
-// one the client's hello names, echoed as sent.
+// one the client's hello names, echoed as sent. Chests and Fortune shrines (`av` chest/fortune, answered as `sl`): the
+// server knows a chest from the first hero that opens it; it opens once, for that hero, leaves two plain Common items
+// of the opener's level beside it and is listed opened in the world snapshots; a later open is refused. A Fortune
+// shrine's blessing lasts a minute from the first touch, every hero that touches it meanwhile shares what is left,
+// then it rests a minute.
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 
@@ -20,6 +24,8 @@ public sealed partial class Server
         public int Signals;
         public readonly Dictionary<string, JsonObject> Drops = new Dictionary<string, JsonObject>();
         public readonly Dictionary<int, Foe> Foes = new Dictionary<int, Foe>();
+        public readonly List<Chest> Chests = new List<Chest>();
+        public readonly List<FortuneShrine> Shrines = new List<FortuneShrine>();
     }
 
     sealed partial class Member
@@ -30,6 +36,12 @@ public sealed partial class Server
 
     /// A foe as the room knows it from its owner's snapshots and hit reports.
     sealed class Foe { public int Kind, Level; public float X, Z; public string Identity; public long KilledAt; public bool Shared; }
+
+    /// A chest the room's heroes opened: where it stands, its level and the operation that opened it.
+    sealed class Chest { public string Id, OpenedBy; public float X, Z; public int Level; }
+
+    /// A Fortune shrine: when its blessing ends, and the operations that share it.
+    sealed class FortuneShrine { public float X, Z; public long ExpiresAt; public readonly HashSet<string> Ops = new HashSet<string>(); }
 
     /// Each hero's grants, in ledger order (revision = index + 1).
     readonly Dictionary<int, List<JsonObject>> ledgers = new Dictionary<int, List<JsonObject>>();
@@ -80,7 +92,9 @@ public sealed partial class Server
         var reply = Envelope(me);
         reply["t"] = "sl"; reply["op"] = op; reply["ok"] = true; reply["worldOnly"] = op != "snapshot";
         reply["revision"] = me.Room.WorldRevision; reply["baseRevision"] = me.Room.WorldRevision - 1;
-        reply["drops"] = drops; reply["removed"] = removed; reply["chests"] = new JsonArray();
+        reply["drops"] = drops; reply["removed"] = removed;
+        reply["chests"] = new JsonArray(me.Room.Chests.Select(c => (JsonNode)new JsonObject
+            { ["chestId"] = c.Id, ["x"] = c.X, ["z"] = c.Z, ["level"] = c.Level, ["royal"] = false, ["opened"] = true }).ToArray());
         return reply;
     }
 
@@ -104,6 +118,8 @@ public sealed partial class Server
             case "contracts": Contracts(me, m); return;
             case "sources": Sources(me, m); return;
             case "loot": RewardLoot(me, m); return;
+            case "chest": OpenChest(me, m); return;
+            case "fortune": Fortune(me, m); return;
             case "hit": break;
             default: return;
         }
@@ -111,6 +127,67 @@ public sealed partial class Server
         if (c == null || c.Length != 32 || !me.Room.Foes.TryGetValue((int?)m["eid"] ?? 0, out var foe)) return;
         foe.Identity ??= c;
         if (foe.KilledAt > 0) Share(me, (int)m["eid"], foe);
+    }
+
+    /// A chest or shrine request's operation id and where the thing stands (two decimals), if they are of the client's shape.
+    static bool Interaction(JsonObject m, out string id, out float x, out float z)
+    {
+        id = (string)m["id"];
+        x = (float?)m["x"] ?? float.NaN; z = (float?)m["z"] ?? float.NaN;
+        return id != null && id.Length == 32 && id.All(Uri.IsHexDigit) && Math.Abs(x) <= 4096f && Math.Abs(z) <= 4096f;
+    }
+
+    /// The one at a point, as near as the client places a chest's state on its own chest (0.06 units).
+    static T Near<T>(List<T> things, Func<T, (float, float)> at, float x, float z) =>
+        things.FirstOrDefault(t => { var (tx, tz) = at(t); return (tx - x) * (tx - x) + (tz - z) * (tz - z) <= 0.0036f; });
+
+    /// A hero opens a chest (under `gate`): the first opener gets it and its loot, a later one is refused.
+    void OpenChest(Member me, JsonObject m)
+    {
+        if (!Interaction(m, out string id, out float x, out float z)) return;
+        var room = me.Room;
+        var chest = Near(room.Chests, c => (c.X, c.Z), x, z);
+        bool first = chest == null;
+        if (first) room.Chests.Add(chest = new Chest { Id = NewId(), OpenedBy = id, X = x, Z = z, Level = Math.Clamp((int?)me.State["lv"] ?? 1, 1, 300) });
+        var reply = Envelope(me);
+        reply["t"] = "sl"; reply["op"] = "chest"; reply["id"] = id; reply["opened"] = chest.OpenedBy == id;
+        if (chest.OpenedBy == id) reply["chestId"] = chest.Id; else reply["error"] = "already_opened";
+        me.Send(reply);
+        if (!first)
+        {
+            if (chest.OpenedBy != id) Log("loot " + room.Map + ": " + me.Name + "'s open of the chest " + chest.Id + " refused: already opened");
+            return;
+        }
+        Expire(room);
+        // The loot falls 0.9 units from the chest, on the opener's side.
+        float dx = ((float?)me.State["x"] ?? x) - x, dz = ((float?)me.State["z"] ?? z) - z, d = MathF.Max(0.01f, MathF.Sqrt(dx * dx + dz * dz));
+        var names = Enumerable.Range(0, 2).Select(_ => (string)Leave(room, "chest:" + chest.Id, "chest", chest.Level,
+            x + dx / d * 0.9f, z + dz / d * 0.9f)["item"]["n"]).ToList();
+        Log("loot " + room.Map + ": " + me.Name + " opens the chest at " + x + ", " + z + " (" + chest.Id + "): it leaves a Common " +
+            names[0] + " and a Common " + names[1]);
+    }
+
+    /// A hero touches a Fortune shrine (under `gate`): blessed until the shrine's blessing ends, or refused while it rests.
+    void Fortune(Member me, JsonObject m)
+    {
+        if (!Interaction(m, out string id, out float x, out float z)) return;
+        var room = me.Room;
+        long now = Now;
+        var shrine = Near(room.Shrines, f => (f.X, f.Z), x, z);
+        if (shrine == null) room.Shrines.Add(shrine = new FortuneShrine { X = x, Z = z });
+        if (!shrine.Ops.Contains(id))
+        {
+            // Rested a minute after its last blessing, the shrine wakes for another minute.
+            if (now >= shrine.ExpiresAt + 60_000) { shrine.ExpiresAt = now + 60_000; shrine.Ops.Clear(); }
+            if (now < shrine.ExpiresAt) shrine.Ops.Add(id);
+            Log("fortune " + room.Map + ": " + me.Name + " touches the Fortune shrine at " + x + ", " + z + ": " + (now < shrine.ExpiresAt
+                ? "blessed for " + (shrine.ExpiresAt - now + 999) / 1000 + " s" : "it rests for " + (shrine.ExpiresAt + 60_000 - now + 999) / 1000 + " s"));
+        }
+        bool accepted = shrine.Ops.Contains(id) && now < shrine.ExpiresAt;
+        var reply = Envelope(me);
+        reply["t"] = "sl"; reply["op"] = "fortune"; reply["id"] = id; reply["accepted"] = accepted;
+        if (accepted) reply["expiresAt"] = shrine.ExpiresAt; else reply["error"] = "resting";
+        me.Send(reply);
     }
 
     /// A foe snapshot (under `gate`): rows of 12 numbers, of which id, kind, level, x and z are kept.
@@ -141,32 +218,40 @@ public sealed partial class Server
         Expire(room);
         if (room.Members.Any(m => m.Nonce != null))
         {
-            int level = Math.Clamp(foe.Level, 1, 300);
-            bool ring = Random.Shared.Next(2) == 0;
-            var names = ring ? RingNames : AmuletNames;
-            int style = Math.Clamp(level / 4 + Random.Shared.Next(-1, 1), 0, names.Length - 1);
-            string id = NewId();
-            var drop = new JsonObject
-            {
-                ["dropId"] = id, ["sourceId"] = "enemy:" + eid, ["sourceKind"] = "enemy", ["map"] = room.Map, ["mode"] = "free",
-                ["revision"] = 1, ["expiresAt"] = Now + 600_000, ["policyRevision"] = 1, ["recipientAccountId"] = 0,
-                ["recipientCharId"] = 0, ["gold"] = 0, ["x"] = foe.X, ["z"] = foe.Z, ["pickupRadius"] = 1.4f,
-                ["eligible"] = true, ["playerTransfer"] = false,
-                ["item"] = new JsonObject
-                {
-                    ["n"] = names[style], ["lootId"] = id, ["slot"] = ring ? 6 : 7, ["rar"] = 0, ["ilvl"] = level, ["pow"] = 0,
-                    ["fc"] = 0, ["tier"] = Math.Clamp(level / 5, 0, 2), ["k"] = 0, ["any"] = false, ["eq"] = false, ["sh"] = false,
-                    ["gr"] = false, ["appearanceBase"] = style + 1, ["r"] = 1f, ["g"] = 1f, ["b"] = 1f, ["a"] = 1f,
-                    // The implicit stat the client's own roll gives a Common ring (crit chance) or amulet (damage %).
-                    ["st"] = new JsonArray(new JsonObject { ["s"] = ring ? 3 : 1, ["imp"] = true,
-                        ["v"] = ring ? MathF.Round((1.5f + level * 0.1f) * 2) / 2 : MathF.Round(3f + level * 0.4f) }),
-                },
-            };
-            room.Drops[id] = drop;
-            Push(room, "upsert", drop, null);
-            Log("loot " + room.Map + ": " + me.Name + " slew foe " + eid + " (level " + foe.Level + "): it leaves a Common " + names[style] + " (" + id + ")");
+            var drop = Leave(room, "enemy:" + eid, "enemy", foe.Level, foe.X, foe.Z);
+            Log("loot " + room.Map + ": " + me.Name + " slew foe " + eid + " (level " + foe.Level + "): it leaves a Common " +
+                (string)drop["item"]["n"] + " (" + (string)drop["dropId"] + ")");
         }
         if (foe.Identity != null) Share(me, eid, foe);
+    }
+
+    /// One plain Common ring or amulet of a source's level, left where it fell for the room's first claimer (under `gate`).
+    JsonObject Leave(Room room, string sourceId, string sourceKind, int sourceLevel, float x, float z)
+    {
+        int level = Math.Clamp(sourceLevel, 1, 300);
+        bool ring = Random.Shared.Next(2) == 0;
+        var names = ring ? RingNames : AmuletNames;
+        int style = Math.Clamp(level / 4 + Random.Shared.Next(-1, 1), 0, names.Length - 1);
+        string id = NewId();
+        var drop = new JsonObject
+        {
+            ["dropId"] = id, ["sourceId"] = sourceId, ["sourceKind"] = sourceKind, ["map"] = room.Map, ["mode"] = "free",
+            ["revision"] = 1, ["expiresAt"] = Now + 600_000, ["policyRevision"] = 1, ["recipientAccountId"] = 0,
+            ["recipientCharId"] = 0, ["gold"] = 0, ["x"] = x, ["z"] = z, ["pickupRadius"] = 1.4f,
+            ["eligible"] = true, ["playerTransfer"] = false,
+            ["item"] = new JsonObject
+            {
+                ["n"] = names[style], ["lootId"] = id, ["slot"] = ring ? 6 : 7, ["rar"] = 0, ["ilvl"] = level, ["pow"] = 0,
+                ["fc"] = 0, ["tier"] = Math.Clamp(level / 5, 0, 2), ["k"] = 0, ["any"] = false, ["eq"] = false, ["sh"] = false,
+                ["gr"] = false, ["appearanceBase"] = style + 1, ["r"] = 1f, ["g"] = 1f, ["b"] = 1f, ["a"] = 1f,
+                // The implicit stat the client's own roll gives a Common ring (crit chance) or amulet (damage %).
+                ["st"] = new JsonArray(new JsonObject { ["s"] = ring ? 3 : 1, ["imp"] = true,
+                    ["v"] = ring ? MathF.Round((1.5f + level * 0.1f) * 2) / 2 : MathF.Round(3f + level * 0.4f) }),
+            },
+        };
+        room.Drops[id] = drop;
+        Push(room, "upsert", drop, null);
+        return drop;
     }
 
     /// Signals a slain foe's XP to the room's heroes (under `gate`), once; a hero whose own kill it was has been paid

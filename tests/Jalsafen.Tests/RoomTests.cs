@@ -127,6 +127,50 @@ public class RoomTests
         Assert.Matches(@"Orla collects the reward of contract \w+: .+ \(salvaged into \d+ gold\)", s.Log);
     }
 
+    [Fact]
+    public void AChestOpensOnceAndAFortuneIsSharedUntilItEnds()
+    {
+        using var s = new StandIn();
+        using var cyra = Seated(s, "Cyra", out int cyraHero, out string cyraNonce, out _, out _);
+        using var dorn = Seated(s, "Dorn", out int dornHero, out string dornNonce, out string dornToken, out string dornSeat);
+        string Op() => Guid.NewGuid().ToString("N");
+        // Cyra opens Lumen Meadow's chest first: it opens for her and leaves its loot; Dorn's open is refused.
+        cyra.Send(new { t = "av", v = 1, op = "chest", n = cyraNonce, cid = cyraHero, id = Op(), x = 82.32f, z = 4.77f });
+        var opened = cyra.Next("sl", m => (string)m["op"] == "chest");
+        Assert.True((bool)opened["opened"]);
+        Assert.Equal("chest:" + opened["chestId"], (string)cyra.Next("sl", m => (string)m["op"] == "upsert")["drops"][0]["sourceId"]);
+        dorn.Send(new { t = "av", v = 1, op = "chest", n = dornNonce, cid = dornHero, id = Op(), x = 82.32f, z = 4.77f });
+        Assert.False((bool)dorn.Next("sl", m => (string)m["op"] == "chest")["opened"]);
+        // Dorn's world lists the chest as opened, which ends his client's retries.
+        using var http = new HttpClient { BaseAddress = new Uri(s.Url) };
+        http.DefaultRequestHeaders.Authorization = new("Bearer", dornToken);
+        http.DefaultRequestHeaders.Add("X-Seat", dornSeat);
+        var world = JsonNode.Parse(http.GetStringAsync("/api/loot/state?charId=" + dornHero + "&map=LumenVale&nonce=" + dornNonce).Result);
+        Assert.True((bool)world["chests"][0]["opened"]);
+        // The Fortune shrine's minute starts at Cyra's touch; Dorn, touching it later, shares what is left of it.
+        cyra.Send(new { t = "av", v = 1, op = "fortune", n = cyraNonce, cid = cyraHero, id = Op(), x = 74.36f, z = 20.04f });
+        var blessed = cyra.Next("sl", m => (string)m["op"] == "fortune");
+        Assert.True((bool)blessed["accepted"]);
+        Assert.InRange((long)blessed["expiresAt"] - (long)blessed["serverNow"], 59_000, 60_000);
+        dorn.Send(new { t = "av", v = 1, op = "fortune", n = dornNonce, cid = dornHero, id = Op(), x = 74.36f, z = 20.04f });
+        var shared = dorn.Next("sl", m => (string)m["op"] == "fortune");
+        Assert.Equal((long)blessed["expiresAt"], (long)shared["expiresAt"]);
+    }
+
+    /// A signed-in hero in Lumen Vale's room as a second client, past its activity and shared-loot welcome.
+    static Peer Seated(StandIn s, string name, out int hero, out string nonce, out string token, out string seat)
+    {
+        using var http = new HttpClient { BaseAddress = new Uri(s.Url) };
+        token = Register(http, name); seat = Guid.NewGuid().ToString("N");
+        http.DefaultRequestHeaders.Authorization = new("Bearer", token);
+        hero = (int)Post(http, "/api/chars", new { name, cls = "Ranger" })["char"]["id"];
+        var peer = new Peer(s.Url, "map=LumenVale&token=" + token + "&seat=" + seat + "&charId=" + hero);
+        peer.Send(new { t = "hello", name, cls = "Ranger", lv = 1 });
+        nonce = (string)peer.Next("av")["n"];
+        peer.Next("sl");
+        return peer;
+    }
+
     static string Register(HttpClient http, string name) => (string)Post(http, "/api/register", new { username = name, password = "password1" })["token"];
 
     static JsonNode Post(HttpClient http, string path, object body) =>
