@@ -46,9 +46,9 @@ public class RoomTests
         Assert.Matches(@"loot LumenVale: \w+ slew foe \d+ \(level \d+\): it leaves a Common (Ring|Band|Signet|Amulet|Pendant|Talisman)", s.Log);
         Assert.Matches(@"party LumenVale: the XP of foe \d+ \(reported by \w+\) signalled to Bea", s.Log);
         Assert.Matches(@"party LumenVale: the XP of foe \d+ \(reported by \w+\) signalled to Arin", s.Log);
-        // An item that a hero picks up was claimed by that hero.
+        // An item of the room's that a hero picks up was claimed by that hero (a paid contract's reward is the hero's own).
         var (who, picked) = arin.Select(l => ("Arin", l.Text)).Concat(bea.Select(l => ("Bea", l.Text)))
-            .First(p => p.Text.StartsWith("You picked up: ["));
+            .First(p => Regex.IsMatch(p.Text, @"^You picked up: \[(Ring|Band|Signet|Amulet|Pendant|Talisman)\]$"));
         Assert.Matches("loot LumenVale: " + who + " claims the " + picked[16..^1], s.Log);
         Assert.Matches(@"metrics from Arin: \d+ events, acknowledged", s.Log);
     }
