@@ -4,6 +4,7 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using Xunit;
 
 /// The websocket rooms of the game's server stand-in: two hosts on one stand-in (frames paced at real time so that
@@ -45,9 +46,9 @@ public class RoomTests
         Assert.Matches(@"loot LumenVale: \w+ slew foe \d+ \(level \d+\): it leaves a Common (Ring|Band|Signet|Amulet|Pendant|Talisman)", s.Log);
         Assert.Matches(@"party LumenVale: the XP of foe \d+ \(reported by \w+\) signalled to Bea", s.Log);
         Assert.Matches(@"party LumenVale: the XP of foe \d+ \(reported by \w+\) signalled to Arin", s.Log);
-        // An item that a hero picks up was claimed by that hero.
+        // An item of the room's that a hero picks up was claimed by that hero (a paid contract's reward is the hero's own).
         var (who, picked) = arin.Select(l => ("Arin", l.Text)).Concat(bea.Select(l => ("Bea", l.Text)))
-            .First(p => p.Text.StartsWith("You picked up: ["));
+            .First(p => Regex.IsMatch(p.Text, @"^You picked up: \[(Ring|Band|Signet|Amulet|Pendant|Talisman)\]$"));
         Assert.Matches("loot LumenVale: " + who + " claims the " + picked[16..^1], s.Log);
         Assert.Matches(@"metrics from Arin: \d+ events, acknowledged", s.Log);
     }
@@ -107,6 +108,67 @@ public class RoomTests
         Assert.DoesNotContain("Arin: after the kick", chat);
         Assert.Contains("is kicked", s.Log);
         Assert.DoesNotContain("after the kick", s.Log);
+    }
+
+    [Fact]
+    public void ASignedInHerosContractIsConfirmedByTheServerAndPaysOut()
+    {
+        using var s = new StandIn();
+        using var http = new HttpClient { BaseAddress = new Uri(s.Url) };
+        Register(http, "Orla");
+        var lines = Play.Run("room-contract.txt", 11100, "every:30", server: s.Url);
+        // The server's policy for the meadow contract is the one the client computes, so it pays what a guest's pays.
+        Assert.Matches(@"contract LumenVale: Orla's contract \w+ \(kind 1, goal 12\) registered: version 3 in LumenVale, " +
+            "source level 8, made at level 1, reward level 2, 253 XP, 1 item", s.Log);
+        Assert.Contains(lines, l => l.Text == "Contract complete: Clear the Meadow: slay Slimes (+253 XP, +40 gold)");
+        // The contract that takes its place is confirmed in turn, without an item (version 3, not a starting one).
+        Assert.Contains(lines, l => Regex.IsMatch(l.Text, @"^\d+ XP, \d+ gold$"));
+        // The reward, salvaged by the loot filter where it fell, is reported to the server.
+        Assert.Matches(@"Orla collects the reward of contract \w+: .+ \(salvaged into \d+ gold\)", s.Log);
+    }
+
+    [Fact]
+    public void AChestOpensOnceAndAFortuneIsSharedUntilItEnds()
+    {
+        using var s = new StandIn();
+        using var cyra = Seated(s, "Cyra", out int cyraHero, out string cyraNonce, out _, out _);
+        using var dorn = Seated(s, "Dorn", out int dornHero, out string dornNonce, out string dornToken, out string dornSeat);
+        string Op() => Guid.NewGuid().ToString("N");
+        // Cyra opens Lumen Meadow's chest first: it opens for her and leaves its loot; Dorn's open is refused.
+        cyra.Send(new { t = "av", v = 1, op = "chest", n = cyraNonce, cid = cyraHero, id = Op(), x = 82.32f, z = 4.77f });
+        var opened = cyra.Next("sl", m => (string)m["op"] == "chest");
+        Assert.True((bool)opened["opened"]);
+        Assert.Equal("chest:" + opened["chestId"], (string)cyra.Next("sl", m => (string)m["op"] == "upsert")["drops"][0]["sourceId"]);
+        dorn.Send(new { t = "av", v = 1, op = "chest", n = dornNonce, cid = dornHero, id = Op(), x = 82.32f, z = 4.77f });
+        Assert.False((bool)dorn.Next("sl", m => (string)m["op"] == "chest")["opened"]);
+        // Dorn's world lists the chest as opened, which ends his client's retries.
+        using var http = new HttpClient { BaseAddress = new Uri(s.Url) };
+        http.DefaultRequestHeaders.Authorization = new("Bearer", dornToken);
+        http.DefaultRequestHeaders.Add("X-Seat", dornSeat);
+        var world = JsonNode.Parse(http.GetStringAsync("/api/loot/state?charId=" + dornHero + "&map=LumenVale&nonce=" + dornNonce).Result);
+        Assert.True((bool)world["chests"][0]["opened"]);
+        // The Fortune shrine's minute starts at Cyra's touch; Dorn, touching it later, shares what is left of it.
+        cyra.Send(new { t = "av", v = 1, op = "fortune", n = cyraNonce, cid = cyraHero, id = Op(), x = 74.36f, z = 20.04f });
+        var blessed = cyra.Next("sl", m => (string)m["op"] == "fortune");
+        Assert.True((bool)blessed["accepted"]);
+        Assert.InRange((long)blessed["expiresAt"] - (long)blessed["serverNow"], 59_000, 60_000);
+        dorn.Send(new { t = "av", v = 1, op = "fortune", n = dornNonce, cid = dornHero, id = Op(), x = 74.36f, z = 20.04f });
+        var shared = dorn.Next("sl", m => (string)m["op"] == "fortune");
+        Assert.Equal((long)blessed["expiresAt"], (long)shared["expiresAt"]);
+    }
+
+    /// A signed-in hero in Lumen Vale's room as a second client, past its activity and shared-loot welcome.
+    static Peer Seated(StandIn s, string name, out int hero, out string nonce, out string token, out string seat)
+    {
+        using var http = new HttpClient { BaseAddress = new Uri(s.Url) };
+        token = Register(http, name); seat = Guid.NewGuid().ToString("N");
+        http.DefaultRequestHeaders.Authorization = new("Bearer", token);
+        hero = (int)Post(http, "/api/chars", new { name, cls = "Ranger" })["char"]["id"];
+        var peer = new Peer(s.Url, "map=LumenVale&token=" + token + "&seat=" + seat + "&charId=" + hero);
+        peer.Send(new { t = "hello", name, cls = "Ranger", lv = 1 });
+        nonce = (string)peer.Next("av")["n"];
+        peer.Next("sl");
+        return peer;
     }
 
     static string Register(HttpClient http, string name) => (string)Post(http, "/api/register", new { username = name, password = "password1" })["token"];
