@@ -7,6 +7,9 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Xunit;
 
+[CollectionDefinition("Two hosts", DisableParallelization = true)]
+public class TwoHosts { }
+
 /// The websocket rooms of the game's server stand-in: two hosts on one stand-in (frames paced at real time so that
 /// they meet), or one host and a second client that speaks the game's own Net messages.
 public class RoomTests
@@ -16,41 +19,47 @@ public class RoomTests
         "230 click 650 414\n420 click 190 156\n500 click 600 545\n510 type Arin\n520 click 998 560\n" +
         "680 click 890 666\n860 click 1200 70\n";
 
-    [Fact]
-    public void TwoHeroesMeetChatWaveAndPart()
+    /// The two-host jobs run alone, after the others: both paced hosts must keep up with the wall clock to meet.
+    [Collection("Two hosts")]
+    public class Pairs
     {
-        using var s = new StandIn();
-        var (arin, bea) = Two(s, "room-coop-arin.txt", "room-coop-bea.txt", 2100, "every:10");
-        var seen = bea.Where(l => l.Frame >= 1400).ToList();
-        // Bea hears what was said before she came, sees Arin on the roster, then Arin's lines, wave and exit.
-        Assert.Contains(seen, l => l.Text == "Arin: hello from Arin");
-        Assert.Contains(seen, l => l.Text == "- earlier in this realm, above -");
-        Assert.Contains(seen, l => l.Text == "LV 1  Arin");
-        Assert.Contains(seen, l => l.Text == "Arin: welcome Bea");
-        Assert.Contains(seen, l => l.Text == "Arin says good game!");
-        // The bubble over Arin's head moves right as Arin walks east.
-        Assert.True(seen.First(l => l.Text == "moved east").X > seen.First(l => l.Text == "welcome Bea").X + 100);
-        var last = bea.At(2100);
-        Assert.Contains("Arin left", last);
-        Assert.Contains("LV 1  Bea  (you)", last);
-        Assert.DoesNotContain("LV 1  Arin", last);
-        Assert.Contains("room LumenVale: Arin says hello from Arin", s.Log);
-    }
+        [Fact]
+        public void TwoHeroesMeetChatWaveAndPart()
+        {
+            using var s = new StandIn();
+            // Both run on after Arin leaves (frame 1960), so a late start of Arin's host still shows its leave.
+            var (arin, bea) = Two(s, "room-coop-arin.txt", "room-coop-bea.txt", 2400, "every:10");
+            var seen = bea.Where(l => l.Frame >= 1400).ToList();
+            // Bea hears what was said before she came, sees Arin on the roster, then Arin's lines, wave and exit.
+            Assert.Contains(seen, l => l.Text == "Arin: hello from Arin");
+            Assert.Contains(seen, l => l.Text == "- earlier in this realm, above -");
+            Assert.Contains(seen, l => l.Text == "LV 1  Arin");
+            Assert.Contains(seen, l => l.Text == "Arin: welcome Bea");
+            Assert.Contains(seen, l => l.Text == "Arin says good game!");
+            // The bubble over Arin's head moves right as Arin walks east.
+            Assert.True(seen.First(l => l.Text == "moved east").X > seen.First(l => l.Text == "welcome Bea").X + 100);
+            Assert.Contains(seen, l => l.Text == "Arin left");
+            var last = bea.At(2400);
+            Assert.Contains("LV 1  Bea  (you)", last);
+            Assert.DoesNotContain("LV 1  Arin", last);
+            Assert.Contains("room LumenVale: Arin says hello from Arin", s.Log);
+        }
 
-    [Fact]
-    public void KillsInTheMeadowLeaveItemsAndShareTheirXp()
-    {
-        using var s = new StandIn();
-        var (arin, bea) = Two(s, "room-fight-arin.txt", "room-fight-bea.txt", 2460, "every:30");
-        // Each slime slain leaves an item for the room, and its XP is signalled to both heroes.
-        Assert.Matches(@"loot LumenVale: \w+ slew foe \d+ \(level \d+\): it leaves a Common (Ring|Band|Signet|Amulet|Pendant|Talisman)", s.Log);
-        Assert.Matches(@"party LumenVale: the XP of foe \d+ \(reported by \w+\) signalled to Bea", s.Log);
-        Assert.Matches(@"party LumenVale: the XP of foe \d+ \(reported by \w+\) signalled to Arin", s.Log);
-        // An item of the room's that a hero picks up was claimed by that hero (a paid contract's reward is the hero's own).
-        var (who, picked) = arin.Select(l => ("Arin", l.Text)).Concat(bea.Select(l => ("Bea", l.Text)))
-            .First(p => Regex.IsMatch(p.Text, @"^You picked up: \[(Ring|Band|Signet|Amulet|Pendant|Talisman)\]$"));
-        Assert.Matches("loot LumenVale: " + who + " claims the " + picked[16..^1], s.Log);
-        Assert.Matches(@"metrics from Arin: \d+ events, acknowledged", s.Log);
+        [Fact]
+        public void KillsInTheMeadowLeaveItemsAndShareTheirXp()
+        {
+            using var s = new StandIn();
+            var (arin, bea) = Two(s, "room-fight-arin.txt", "room-fight-bea.txt", 2460, "every:30");
+            // Each slime slain leaves an item for the room, and its XP is signalled to both heroes.
+            Assert.Matches(@"loot LumenVale: \w+ slew foe \d+ \(level \d+\): it leaves a Common (Ring|Band|Signet|Amulet|Pendant|Talisman)", s.Log);
+            Assert.Matches(@"party LumenVale: the XP of foe \d+ \(reported by \w+\) signalled to Bea", s.Log);
+            Assert.Matches(@"party LumenVale: the XP of foe \d+ \(reported by \w+\) signalled to Arin", s.Log);
+            // An item of the room's that a hero picks up was claimed by that hero (a paid contract's reward is the hero's own).
+            var (who, picked) = arin.Select(l => ("Arin", l.Text)).Concat(bea.Select(l => ("Bea", l.Text)))
+                .First(p => Regex.IsMatch(p.Text, @"^You picked up: \[(Ring|Band|Signet|Amulet|Pendant|Talisman)\]$"));
+            Assert.Matches("loot LumenVale: " + who + " claims the " + picked[16..^1], s.Log);
+            Assert.Matches(@"metrics from Arin: \d+ events, acknowledged", s.Log);
+        }
     }
 
     [Fact]

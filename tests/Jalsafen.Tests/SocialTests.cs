@@ -92,28 +92,33 @@ public class SocialTests
         Assert.Contains("Current group: Bonus inactive", lines.At(1170));
         Assert.Contains("Loot: Random loot", lines.At(1220));
         Assert.Contains("Choose companions for your next adventure.", lines.At(1320));
-        Assert.Matches(@"GET /api/social/bonus\?charId=\d+&nonce= -> 200", s.Log);
+        Assert.Matches(@"GET /api/social/bonus\?charId=\d+&nonce=[0-9a-f]* -> 200", s.Log);
         Assert.Equal(new[] { b.Id }, b.State().GetProperty("members").EnumerateArray().Select(m => m.GetProperty("accountId").GetInt32()));
     }
 
-    [Fact]
-    public void FriendsInOneGroupAndOneRoomHaveThePartyBonus()
+    /// Runs alone, after the others: bobby1's paced host must keep up with the wall clock to stay in the room.
+    [Collection("Two hosts")]
+    public class PartyBonus
     {
-        using var s = new StandIn();
-        var a = new Client(s, "alice1", "Alia", "Ranger", 1);
-        var b = new Client(s, "bobby1", "Bodo", "Warrior", 3);
-        b.Act("friend_request", a.Id);
-        // Bobby1's own host stands in Lumen Vale's room past alice1's run; he accepts her invitation as it comes.
-        var bobby = Task.Run(() => Play.Run("120 key press Return\n", 1800, "1800", b.Prefs("bobby1"), s.Url, options: "--realtime"));
-        var alice = Task.Run(() => Play.Run("social-bonus.txt", 1320, "1320", a.Prefs("alice1"), s.Url, options: "--realtime"));
-        JsonElement invites;
-        while ((invites = b.State().GetProperty("partyInvites")).GetArrayLength() == 0 && !alice.IsCompleted) Thread.Sleep(200);
-        b.Act("party_accept", entity: invites[0].GetProperty("id").GetString(), revision: invites[0].GetProperty("partyRevision").GetInt64());
-        var bond = alice.Result.At(1320);
-        Assert.Contains("1 / 10", bond);
-        Assert.Contains("+2%", bond);
-        Assert.Contains("Current group: Bonus active", bond);
-        bobby.Wait();
+        [Fact]
+        public void FriendsInOneGroupAndOneRoomHaveThePartyBonus()
+        {
+            using var s = new StandIn();
+            var a = new Client(s, "alice1", "Alia", "Ranger", 1);
+            var b = new Client(s, "bobby1", "Bodo", "Warrior", 3);
+            b.Act("friend_request", a.Id);
+            // Bobby1's own host stands in Lumen Vale's room past alice1's run; he accepts her invitation as it comes.
+            var bobby = Task.Run(() => Play.Run("120 key press Return\n", 1800, "1800", b.Prefs("bobby1"), s.Url, options: "--realtime"));
+            var alice = Task.Run(() => Play.Run("social-bonus.txt", 1320, "1320", a.Prefs("alice1"), s.Url, options: "--realtime"));
+            JsonElement invites;
+            while ((invites = b.State().GetProperty("partyInvites")).GetArrayLength() == 0 && !alice.IsCompleted) Thread.Sleep(200);
+            b.Act("party_accept", entity: invites[0].GetProperty("id").GetString(), revision: invites[0].GetProperty("partyRevision").GetInt64());
+            var bond = alice.Result.At(1320);
+            Assert.Contains("1 / 10", bond);
+            Assert.Contains("+2%", bond);
+            Assert.Contains("Current group: Bonus active", bond);
+            bobby.Wait();
+        }
     }
 
     [Fact]
