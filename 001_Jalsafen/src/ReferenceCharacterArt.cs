@@ -99,13 +99,14 @@ namespace Jalsafen
 		static readonly string[] LanternFrameTex = { "ref05_wood", "era_horn", "era_bone", "era_crystal", "era_iron", "ref05_gold", "era_aurum", "lode_iron" };
 		static readonly Dictionary<string, Mesh[]> reaperProps = new Dictionary<string, Mesh[]>();
 		static readonly string[] ReaperBoneTex = { "era_bone", "era_bone", "era_bone", "era_bone", "era_bone", "era_bone", "era_bone", "lode_ivory" };
-		static readonly string[] ReaperHornTex;
+		static readonly string[] ReaperHornTex = { "era_horn", "era_horn", "era_horn", "era_horn", "era_horn", "era_horn", "era_horn", "lode_ivory" };
 		static readonly string[] ReaperEdgeTex = { "era_flint", "era_bone", "era_flint", "era_crystal", "ref05_steel", "era_silver", "era_starmetal", "lode_magnetite" };
-		static readonly string[] ReaperCordTex;
+		static readonly string[] ReaperCordTex = { "era_rope", "era_rope", "era_rope", "era_rope", "era_rope", "era_rope", "era_rope", "lode_navycloth" };
 		static readonly string[] ReaperChainTex = { "era_iron", "era_iron", "era_iron", "era_silver", "era_iron", "era_silver", "era_aurum", "lode_iron" };
 		static bool reaperGearWarned;
 		static bool? reaper20Set;
-		static readonly string[] ReaperPalette20;
+		static readonly string[] ReaperPalette20 = { "ref05_cloth_purple", "ref05_cloth_red", "ref05_cloth_cream", "ref05_cloth_purple", "ref05_cloth_red", "ref05_cloth_cream",
+			"ref05_cloth_purple", "ref05_cloth_red", "ref05_cloth_cream", "ref05_cloth_purple", "ref05_cloth_red", "ref05_cloth_cream", "ref05_cloth_purple", "ref05_cloth_red", "ref05_cloth_cream" };
 		static int reaperMap20;
 		static bool reaperWard20;
 		public static System.Func<HumanoidRig, GearLook, ReaperSkin> ReaperSkinFor;

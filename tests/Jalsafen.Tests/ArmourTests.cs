@@ -69,9 +69,11 @@ public class ArmourTests
                         found.appearanceBase = b;
                         found.visualDesign = design;
                         Assert.True(hero.inv.Equip(found));
-                        // The Soulreaper's scythe and lantern and the Awakened's blade and bracer are drawn from code.
+                        // The Soulreaper's scythe and lantern and the Awakened's blade and bracer are drawn from code;
+                        // the Soulreaper's armour is its reaper kit, which falls back to the plain look when a build throws.
                         if (cls <= PlayerClass.Taoist || slot >= Slot.Helm)
-                            Assert.Contains(hero.rig.GetComponentsInChildren<ReferenceItemVisual>(true), v => v.Item == found);
+                            Assert.Contains(hero.rig.GetComponentsInChildren<ReferenceItemVisual>(true), v => v.Item == found
+                                && (cls != PlayerClass.Soulreaper || v.transform.parent.name == "ReaperGear"));
                     }
             }
         UnityEngine.Object.Destroy(hero.gameObject);
