@@ -821,7 +821,7 @@ public class TouchControls : MonoBehaviour
                 ExArmed = !ExArmed;
                 break;
             case B.Flask: held[(int)GameInput.K.G] = true; break;
-            case B.Relic: held[(int)GameInput.K.G] = true; break;
+            case B.Relic: held[(int)GameInput.K.V] = true; break;
             case B.Spell2: held[(int)GameInput.K.Spell2] = true; break;
             case B.Menu: held[(int)GameInput.K.Esc] = true; break;
             case B.Close: held[(int)GameInput.K.Esc] = true; break;
