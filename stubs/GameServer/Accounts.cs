@@ -17,6 +17,8 @@ public sealed partial class Account
     /// Entitlement ids as the client reads them (`class_soulreaper`, `class_awakened`, `vip`).
     public readonly HashSet<string> Owned = new HashSet<string>();
     public DateTimeOffset VipUntil;
+    /// The VIP plan that the account subscribes to (`vip_month` ...), or null.
+    public string Plan;
 
     public bool HasPassword => Hash != null;
 
@@ -93,10 +95,10 @@ public sealed partial class Server
         lock (gate) Find(name).Owned.Add(item);
     }
 
-    /// Test hook, in-process only: VIP for the account until `until`.
-    public void GrantVip(string name, TimeSpan length)
+    /// Test hook, in-process only: VIP for the account for `length`, as a subscription to `plan` where one is named.
+    public void GrantVip(string name, TimeSpan length, string plan = null)
     {
-        lock (gate) { var a = Find(name); a.Owned.Add("vip"); a.VipUntil = DateTimeOffset.UtcNow + length; }
+        lock (gate) { var a = Find(name); a.Owned.Add("vip"); a.VipUntil = DateTimeOffset.UtcNow + length; a.Plan = plan; }
     }
 
     partial void MapAccounts(WebApplication app)

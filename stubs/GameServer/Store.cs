@@ -56,7 +56,7 @@ public sealed partial class Server
                         name = a.Name, vipUntil = vip ? a.VipUntil.ToUnixTimeMilliseconds() : 0,
                         vipDays = vip ? (int)Math.Ceiling((a.VipUntil - DateTimeOffset.UtcNow).TotalDays) : 0,
                         soulreaperForever = a.Owned.Contains("class_soulreaper"), awakenedForever = a.Owned.Contains("class_awakened"),
-                        subscription = (object)null, owned = a.Owned.ToArray(),
+                        subscription = vip && a.Plan != null ? new { status = "active", provider = "stripe", kind = a.Plan, endsAtPeriodEnd = false } : null, owned = a.Owned.ToArray(),
                     },
                 });
             }

@@ -34,11 +34,15 @@ public class OnlineServiceTests
     public void LeaderboardsRankTwoAccountsWithTheHerosOwnRow()
     {
         using var s = new StandIn();
-        // Another player's level 7, posted as its game would.
-        var post = new HttpRequestMessage(HttpMethod.Post, s.Url + "/api/score") { Content = JsonContent.Create(new { board = "level", value = 7 }) };
-        post.Headers.Authorization = new("Bearer", Register(s, "rival"));
-        Http.Send(post).EnsureSuccessStatusCode();
-        var lines = Play.Run("online-leaderboards.txt", 960, "850,960", SignedIn(s, "boardie"), s.Url);
+        // Another player's level 7 and three rares, posted as its game would.
+        string rival = Register(s, "rival");
+        foreach (var (board, value) in new[] { ("level", 7), ("rares", 3) })
+        {
+            var post = new HttpRequestMessage(HttpMethod.Post, s.Url + "/api/score") { Content = JsonContent.Create(new { board, value }) };
+            post.Headers.Authorization = new("Bearer", rival);
+            Http.Send(post).EnsureSuccessStatusCode();
+        }
+        var lines = Play.Run("online-leaderboards.txt", 1080, "850,960,1080", SignedIn(s, "boardie"), s.Url);
         foreach (int frame in new[] { 850, 960 })
         {
             var rows = lines.Where(l => l.Frame == frame && (l.Text == "rival" || l.Text == "boardie")).OrderBy(l => l.Y).Select(l => l.Text);
@@ -47,6 +51,10 @@ public class OnlineServiceTests
         }
         Assert.Contains("POST /api/score -> 200", s.Log);
         Assert.Contains("GET /api/leaderboard?board=level&period=daily -> 200", s.Log);
+        // The Rare Hunter board: the rival's row alone (the new hero has found no rare).
+        Assert.Contains("rival", lines.At(1080));
+        Assert.DoesNotContain("boardie", lines.At(1080));
+        Assert.Contains("GET /api/leaderboard?board=rares&period=daily -> 200", s.Log);
     }
 
     [Fact]
@@ -98,6 +106,23 @@ public class OnlineServiceTests
         Assert.True(delivered.Frame > 840);
         Assert.Contains("VIP ACTIVE", lines.At(2190));
         Assert.Contains("VIP days: 30 / 90", lines.At(2190));
+    }
+
+    [Fact]
+    public async Task ASubscriberOpensTheSubscriptionPortal()
+    {
+        using var s = new StandIn();
+        string data = SignedIn(s, "subber");
+        s.Server.GrantVip("subber", TimeSpan.FromDays(30), "vip_month");
+        var lines = Play.Run("online-vip-manage.txt", 830, "790", data, s.Url);
+        Assert.Contains("VIP - AUTO-RENEWS", lines.At(790));
+        Assert.Contains("MANAGE SUBSCRIPTION", lines.At(790));
+        // The page opened is the stand-in's portal visit, which a browser would follow.
+        string url = lines.Single(l => l.Text.StartsWith("OpenURL: ")).Text[9..];
+        Assert.StartsWith(s.Url + "/api/store/go?v=", url);
+        var go = await Http.GetAsync(url);
+        Assert.Equal(402, (int)go.StatusCode);
+        Assert.Contains("the subscription portal for subber", await go.Content.ReadAsStringAsync());
     }
 
     [Fact]
