@@ -162,7 +162,7 @@ public static class CoreSocial {
   return true;
  }
  static IEnumerator Call(string verb, string path, object body, SocialContext c, Action<int,string> done, bool authenticated = true) {
-  using (var r = new UnityWebRequest((Environment.GetEnvironmentVariable("JALSAFEN_SERVER")?.TrimEnd('/') is string dev && dev.Length > 0 ? dev : "https://game-server.example") + path, verb)) {
+  using (var r = new UnityWebRequest((Online.EditorForjaUrl() ?? "https://game-server.example") + path, verb)) {
    r.timeout = 12; r.downloadHandler = new DownloadHandlerBuffer();
    if (authenticated) { r.SetRequestHeader("Authorization", "Bearer " + c.token); if (c.charId > 0) r.SetRequestHeader("X-Seat", c.seat); }
    if (body != null) { r.uploadHandler = new UploadHandlerRaw(System.Text.Encoding.UTF8.GetBytes(JsonUtility.ToJson(body))); r.SetRequestHeader("Content-Type", "application/json"); }

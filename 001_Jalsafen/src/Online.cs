@@ -424,7 +424,7 @@ public class Online : MonoBehaviour {
     public static bool Protected { get { return Account != null && (!string.IsNullOrEmpty(Account.email) || Account.google); } }
 
     // A local development server is selected by the JALSAFEN_SERVER environment variable (its address).
-    static string EditorForjaUrl() {
+    internal static string EditorForjaUrl() {
         string url = Environment.GetEnvironmentVariable("JALSAFEN_SERVER");
         return string.IsNullOrEmpty(url) ? null : url.TrimEnd('/');
     }

@@ -42,8 +42,8 @@ static class Play
             lines.Add(new Line(int.Parse(m.Groups[1].Value), F(m.Groups[2].Value), F(m.Groups[3].Value),
                 F(m.Groups[4].Value), F(m.Groups[5].Value), m.Groups[6].Value.TrimEnd('\r')));
         // The pages that the game opened (Application.OpenURL) come as lines of frame 0.
-        foreach (Match m in Regex.Matches(output, @"^OpenURL: (.*)$", RegexOptions.Multiline))
-            lines.Add(new Line(0, 0, 0, 0, 0, "OpenURL: " + m.Groups[1].Value.TrimEnd('\r')));
+        foreach (Match m in Regex.Matches(output, @"^OpenURL: .*$", RegexOptions.Multiline))
+            lines.Add(new Line(0, 0, 0, 0, 0, m.Value.TrimEnd('\r')));
         return lines;
     }
 
