@@ -151,6 +151,8 @@ namespace Jalsafen
             xpSeenLevel = -1; xpGains.Clear();
             seenInit = false; seenItems.Clear(); shownLast.Clear();
             invSel = null;
+            // The previous hero's queued notices and banner go with it, as for a new player object.
+            notices10.Clear(); bannerTitle = null; bannerT = 99f; urgentBorn10 = -100f;
         }
 
         // ----- Dev / test panel (F5) -------------------------------------------

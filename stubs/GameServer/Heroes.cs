@@ -31,6 +31,30 @@ public sealed partial class Server
     static int Slots(Account a) => Vip(a) ? 8 : 4;
     static bool Vip(Account a) => a.Owned.Contains("vip") && a.VipUntil > DateTimeOffset.UtcNow;
 
+    static readonly string[] ClassNames = { "Ranger", "Warrior", "Duelist", "Taoist", "Soulreaper", "Awakened" };
+
+    /// Whether the account may play the class that `cls` names, as the client reads it (Enum.TryParse: a name or a
+    /// number, comma-joined ones or'd), by the rules of its class screen (call under `gate`).
+    bool MayPlay(Account a, string cls)
+    {
+        int c = 0;
+        foreach (var part in (cls ?? "").Split(','))
+        {
+            int i = Array.IndexOf(ClassNames, part.Trim());
+            if (i < 0 && !int.TryParse(part, out i)) return true;   // the client reads it as a Ranger
+            c |= i;
+        }
+        return c switch
+        {
+            3 => Vip(a) || heroes.Any(h => h.owner == a.Id && h.level >= 50),
+            4 => a.Owned.Contains("class_soulreaper") || Vip(a),
+            5 => a.Owned.Contains("class_awakened"),
+            _ => true,
+        };
+    }
+
+    static IResult NotOwned() => Reply(new { ok = false, error = "class_locked", detail = "Your account doesn't own that class." }, 403);
+
     partial void MapHeroes(WebApplication app)
     {
         app.MapGet("/api/chars", (HttpRequest req) =>
@@ -58,6 +82,7 @@ public sealed partial class Server
                     return Reply(new { ok = false, error = "slots", detail = "All hero slots are taken." }, 409);
                 if (string.IsNullOrWhiteSpace(c.name) || c.name.Trim().Length > 16)
                     return Reply(new { ok = false, error = "name", detail = "Give your hero a name (16 characters at most)." }, 400);
+                if (!MayPlay(a, c.cls)) return NotOwned();
                 int slot = Enumerable.Range(0, Slots(a)).First(s => mine.All(h => h.slot != s));
                 var h = new Hero { id = nextHero++, slot = slot, level = Math.Max(1, c.level), name = c.name.Trim(), cls = c.cls,
                     map = c.map ?? "LumenVale", data = c.data ?? "{}", updated = Now, owner = a.Id };
@@ -86,6 +111,7 @@ public sealed partial class Server
                 if (h == null) return Reply(new { ok = false, error = "not_found" }, 404);
                 // Only the device that holds the seat saves: another one took the account.
                 if (!SeatHeld(a, SeatOf(req))) return Reply(new { ok = false, error = "seat_lost", detail = "Your account is playing elsewhere." }, 409);
+                if (p.cls != null && p.cls != h.cls && !MayPlay(a, p.cls)) return NotOwned();
                 if (failSaves > 0) { failSaves--; return Reply(new { ok = false, error = "busy", detail = "Try again soon." }, 503); }
                 h.data = p.data ?? h.data; h.map = p.map ?? h.map; h.cls = p.cls ?? h.cls; h.level = p.level;
                 h.updated = Now;

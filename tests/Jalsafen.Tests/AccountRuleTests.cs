@@ -3,7 +3,8 @@ using System.Text.RegularExpressions;
 using Xunit;
 
 /// The rules the account jobs rest on, through the host against the stand-in: a taken name, the seat held by
-/// another device, a dead token cleared at the start, a failed save retried, what the account owns opening classes.
+/// another device, a dead token cleared at the start, a failed save retried, what the account owns opening classes (and
+/// bounding the classes of the heroes that the server keeps).
 public class AccountRuleTests
 {
     [Fact]
@@ -67,6 +68,15 @@ public class AccountRuleTests
     public void WhatTheAccountOwnsOpensTheClasses()
     {
         using var s = new StandIn();
+        // The server keeps to them too: with nothing owned no paid hero is made, nor a Ranger turned into one.
+        string token = Account.Register(s, "skarn", "skarn-pass1");
+        Assert.Equal(403, Send(s, token, HttpMethod.Post, "/api/chars", new { name = "Skarn", cls = "Soulreaper" }));
+        Assert.Equal(403, Send(s, token, HttpMethod.Post, "/api/chars", new { name = "Skarn", cls = "Awakened" }));
+        Account.Hero(s, token, "Bramble");
+        Assert.Equal(403, Send(s, token, HttpMethod.Put, "/api/chars/1", new { data = "{}", cls = "Soulreaper", level = 1 }));
+        Assert.Contains("\"cls\":\"Ranger\"", Account.Http.Send(Authorized(s, token, HttpMethod.Get, "/api/chars/1", null)).Content.ReadAsStringAsync().Result);
+        s.Server.Grant("skarn", "class_soulreaper");
+        Assert.Equal(200, Send(s, token, HttpMethod.Post, "/api/chars", new { name = "Skarn", cls = "Soulreaper" }));
         Account.Register(s, "dena", "dena-pass1");
         s.Server.Grant("dena", "class_soulreaper");
         s.Server.GrantVip("dena", TimeSpan.FromDays(30));
@@ -75,4 +85,14 @@ public class AccountRuleTests
         Assert.Contains("CREATE SOULREAPER", lines.At(630));
         Assert.DoesNotContain("CREATE AWAKENED", lines.At(680));   // VIP does not open the Awakened
     }
+
+    static HttpRequestMessage Authorized(StandIn s, string token, HttpMethod method, string path, object body)
+    {
+        var m = new HttpRequestMessage(method, s.Url + path) { Content = body == null ? null : JsonContent.Create(body) };
+        m.Headers.Add("Authorization", "Bearer " + token);
+        return m;
+    }
+
+    static int Send(StandIn s, string token, HttpMethod method, string path, object body) =>
+        (int)Account.Http.Send(Authorized(s, token, method, path, body)).StatusCode;
 }

@@ -62,7 +62,11 @@ public class AccountTests
     {
         using var s = new StandIn();
         Account.Register(s, "cole", "cole-pass1");
-        var lines = Play.Run("account-heroes.txt", 3300, "2340,2960,3040,3300", server: s.Url);
+        var lines = Play.Run("account-heroes.txt", 3300, "1960,2340,2960,3040,3160,3300", server: s.Url);
+        // After a switch the banner is the new hero's own, not the one queued for the hero before it.
+        Assert.Contains("A new legend begins - Ranger", lines.At(1960));
+        Assert.DoesNotContain("A new legend begins - Duelist", lines.At(1960));
+        Assert.Contains("Welcome back - Level 1 Warrior", lines.At(3160));
         Assert.Equal(new[] { "Warrior", "Duelist", "Ranger" }, lines.At(2340).Where(t => t is "Warrior" or "Duelist" or "Ranger"));
         Assert.Contains("4 / 4 slots", lines.At(2960));
         Assert.Contains("All slots are taken", lines.At(2960));
