@@ -31,8 +31,6 @@ public sealed partial class Server
     static int Slots(Account a) => Vip(a) ? 8 : 4;
     static bool Vip(Account a) => a.Owned.Contains("vip") && a.VipUntil > DateTimeOffset.UtcNow;
 
-    static readonly string[] ClassNames = { "Ranger", "Warrior", "Duelist", "Taoist", "Soulreaper", "Awakened" };
-
     /// Whether the account may play the class that `cls` names, as the client reads it (Enum.TryParse: a name or a
     /// number, comma-joined ones or'd), by the rules of its class screen (call under `gate`).
     bool MayPlay(Account a, string cls)
@@ -40,7 +38,7 @@ public sealed partial class Server
         int c = 0;
         foreach (var part in (cls ?? "").Split(','))
         {
-            int i = Array.IndexOf(ClassNames, part.Trim());
+            int i = Array.IndexOf(Classes, part.Trim());
             if (i < 0 && !int.TryParse(part, out i)) return true;   // the client reads it as a Ranger
             c |= i;
         }

@@ -25,8 +25,7 @@ public class AccountRuleTests
         using var s = new StandIn();
         string token = Account.Register(s, "bram", "bram-pass1");
         Account.Hero(s, token, "Bramble");
-        var claim = new HttpRequestMessage(HttpMethod.Post, s.Url + "/api/seat") { Content = JsonContent.Create(new { seat = "phone", take = false }) };
-        claim.Headers.Add("Authorization", "Bearer " + token);
+        var claim = Account.Authorized(s, token, HttpMethod.Post, "/api/seat", new { seat = "phone", take = false });
         claim.Headers.Add("User-Agent", "DrariRa/1.0 (Android; App)");
         Account.Http.Send(claim).EnsureSuccessStatusCode();
         var lines = Play.Run("200 click 640 632\n300 click 449 443\n", 420, "290,420", Account.SignedIn(token, "bram"), s.Url);
@@ -74,7 +73,7 @@ public class AccountRuleTests
         Assert.Equal(403, Send(s, token, HttpMethod.Post, "/api/chars", new { name = "Skarn", cls = "Awakened" }));
         Account.Hero(s, token, "Bramble");
         Assert.Equal(403, Send(s, token, HttpMethod.Put, "/api/chars/1", new { data = "{}", cls = "Soulreaper", level = 1 }));
-        Assert.Contains("\"cls\":\"Ranger\"", Account.Http.Send(Authorized(s, token, HttpMethod.Get, "/api/chars/1", null)).Content.ReadAsStringAsync().Result);
+        Assert.Contains("\"cls\":\"Ranger\"", Account.Http.Send(Account.Authorized(s, token, HttpMethod.Get, "/api/chars/1", null)).Content.ReadAsStringAsync().Result);
         s.Server.Grant("skarn", "class_soulreaper");
         Assert.Equal(200, Send(s, token, HttpMethod.Post, "/api/chars", new { name = "Skarn", cls = "Soulreaper" }));
         Account.Register(s, "dena", "dena-pass1");
@@ -86,13 +85,6 @@ public class AccountRuleTests
         Assert.DoesNotContain("CREATE AWAKENED", lines.At(680));   // VIP does not open the Awakened
     }
 
-    static HttpRequestMessage Authorized(StandIn s, string token, HttpMethod method, string path, object body)
-    {
-        var m = new HttpRequestMessage(method, s.Url + path) { Content = body == null ? null : JsonContent.Create(body) };
-        m.Headers.Add("Authorization", "Bearer " + token);
-        return m;
-    }
-
     static int Send(StandIn s, string token, HttpMethod method, string path, object body) =>
-        (int)Account.Http.Send(Authorized(s, token, method, path, body)).StatusCode;
+        (int)Account.Http.Send(Account.Authorized(s, token, method, path, body)).StatusCode;
 }

@@ -151,11 +151,15 @@ static class Account
     }
 
     /// A new hero of the account (POST /api/chars, no save yet).
-    public static void Hero(StandIn s, string token, string name)
+    public static void Hero(StandIn s, string token, string name) =>
+        Http.Send(Authorized(s, token, HttpMethod.Post, "/api/chars", new { name, cls = "Ranger" })).EnsureSuccessStatusCode();
+
+    /// A request of the account (its token as the bearer), with `body` as JSON unless null.
+    public static HttpRequestMessage Authorized(StandIn s, string token, HttpMethod method, string path, object body)
     {
-        var create = new HttpRequestMessage(HttpMethod.Post, s.Url + "/api/chars") { Content = JsonContent.Create(new { name, cls = "Ranger" }) };
-        create.Headers.Add("Authorization", "Bearer " + token);
-        Http.Send(create).EnsureSuccessStatusCode();
+        var m = new HttpRequestMessage(method, s.Url + path) { Content = body == null ? null : JsonContent.Create(body) };
+        m.Headers.Add("Authorization", "Bearer " + token);
+        return m;
     }
 
     /// A new PlayerPrefs folder holding a stored token, as a sign-in leaves it (read back at the start).

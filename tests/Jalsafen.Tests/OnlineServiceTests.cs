@@ -37,11 +37,7 @@ public class OnlineServiceTests
         // Another player's level 7 and three rares, posted as its game would.
         string rival = Register(s, "rival");
         foreach (var (board, value) in new[] { ("level", 7), ("rares", 3) })
-        {
-            var post = new HttpRequestMessage(HttpMethod.Post, s.Url + "/api/score") { Content = JsonContent.Create(new { board, value }) };
-            post.Headers.Authorization = new("Bearer", rival);
-            Http.Send(post).EnsureSuccessStatusCode();
-        }
+            Http.Send(Account.Authorized(s, rival, HttpMethod.Post, "/api/score", new { board, value })).EnsureSuccessStatusCode();
         var lines = Play.Run("online-leaderboards.txt", 1080, "850,960,1080", SignedIn(s, "boardie"), s.Url);
         foreach (int frame in new[] { 850, 960 })
         {
