@@ -44,8 +44,8 @@ namespace Jalsafen
         /// </summary>
         private static int Mod(int a, int m) { int r = a % m; return r < 0 ? r + m : r; }
 
-        /// <summary>Tileable smoothed value noise in 0..1.</summary>
-        public static float ValueNoise(float x, float y, int seed, int period)
+        /// <summary>Tileable smoothed value noise in 0..1; periodY, if given, is the period in y.</summary>
+        public static float ValueNoise(float x, float y, int seed, int period, int periodY = 0)
         {
             // FloorToInt rather than a cast so negative coordinates round down; a cast truncates
             // toward zero and would duplicate cell 0.
@@ -58,7 +58,8 @@ namespace Jalsafen
             // Wrapping the lattice indices by period makes the noise repeat every period cells,
             // which is what makes textures tile.
             int ix0 = Mod(xi, period), ix1 = Mod(xi + 1, period);
-            int iy0 = Mod(yi, period), iy1 = Mod(yi + 1, period);
+            if (periodY == 0) periodY = period;
+            int iy0 = Mod(yi, periodY), iy1 = Mod(yi + 1, periodY);
             float v00 = Hash(ix0, iy0, seed), v10 = Hash(ix1, iy0, seed);
             float v01 = Hash(ix0, iy1, seed), v11 = Hash(ix1, iy1, seed);
             return Mathf.Lerp(Mathf.Lerp(v00, v10, tx), Mathf.Lerp(v01, v11, tx), ty);
@@ -184,8 +185,8 @@ namespace Jalsafen
                 {
                     float drift = Fbm(x, y, 321, 256, 128, 2), detail = Fbm(x, y, 322, 256, TexelsPerUnit, 3);
                     // Sampling x at 1/32 and y at 1/4 stretches the noise along x, giving long
-                    // wind streaks; period 64 matches 256/4 rows.
-                    float wind = ValueNoise(x / 32f, y / 4f, 323, 64) * 0.5f;
+                    // wind streaks; periods 8 and 64 match 256/32 columns and 256/4 rows.
+                    float wind = ValueNoise(x / 32f, y / 4f, 323, 8, 64) * 0.5f;
                     Color c = Pal(pal, drift * 0.5f + detail * 0.3f + wind * 0.3f, x, y, 0.2f);
                     if (Hash(x, y, 324) > 0.988f) c = Color.white;
                     if (Fbm(x, y, 325, 256, 32, 1) > 0.76f && Hash(x, y, 326) > 0.96f) c = Hex("8a98b0");
@@ -210,7 +211,7 @@ namespace Jalsafen
                 var glass = new[] { Hex("8a90a8"), Hex("a2a8c0"), Hex("bcc2d6"), Hex("e0e4f0") };
                 return MakeTex(id, 256, 256, (x, y) =>
                 {
-                    float broad = Fbm(x, y, 341, 256, 128, 2), frost = ValueNoise(x / 32f, y / 4f, 342, 64);
+                    float broad = Fbm(x, y, 341, 256, 128, 2), frost = ValueNoise(x / 32f, y / 4f, 342, 8, 64);
                     bool isGlass = Fbm(x, y, 343, 256, 64, 2) + Bayer(x, y) * 0.1f > 0.66f;
                     Color c = isGlass ? Pal(glass, Fbm(x, y, 344, 256, TexelsPerUnit, 2), x, y, 0.18f)
                         : Pal(sand, broad * 0.5f + frost * 0.4f + 0.05f, x, y, 0.2f);
