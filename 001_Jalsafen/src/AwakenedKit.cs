@@ -558,7 +558,7 @@ namespace Jalsafen
         // Slots whose casts can spend a ready Sakuga.
         static bool Technique(int slot)
         {
-            return slot == 1 || slot == 3 || slot == 4;
+            return slot == 1 || slot == 2 || slot == 3 || slot == 4;
         }
 
         void SpendSakuga()
