@@ -73,7 +73,7 @@ private static bool Accept(SharedLootContext context,SharedLootReply reply,doubl
 if(!reply.ok){capacitySaveAllowed=model.PendingClaimId.Length>0&&reply.claimId==model.PendingClaimId&&reply.claimState=="pending"&&reply.error=="bag_full"&&reply.lr==model.Revision;LastErrorCode=reply.error??"unavailable";if(rejected||capacitySaveAllowed){if(reply.error=="bag_full")Online.SaveChar();}return false;}Clock(reply.serverNow,requestAt);
 // The pending claim id is captured before grants are applied, so the next step can tell whether
 // this reply resolved it.
-effects.Clear();string claimId=model.PendingClaimId;bool complete=model.AcceptGrants(context,reply,Apply);
+effects.Clear();debitNeedsResync=false;string claimId=model.PendingClaimId;bool complete=model.AcceptGrants(context,reply,Apply);
 // Clearing retryAt when the pending claim resolves lets the next claim start at once instead of
 // waiting out the backoff.
 if(claimId.Length>0&&model.PendingClaimId.Length==0)retryAt=0;if(model.PendingClaimId.Length>0&&reply.claimId==model.PendingClaimId&&reply.claimState=="pending"&&reply.error=="bag_full"&&reply.lr==model.Revision&&!model.ReceiptRecoveryRequired){capacitySaveAllowed=true;Online.SaveChar();}
@@ -131,7 +131,7 @@ public static bool TryDropItem(Item item){if(!ShowsPlayerDrop(item)||!CanRequest
 /// <summary>
 /// Replies for a superseded drop, another character, or a different request id are ignored.
 /// </summary>
-private static IEnumerator DropPlayerItem(SharedLootContext context,SharedLootPlayerDropRequest drop){try{int status=0;string raw=null;double at=Time.realtimeSinceStartupAsDouble;yield return Online.SharedLootCall("POST",drop.ld==1?"/api/loot/drop?ld=1":"/api/loot/drop",drop,context,(code,text)=>{status=code;raw=text;});if(!Current(context)||pendingPlayerDrop!=drop)yield break;var reply=Decode(raw);if(reply==null||reply.dropRequestId!=drop.id||reply.accountId!=context.accountId||reply.charId!=context.charId)yield break;
+private static IEnumerator DropPlayerItem(SharedLootContext context,SharedLootPlayerDropRequest drop){try{int status=0;string raw=null;double at=Time.realtimeSinceStartupAsDouble;yield return Online.SharedLootCall("POST",drop.ld==1?"/api/loot/drop?ld=1":"/api/loot/drop",drop,context,(code,text)=>{status=code;raw=text;});if(!Current(context)||pendingPlayerDrop!=drop)yield break;var reply=Decode(raw);if(reply==null||reply.dropRequestId!=drop.id||reply.accountId!=context.accountId||reply.charId!=context.charId){if(status==403||status==426)pendingPlayerDrop=null;yield break;}
 // Only the server-created public drop may be hidden locally. Once this returned id disappears, a reused id is remote again.
 if(reply.dropTransferState=="published"&&model.CurrentRoom(context)&&reply.createdDropIds!=null&&reply.createdDropIds.Length==1&&SharedLootClientState.Id(reply.createdDropIds[0])){if(ownDropFootprint.Count>=32)ownDropFootprint.Clear();ownDropFootprint.Add(reply.createdDropIds[0]);}
 // The pending drop is cleared only on a published or discarded state, or on status 403 or 426.
