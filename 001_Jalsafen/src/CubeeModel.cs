@@ -95,8 +95,8 @@ namespace Jalsafen
             for (int i = 0; i + 2 < tris.Length; i += 3)
             {
                 Vector3 a = verts[tris[i]], b = verts[tris[i + 1]], c = verts[tris[i + 2]];
-                // Only triangles whose winding faces the mesh centre are kept.
-                if (Vector3.Dot(Vector3.Cross(b - a, c - a), (a + b + c) / 3 - center) >= 0) continue;
+                // Only triangles whose winding faces away from the mesh centre are kept.
+                if (Vector3.Dot(Vector3.Cross(b - a, c - a), (a + b + c) / 3 - center) <= 0) continue;
                 bool solid = true;
                 var p3 = new Vector3[3];
                 for (int j = 0; j < 3; j++)
