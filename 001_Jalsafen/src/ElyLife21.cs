@@ -101,9 +101,11 @@ namespace Jalsafen
                      new Vector2(0f, 0f), new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(1f, 0f));
             s.QuadUV(sr, sr + Vector3.up, sl + Vector3.up, sl,
                      new Vector2(1f, 0f), new Vector2(1f, 1f), new Vector2(0f, 1f), new Vector2(0f, 0f));
-            s.Build("elyBlessShaft");
+            Mesh shaftMesh = s.Build("elyBlessShaft");
             shaftOuter = FxArt.Mat(FxArt.Shaft, true, 14f, 0.2f, 1.1f, 1f);
             shaftCore = FxArt.Mat(FxArt.Shaft, true, 14f, 0.35f, 1.2f, 1f);
+            Art.MeshObject("shaftOuter", shaftMesh, shaftOuter, bless);
+            Art.MeshObject("shaftCore", shaftMesh, shaftCore, bless);
             // the lit floor where remembrances gather
             MeshBuilder disc = new MeshBuilder();
             disc.DiscUV(1f, 20);
