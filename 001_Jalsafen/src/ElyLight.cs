@@ -24,11 +24,12 @@ namespace Jalsafen
             if (World.Map != MapId.Elysium) return -1;
             for (int i = 0; i < Cap; i++) if (!slots[i].used)
             {
-                // A lane needs a usable direction. A near-zero one is replaced by forward, then
-                // flattened to the ground plane and normalised, because Contains treats dir as a
+                // A lane needs a usable direction. It is flattened to the ground plane, a near-zero
+                // one is replaced by forward, and it is normalised, because Contains treats dir as a
                 // unit XZ vector.
+                if (src.lane) src.dir.y = 0f;
                 if (src.lane && src.dir.sqrMagnitude < 0.000001f) src.dir = Vector3.forward;
-                if (src.lane) { src.dir.y = 0f; src.dir.Normalize(); }
+                if (src.lane) src.dir.Normalize();
                 src.radius = Mathf.Clamp(src.radius, 0f, 40f);
                 src.length = Mathf.Clamp(src.length, 0f, 60f);
                 // The generation is masked to 23 bits so that shifting it left by 7 stays a
