@@ -145,10 +145,10 @@ public static partial class ElyWorks {
       // recover rate per second; with the default 0.5, regaining 2 units takes 4 seconds.
       float rTarget = rBase < lanR[i] ? rBase // a loss applies instantly, recovery is gradual
         : Mathf.MoveTowards(lanR[i], rBase, Cfg("ely.lantern.recover", 0.5f, 0.2f, 1.0f) * dt);
-      // Snaps to the target whenever it differs by more than 0.005, and also whenever the stored
+      // Snaps to the target whenever it differs at all, and also whenever the stored
       // radius is zero or below, so a freshly built lantern always pushes its first radius to the
       // light source.
-      if (Mathf.Abs(rTarget - lanR[i]) > 0.005f || lanR[i] <= 0f) { lanR[i] = rTarget;
+      if (rTarget != lanR[i] || lanR[i] <= 0f) { lanR[i] = rTarget;
         if (lanLight[i] >= 0) ElyLight.SetRadius(lanLight[i], rTarget); }
     }
     // Count night Ely within each lit lantern's radius (16 Hz, four lanterns a tick).
