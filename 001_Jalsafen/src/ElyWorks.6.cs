@@ -97,8 +97,9 @@ namespace Jalsafen
             // make does not use up one of the night's summons.
             if (p.ElyBank < cost) { if (!ElyRule.Quiet) Hud.Float(ap + Vector3.up * 2.2f, "NEED " + cost + " EMBERS", Dull, 0.9f); return; }
             if (p.ElyShade > 0) { if (!ElyRule.Quiet) Hud.Float(ap + Vector3.up * 2.2f, "RECLAIM YOUR EMBERS FIRST", Dull, 0.9f); return; }
+            if (Enemy.ElyLiveAt(ap + (ap - p.Pos).normalized * 3f) >= Mathf.RoundToInt(Cfg("ely.liveCap", 165f, 150f, 180f))) return;
             // TakeAltar is consumed before the Embers are spent; after this point a failed spend
-            // or a full live cap still costs that night's take.
+            // still costs that night's take.
             if (!ElyLoot.TakeAltar()) { if (!ElyRule.Quiet) Hud.Float(ap + Vector3.up * 2.2f, "NO MORE CHAMPIONS TONIGHT", Dull, 0.9f); return; }
             if (!SpendEmbers(p, cost)) return;
             // Each altar has its own base level, 234 or 240, and LevelAt scales it by position.
@@ -146,6 +147,7 @@ namespace Jalsafen
             // The shade check is skipped for a free appeal, matching SpendEmbers accepting a zero
             // spend.
             if (cost > 0 && p.ElyShade > 0) { if (!ElyRule.Quiet) Hud.Float(lp + Vector3.up * 3f, "RECLAIM YOUR EMBERS FIRST", Dull, 0.9f); return; }
+            if (Enemy.ElyLiveAt(lp + new Vector3(0, 0, -3.5f)) >= Mathf.RoundToInt(Cfg("ely.liveCap", 165f, 150f, 180f))) return;
             if (!ElyLoot.TakeAltar()) { if (!ElyRule.Quiet) Hud.Float(lp + Vector3.up * 3f, "NO MORE APPEALS TONIGHT", Dull, 0.9f); return; }
             if (!SpendEmbers(p, cost)) return;
             // The free appeal is marked as used only once it has actually been charged, so an
