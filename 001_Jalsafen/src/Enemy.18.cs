@@ -31,7 +31,7 @@ namespace Jalsafen
                 Vector3 at = hero + Quaternion.Euler(0f, ang, 0f) * Vector3.forward * 10f;
                 // Partner spot sits 90 degrees around the hero from the leader's, both 10 units
                 // out, so the two runs cross the hero at right angles.
-                Vector3 far = hero + Quaternion.Euler(0f, ang - 90f * sgn, 0f) * Vector3.forward * 10f;
+                Vector3 far = hero + Quaternion.Euler(0f, ang + 90f * sgn, 0f) * Vector3.forward * 10f;
                 if (!KoiDiveSpot(at, hero) || !KoiDiveSpot(far, hero)) continue;
                 // Both cooldowns and both deadlines are set together so neither fish starts a
                 // second dive while the pair is committed.
