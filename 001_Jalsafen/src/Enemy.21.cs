@@ -178,6 +178,8 @@ public partial class Enemy : Unit
             if (lodeHost.knockVel.magnitude>=8f)
             { lodeHost.lodeShroud=null;lodeHost=null;lodeUntil=0f; }
         }
+        else if (kind==EnemyKind.Ironshoal && !puppet && lodeHost && (lodeHost.dead || Time.time>=lodeUntil))
+        { if (lodeHost.lodeShroud==this) lodeHost.lodeShroud=null;lodeHost=null;lodeUntil=0f; }
         if (kind==EnemyKind.BristleCrown)
         {
             // After 20 seconds without damage one stack is gained, up to 3. lodeCd3 keeps it to
