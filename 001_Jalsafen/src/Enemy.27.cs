@@ -161,7 +161,7 @@ namespace Jalsafen
             // A rebound twin is worth half XP, on top of spawning at half HP.
             rebound.xpValue = Mathf.RoundToInt(rebound.xpValue * 0.5f);
             rebound.twin = this; twin = rebound;
-            // The tether is always owned by the dark twin. Both old tethers are destroyed first so
+            // The tether is always owned by the light twin. Both old tethers are destroyed first so
             // that only one exists.
             var drain = twinDark ? rebound : this;
             if (tether) { Destroy(tether.gameObject); tether = null; }
