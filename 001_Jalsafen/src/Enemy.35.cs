@@ -27,6 +27,7 @@ public partial class Enemy : Unit {
         dmg = def.dmg * DamageScale(lvl);
         float tierHp = TierHp(World.Map);           
         float tierDmg = TierDmg(World.Map);
+        maxHp *= tierHp;
         dmg *= tierDmg;
         // XP grows 30% per level above 1: at level 5 the base is multiplied by 2.2, then by 1.5
         // when the map's health tier exceeds 1, and by each region's live-config multiplier.
