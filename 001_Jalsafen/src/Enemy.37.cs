@@ -35,7 +35,7 @@ public partial class Enemy : Unit {
                     rareId == RareId.Nullwyrm ? iceMat : Art.Mat("fur", rareId == RareId.Greymaw ?
                     Art.Hex("aaa09a") : Art.Hex("3a2118"), null, 0.05f), true, 0.025f);
                     sp.transform.localRotation = Quaternion.Euler(-28, 0, (i % 2 == 0 ? -1 : 1) * 8f); }
-                if (rareId != RareId.Greymaw) for (int s = -1; s <= 1; s += 2) { var sp = CharacterArt.Part(
+                if (wr && rareId != RareId.Greymaw) for (int s = -1; s <= 1; s += 2) { var sp = CharacterArt.Part(
                     "crystal_shard", wr.head, new Vector3(s * 0.23f, 0.04f, 0.44f) * scale,
                     new Vector3(0.10f, 0.36f, 0.10f) * scale, rareId == RareId.Nullwyrm ? iceMat : bone,
                     true, 0.025f); sp.transform.localRotation = Quaternion.Euler(32, 0, -s * 25f); }
