@@ -93,7 +93,7 @@ namespace Jalsafen
             {
                 // Keep the same side as the previous detour so repeated blocks don't flip back and
                 // forth; the side test reads the old detour before it is overwritten.
-                float side = Vector3.Dot(detour, Vector3.Cross(Vector3.up, dir)) < 0 ? 1f : -1f;
+                float side = Vector3.Dot(detour, Vector3.Cross(Vector3.up, dir)) < 0 ? -1f : 1f;
                 // With no earlier detour the dot is zero, so the side is chosen at random.
                 if (detour == Vector3.zero) side = UnityEngine.Random.value < 0.5f ? 1f : -1f;
                 detour = Vector3.Cross(Vector3.up, dir) * side;
