@@ -71,6 +71,7 @@ public partial class Enemy : Unit {
     AttackTokens.TakeHeavy(this, w);
     if (bkRig) bkRig.act = 2;
     Telegraph lead = null;
+    bool landed = false;
     for (int i = 0; i < 5; i++) {
       // Offsets along the side axis are -5, -2.5, 0, 2.5 and 5 units, so i = 2 is the player's own
       // position.
@@ -80,6 +81,9 @@ public partial class Enemy : Unit {
       // is dropped, so a barrage has one to five circles.
       if (i != 2 && !World.Walkable(v)) continue; // keep the Player-centered point always
       lead = Telegraph.Circle(v, 2f, w, BkCol, () => {
+        // A circle lands only while the windup is live or once another circle of this barrage has landed.
+        if (st != S.Windup && !landed) return;
+        landed = true;
         ImpactFlash.Spawn(v + Vector3.up * 0.5f, Art.Hex("ffb04a"), 1f, .1f, false);
         Fx.Glow(v + Vector3.up * 0.4f, Art.Hex("ffb04a"), 4, 0.5f, TallyWalk, 0.07f, 0.5f);
         Combat.Circle(v, 2f, Team.Enemy, (Unit u) => BkHit(u, 1f, u.Pos - v, 2f));
