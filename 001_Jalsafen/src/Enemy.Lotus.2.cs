@@ -64,7 +64,7 @@ namespace Jalsafen
                 want.y = 0f;
                 // The enemy lands on the player only when the path distance is 2 or less.
                 // Otherwise it stays under for 2 s and surfaces where it is.
-                if (HeroField.PathM(want, NavSize.S) <= 2f)
+                if (HeroField.PathM(landAt, NavSize.S) <= 2f)
                 {
                     landAt = Nav.SafeOn ? Nav.ClampTeleport(Pos, want, navSize) : want;
                     landed = true;
