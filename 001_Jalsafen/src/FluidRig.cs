@@ -405,7 +405,8 @@ namespace Jalsafen
                 head.localRotation = Quaternion.Euler(Mathf.Lerp(0f, 42f, coll), 0, Mathf.Lerp(0f, -12f, coll));
                 halo.localPosition = Vector3.Lerp(new Vector3(0, 0.24f, -0.26f), new Vector3(0, 0.06f, -0.30f), coll) * s;
                 // The halo's spin slows to a stop as the collapse completes.
-                halo.localRotation = Quaternion.Euler(0, 0, t * 28f * (1f - coll));
+                float haloX = Mathf.Clamp01(deathT / 0.45f);
+                halo.localRotation = Quaternion.Euler(0, 0, 28f * ((t - deathT) + 0.45f * (haloX - haloX * haloX * 0.5f)));
                 shL.localRotation = Quaternion.Euler(Mathf.Lerp(-64f, 8f, coll), 0, -10f);
                 shR.localRotation = Quaternion.Euler(Mathf.Lerp(-14f, 14f, coll), 0, 16f);
                 elL.localRotation = Quaternion.Euler(Mathf.Lerp(-74f, -6f, coll), 0, 0);
