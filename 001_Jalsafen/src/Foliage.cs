@@ -513,7 +513,7 @@ namespace Jalsafen
             // made once and kept, so an ao look change made after creation does not reach the
             // shadow alpha.
             if (shadowGo) Destroy(shadowGo);
-            if (trees.Count == 0) return;
+            if (trees.Count == 0) { if (dappleGo) Destroy(dappleGo); return; }
             if (!shadowMat)
             {
                 shadowMat = new Material(Art.Unlit) { name = "treeContactShadow" };
