@@ -99,9 +99,9 @@ namespace Jalsafen
             var ak = new GradientAlphaKey[alphas.Length];
             for (int i = 0; i < alphas.Length; i++) ak[i] = new GradientAlphaKey(alphas[i], aTimes[i]);
             g.SetKeys(ck, ak);
-            // Fixed mode steps between keys with no blending, so each color holds until the next
-            // key time.
-            g.mode = GradientMode.Fixed;
+            // Blend mode interpolates between keys, so colors and alpha fade smoothly from one
+            // key time to the next.
+            g.mode = GradientMode.Blend;
             return g;
         }
 
