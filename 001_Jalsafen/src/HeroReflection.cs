@@ -67,7 +67,7 @@ namespace Jalsafen {
       // Stripped parts must be gone before that happens.
       foreach (var lt in body.GetComponentsInChildren<Light>(true)) Object.DestroyImmediate(lt);
       foreach (var tr in body.GetComponentsInChildren<TrailRenderer>(true)) Object.DestroyImmediate(tr);
-      foreach (var ps in body.GetComponentsInChildren<ParticleSystem>(true)) Object.DestroyImmediate(ps.gameObject);
+      foreach (var ps in body.GetComponentsInChildren<ParticleSystem>(true)) if (ps) Object.DestroyImmediate(ps.gameObject);
       // HumanoidRig is the only script kept, so the clone still animates.
       foreach (var mb in body.GetComponentsInChildren<MonoBehaviour>(true)) if (mb && !(mb is HumanoidRig)) Object.DestroyImmediate(mb);
       body.transform.SetParent(transform, false);
