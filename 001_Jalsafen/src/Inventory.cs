@@ -37,7 +37,7 @@ namespace Jalsafen
             // ignored.
             bag.Remove(it);
             // The displaced item goes back to the bag even when the bag is already at BagSize.
-            if (equipped.TryGetValue(it.slot, out var prev) && prev != null) bag.Add(prev);
+            if (equipped.TryGetValue(it.slot, out var prev) && prev != null && prev != it) bag.Add(prev);
             equipped[it.slot] = it;
             if (Player.I && Player.I.inv == this) Wardrobe.Learn(Player.I, it);
             Telemetry.InventoryEvent(this, "loot_equipped", it, 1);
