@@ -167,6 +167,7 @@ namespace Jalsafen
         {
             // The first part with a matching name decides. Parts flagged no-outline or fx get no
             // hull, and an unknown part name gets no hull either.
+            if (body.spec == null || body.spec.parts == null) return false;
             for (int i = 0; i < body.spec.parts.Length; i++) { var p = body.spec.parts[i]; if (p.name == part) return !p.noOutline && !p.fx; }
             return false;
         }
