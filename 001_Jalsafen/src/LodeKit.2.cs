@@ -98,7 +98,7 @@ namespace Jalsafen
             for (int i = 0; i < pivots.Length; i++) if (pivots[i] == t) { index = i; break; }
             // For a procedural part, a child named after its fbx is also removed along with the
             // blockout and lens children.
-            string emptied = index >= 0 && spec != null && spec.parts[index].procedural ? spec.parts[index].fbx : null;
+            string emptied = index >= 0 && spec != null && index < spec.parts.Length && spec.parts[index].procedural ? spec.parts[index].fbx : null;
             // The loop runs backwards so destroying children does not skip an index.
             for (int i = t.childCount - 1; i >= 0; i--)
             {
