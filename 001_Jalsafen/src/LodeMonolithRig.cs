@@ -203,7 +203,7 @@ namespace Jalsafen
                 finally{prewarming=false;}
                 return;
             }
-            frozenSettled=false;
+            if(!prewarming)frozenSettled=false;
             // Distance is rechecked at most every 0.5 s; 484 is 22 squared, so "near" means within
             // 22 units. With no player, the rig counts as near.
             if((nearT-=dt)<=0f){nearT=.5f;var p=Player.I;near=!p||(p.Pos-transform.position).sqrMagnitude<484f;}
