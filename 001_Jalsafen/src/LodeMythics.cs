@@ -235,7 +235,7 @@ namespace Jalsafen {
       if(Time.time<ribbonDamageAt)return;ribbonDamageAt=Time.time+0.5f;
       var hits=Combat.Snapshot();
       // 2.25 is 1.5 squared, the ribbon's reach around each live point.
-      try{for(int i=0;i<hits.Count;i++){var e=hits[i] as Enemy;if(!e||e.dead||e.puppet||e.illusion||e.soulMode!=SoulMode.None)continue;bool inside=false;for(int j=0;j<ribbon.Length;j++)if(ribbon[j].until>Time.time&&(e.Pos-ribbon[j].position).sqrMagnitude<2.25f){inside=true;break;}if(!inside)continue;
+      try{for(int i=0;i<hits.Count;i++){var e=hits[i] as Enemy;if(!e||e.dead||e.team!=Team.Enemy||e.isProp||e.puppet||e.illusion||e.soulMode!=SoulMode.None)continue;bool inside=false;for(int j=0;j<ribbon.Length;j++)if(ribbon[j].until>Time.time&&(e.Pos-ribbon[j].position).sqrMagnitude<2.25f){inside=true;break;}if(!inside)continue;
         e.slowT=Mathf.Max(e.slowT,2f);e.slowAmt=Mathf.Max(e.slowAmt,0.35f);
         // Ascent is granted once per enemy per 4 seconds, though damage lands every tick.
         var s=StateFor(e);if(s.ribbonUntil<=Time.time){s.ribbonUntil=Time.time+4f;p.AddAscent(1);}Deal(p,e,p.WeaponDamage*p.DmgMul*0.6f,Element.Frost,0f);}}
