@@ -378,6 +378,7 @@ public static class Loot {
    // Legendary and Mythic affixes roll 15% higher. RollQuality and RerollAffixes use the same
    // 1.15.
    chosen.Add(s); it.stats.Add(new StatRoll { stat = s, value = Mathf.Round(RollValue(s, L) * (it.rarity >= Rarity.Legendary ? 1.15f : 1f)) }); }
+  int bonusFrom = it.stats.Count;
   switch (it.power) {
    case Power.Windwalker: case Power.TyrantHooves: it.stats.Add(new StatRoll { stat = Stat.MoveSpeed, value = 10 }); break;
    case Power.GreymawFang: it.stats.Add(new StatRoll { stat = Stat.MoveSpeed, value = 15 }); break;
@@ -397,6 +398,8 @@ public static class Loot {
    case Power.TidecallerOrb: case Power.ShardmotherHeart: case Power.MirrorVeil:
     if (it.Get(Stat.ArcaneDamage) <= 0) it.stats.Add(new StatRoll { stat = Stat.ArcaneDamage, value = Mathf.Round(10 + L * 0.5f) }); break;
    case Power.EquilibriumRobes: case Power.WeaversSilk: case Power.GulpsGullet: case Power.SkragsFuse: break; }
+  // Fixed power bonuses are not random affixes, so they are marked implicit and keep their value.
+  for (int k = bonusFrom; k < it.stats.Count; k++) { var b = it.stats[k]; b.implicitStat = true; it.stats[k] = b; }
   // Soulreaper gear from ilvl 20 on picks any base style at random instead of following level.
   var kitCls = it.forClass; bool crescent = L >= 20 && (it.slot <= Slot.Offhand ? kitCls : cls) == PlayerClass.Soulreaper;
   int style; string baseName;
