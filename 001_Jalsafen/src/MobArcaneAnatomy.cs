@@ -449,7 +449,7 @@ namespace Jalsafen
                     float w=(.8f-i*.065f)*s;
                     // Each scale intentionally extends past the pivot radius into the previous scale.
                     b.Wedge(seg,Vector3.up*.2f*s,new Vector3(w,.48f*s,w*.9f),.85f,scale,shade:true);
-                    b.Box(seg,new Vector3(0,.23f,w*.47f),new Vector3(w*.6f,.28f*s,.045f*s),belly,shade:true);
+                    b.Box(seg,new Vector3(0,.23f*s,w*.47f),new Vector3(w*.6f,.28f*s,.045f*s),belly,shade:true);
                     i++;
                 }
             b.Wedge(head,new Vector3(0,.1f,.13f)*s,new Vector3(ang?.89f:.68f,.39f,ang?.83f:.94f)*s,.7f,scale,shade:true);
