@@ -68,24 +68,39 @@ namespace Jalsafen
                     // State 1 is open and 2 is failed; a link that was never opened or was closed
                     // also reads as 2 through TState.
                     Volatile.Write(ref link.state, 1);
+                    // Queued sends go out on their own loop, so they never wait for an inbound
+                    // message.
+                    _ = Task.Run(async () =>
+                    {
+                        try
+                        {
+                            while (socket.State == WebSocketState.Open)
+                            {
+                                while (link.outgoing.TryDequeue(out var outbound))
+                                {
+                                    var bytes = Encoding.UTF8.GetBytes(outbound);
+                                    await socket.SendAsync(new ArraySegment<byte>(bytes),
+                                        WebSocketMessageType.Text, true, CancellationToken.None);
+                                }
+                                await Task.Delay(1);
+                            }
+                        }
+                        catch { Volatile.Write(ref link.state, 2); }
+                    });
+                    var pending = new List<byte>();
                     while (socket.State == WebSocketState.Open)
                     {
-                        // Queued sends go out only between receives, so an outgoing message can
-                        // wait until the next inbound one arrives.
-                        while (link.outgoing.TryDequeue(out var outbound))
-                        {
-                            var bytes = Encoding.UTF8.GetBytes(outbound);
-                            await socket.SendAsync(new ArraySegment<byte>(bytes),
-                                WebSocketMessageType.Text, true, CancellationToken.None);
-                        }
                         var received = await socket.ReceiveAsync(
                             new ArraySegment<byte>(buf), CancellationToken.None);
                         if (received.MessageType == WebSocketMessageType.Close) break;
-                        // Empty frames are skipped. A message longer than the buffer arrives in
-                        // pieces, and each piece is queued as its own text.
-                        if (received.Count == 0 || received.Count > NativeLink.MaxInbound) continue;
-                        link.incoming.Enqueue(Encoding.UTF8.GetString(buf, 0, received.Count));
+                        // Empty messages are skipped. A message longer than the buffer arrives in
+                        // pieces, which are joined before it is queued as one text.
+                        pending.AddRange(new ArraySegment<byte>(buf, 0, received.Count));
+                        if (!received.EndOfMessage) continue;
+                        if (pending.Count > 0) link.incoming.Enqueue(Encoding.UTF8.GetString(pending.ToArray()));
+                        pending.Clear();
                     }
+                    Volatile.Write(ref link.state, 2);
                 }
                 catch { Volatile.Write(ref link.state, 2); }
             });
