@@ -196,9 +196,11 @@ namespace Jalsafen
             try
             {
                 // The record is kept per character key. A finished journey is saved as index -1,
-                // which Adopt reads back as finished.
+                // which Adopt reads back as finished. While a chapter's chest is pending, the record
+                // stays on the chapter's last step, so a restart in between replays that step and
+                // the chest still arrives.
                 PlayerPrefs.SetString("ps_ob_" + who,
-                    (Finished ? -1 : Index) + "|" + played0.ToString(CultureInfo.InvariantCulture) + "|" +
+                    (Finished ? -1 : AwaitChest ? Index - 1 : Index) + "|" + played0.ToString(CultureInfo.InvariantCulture) + "|" +
                     (Folded ? 1 : 0));
                 PlayerPrefs.Save();
             }
