@@ -12,7 +12,7 @@ namespace Jalsafen
         Chain[] legs = new Chain[4];
         Spring bob, tilt, roll, open, recoil;
         Material pollen;
-        float seed;
+        float seed, spin;
 
         public static PollenSowerRig Build(Transform parent, Color petal, float scale = .9f)
         {
@@ -97,8 +97,9 @@ namespace Jalsafen
             // Pitch leans into forward velocity, capped asymmetrically at -14 and 18 degrees, and
             // the flinch recoil is added on top. The body's slow spin of 12 degrees per second
             // stops completely when the petals are fully open.
+            spin += 12f * (1f - o) * dt;
             body.localRotation = Quaternion.Euler(tilt.Step(Mathf.Clamp(lvel.z * 3f, -14f, 18f) + recv, 1.6f, .45f, dt),
-                t * 12f * (1f - o), roll.Step(Mathf.Clamp(-lvel.x * 3f, -16f, 16f), 1.6f, .45f, dt));
+                spin, roll.Step(Mathf.Clamp(-lvel.x * 3f, -16f, 16f), 1.6f, .45f, dt));
             body.localScale = new Vector3(1f + Mathf.Sin(t * 2.2f) * .03f + strike * .12f, 1f - Mathf.Sin(t * 2.2f) * .03f, 1f + strike * .12f);
             for (int i = 0; i < 6; i++)
                 petals[i].localRotation = Quaternion.Euler(0f, i * 60f, 0f) * Quaternion.Euler(Mathf.Lerp(8f, -75f, o) + Mathf.Sin(t * 2f + i) * 5f, 0f, 0f);
