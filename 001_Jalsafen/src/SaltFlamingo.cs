@@ -149,7 +149,7 @@ namespace Jalsafen
                 {
                     // Pick resets stT, so this chooses the destination on the first flight frame
                     // only.
-                    if (stT < 0.05f) goal = NewHome();
+                    if (stT <= dt) goal = NewHome();
                     // Climbs to a cruise height of 9 at 5 per second, reaching it in about 1.8 s.
                     flyH = Mathf.MoveTowards(flyH, 9f, dt * 5f);
                     var d = goal - pos; d.y = 0; var v = d.normalized * 7f;
