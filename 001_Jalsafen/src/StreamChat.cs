@@ -321,7 +321,7 @@ namespace Jalsafen
                 }
                 catch { }
                 // Reached on close, error or abort; Update sees 2 and schedules a reconnect.
-                cstate = 2;
+                if (ReferenceEquals(Volatile.Read(ref cws), ws)) cstate = 2;
             });
         }
 
