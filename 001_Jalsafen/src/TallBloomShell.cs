@@ -385,7 +385,7 @@ namespace Jalsafen
 
             // trailborn + night footfalls + their puffs
             var player = Player.I;
-            if (!player || player.ghost || player.dead) return;
+            if (!player || player.ghost || player.dead) { nextFoot = int.MinValue; return; }
             Trailborn(player, cyc, dt);
             Footfalls(player, t, cyc);
             TickPuffs();
