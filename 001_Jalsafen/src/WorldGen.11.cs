@@ -118,12 +118,12 @@ namespace Jalsafen
    float wh=Mathf.Clamp01((Art.Fbm(x+6,y+9,7711,512,96,4)-cd)*12+0.5f); wh=Mathf.Floor(wh*3)/3;
    sky=Color.Lerp(sky,Color.Lerp(Art.Hex("e8e0f4"),Color.white,wh),cl*0.85f);
    return sky;});
-  skyo.filterMode=FilterMode.Point; skyo.wrapMode=TextureWrapMode.Clamp;
+  skyo.filterMode=FilterMode.Point; skyo.wrapMode=TextureWrapMode.Repeat;
   Material skyM=new Material(Art.Unlit); skyM.name="mirrorDeep";
   skyM.SetTexture("_BaseMap",skyo); skyM.mainTexture=skyo; skyM.SetColor("_BaseColor",Color.white);
   MeshBuilder mb=new MeshBuilder();
-  // UVs run 0..2 over a 512 texture, so the painted sky repeats twice across the quad even though
-  // its wrap mode is Clamp.
+  // UVs run 0..2 over a 512 texture, so the painted sky repeats twice across the quad, as its wrap
+  // mode is Repeat.
   mb.QuadUV(new Vector3(-R,0,-R),new Vector3(-R,0,R),new Vector3(R,0,R),new Vector3(R,0,-R),
    new Vector2(0,0),new Vector2(0,2),new Vector2(2,2),new Vector2(2,0));
   Art.MeshObject("MirrorDeep",mb.Build("mirrorDeep"),skyM,DynRoot,new Vector3(0,-36f,0),false);
