@@ -707,7 +707,7 @@ namespace Jalsafen
                             var rot = Quaternion.Euler(axis == 0 ? 0 : 90, axis * 60f, axis == 2 ? 23f : 0);
                             for (int s = 0; s < 16; s++)
                             {
-                                float a = s / ArenaR * 3.1415927f * 2;
+                                float a = s / 16f * 3.1415927f * 2;
                                 var o = rot * new Vector3(Mathf.Cos(a) * 0.85f, 0, Mathf.Sin(a) * 0.85f);
                                 // Each segment is rotated by its ring's tilt and yawed tangent to
                                 // the ring, so the boxes join into a hoop around the 1.75 centre.
