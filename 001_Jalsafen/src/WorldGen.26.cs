@@ -36,9 +36,9 @@ public static partial class WorldGen{
     var brick=Art.Mat("brick",Art.Hex("cfc6b6")); int pillarVariant=0;
     // ring of crumbled pillars: some tall, some broken low
     for(int i=0;i<16;i++){
-      // Pillar angle divides the index by ArenaR, not by the pillar count, so the 16 pillars cover
-      // 16/ArenaR of a full turn. Distance cycles 10, 14, 18 m by index, with ±1 m jitter.
-      float a=i/(float)ArenaR*Mathf.PI*2, d=10+i%3*4+Random.Range(-1f,1f);
+      // Pillar angle divides the index by the pillar count, so the 16 pillars spread evenly around
+      // a full turn. Distance cycles 10, 14, 18 m by index, with ±1 m jitter.
+      float a=i/16f*Mathf.PI*2, d=10+i%3*4+Random.Range(-1f,1f);
       Vector3 p=ruinsCenter+new Vector3(Mathf.Cos(a),0,Mathf.Sin(a))*d;
       var b=new MeshBuilder().Tex(32);
       float h=Random.Range(1.2f,5.5f);
