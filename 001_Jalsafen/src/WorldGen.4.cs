@@ -203,9 +203,9 @@ namespace Jalsafen
                 case CityTrade.Herbalist: mb.Box(new Vector3(eg, 0f, -0.62f), new Vector3(0.04f, 0.24f, 0.1f), Quaternion.Euler(30f, 0f, 0f)); mb.Box(new Vector3(eg, 0.02f, -0.66f), new Vector3(0.04f, 0.1f, 0.2f), Quaternion.Euler(-30f, 0f, 0f)); break;
                 default: mb.Box(new Vector3(eg, 0f, -0.62f), new Vector3(0.04f, 0.26f, 0.2f)); mb.Box(new Vector3(eg - 0.01f, 0f, -0.62f), new Vector3(0.04f, 0.24f, 0.02f)); break;
             }
-            // Yaw is turned 90° because the sign arm is modelled along -Z, and it has to stick out
-            // perpendicular to the house front.
-            Build(mb, new Material[] { cityIron, cityTimber, Art.Mat("plaster", Art.Hex("f4ecd8"), null, 0.05f), Art.Mat("white", emblem, emblem * 0.35f, 0.05f) }, p, yaw + 90f, "citySign", false);
+            // Yaw is used as is because the sign arm is modelled along -Z, the way the house front
+            // faces, so it sticks out perpendicular to the house front.
+            Build(mb, new Material[] { cityIron, cityTimber, Art.Mat("plaster", Art.Hex("f4ecd8"), null, 0.05f), Art.Mat("white", emblem, emblem * 0.35f, 0.05f) }, p, yaw, "citySign", false);
         }
 
         static void CathedralDetail(MeshBuilder mb, float W, float L, float Hn, Vector3 tw)
