@@ -218,17 +218,32 @@ namespace DrariRa.Launcher {
 			Policy.Require(cacheDrive.AvailableFreeSpace > checked(update.ZipBytes + update.UnpackedBytes + 134217728L), "Not enough disk space for a safe update.");
 			string name = Guid.NewGuid().ToString("N"), zip = Path.Combine(cache, "download-" + name + ".zip"), stage = Path.Combine(cache, "stage-" + name);
 			status("Baixando atualização " + update.Version + "…");
-			transport.Download(update, zip, progress, cancel);
-			cancel.ThrowIfCancellationRequested();
-			Policy.NoReparse(zip);
-			Policy.Require(new FileInfo(zip).Length == update.ZipBytes && Policy.ShaFile(zip) == update.ZipSha256, "Downloaded ZIP failed integrity verification.");
-			status("Verificando os arquivos…");
-			SafeZip.Extract(zip, stage, update.UnpackedBytes, cancel);
-			cancel.ThrowIfCancellationRequested();
-			Catalog release = ReadRelease(stage);
-			update.Match(release);
-			Policy.Require(release.LauncherVersion >= 1, "Unsupported older bootstrapper.");
-			Directory.Move(stage, final);
+			Catalog release;
+			try {
+				transport.Download(update, zip, progress, cancel);
+				cancel.ThrowIfCancellationRequested();
+				Policy.NoReparse(zip);
+				Policy.Require(new FileInfo(zip).Length == update.ZipBytes && Policy.ShaFile(zip) == update.ZipSha256, "Downloaded ZIP failed integrity verification.");
+				status("Verificando os arquivos…");
+				SafeZip.Extract(zip, stage, update.UnpackedBytes, cancel);
+				cancel.ThrowIfCancellationRequested();
+				release = ReadRelease(stage);
+				update.Match(release);
+				Policy.Require(release.LauncherVersion >= 1, "Unsupported older bootstrapper.");
+				Directory.Move(stage, final);
+			} catch {
+				try {
+					if (File.Exists(zip)) {
+						File.Delete(zip);
+					}
+					if (Directory.Exists(stage)) {
+						Directory.Delete(stage, true);
+					}
+				} catch (Exception cleanup) {
+					Log("Update cleanup failed: " + cleanup.Message);
+				}
+				throw;
+			}
 			release.Root = final;
 			Policy.NoReparse(zip);
 			File.Delete(zip);
