@@ -274,10 +274,7 @@ namespace Jalsafen
 			MeshBuilder bar = new MeshBuilder().Tex(32);
 			for (int i = 0; i < 16; i++)
 			{
-				// Sixteen bars are placed, but the step angle divides by ArenaR rather than 16, so
-				// the bars close a full ring only when ArenaR equals 16; any other value leaves a
-				// gap or overlaps bars.
-				float around = (float)i * ((float)Math.PI * 2f) / ArenaR;
+				float around = (float)i * ((float)Math.PI * 2f) / 16f;
 				Vector3 pt = new Vector3(Mathf.Cos(around) * 6.6f, 10.2f + Mathf.Sin(around) * 6.6f, 0f);
 				Quaternion q = Quaternion.Euler(0f, 0f, around * 57.29578f);
 				bar.Sub(0);
