@@ -373,7 +373,7 @@ public class WanderingMonolithRig : FluidRig
             }
             return;
         }
-        frozenSettled = false;
+        if (!prewarming) frozenSettled = false;
         // Distance to the player is re-checked every 0.5 s, not every frame. 324 is 18 squared, so
         // "near" means within 18 m. With no player present the rig counts as near.
         if ((nearT -= dt) <= 0) { nearT = .5f; var pl = Player.I; near = !pl || (pl.Pos - transform.position).sqrMagnitude < 324f; }
