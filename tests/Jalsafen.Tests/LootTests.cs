@@ -97,6 +97,8 @@ public class LootRuleTests
         Assert.True(inv.Equip(second));
         Assert.Same(second, inv.Equipped(Slot.Helm));
         Assert.Equal(new[] { first }, inv.bag);
+        Assert.True(inv.Equip(second));   // the piece already worn is not put in the bag as well
+        Assert.Equal(new[] { first }, inv.bag);
         inv.Unequip(Slot.Helm);
         Assert.Null(inv.Equipped(Slot.Helm));
         var bow = Loot.StarterWeapon(PlayerClass.Ranger);
@@ -116,6 +118,11 @@ public class LootRuleTests
         Assert.Equal(before.Select(s => (s.stat, s.implicitStat)), it.stats.Select(s => (s.stat, s.implicitStat)));
         Assert.Equal(before.Where(s => s.implicitStat).Select(s => s.value), it.stats.Where(s => s.implicitStat).Select(s => s.value));
         Assert.True(Loot.AvgRollQuality(it) >= 0f);
+        // A power's fixed bonus is no affix: the Gilded Crown keeps its 60 Gold Find and 30 Magic Find.
+        var crown = Loot.Mythic(Power.GildedCrown, 10);
+        Loot.RerollAffixes(crown);
+        Assert.Contains((Stat.GoldFind, 60f), crown.stats.Where(s => s.implicitStat).Select(s => (s.stat, s.value)));
+        Assert.Contains((Stat.MagicFind, 30f), crown.stats.Where(s => s.implicitStat).Select(s => (s.stat, s.value)));
     }
 
     [Fact]

@@ -42,6 +42,17 @@ public class ProgressionTests
     }
 
     [Fact]
+    public void AnUnopenedChapterChestArrivesAgainAfterARestart()
+    {
+        // The first start stops with chapter I's chest fallen but unopened; the next replays the chapter's last step.
+        string data = Play.Fresh();
+        Assert.Contains("A chest falls from the sky - walk up to it", Play.Run("journey.txt", 1480, "1480", data).At(1480));
+        var again = Play.Run("journey-again.txt", 900, "740,900", data);
+        Assert.Contains("Your skills have cooldowns. With a full energy bar, hold Shift for a stronger EX version.", again.At(740));
+        Assert.Contains("A chest falls from the sky - walk up to it", again.At(900));
+    }
+
+    [Fact]
     public void RenownOfTheRegionShowsItsGoals()
     {
         var hud = Play.Run("renown.txt", 1125, "1125").At(1125);
