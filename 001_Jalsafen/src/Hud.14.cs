@@ -358,7 +358,7 @@ namespace Jalsafen
             if (!notesChecked)
             {
                 notesChecked = true;
-                notesOpen = false;
+                notesOpen = PlayerPrefs.GetString("ps_notes", "") != NotesVersion;
             }
             if (!notesOpen) return;
             // The panel grows by 34 px for each note, and there is one row per entry in notes.
