@@ -165,10 +165,7 @@ static class Account
     /// A new PlayerPrefs folder holding a stored token, as a sign-in leaves it (read back at the start).
     public static string SignedIn(string token, string name)
     {
-        string data = Play.Fresh();
-        File.WriteAllText(Path.Combine(data, "PlayerPrefs.json"),
-            "{\"jalsafen_token_forja_local\": [\"s\", \"" + token + "\"], \"jalsafen_user_forja_local\": [\"s\", \"" + name + "\"]}");
-        return data;
+        return Play.Fresh("\"jalsafen_token_forja_local\": [\"s\", \"" + token + "\"], \"jalsafen_user_forja_local\": [\"s\", \"" + name + "\"]");
     }
 
     /// Signs up with an email and the code mailed to it.

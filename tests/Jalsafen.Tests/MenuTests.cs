@@ -42,6 +42,17 @@ public class MenuTests
     }
 
     [Fact]
+    public void AFirstStartShowsTheNotesUntilTheyAreClosedAndTheNextStartNoMore()
+    {
+        // As guest-ranger.txt, then LET'S GO on the WHAT'S NEW panel.
+        string data = Play.Fresh(notesRead: false);
+        var first = Play.Run("120 click 761 458\n200 click 998 560\n700 click 890 666\n760 click 640 341\n", 800, "750,800", data);
+        Assert.Contains("New: Awakened class, fighting with ki alone.", first.At(750));
+        Assert.DoesNotContain("LET'S GO", first.At(800));
+        Assert.DoesNotContain("LET'S GO", Play.Run("guest-ranger.txt", 900, "750,900", data).At(750));
+    }
+
+    [Fact]
     public void MusicVolumeIsKeptForTheNextStart()
     {
         string data = Play.Fresh();
@@ -72,9 +83,7 @@ public class MenuTests
     {
         // Inventory on U; a pair without a key, one without an action, the pinned Esc and a key
         // number that KeyCode lacks (for Talents) are each dropped.
-        string data = Play.Fresh();
-        File.WriteAllText(Path.Combine(data, "PlayerPrefs.json"),
-            "{\"ps_binds\":[\"s\",\"10=117;junk;=5;15=97;31=999999;\"]}");
+        string data = Play.Fresh("\"ps_binds\":[\"s\",\"10=117;junk;=5;15=97;31=999999;\"]");
         var menu = Play.Run("keybinds-again.txt", 790, "790", data).At(790);
         Assert.Contains("U", menu);
         Assert.Contains("ESCAPE", menu);

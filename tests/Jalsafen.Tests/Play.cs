@@ -50,11 +50,15 @@ static class Play
     /// The texts printed on one frame.
     public static List<string> At(this List<Line> lines, int frame) => lines.Where(l => l.Frame == frame).Select(l => l.Text).ToList();
 
-    /// A new, empty PlayerPrefs folder.
-    public static string Fresh()
+    /// A new PlayerPrefs folder, as a player leaves it who closed this version's notes (the WHAT'S NEW panel that a
+    /// first start shows until it is closed): `ps_notes` and the other `prefs` (JSON members) are stored. With
+    /// `notesRead` false it is empty.
+    public static string Fresh(string prefs = "", bool notesRead = true)
     {
         string dir = Path.Combine(Path.GetTempPath(), "jalsafen-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
+        if (notesRead)
+            File.WriteAllText(Path.Combine(dir, "PlayerPrefs.json"), "{\"ps_notes\":[\"s\",\"notes-v1\"]" + (prefs == "" ? "" : ",") + prefs + "}");
         return dir;
     }
 

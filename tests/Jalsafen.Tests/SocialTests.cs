@@ -38,10 +38,7 @@ public class SocialTests
         /// A fresh PlayerPrefs folder holding this account's token, as the game stores it after a sign-in.
         public string Prefs(string name)
         {
-            string data = Play.Fresh();
-            File.WriteAllText(Path.Combine(data, "PlayerPrefs.json"),
-                "{\"jalsafen_token_forja_local\":[\"s\",\"" + Token + "\"],\"jalsafen_user_forja_local\":[\"s\",\"" + name + "\"]}");
-            return data;
+            return Play.Fresh("\"jalsafen_token_forja_local\":[\"s\",\"" + Token + "\"],\"jalsafen_user_forja_local\":[\"s\",\"" + name + "\"]");
         }
     }
 
