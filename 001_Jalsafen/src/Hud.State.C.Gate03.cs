@@ -3,7 +3,7 @@ using UnityEngine;
 namespace Jalsafen
 {
     // Gate 03 widgets: the login card's text, buttons, fields and the first step, in the warm
-    // chamfered style of Hud.32.cs. Hover and press ease through gate03Motion.
+    // chamfered style of Hud.InventoryWindow.cs. Hover and press ease through gate03Motion.
     public partial class Hud : MonoBehaviour
     {
         GUIStyle gate03TextStyle;

@@ -10,8 +10,8 @@ namespace Jalsafen
     {
         /// <summary>The live HUD, set in Awake; other classes reach it as Hud.I.</summary>
         public static Hud I;
-        // Per-event input and scale. DrawGui (Hud.3.cs) sets clicked, clickButton and forcedScreen from
-        // Event.current at the start of every OnGUI pass; SetScale (Hud.4.cs) sets ui, VW, VH and mouse
+        // Per-event input and scale. DrawGui (Hud.DrawGui.cs) sets clicked, clickButton and forcedScreen from
+        // Event.current at the start of every OnGUI pass; SetScale (Hud.TouchOverlay.cs) sets ui, VW, VH and mouse
         // whenever the HUD picks its virtual screen: ui = safe-frame height / virtual height, VH = that
         // height, VW = frame width / ui, and GUI.matrix scales by ui from the frame corner.
         /// <summary>Pointer in virtual-screen units (Event.current.mousePosition under GUI.matrix, or
