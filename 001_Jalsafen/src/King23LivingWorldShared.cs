@@ -344,7 +344,7 @@ namespace Jalsafen
         CinderFinch,
         Unmasked,
         Lanternbearer,
-        // Small hop kinds named by the Hop attack (Enemy.40.cs) and the depths roster (Spawner.cs);
+        // Small hop kinds named by the Hop attack (Enemy.BurrowAggro.cs) and the depths roster (Spawner.cs);
         // appended so that no stored kind number moves.
         Chicken,
         Mushroom,
