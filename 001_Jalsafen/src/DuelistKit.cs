@@ -284,8 +284,12 @@ namespace Jalsafen
 
         public void CloneHit(Vector3 origin, Vector3 dir, float range, float coef, bool heavy)
         {
-            Combat.Cone(origin, dir, range, 110f, Team.Player, u =>
-                p.HitEnemy(u, coef, dir, 1.5f, Element.Arcane, false, 0f, 0f, 0f, 0f, 0f, 1.5f, heavy ? 0.4f : 0f));
+            Combat.Cone(origin, dir, range, 110f, Team.Player, u => CloneHit(u, dir, coef, heavy));
+        }
+
+        public void CloneHit(Unit u, Vector3 dir, float coef, bool heavy)
+        {
+            p.HitEnemy(u, coef, dir, 1.5f, Element.Arcane, false, 0f, 0f, 0f, 0f, 0f, 1.5f, heavy ? 0.4f : 0f);
         }
 
         IEnumerator Lunge(Vector3 dir, bool twice)

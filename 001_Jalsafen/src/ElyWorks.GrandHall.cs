@@ -97,7 +97,9 @@ namespace Jalsafen
             // make does not use up one of the night's summons.
             if (p.ElyBank < cost) { if (!ElyRule.Quiet) Hud.Float(ap + Vector3.up * 2.2f, "NEED " + cost + " EMBERS", Dull, 0.9f); return; }
             if (p.ElyShade > 0) { if (!ElyRule.Quiet) Hud.Float(ap + Vector3.up * 2.2f, "RECLAIM YOUR EMBERS FIRST", Dull, 0.9f); return; }
-            if (Enemy.ElyLiveAt(ap + (ap - p.Pos).normalized * 3f) >= Mathf.RoundToInt(Cfg("ely.liveCap", 165f, 150f, 180f))) return;
+            // The foe appears 3 units beyond the altar, on the far side from the player.
+            Vector3 at = ap + (ap - p.Pos).normalized * 3f;
+            if (LiveCapReached(at)) return;
             // TakeAltar is consumed before the Embers are spent; after this point a failed spend
             // still costs that night's take.
             if (!ElyLoot.TakeAltar()) { if (!ElyRule.Quiet) Hud.Float(ap + Vector3.up * 2.2f, "NO MORE CHAMPIONS TONIGHT", Dull, 0.9f); return; }
@@ -107,8 +109,7 @@ namespace Jalsafen
             // The champion is the night camps' heavy, the Unmasked, whose camps sit at these same
             // two levels (231-234 and 240-244).
             EnemyKind k = EnemyKind.Unmasked;
-            // The foe appears 3 units beyond the altar, on the far side from the player.
-            Enemy e = SpawnFoe(k, ap + (ap - p.Pos).normalized * 3f, lvl);
+            Enemy e = SpawnFoe(k, at, lvl);
             if (!e) return;
             // championPaid is reset here so SummonDied can pay out exactly once for this champion.
             champion[a] = e; championPaid[a] = false; championLvl[a] = lvl;
@@ -147,14 +148,15 @@ namespace Jalsafen
             // The shade check is skipped for a free appeal, matching SpendEmbers accepting a zero
             // spend.
             if (cost > 0 && p.ElyShade > 0) { if (!ElyRule.Quiet) Hud.Float(lp + Vector3.up * 3f, "RECLAIM YOUR EMBERS FIRST", Dull, 0.9f); return; }
-            if (Enemy.ElyLiveAt(lp + new Vector3(0, 0, -3.5f)) >= Mathf.RoundToInt(Cfg("ely.liveCap", 165f, 150f, 180f))) return;
+            Vector3 at = lp + new Vector3(0, 0, -3.5f);
+            if (LiveCapReached(at)) return;
             if (!ElyLoot.TakeAltar()) { if (!ElyRule.Quiet) Hud.Float(lp + Vector3.up * 3f, "NO MORE APPEALS TONIGHT", Dull, 0.9f); return; }
             if (!SpendEmbers(p, cost)) return;
             // The free appeal is marked as used only once it has actually been charged, so an
             // earlier refusal leaves it available.
             if (cost == 0) freeAppealCycle = cyc;
             int lvl = LevelAt(lp, 244);
-            Enemy e = SpawnFoe(EnemyKind.Pyrehowdah, lp + new Vector3(0, 0, -3.5f), lvl);
+            Enemy e = SpawnFoe(EnemyKind.Pyrehowdah, at, lvl);
             if (!e) return;
             auditor = e; auditorPaid = false; auditorLvl = lvl;
             // The row stays active for 600 s, with a 60 s cooldown by default (clamped to
@@ -164,11 +166,13 @@ namespace Jalsafen
             if (!ElyRule.Quiet) Hud.Callout(lp + Vector3.up * 4f, "APPEAL FILED", Ember, 1.4f);
         }
 
+        // The live count near a spot has reached the cap (165 by default).
+        static bool LiveCapReached(Vector3 near) => Enemy.ElyLiveAt(near) >= Mathf.RoundToInt(Cfg("ely.liveCap", 165f, 150f, 180f));
+
         static Enemy SpawnFoe(EnemyKind k, Vector3 near, int lvl)
         {
-            // Once the live count near the spot reaches the cap (165 by default), nothing spawns
-            // and callers get null.
-            if (Enemy.ElyLiveAt(near) >= Mathf.RoundToInt(Cfg("ely.liveCap", 165f, 150f, 180f))) return null;
+            // Once the live count near the spot reaches the cap, nothing spawns and callers get null.
+            if (LiveCapReached(near)) return null;
             Vector3 at = World.NearestWalkable(near, 60);
             // Spawns are pinned to ground height; the walkable search may return a point with a
             // nonzero y.

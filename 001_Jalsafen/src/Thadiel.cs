@@ -96,7 +96,7 @@ namespace Jalsafen
                 transform.position = p;
                 Fx.Magic(p + Vector3.up, C, 2, 0.2f, 0.1f, 0.1f);
                 foreach (var u in Combat.InRange(p, Team.Player, 1.2f))
-                    if (hit.Add(u)) kit.p.HitEnemy(u, 0.7f, d, 1.5f, Element.Arcane, false, 0f, 0f, 0f, 0f, 0f, 1.5f, 0.4f);
+                    if (hit.Add(u)) kit.CloneHit(u, d, 0.7f, true);
                 yield return null;
             }
         }
