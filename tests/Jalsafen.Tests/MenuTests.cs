@@ -49,7 +49,7 @@ public class MenuTests
         var first = Play.Run("120 click 761 458\n200 click 998 560\n700 click 890 666\n760 click 640 341\n", 800, "750,800", data);
         Assert.Contains("New: Awakened class, fighting with ki alone.", first.At(750));
         Assert.DoesNotContain("LET'S GO", first.At(800));
-        Assert.DoesNotContain("LET'S GO", Play.Run("guest-ranger.txt", 900, "750,900", data).At(750));
+        Assert.DoesNotContain("LET'S GO", Play.Run("guest-ranger.txt", 750, "750", data).At(750));
     }
 
     [Fact]
