@@ -452,7 +452,7 @@ namespace Jalsafen
                 case EnemyKind.PlumbAcolyte: d = new EnemyDef { name = "Plumb Acolyte", arch = Archetype.Support, hp = 1700f, dmg = 80f, speed = 4.4f, range = 11f, xp = 380f, radius = 0.7f, height = 2.4f, aggro = 15f, element = Element.Arcane }; return true;
                 case EnemyKind.Gimbal: d = new EnemyDef { name = "Gimbal", arch = Archetype.Slam, hp = 3000f, dmg = 120f, speed = 3.5f, range = 3f, xp = 520f, radius = 1.1f, height = 2.8f, aggro = 13f, element = Element.Arcane }; return true;
                 case EnemyKind.Underhang: d = new EnemyDef { name = "Underhang", arch = Archetype.Lunge, hp = 2000f, dmg = 130f, speed = 6.5f, range = 3.5f, xp = 420f, radius = 0.9f, height = 2.4f, aggro = 10f }; return true;
-                case EnemyKind.Crucibler: d = new EnemyDef { name = "Crucibler", arch = Archetype.Support, hp = 1000f, dmg = 86f, speed = 4.8f, range = 10f, xp = GoblinLinger, radius = 0.65f, height = 2f, aggro = 15f, element = Element.Fire }; return true;
+                case EnemyKind.Crucibler: d = new EnemyDef { name = "Crucibler", arch = Archetype.Support, hp = 1000f, dmg = 86f, speed = 4.8f, range = 10f, xp = 240f, radius = 0.65f, height = 2f, aggro = 15f, element = Element.Fire }; return true;
                 case EnemyKind.Ironclad: d = new EnemyDef { name = "Ironclad", arch = Archetype.Slam, hp = 4300f, dmg = 152f, speed = 3.3f, range = 3.9f, xp = 420f, radius = 1.5f, height = 3.8f, aggro = 13f, element = Element.Fire }; return true;
                 default: d = default; return false;
             }
