@@ -8,6 +8,8 @@
 // ("#" starts a comment): FRAME key down|up|press KEYCODE · FRAME click X Y [BUTTON] · FRAME drag X1 Y1 X2 Y2 · FRAME type TEXT
 // · FRAME touch FINGER down|move|up X Y · FRAME type-stdin (types the next line of standard input, waiting for it: e.g. a
 // code the server stand-in mailed)
+// An input waits (up to 10 s) until no web request is in flight, as a player waits for the answer on screen, so that a
+// slow answer on a loaded machine doesn't come frames after the input that needs it.
 // Coordinates are screen pixels from the top-left. A press or click lets go one frame later; a drag takes three frames.
 using System;
 using System.Collections.Generic;
@@ -86,7 +88,7 @@ static class Program
         {
             if (realtime && clock.Elapsed.TotalSeconds < frame / 60.0)
                 System.Threading.Thread.Sleep(TimeSpan.FromSeconds(frame / 60.0 - clock.Elapsed.TotalSeconds));
-            if (events.TryGetValue(frame, out var list)) foreach (var a in list) a();
+            if (events.TryGetValue(frame, out var list)) { Host.Settle(TimeSpan.FromSeconds(10)); foreach (var a in list) a(); }
             Host.Frame();
             if (print(frame))
                 // Text drawn more than once in a frame (shadows, outlines) is printed once, with its last rect.

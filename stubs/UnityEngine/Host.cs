@@ -31,6 +31,14 @@ namespace UnityEngine
         /// </summary>
         public static void Frame() => Loop.Frame(Step);
 
+        /// <summary>Waits, up to <paramref name="max"/>, until no web request is in flight; its answer is handled at the next Frame.</summary>
+        public static void Settle(System.TimeSpan max)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (System.Threading.Volatile.Read(ref Networking.UnityWebRequest.InFlight) > 0 && clock.Elapsed < max)
+                System.Threading.Thread.Sleep(1);
+        }
+
         public static void SetScreen(int width, int height) => Screen.SetSize(width, height);
 
         // Input, applied at the next Frame. Coordinates are screen pixels with (0,0) at the top-left.

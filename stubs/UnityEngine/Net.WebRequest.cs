@@ -79,6 +79,9 @@ namespace UnityEngine.Networking
         string failure;
         int state = (int)Result.InProgress;
 
+        /// Requests sent and not yet answered (Host.Settle waits for none).
+        internal static int InFlight;
+
         public UnityWebRequest(string url, string method)
         {
             this.url = url;
@@ -130,6 +133,7 @@ namespace UnityEngine.Networking
                 message.Content = new ByteArrayContent(uploadHandler.payload);
                 message.Content.Headers.TryAddWithoutValidation("Content-Type", contentType ?? uploadHandler.contentType);
             }
+            Interlocked.Increment(ref InFlight);
             Task.Run(() => Run(message));
             return operation;
         }
@@ -180,6 +184,7 @@ namespace UnityEngine.Networking
             Volatile.Write(ref failure, why);
             Volatile.Write(ref state, (int)outcome);
             operation.Complete();
+            Interlocked.Decrement(ref InFlight);
         }
 
         /// Escapes text for a URL as a form does: UTF-8, '+' for a space, %xx for the rest.
