@@ -72,12 +72,14 @@ public class DiscordTests : IDisposable
         using var discord = new Outside("DiscordClient");
         discord.WaitFor("serving discord-ipc-0");
         Outside again = null;
-        var run = Task.Run(() => Play.Run("guest-ranger.txt", 12000, "12000"));
+        const string choosing = "activity: Choosing a hero | Voxel action RPG | images: DrariRa,  | buttons: Play DrariRa, Join the Discord";
+        // guest-ranger.txt, with the game held on the class screen (frame 150) until Discord shows it there.
+        IEnumerable<string> Held() { discord.WaitFor(choosing); yield return ""; }
+        var run = Task.Run(() => Play.Run("120 click 761 458\n150 type-stdin\n200 click 998 560\n700 click 890 666\n", 12000, "12000",
+            stdin: Held()));
         try
         {
-            string first = discord.WaitFor("activity: ");
-            Assert.Contains("handshake v1 client_id 123456789012345678", first);
-            Assert.Contains("activity: Choosing a hero | Voxel action RPG | images: DrariRa,  | buttons: Play DrariRa, Join the Discord", first);
+            Assert.Contains("handshake v1 client_id 123456789012345678", discord.WaitFor(choosing));
             // Discord is closed while the guest picks the Ranger, and started again.
             discord.Dispose();
             again = new Outside("DiscordClient");
